@@ -1,0 +1,3 @@
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
