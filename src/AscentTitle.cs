@@ -257,6 +257,16 @@ namespace TrueFinalAscent
 			return cleared < 1 ? NameStyle.Plain : NameStyle.Silver;
 		}
 
+		/// <summary>
+		/// Resolve without the Snowflake flag, ported from AscentTitle.Styles.cs for callers whose
+		/// synced data carries no snow flag (TalesAscents reads an AscentSync). It is the full
+		/// Resolve with snow off, so a wanted Snowflake falls back like any other locked style.
+		/// </summary>
+		internal static NameStyle Resolve(NameStyle wanted, int cleared, bool final, bool apocalypse, bool scoutmaster, bool thunder, bool cherry)
+		{
+			return Resolve(wanted, cleared, final, apocalypse, scoutmaster, thunder, cherry, false);
+		}
+
 		// Title for the color entries.
 		internal static string TitleOf(NameStyle style)
 		{

@@ -10,7 +10,23 @@ internal enum ApoLevel : int
     Normal = 2,
     Extreme = 3,
     Impossible = 4,
-    Nightmare = 5
+    Nightmare = 5,
+    /// <summary>No Apocalypse: the vanilla game (the same as Off).</summary>
+    Vanilla = Off,
+    /// <summary>No level set (the same as Off).</summary>
+    None = Off,
+    /// <summary>No level of its own: the caller falls back to another (the same as Off).</summary>
+    Zero = Off,
+    /// <summary>The older name of Relaxed.</summary>
+    Lively = Relaxed,
+    /// <summary>The older name of Normal.</summary>
+    Standard = Normal,
+    /// <summary>The older name of Extreme.</summary>
+    Ruthless = Extreme,
+    /// <summary>Extreme as season one named it.</summary>
+    ExtremeSeasonOne = Extreme,
+    /// <summary>The level season two added above Extreme: Impossible.</summary>
+    SeasonTwo = Impossible
 }
 
 /// <summary>
@@ -32,7 +48,9 @@ internal enum ChainKind : byte
     /// <summary>
     /// Random sits after the real regions and is not a place.
     /// </summary>
-    Random = 11
+    Random = 11,
+    /// <summary>The lava stage under its older name: the Caldera.</summary>
+    Lava = Caldera
 }
 
 internal enum ClockRule : int
@@ -62,7 +80,14 @@ internal enum NameStyle : int
     Apocalypse = 6,
     Scoutmaster = 7,
     Thunderstorm = 8,
-    CherryBlossom = 9
+    CherryBlossom = 9,
+    Snowflake = 10,
+    /// <summary>What a style number this version does not know is shown as: the plain name.</summary>
+    Default = Plain,
+    /// <summary>The plain name under its second name, for lists that tell the two apart.</summary>
+    PlainAlt = Plain,
+    /// <summary>No name colour: the plain name.</summary>
+    Off = Plain
 }
 
 internal enum Place : int
@@ -120,7 +145,21 @@ internal enum StartKeep : ushort
     SafeBounce = 64,
     Spawner = 128,
     Particles = 256,
-    Collide = 512
+    Collide = 512,
+    /// <summary>Set on a copy that must not take the tint the start area gives to what hurts.</summary>
+    NoEnemyTint = 1024,
+    /// <summary>A plain copy: its shape and nothing that acts.</summary>
+    Plain = None,
+    /// <summary>Decoration: its looks and its sound.</summary>
+    Decor = Glow | Wobble | Particles | Audio,
+    /// <summary>Only what is seen: glow, wobble and particles.</summary>
+    Visual = Glow | Wobble | Particles,
+    /// <summary>A supply: its spawner.</summary>
+    Supply = Spawner,
+    /// <summary>The base of a ward mark: its glow, particles and sound.</summary>
+    WardBase = Glow | Particles | Audio,
+    /// <summary>Everything the copy can keep.</summary>
+    Any = Climb | Water | Heat | Audio | Glow | Wobble | SafeBounce | Spawner | Particles | Collide
 }
 
 internal enum StartSides : byte
@@ -150,7 +189,15 @@ internal enum WeatherCluster : int
 {
     Normal = 0,
     Rare = 1,
-    Special = 2
+    Special = 2,
+    /// <summary>The cycle's names of the three clusters, lightest first.</summary>
+    Dry = Normal,
+    Mid = Rare,
+    Wet = Special,
+    /// <summary>The older cycle's names of the three clusters, lightest first.</summary>
+    Volcano = Normal,
+    Medium = Rare,
+    Evil = Special
 }
 
 internal enum WeatherValueKind : int

@@ -8,6 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     // Allowed mods: the list of allowed mod guid patterns comes from the server. Every player
     // publishes the own enabled mods as a player property; during a ranked Daily run the host
     // kicks anyone who joined after the start with mods outside the list. The kick writes the

@@ -9,6 +9,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// Records the climb graph of a run: every player's height on the run timer, the deaths, the campfires lit, the
     /// builder stages reached and the deaths and faints per stage. On a continued run the recording waits for the

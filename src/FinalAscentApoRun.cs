@@ -5,6 +5,7 @@ using Photon.Pun;
 using Photon.Realtime;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 // FinalAscentApoRun - an Apocalypse or Builder Climb's own chronicle. Once the end
 // screen opens on the master client, the run is reported a few seconds later with

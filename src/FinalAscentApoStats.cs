@@ -9,6 +9,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// The afflictions, faints and deaths of an Apocalypse run, kept per run and shared
     /// on the local player's custom properties, so every player can read them.

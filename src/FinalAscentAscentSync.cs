@@ -9,6 +9,7 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// Attached to every character; the local one publishes its titles and every copy reads its
     /// owner's published titles.

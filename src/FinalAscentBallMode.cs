@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// The Cactus Ball phase: when Cactus Rain is over, a few seconds of thorns follow, and then a random
@@ -12,11 +13,11 @@ namespace TrueFinalAscent;
 /// clock and handed to every client through the room's properties (solo play keeps it locally).
 /// In the whole-run ball mode there is no phase: everyone rolls for the whole run once landed.
 /// </summary>
-internal static class FinalAscentBallMode
+internal static partial class FinalAscentBallMode
 {
     private const string Tag = "[FinalAscent]";
 
-    internal enum Stage { None, Thorns, Balls }
+    internal enum Stage { None, Thorns, Balls, Off = None }
 
     private static double _localStart = -1d;
     private static float _localSpan;
@@ -103,6 +104,8 @@ internal static class FinalAscentBallMode
     internal static void RainEnded()
     {
         if (Whole) { Plugin.Log.LogInfo(Tag + " Cactus Ball mode: Cactus Rain is over - no ball phase, everyone rolls anyway."); return; }
+        // Rain ended at a campfire: this once no ball phase follows (SkipNext / KeepNext).
+        if (Skipping) { Plugin.Log.LogInfo(Tag + " Cactus mode: Cactus Rain ended at the campfire - no ball phase."); return; }
         // Rain that began in another scene makes no phase here.
         if (SceneName != _rainScene) { return; } // Rain belongs to the scene it came in
         if (!FinalAscentApocalypse.Active && !FinalAscentWeatherApi.RunOpen || !FinalAscentPlace.InRun() || FinalAscentWeatherCycle.RunOver) { return; }

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// Cactus Rain: the host measures a spot near a random upright player, a few tries a

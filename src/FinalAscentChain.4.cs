@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal static partial class FinalAscentChain
     {
         internal static bool HasRestRow(IList<ChainBlock> run)

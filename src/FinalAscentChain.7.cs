@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using WorkTruck;
 
 namespace TrueFinalAscent;
 

@@ -37,7 +37,7 @@ internal static class FinalAscentDailyDeaths
     [Serializable] internal sealed class Batch
     {
         public List<Death> deaths = new List<Death>();
-        public List<FinalAscentApoDeaths.Band> bands = new List<FinalAscentApoDeaths.Band>();
+        public List<Band> bands = new List<Band>();
         public string steamId = "";
         public string pass = "";
     }

@@ -9,6 +9,7 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     // Player-count thinning: the count each biome compares against is fixed once by the master and
     // shared through the room properties, so every machine removes the same objects.
     [HarmonyPatch(typeof(DestroyBasedOnPlayerCount), "Start")]

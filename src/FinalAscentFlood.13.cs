@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 internal sealed partial class FinalAscentFlood : MonoBehaviour
 {

@@ -6,6 +6,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal sealed partial class FinalAscentFlood : MonoBehaviour
     {
         // ---- the puffer's breath - the ink cloud it lets go at a sudden fright ----

@@ -12,6 +12,7 @@ using Random = UnityEngine.Random;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal sealed partial class FinalAscentFlood : MonoBehaviour
     {
         private static void Rope(BuoyShape shape)

@@ -6,6 +6,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal sealed partial class FinalAscentFlood
     {
         /// <summary>

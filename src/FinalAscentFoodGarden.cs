@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     // Shrooms, berry bushes and the boom shroom, scattered on open,
     // walkable, hazard-free ground near the explorers.
     //

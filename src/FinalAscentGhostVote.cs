@@ -9,6 +9,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     // The ghost vote. When someone dies during the Final Ascent, the voters (the dead, or every
     // player in a round opened to all) get up to three weathers and two modifiers (three on a
     // chaos roll) for the next stretch. Every ballot counts one vote per row, the Summit Fire

@@ -103,67 +103,6 @@ internal static partial class FinalAscentGrow
         return y + ShoreRise(50);
     }
     internal static float ShoreSquashTop => Round16(ShoreSquash(ShoreSquashHigh));
-
-    internal static ShoreJob ShorePlan(ShoreRow row, int percent, int count, StairPlan stairs = null)
-    {
-        ShoreJob job = new ShoreJob { Row = row, Action = ShoreAction.None, Original = count };
-        float dH = ShoreRise(percent);
-        if (row == null || dH == 0f) return job;
-        // Stairs exist only when the cliff grows. A passed-in plan is reused, otherwise the
-        // default for this percent is built. On a negative rise, stairs is forced to null even if
-        // a plan was passed in.
-        stairs = dH > 0f ? stairs ?? StairPlanOf(ChainKind.Shore, percent) : null;
-        if (row.Class == ShoreClass.Statue)
-        {
-            job.Action = ShoreAction.Statue;
-            // When growing, statues rise by a fixed share of the rise. When lowering, they follow
-            // the squash curve at their own Middle height, so the shift is usually smaller than
-            // the full drop.
-            job.Shift = dH > 0f ? Round16(ShoreStatueShare * dH) : Round16(ShoreSquash(row.Middle) - row.Middle);
-            // FaceZ is sampled at the statue's new height measured from the 170 cut. This places
-            // the statue on the stair face at the level where it ends up.
-            job.Run = stairs != null ? stairs.FaceZ(row.Middle + job.Shift - 170f) : 0f;
-            return job;
-        }
-        if (dH > 0f)
-        {
-            switch (row.Class)
-            {
-                case ShoreClass.Top:
-                    job.Action = ShoreAction.Top;
-                    job.Shift = dH;
-                    job.Run = stairs != null ? stairs.Run : 0f;
-                    break;
-                case ShoreClass.Body:
-                    job.Action = ShoreAction.Window;
-                    // The window is built at the same 170 cut used to clip the rock chunks. The
-                    // stair bound clamps tiles to the ledge outline when stairs are present.
-                    job.Window = WindowPlan(170f, dH, row.Below, row.Rho, count, float.NaN, stairs != null ? (Func<float, float>)stairs.Bound : null);
-                    // The window plan may recompute the retained count, so the job records that
-                    // count instead of the raw count.
-                    job.Original = job.Window.Original;
-                    break;
-                default:
-                    job.Action = ShoreAction.Foot;
-                    break;
-            }
-            return job;
-        }
-        // Rows that sit almost entirely below the squash band (BelowLow at or above 0.98), or rows
-        // with no Middle, keep their spawner untouched as Foot.
-        if (row.BelowLow >= 0.98f || float.IsNaN(row.Middle)) { job.Action = ShoreAction.Foot; return job; }
-        // The spawn count is split by the row's fractions. With count 100, BelowLow 0.3, BelowHigh
-        // 0.7 and ShoreSquashShare 0.5, the result is Original 30, Band 20 and Top 30. Rounding
-        // means the parts need not add up to count.
-        job.Original = Mathf.RoundToInt(count * row.BelowLow);
-        job.Band = Mathf.RoundToInt(count * ShoreSquashShare * (row.BelowHigh - row.BelowLow));
-        job.Top = row.BelowHigh < 0.98f ? Mathf.RoundToInt(count * (1f - row.BelowHigh)) : 0;
-        job.Shift = Round16(ShoreSquash(row.Middle) - row.Middle);
-        // When nothing lies below 44, the original spawner itself becomes the band tile rather
-        // than a new "s" tile being made.
-        job.Action = job.Original > 0 ? ShoreAction.Split : ShoreAction.Band;
-        return job;
-    }
     internal static List<ShoreRow> ShoreRowsFor(int pick)
     {
         string only = null;

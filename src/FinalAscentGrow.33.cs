@@ -634,16 +634,4 @@ internal static partial class FinalAscentGrow
             renderer.sharedMaterials = FlatTintedAll(renderer.sharedMaterials, target, key);
         }
     }
-
-    internal static StairPlan StairPlanOf(ChainKind kind, int percent)
-    {
-        // Same as the three-argument form with 0 as its last argument.
-        return StairPlanOf(kind, percent, 0);
-    }
-
-    internal static float StairUnit(uint salt, int a, int b)
-    {
-        // 24-bit draws scaled by 2^-24: exact, portable and identical everywhere.
-        return (FinalAscentSummitScree.Mix(salt, (uint)a, (uint)b) >> 8) * 5.9604645E-08f;
-    }
 }

@@ -59,7 +59,9 @@ namespace TrueFinalAscent
             }
             return false;
         }
-        private static int TongueGrade(float dx, float flush, out string got, ref TongueCheck a)
+        // Named TongueGradeProbe (was TongueGrade): the nested class TongueGrade of FinalAscentGrow.38.cs
+        // holds that name in this partial class.
+        private static int TongueGradeProbe(float dx, float flush, out string got, ref TongueCheck a)
         {
             RestSoup self = TongueFunnel(999f);
             float hit;

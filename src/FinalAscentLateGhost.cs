@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// Whoever joins a run that is already underway may enter as a ghost: when the
     /// nearest living scout is more than 300 m away from his planned spawn and has

@@ -4,6 +4,7 @@ using Photon.Realtime;
 using UnityEngine;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// Watches the room while the run is active: anyone who leaves is written to the roster at once, tomb keys are applied,

@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace TrueFinalAscent
 {
-    internal static class FinalAscentLightRegions
+    internal static partial class FinalAscentLightRegions
     {
         const string Tag = "[FinalAscent]";
         internal const float Margin = 30f;

@@ -12,7 +12,7 @@ namespace TrueFinalAscent
     /// grid from the ground the previous block leaves under its footprint. Open water is flooded in from the
     /// edges, hollows it cannot reach stay dry, and the sheet's UVs follow the visual's original planar projection.
     /// </summary>
-    internal static class FinalAscentNadirSea
+    internal static partial class FinalAscentNadirSea
     {
         private const string Tag = "[FinalAscent]";
 

@@ -8,10 +8,6 @@ using Zorro.Core;
 
 namespace TrueFinalAscent;
 
-internal sealed class FinalAscentSproutMark : MonoBehaviour
-{
-}
-
 // Final Ascent's Toxic Sprouts - an extreme weather event cast in spore shrooms.
 // They sprout on the ground a few steps from living scouts; each shroom's
 // 4-8.5 s fuse runs from its shared birth time, and the mushroom mix tilts

@@ -7,6 +7,7 @@ using Photon.Realtime;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     // Watches event 253 (properties changed): a player writing another player's FA values, or a
     // non-host writing FA room values, is logged and noted in the daily run. Receiving is never aborted.
     internal static class FinalAscentPropGuard

@@ -7,6 +7,7 @@ using UnityEngine;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 internal static class FinalAscentRoster
 {

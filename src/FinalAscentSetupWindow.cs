@@ -16,6 +16,7 @@ using Random = UnityEngine.Random;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// The setup window for a Final Ascent run, built once per boarding pass canvas and reused. It
     /// has three tabs, setup, daily and maps, and a builder kind without the daily tab. Chain edits

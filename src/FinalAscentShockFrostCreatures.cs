@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// Mobs, spiders, zombies, bee swarms, ravens, capybaras, antlions and condors in the timestop. A

@@ -4,6 +4,7 @@ using System.Globalization;
 using Photon.Realtime;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// A counter pack no longer in its owner's properties must still reach the final score - or the end board undercounts.
@@ -11,7 +12,7 @@ namespace TrueFinalAscent;
 /// disappears (a returning player writes a fresh one) the remembered values are added in. Run tags keep this run's packs
 /// apart from a previous run's still in memory.
 /// </summary>
-internal static class FinalAscentStatsCarry
+internal static partial class FinalAscentStatsCarry
 {
     /// <summary>Unique per game process, so packs from different sessions can be told apart.</summary>
     internal static readonly int Session = new System.Random().Next(1, int.MaxValue);

@@ -7,6 +7,7 @@ using Photon.Realtime;
 using UnityEngine;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// The recording half of the <see cref="FinalAscentDailyDeaths"/> graph. Every player is sampled about

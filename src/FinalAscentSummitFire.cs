@@ -8,6 +8,7 @@ using UnityEngine;
 using Zorro.Core;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>
 /// The Summit fire for the current room: light it, keep watch, put it out. The room's host

@@ -18,7 +18,7 @@ namespace TrueFinalAscent
 {
     // Weather Stream "thunder": rain plus lightning strikes. The host schedules the strikes; every machine
     // shows them and hurts only its own climber.
-    internal sealed class FinalAscentThunder : MonoBehaviour
+    internal sealed partial class FinalAscentThunder : MonoBehaviour
     {
         internal const string Key = "thunder";
         private const string RainKey = "APOTR";  // What the sky is doing. Host rolls it, so no two climbers disagree.

@@ -626,7 +626,9 @@ namespace TrueFinalAscent
         }
 
         // What the sky is at between strikes: the wind bed, gusts and passing thunder.
-        internal static void Tick(float mood, float fierce)
+        // fierce 0 is the plain storm (every Lerp by fierce stays at its first value); FinalAscentThunder
+        // ticks the bed with the mood alone.
+        internal static void Tick(float mood, float fierce = 0f)
         {
             // A mood of zero or less stops the bed and nothing else. Gusts and rumbles already
             // playing run on.

@@ -16,6 +16,7 @@ using Zorro.Core;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal sealed class FinalAscentWarpZone : MonoBehaviour
     {
         private const string Tag = "[FinalAscent]";

@@ -12,7 +12,7 @@ namespace TrueFinalAscent
 {
     // A mod asking for a weather of its own. The host decides and times it; everyone else reads
     // the synced record from the room properties.
-    internal static class FinalAscentWeatherApi
+    internal static partial class FinalAscentWeatherApi
     {
         /// <summary>
         /// Prefixes every line that Say writes to the log.

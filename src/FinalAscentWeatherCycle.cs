@@ -719,7 +719,7 @@ internal static class FinalAscentWeatherCycle
     }
 
     /// <summary>The API counts down to a weather of its own - the cycle steps back.</summary>
-    internal static void GiveWay(string key, bool together)
+    internal static void GiveWay(string key, bool clear)
     {
         if (!Master) return;
         // Only a pending weather that conflicts is dropped. The running weather is checked
@@ -729,9 +729,9 @@ internal static class FinalAscentWeatherCycle
         string chosen = FinalAscentWeather.Chosen;
         if (FinalAscentWeatherCatalogue.Conflicts(key, chosen) || FinalAscentWeatherCatalogue.Conflicts(key, FinalAscentWeather.Applied))
         {
-            // Only when the API's own key is running and it asked to go together does the stop run
+            // Only when the API's own key is running and it asked to clear at once (a start without a banner) does the stop run
             // through StopWith.
-            if (together && chosen == key)
+            if (clear && chosen == key)
                 FinalAscentWeatherApi.StopWith(FinalAscentWeather.StopTogether());
             else
                 FinalAscentWeather.Stop();

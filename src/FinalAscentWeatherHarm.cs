@@ -7,6 +7,7 @@ using Photon.Realtime;
 using UnityEngine;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 internal static class FinalAscentWeatherHarm
 {

@@ -9,6 +9,7 @@ using Photon.Realtime;
 
 namespace TrueFinalAscent
 {
+    using Player = Photon.Realtime.Player;
     internal sealed class FinalAscentWisps : UnityEngine.MonoBehaviour
     {
         private const string Tag = "[FinalAscent]";

@@ -15,6 +15,7 @@ using UnityEngine.SceneManagement;
 using Zorro.Core;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 // ----------------------------- One run, every companion -----------------------------
 

@@ -6,6 +6,7 @@ using Photon.Realtime;
 using UnityEngine;
 
 namespace TrueFinalAscent;
+using Player = Photon.Realtime.Player;
 
 /// <summary>Badges decided by how a run ends: the win, its time, its deaths, and the Challenge.</summary>
 internal static class FinalAscentBadgeRun

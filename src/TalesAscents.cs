@@ -301,7 +301,8 @@ namespace TrueFinalAscent {
         /// </summary>
         internal static NameStyle StyleOf(Character character) {
             AscentSync s = character != null ? character.GetComponent<AscentSync>() : null;
-            return AscentTitle.Resolve(s != null ? s.Style : NameStyle.None,
+            // Without a synced style nothing is chosen: Auto, which Resolve reads as "no color fixed".
+            return AscentTitle.Resolve(s != null ? s.Style : NameStyle.Auto,
                 ClearedOf(s), s != null && s.FinalDone, s != null && s.ApocalypseDone,
                 s != null && s.ScoutmasterDone, s != null && s.ThunderstormDone,
                 s != null && s.CherryDone);

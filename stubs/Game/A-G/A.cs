@@ -1,0 +1,328 @@
+// Stand-in of the game's types A* (Assembly-CSharp), written from the mod's callers in src/.
+using System;
+using System.Collections.Generic;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+
+public enum ACHIEVEMENTTYPE
+{
+    NONE = 0,
+    BeachBadge = 1,
+    TropicsBadge = 2,
+    AlpineBadge = 3,
+    MesaBadge = 4,
+    CalderaBadge = 5,
+    KilnBadge = 6,
+    PeakBadge = 7,
+    RootsBadge = 8,
+    NadirBadge = 9
+}
+
+public class AOE : MonoBehaviour
+{
+    public float range = 5f;
+    public float statusAmount;
+    public CharacterAfflictions.STATUSTYPE statusType;
+    public CharacterAfflictions.STATUSTYPE[] addtlStatus = new CharacterAfflictions.STATUSTYPE[0];
+    public List<float> addlStatusAmountOverrides = new List<float>();
+    public bool hasAffliction;
+    public string illegalStatus;
+    public float knockback;
+    public bool ignoreFactor;
+    public float factorPow = 1f;
+    public float minFactor;
+    public bool requireLineOfSigh;
+    public bool explodeOnEnable;
+
+    private void OnEnable()
+    {
+        if (explodeOnEnable) Explode();
+    }
+
+    public void Explode()
+    {
+        foreach (Character target in Character.AllCharacters)
+        {
+            if (target == null || target.refs == null || target.refs.afflictions == null) continue;
+            float dist = Vector3.Distance(transform.position, target.Center);
+            if (dist > range) continue;
+            float factor = ignoreFactor ? 1f : Mathf.Pow(1f - dist / range, factorPow);
+            if (factor < minFactor) continue;
+            if (statusAmount != 0f) target.refs.afflictions.AddStatus(statusType, statusAmount * factor);
+            if (addtlStatus == null) continue;
+            for (int i = 0; i < addtlStatus.Length; i++)
+            {
+                float amount = addlStatusAmountOverrides != null && i < addlStatusAmountOverrides.Count ? addlStatusAmountOverrides[i] : statusAmount;
+                target.refs.afflictions.AddStatus(addtlStatus[i], amount * factor);
+            }
+        }
+    }
+}
+
+public class AchievementManager : Zorro.Core.Singleton<AchievementManager>
+{
+    public static bool GotStats;
+    public SerializableRunBasedValues runBasedValueData = new SerializableRunBasedValues();
+    public int maxAscent;
+    public List<ACHIEVEMENTTYPE> unlocked = new List<ACHIEVEMENTTYPE>();
+
+    public int GetMaxAscent()
+    {
+        return maxAscent;
+    }
+
+    public bool IsAchievementUnlocked(ACHIEVEMENTTYPE achievementType)
+    {
+        return unlocked.Contains(achievementType);
+    }
+
+    public void TestTimeAchievements()
+    {
+    }
+}
+
+[Serializable]
+public abstract class AdditionalCookingBehavior
+{
+    public int cookedAmountToTrigger = 1;
+    public bool onlyOnce;
+    private ItemCooking itemCooking;
+    private bool triggered;
+
+    public void Cook(ItemCooking cooking, int cookedAmount)
+    {
+        itemCooking = cooking;
+        if (onlyOnce && triggered) return;
+        if (cookedAmount < cookedAmountToTrigger) return;
+        triggered = true;
+        TriggerBehaviour(cookedAmount);
+    }
+
+    protected abstract void TriggerBehaviour(int cookedAmount);
+}
+
+public class AddScreenshake : MonoBehaviour
+{
+    public float amount;
+}
+
+public class AirportCheckInKiosk : MonoBehaviourPun
+{
+    public bool awoken;
+    public string loadedScene;
+    public int loadedAscent;
+
+    private void Awake()
+    {
+        awoken = true;
+    }
+
+    public void StartGame()
+    {
+        LoadIslandMaster(Ascents.currentAscent, new byte[0]);
+    }
+
+    public void LoadIslandMaster(int ascent, byte[] serializedRunSettings)
+    {
+        photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", ascent, serializedRunSettings);
+    }
+
+    [PunRPC]
+    public void BeginIslandLoadRPC(string sceneName, int ascent, byte[] serializedRunSettings)
+    {
+        loadedScene = sceneName;
+        loadedAscent = ascent;
+        Ascents.currentAscent = ascent;
+    }
+}
+
+public class AmbienceAudio : MonoBehaviour
+{
+    public AudioSource mainMusic;
+    public AudioSource stingerSource;
+    public AudioClip tropicsSunrise;
+    public AudioClip tropicsSunset;
+    public AudioClip alpineSunrise;
+    public AudioClip alpineSunset;
+    public AudioClip desertSunrise;
+    public AudioClip desertSunset;
+    public AudioClip rootsSunrise;
+    public AudioClip rootsSunset;
+    public AudioClip climbStingerTropics;
+    public AudioClip climbStingerAlpine;
+    public AudioClip climbStingerMesa;
+    public AudioClip climbStingerCaldera;
+    public AudioClip climbStingerKiln;
+    public AudioClip climbStingerPeak;
+    public AudioClip climbStingerRoots;
+    public AudioClip climbStingerGloom;
+    public AudioClip climbStingerCitadel;
+    public AudioClip climbStingerNadir;
+    public float beachStingerZ;
+    public float tropicsStingerZ;
+    public float alpineStingerZ;
+    public float calderaStingerZ;
+    public float kilnStingerY;
+    public float peaksTingerZ;
+    private bool playedBeach;
+    private bool playedTropicsOrRoots;
+    private bool playedAlpineOrMesa;
+    private bool playedCalderaOrGloom;
+    private bool playedKiln;
+    private bool playedTomb;
+    private float priorityMusicTimer;
+    private CitadelAmbience _citadelAmbience;
+    private GameObject _volcanoObj;
+
+    private void Start()
+    {
+        _citadelAmbience = FindFirstObjectByType<CitadelAmbience>();
+    }
+
+    private void Update()
+    {
+        if (priorityMusicTimer > 0f) priorityMusicTimer -= Time.deltaTime;
+        Character observed = Character.observedCharacter;
+        if (observed == null) return;
+        Vector3 at = observed.Center;
+        if (!playedBeach && at.z > beachStingerZ) { playedBeach = true; Stinger(climbStingerTropics); }
+        if (!playedTropicsOrRoots && at.z > tropicsStingerZ) { playedTropicsOrRoots = true; Stinger(climbStingerTropics); }
+        if (!playedAlpineOrMesa && at.z > alpineStingerZ) { playedAlpineOrMesa = true; Stinger(climbStingerAlpine); }
+        if (!playedCalderaOrGloom && at.z > calderaStingerZ) { playedCalderaOrGloom = true; Stinger(climbStingerCaldera); }
+        if (!playedKiln && at.y > kilnStingerY) { playedKiln = true; Stinger(climbStingerKiln); }
+        if (!playedTomb && at.y > 450f) { playedTomb = true; Stinger(climbStingerCitadel); }
+    }
+
+    private void Stinger(AudioClip clip)
+    {
+        if (stingerSource == null || clip == null) return;
+        stingerSource.clip = clip;
+        stingerSource.Play();
+    }
+}
+
+public class AmbienceManager : MonoBehaviour
+{
+    public static AmbienceManager instance;
+    public float maxFog = 1f;
+    public float currentFog;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void Update()
+    {
+        currentFog = Mathf.Min(currentFog, maxFog);
+    }
+}
+
+public class AnimatedMouth : MonoBehaviour
+{
+    public bool isSpeaking;
+    public float amplitude;
+    public float maxAmplitude = 1f;
+    public Renderer mouthRenderer;
+    public Texture2D[] mouthTextures = new Texture2D[0];
+
+    public float NormalizedAmplitude => maxAmplitude > 0f ? Mathf.Clamp01(amplitude / maxAmplitude) : 0f;
+}
+
+[Serializable]
+public class AnimatedShaderParameters
+{
+    public DayNightManager.ShaderParams parameter;
+    public AnimationCurve paramValue = new AnimationCurve();
+}
+
+public class Antlion : MonoBehaviour
+{
+    public float timer;
+
+    private void Update()
+    {
+        timer += Time.deltaTime;
+    }
+}
+
+public class ArrowShooter : MonoBehaviourPun, IPunObservable
+{
+    public int ammo;
+    public float fireRate = 1f;
+    private float counter;
+
+    private void FixedUpdate()
+    {
+        counter += Time.fixedDeltaTime;
+    }
+
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+    {
+        if (stream.IsWriting) stream.SendNext(ammo);
+        else ammo = (int)stream.ReceiveNext();
+    }
+}
+
+public class AscentData : Zorro.Core.SingletonAsset<AscentData>
+{
+    [Serializable]
+    public class AscentInstanceData
+    {
+        public string title;
+        public string description;
+        public Color color = Color.white;
+
+        public string localizedTitle => title;
+        public string localizedDescription => description;
+    }
+
+    public List<AscentInstanceData> ascents = new List<AscentInstanceData>();
+}
+
+public class AscentUI : MonoBehaviour
+{
+    public TMP_Text text;
+
+    private void Start()
+    {
+        if (text != null) text.text = Ascents.currentAscent.ToString();
+    }
+}
+
+public static class Ascents
+{
+    public static int currentAscent;
+
+    public static float fallDamageMultiplier => currentAscent >= 1 ? 2f : 1f;
+    public static float etcDamageMultiplier => 1f;
+    public static float hungerRateMultiplier => currentAscent >= 2 ? 1.6f : 1f;
+    public static int itemWeightModifier => currentAscent >= 3 ? 1 : 0;
+    public static bool shouldSpawnFlare => currentAscent < 4;
+    public static bool isNightCold => currentAscent >= 5;
+    public static bool shouldSpawnZombie => currentAscent >= 6;
+    public static float startingCurse => currentAscent >= 7 ? 0.1f : 0f;
+    public static bool shouldRequireNadir => currentAscent >= 8;
+    public static bool fogEnabled => true;
+}
+
+public class AudioLevelSlider : MonoBehaviour
+{
+    public Photon.Realtime.Player player;
+    public TMP_Text playerName;
+    public UnityEngine.UI.Slider slider;
+
+    public void Init(Photon.Realtime.Player player)
+    {
+        this.player = player;
+        if (playerName != null && player != null) playerName.text = player.NickName;
+    }
+}
+
+public class AudioLoop : MonoBehaviour
+{
+    public AudioSource loop;
+    public float volume = 1f;
+    public float pitch = 1f;
+}

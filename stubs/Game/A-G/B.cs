@@ -1,0 +1,459 @@
+// Stand-in of the game's types B* (Assembly-CSharp), written from the mod's callers in src/.
+using System;
+using System.Collections.Generic;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Backpack : Item
+{
+    public int stashCount;
+
+    public void Stash(Character interactor, byte backpackSlotID)
+    {
+        stashCount++;
+    }
+}
+
+public class BackpackData : DataEntryValue
+{
+    public ItemSlot[] itemSlots = new ItemSlot[4];
+}
+
+public class BackpackOnBackVisuals : MonoBehaviour
+{
+    public Character character;
+    public bool viewActive = true;
+
+    public bool IsInteractible(Character interactor)
+    {
+        return interactor != null && viewActive;
+    }
+
+    public void SetViewActive(bool active)
+    {
+        viewActive = active;
+    }
+}
+
+public struct BackpackReference
+{
+    public enum BackpackType
+    {
+        Item = 0,
+        Equipped = 1
+    }
+
+    public BackpackType type;
+    public PhotonView view;
+
+    public bool exists => view != null;
+}
+
+public class BackpackSlot : ItemSlot
+{
+}
+
+public class BackpackVisuals : MonoBehaviour
+{
+    public Dictionary<byte, Item> spawnedVisualItems = new Dictionary<byte, Item>();
+
+    private void Update()
+    {
+    }
+}
+
+public class BadgeData : ScriptableObject
+{
+    public string displayName;
+    public Texture icon;
+    public ACHIEVEMENTTYPE linkedAchievement;
+    public bool secret;
+    public int visualID;
+}
+
+public class BadgeManager : MonoBehaviour
+{
+    public BadgeData[] badgeData = new BadgeData[0];
+    public TMP_Text badgePopupDescription;
+    private BadgeUI _selectedBadge;
+
+    public BadgeUI selectedBadge
+    {
+        get { return _selectedBadge; }
+        set { _selectedBadge = value; }
+    }
+
+    public BadgeData GetBadgeData(ACHIEVEMENTTYPE achievementType)
+    {
+        if (badgeData == null) return null;
+        foreach (BadgeData one in badgeData)
+        {
+            if (one != null && one.linkedAchievement == achievementType) return one;
+        }
+        return null;
+    }
+}
+
+public class BadgeUI : MonoBehaviour
+{
+    public BadgeData data;
+    public bool interactable;
+
+    public void Init(BadgeData data, bool interactable)
+    {
+        this.data = data;
+        this.interactable = interactable;
+    }
+}
+
+public class BakedVolumeLight : MonoBehaviour
+{
+    public enum LightModes
+    {
+        Point = 0,
+        Cone = 1,
+        Spotlight = 2,
+        Spot = 3
+    }
+
+    public LightModes mode;
+    public Color color = Color.white;
+    public float intensity = 1f;
+    public float radius = 5f;
+    public float falloff = 1f;
+    public float coneSize = 30f;
+    public float coneFalloff = 0.5f;
+}
+
+public class BananaPeel : ItemComponent
+{
+    public SFX_Instance[] slipSFX = new SFX_Instance[0];
+    private float counter;
+
+    private void Update()
+    {
+        counter += Time.deltaTime;
+    }
+
+    [PunRPC]
+    public void RPCA_TriggerBanana(int viewID)
+    {
+        PhotonView view = PhotonView.Find(viewID);
+        Character character = view != null ? view.GetComponent<Character>() : null;
+        counter = 0f;
+        if (character == null) return;
+        character.RPCA_Fall(2f, 0f);
+        if (character.refs.ragdoll == null) return;
+        Vector3 forward = character.data.lookDirection_Flat;
+        Vector3 right = character.data.lookDirection_Right;
+        foreach (Bodypart part in character.refs.ragdoll.partList)
+        {
+            if (part == null) continue;
+            if (part.partType == BodypartType.Foot_L || part.partType == BodypartType.Foot_R)
+            {
+                part.AddForce(Vector3.up * 200f + forward * 1500f, ForceMode.Acceleration);
+            }
+            else if (part.partType == BodypartType.Head)
+            {
+                part.AddForce(Vector3.up * 200f + right * -300f, ForceMode.Acceleration);
+            }
+        }
+    }
+}
+
+public class BeeSwarm : MonoBehaviourPun
+{
+    public ParticleSystem beeParticles;
+    public AudioSource beeIdleLoop;
+    public AudioSource beeAngryLoop;
+    public Peak.StatusFieldBase stingerField;
+    public int beehiveID;
+    public float beesDispersalTime = 30f;
+    public Character currentAggroCharacter;
+    public float defaultAggroDistance = 10f;
+    public float deAggroDistance = 20f;
+    public float hiveAggroDistance = 5f;
+    public float maxHiveDistance = 30f;
+    public float movementForce = 5f;
+    public float movementForceAngry = 10f;
+    public float poisonOverTime = 0.01f;
+    public float poisonOverTimeAngry = 0.03f;
+    private bool dispersing;
+    private Vector3 lastSawBeehivePosition;
+
+    private void Start()
+    {
+        lastSawBeehivePosition = transform.position;
+    }
+
+    private void Update()
+    {
+        if (dispersing && beeParticles != null) beeParticles.Stop();
+    }
+
+    private void FixedUpdate()
+    {
+    }
+
+    [PunRPC]
+    public void DisperseRPC()
+    {
+        dispersing = true;
+        currentAggroCharacter = null;
+    }
+}
+
+public class Beehive : ItemComponent
+{
+    public BeeSwarm beeSwarmPrefab;
+}
+
+public class Beetle : MonoBehaviourPun
+{
+    public int attacks;
+
+    private void InflictAttack(Character character)
+    {
+        attacks++;
+        if (character != null && character.refs != null && character.refs.afflictions != null)
+        {
+            character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.1f);
+        }
+    }
+
+    private bool TargetValid(Character target)
+    {
+        return target != null && !target.data.dead;
+    }
+}
+
+public class BerryBush : Spawner
+{
+    public float baseSpawnChance = 1f;
+    public Transform spawnUpTowardsTarget;
+    public bool spawnTransformIsSpawnerTransform;
+}
+
+public class BerryVine : Spawner
+{
+}
+
+public class Biome : MonoBehaviour
+{
+    public enum BiomeType
+    {
+        Shore = 0,
+        Tropics = 1,
+        Alpine = 2,
+        Volcano = 3,
+        Colony = 4,
+        Peak = 5,
+        Mesa = 6,
+        Roots = 7,
+        Gloom = 8,
+        Citadel = 9,
+        Kiln = 10,
+        Caldera = 11,
+        Nadir = 12,
+        Beach = 13,
+        Jungle = 14,
+        Desert = 15,
+        Arctic = 16,
+        InnerCaldera = 17,
+        PeakTemple = 18,
+        Void = 19,
+        Nature = 20,
+        Trench = 21,
+        Temple = 22,
+        Shelf = 23,
+        Rime = 24,
+        AncientJungle = 25,
+        VoidSpecialDay = 26,
+        SunnySky = 27,
+        Spirit = 28,
+        Shrine = 29,
+        Glacier = 30,
+        CaveBiome = 31,
+        Ascent = 32,
+        ARIDSanctuary = 33
+    }
+
+    public BiomeType biomeType;
+    public MapHandler mapHandler;
+}
+
+public class BiomeMusicCheck : MonoBehaviour
+{
+    public GameObject regularMusic;
+    public GameObject mesaMusic;
+}
+
+public class BiomeSelector : MonoBehaviour
+{
+    [Serializable]
+    public class BiomeOption
+    {
+        public Biome biomeParent;
+        public GameObject[] variants = new GameObject[0];
+    }
+
+    public List<BiomeOption> Biomes = new List<BiomeOption>();
+}
+
+public class BiomeVariant : MonoBehaviour
+{
+}
+
+public class BoardingPass : MenuWindow
+{
+    public TMP_Text ascentTitle;
+    public TMP_Text ascentDesc;
+    public TMP_Text playerName;
+    public TMP_Text[] players = new TMP_Text[0];
+    public GameObject reward;
+    public Image rewardImage;
+    public CanvasGroup canvasGroup;
+    public Button closeButton;
+    public AirportCheckInKiosk kiosk;
+    public int ascentIndex;
+    public bool started;
+    public Color customColor;
+    public CustomOptionsWindow customOptionsWindow;
+
+    public void OpenCustom()
+    {
+        if (customOptionsWindow != null) customOptionsWindow.Open();
+    }
+
+    public override bool openOnStart => false;
+    public override bool showCursorWhileOpen => true;
+    public override bool blocksPlayerInput => true;
+    public override bool closeOnUICancel => true;
+
+    public void StartGame()
+    {
+        started = true;
+        if (kiosk != null) kiosk.StartGame();
+    }
+
+    private void UpdateAscent()
+    {
+        if (ascentTitle != null) ascentTitle.text = ascentIndex.ToString();
+    }
+
+    private void OnClose()
+    {
+    }
+}
+
+public class Bodypart : MonoBehaviour
+{
+    public BodypartType partType;
+    private Character character;
+    private ConfigurableJoint joint;
+    private Rigidbody rig;
+
+    public Rigidbody Rig
+    {
+        get
+        {
+            if (rig == null) rig = GetComponent<Rigidbody>();
+            return rig;
+        }
+    }
+
+    public void AddForce(Vector3 force, ForceMode mode)
+    {
+        if (Rig != null) Rig.AddForce(force, mode);
+    }
+
+    public void Drag(float drag, bool ignoreRagdoll = false)
+    {
+        if (Rig != null) Rig.linearVelocity *= Mathf.Clamp01(1f - drag);
+    }
+}
+
+public enum BodypartType
+{
+    Hip = 0,
+    Mid = 1,
+    Torso = 2,
+    Head = 3,
+    Arm_L = 4,
+    Elbow_L = 5,
+    Hand_L = 6,
+    Arm_R = 7,
+    Elbow_R = 8,
+    Hand_R = 9,
+    Leg_L = 10,
+    Knee_L = 11,
+    Foot_L = 12,
+    Leg_R = 13,
+    Knee_R = 14,
+    Foot_R = 15
+}
+
+public class Bonkable : ItemComponent
+{
+    public float minBonkVelocity = 10f;
+    public float bonkForce = 100f;
+
+    private void Bonk(Collision coll)
+    {
+        Character target = coll != null && coll.collider != null ? coll.collider.GetComponentInParent<Character>() : null;
+        if (target != null) target.Fall(2f);
+    }
+}
+
+public class BoolItemData : DataEntryValue
+{
+    public bool Value;
+}
+
+public class Breakable : ItemComponent
+{
+    public bool broken;
+
+    private void Break(Collision coll)
+    {
+        Character target = coll != null && coll.collider != null ? coll.collider.GetComponentInParent<Character>() : null;
+        broken = true;
+    }
+}
+
+public class BreakableBridge : MonoBehaviourPun
+{
+    public int peopleOnBridge;
+    public float localTouchStamp;
+    private bool isBreaking;
+    private Dictionary<Character, float> peopleOnBridgeDict = new Dictionary<Character, float>();
+
+    private void FixedUpdate()
+    {
+        peopleOnBridge = peopleOnBridgeDict.Count;
+    }
+
+    public void OnBridgeCollision(Character character)
+    {
+        if (character == null) return;
+        peopleOnBridgeDict[character] = Time.time;
+        localTouchStamp = Time.time;
+    }
+}
+
+public class Bugfix : MonoBehaviour
+{
+    public static Dictionary<Bugfix, Character> AllAttachedBugs = new Dictionary<Bugfix, Character>();
+    private float counter;
+
+    private void LateUpdate()
+    {
+        counter += Time.deltaTime;
+    }
+}
+
+public class BugleSFX : MonoBehaviour
+{
+}

@@ -1,0 +1,1012 @@
+// Stand-in of the game's Character* components (Assembly-CSharp), written from the mod's callers in src/.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Zorro.Core;
+
+public class CharacterMovement : MonoBehaviourPun
+{
+    public struct PlayerGroundSample
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+    }
+
+    private Character character;
+    private List<PlayerGroundSample> groundSamples = new List<PlayerGroundSample>();
+    private float fallDamageCap = -1f;
+    private float fallDamageCapEndTime;
+    private float fallDamageTime = 1.5f;
+    private float fallTime;
+
+    public float drag = 0.9f;
+    public float movementModifier = 1f;
+    public float movementTurnSpeed = 10f;
+    public float airMovementTurnSpeed = 3f;
+    public float balloonFloatMultiplier = 1f;
+    public float balloonJumpMultiplier = 1f;
+    public float gravityCurveSpeed = 1f;
+    public float jumpGravity = 10f;
+    public float maxGravity = 30f;
+    public float jumpImpulse = 500f;
+    public AnimationCurve jumpGravityCurve = new AnimationCurve();
+    public float sprintStaminaUsage = 0.05f;
+    public float standForce = 100f;
+    public float standSmooth = 1f;
+    public float waterMovementModifier = 1f;
+    public bool rocketActive;
+    public float extraDragApplied;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (character == null) character = GetComponent<Character>();
+        if (character == null || character.data == null) return;
+        EvaluateGroundChecks();
+        if (!character.data.isGrounded) fallTime += Time.fixedDeltaTime;
+        CheckFallDamage();
+    }
+
+    public void EvaluateGroundChecks()
+    {
+        float lowest = float.PositiveInfinity;
+        foreach (PlayerGroundSample sample in groundSamples)
+        {
+            float height = sample.point.y;
+            if (height < lowest) lowest = height;
+        }
+        if (character != null && character.data != null && !float.IsPositiveInfinity(lowest))
+        {
+            character.data.groundPos = new Vector3(character.data.groundPos.x, lowest, character.data.groundPos.z);
+        }
+    }
+
+    private void CheckFallDamage()
+    {
+        if (character == null || character.data == null || !character.data.isGrounded || fallTime <= 0f) return;
+        float seconds = FallTime();
+        fallTime = 0f;
+        if (seconds < fallDamageTime) return;
+        float damage = Mathf.Min(FallFactor(3f, 1.5f), MaxVelDmg()) * Ascents.fallDamageMultiplier;
+        if (fallDamageCap >= 0f && Time.time < fallDamageCapEndTime) damage = Mathf.Min(damage, fallDamageCap);
+        if (damage > 0f && character.refs.afflictions != null) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, damage);
+    }
+
+    public float FallTime()
+    {
+        return fallTime;
+    }
+
+    private float FallFactor(float max, float min)
+    {
+        return Mathf.Clamp01((fallTime - fallDamageTime) / Mathf.Max(0.01f, max - min));
+    }
+
+    private float MaxVelDmg()
+    {
+        return 1f;
+    }
+
+    public void CapFallDamage(float cap, float seconds)
+    {
+        fallDamageCap = cap;
+        fallDamageCapEndTime = Time.time + seconds;
+    }
+
+    private void CheckForPalJump()
+    {
+    }
+
+    public Vector3 GetGravityForce()
+    {
+        return Vector3.down * maxGravity;
+    }
+
+    public float GetMovementForce()
+    {
+        return 10f * movementModifier * waterMovementModifier;
+    }
+
+    public void ApplyExtraDrag(float extraDrag, bool ignoreRagdoll = false)
+    {
+        extraDragApplied = extraDrag;
+        if (character != null && character.refs.ragdoll != null)
+        {
+            foreach (Bodypart part in character.refs.ragdoll.partList) if (part != null) part.Drag(extraDrag, ignoreRagdoll);
+        }
+    }
+
+    public void ApplyGlider(float extraDrag, float extraXZDrag, float soarForwardForce)
+    {
+        extraDragApplied = extraDrag + extraXZDrag;
+    }
+
+    public void ApplyParasolDrag(float extraDrag, float extraXZDrag)
+    {
+        extraDragApplied = extraDrag + extraXZDrag;
+    }
+
+    public void SetWaterMovementModifier(float movement, float jump, bool inWater)
+    {
+        waterMovementModifier = movement;
+    }
+
+    private void Stand()
+    {
+    }
+
+    private bool TryJetpack()
+    {
+        return false;
+    }
+
+    [PunRPC]
+    public void JetpackRPC(float fuel)
+    {
+        rocketActive = fuel > 0f;
+    }
+
+    [PunRPC]
+    public void JumpRpc(bool isPalJump)
+    {
+        if (character != null && character.data != null)
+        {
+            character.data.isJumping = true;
+            character.data.sinceJump = 0f;
+        }
+    }
+}
+
+public class CharacterClimbing : MonoBehaviourPun
+{
+    private Character character;
+    private PhotonView view;
+    private bool sprintHasBeenPressedSinceClimb;
+    public float climbSpeedMod = 1f;
+    public float climbingStamMinimumMultiplier = 1f;
+    public Vector3 playerSlide;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+        view = GetComponent<PhotonView>();
+    }
+
+    private void Update()
+    {
+        if (character == null) character = GetComponent<Character>();
+        if (character == null || character.data == null) return;
+        if (character.data.isClimbing) Climbing();
+    }
+
+    private void Climbing()
+    {
+        character.data.climbPos = GetRequestedPostition();
+    }
+
+    public Vector3 GetRequestedPostition()
+    {
+        Vector3 input = character != null && character.input != null ? (Vector3)character.input.movementInput : Vector3.zero;
+        Vector3 slide = playerSlide * -0.5f;
+        return character.data.climbPos + (input * climbSpeedMod + slide) * Time.deltaTime;
+    }
+
+    public bool CanClimb()
+    {
+        return character != null && character.data != null && !character.data.dead && character.data.currentStamina > 0f;
+    }
+
+    private void TryToStartWallClimb(bool forceAttempt = false, Vector3 overide = default, bool botGrab = false, float raycastDistance = 1.5f)
+    {
+        RaycastHit hit = SampleWall();
+        if (hit.collider != null && CanClimb()) StartClimbRpc(hit.point, hit.normal);
+    }
+
+    private RaycastHit SampleWall()
+    {
+        Physics.Raycast(RaycastPos(), character != null ? character.data.lookDirection : transform.forward, out RaycastHit hit, 1.5f);
+        return hit;
+    }
+
+    private Vector3 RaycastPos()
+    {
+        return character != null ? character.Center : transform.position;
+    }
+
+    public Vector3 GetVisualClimberPos(Vector3 sampleNormal)
+    {
+        return character.data.climbPos + sampleNormal * 0.4f;
+    }
+
+    [PunRPC]
+    public void StartClimbRpc(Vector3 climbPos, Vector3 climbNormal)
+    {
+        character.data.isClimbing = true;
+        character.data.climbPos = climbPos;
+        character.data.climbNormal = climbNormal;
+        character.data.sinceStartClimb = 0f;
+    }
+
+    [PunRPC]
+    public void RPCA_ClimbJump()
+    {
+        character.data.sinceClimbJump = 0f;
+    }
+
+    private void CheckFallDamage()
+    {
+    }
+
+    public void HandleClimbHandle()
+    {
+        if (character == null || character.data.currentClimbHandle == null) return;
+        character.data.climbPos = character.data.currentClimbHandle.transform.position + new Vector3(-0.7f, -0.3f);
+    }
+
+    public Vector3 HandlePos()
+    {
+        if (character == null || character.data.currentClimbHandle == null) return transform.position;
+        return character.data.currentClimbHandle.transform.position + Vector3.down * 1.5f;
+    }
+
+    public void CancelHandle(bool sendRPC)
+    {
+        if (character != null) character.data.currentClimbHandle = null;
+    }
+
+    public void StopClimbing()
+    {
+        if (character != null) character.data.isClimbing = false;
+    }
+
+    public void StopAnyClimbing()
+    {
+        if (character == null) return;
+        character.data.isClimbing = false;
+        character.data.isRopeClimbing = false;
+        character.data.isVineClimbing = false;
+        character.data.currentClimbHandle = null;
+    }
+}
+
+public class CharacterItems : MonoBehaviourPun
+{
+    private Character character;
+    private RaycastHit climbingSpikeHit;
+    private ClimbingSpikeComponent currentClimbingSpikeComponent;
+    private GameObject currentClimbingSpikePreview;
+    public Optionable<byte> currentSelectedSlot = Optionable<byte>.None;
+    public float holdForce = 100f;
+    public float minThrowForce = 10f;
+    public float maxThrowForce = 100f;
+    public bool isChargingThrow;
+    public float lastEquippedSlotTime;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (character == null || character.data == null || character.data.currentItem == null) return;
+        HoldItem(character.data.currentItem);
+        AddGravity();
+        AddMovementForce();
+        AddDrag();
+        AddParasolDrag();
+    }
+
+    public void HoldItem(Item item)
+    {
+        if (item != null && item.rig != null) item.rig.AddForce((GetItemHoldPos(item) - item.transform.position) * holdForce, ForceMode.Acceleration);
+    }
+
+    private void AddGravity()
+    {
+    }
+
+    private void AddMovementForce()
+    {
+    }
+
+    private void AddDrag()
+    {
+    }
+
+    private void AddParasolDrag()
+    {
+    }
+
+    public Vector3 GetItemHoldPos(Item item)
+    {
+        return character != null ? character.Center + character.data.lookDirection * 0.6f : transform.position;
+    }
+
+    public Vector3 GetItemPosLeft(Item item)
+    {
+        return character != null ? character.Center - character.data.lookDirection_Right * 0.3f : transform.position;
+    }
+
+    public void EquipSlot(Optionable<byte> slotID)
+    {
+        currentSelectedSlot = slotID;
+        lastEquippedSlotTime = Time.time;
+    }
+
+    public void Equip(Item item)
+    {
+        if (character != null) character.data.currentItem = item;
+    }
+
+    public void AttachItem(Item item)
+    {
+        Equip(item);
+    }
+
+    public void OnPickupAccepted(byte slotID)
+    {
+        currentSelectedSlot = Optionable<byte>.Some(slotID);
+    }
+
+    [PunRPC]
+    public void DropItemFromSlotRPC(byte slotID, Vector3 spawnPosition)
+    {
+        if (currentSelectedSlot.IsSome && currentSelectedSlot.Value == slotID) currentSelectedSlot = Optionable<byte>.None;
+    }
+
+    [PunRPC]
+    public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation, ItemInstanceData itemInstanceData)
+    {
+        if (character != null) character.data.currentItem = null;
+    }
+
+    [PunRPC]
+    public void RPC_SpawnItemInHandMaster(string itemName)
+    {
+        SpawnItemInHand(itemName);
+    }
+
+    private void SpawnItemInHand(string itemName)
+    {
+    }
+
+    public void InstantiateClimbingSpikePreview()
+    {
+        if (currentClimbingSpikeComponent != null && currentClimbingSpikeComponent.climbingSpikePreviewPrefab != null)
+        {
+            currentClimbingSpikePreview = UnityEngine.Object.Instantiate(currentClimbingSpikeComponent.climbingSpikePreviewPrefab);
+        }
+    }
+
+    public bool RaycastClimbingSpikeStart()
+    {
+        float distance = currentClimbingSpikeComponent != null ? currentClimbingSpikeComponent.climbingSpikeStartDistance : 2f;
+        Vector3 from = character != null ? character.Head : transform.position;
+        Vector3 along = character != null ? character.data.lookDirection : transform.forward;
+        return Physics.Raycast(from, along, out climbingSpikeHit, distance);
+    }
+
+    public bool WithinClimbingSpikePreviewRange()
+    {
+        float distance = currentClimbingSpikeComponent != null ? currentClimbingSpikeComponent.climbingSpikePreviewDisableDistance : 2f;
+        return climbingSpikeHit.collider != null && climbingSpikeHit.distance <= distance;
+    }
+}
+
+public class CharacterRagdoll : MonoBehaviourPun
+{
+    private static Dictionary<Collider, Character> COLLIDERS_TO_CHARACTERS = new Dictionary<Collider, Character>();
+    private Character character;
+    private List<Collider> colliderList = new List<Collider>();
+    public List<Bodypart> partList = new List<Bodypart>();
+    public Dictionary<BodypartType, Bodypart> partDict = new Dictionary<BodypartType, Bodypart>();
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+        partList.Clear();
+        partDict.Clear();
+        foreach (Bodypart part in GetComponentsInChildren<Bodypart>())
+        {
+            partList.Add(part);
+            partDict[part.partType] = part;
+        }
+        colliderList.Clear();
+        foreach (Collider one in GetComponentsInChildren<Collider>())
+        {
+            colliderList.Add(one);
+            COLLIDERS_TO_CHARACTERS[one] = character;
+        }
+    }
+
+    private void FixedUpdate()
+    {
+    }
+
+    public static bool TryGetCharacterFromCollider(Collider collider, out Character character)
+    {
+        character = null;
+        return collider != null && COLLIDERS_TO_CHARACTERS.TryGetValue(collider, out character) && character != null;
+    }
+
+    public void HaltBodyVelocity(bool includeAngular)
+    {
+        foreach (Bodypart part in partList)
+        {
+            if (part == null || part.Rig == null) continue;
+            part.Rig.linearVelocity = Vector3.zero;
+            if (includeAngular) part.Rig.angularVelocity = Vector3.zero;
+        }
+    }
+
+    public void MoveAllRigsInDirection(Vector3 delta)
+    {
+        foreach (Bodypart part in partList)
+        {
+            if (part == null) continue;
+            if (part.Rig != null) part.Rig.position += delta;
+            part.transform.position += delta;
+        }
+    }
+
+    public void SnapToAnimation()
+    {
+    }
+
+    public void ToggleKinematic(bool kinematic)
+    {
+        foreach (Bodypart part in partList)
+        {
+            if (part != null && part.Rig != null) part.Rig.isKinematic = kinematic;
+        }
+        if (character != null && character.data != null) character.data.isKinecmatic = kinematic;
+    }
+}
+
+public class CharacterAnimations : MonoBehaviourPun
+{
+    private Character character;
+    public StormAudio stormAudio;
+    public float forcedSpeed = -1f;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void ConfigureIK()
+    {
+    }
+
+    private void HandleIK()
+    {
+    }
+
+    public void PlayEmote(string emoteName)
+    {
+    }
+
+    public void ForceSpeed(float speed)
+    {
+        forcedSpeed = speed;
+    }
+}
+
+public class CharacterCarrying : MonoBehaviourPun
+{
+    private Character character;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    public void StartCarry(Character target)
+    {
+        if (character == null || target == null) return;
+        character.data.carriedPlayer = target;
+        target.data.carrier = character;
+        target.data.isCarried = true;
+    }
+
+    private void Drop(Character target)
+    {
+        if (character != null) character.data.carriedPlayer = null;
+        if (target == null) return;
+        target.data.carrier = null;
+        target.data.isCarried = false;
+    }
+}
+
+public class CharacterGrabbing : MonoBehaviourPun
+{
+    private Character character;
+    private float kickDistance = 2f;
+    private float kickForce = 400f;
+    private float kickRange = 1f;
+    public float kickDelay = 0.2f;
+    public float extendReachDistance = 1f;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void Update()
+    {
+        if (character != null && character.data != null && character.data.isReaching) Reach();
+    }
+
+    public bool CanGrab()
+    {
+        return character != null && character.data != null && !character.data.dead && !character.data.passedOut;
+    }
+
+    public void Reach()
+    {
+        foreach (Character other in Character.AllCharacters)
+        {
+            if (other == null || other == character) continue;
+            float reach = 4f * extendReachDistance;
+            if (Vector3.Distance(other.Center, character.Center) <= reach && TargetCanBeHelped(other, character))
+            {
+                character.data.sinceGrabFriend = 0f;
+            }
+        }
+    }
+
+    public static bool TargetCanBeHelped(Character target, Character helper)
+    {
+        return target != null && helper != null && target != helper && !target.data.dead;
+    }
+
+    private void KickCast()
+    {
+        if (character == null) return;
+        foreach (Character other in Character.AllCharacters)
+        {
+            if (other == null || other == character) continue;
+            if (Vector3.Distance(other.Center, character.Center + character.data.lookDirection * kickDistance) <= kickRange)
+            {
+                other.AddForce(character.data.lookDirection * kickForce);
+            }
+        }
+    }
+
+    [PunRPC]
+    public void RPCA_Kick()
+    {
+        if (character != null) character.data.isKicking = true;
+        KickCast();
+    }
+
+    [PunRPC]
+    public void RPCA_StopReaching()
+    {
+        if (character != null) character.data.isReaching = false;
+    }
+}
+
+public class CharacterInput : MonoBehaviour
+{
+    public static InputAction action_usePrimary;
+    public static InputAction action_useSecondary;
+
+    public Vector2 movementInput;
+    public Vector2 lookInput;
+    public float scrollInput;
+    public bool sprintIsPressed;
+    public bool sprintWasPressed;
+    public bool sprintToggleIsPressed;
+    public bool sprintToggleWasPressed;
+    public bool jumpIsPressed;
+    public bool jumpWasPressed;
+    public bool crouchIsPressed;
+    public bool interactIsPressed;
+    public bool dropIsPressed;
+    public bool dropWasPressed;
+    public bool dropWasReleased;
+    public bool pauseWasPressed;
+    public bool pingWasPressed;
+    public bool usePrimaryIsPressed;
+    public bool usePrimaryWasPressed;
+    public bool usePrimaryWasReleased;
+    public bool useSecondaryIsPressed;
+    public bool useSecondaryWasPressed;
+    public bool useSecondaryWasReleased;
+    public bool scrollForwardIsPressed;
+    public bool scrollForwardWasPressed;
+    public bool scrollBackwardIsPressed;
+    public bool scrollBackwardWasPressed;
+    public bool selectBackpackWasPressed;
+    public bool selectSlotForwardWasPressed;
+    public bool selectSlotBackwardWasPressed;
+    public bool unselectSlotWasPressed;
+
+    private void Update()
+    {
+        Sample(true);
+    }
+
+    public void Sample(bool playerMovementActive)
+    {
+        ResetInput();
+        if (!playerMovementActive) return;
+        Keyboard keyboard = Keyboard.current;
+        if (keyboard == null) return;
+        float x = (keyboard[Key.D].isPressed ? 1f : 0f) - (keyboard[Key.A].isPressed ? 1f : 0f);
+        float y = (keyboard[Key.W].isPressed ? 1f : 0f) - (keyboard[Key.S].isPressed ? 1f : 0f);
+        movementInput = new Vector2(x, y);
+        jumpIsPressed = keyboard[Key.Space].isPressed;
+        jumpWasPressed = keyboard[Key.Space].wasPressedThisFrame;
+        sprintIsPressed = keyboard[Key.LeftShift].isPressed;
+        sprintWasPressed = keyboard[Key.LeftShift].wasPressedThisFrame;
+        crouchIsPressed = keyboard[Key.LeftCtrl].isPressed;
+        pauseWasPressed = keyboard[Key.Escape].wasPressedThisFrame;
+    }
+
+    private void ResetInput()
+    {
+        movementInput = Vector2.zero;
+        lookInput = Vector2.zero;
+        scrollInput = 0f;
+        sprintIsPressed = sprintWasPressed = sprintToggleIsPressed = sprintToggleWasPressed = false;
+        jumpIsPressed = jumpWasPressed = crouchIsPressed = interactIsPressed = false;
+        dropIsPressed = dropWasPressed = dropWasReleased = pauseWasPressed = pingWasPressed = false;
+        usePrimaryIsPressed = usePrimaryWasPressed = usePrimaryWasReleased = false;
+        useSecondaryIsPressed = useSecondaryWasPressed = useSecondaryWasReleased = false;
+        scrollForwardIsPressed = scrollForwardWasPressed = scrollBackwardIsPressed = scrollBackwardWasPressed = false;
+        selectBackpackWasPressed = selectSlotForwardWasPressed = selectSlotBackwardWasPressed = unselectSlotWasPressed = false;
+    }
+}
+
+public class CharacterInteractible : MonoBehaviourPun, IInteractibleConstant
+{
+    public Character character;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    public bool IsInteractible(Character interactor)
+    {
+        return IsPrimaryInteractible(interactor) || IsSecondaryInteractible(interactor);
+    }
+
+    public bool IsPrimaryInteractible(Character interactor)
+    {
+        return character != null && interactor != null && interactor != character && (character.data.passedOut || character.data.dead);
+    }
+
+    public bool IsSecondaryInteractible(Character interactor)
+    {
+        return false;
+    }
+
+    public void Interact(Character interactor)
+    {
+    }
+
+    public void HoverEnter()
+    {
+    }
+
+    public void HoverExit()
+    {
+    }
+
+    public Vector3 Center()
+    {
+        return character != null ? character.Center : transform.position;
+    }
+
+    public Transform GetTransform()
+    {
+        return transform;
+    }
+
+    public string GetInteractionText()
+    {
+        return "Carry";
+    }
+
+    public string GetName()
+    {
+        return character != null ? character.characterName : name;
+    }
+
+    public bool IsConstantlyInteractable(Character interactor)
+    {
+        return IsPrimaryInteractible(interactor);
+    }
+
+    public float GetInteractTime(Character interactor)
+    {
+        return 1f;
+    }
+
+    public void Interact_CastFinished(Character interactor)
+    {
+        if (character != null && interactor != null && interactor.refs.carriying != null) interactor.refs.carriying.StartCarry(character);
+    }
+
+    public void CancelCast(Character interactor)
+    {
+    }
+
+    public void ReleaseInteract(Character interactor)
+    {
+    }
+}
+
+public class CharacterBackpackHandler : MonoBehaviourPun
+{
+    private Character character;
+    public BackpackOnBackVisuals backpackVisuals;
+    public BackpackOnBackVisuals fannypackVisuals;
+    public BackpackOnBackVisuals jetpackVisuals;
+    public BackpackOnBackVisuals rocketpackVisuals;
+    public GameObject rocketPackFuse;
+    public int stashCount;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void LateUpdate()
+    {
+    }
+
+    public void StashInBackpack(Character interactor, byte backpackSlotID)
+    {
+        stashCount++;
+    }
+}
+
+public class CharacterBalloons : MonoBehaviourPun
+{
+    private Character character;
+    private List<TiedBalloon> tiedBalloons = new List<TiedBalloon>();
+    public float headOffset = 0.5f;
+
+    public int currentBalloonCount => tiedBalloons.Count;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (character == null || character.refs.movement == null || tiedBalloons.Count == 0) return;
+        character.refs.movement.balloonFloatMultiplier = 1f / (1f + tiedBalloons.Count);
+    }
+
+    public void TieNewBalloon(int colorIndex)
+    {
+        TiedBalloon balloon = new GameObject("TiedBalloon").AddComponent<TiedBalloon>();
+        tiedBalloons.Add(balloon);
+    }
+}
+
+public class CharacterRopeHandling : MonoBehaviourPun
+{
+    private Character character;
+    public float climbSpeedMod = 1f;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void Update()
+    {
+        if (character == null || character.data == null || !character.data.isRopeClimbing) return;
+        character.data.climbPos += Vector3.up * climbSpeedMod * Time.deltaTime;
+    }
+
+    public Vector3 GetPosition()
+    {
+        return character != null ? character.data.climbPos : transform.position;
+    }
+
+    public void Stop()
+    {
+        if (character == null) return;
+        character.data.isRopeClimbing = false;
+        character.data.heldRope = null;
+    }
+}
+
+public class CharacterVineClimbing : MonoBehaviourPun
+{
+    private Character character;
+    public float climbSpeedMod = 1f;
+    public float climbForce = 10f;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (character == null || character.data == null || !character.data.isVineClimbing) return;
+        character.data.climbPos += Vector3.up * climbSpeedMod * Time.fixedDeltaTime;
+        Climbing();
+    }
+
+    private void Climbing()
+    {
+    }
+
+    [PunRPC]
+    public void GrabVineRpc(PhotonView ropeView, int segmentIndex)
+    {
+        if (character == null || ropeView == null) return;
+        character.data.isVineClimbing = true;
+        character.data.heldVine = ropeView.GetComponent<JungleVine>();
+    }
+
+    public void Stop()
+    {
+        if (character == null) return;
+        character.data.isVineClimbing = false;
+        character.data.heldVine = null;
+    }
+}
+
+public class CharacterVoiceHandler : MonoBehaviourPun
+{
+    private Character m_character;
+    private MonoBehaviour m_Recorder;
+    private AudioSource m_source;
+    private bool m_currentlyTransmitting;
+    private float audioLevel;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_source = GetComponent<AudioSource>();
+    }
+
+    private void Update()
+    {
+        PushToTalk();
+        audioLevel = m_currentlyTransmitting ? 1f : 0f;
+    }
+
+    private void PushToTalk()
+    {
+        Keyboard keyboard = Keyboard.current;
+        m_currentlyTransmitting = keyboard != null && keyboard[Key.V].isPressed;
+    }
+}
+
+public class CharacterStats : MonoBehaviourPun
+{
+    public static float unitsToMeters = 1f / 1.6f;
+
+    private Character character;
+    public List<EndScreen.TimelineInfo> timelineInfo = new List<EndScreen.TimelineInfo>();
+    public bool won;
+    public bool somebodyElseWon;
+    public bool wonViaNadir;
+    public float heightInMeters;
+    private float nextRecord;
+
+    private void Awake()
+    {
+        character = GetComponent<Character>();
+    }
+
+    private void Update()
+    {
+        if (character == null) return;
+        heightInMeters = character.HipPos().y * unitsToMeters;
+        if (Time.time >= nextRecord)
+        {
+            nextRecord = Time.time + 5f;
+            Record(false, 0f);
+        }
+    }
+
+    public void Record(bool useOverridePosition, float overrideHeight)
+    {
+        float height = useOverridePosition ? overrideHeight : heightInMeters;
+        height = Mathf.Min(height, 1200f);
+        timelineInfo.Add(new EndScreen.TimelineInfo(Biome.BiomeType.Shore, (ushort)Mathf.Clamp(Mathf.RoundToInt(height), 0, 65535), Time.time, EndScreen.TimelineNote.None));
+        Simplify();
+    }
+
+    private void Simplify()
+    {
+        if (timelineInfo.Count < 3) return;
+        EndScreen.TimelineInfo a = timelineInfo[timelineInfo.Count - 3];
+        EndScreen.TimelineInfo b = timelineInfo[timelineInfo.Count - 2];
+        EndScreen.TimelineInfo c = timelineInfo[timelineInfo.Count - 1];
+        if (Mathf.Approximately(a.height, b.height) && Mathf.Approximately(b.height, c.height)) timelineInfo.RemoveAt(timelineInfo.Count - 2);
+    }
+
+    public void FixLastEntry()
+    {
+        if (timelineInfo.Count == 0) return;
+        EndScreen.TimelineInfo last = timelineInfo[timelineInfo.Count - 1];
+        float height = Mathf.Min(last.height, 1200f);
+        timelineInfo[timelineInfo.Count - 1] = new EndScreen.TimelineInfo(last.biome, (ushort)height, last.timestamp, last.Note);
+    }
+
+    public static int UnitsToMeters(float units)
+    {
+        return Mathf.RoundToInt(Mathf.Min(units * unitsToMeters, 1200f));
+    }
+}
+
+public struct CharacterSyncData
+{
+    public Vector3 hipLocation;
+    public Vector3 averageVelocity;
+    public Vector3 climbPos;
+    public Vector3 groundPos;
+    public Vector2 movementInput;
+    public bool isClimbing;
+    public bool isGrounded;
+    public bool isSprinting;
+    public bool ropeClimbing;
+}
+
+public class CharacterSyncer : MonoBehaviourPun
+{
+    private Character m_character;
+    public CharacterSyncData lastReceived;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+    }
+
+    public CharacterSyncData GetDataToWrite()
+    {
+        CharacterSyncData data = new CharacterSyncData();
+        if (m_character == null || m_character.data == null) return data;
+        data.hipLocation = m_character.HipPos();
+        data.averageVelocity = m_character.data.avarageVelocity;
+        data.climbPos = m_character.data.climbPos;
+        data.groundPos = m_character.data.groundPos;
+        data.isClimbing = m_character.data.isClimbing;
+        data.isGrounded = m_character.data.isGrounded;
+        data.isSprinting = m_character.data.isSprinting;
+        data.ropeClimbing = m_character.data.isRopeClimbing;
+        data.movementInput = m_character.input != null ? m_character.input.movementInput : Vector2.zero;
+        return data;
+    }
+
+    public void OnDataReceived(CharacterSyncData data)
+    {
+        lastReceived = data;
+        if (m_character == null || m_character.data == null) return;
+        m_character.data.climbPos = data.climbPos;
+        m_character.data.groundPos = data.groundPos;
+        m_character.data.isClimbing = data.isClimbing;
+        m_character.data.isGrounded = data.isGrounded;
+    }
+
+    public void InterpolateRigPositions()
+    {
+        if (m_character == null) return;
+        float distance = Vector3.Distance(m_character.HipPos(), lastReceived.hipLocation);
+        float t = Mathf.InverseLerp(0.3f, 0.6f, distance);
+        if (t > 0f && m_character.refs.ragdoll != null) m_character.refs.ragdoll.MoveAllRigsInDirection((lastReceived.hipLocation - m_character.HipPos()) * t);
+    }
+}

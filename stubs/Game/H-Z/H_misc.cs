@@ -1,0 +1,104 @@
+// Stand-in of small game types H..I (Assembly-CSharp), written from the mod's callers in src/.
+using System.Collections.Generic;
+using Photon.Pun;
+using UnityEngine;
+
+public class HandVisual : MonoBehaviour
+{
+}
+
+// A terrain mesh made from a height grid.
+public class HeightmapMesh : MonoBehaviour
+{
+    public float cellSize = 1f;
+    public bool center;
+    public float[,] lastHeights;
+
+    public void Generate(float[,] heights)
+    {
+        lastHeights = heights;
+    }
+}
+
+// The parts of a character's body that are hidden for the local camera.
+public class HideTheBody : MonoBehaviour
+{
+    public Renderer body;
+    public Renderer headRend;
+    public Renderer sash;
+    public Renderer medal;
+    public Renderer[] costumes = new Renderer[0];
+    public Transform face;
+    public CustomizationRefs refs;
+}
+
+// The sun of the mesa biome: its shade ray hits what is above the local character.
+public class HotSun : MonoBehaviour
+{
+    public float amount = 0.05f;
+    public float rate = 1f;
+    public bool inShade;
+
+    public void Update()
+    {
+        Character local = Character.localCharacter;
+        if (local == null)
+        {
+            return;
+        }
+        Vector3 at = local.Center;
+        RaycastHit hit = HelperFunctions.LineCheck(at, at + transform.forward * -1000f, HelperFunctions.LayerType.TerrainMap, 0f, QueryTriggerInteraction.Ignore);
+        inShade = hit.collider != null;
+    }
+}
+
+public interface IGenConfigStep
+{
+    void RunStep();
+}
+
+public interface ISpawner
+{
+    List<PhotonView> TrySpawnItems();
+}
+
+// What the local player looks at and holds interact on.
+public class Interaction : MonoBehaviour
+{
+    public static Interaction instance;
+
+    public float area = 0.5f;
+    public float distance = 4f;
+    public IInteractible currentHovered;
+    public IInteractible currentHeldInteractible;
+    public float currentInteractableHeldTime;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public bool TestItemsStuckToMe(out IInteractible interactableResult)
+    {
+        interactableResult = null;
+        return false;
+    }
+
+    private void DoInteractableRaycasts(out IInteractible interactableResult, float overrideDistance = -1f)
+    {
+        interactableResult = null;
+    }
+}
+
+// A thing that fades in when a player looks at it from close.
+public class IsLookedAt : MonoBehaviour
+{
+    public float visibleDistance = 10f;
+    public bool isLookedAt;
+
+    public void Update()
+    {
+        isLookedAt = MainCamera.instance != null
+            && Vector3.Distance(MainCamera.instance.transform.position, transform.position) < visibleDistance;
+    }
+}

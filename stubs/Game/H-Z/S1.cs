@@ -1,0 +1,551 @@
+// Stand-in of game types S (sound, scouts, shaky things) (Assembly-CSharp), written from the mod's callers in src/.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.Audio;
+
+// How a sound is played.
+[Serializable]
+public class SFX_Settings
+{
+    public float volume = 1f;
+    public float volume_Variation;
+    public float pitch = 1f;
+    public float pitch_Variation;
+    public float range = 40f;
+    public float spatialBlend = 1f;
+    public float dopplerLevel;
+    public float cooldown;
+    public int maxInstances_NOT_IMPLEMENTED;
+}
+
+// A sound: clips to pick from and the settings to play them with.
+public class SFX_Instance : ScriptableObject
+{
+    public AudioClip[] clips = new AudioClip[0];
+    public SFX_Settings settings = new SFX_Settings();
+
+    public AudioClip GetClip()
+    {
+        return clips != null && clips.Length > 0 ? clips[UnityEngine.Random.Range(0, clips.Length)] : null;
+    }
+
+    public void Play(Vector3 position = default, Transform followTransform = null)
+    {
+        if (SFX_Player.instance != null)
+        {
+            SFX_Player.instance.PlaySFX(this, position, followTransform, null, 1f, false);
+        }
+    }
+}
+
+// Plays one of its sounds once.
+public class SFX_PlayOneShot : MonoBehaviour
+{
+    public SFX_Instance sfx;
+    public SFX_Instance[] sfxs = new SFX_Instance[0];
+
+    public void PlayOneShot()
+    {
+        SFX_Instance pick = sfx != null ? sfx : (sfxs != null && sfxs.Length > 0 ? sfxs[UnityEngine.Random.Range(0, sfxs.Length)] : null);
+        if (pick != null)
+        {
+            pick.Play(transform.position, null);
+        }
+    }
+}
+
+// Plays sounds at places: one audio source per sound.
+public class SFX_Player : MonoBehaviour
+{
+    public static SFX_Player instance;
+
+    public AudioMixerGroup defaultMixerGroup;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public AudioSource PlaySFX(SFX_Instance SFX, Vector3 position, Transform followTransform = null, SFX_Settings overrideSettings = null, float volumeMultiplier = 1f, bool loop = false)
+    {
+        if (SFX == null)
+        {
+            return null;
+        }
+        AudioClip clip = SFX.GetClip();
+        if (clip == null)
+        {
+            return null;
+        }
+        SFX_Settings settings = overrideSettings ?? SFX.settings ?? new SFX_Settings();
+        GameObject holder = new GameObject("SFX " + SFX.name);
+        holder.transform.position = position;
+        if (followTransform != null)
+        {
+            holder.transform.SetParent(followTransform, true);
+        }
+        AudioSource source = holder.AddComponent<AudioSource>();
+        source.clip = clip;
+        source.volume = settings.volume * volumeMultiplier;
+        source.pitch = settings.pitch;
+        source.spatialBlend = settings.spatialBlend;
+        source.dopplerLevel = settings.dopplerLevel;
+        source.loop = loop;
+        source.outputAudioMixerGroup = defaultMixerGroup;
+        source.Play();
+        return source;
+    }
+}
+
+// A scorpion mob: its sting poisons.
+public class Scorpion : Mob
+{
+    public float poison = 0.25f;
+
+    private void InflictAttack(Character character)
+    {
+        if (character != null)
+        {
+            character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, poison);
+        }
+    }
+}
+
+// A cannon that shoots players and items up.
+public class ScoutCannon : MonoBehaviourPun
+{
+    public float launchForce = 50f;
+    public List<Character> loadedPlayers = new List<Character>();
+    public List<Item> loadedItems = new List<Item>();
+
+    // Characters within the grab range are loaded.
+    private void FixedUpdate()
+    {
+        float range = 1f;
+        loadedPlayers.Clear();
+        foreach (Character one in Character.AllCharacters)
+        {
+            if (one != null && Vector3.Distance(one.Center, transform.position) < range)
+            {
+                loadedPlayers.Add(one);
+            }
+        }
+    }
+
+    public void LaunchPlayers()
+    {
+        float near = 0.75f;
+        float up = 0.75f;
+        foreach (Character one in loadedPlayers)
+        {
+            if (one != null && Vector3.Distance(one.Center, transform.position + transform.up * up) < near + launchForce)
+            {
+                one.transform.position += transform.up * up;
+            }
+        }
+    }
+
+    public void LaunchItems()
+    {
+        float range = 1f;
+        loadedItems.Clear();
+        foreach (Item one in Item.ALL_ACTIVE_ITEMS)
+        {
+            if (one != null && Vector3.Distance(one.transform.position, transform.position) < range)
+            {
+                loadedItems.Add(one);
+            }
+        }
+    }
+}
+
+// The fuse of a scout cannon.
+public class ScoutCannonFuse : MonoBehaviour, IInteractible
+{
+    public ScoutCannon cannon;
+    public bool lit;
+
+    public bool IsInteractible(Character interactor)
+    {
+        return !lit;
+    }
+
+    public void Interact(Character interactor)
+    {
+        lit = true;
+    }
+
+    public void HoverEnter()
+    {
+    }
+
+    public void HoverExit()
+    {
+    }
+
+    public Vector3 Center()
+    {
+        return transform.position;
+    }
+
+    public Transform GetTransform()
+    {
+        return transform;
+    }
+
+    public string GetInteractionText()
+    {
+        return "light";
+    }
+
+    public string GetName()
+    {
+        return "Fuse";
+    }
+}
+
+// The statue at the peak that gives a gem.
+public class ScoutStatue : MonoBehaviourPun
+{
+    public GameObject gemPrefab;
+    private bool spawnedInitialGem;
+
+    private void SpawnGem_Master()
+    {
+        if (spawnedInitialGem || !PhotonNetwork.IsMasterClient)
+        {
+            return;
+        }
+        spawnedInitialGem = true;
+        if (gemPrefab != null)
+        {
+            PhotonNetwork.InstantiateItemRoom(gemPrefab.name, transform.position + Vector3.up, transform.rotation);
+        }
+    }
+}
+
+// The Scoutmaster: he picks a climber who goes too high and throws them down.
+public class Scoutmaster : MonoBehaviourPun
+{
+    public static List<Scoutmaster> AllScoutmasters = new List<Scoutmaster>();
+
+    public Material mat;
+    public Character discovered;
+    private Character _currentTarget;
+    private float maxAggroHeight = 825f;
+    private float attackHeightDelta = 100f;
+    private float chillForSeconds;
+    private bool isThrowing;
+    private float sinceLookForTarget;
+    private float targetForcedUntil;
+    private float tpCounter;
+
+    public Character currentTarget => _currentTarget;
+
+    private void Awake()
+    {
+        AllScoutmasters.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        AllScoutmasters.Remove(this);
+    }
+
+    public static bool GetPrimaryScoutmaster(out Scoutmaster scoutmaster)
+    {
+        scoutmaster = AllScoutmasters.Count > 0 ? AllScoutmasters[0] : null;
+        return scoutmaster != null;
+    }
+
+    private void Update()
+    {
+        if (chillForSeconds > 0f)
+        {
+            chillForSeconds -= Time.deltaTime;
+            return;
+        }
+        sinceLookForTarget += Time.deltaTime;
+        if (sinceLookForTarget > 1f)
+        {
+            sinceLookForTarget = 0f;
+            LookForTarget();
+        }
+        VerifyTarget();
+        tpCounter += Time.deltaTime;
+    }
+
+    // The highest climber above the aggro height, when far enough above the others.
+    private void LookForTarget()
+    {
+        if (_currentTarget != null || Time.time < targetForcedUntil)
+        {
+            return;
+        }
+        Character best = null;
+        foreach (Character one in Character.AllCharacters)
+        {
+            if (one == null || one.data.dead)
+            {
+                continue;
+            }
+            if (one.Center.y > maxAggroHeight && (best == null || one.Center.y > best.Center.y + attackHeightDelta))
+            {
+                best = one;
+            }
+        }
+        if (best != null)
+        {
+            SetCurrentTarget(best, 0f);
+        }
+    }
+
+    private void VerifyTarget()
+    {
+        if (_currentTarget != null && (_currentTarget.data.dead || _currentTarget.Center.y < maxAggroHeight))
+        {
+            SetCurrentTarget(null, 0f);
+        }
+    }
+
+    private void SetCurrentTarget(Character setCurrentTarget, float forceForTime = 0f)
+    {
+        _currentTarget = setCurrentTarget;
+        if (forceForTime > 0f)
+        {
+            targetForcedUntil = Time.time + forceForTime;
+        }
+    }
+
+    [PunRPC]
+    private void RPCA_SetCurrentTarget(int targetViewID, float forceForTime)
+    {
+        PhotonView view = targetViewID >= 0 ? PhotonView.Find(targetViewID) : null;
+        SetCurrentTarget(view != null ? view.GetComponent<Character>() : null, forceForTime);
+    }
+
+    public void TeleportFarAway()
+    {
+        transform.position = new Vector3(0f, -10000f, 0f);
+        tpCounter = 0f;
+    }
+
+    // The throw: the target is hurt once.
+    private IEnumerator IThrow()
+    {
+        isThrowing = true;
+        yield return new WaitForSeconds(1f);
+        Character target = _currentTarget;
+        if (target != null)
+        {
+            target.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
+        }
+        isThrowing = false;
+        chillForSeconds = 5f;
+    }
+}
+
+// The soul pillar of the Scoutmaster: its music and stinger.
+public class ScoutmasterSoulPillar : MonoBehaviour
+{
+    public AudioSource music;
+    public float musicFadeTime = 2f;
+    public AudioClip stinger;
+}
+
+// A full screen effect.
+public class ScreenVFX : MonoBehaviour
+{
+    public Renderer renderer;
+}
+
+// What is carried from run to run of a player.
+[Serializable]
+public class SerializableRunBasedValues
+{
+    private List<ACHIEVEMENTTYPE> achievementsEarnedThisRun = new List<ACHIEVEMENTTYPE>();
+}
+
+// The game settings; the mixer they change.
+public class SettingsHandler : MonoBehaviour
+{
+    public static AudioMixer OriginalMixer;
+}
+
+// A global shader float set from a profile.
+[Serializable]
+public class ShaderParameters
+{
+    public DayNightManager.ShaderParams parameter;
+    public float paramValue;
+}
+
+// A global shader colour set from a profile.
+[Serializable]
+public class ShaderParametersColors
+{
+    public DayNightManager.ShaderParams parameter;
+    public Color paramValue = Color.white;
+}
+
+// An icicle that shakes and falls when climbed.
+public class ShakyIcicleIce : MonoBehaviourPun
+{
+    public float amount;
+    public Character lastHit;
+
+    private void FixedUpdate()
+    {
+        amount = Mathf.Max(0f, amount - Time.fixedDeltaTime);
+    }
+
+    private void OnCollisionEnter(Collision collision)
+    {
+        Character character = collision.collider.GetComponentInParent<Character>();
+        if (character != null)
+        {
+            lastHit = character;
+            amount += 1f;
+        }
+    }
+
+    private void OnCollisionStay(Collision collision)
+    {
+        Character character = collision.collider.GetComponentInParent<Character>();
+        if (character != null)
+        {
+            lastHit = character;
+            amount += Time.fixedDeltaTime;
+        }
+    }
+}
+
+// A rock that shakes, then falls when climbed.
+public class ShakyRock : MonoBehaviourPun
+{
+    public float amount;
+    public bool falling;
+    public Character lastHit;
+    private Rigidbody rig;
+
+    private void Awake()
+    {
+        rig = GetComponent<Rigidbody>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (falling && rig != null)
+        {
+            rig.AddForce(Vector3.down * 10f, ForceMode.Acceleration);
+        }
+    }
+
+    private IEnumerator RockShake()
+    {
+        float t = 0f;
+        while (t < 1f)
+        {
+            t += Time.deltaTime;
+            if (rig != null)
+            {
+                rig.AddForce(UnityEngine.Random.insideUnitSphere, ForceMode.Impulse);
+            }
+            yield return null;
+        }
+        falling = true;
+    }
+
+    private void OnCollisionEnter(Collision collision)
+    {
+        Character character = collision.collider.GetComponentInParent<Character>();
+        if (character != null)
+        {
+            lastHit = character;
+            amount += 1f;
+            StartCoroutine(RockShake());
+        }
+    }
+
+    private void OnCollisionStay(Collision collision)
+    {
+        Character character = collision.collider.GetComponentInParent<Character>();
+        if (character != null)
+        {
+            lastHit = character;
+            amount += Time.fixedDeltaTime;
+        }
+    }
+}
+
+// A shelf mushroom that breaks when stood on.
+public class ShelfShroom : MonoBehaviourPun
+{
+    public bool broken;
+
+    private void Break()
+    {
+        broken = true;
+        gameObject.SetActive(false);
+    }
+}
+
+// Draws grass and flowers from pools of instances.
+public class SimpleDrawMesh : MonoBehaviour
+{
+    public float cullDistance = 100f;
+    public DrawPool[] drawPools = new DrawPool[0];
+
+    public void GatherPools()
+    {
+        drawPools = GetComponentsInChildren<DrawPool>(true);
+    }
+}
+
+// A skeleton left where a scout died.
+public class Skelleton : MonoBehaviour
+{
+    public Transform hip;
+    public Character character;
+
+    public void SetCharacter(Character target)
+    {
+        character = target;
+    }
+
+    // Lays the skeleton where the target died.
+    public void SpawnSkelly(Character target)
+    {
+        if (target == null)
+        {
+            return;
+        }
+        transform.position = target.Center;
+        SetCharacter(target);
+    }
+}
+
+// A jellyfish that makes the one who steps on it slip.
+public class SlipperyJellyfish : MonoBehaviourPun
+{
+    public SFX_Instance[] slipSFX = new SFX_Instance[0];
+    public int lastTarget = -1;
+
+    private void OnTriggerEnter(Collider other)
+    {
+        Character character = other.GetComponentInParent<Character>();
+        if (character != null && character.IsLocal)
+        {
+            Trigger(character.photonView.ViewID);
+        }
+    }
+
+    [PunRPC]
+    public void Trigger(int targetID)
+    {
+        lastTarget = targetID;
+    }
+}

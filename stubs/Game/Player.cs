@@ -1,0 +1,49 @@
+// Stand-in of the game's Player (Assembly-CSharp, global namespace): a player's inventory — three hotbar
+// slots, the temporary slot (250) and the backpack slot (3) — written from the mod's callers in src/.
+// It is global, as in the game; files of src/ that mean Photon's player alias Photon.Realtime.Player.
+using Photon.Pun;
+
+public class Player : MonoBehaviourPun
+{
+    public static Player localPlayer;
+
+    public ItemSlot[] itemSlots = { new ItemSlot(), new ItemSlot(), new ItemSlot() };
+    public ItemSlot tempFullSlot = new ItemSlot();
+    public BackpackSlot backpackSlot = new BackpackSlot();
+    public Character character;
+
+    public ItemSlot GetItemSlot(byte slotID)
+    {
+        if (slotID == 250) return tempFullSlot;
+        if (slotID == 3) return backpackSlot;
+        return slotID < itemSlots.Length ? itemSlots[slotID] : null;
+    }
+
+    public void EmptySlot(byte slotID, bool isTemp)
+    {
+        ItemSlot slot = GetItemSlot(slotID);
+        slot?.SetItem(null, null);
+    }
+
+    // Puts the item into the first empty hotbar slot.
+    public bool AddItem(ushort itemID, ItemInstanceData instanceData, out ItemSlot slot)
+    {
+        slot = null;
+        if (ItemDatabase.Instance == null || !ItemDatabase.Instance.itemLookup.TryGetValue(itemID, out Item prefab)) return false;
+        foreach (ItemSlot candidate in itemSlots)
+        {
+            if (candidate.IsEmpty())
+            {
+                candidate.SetItem(prefab, instanceData ?? new ItemInstanceData(System.Guid.NewGuid()));
+                slot = candidate;
+                return true;
+            }
+        }
+        return false;
+    }
+
+    private void Awake()
+    {
+        if (photonView == null || photonView.IsMine) localPlayer = this;
+    }
+}

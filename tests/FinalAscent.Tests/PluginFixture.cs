@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using BepInEx;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    /// <summary>Starts the plug-in once, the way example/Host does, in a fresh folder of its own.</summary>
+    public sealed class PluginFixture
+    {
+        public string Root { get; }
+        public TrueFinalAscent.Plugin Plugin { get; }
+
+        public PluginFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "FinalAscentTests-" + Guid.NewGuid().ToString("N"));
+            Plugin = FinalAscentHost.Program.Start(Root);
+        }
+
+        public string ConfigFile => Path.Combine(Paths.ConfigPath, "com.DortaTra.peak.truefinalascent.cfg");
+
+        public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+    }
+
+    [CollectionDefinition("plugin")]
+    public sealed class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+    }
+}
