@@ -45,6 +45,18 @@ namespace TrueFinalAscent
         /// </summary>
         private static readonly Collider[] Hits = new Collider[64];
 
+        /// <summary>Whether the probe file (beside the store) names this word; false without the file.</summary>
+        internal static bool Says(string word)
+        {
+            try
+            {
+                if (FinalAscentStore.Folder == null || string.IsNullOrEmpty(word)) return false;
+                string file = Path.Combine(FinalAscentStore.Folder, FileName);
+                return File.Exists(file) && File.ReadAllText(file).IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch (Exception) { return false; }
+        }
+
         internal static void Begin()
         {
             _on = false;

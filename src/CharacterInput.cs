@@ -159,9 +159,9 @@ static class FinalAscentEelLook
             new FinalAscentSeaLife.Ring(-0.330f, 0.017f, 0.020f, 0.020f,  0.000f, back, belly),
             new FinalAscentSeaLife.Ring(-0.440f, 0.009f, 0.012f, 0.012f,  0.000f, back, belly),
         };
-        var hull = b.Loft(rings, segments: 10,
-            top: new Vector3(0f, -0.004f, H), bottom: new Vector3(0f,  0f, -H),
-            topColor: back, botColor: back,
+        var hull = b.Loft(rings, sides: 10,
+            nose: new Vector3(0f, -0.004f, H), tail: new Vector3(0f,  0f, -H),
+            noseColor: back, tailColor: back,
             (r, k, a) =>
             {
                 float c = Mathf.Cos(a);
@@ -183,8 +183,8 @@ static class FinalAscentEelLook
 
             b.Ribbon(hull, new Vector2[] {
                 new Vector2(+0.492f, +2.1f), new Vector2(+0.445f, +1.95f),
-            }, width: 0.0016f, C(0.07f, 0.05f, 0.04f),
-               segments: 2, capped: false, biteholes: true, gap: 1.5f);
+            }, half: 0.0016f, C(0.07f, 0.05f, 0.04f),
+               steps: 2, taper: false, mirror: true, lift: 1.5f);
 
         for (int side = -1; side <= 1; side += 2)
         {

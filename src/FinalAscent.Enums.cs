@@ -10,23 +10,7 @@ internal enum ApoLevel : int
     Normal = 2,
     Extreme = 3,
     Impossible = 4,
-    Nightmare = 5,
-    /// <summary>No Apocalypse: the vanilla game (the same as Off).</summary>
-    Vanilla = Off,
-    /// <summary>No level set (the same as Off).</summary>
-    None = Off,
-    /// <summary>No level of its own: the caller falls back to another (the same as Off).</summary>
-    Zero = Off,
-    /// <summary>The older name of Relaxed.</summary>
-    Lively = Relaxed,
-    /// <summary>The older name of Normal.</summary>
-    Standard = Normal,
-    /// <summary>The older name of Extreme.</summary>
-    Ruthless = Extreme,
-    /// <summary>Extreme as season one named it.</summary>
-    ExtremeSeasonOne = Extreme,
-    /// <summary>The level season two added above Extreme: Impossible.</summary>
-    SeasonTwo = Impossible
+    Nightmare = 5
 }
 
 /// <summary>
@@ -49,8 +33,15 @@ internal enum ChainKind : byte
     /// Random sits after the real regions and is not a place.
     /// </summary>
     Random = 11,
-    /// <summary>The lava stage under its older name: the Caldera.</summary>
-    Lava = Caldera
+    /// <summary>
+    /// Landmark stages past the regions (the orb fog holds still on them); they are stage kinds,
+    /// never a chain block of their own.
+    /// </summary>
+    LeftWall = 12,
+    Rainbow = 13,
+    Pyramid = 14,
+    SevenArches = 15,
+    Spirefall = 16
 }
 
 internal enum ClockRule : int
@@ -182,22 +173,16 @@ internal enum StartZone : byte
     Front = 4,
     Bed = 5,
     PathEdge = 6,
-    Fill = 7
+    Fill = 7,
+    /// <summary>The skyline band behind the back (rows 14 to 32 past the grid's back row); a foot camp has none.</summary>
+    Overlook = 8
 }
 
 internal enum WeatherCluster : int
 {
     Normal = 0,
     Rare = 1,
-    Special = 2,
-    /// <summary>The cycle's names of the three clusters, lightest first.</summary>
-    Dry = Normal,
-    Mid = Rare,
-    Wet = Special,
-    /// <summary>The older cycle's names of the three clusters, lightest first.</summary>
-    Volcano = Normal,
-    Medium = Rare,
-    Evil = Special
+    Special = 2
 }
 
 internal enum WeatherValueKind : int

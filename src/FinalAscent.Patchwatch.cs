@@ -40,7 +40,7 @@ internal static class FinalAscentPatchWatch
 			_active = null;
 			_lines = 0;
 		}
-		HashSet<string> current = new HashSet<string>(FinalAscentTrace.PatchList());
+		HashSet<string> current = new HashSet<string>(FinalAscentTrace.ForeignPatches());
 		// The first poll only records the baseline, so the existing patch set produces no lines.
 		if (_active == null)
 		{

@@ -601,6 +601,17 @@ namespace TrueFinalAscent
 
         internal static double RunTime => Now();
 
+        /// <summary>
+        /// A note that is kept past the log's cap: the patch watch caps its own lines (300 per
+        /// ticket), so its lines always reach the route's log while recording.
+        /// </summary>
+        internal static void NoteKept(string line)
+        {
+            if (!Recording || string.IsNullOrEmpty(line)) return;
+            Log.Add(line);
+            if (PartLog.Count < MostPartLog) PartLog.Add(line);
+        }
+
         internal static void Note(string line)
         {
             if (!Recording || string.IsNullOrEmpty(line)) return;
@@ -652,7 +663,7 @@ namespace TrueFinalAscent
             _hookedUntil = Time.time + 2f;
         }
 
-        private static List<string> ForeignPatches()
+        internal static List<string> ForeignPatches()
         {
             var patches = new List<string>();
             try

@@ -153,7 +153,7 @@ namespace TrueFinalAscent
                 on = FinalAscentApocalypse.Wanted;
                 level = FinalAscentApoLevel.Chosen;
             }
-            if (!on || level == ApoLevel.Vanilla) return false;
+            if (!on || level == ApoLevel.Off) return false;
             tint = FinalAscentApoLevel.ColorOf(level);
             night = level == ApoLevel.Nightmare;
             return true;

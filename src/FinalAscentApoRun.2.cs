@@ -296,7 +296,7 @@ namespace TrueFinalAscent
         {
             bool isApocalypse = FinalAscentApocalypse.Active;
             // A non-Apocalypse run has no level. Its level is reported as 0 with no ink.
-            ApoLevel top = isApocalypse ? FinalAscentApoLevel.Base : ApoLevel.None;
+            ApoLevel top = isApocalypse ? FinalAscentApoLevel.Base : ApoLevel.Off;
             string kept = FinalAscentRunIdKeep.Text;
 
             Run run = new Run

@@ -12,6 +12,7 @@ internal sealed class FinalAscentBadge
 	internal string Image;                // embedded picture filename; wins over Icon
 	internal bool Popup;
 	internal bool Special;
+	internal bool Test;                   // a test entry: the badge test run marks only these
 	internal float Goal;
 
 	private BadgeData _data;

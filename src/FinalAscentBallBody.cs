@@ -422,7 +422,7 @@ namespace TrueFinalAscent
         {
             if (_me == null || _me.data == null) return;
 
-            if (FinalAscentBallMode.Current != FinalAscentBallMode.Stage.Off || FinalAscentBallMode.Whole)
+            if (FinalAscentBallMode.Current != FinalAscentBallMode.Stage.None || FinalAscentBallMode.Whole)
                 FinalAscentBallDriver.Ensure();
             // Arrow timers run only for the local figure, and only count while the ball is on.
             if (_me.IsLocal) Arrows();

@@ -17,7 +17,7 @@ internal static partial class FinalAscentBallMode
 {
     private const string Tag = "[FinalAscent]";
 
-    internal enum Stage { None, Thorns, Balls, Off = None }
+    internal enum Stage { None, Thorns, Balls }
 
     private static double _localStart = -1d;
     private static float _localSpan;
@@ -100,19 +100,20 @@ internal static partial class FinalAscentBallMode
         FinalAscentBallDriver.Ensure();
     }
 
-    /// <summary>Cactus Rain over: the master (or a solo client) draws the phase's length and starts it.</summary>
-    internal static void RainEnded()
+    /// <summary>Cactus Rain over: the master (or a solo client) draws the phase's length and starts it.
+    /// Returns the phase's start on the shared clock, or -1 when no phase was started here.</summary>
+    internal static double RainEnded()
     {
-        if (Whole) { Plugin.Log.LogInfo(Tag + " Cactus Ball mode: Cactus Rain is over - no ball phase, everyone rolls anyway."); return; }
+        if (Whole) { Plugin.Log.LogInfo(Tag + " Cactus Ball mode: Cactus Rain is over - no ball phase, everyone rolls anyway."); return -1d; }
         // Rain ended at a campfire: this once no ball phase follows (SkipNext / KeepNext).
-        if (Skipping) { Plugin.Log.LogInfo(Tag + " Cactus mode: Cactus Rain ended at the campfire - no ball phase."); return; }
+        if (Skipping) { Plugin.Log.LogInfo(Tag + " Cactus mode: Cactus Rain ended at the campfire - no ball phase."); return -1d; }
         // Rain that began in another scene makes no phase here.
-        if (SceneName != _rainScene) { return; } // Rain belongs to the scene it came in
-        if (!FinalAscentApocalypse.Active && !FinalAscentWeatherApi.RunOpen || !FinalAscentPlace.InRun() || FinalAscentWeatherCycle.RunOver) { return; }
-        if (FinalAscentSize.Wanted != FinalAscentSize.Special) { Plugin.Log.LogInfo(Tag + " Cactus mode: size mode after Shroom Rain still running - no ball phase."); return; }
+        if (SceneName != _rainScene) { return -1d; } // Rain belongs to the scene it came in
+        if (!FinalAscentApocalypse.Active && !FinalAscentWeatherApi.RunOpen || !FinalAscentPlace.InRun() || FinalAscentWeatherCycle.RunOver) { return -1d; }
+        if (FinalAscentSize.Wanted != FinalAscentSize.Special) { Plugin.Log.LogInfo(Tag + " Cactus mode: size mode after Shroom Rain still running - no ball phase."); return -1d; }
         // Only the master draws the length, so all clients share one start and span through the
         // room.
-        if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) { return; }
+        if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) { return -1d; }
         double start = Now;
         // The float overload of Random.Range can give anything from 60 to 90.
         float span = Random.Range(SpanLeast, SpanMost);
@@ -122,7 +123,7 @@ internal static partial class FinalAscentBallMode
         {
             float seconds = FinalAscentWeatherApi.F(active, "balltime", span);
             // A configured balltime of zero or less skips the phase entirely.
-            if (seconds <= 0f) { Plugin.Log.LogInfo(Tag + " Cactus mode: Cactus Rain is over - no ball phase (balltime 0)."); return; }
+            if (seconds <= 0f) { Plugin.Log.LogInfo(Tag + " Cactus mode: Cactus Rain is over - no ball phase (balltime 0)."); return -1d; }
             span = seconds;
         }
         if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null)
@@ -134,6 +135,7 @@ internal static partial class FinalAscentBallMode
         else { _localStart = start; _localSpan = span; _localScene = SceneName; }
         FinalAscentBallDriver.Ensure();
         Plugin.Log.LogInfo(string.Format("{0} Cactus mode: Cactus Rain is over - {1:0} s of thorns, then {2:0} s of Cactus Balls.", Tag, ThornSeconds, span));
+        return start;
     }
 
     /// <summary>Forget the phase: locally, and on the master in the room's properties (once per phase).</summary>

@@ -29,7 +29,7 @@ namespace TrueFinalAscent
         /// <param name="ramp">A ready-made gradient, used instead of the tinted one.</param>
         /// <param name="dress">Called on the copy once its style has been applied.</param>
         /// <param name="seconds">How long the banner lives. 0 means 4 s.</param>
-        internal static void Show(string text, Color colour, AudioClip stinger, GameObject template = null,
+        internal static void Show(string text, Color colour, AudioClip stinger = null, GameObject template = null,
             float seconds = 0f, bool hush = false, Color? fade = null, Gradient ramp = null,
             System.Action<GameObject> dress = null)
         {

@@ -15,7 +15,7 @@ namespace TrueFinalAscent
     // another one already stands near, and never on a player's head. The
     // shrooms of a stage that was left, and the oldest ones over the cap,
     // shrink away again once nobody is close to them.
-    internal static class FinalAscentBounceShrooms
+    internal static partial class FinalAscentBounceShrooms
     {
         private static readonly List<GameObject> _seeds = new List<GameObject>();
 

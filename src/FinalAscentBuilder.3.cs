@@ -136,7 +136,7 @@ namespace TrueFinalAscent
                     if (fog == 0 && !shore)
                     {
                         // with a start camp, the first fog is aimed by the start camp
-                        FinalAscentStartCamp.AimFog(origin, newPos, radius, disable: false,
+                        FinalAscentStartCamp.AimFog(origin, newPos, radius, off: false,
                                                     fogHeight, fogForward, retiring ? Vector3.zero : back);
                         continue;
                     }
@@ -160,7 +160,7 @@ namespace TrueFinalAscent
                         // slot when there are fewer origins, and otherwise grows with the stage
                         // length from the start camp anchor.
                         FinalAscentStartCamp.AimFog(origin, tp, Mathf.Max(origSize[Mathf.Min(3, count - 1)],
-                            FinalAscentSegments.RadiusForStage(Vector3.Distance(tp, FinalAscentStartCamp.Anchor))), disable: false,
+                            FinalAscentSegments.RadiusForStage(Vector3.Distance(tp, FinalAscentStartCamp.Anchor))), off: false,
                             float.PositiveInfinity, float.PositiveInfinity, default);
                         continue;
                     }

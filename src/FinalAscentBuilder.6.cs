@@ -373,7 +373,7 @@ internal static partial class FinalAscentBuilder
         { "Peak", Biome.BiomeType.Peak },
     };
 
-    static readonly UnityEngine.Vector3 BridgeFoot = new UnityEngine.Vector3(9f, 1188f, 2105f);
+    internal static readonly UnityEngine.Vector3 BridgeFoot = new UnityEngine.Vector3(9f, 1188f, 2105f);
     static readonly System.Collections.Generic.Dictionary<int, UnityEngine.Vector3> MeasuredSummits = new System.Collections.Generic.Dictionary<int, UnityEngine.Vector3>();
     static readonly System.Collections.Generic.Dictionary<WindHeightEffect, UnityEngine.Vector2> WindHeightOriginals
         = new System.Collections.Generic.Dictionary<WindHeightEffect, UnityEngine.Vector2>();

@@ -376,7 +376,7 @@ namespace TrueFinalAscent
 
         // After a descent the next block arrives 2 under the foot edge, or, where it isn't
         // seamed, as after the given ascending code.
-        static void FootEdgeSelfTest(Action<string, bool, string> check, string code, int i, string ascending)
+        static void FootEdgeSelfTest(Action<string, bool, string> check, string code, int i, string ascending = null)
         {
             // chain[i] must be a descent and block i + 1 must exist, because both are read below.
             List<ChainBlock> chain;

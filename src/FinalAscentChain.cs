@@ -47,6 +47,11 @@ namespace TrueFinalAscent
             Flat = false;
         }
 
+        /// <summary>A vanilla block of this kind, variant 0.</summary>
+        internal ChainBlock(ChainKind kind) : this(kind, 0)
+        {
+        }
+
         internal ChainBlock(ChainKind kind, string mod)
         {
             Kind = kind;

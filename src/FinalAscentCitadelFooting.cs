@@ -17,6 +17,28 @@ namespace TrueFinalAscent
         internal const float Floor = 777.8f;
         internal static readonly Vector3 Arrival = new Vector3(LaneX, Floor, 1858f);
         internal static readonly Vector3 Front = new Vector3(LaneX, Floor, FrontZ);
+
+        /// <summary>
+        /// Where a last descending Citadel's summit bridge lands: 26 past the (lowered) arrival,
+        /// 1..3 into the stairs as the dome descent check wants (25..27), on the arrival's lane.
+        /// The 1.5 rise onto the first steps is a guess.
+        /// </summary>
+        internal static readonly Vector3 SummitEdge = Arrival + new Vector3(0f, -1f + 1.5f, 26f);
+
+        /// <summary>
+        /// The clear-lip facet: every footing a last descending Citadel can get (the first and the
+        /// lifted plain footing) starts in front of its summit edge, so the summit bridge lands on
+        /// the stairs and not on footing rock. The report names the footing's start and the edge.
+        /// </summary>
+        internal static bool SummitClear(out string report)
+        {
+            Plan first = Plain(0u, 0f, true), lifted = Plain(0u, 0f, false);
+            float edge = SummitEdge.z;
+            float start = Mathf.Max(first.Z0, lifted.Z0);
+            report = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "footing starts at z {0:F1} (first) / {1:F1} (lifted), summit edge at z {2:F1}", first.Z0, lifted.Z0, edge);
+            return start < edge - 1f;
+        }
         private const float LaneX = 7.2f;
         private const float FrontZ = 1854f;
         internal const float Lift = 10f;
@@ -205,6 +227,16 @@ namespace TrueFinalAscent
         /// how far a root has moved since it was remembered.
         /// </summary>
         private static readonly Dictionary<int, KeyValuePair<GameObject, Vector3>> Births = new Dictionary<int, KeyValuePair<GameObject, Vector3>>();
+
+        /// <summary>Forgets the remembered births whose root is gone; returns how many.</summary>
+        internal static int PruneBirths()
+        {
+            var dead = new List<int>();
+            foreach (var birth in Births)
+                if (birth.Value.Key == null) dead.Add(birth.Key);
+            foreach (int slot in dead) Births.Remove(slot);
+            return dead.Count;
+        }
         private const float DecorLane = 18f;
         private const float DecorBase = 3f;
         private const float DecorEdge = 2f;

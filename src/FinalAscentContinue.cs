@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace TrueFinalAscent
 {
-    internal static class FinalAscentContinue
+    internal static partial class FinalAscentContinue
     {
         private const string Tag = "[FinalAscent]";
         private const string FileName = "continue.json";
@@ -116,6 +116,7 @@ namespace TrueFinalAscent
                 // first.
                 if (System.IO.File.Exists(FilePath)) System.IO.File.Delete(FilePath);
                 System.IO.File.Move(tmp, FilePath);
+                KeepCarry(record.runId);
                 Plugin.Log.LogInfo(Tag + " Save supplemented: " + (record.finalAscent ? "Final Ascent, stage " + record.stage : "normal run") +
                     ", " + string.Format("{0} room values.", record.roomKeys.Count));
             }

@@ -25,6 +25,8 @@ internal static class FinalAscentCritterLook
         Cucumber, Crab, CrabClaw, Snail, SnailShell,
         Hermit, HermitShell, DusterTube, DusterCrown,
         Octopus, OctopusJet, Ray, Seahorse, Squid, SquidJet,
+        // The out-of-shell poses under their fuller names: the same meshes as Snail and Hermit.
+        SnailOut = Snail, HermitOut = Hermit,
     }
 
     private static readonly Mesh[] Meshes = new Mesh[Kinds];
@@ -116,7 +118,7 @@ internal static class FinalAscentCritterLook
 
     // A ring-based tube along a path, with an optional cap at either end.
     internal static int Tube(FinalAscentSeaLife.Builder b, Vector3[] path, float[] radii,
-        int sides, Color[] cols, bool capA, bool capB,
+        int sides, Color[] cols, bool capA = false, bool capB = false,
         Func<int, float, Vector3, Color> paint = null)
     {
         // Layout from start: n rings of `sides` corners, with ring i at start + i * sides, then

@@ -35,7 +35,10 @@ namespace TrueFinalAscent
 
         internal static int Today => SeedOf(CurrentDay);
 
-        internal static void Publish(bool daily)
+        // Whether the host's daily run comes with the Apocalypse on (room value, bool).
+        internal const string ApocalypseKey = "FAdapo";
+
+        internal static void Publish(bool daily, bool apocalypse = false)
         {
             if (!PhotonNetwork.InRoom || PhotonNetwork.CurrentRoom == null) return;
 
@@ -44,6 +47,8 @@ namespace TrueFinalAscent
             // The value is a bool; Running accepts only a stored true, so false or any other type
             // reads as not daily.
             properties.Add(RoomKey, daily);
+            // The Apocalypse flag only stands beside a daily run.
+            properties.Add(ApocalypseKey, daily && apocalypse);
             room.SetCustomProperties(properties, null, null);
 
             // Cleared on both publishing true and false, so a clock from an earlier run never
@@ -62,6 +67,18 @@ namespace TrueFinalAscent
                     && PhotonNetwork.CurrentRoom.CustomProperties != null
                     && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out agreed)
                     && agreed is bool && (bool)agreed;
+            }
+        }
+
+        /// <summary>A daily run the host started with the Apocalypse on.</summary>
+        internal static bool WithApocalypse
+        {
+            get
+            {
+                object apo;
+                return Running
+                    && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(ApocalypseKey, out apo)
+                    && apo is bool && (bool)apo;
             }
         }
 

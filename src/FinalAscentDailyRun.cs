@@ -1204,6 +1204,23 @@ namespace TrueFinalAscent
             return who.CustomProperties != null && who.CustomProperties.TryGetValue(OnlineKey, out var value) && value is bool && (bool)value;
         }
 
+        /// <summary>The run clock: seconds since the run's start on the room's clock, null without a start or a room.</summary>
+        internal static double? RunNow
+        {
+            get
+            {
+                var start = Start;
+                if (!start.HasValue || !PhotonNetwork.InRoom) return null;
+                return Between(start.Value, PhotonNetwork.Time);
+            }
+        }
+
+        /// <summary>The Steam id a player shows in the lobby (the one published with their online flag), "" when none.</summary>
+        internal static string LobbyIdOf(Photon.Realtime.Player who)
+        {
+            return IdOf(who);
+        }
+
         internal static string SteamOf(Photon.Realtime.Player who)
         {
             return Consents(who) ? IdOf(who) : "";

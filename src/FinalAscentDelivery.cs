@@ -2154,6 +2154,24 @@ namespace TrueFinalAscent
             return tail.ToString();
         }
 
+        /// <summary>
+        /// At run end: drops the serve queue, the receivers' progress, the holder search and the
+        /// slices being received. The built package stays; it is keyed by its seed.
+        /// </summary>
+        internal static void ForgetRun()
+        {
+            _queue.Clear();
+            _serving.Clear();
+            _acked.Clear();
+            _startAt.Clear();
+            _queueSeed = 0;
+            _holder = 0;
+            _askingHolders = false;
+            _announced = null;
+            _announcedAt = 0f;
+            ForgetSlices();
+        }
+
         internal static void ForgetSlices()
         {
             _slices.Clear();

@@ -22,7 +22,7 @@ namespace TrueFinalAscent
             Place anchor = FinalAscentPlace.Current();
             if (anchor == Place.Kiln || anchor == Place.Citadel)
             {
-                float summit = this.Summit();
+                float summit = Summit();
                 // The summit wins with no campfire, or when the campfire is more than 30 m below
                 // it. With summit 1200 and campfire 1180, the goal is 1380 from the campfire. With
                 // campfire 1150, the goal is 1400 from the summit.
@@ -141,7 +141,7 @@ namespace TrueFinalAscent
             {
                 return Vector4.zero;
             }
-            Camera camera = this.Eye();
+            Camera camera = Eye();
             // Without a camera, the band centres on _center.
             Vector3 at = camera != null ? camera.transform.position : _center;
             return new Vector4(at.z - FinalAscentFlood.DelugeBandFar, at.z + FinalAscentFlood.DelugeBandFar,
@@ -172,7 +172,7 @@ namespace TrueFinalAscent
                 return;
             }
 
-            Camera eye = this.Eye();
+            Camera eye = Eye();
             Vector3 p = eye != null ? eye.transform.position : _center;
             float datum = _view;
             Shader.SetGlobalVector(FinalAscentFlood.MurkBandId, this.DelugeBand());
@@ -355,7 +355,7 @@ namespace TrueFinalAscent
         // two strips. Re-picked twice a second.
         private void DelugeVeils()
         {
-            Camera eye = this.Eye();
+            Camera eye = Eye();
             if (eye == null || _delugeLook <= FinalAscentFlood.FoamFrozen)
             {
                 return;
@@ -534,7 +534,7 @@ namespace TrueFinalAscent
             }
             _scene = (int)SceneManager.GetActiveScene().handle;
             _goalAt = float.MaxValue;
-            this.Load();
+            Load();
             this.Build();
             this.Slowness();
             this.HideVanilla();
@@ -776,7 +776,7 @@ namespace TrueFinalAscent
                 Plugin.Log.LogInfo(string.Format("{0} Canyon anglers: chain place {1}, {2} lurking (bite {3:0.00}, back after {4:0} s).",
                     FinalAscentFlood.Tag, _drawPlace, _anglers.Count, 0.15f, 900f));
             }
-            Camera eye = this.Eye();
+            Camera eye = Eye();
             if (_anglers.Count == 0 || eye == null)
             {
                 this.AnglerLightsOff(0);
@@ -790,7 +790,7 @@ namespace TrueFinalAscent
                 _anglerReadAt = Time.time + 1f;
                 this.AnglerTool(now, eye);
                 this.AnglerRead(now);
-                this.AnglerSend();
+                AnglerSend();
             }
             double at = FishClock();
             Vector3 camera = eye.transform.position;

@@ -591,11 +591,11 @@ namespace TrueFinalAscent
                     return !rerolled;
                 case "levelup1":
                 case "levelup2":
-                    // Level-ups are allowed only below Ruthless and never on Standard. Leveling
-                    // down needs a base above Lively.
-                    return level != ApoLevel.Standard && level < ApoLevel.Ruthless;
+                    // Level-ups are allowed only below Extreme and never on Normal. Leveling
+                    // down needs a base above Relaxed.
+                    return level != ApoLevel.Normal && level < ApoLevel.Extreme;
                 case "leveldown1":
-                    return level > ApoLevel.Lively;
+                    return level > ApoLevel.Relaxed;
                 case "cactusball":
                 case "tick":
                 case "sting":
@@ -715,6 +715,12 @@ namespace TrueFinalAscent
 
         // Drunk vision is on until its end time
         internal static bool Drunk => _drunkUntil > 0f && Time.time < _drunkUntil;
+
+        /// <summary>Turns drunk vision on for DrunkSeconds from now (the ghost vote's drunk, and a jelly sting's).</summary>
+        internal static void MakeDrunk()
+        {
+            _drunkUntil = Time.time + DrunkSeconds;
+        }
 
         internal static string ActiveMod
             => _activeMod.Length > 0 && !FinalAscentWeatherCycle.Reached(_activeEnd) ? _activeMod : "";
@@ -846,7 +852,7 @@ namespace TrueFinalAscent
             else if (mod == "pandora")
                 Pandora(me);
             else if (mod == "drunk")
-                _drunkUntil = Time.time + DrunkSeconds;
+                MakeDrunk();
             else if (mod == "jetpack")
                 FinalAscentGhostJet.Fill();
             else if (mod == "cactusball")
@@ -858,7 +864,7 @@ namespace TrueFinalAscent
             else if (mod == "lightning")
                 _smiteAt = Time.time + Moment(seconds);
             else if (mod == "sting")
-                Sting(me);
+                VenomSting(me);
             else if (mod == "healshroom")
                 HealShroom(me);
             else if (status >= 0)
@@ -943,7 +949,7 @@ namespace TrueFinalAscent
 
         // Poison sting: a dart of 30-50 % poison, a little of it at once and the rest as
         // poison over three seconds, with a camera shake near the character
-        private static void Sting(Character me)
+        internal static void VenomSting(Character me)
         {
             // The sting is 0.30-0.50 poison. Example: a 0.40 dart adds 0.025 at once and then
             // 0.125 per second over 3 s.

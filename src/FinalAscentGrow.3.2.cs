@@ -553,12 +553,12 @@ namespace TrueFinalAscent
                         Vector3 dv = grid.P[c, Mathf.Min(r + 1, rows)] - grid.P[c, Mathf.Max(r - 1, 0)];
                         // Normals come from central differences over the grid, one-sided at the
                         // edges, flipped to face Out.
-                        Vector3 n = Vector3.Cross(dv, du);
-                        if (Vector3.Dot(n, grid.Out[c]) < 0f)
+                        Vector3 nv = Vector3.Cross(dv, du);
+                        if (Vector3.Dot(nv, grid.Out[c]) < 0f)
                         {
-                            n = -n;
+                            nv = -nv;
                         }
-                        grid.N[c, r] = n.sqrMagnitude > 0f ? n.normalized : grid.Out[c];
+                        grid.N[c, r] = nv.sqrMagnitude > 0f ? nv.normalized : grid.Out[c];
                     }
                 }
             }

@@ -536,7 +536,7 @@ internal static partial class FinalAscentGrow
         }
 
         // Moving the centre by half the cut keeps the front edge at a while area.y shrinks.
-        Move(place, spawner.transform, new UnityEngine.Vector3(0f, 0f, Round16((back - b) * 0.5f)), move: true);
+        Move(place, spawner.transform, new UnityEngine.Vector3(0f, 0f, Round16((back - b) * 0.5f)), limits: true);
         Extend(spawner, StackExtent.AreaY, (back - a) / (b - a));
         SetCount(spawner, count);
     }
@@ -563,7 +563,7 @@ internal static partial class FinalAscentGrow
 
         var to = plan.Statue.y - plan.Statue.x;
         var zc = Round16((plan.Statue.x + plan.Statue.y) * 0.5f - (a + b) * 0.5f);
-        Move(place, spawner.transform, new UnityEngine.Vector3(0f, 0f, zc), move: true);
+        Move(place, spawner.transform, new UnityEngine.Vector3(0f, 0f, zc), limits: true);
         // Only area.y is scaled. This assumes the rectangle's z extent follows area.y, which holds
         // when the spawner is not turned.
         spawner.area = new UnityEngine.Vector2(spawner.area.x, spawner.area.y * to / (b - a));

@@ -35,7 +35,7 @@ internal static partial class FinalAscentGrow
 			formulas = formulas && a > 0.3f && b > 0.3f && a <= 1.4f && b <= 1.4f;
 		}
 		Check("Gloom fences unscaled: fillers cover the growth, joins overlap less than a piece, set-off always outward", formulas);
-		Check("Gloom run counts: 7 spirit fires keep 5 at 70 %, +8 per +100 %; supply follows the walk, never above vanilla", GloomRunCount(7, -231f, onto: true, 3) == 5 && GloomRunCount(7, 770f, onto: true, 0) == 8 && GloomRunCount(4, -231f, onto: false, 1) == 3 && GloomRunCount(4, -231f, onto: false, 4) == 4 && GloomRunCount(3, -231f, onto: true, 1) == 3 && GloomRunCount(ReefShells, 3080f, onto: false, 0) == 44);
+		Check("Gloom run counts: 7 spirit fires keep 5 at 70 %, +8 per +100 %; supply follows the walk, never above vanilla", GloomRunCount(7, -231f, fires: true, 3) == 5 && GloomRunCount(7, 770f, fires: true, 0) == 8 && GloomRunCount(4, -231f, fires: false, 1) == 3 && GloomRunCount(4, -231f, fires: false, 4) == 4 && GloomRunCount(3, -231f, fires: true, 1) == 3 && GloomRunCount(ReefShells, 3080f, fires: false, 0) == 44);
 		bool statues = true;
 		foreach (int check2 in new int[4] { GiantFrom, 300, RestFrom, 500 })
 		{

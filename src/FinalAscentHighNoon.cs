@@ -67,8 +67,8 @@ internal sealed class FinalAscentHighNoon : MonoBehaviour
         get
         {
             State now = Current();
-            // Without a state, or with level Zero, the level of "cactusrain" is used.
-            return !now.Any || now.Level == ApoLevel.Zero ? FinalAscentFierce.LevelOf("cactusrain") : now.Level;
+            // Without a state, or with level Off, the level of "cactusrain" is used.
+            return !now.Any || now.Level == ApoLevel.Off ? FinalAscentFierce.LevelOf("cactusrain") : now.Level;
         }
     }
 

@@ -302,7 +302,7 @@ internal sealed class FinalAscentHotSun : MonoBehaviour
 		if (!OpenAirport(Key, ref _roofTold))
 		{
 			RaycastHit roof = FinalAscentSunShelter.LineCheck(
-				me.Center + sun.forward * -Reach, me.Center);
+				me.Center + sun.forward * -Reach, me.Center, HelperFunctions.LayerType.AllPhysical);
 			// Hits on the climber's own hierarchy do not count as a roof.
 			if (roof.transform != null && roof.transform.root != me.transform.root)
 				return; // a roof between you and the sky stops the burn

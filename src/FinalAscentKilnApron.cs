@@ -232,7 +232,7 @@ internal static class FinalAscentKilnApron
         internal Plan(uint seed)
         {
             _seed = seed;
-            _relief = new FinalAscentFillRelief(FinalAscentFillRelief.Ground.Rock, seed, rubble: 1f, slabs: 0f, boulders: 0f);
+            _relief = new FinalAscentFillRelief(FinalAscentFillRelief.Ground.Rock, seed, 1f, 0f, 0f);
         }
 
         internal float Shape(float x, float z)

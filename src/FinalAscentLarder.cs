@@ -83,6 +83,17 @@ namespace TrueFinalAscent
         }
 
         /// <summary>The own copy of a map-bound sound, as far as it is in the mod folder.</summary>
+        /// <summary>
+        /// Keeps a clip found elsewhere in the store under its name, and takes its own copy when it
+        /// is one of the map-bound sounds.
+        /// </summary>
+        internal static void Keep(AudioClip clip)
+        {
+            if (clip == null) return;
+            Sounds[clip.name] = clip;
+            if (MapBound.Contains(clip.name)) Save(clip, clip.name);
+        }
+
         internal static AudioClip Stored(string name)
         {
             return MapBound.Contains(name) ? Copy(name) : null;

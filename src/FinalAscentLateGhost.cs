@@ -370,7 +370,7 @@ namespace TrueFinalAscent
                 if (who.IsLocal) continue;         // the host rules for the others only
 
                 Character got = null;
-                if (PlayerHandler.TryGetCharacter(who.ActorNumber, ref got) && got != null)
+                if (PlayerHandler.TryGetCharacter(who.ActorNumber, out got) && got != null)
                 {
                     // He is spawned: after a short linger his ruling may go.
                     float since;

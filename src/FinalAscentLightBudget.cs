@@ -15,7 +15,7 @@ namespace TrueFinalAscent;
 /// during the bake, the next start finds it and plans more carefully. A proven level of this machine is read
 /// from the state folder and used as the starting point.
 /// </summary>
-internal static class FinalAscentLightBudget
+internal static partial class FinalAscentLightBudget
 {
     private const string Tag = "[FinalAscent]";
 

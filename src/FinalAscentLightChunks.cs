@@ -63,7 +63,7 @@ namespace TrueFinalAscent
 
             try
             {
-                var lamps = FinalAscentLightLamps.Lights(_volume)
+                var lamps = FinalAscentLightLamps.Lights(_volume)?.ToArray()
                     ?? UnityEngine.Object.FindObjectsByType<BakedVolumeLight>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
                 foreach (var light in lamps)
@@ -553,6 +553,15 @@ namespace TrueFinalAscent
                 Plugin.Log.LogError($"{Tag} Assembling failed: {e}");
                 Finish(false);
             }
+        }
+
+        /// <summary>Ends a running chunked bake as failed; true when one was running.</summary>
+        internal static bool Abort()
+        {
+            if (!Running) return false;
+            Plugin.Log.LogInfo($"{Tag} Chunked bake aborted.");
+            Finish(false);
+            return true;
         }
 
         private static void Finish(bool good)

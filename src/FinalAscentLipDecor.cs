@@ -387,6 +387,7 @@ namespace TrueFinalAscent
                 {
                     // Driftwood is left out when the fill sits in a citadel slot.
                     layers = ShoreKit(c, sources, fill.Place.Kind != ChainKind.Citadel);
+                    layers = ShoreSlots(c, layers, fill.ShoreMask, fill.ShoreBoost);
                     layer = "shore kit";
                     c.Share = ShoreKitShare;
                     c.GreenShare = ShoreKitGreenShare;
@@ -420,6 +421,50 @@ namespace TrueFinalAscent
         }
 
         // The shore kit: one layer per shore group whose spawners the roots carry.
+        // The shore kit cut to a fill's slots: a layer whose group is one of the first eight and
+        // whose bit is off in the mask is dropped, and the rest are scaled by their slot weight.
+        static StartLayer[] ShoreSlots(Ctx c, StartLayer[] layers, int mask, float[] boost)
+        {
+            if (layers == null || (mask == -1 && boost == null)) return layers;
+            List<StartLayer> kept = new List<StartLayer>();
+            foreach (StartLayer one in layers)
+            {
+                int slot = c.ShoreOf != null && c.ShoreOf.TryGetValue(one, out ShoreGroup group) ? Array.IndexOf(ShoreGroups, group) : -1;
+                if (slot >= 0 && slot < 8 && mask != -1 && (mask & (1 << slot)) == 0) continue;
+                if (slot >= 0 && boost != null && slot < boost.Length) one.PerHa *= boost[slot] / 2f;
+                kept.Add(one);
+            }
+            return kept.ToArray();
+        }
+
+        // The spawner scans of the source roots, kept while CacheScans is on: a flat fills many
+        // islands from the same roots, and each scan walks the whole block.
+        static bool _cacheScans;
+        static readonly Dictionary<GameObject, PropSpawner[]> PropScans = new Dictionary<GameObject, PropSpawner[]>();
+        static readonly Dictionary<GameObject, DecorSpawner[]> DecorScans = new Dictionary<GameObject, DecorSpawner[]>();
+
+        /// <summary>Turns the scan cache on or off; turning it off (or on afresh) forgets every kept scan.</summary>
+        internal static void CacheScans(bool on)
+        {
+            _cacheScans = on;
+            PropScans.Clear();
+            DecorScans.Clear();
+        }
+
+        static PropSpawner[] PropsUnder(GameObject root)
+        {
+            if (!_cacheScans) return root.GetComponentsInChildren<PropSpawner>(true);
+            if (!PropScans.TryGetValue(root, out PropSpawner[] found)) PropScans[root] = found = root.GetComponentsInChildren<PropSpawner>(true);
+            return found;
+        }
+
+        static DecorSpawner[] DecorsUnder(GameObject root)
+        {
+            if (!_cacheScans) return root.GetComponentsInChildren<DecorSpawner>(true);
+            if (!DecorScans.TryGetValue(root, out DecorSpawner[] found)) DecorScans[root] = found = root.GetComponentsInChildren<DecorSpawner>(true);
+            return found;
+        }
+
         static StartLayer[] ShoreKit(Ctx c, GameObject[] roots, bool drift)
         {
             List<PropSpawner> spawners = new List<PropSpawner>();
@@ -427,7 +472,7 @@ namespace TrueFinalAscent
             foreach (GameObject root in roots)
             {
                 Transform top = root.transform;
-                foreach (PropSpawner spawner in root.GetComponentsInChildren<PropSpawner>(true))
+                foreach (PropSpawner spawner in PropsUnder(root))
                 {
                     if (spawner != null && !Nested(spawner.transform, top))
                     {
@@ -802,8 +847,8 @@ namespace TrueFinalAscent
             DecorSpawner[][] decors = new DecorSpawner[roots.Length][];
             for (int i = 0; i < roots.Length; i++)
             {
-                props[i] = roots[i].GetComponentsInChildren<PropSpawner>(true);
-                decors[i] = roots[i].GetComponentsInChildren<DecorSpawner>(true);
+                props[i] = PropsUnder(roots[i]);
+                decors[i] = DecorsUnder(roots[i]);
             }
             // Shown spawners are offered first across every root. The seen set then makes a prefab
             // shared with hidden spawners take its shown spawner's turn, scale and paint.
@@ -909,7 +954,7 @@ namespace TrueFinalAscent
             return false;
         }
 
-        static Material PaintOf(PropSpawner spawner)
+        internal static Material PaintOf(PropSpawner spawner)
         {
             if (spawner == null || spawner.modifiers == null) return null;
             foreach (PropSpawnerMod mod in spawner.modifiers)
@@ -1603,6 +1648,12 @@ namespace TrueFinalAscent
             internal Func<float, float, float, bool> Free;
             internal Transform Holder;
             internal Transform Existing;
+            /// <summary>The shore kit slots the fill may use, one bit per slot of the first eight shore groups; -1 for all.</summary>
+            internal int ShoreMask = -1;
+            /// <summary>Per-slot weights (2 = as authored), null for none; a slot's density is scaled by its weight over 2.</summary>
+            internal float[] ShoreBoost;
+            /// <summary>Whether the fill carries supplies (the flat's fruit); the flat counts them for its supply gates afterwards.</summary>
+            internal bool Supplies;
         }
 
         internal sealed class KitPass

@@ -90,6 +90,23 @@ namespace TrueFinalAscent
         private float _deleteArmed = -10f;
 
         /// <summary>True when a saved map is picked and nothing is being exported or imported.</summary>
+        private bool _builder;
+
+        /// <summary>
+        /// Whether the setup window is in builder mode (the maps are chain lines to build). A
+        /// change re-lists the rows once the page is built, so their facts follow the mode.
+        /// </summary>
+        internal bool Builder
+        {
+            get { return _builder; }
+            set
+            {
+                if (_builder == value) return;
+                _builder = value;
+                if (_content != null) Refresh();
+            }
+        }
+
         internal bool CanPlay => !_importMode && Selected != null && !Busy;
 
         /// <summary>

@@ -112,6 +112,23 @@ namespace TrueFinalAscent
 
         private const float Higher = 3.5f;    // the shrunk body's jump, as a multiple of the normal jump's height
 
+        /// <summary>
+        /// The jump force that lifts a normal body height times the normal jump's height, under
+        /// normal gravity and drag; solved by bisection over 0.1..10 like Leap and Hop.
+        /// </summary>
+        internal static float ForHeight(CharacterMovement m, float height)
+        {
+            float normal = Apex(m, 1f, 1f, 1f);
+            if (normal <= 0.001f) return 1f;
+            float low = 0.1f, high = 10f;
+            for (int i = 0; i < 40; i++)
+            {
+                float mid = (low + high) * 0.5f;
+                if (Apex(m, mid, 1f, 1f) < normal * height) low = mid; else high = mid;
+            }
+            return (low + high) * 0.5f;
+        }
+
         private static void Postfix(CharacterBalloons __instance)
         {
             if (!FinalAscentSizeBody.Any) return;

@@ -22,11 +22,27 @@ namespace TrueFinalAscent {
             // times 0.6 under thunder rain.
             var volume = rain <= 0f ? 1f
                     : Mathf.Min(rain, 1f) * (FinalAscentWindStorm.ThunderRain ? ThunderQuiet : 1f);
+            // Heard from under the water, the rain is muffled down.
+            if (Time.frameCount - _diveFrame <= 1) volume *= UnderWater;
             Scale(__instance.loopRainHeavy, volume);
             Scale(__instance.loopRainSoft, volume);
         }
 
         private const float ThunderQuiet = 0.6f;
+        // guess: the rain's share heard under the water
+        private const float UnderWater = 0.3f;
+        private static int _diveFrame = int.MinValue / 2;
+
+        /// <summary>The eye is under the water this frame: the rain loops are muffled (called every frame while diving).</summary>
+        internal static void Dive() {
+            _diveFrame = Time.frameCount;
+        }
+
+        /// <summary>A loop's own volume as StormAudio set it, before this scaling; its current volume when not scaled.</summary>
+        internal static float Unscaled(AudioLoop loop) {
+            if (loop == null) return 0f;
+            return Raw.TryGetValue(loop, out var value) ? value : loop.volume;
+        }
         // Each loop's own volume, restored before StormAudio's update and scaled again after.
         private static readonly Dictionary<AudioLoop, float> Raw = new Dictionary<AudioLoop, float>();
 

@@ -43,6 +43,26 @@ namespace TrueFinalAscent
 
         private static int _era;
 
+        /// <summary>
+        /// At run end: destroys the two-sided twin meshes made this run and forgets them, like
+        /// Reset. Returns how many twins were destroyed.
+        /// </summary>
+        internal static int Forget()
+        {
+            int destroyed = 0;
+            foreach (var made in Made.Values)
+            {
+                Mesh twin = made.Item1;
+                if (twin != null)
+                {
+                    UnityEngine.Object.Destroy(twin);
+                    destroyed++;
+                }
+            }
+            Reset();
+            return destroyed;
+        }
+
         internal static void Reset()
         {
             Made.Clear();

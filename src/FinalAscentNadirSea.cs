@@ -33,7 +33,7 @@ namespace TrueFinalAscent
         private static readonly RaycastHit[] Downs = new RaycastHit[64];
 
         /// <summary>Opens the sea for one level; null where it is not ours to build.</summary>
-        internal static Job Begin(GameObject root, MeshRenderer look, Vector3 shift)
+        internal static Job Begin(GameObject root, MeshRenderer look, Vector3 shift, bool turned = false)
         {
             MeshFilter filter = look != null ? look.GetComponent<MeshFilter>() : null;
             if (root == null || filter == null) return null;
@@ -42,6 +42,7 @@ namespace TrueFinalAscent
             job.Root = root.transform;
             job.Look = look;
             job.Shift = shift;
+            job.Turned = turned;
             job.Y = look.transform.position.y - shift.y;
             job.Salt = (uint)FinalAscentGeneration.StableHash("nadirsea|" + root.name);
             // Half a grid is HalfWidth plus the full wobble plus two spare cells: -(350+14+8) =
@@ -65,7 +66,7 @@ namespace TrueFinalAscent
             float span = Cell * (job.Nz - 1) / 2f;
             // The box is centred 90 below the plane in y and halfway along the grid in z; size is
             // passed as half-extents to OverlapBox.
-            Vector3 here = shift + new Vector3(0f, job.Y - 90f, job.Z0 + span);
+            Vector3 here = World(job, new Vector3(0f, job.Y - 90f, job.Z0 + span));
             Vector3 size = new Vector3(-job.X0 + Cell, Depth - 90f, span + Cell);
             bool[] ruled = new bool[job.Top.Length];
             float minY = float.PositiveInfinity;
@@ -86,14 +87,17 @@ namespace TrueFinalAscent
 
                 Bounds box = one.bounds;
                 if (kind == 2) job.Lips.Add(one);
-                minY = Mathf.Min(minY, box.min.y - shift.y);
-                maxZ = Mathf.Max(maxZ, box.max.z - shift.z);
+                // The box in the grid's own frame (a turned copy mirrors x and z).
+                Vector3 la = Local(job, box.min), lb = Local(job, box.max);
+                Vector3 lmin = Vector3.Min(la, lb), lmax = Vector3.Max(la, lb);
+                minY = Mathf.Min(minY, lmin.y);
+                maxZ = Mathf.Max(maxZ, lmax.z);
                 // The range reaches one Cell past the collider bounds, so vertices just outside an
                 // edge are read too and the shore is not cut short at the boundary.
-                int li0 = Mathf.Max(0, Mathf.CeilToInt((box.min.x - shift.x - Cell - job.X0) / Cell));
-                int li1 = Mathf.Min(job.Nx - 1, Mathf.FloorToInt((box.max.x - shift.x + Cell - job.X0) / Cell));
-                int lj0 = Mathf.Max(0, Mathf.CeilToInt((box.min.z - shift.z - Cell - job.Z0) / Cell));
-                int lj1 = Mathf.Min(job.Nz - 1, Mathf.FloorToInt((box.max.z - shift.z + Cell - job.Z0) / Cell));
+                int li0 = Mathf.Max(0, Mathf.CeilToInt((lmin.x - Cell - job.X0) / Cell));
+                int li1 = Mathf.Min(job.Nx - 1, Mathf.FloorToInt((lmax.x + Cell - job.X0) / Cell));
+                int lj0 = Mathf.Max(0, Mathf.CeilToInt((lmin.z - Cell - job.Z0) / Cell));
+                int lj1 = Mathf.Min(job.Nz - 1, Mathf.FloorToInt((lmax.z + Cell - job.Z0) / Cell));
                 // Dedup'd across overlapping colliders: every vertex is read once.
                 for (int i = li0; i <= li1; i++)
                 for (int j = lj0; j <= lj1; j++)
@@ -132,8 +136,8 @@ namespace TrueFinalAscent
             while (job.Next < end)
             {
                 int n = job.Read[job.Next];
-                Vector3 from = job.Shift + new Vector3(
-                    job.X0 + (n / job.Nz) * Cell, job.Y + LipAbove, job.Z0 + (n % job.Nz) * Cell);
+                Vector3 from = World(job, new Vector3(
+                    job.X0 + (n / job.Nz) * Cell, job.Y + LipAbove, job.Z0 + (n % job.Nz) * Cell));
                 // Downs is a single shared static buffer, so Step must only run on the main thread
                 // and never from two jobs at once.
                 RaycastHit[] array = Downs;
@@ -259,7 +263,7 @@ namespace TrueFinalAscent
             Transform holder = visual.parent;
             // The visual is set to the plane with no rotation and unit scale first; the vertices
             // are then stored relative to this new placement.
-            visual.SetPositionAndRotation(job.Shift + new Vector3(0f, job.Y, 0f), Quaternion.identity);
+            visual.SetPositionAndRotation(World(job, new Vector3(0f, job.Y, 0f)), job.Turned ? FinalAscentChain.HalfTurn : Quaternion.identity);
             visual.localScale = Vector3.one;
 
             var spots = new List<Vector3>();
@@ -311,7 +315,7 @@ namespace TrueFinalAscent
                 Vector3 at = spots[i];
                 x0 = Mathf.Min(x0, at.x); x1 = Mathf.Max(x1, at.x);
                 z0 = Mathf.Min(z0, at.z); z1 = Mathf.Max(z1, at.z);
-                local[i] = visual.InverseTransformPoint(job.Shift + at);
+                local[i] = visual.InverseTransformPoint(World(job, at));
                 norm[i] = up;
             }
 
@@ -440,7 +444,7 @@ namespace TrueFinalAscent
             float x = job.X0 + Mathf.Lerp(pi, qi, t) * Cell;
             float z = job.Z0 + Mathf.Lerp(pj, qj, t) * Cell;
             Vector3 spot = new Vector3(x, job.Y, z);
-            Vector3 act = job.OldLocal.MultiplyPoint3x4(job.Shift + spot);
+            Vector3 act = job.OldLocal.MultiplyPoint3x4(World(job, spot));
             link = spots.Count;
             spots.Add(spot);
             uvs.Add(new Vector2(
@@ -484,6 +488,8 @@ namespace TrueFinalAscent
             internal Transform Root;
             internal MeshRenderer Look;
             internal Vector3 Shift;
+            /// <summary>A descending copy, turned half about y: grid x and z run mirrored in the world.</summary>
+            internal bool Turned;
             internal float Y;
             internal uint Salt;
             internal float X0, Z0;

@@ -207,7 +207,7 @@ namespace TrueFinalAscent
         /// can be found, else one borrowed from the scene, else a new one on a
         /// known shader.
         /// </summary>
-        internal static Material Borrow(out string from, string[] wishes)
+        internal static Material Borrow(out string from, params string[] wishes)
         {
             // A null list skips straight to the scene and shader fallbacks.
             if (wishes != null)

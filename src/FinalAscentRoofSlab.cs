@@ -5,7 +5,7 @@ namespace TrueFinalAscent
 {
     /// The roof slab over the spiral core: its seed point, the box it is
     /// searched in, and the cell count it is expected to have.
-    static class FinalAscentRoofSlab
+    static partial class FinalAscentRoofSlab
     {
         const string Tag = "[FinalAscent]";
         static readonly Vector3 Seed = new Vector3(-8.25f, -70.4f, 379.87f);

@@ -540,7 +540,7 @@ internal static partial class FinalAscentSegments
                   $"threshold y={height:F1} z={forward:F1} (stage rule y={refHeight:F1} z={refForward:F1})");
         // Thresholds already at never stay never while the radius scales with the factor.
         Vector3 exit2 = new Vector3(0f, 0f, 751.1f);
-        Vector3 caldera = FinalAscentGrow.GrowthOf(new ChainBlock(ChainKind.Lava, 0).WithScale(75));
+        Vector3 caldera = FinalAscentGrow.GrowthOf(new ChainBlock(ChainKind.Caldera, 0).WithScale(75));
         Vector3 ahead2 = exit2 + caldera;
         // Infinite thresholds test the never case. Only the radius should scale.
         float h2 = float.PositiveInfinity, f2 = float.PositiveInfinity;

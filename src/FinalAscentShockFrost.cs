@@ -209,7 +209,7 @@ namespace TrueFinalAscent
         // Each stage runs only when every stage before it returns false, so a slice does one kind
         // of work.
         if (!FinalAscentShockFrostLook.PreloadStep()
-          && !FinalAscentShockFrostScreen.RimeStep(budget: 48))
+          && !FinalAscentShockFrostScreen.RimeStep(48))
           FinalAscentShockFrostLook.RehearseStep();
       }
       catch (Exception ex)

@@ -87,7 +87,7 @@ internal static class FinalAscentShockFrostHazards
         }
 
         /* A new map: the next hazards are new objects. */
-        if (to == FrostPhase.Idle)
+        if (to == FrostPhase.Off)
         {
             Geysers.Clear();
             WeedSpawners.Clear();

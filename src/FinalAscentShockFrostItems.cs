@@ -78,7 +78,7 @@ internal static class FinalAscentShockFrostItems
 
     static void OnPhase(FrostPhase from, FrostPhase to)
     {
-        if (to == FrostPhase.None)
+        if (to == FrostPhase.Off)
         {
             Reset(from);
             if (_driver != null)

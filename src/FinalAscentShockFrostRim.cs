@@ -239,7 +239,7 @@ internal sealed class FinalAscentShockFrostRim : MonoBehaviour
 
         var renderer = go.GetComponent<ParticleSystemRenderer>();
         renderer.sharedMaterial = cloth;
-        FinalAscentFlood.OverWater(renderer, climber: true);
+        FinalAscentFlood.OverWater(renderer, true);
         renderer.renderMode = ParticleSystemRenderMode.Billboard;
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         renderer.receiveShadows = false;

@@ -126,7 +126,7 @@ internal static class FinalAscentShockFrostTraps
 
         // Verdicts are kept across a release and dropped only at Idle, so the next freeze judges
         // every modifier afresh.
-        if (to == FrostPhase.Idle)
+        if (to == FrostPhase.Off)
         {
             Verdicts.Clear();
             LightDecals("off");

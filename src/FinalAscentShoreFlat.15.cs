@@ -237,7 +237,7 @@ internal static partial class FinalAscentShoreFlat
         List<FinalAscentShoreFlat.CutPoint> list2 = new List<FinalAscentShoreFlat.CutPoint>();
         List<FinalAscentShoreFlat.CutPoint> list3 = new List<FinalAscentShoreFlat.CutPoint>();
         for (int i = 0; i < tris.Count; i += 3) {
-            FinalAscentShoreFlat.Cut(new List<FinalAscentShoreFlat.CutPoint> { at[tris[i]], at[tris[i + 1]], at[tris[i + 2]] }, 0f, far: true, int.MinValue, dictionary, ref id, list, output);
+            FinalAscentShoreFlat.Cut(new List<FinalAscentShoreFlat.CutPoint> { at[tris[i]], at[tris[i + 1]], at[tris[i + 2]] }, 0f, true, int.MinValue, dictionary, ref id, list, output);
             if (output.Count >= 3) {
                 FinalAscentShoreFlat.CanyonEmit(c, piece.Sand, dictionary2, output, sand: true, 0);
             }
@@ -257,7 +257,7 @@ internal static partial class FinalAscentShoreFlat
             // fall at 2 and 3, giving bands 1 and 2, and the leftover gets band 3. With strata
             // off, the whole rock polygon gets one band.
             for (int num3 = Mathf.FloorToInt(num) + 1; strata && num3 <= Mathf.FloorToInt(num2) && list2.Count >= 3; num3++) {
-                FinalAscentShoreFlat.Cut(list2, num3, far: false, num3, dictionary, ref id, list3, output);
+                FinalAscentShoreFlat.Cut(list2, num3, false, num3, dictionary, ref id, list3, output);
                 if (list3.Count >= 3) {
                     FinalAscentShoreFlat.CanyonEmit(c, piece.Rock, dictionary3, list3, sand: false, FinalAscentShoreFlat.CanyonBand(c, num3 - 1));
                 }

@@ -116,7 +116,7 @@ namespace TrueFinalAscent
         /// Zones are matched only on the same wall, and the rectangle grows by pad on every side;
         /// an overlap must be strict, so touching edges miss when pad is 0.
         /// </summary>
-        private static bool CalmHit(Canyon c, int wall, float x0, float x1, float y0, float y1, float pad)
+        private static bool CalmHit(Canyon c, int wall, float x0, float x1, float y0, float y1, float pad = 0f)
         {
             foreach (CanyonCalm z in c.Calm)
             {

@@ -258,7 +258,7 @@ internal static partial class FinalAscentShoreFlat
         if (ReefSigned(reef, x, z) < 1.25f) return false;
         float ground = Height(lay, x, z);
         if (ground > 2.3f || ReefBed(lay, x, z, ground) < 0.08f) return false;
-        int variants = FinalAscentCoralKit.VariantsOf[(int)kind];
+        int variants = CoralVariants(kind);
         // The Min keeps variant in range when the roll reaches 1.
         int variant = Mathf.Min(variants - 1, Mathf.FloorToInt(FinalAscentSummitScree.Roll(s, 4) * variants));
         float scale = Mathf.Lerp(0.45f, 0.95f, FinalAscentSummitScree.Roll(s, 5)) * share;
@@ -300,7 +300,7 @@ internal static partial class FinalAscentShoreFlat
             float ground = Height(lay, spotX, spotZ);
             if (ground > 2.3f || ReefBed(lay, spotX, spotZ, ground) < 0.04f) continue;
             CoralKind kind = LitterKinds[(int)CoralPick(LitterWeights, FinalAscentSummitScree.Roll(th, 3))];
-            int variants = FinalAscentCoralKit.VariantsOf[(int)kind];
+            int variants = CoralVariants(kind);
             int variant = Mathf.Min(variants - 1, Mathf.FloorToInt(FinalAscentSummitScree.Roll(th, 4) * variants));
             float scale = Mathf.Lerp(0.12f, 0.32f, FinalAscentSummitScree.Roll(th, 5));
             float bed = FinalAscentCoralKit.Radius(kind, variant) * scale;

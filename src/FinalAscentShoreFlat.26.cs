@@ -211,7 +211,7 @@ internal static partial class FinalAscentShoreFlat
 		float r = head.R;
 		float num = 5.1f;
 		float num2 = r + 0.4f;
-		int num3 = FinalAscentCoralKit.VariantsOf[(int)kind];
+		int num3 = CoralVariants(kind);
 		int num4 = Mathf.Min(num3 - 1, Mathf.FloorToInt(FinalAscentSummitScree.Roll(s, 2) * (float)num3));
 		float num5 = FinalAscentCoralKit.Radius(kind, num4);
 		float num6 = ((kind == CoralKind.Table) ? (Mathf.Min(one.Grow * Mathf.Lerp(0.7f, 1.4f, FinalAscentSummitScree.Roll(s, 5)), 0.6f * r) / num5) : (one.Grow * Mathf.Lerp(CoralWishMin[(int)kind], CoralWishMax[(int)kind], FinalAscentSummitScree.Roll(s, 5))));

@@ -54,7 +54,7 @@ namespace TrueFinalAscent
                 }
                 perPatch[s.Patch]++;
 
-                for (j = 0; j < h.Bases.Length; j++)
+                for (j = 0; j < h.Bases.Count; j++)
                 {
                     CoralBase b = h.Bases[j];
                     float ex = b.X - s.X, ez = b.Z - s.Z;
@@ -74,7 +74,7 @@ namespace TrueFinalAscent
                     heavy.Add(new Vector4(b.X, b.Z, -1f, -1f));
                 }
 
-                for (j = 0; j < h.Pieces.Length; j++)
+                for (j = 0; j < h.Pieces.Count; j++)
                 {
                     CoralPiece p = h.Pieces[j];
                     float top = CoralPieceTop(p), reach = CoralPieceReach(p, s);

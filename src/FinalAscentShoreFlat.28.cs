@@ -23,6 +23,40 @@ internal static partial class FinalAscentShoreFlat
                 g.Reach = at.R + CritterFootFar + 2f;
                 return;
             }
+            case CritterHome.Wall when lay.Ruins.Count > 0:
+            case CritterHome.Corner when lay.Ruins.Count > 0:
+            {
+                // Ruin walls and their corners: the group sits on a ruin's rim.
+                FloorSpot at = lay.Ruins[Mathf.Min(lay.Ruins.Count - 1, Mathf.FloorToInt(roll * lay.Ruins.Count))];
+                g.AX = at.X; g.AZ = at.Z; g.AR = at.R; g.X = at.X; g.Z = at.Z;
+                g.Reach = at.R + CritterFootFar + 2f;
+                return;
+            }
+            case CritterHome.Garden when lay.Gardens.Count > 0:
+            {
+                FloorSpot at = lay.Gardens[Mathf.Min(lay.Gardens.Count - 1, Mathf.FloorToInt(roll * lay.Gardens.Count))];
+                g.AX = at.X; g.AZ = at.Z; g.AR = at.R; g.X = at.X; g.Z = at.Z;
+                g.Reach = at.R + CritterFootFar + 2f;
+                return;
+            }
+            case CritterHome.Bow when lay.Pieces.Count > 0:
+            case CritterHome.Starboard when lay.Pieces.Count > 0:
+            {
+                // The wreck trail's pieces: the group keeps to one hull piece (reach 4, guess).
+                Piece hull = lay.Pieces[Mathf.Min(lay.Pieces.Count - 1, Mathf.FloorToInt(roll * lay.Pieces.Count))];
+                g.AX = hull.X; g.AZ = hull.Z; g.AR = 4f; g.X = hull.X; g.Z = hull.Z;
+                g.Reach = 4f + CritterFootFar + 2f;
+                return;
+            }
+            case CritterHome.Foot when lay.Islands.Count > 0:
+            case CritterHome.Beach when lay.Islands.Count > 0:
+            {
+                // An island's foot (or its beach): anchored like an island home.
+                FinalAscentShoreFlat.Island isle = lay.Islands[Mathf.Min(lay.Islands.Count - 1, Mathf.FloorToInt(roll * lay.Islands.Count))];
+                g.AX = isle.X; g.AZ = isle.Z; g.AR = isle.Reach; g.X = isle.X; g.Z = isle.Z;
+                g.Reach = isle.Reach + 6f;
+                return;
+            }
             case CritterHome.Reef when lay.Reefs.Count > 0:
             {
                 // The Min keeps a roll of 1 on the last reef.

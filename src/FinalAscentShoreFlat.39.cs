@@ -208,11 +208,11 @@ namespace TrueFinalAscent
         /// The nine entries are paired by index with CoralWishMax and CoralTiltMost. Min &lt;= Max
         /// holds in each pair, and entry 4 is 0..0.
         /// </summary>
-        private static readonly float[] CoralWishMin = { 0.8f, 0.45f, 0.9f, 0.45f, 0f, 0.6f, 0.5f, 0.35f, 0.7f };
+        private static readonly float[] CoralWishMin = { 0.8f, 0.45f, 0.9f, 0.45f, 0f, 0.6f, 0.5f, 0.35f, 0.7f, 0.3f, 0.3f };  // anemones and stars: small (guess)
 
-        private static readonly float[] CoralWishMax = { 1.5f, 0.8f, 1.7f, 0.9f, 0f, 1.2f, 1.1f, 0.7f, 1.3f };
+        private static readonly float[] CoralWishMax = { 1.5f, 0.8f, 1.7f, 0.9f, 0f, 1.2f, 1.1f, 0.7f, 1.3f, 0.6f, 0.5f };
 
-        private static readonly int[] CoralTiltMost = { 10, 8, 6, 4, 5, 6, 10, 8, 6 };
+        private static readonly int[] CoralTiltMost = { 10, 8, 6, 4, 5, 6, 10, 8, 6, 0, 0 };  // anemones and stars lie flat (guess)
 
         /// <summary>
         /// There are four rows of seven weights, and each row sums to 100 (the first is

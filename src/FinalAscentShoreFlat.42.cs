@@ -203,7 +203,7 @@ internal static partial class FinalAscentShoreFlat
 		/// Its length equals the nine members of CoralKind, so keep the two in step when a kind is
 		/// added or removed.
 		/// </summary>
-		internal readonly int[] PerKind = new int[9];
+		internal readonly int[] PerKind = new int[11];
 
 		/// <summary>
 		/// The Least fields start at their type's top value: int.MaxValue here, float.MaxValue for
@@ -305,7 +305,10 @@ internal static partial class FinalAscentShoreFlat
 		Finger,
 		Tube,
 		Soft,
-		Whip
+		Whip,
+		// Scenery pieces (CoralScenery): no collider, never on a base.
+		Anemone,
+		Star
 	}
 
 	internal enum CoralTheme
@@ -774,7 +777,8 @@ internal static partial class FinalAscentShoreFlat
 		Spider,
 		Dumbo,
 		TubeWorm,
-		Jelly
+		Jelly,
+		Eel
 	}
 
 	internal enum CritterKind
@@ -798,7 +802,15 @@ internal static partial class FinalAscentShoreFlat
 		Island,
 		Kelp,
 		Cave,
-		Land
+		Land,
+		// Homes by a wreck or an island: its foot, its walls and corners, the beach, a garden, the hull's sides.
+		Foot,
+		Beach,
+		Corner,
+		Garden,
+		Wall,
+		Bow,
+		Starboard
 	}
 
 	internal sealed class Dam
@@ -1001,7 +1013,8 @@ internal static partial class FinalAscentShoreFlat
 		Single,
 		Statue,
 		Puffer,
-		Shore
+		Shore,
+		Home
 	}
 
 	internal struct FishKind
@@ -1147,7 +1160,10 @@ internal static partial class FinalAscentShoreFlat
 		Pillar,
 		Whale,
 		Hull,
-		Chain
+		Chain,
+		Crack,
+		Ledge,
+		Ruin
 	}
 
 	internal struct CanyonSlot

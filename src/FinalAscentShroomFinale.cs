@@ -36,6 +36,9 @@ namespace TrueFinalAscent
             }
         }
 
+        /// <summary>A finale is under way whose bang has yet to change the size (Mini or Mega).</summary>
+        internal static bool SizeAhead => _running && !_launched && _tint != Aftermath.None;
+
         private static Aftermath _local;
         private static bool _rolled;
 

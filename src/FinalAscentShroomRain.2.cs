@@ -102,8 +102,8 @@ namespace TrueFinalAscent
                 case ApoLevel.Relaxed:
                     least = SproutLeastRelaxed; most = SproutMostRelaxed;
                     return;
-                case ApoLevel.ExtremeSeasonOne:
-                case ApoLevel.SeasonTwo:
+                case ApoLevel.Extreme:
+                case ApoLevel.Impossible:
                     least = SproutLeastExtreme; most = SproutMostExtreme;
                     return;
                 default:

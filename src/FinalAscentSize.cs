@@ -174,8 +174,20 @@ internal static class FinalAscentSize
     // The finale's outcome rolls a timed size; only the host (or a solo
     // player) decides. A permanent size or a running Cactus mode keeps the
     // size as it is.
+    // Set when the pending bang's Mini/Mega is to be skipped (a campfire pause ended it); used up by After.
+    static bool _spareBang;
+
+    /// <summary>The next bang leaves the size as it is.</summary>
+    internal static void SpareNextBang() => _spareBang = true;
+
     internal static void After(FinalAscentShroomFinale.Aftermath what)
     {
+        if (_spareBang)
+        {
+            _spareBang = false;
+            Plugin.Log.LogInfo($"{Tag} Bang rolls {what} - spared, the size stays.");
+            return;
+        }
         if (!(FinalAscentApocalypse.Active || FinalAscentWeatherApi.RunOpen)
             || PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) return;
         Mode asked = what == FinalAscentShroomFinale.Aftermath.Mega ? Mode.Mega

@@ -362,7 +362,7 @@ namespace TrueFinalAscent
     /// Reads process and system memory through Windows kernel32, so it only works on Windows;
     /// elsewhere the call fails and a fallback text is returned.
     /// </summary>
-    internal static class FinalAscentMemory
+    internal static partial class FinalAscentMemory
     {
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentProcess")]
         private static extern nint GetCurrentProcess();

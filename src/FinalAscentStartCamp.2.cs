@@ -60,7 +60,7 @@ namespace TrueFinalAscent
 			if (_markScan != null) {
 				p.Print.Add('l', _markScan.Oasis);
 				p.Print.Add('l', _markScan.Onsen);
-				for (int i = 0; i < _markScan.Discs.Length; i++) {
+				for (int i = 0; i < _markScan.Discs.Count; i++) {
 					p.Print.Add('l', Mathf.RoundToInt(_markScan.Discs[i].x));
 					p.Print.Add('l', Mathf.RoundToInt(_markScan.Discs[i].y));
 					p.Print.Add('l', Mathf.RoundToInt(_markScan.Discs[i].z));

@@ -108,7 +108,7 @@ namespace TrueFinalAscent
 			private void Skyline(LayerRun run)
 			{
 				StartLayer l = run.L;
-				if (_p.NoBack && l.Zone == TfaStartZone.Overlook)
+				if (_p.NoBack && l.Zone == StartZone.Overlook)
 				{
 					return;
 				}
@@ -119,7 +119,7 @@ namespace TrueFinalAscent
 				{
 					// Odd rows shift half a spacing, so rows are staggered.
 					float num3 = (((num2 & 1) == 1) ? (spacing * 0.5f) : 0f);
-					if (l.Zone == TfaStartZone.Overlook)
+					if (l.Zone == StartZone.Overlook)
 					{
 						// Without GroupReach, rows spread over a band 14 to 32 past Z0. With 3
 						// rows they sit at 17, 23 and 29.

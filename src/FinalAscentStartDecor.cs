@@ -33,6 +33,17 @@ internal static class FinalAscentStartDecor
 
     internal static void ClearHolds() => Holds.Clear();
 
+    /// <summary>Drops the kept holds and decor plans whose objects are gone; returns how many went.</summary>
+    internal static int Prune()
+    {
+        int gone = Holds.RemoveAll(h => h.Made == null);
+        var dead = new List<GameObject>();
+        foreach (GameObject source in Plans.Keys)
+            if (source == null) dead.Add(source);
+        foreach (GameObject source in dead) Plans.Remove(source);
+        return gone + dead.Count;
+    }
+
     internal static void Hold(GameObject made, string name, Vector3 at, float ground, float height, float radius,
         float scale, float yaw, uint seed)
     {
@@ -93,7 +104,7 @@ internal static class FinalAscentStartDecor
                 float size = (plan.ScaleMin + (plan.ScaleMax - plan.ScaleMin) * FinalAscentSummitScree.Roll(roll, slot + 3)) * prop.transform.localScale.x * gain;
                 GameObject one = p.Put(prop, "FA_StartDecor_" + FinalAscentStartPool.Plain(prop.name), at + laid,
                     FinalAscentSummitScree.Roll(roll, slot + 2) * 360f, 0f, Vector3.up, Mathf.Max(size, 0.01f), StartKeep.None,
-                    solid: true, shadow: false, template: null, kind: kind, section: section);
+                    solid: true, shadow: false, material: null, kind: kind, section: section);
                 if (one == null)
                 {
                     // A failed Put over budget ends this copy's scatter; any other failure skips

@@ -13,6 +13,12 @@ internal abstract class FinalAscentStartPlot
 	internal float Z0;
 	internal float Left;
 	internal float Right;
+	/// <summary>A foot camp: the plot has no back band (the skyline rows behind the camp are left out).</summary>
+	internal bool NoBack;
+	/// <summary>The plot is a foot camp at the bottom of a descent.</summary>
+	internal bool AtFoot;
+	/// <summary>Nothing is laid or placed short of this z (a foot camp's dive line); no limit by default.</summary>
+	internal float DiveZ = float.NegativeInfinity;
 	internal FinalAscentStartSpots Spots;
 	internal FinalAscentStartCamp.StartPrint Print;
 	internal const float BedReach = 30f;
@@ -281,7 +287,7 @@ internal abstract class FinalAscentStartPlot
 		{
 			return found;
 		}
-		UnityEngine.Transform under = Place != null ? Place.Root : null;
+		UnityEngine.GameObject under = Place != null ? Place.Root : null;
 		UnityEngine.Material made = FinalAscentSolo.MaterialUnder(under, name);
 		_materials[name] = made;
 		return made;

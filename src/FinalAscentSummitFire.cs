@@ -665,7 +665,7 @@ internal static class FinalAscentSummitFire
         if (r == null || !FinalAscentApocalypse.Active) return null;
         // total is a fixed 20 seconds; left never goes below 0, even once the round's end has
         // passed.
-        var v = new VoteInfo { id = r.Id, left = Mathf.Max(0f, FinalAscentWeatherCycle.Left(r.End)), total = 20f, rerolled = r.Rerolled };
+        var v = new VoteInfo { id = r.Id, left = Mathf.Max(0f, (float)FinalAscentWeatherCycle.Left(r.End)), total = 20f, rerolled = r.Rerolled };
         // Exactly three choices of each kind are read, so Weathers and Mods must each hold at
         // least three entries.
         for (int i = 0; i < 3; i++)

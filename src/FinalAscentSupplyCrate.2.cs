@@ -358,6 +358,25 @@ internal sealed class FinalAscentSupplyCrate : MonoBehaviour
         }
     }
 
+    /// <summary>Whether the crate has been set down at its resting pose.</summary>
+    internal bool Rested => _down;
+
+    /// <summary>
+    /// Sets the crate down where it is now (on opening): the host reports the pose as at rest,
+    /// a guest only lays its own copy down.
+    /// </summary>
+    internal void PinNow()
+    {
+        if (_down) return;
+        if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient)
+        {
+            Rest();
+            return;
+        }
+        Quaternion lying = Lying();
+        Settle(Ground(transform.position, lying), lying);
+    }
+
     private void Rest()
     {
         Quaternion lying = Lying();

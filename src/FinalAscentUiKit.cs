@@ -17,6 +17,8 @@ namespace TrueFinalAscent
         internal static readonly Color Blue = new Color(0.19f, 0.29f, 0.98f);
         internal static readonly Color Accent = new Color(0.80f, 0.11f, 0.13f);
         internal static readonly Color Orange = new Color(1.00f, 0.48f, 0.06f);
+        // The builder mode's title colour (guess: a green as deep as Accent's red).
+        internal static readonly Color Green = new Color(0.13f, 0.62f, 0.25f);
         internal static readonly Color Chalk = new Color(0.96f, 0.96f, 0.97f);
         internal static readonly Color ChalkDim = new Color(0.72f, 0.72f, 0.75f);
         internal static readonly Color Inset = new Color(0.868f, 0.860f, 0.845f);

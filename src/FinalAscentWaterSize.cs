@@ -22,6 +22,16 @@ namespace TrueFinalAscent
         private static readonly Dictionary<Component, Vector3> Original = new();
         private static FieldInfo _bounds, _plane;
 
+        /// <summary>On a scene change: forgets the zones that were destroyed; returns how many.</summary>
+        internal static int Prune()
+        {
+            var gone = new List<Component>();
+            foreach (Component zone in Original.Keys)
+                if (zone == null) gone.Add(zone);
+            foreach (Component zone in gone) Original.Remove(zone);
+            return gone.Count;
+        }
+
         private static bool Prepare() => AccessTools.TypeByName("WaterZone") != null;
 
         /// <summary>

@@ -940,12 +940,12 @@ namespace TrueFinalAscent
             var stance = FinalAscentModBiomes.WeathersAt(place);
             r.Mod = stance != null ? stance.Biome.Id : null;
             int[] w = FinalAscentWeatherBook.ClusterWeightsNow;
-            // Example: with weights {1, 2, 3}, a pick of 0 is Volcano, 1 to 2 is Medium and 3 to 5
-            // is Evil.
+            // Example: with weights {1, 2, 3}, a pick of 0 is Normal, 1 to 2 is Rare and 3 to 5
+            // is Special.
             int total = w[0] + w[1] + w[2];
             int pick1 = dice(0, total);
-            var start = pick1 < w[0] ? WeatherCluster.Volcano
-                      : pick1 < w[0] + w[1] ? WeatherCluster.Medium : WeatherCluster.Evil;
+            var start = pick1 < w[0] ? WeatherCluster.Normal
+                      : pick1 < w[0] + w[1] ? WeatherCluster.Rare : WeatherCluster.Special;
             r.Rolled = start;
             // WARUM: first the rolled tier, then the ladder down and up - an empty ladder means rest
             var order = new List<WeatherCluster> { start };

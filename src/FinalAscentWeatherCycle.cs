@@ -1295,16 +1295,16 @@ internal static class FinalAscentWeatherCycle
         // the cluster weights of the current level
         var weights = FinalAscentWeatherBook.ClusterWeightsNow;
         // dice has an exclusive upper bound, like Unity's int Random.Range. Example: weights 5/3/2
-        // give total 10, so picks 0-4 are Dry, 5-7 Mid and 8-9 Wet.
+        // give total 10, so picks 0-4 are Normal, 5-7 Rare and 8-9 Special.
         int totalW = weights[0] + weights[1] + weights[2];
         int pick = dice(0, totalW);
-        WeatherCluster rolled = pick < weights[0] ? WeatherCluster.Dry : pick < weights[0] + weights[1] ? WeatherCluster.Mid : WeatherCluster.Wet;
+        WeatherCluster rolled = pick < weights[0] ? WeatherCluster.Normal : pick < weights[0] + weights[1] ? WeatherCluster.Rare : WeatherCluster.Special;
         result.Rolled = rolled;
 
         // the rolled cluster first, then down, then up; nothing valid ⇒ rest
         var order = new List<WeatherCluster> { rolled };
-        // These loops walk cluster values 0 to 2. Rolled Mid gives Mid, Dry, Wet; rolled Wet gives
-        // Wet, Mid, Dry; rolled Dry gives Dry, Mid, Wet.
+        // These loops walk cluster values 0 to 2. Rolled Rare gives Rare, Normal, Special; rolled
+        // Special gives Special, Rare, Normal; rolled Normal gives Normal, Rare, Special.
         for (int i = (int)rolled - 1; i >= 0; i--) order.Add((WeatherCluster)i);
         for (int i = (int)rolled + 1; i <= 2; i++) order.Add((WeatherCluster)i);
 

@@ -158,6 +158,56 @@ namespace TrueFinalAscent
             if (budget > 0.0005f) who.AddExtraStamina(budget);
         }
 
+        /// <summary>
+        /// The gift of a touched wisp, by its kind: yellow stamina for everyone near, green a
+        /// general heal, white a piece of luggage, blue clears the passing afflictions, red an
+        /// injury, rainbow a statue's loot, pink drowsiness, fire heat. A swarm wisp gives nothing
+        /// here (the swarm pays out on its own).
+        /// </summary>
+        internal static void Give(byte kind, Character who, Vector3 at)
+        {
+            if (who == null || who.data == null || who.refs == null || who.refs.afflictions == null) return;
+            CharacterAfflictions bag = who.refs.afflictions;
+            switch (kind)
+            {
+                case Yellow:
+                    foreach (Character one in Character.AllCharacters)
+                        if (one != null && one.data != null && !one.data.dead && (one.Center - at).sqrMagnitude < StamRadius * StamRadius)
+                            one.AddExtraStamina(Stamina);
+                    break;
+                case Green:
+                    Ease(who, bag, Healing);
+                    break;
+                case White:
+                    Drop(Luggage(), at);
+                    break;
+                case Blue:
+                    foreach (var type in Passing)
+                    {
+                        float had = bag.GetCurrentStatus(type);
+                        if (had <= 0.0005f) continue;
+                        bag.SubtractStatus(type, had, false, false);
+                        FinalAscentWeatherApi.Healed(Key, type, had);
+                    }
+                    break;
+                case Red:
+                    bag.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, Injury);
+                    break;
+                case Rainbow:
+                    Drop(Statue(), at);
+                    break;
+                case Pink:
+                    // guess: a quarter of the Drowsy figure as drowsiness
+                    bag.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy, 0.25f * Drowsy);
+                    break;
+                case Fire:
+                    // guess: the injury's dose as heat
+                    bag.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, Injury);
+                    break;
+            }
+            Plugin.Detail(Tag + " Will-o'-Wisps: gift " + kind + " to " + who.characterName + ".");
+        }
+
         private static GameObject Luggage()
         {
             var pool = Cases[UnityEngine.Random.Range(0, Cases.Length)];

@@ -471,7 +471,7 @@ internal sealed class FinalAscentWisp : MonoBehaviour
         return (one.Center - _held).sqrMagnitude < ChaseReach * ChaseReach;
     }
 
-    private static uint Mix(uint a, uint b)
+    internal static uint Mix(uint a, uint b)
     {
         uint h = a * 2654435761u ^ b * 2246822519u;
         uint m = (h ^ h >> 15) * 739982445u;
@@ -695,6 +695,17 @@ internal sealed class FinalAscentWisp : MonoBehaviour
         main.startSpeed = speed;
         main.startLifetime = Gone;
         work.Emit(many);
+    }
+
+    /// <summary>Seconds since the wisp came to be.</summary>
+    internal float Age => Time.unscaledTime - _born;
+
+    /// <summary>Takes the wisp away at once, without a burst or a chime (it turns into something else).</summary>
+    internal void Vanish()
+    {
+        _going = true;
+        _went = Time.unscaledTime;
+        Destroy(gameObject);
     }
 
     internal void Fade()

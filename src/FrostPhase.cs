@@ -8,10 +8,6 @@ namespace TrueFinalAscent
         Intro = 1,
         Frozen = 2,
         Cracking = 3,
-        Thaw = 4,
-        /// <summary>No round: the same as Off, under the name the item layer uses.</summary>
-        None = Off,
-        /// <summary>No round: the same as Off, under the name the hazard and trap layers use.</summary>
-        Idle = Off
+        Thaw = 4
     }
 }

@@ -282,7 +282,8 @@ internal static class FinalAscentAnglerLook {
     // Body (idle), Gape (striking, jaw open), Stalk (the lure).
     internal const int Kinds = 3;
 
-    internal enum Kind { Body, Gape, Stalk }
+    // Fish is the idle body, Strike the open-jawed strike.
+    internal enum Kind { Body, Gape, Stalk, Fish = Body, Strike = Gape }
 
     private static readonly Mesh[] Meshes = new Mesh[Kinds];
 

@@ -267,7 +267,7 @@ internal static class FinalAscentSupplyDrop
         }
         // Setting it at least one second ahead keeps _due above zero, so Tick sees the clock as
         // set. A time already past fires a second later.
-        _due = Time.time + Mathf.Max(1f, FinalAscentWeatherCycle.Left(stops));
+        _due = Time.time + Mathf.Max(1f, (float)FinalAscentWeatherCycle.Left(stops));
         // The adopted memo counts as already sent, so nothing is republished until something
         // changes.
         _memoSent = (string)value;

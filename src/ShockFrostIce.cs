@@ -381,7 +381,7 @@ internal static class FinalAscentShockFrostIce {
         try { FinalAscentShockFrostWater.Melt(); } catch (Exception e) { Plugin.Log.LogWarning(Tag + $" melting water threw: {e}"); }
         try { FinalAscentShockFrostLava.Melt(); }  catch (Exception e) { Plugin.Log.LogWarning(Tag + $" melting lava threw: {e}"); }
         // spare coats go at once
-        FinalAscentFrostSheet.Unghost(immediate: true);
+        FinalAscentFrostSheet.Unghost(true);
         Plugin.Log.LogInfo(Tag + $" lava and water melted ({why}).");
     }
 
@@ -436,7 +436,7 @@ internal static class FinalAscentShockFrostIce {
                 FinalAscentShockFrostLava.Tick(sync);
                 FinalAscentShockFrostWater.Tick(sync);
                 if (FinalAscentFrostSheet.AnyGhosts)
-                    FinalAscentFrostSheet.Unghost(immediate: false);
+                    FinalAscentFrostSheet.Unghost(false);
             } catch (Exception e) {
                 // This path clears no state, so the same throw can recur every frame.
                 Plugin.Log.LogWarning(Tag + $" ice tick threw: {e.Message}");

@@ -35,7 +35,7 @@ internal static class FinalAscentThriftCreatures
             return false;
         }
         InitPos = AccessTools.FieldRefAccess<Condor, Vector3>("_initPos");
-        Fix = FinalAscentThrift.Join(Name, census: Census);
+        Fix = FinalAscentThrift.Join(Name, null, null, null, Census);
         return true;
     }
 

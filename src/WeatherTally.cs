@@ -380,7 +380,7 @@ namespace TrueFinalAscent
         // Shroom — which has no Countdown of its own to ask.
         internal static bool ShroomTime() =>
             FinalAscentWeather.Applied == ShroomKey || Lingering() == ShroomKey
-            || (FinalAscentSize.Wanted != SizePick.Off && FinalAscentSize.Special == SizePick.Off
+            || (FinalAscentSize.Wanted != FinalAscentSize.Mode.None && FinalAscentSize.Special == FinalAscentSize.Mode.None
                 && !FinalAscentWeatherApi.PhaseIsApi(ShroomKey));
 
         /// <summary>
@@ -407,7 +407,7 @@ namespace TrueFinalAscent
             if (applied.Length > 0) return applied;
             if (_left.Length > 0 && Time.time - _leftAt <= Linger) return _left;
             if (FinalAscentMesaSun.Burning) return "sun";
-            if (FinalAscentSize.Wanted != SizePick.Off && FinalAscentSize.Special == SizePick.Off
+            if (FinalAscentSize.Wanted != FinalAscentSize.Mode.None && FinalAscentSize.Special == FinalAscentSize.Mode.None
                 && !FinalAscentWeatherApi.PhaseIsApi(ShroomKey)) return ShroomKey;
             // Cactus rain is the fallback whenever ball mode isn't over and no API phase holds it.
             if (!FinalAscentBallMode.Over && !FinalAscentWeatherApi.PhaseIsApi("cactusrain")) return "cactusrain";

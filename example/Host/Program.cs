@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Photon.Pun.StandIn;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -19,6 +20,8 @@ namespace FinalAscentHost
             Start(root);
             foreach (string scene in new[] { "Title", "Airport", "WilIsland" })
             {
+                // The game opens its room on the way to the airport; here Photon runs offline.
+                if (scene == "Airport") PhotonHost.StartOffline("airport");
                 Console.WriteLine($"[Host] loading scene {scene}");
                 Host.LoadScene(scene);
                 Host.RunFrames(30);
@@ -42,6 +45,8 @@ namespace FinalAscentHost
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             var plugin = manager.AddComponent<TrueFinalAscent.Plugin>();
+            // The game starts Steam with its first scene.
+            new GameObject("SteamManager").AddComponent<SteamManager>();
             Host.RunFrames(3);
             return plugin;
         }

@@ -8,7 +8,9 @@ public enum TfaShadow : int
 {
     Auto = 0,
     On = 1,
-    Off = 2
+    Off = 2,
+    /// <summary>Auto under the name a mod's start style reads: only the big pieces cast shadows.</summary>
+    BigPropOnly = Auto
 }
 
 public enum TfaStartKind : int

@@ -46,6 +46,12 @@ namespace BepInEx
     /// Logger named after the plug-in, Config in &lt;Paths.ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
+        // The loader sets up its HarmonyX before the first plug-in starts.
+        static BaseUnityPlugin()
+        {
+            HarmonyLib.HarmonyXClassRule.Install();
+        }
+
         protected BaseUnityPlugin()
         {
             Type type = GetType();

@@ -2,6 +2,7 @@
 // slots, the temporary slot (250) and the backpack slot (3) — written from the mod's callers in src/.
 // It is global, as in the game; files of src/ that mean Photon's player alias Photon.Realtime.Player.
 using Photon.Pun;
+using Zorro.Core;
 
 public class Player : MonoBehaviourPun
 {
@@ -19,10 +20,10 @@ public class Player : MonoBehaviourPun
         return slotID < itemSlots.Length ? itemSlots[slotID] : null;
     }
 
-    public void EmptySlot(byte slotID, bool isTemp)
+    public void EmptySlot(Optionable<byte> slot, bool isTemp)
     {
-        ItemSlot slot = GetItemSlot(slotID);
-        slot?.SetItem(null, null);
+        if (slot.IsNone) return;
+        GetItemSlot(slot.Value)?.SetItem(null, null);
     }
 
     // Puts the item into the first empty hotbar slot.

@@ -19,6 +19,10 @@ public enum DataEntryKey
 
 public abstract class DataEntryValue
 {
+    // A new entry's setup hook: nothing to set up beyond the field values.
+    public virtual void Init()
+    {
+    }
 }
 
 public class DayNightManager : MonoBehaviourPun
@@ -146,7 +150,7 @@ public class DrawPool : MonoBehaviour
     public Mesh mesh;
     public Material material;
     public Transform transformsParent;
-    public List<Matrix4x4> matricies = new List<Matrix4x4>();
+    public Matrix4x4[] matricies = new Matrix4x4[0];
 }
 
 public class Dynamite : ItemComponent

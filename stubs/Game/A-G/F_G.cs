@@ -300,7 +300,7 @@ public class GUIManager : MonoBehaviour
     public GameObject ghostsRise;
     public GameObject gloomRises;
     public GameObject lavaRises;
-    public TMP_Text interactName;
+    public GameObject interactName;
     public TextMeshProUGUI interactPromptText;
     public bool photosensitivity;
     public GameObject reticleDefault;
@@ -333,7 +333,8 @@ public class GUIManager : MonoBehaviour
 
     public void RefreshInteractablePrompt()
     {
-        if (interactName != null) interactName.text = _currentInteractable != null ? _currentInteractable.GetName() : "";
+        TMP_Text nameText = interactName != null ? interactName.GetComponentInChildren<TMP_Text>(true) : null;
+        if (nameText != null) nameText.text = _currentInteractable != null ? _currentInteractable.GetName() : "";
         if (interactPromptText != null) interactPromptText.text = _currentInteractable != null ? _currentInteractable.GetInteractionText() : "";
     }
 

@@ -367,7 +367,7 @@ public class LavaRiver : MonoBehaviour
     }
 
     public List<LavaRiverFrame> frames = new List<LavaRiverFrame>();
-    public Transform endRock;
+    public GameObject endRock;
     public GameObject splash;
     public GameObject spawnAlongSpline;
     public float maxLength = 100f;
@@ -407,9 +407,11 @@ public class LevelGenStep : MonoBehaviour
 {
     public bool executed;
 
-    public virtual void Execute()
+    // Returns the step's work as a run: ExecuteImmediately drains it at once.
+    public virtual IEnumerator Execute()
     {
         executed = true;
+        yield break;
     }
 
     public virtual void Clear()
@@ -419,7 +421,10 @@ public class LevelGenStep : MonoBehaviour
 
     public void ExecuteImmediately()
     {
-        Execute();
+        IEnumerator run = Execute();
+        while (run != null && run.MoveNext())
+        {
+        }
     }
 }
 

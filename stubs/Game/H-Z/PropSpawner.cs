@@ -85,13 +85,13 @@ public class PropSpawner : LevelGenStep
     private PropSpawnData _propSpawnData = new PropSpawnData();
     private int numConsecutiveAttempts;
 
-    public override void Execute()
+    public override IEnumerator Execute()
     {
-        base.Execute();
-        IEnumerator run = SpawnNew();
-        while (run.MoveNext())
+        IEnumerator own = base.Execute();
+        while (own.MoveNext())
         {
         }
+        return SpawnNew();
     }
 
     public override void Clear()

@@ -223,7 +223,7 @@ public class Rope : MonoBehaviourPun
     }
 }
 
-public class RopeAnchor : MonoBehaviourPun
+public class RopeAnchor : MonoBehaviourPunCallbacks
 {
 }
 

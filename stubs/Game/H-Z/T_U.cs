@@ -350,7 +350,7 @@ public class UI_UseItemProgress : MonoBehaviour
 namespace Peak
 {
     // Stacks tower parts up to a height.
-    public class TowerStacker : MonoBehaviour
+    public class TowerStacker : LevelGenStep
     {
         public List<GameObject> parts = new List<GameObject>();
         public List<GameObject> stack = new List<GameObject>();
@@ -358,7 +358,7 @@ namespace Peak
         public float offset = 10f;
         public Vector3 direction = Vector3.up;
 
-        public IEnumerator Execute()
+        public override IEnumerator Execute()
         {
             delete();
             for (int floor = 0; floor < stackHeight && parts.Count > 0; floor++)

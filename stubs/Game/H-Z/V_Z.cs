@@ -156,6 +156,11 @@ public class WaterZone : MonoBehaviour
     public Dictionary<Character, InWaterState> trackedCharacters = new Dictionary<Character, InWaterState>();
     public int splashes;
 
+    // The mod fits the zone to its water plane after this runs.
+    private void Awake()
+    {
+    }
+
     private void Update()
     {
         UpdateCharacters();
@@ -336,7 +341,7 @@ public class ZombieManager : MonoBehaviour
 }
 
 // The temple biome's settings.
-public class TempleConfig : MonoBehaviour
+public class TempleConfig : MonoBehaviourPunCallbacks
 {
 }
 

@@ -285,3 +285,12 @@ namespace Unity.Jobs
         }
     }
 }
+
+namespace Unity.Jobs.LowLevel.Unsafe
+{
+    public static class JobsUtility
+    {
+        /// <summary>Jobs run on the calling thread when scheduled, so there are no worker threads.</summary>
+        public static int JobWorkerCount => 0;
+    }
+}

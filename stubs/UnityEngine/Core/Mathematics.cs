@@ -86,6 +86,8 @@ namespace Unity.Mathematics
         public static bool3 operator <=(int3 a, int b) => new bool3(a.x <= b, a.y <= b, a.z <= b);
         public static bool3 operator >=(int3 a, int b) => new bool3(a.x >= b, a.y >= b, a.z >= b);
         public static implicit operator int3(int v) => new int3(v);
+        public static explicit operator int3(uint3 v) => new int3((int)v.x, (int)v.y, (int)v.z);
+        public static readonly int3 zero;
         public bool Equals(int3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object o) => o is int3 v && Equals(v);
         public override int GetHashCode() => x * 73856093 ^ y * 19349663 ^ z * 83492791;

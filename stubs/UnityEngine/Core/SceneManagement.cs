@@ -112,9 +112,9 @@ namespace UnityEngine.SceneManagement
             ActiveHandle = 1;
         }
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
+        public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event Events.UnityAction<Scene> sceneUnloaded;
+        public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData GetData(int handle)
         {
