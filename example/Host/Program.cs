@@ -33,6 +33,8 @@ namespace FinalAscentHost
         public static TrueFinalAscent.Plugin Start(string root)
         {
             Paths.SetRoot(root);
+            // The player's profile folders (the mod keeps its own files under local application data).
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "AppData"));
             Host.SetDataPath(Path.Combine(root, "Game_Data"));
             Host.SetPersistentDataPath(Path.Combine(root, "persistent"));
             // The item library is a plug-in of its own that the loader starts first (a hard dependency).

@@ -190,6 +190,7 @@ namespace UnityEngine.UI
         void ModifyMesh(VertexHelper verts);
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         private Material _material;
@@ -613,6 +614,7 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float input) => _value = Mathf.Clamp01(input);
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IScrollHandler
     {
         public enum MovementType
@@ -665,6 +667,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -716,6 +719,7 @@ namespace UnityEngine.UI
         public Constraint constraint { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
@@ -723,6 +727,7 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1f;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode
