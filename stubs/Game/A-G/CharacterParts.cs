@@ -143,9 +143,10 @@ public class CharacterMovement : MonoBehaviourPun
     {
     }
 
+    // The stand-in's jetpack always has fuel: asked to fire, it fires.
     private bool TryJetpack()
     {
-        return false;
+        return true;
     }
 
     [PunRPC]

@@ -41,9 +41,14 @@ public class ItemPhysicsSyncer : MonoBehaviourPun
         forceSyncFrames = Mathf.Max(forceSyncFrames, frames);
     }
 
+    private bool ShouldSendData()
+    {
+        return shouldSync || forceSyncFrames > 0;
+    }
+
     private void FixedUpdate()
     {
-        if (!shouldSync && forceSyncFrames <= 0)
+        if (!ShouldSendData())
         {
             return;
         }

@@ -136,10 +136,12 @@ public class Lantern : ItemComponent
 {
     public Light lanternLight;
     public bool lit;
+    private float fuel = 1f;
 
     public void SnuffLantern()
     {
         lit = false;
+        fuel = 0f;
         if (lanternLight != null)
         {
             lanternLight.gameObject.SetActive(false);

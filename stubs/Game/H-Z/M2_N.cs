@@ -170,6 +170,7 @@ public class MushroomZombie : MonoBehaviourPun
 
     public State _currentState;
     public Character currentTarget;
+    private Character spawnedFromCharacter;
     public GameObject biteColliderObject;
     public SFX_Instance[] biteSFX = new SFX_Instance[0];
     public SFX_Instance gruntSFX;

@@ -396,10 +396,41 @@ public class ShakyIcicleIce : MonoBehaviourPun
 {
     public float amount;
     public Character lastHit;
+    public float shakeAt = 1f;
+    private bool isShaking;
+    private bool isFalling;
+    private bool isFractured;
+    private Rigidbody rig;
 
+    private void Awake()
+    {
+        rig = GetComponent<Rigidbody>();
+    }
+
+    // Climbed long enough, it shakes, then falls.
     private void FixedUpdate()
     {
-        amount = Mathf.Max(0f, amount - Time.fixedDeltaTime);
+        if (isFalling)
+        {
+            return;
+        }
+        isShaking = amount > 0f;
+        if (amount >= shakeAt)
+        {
+            isFalling = true;
+            if (rig != null)
+            {
+                rig.isKinematic = false;
+            }
+            return;
+        }
+        amount = Mathf.Max(0f, amount - Time.fixedDeltaTime * 0.5f);
+    }
+
+    // A fallen icicle breaks on what it hits.
+    private void Fracture()
+    {
+        isFractured = true;
     }
 
     private void OnCollisionEnter(Collision collision)
@@ -409,6 +440,10 @@ public class ShakyIcicleIce : MonoBehaviourPun
         {
             lastHit = character;
             amount += 1f;
+        }
+        else if (isFalling)
+        {
+            Fracture();
         }
     }
 
@@ -427,8 +462,10 @@ public class ShakyIcicleIce : MonoBehaviourPun
 public class ShakyRock : MonoBehaviourPun
 {
     public float amount;
-    public bool falling;
     public Character lastHit;
+    private bool isShaking;
+    private bool isFalling;
+    private bool isFinished;
     private Rigidbody rig;
 
     private void Awake()
@@ -438,7 +475,7 @@ public class ShakyRock : MonoBehaviourPun
 
     private void FixedUpdate()
     {
-        if (falling && rig != null)
+        if (isFalling && !isFinished && rig != null)
         {
             rig.AddForce(Vector3.down * 10f, ForceMode.Acceleration);
         }
@@ -446,6 +483,7 @@ public class ShakyRock : MonoBehaviourPun
 
     private IEnumerator RockShake()
     {
+        isShaking = true;
         float t = 0f;
         while (t < 1f)
         {
@@ -456,7 +494,8 @@ public class ShakyRock : MonoBehaviourPun
             }
             yield return null;
         }
-        falling = true;
+        isShaking = false;
+        isFalling = true;
     }
 
     private void OnCollisionEnter(Collision collision)
@@ -466,7 +505,10 @@ public class ShakyRock : MonoBehaviourPun
         {
             lastHit = character;
             amount += 1f;
-            StartCoroutine(RockShake());
+            if (!isShaking && !isFalling)
+            {
+                StartCoroutine(RockShake());
+            }
         }
     }
 

@@ -79,6 +79,7 @@ public class Spider : MonoBehaviourPun
 
     public SpiderState spiderState;
     public Character heldCharacter;
+    private Character targetPlayer;
 
     private void Start()
     {
@@ -108,6 +109,7 @@ public class Spider : MonoBehaviourPun
     {
         RaycastHit hit = GetHit();
         Character character = hit.collider != null ? hit.collider.GetComponentInParent<Character>() : null;
+        targetPlayer = character;
         if (character != null)
         {
             GrabCharacter(character);
