@@ -22,7 +22,7 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            var body = new GameObject("Scout", typeof(PhotonView));
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
             Character scout = body.AddComponent<Character>();
             Character.localCharacter = scout;
             body.transform.position = new Vector3(0f, 0f, 0f);
