@@ -43,6 +43,41 @@ public class Player : MonoBehaviourPun
         return false;
     }
 
+    // The inventory another machine sent (InventorySyncData's bytes: the hotbar count, then the item id of
+    // each hotbar slot, the backpack slot and the temporary slot; ushort.MaxValue for an empty slot).
+    // An item that stays in its slot keeps its data.
+    [PunRPC]
+    public void SyncInventoryRPC(byte[] data, bool forceSync)
+    {
+        using (System.IO.MemoryStream stream = new System.IO.MemoryStream(data))
+        using (System.IO.BinaryReader reader = new System.IO.BinaryReader(stream))
+        {
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
+            {
+                ushort id = reader.ReadUInt16();
+                if (i < itemSlots.Length) Fill(itemSlots[i], id);
+            }
+            Fill(backpackSlot, reader.ReadUInt16());
+            Fill(tempFullSlot, reader.ReadUInt16());
+        }
+    }
+
+    private static void Fill(ItemSlot slot, ushort itemID)
+    {
+        if (slot == null) return;
+        Item prefab = null;
+        if (itemID != ushort.MaxValue && ItemDatabase.Instance != null) ItemDatabase.Instance.itemLookup.TryGetValue(itemID, out prefab);
+        if (prefab == null)
+        {
+            slot.EmptyOut();
+        }
+        else if (slot.prefab != prefab)
+        {
+            slot.SetItem(prefab, new ItemInstanceData(System.Guid.NewGuid()));
+        }
+    }
+
     private void Awake()
     {
         if (photonView == null || photonView.IsMine) localPlayer = this;

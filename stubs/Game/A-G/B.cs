@@ -452,6 +452,14 @@ public class Bugfix : MonoBehaviour
     {
         counter += Time.deltaTime;
     }
+
+    // The tick lets go of its host and is gone.
+    [PunRPC]
+    public void RPCA_Remove()
+    {
+        AllAttachedBugs.Remove(this);
+        Destroy(gameObject);
+    }
 }
 
 public class BugleSFX : MonoBehaviour

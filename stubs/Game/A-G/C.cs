@@ -9,22 +9,22 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class CactusBall : ItemComponent
+// A cactus ball: a sticky item that sticks where it touches a character.
+public class CactusBall : StickyItemComponent
 {
-    public Character stuckToCharacter;
-
     public void Start()
     {
     }
 
     public void OnCollide(Character character, Bodypart bodypart)
     {
-        if (character != null && stuckToCharacter == null) StickToCharacterLocal(character);
+        if (character == null || bodypart == null || stuckToCharacter != null) return;
+        StickToCharacterLocal(character, bodypart, transform.position - bodypart.transform.position);
     }
 
-    public void StickToCharacterLocal(Character character)
+    public override void StickToCharacterLocal(Character character, Bodypart bodypart, Vector3 worldOffset)
     {
-        stuckToCharacter = character;
+        base.StickToCharacterLocal(character, bodypart, worldOffset);
     }
 }
 

@@ -92,6 +92,7 @@ public class Character : MonoBehaviourPun
         if (localCharacter == null && refs.view != null && refs.view.IsMine && !isBot) localCharacter = this;
         if (observedCharacter == null) observedCharacter = localCharacter;
         initialized = true;
+        PlayerHandler.RegisterCharacter(this);
     }
 
     private T Ensure<T>() where T : Component
@@ -369,6 +370,12 @@ public class Character : MonoBehaviourPun
         transform.position += offset;
         if (refs.ragdoll != null) refs.ragdoll.MoveAllRigsInDirection(offset);
         warping = false;
+    }
+
+    [PunRPC]
+    public void WarpPlayerRPC(Vector3 position, bool poof)
+    {
+        WarpPlayer(position, poof);
     }
 
     public void FinishZombifying()

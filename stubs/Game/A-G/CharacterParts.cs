@@ -268,6 +268,14 @@ public class CharacterClimbing : MonoBehaviourPun
         if (character != null) character.data.isClimbing = false;
     }
 
+    // Every machine lets go of the wall; a positive setFall makes the character fall for that long.
+    [PunRPC]
+    public void StopClimbingRpc(float setFall)
+    {
+        StopClimbing();
+        if (setFall > 0f && character != null) character.RPCA_Fall(setFall, 0f);
+    }
+
     public void StopAnyClimbing()
     {
         if (character == null) return;
@@ -351,6 +359,16 @@ public class CharacterItems : MonoBehaviourPun
     public void AttachItem(Item item)
     {
         Equip(item);
+    }
+
+    // The held item is destroyed on every machine and the hands are empty.
+    [PunRPC]
+    public void DestroyHeldItemRpc()
+    {
+        if (character == null || character.data == null) return;
+        Item held = character.data.currentItem;
+        character.data.currentItem = null;
+        if (held != null) Destroy(held.gameObject);
     }
 
     public void OnPickupAccepted(byte slotID)
@@ -477,7 +495,7 @@ public class CharacterAnimations : MonoBehaviourPun
 {
     private Character character;
     public StormAudio stormAudio;
-    public float forcedSpeed = -1f;
+    private float forceSpeed = -1f;
 
     private void Awake()
     {
@@ -498,7 +516,7 @@ public class CharacterAnimations : MonoBehaviourPun
 
     public void ForceSpeed(float speed)
     {
-        forcedSpeed = speed;
+        forceSpeed = speed;
     }
 }
 
@@ -570,15 +588,25 @@ public class CharacterGrabbing : MonoBehaviourPun
         return target != null && helper != null && target != helper && !target.data.dead;
     }
 
-    private void KickCast()
+    // The kick lands after kickDelay, with the reach and force the component holds.
+    private IEnumerator KickRoutine()
+    {
+        yield return new WaitForSeconds(kickDelay);
+        float distance = kickDistance;
+        float range = kickRange;
+        float force = kickForce;
+        KickCast(distance, range, force);
+    }
+
+    private void KickCast(float distance, float range, float force)
     {
         if (character == null) return;
         foreach (Character other in Character.AllCharacters)
         {
             if (other == null || other == character) continue;
-            if (Vector3.Distance(other.Center, character.Center + character.data.lookDirection * kickDistance) <= kickRange)
+            if (Vector3.Distance(other.Center, character.Center + character.data.lookDirection * distance) <= range)
             {
-                other.AddForce(character.data.lookDirection * kickForce);
+                other.AddForce(character.data.lookDirection * force);
             }
         }
     }
@@ -587,7 +615,7 @@ public class CharacterGrabbing : MonoBehaviourPun
     public void RPCA_Kick()
     {
         if (character != null) character.data.isKicking = true;
-        KickCast();
+        StartCoroutine(KickRoutine());
     }
 
     [PunRPC]

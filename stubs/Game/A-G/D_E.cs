@@ -318,6 +318,15 @@ public class EruptionSpawner : MonoBehaviourPun
     {
         timer += Time.deltaTime;
     }
+
+    // An eruption breaks out at the position, as a child of the spawner.
+    [PunRPC]
+    public void RPCA_SpawnEruption(Vector3 position)
+    {
+        GameObject eruption = new GameObject("Eruption");
+        eruption.transform.SetParent(transform, false);
+        eruption.transform.position = position;
+    }
 }
 
 public class EventOnItemCollision : MonoBehaviour

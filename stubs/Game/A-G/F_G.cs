@@ -444,6 +444,7 @@ public class GameUtils : MonoBehaviourPun
 
     public static void ApplySerializedRunSettings(byte[] serializedRunSettings)
     {
+        RunSettings.ApplySerialized(serializedRunSettings);
     }
 
     public void IgnoreCollisions(Collider[] first, Collider[] second, float seconds)

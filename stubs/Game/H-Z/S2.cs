@@ -333,7 +333,7 @@ public class StickyItemComponent : ItemComponent
     public Vector3 stuckOffset;
     private bool stuck;
 
-    public void StickToCharacterLocal(Character character, Bodypart bodypart, Vector3 worldOffset)
+    public virtual void StickToCharacterLocal(Character character, Bodypart bodypart, Vector3 worldOffset)
     {
         stuckToCharacter = character;
         stuckToBodypart = bodypart;

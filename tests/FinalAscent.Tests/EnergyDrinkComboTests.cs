@@ -1,0 +1,60 @@
+using System.Linq;
+using Peak.Afflictions;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class EnergyDrinkComboTests
+    {
+        public EnergyDrinkComboTests(PluginFixture start)
+        {
+        }
+
+        // A second energy drink inside the first's boost becomes 13 s of energy and infinite stamina, then drowsiness.
+        [Fact]
+        public void SecondDrinkBecomesTheComboAndItsDrowsinessFollows()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Character scout = body.AddComponent<Character>();
+            Character.localCharacter = scout;
+            CharacterAfflictions afflictions = scout.refs.afflictions;
+            try
+            {
+                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
+                Assert.Single(afflictions.afflictionList);
+
+                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
+                Host.RunFrames(1);
+                Assert.Contains(afflictions.afflictionList, a => a is Affliction_FasterBoi && a.totalTime == 13f);
+                Assert.Contains(afflictions.afflictionList, a => a is Affliction_InfiniteStamina);
+                Assert.DoesNotContain(afflictions.afflictionList, a => a is Affliction_FasterBoi && a.totalTime == 5f && a != afflictions.afflictionList[0]);
+
+                Host.RunFrames(60 * 24);
+                // Ten ticks of 0.1, less what the game lets drowsiness fade meanwhile.
+                Assert.InRange(afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy), 0.8f, 1f);
+
+                // With the setting off, a second drink stacks as the game has it.
+                Plugin.EnergyComboOn.Value = false;
+                afflictions.afflictionList.Clear();
+                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
+                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
+                Host.RunFrames(1);
+                Assert.Equal(2, afflictions.afflictionList.Count(a => a is Affliction_FasterBoi));
+                Assert.DoesNotContain(afflictions.afflictionList, a => a is Affliction_InfiniteStamina);
+            }
+            finally
+            {
+                Plugin.EnergyComboOn.Value = true;
+                Object.Destroy(body);
+            }
+        }
+    }
+}
