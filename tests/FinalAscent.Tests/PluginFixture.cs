@@ -15,11 +15,13 @@ namespace FinalAscent.Tests
         {
             Root = Path.Combine(Path.GetTempPath(), "FinalAscentTests-" + Guid.NewGuid().ToString("N"));
             Plugin = FinalAscentHost.Program.Start(Root);
+            StartLog = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
         }
 
-        public string ConfigFile => Path.Combine(Paths.ConfigPath, "com.DortaTra.peak.truefinalascent.cfg");
+        /// <summary>What the plug-in logged from its Awake through its Start.</summary>
+        public string StartLog { get; }
 
-        public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        public string ConfigFile => Path.Combine(Paths.ConfigPath, "com.DortaTra.peak.truefinalascent.cfg");
     }
 
     [CollectionDefinition("plugin")]

@@ -25,7 +25,7 @@ namespace FinalAscent.Tests
                 Assert.Contains(key, config);
             }
 
-            string log = _start.Log;
+            string log = _start.StartLog;
             Assert.Contains("loaded (v3.0.4)", log);
             Assert.DoesNotContain("failed", log);
             Assert.DoesNotContain("did not apply", log);
