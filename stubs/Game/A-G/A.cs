@@ -241,6 +241,11 @@ public class Antlion : MonoBehaviour
 {
     public float timer;
 
+    private void Start()
+    {
+        timer = 0f;
+    }
+
     private void Update()
     {
         timer += Time.deltaTime;
@@ -252,6 +257,32 @@ public class ArrowShooter : MonoBehaviourPun, IPunObservable
     public int ammo;
     public float fireRate = 1f;
     private float counter;
+    public Transform shooter;
+    public float warningLineLength = 50f;
+    private Vector3 pos;
+    private Vector3 forward;
+
+    // The trap takes its spot and aim from the muzzle when it wakes, and draws its warning line.
+    private void OnEnable()
+    {
+        Transform muzzle = shooter != null ? shooter : transform;
+        pos = muzzle.position;
+        forward = muzzle.forward;
+        DrawWarningLine();
+    }
+
+    // The warning line runs from the stored spot along the stored aim.
+    private void DrawWarningLine()
+    {
+        LineRenderer line = GetComponentInChildren<LineRenderer>();
+        if (line == null)
+        {
+            return;
+        }
+        line.positionCount = 2;
+        line.SetPosition(0, pos);
+        line.SetPosition(1, pos + forward * warningLineLength);
+    }
 
     private void FixedUpdate()
     {

@@ -189,6 +189,12 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
 
 public class Capybara : MonoBehaviour
 {
+    public Vector3 home;
+
+    private void Start()
+    {
+        home = transform.position;
+    }
 }
 
 public class CastToGround : MonoBehaviour
@@ -581,17 +587,25 @@ public class Condor : MonoBehaviourPun
     private CondorState _state;
     private Character _targetChar;
     private Vector3 _initPos;
+    private Vector3 _lastPos;
 
     private void Awake()
     {
         view = GetComponent<PhotonView>();
         rb = GetComponent<Rigidbody>();
+    }
+
+    // The condor's anchor is where it stands when it starts.
+    private void Start()
+    {
         _initPos = transform.position;
+        _lastPos = _initPos;
     }
 
     private void FixedUpdate()
     {
         if (_state == CondorState.Idle || _state == CondorState.Scanning) Scan();
+        _lastPos = transform.position;
     }
 
     private void Scan()

@@ -383,7 +383,7 @@ public class CharacterItems : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation, ItemInstanceData itemInstanceData)
+    public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation, ItemInstanceData itemInstanceData, bool isThrow)
     {
         if (character != null) character.data.currentItem = null;
     }

@@ -87,6 +87,7 @@ public class Item : MonoBehaviourPun, IInteractible
     public Renderer[] addtlRenderers = new Renderer[0];
     public Collider[] colliders = new Collider[0];
     public float mass = 1f;
+    private int carryWeight = 1;
     public int totalUses = -1;
     public float progress;
     public bool blocksSprint;

@@ -373,7 +373,6 @@ public class LavaRiver : MonoBehaviour
     public GameObject splash;
     public GameObject spawnAlongSpline;
     public float maxLength = 100f;
-    public Mesh m_Mesh;
     public int lightsAdded;
     public int spawned;
 
@@ -383,9 +382,11 @@ public class LavaRiver : MonoBehaviour
         addAlongSpline();
     }
 
+    // The river's course is extruded by the spline extruder below it.
     private void GenerateData()
     {
-        m_Mesh = new Mesh();
+        UnityEngine.Splines.SplineExtrude extrude = GetComponentInChildren<UnityEngine.Splines.SplineExtrude>();
+        if (extrude != null) extrude.Rebuild();
     }
 
     private void addAlongSpline()
@@ -468,6 +469,27 @@ public class LoadingScreenHandler : MonoBehaviour
 // A text shown in the player's language; its table gives text by id (the id itself where there is none).
 public class LocalizedText : MonoBehaviour
 {
+    public enum Language
+    {
+        English,
+        French,
+        Italian,
+        German,
+        SpanishSpain,
+        SpanishLatam,
+        BRPortuguese,
+        Russian,
+        Ukrainian,
+        SimplifiedChinese,
+        TraditionalChinese,
+        Japanese,
+        Korean,
+        Polish,
+        Turkish,
+    }
+
+    public static Language CURRENT_LANGUAGE = Language.English;
+
     public string index;
 
     public static Dictionary<string, string> table = new Dictionary<string, string>();

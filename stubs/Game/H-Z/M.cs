@@ -102,10 +102,13 @@ public class MainMenuMainPage : MonoBehaviour
 {
     public bool continueShown;
     public bool continueClicked;
+    [SerializeField]
+    private UnityEngine.UI.Button m_continueButton;
 
     private void SetUpContinueButton()
     {
         continueShown = Peak.Quicksave.Exists;
+        if (m_continueButton != null) m_continueButton.gameObject.SetActive(continueShown);
     }
 
     private void ContinueFromQuicksaveClicked()

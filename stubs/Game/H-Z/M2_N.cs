@@ -363,7 +363,7 @@ namespace Peak
         public float pathLength = 10f;
         public float speed = 1f;
         private float randomOffset;
-        private Animation Animate;
+        private UnityEngine.Splines.SplineAnimate Animate;
         public float travelled;
 
         private void Start()

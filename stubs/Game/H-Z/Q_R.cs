@@ -497,6 +497,8 @@ namespace Peak
             public Segment biomeReached;
             public LobbyMode LobbyType;
             public bool statueSpent;
+            public int ascent;
+            public int day;
 
             // The progress of the run now; the current statue's IsSpent is read once.
             public static RunProgress Create()
@@ -508,6 +510,8 @@ namespace Peak
                 progress.LobbyType = PhotonNetwork.OfflineMode ? LobbyMode.PlayOffline : LobbyMode.PlayOnline;
                 RespawnChest statue = MapHandler.CurrentScoutStatue;
                 progress.statueSpent = statue.IsSpent;
+                progress.ascent = Ascents.currentAscent;
+                progress.day = DayNightManager.instance != null ? DayNightManager.instance.dayCount : 1;
                 return progress;
             }
         }

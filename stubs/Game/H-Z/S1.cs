@@ -243,11 +243,57 @@ public class Scoutmaster : MonoBehaviourPun
     private float targetForcedUntil;
     private float tpCounter;
 
+    private Character character;
+
     public Character currentTarget => _currentTarget;
 
     private void Awake()
     {
+        character = GetComponent<Character>();
         AllScoutmasters.Add(this);
+    }
+
+    // The Scoutmaster steers his own character through its input, as a player would.
+    private void ResetInput()
+    {
+        if (character == null || character.input == null) return;
+        character.input.movementInput = Vector2.zero;
+        character.input.sprintIsPressed = false;
+        character.input.jumpIsPressed = false;
+        character.input.jumpWasPressed = false;
+    }
+
+    private void LookAt(Vector3 lookAtPos)
+    {
+        if (character == null || character.data == null) return;
+        Vector3 direction = lookAtPos - character.Head;
+        if (direction.sqrMagnitude < 0.0001f) return;
+        character.data.lookDirection = direction.normalized;
+    }
+
+    // Faces the spot and walks forward, at the given share of full input.
+    private void WalkTowards(Vector3 targetPos, float mult)
+    {
+        if (character == null || character.input == null) return;
+        LookAt(targetPos);
+        character.input.movementInput = new Vector2(0f, mult);
+    }
+
+    // Climbs toward the spot: sideways along the look's right, up or down by height.
+    private void ClimbTowards(Vector3 targetPos, float mult)
+    {
+        if (character == null || character.input == null || character.data == null) return;
+        Vector3 direction = targetPos - character.Center;
+        Vector2 input = new Vector2(Vector3.Dot(direction, character.data.lookDirection_Right), direction.y);
+        character.input.movementInput = input.sqrMagnitude > 0.0001f ? input.normalized * mult : Vector2.zero;
+    }
+
+    // Keeps the target held in front of him, at arm's length.
+    private void HoldPlayer()
+    {
+        if (character == null || _currentTarget == null || character.data == null) return;
+        LookAt(_currentTarget.Head);
+        _currentTarget.WarpPlayer(character.Center + character.data.lookDirection, false);
     }
 
     private void OnDestroy()

@@ -213,6 +213,21 @@ namespace UnityEngine.Rendering
     {
     }
 
+    public enum GPUResidentDrawerMode
+    {
+        Disabled = 0,
+        InstancedDrawing = 1,
+    }
+
+    // The GPU Resident Drawer needs GPU features the stand-in does not have: it is never on.
+    internal static class GPUResidentDrawer
+    {
+        internal static bool IsEnabled()
+        {
+            return false;
+        }
+    }
+
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset currentRenderPipeline { get; set; }

@@ -121,6 +121,8 @@ namespace UnityEngine.Rendering.Universal
         public bool supportsHDR { get; set; } = true;
         public bool supportsMixedLighting { get; set; } = true;
         public float renderScale { get; set; } = 1f;
+        public GPUResidentDrawerMode gpuResidentDrawerMode { get; set; } = GPUResidentDrawerMode.Disabled;
+        public float smallMeshScreenPercentage { get; set; }
 
         internal ScriptableRendererData scriptableRendererData { get; set; }
     }

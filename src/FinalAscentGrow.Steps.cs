@@ -1,0 +1,367 @@
+// The build steps of FinalAscentGrow whose bodies were missing, written from their callers. A step the
+// callers and its neighbours explain does what its name says and no more; a step nothing explains does
+// nothing and says so in one line.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+namespace TrueFinalAscent
+{
+    internal static partial class FinalAscentGrow
+    {
+        // ---- Rests: soups, masks, decor plans and their self-test ----
+
+        // The self-test wall (run.wallQuad) with two side walls at x = +9 and x = -9, each facing into the
+        // gap: a slot 18 wide whose sides run from y 800 up to top (as Slot in the tongue self-test).
+        private static RestSoup TongueSlotSoup(float top, ref TongueRun run)
+        {
+            return TongueSoup(new[]
+            {
+                run.wallQuad,
+                TongueQuad(new Vector3(9f, 800f, -300f), new Vector3(9f, 800f, 0f), new Vector3(9f, top, 0f), new Vector3(9f, top, -300f), Vector3.left),
+                TongueQuad(new Vector3(-9f, 800f, 0f), new Vector3(-9f, 800f, -300f), new Vector3(-9f, top, -300f), new Vector3(-9f, top, 0f), Vector3.right)
+            });
+        }
+
+        // The solid ground a tongue search sees: every mesh collider under the roots, not under a spawned
+        // prop, with its triangles between low and high inside the area (x and z).
+        internal static RestSoup RestSoupOf(List<Transform> under, float low, float high, Rect area, HashSet<Transform> spawned)
+        {
+            RestSoup soup = new RestSoup();
+            if (under == null) return soup;
+            foreach (Transform root in under)
+            {
+                if (root == null) continue;
+                foreach (MeshCollider one in root.GetComponentsInChildren<MeshCollider>())
+                {
+                    Mesh mesh = one.sharedMesh;
+                    if (!one.enabled || one.isTrigger || mesh == null || !mesh.isReadable) continue;
+                    if (spawned != null && RestSpawned(one.transform, root, spawned)) continue;
+                    Vector3[] world = mesh.vertices;
+                    Matrix4x4 m = one.transform.localToWorldMatrix;
+                    for (int i = 0; i < world.Length; i++) world[i] = m.MultiplyPoint3x4(world[i]);
+                    soup.Add(world, mesh.triangles, low, high, area);
+                }
+            }
+            return soup;
+        }
+
+        // Keeps a spawner off the rest island: nothing it spawns may stand within reach of the island's
+        // centre (measured flat, the island laid out from origin).
+        internal static void RestMask(PropSpawner spawner, Vector3 origin, RestIsland island, float reach)
+        {
+            if (spawner == null || island == null) return;
+            spawner.constraints ??= new List<PropSpawnerConstraint>();
+            spawner.constraints.Add(new RestIslandMask { X = origin.x + island.X, Z = origin.z + island.Z, Reach = reach });
+        }
+
+        // The constraint RestMask adds: a spawn position passes when it lies at least Reach from X, Z.
+        [Serializable]
+        internal sealed class RestIslandMask : PropSpawnerConstraint
+        {
+            public float X;
+            public float Z;
+            public float Reach;
+
+            public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
+            {
+                if (spawnData == null) return true;
+                float dx = spawnData.pos.x - X, dz = spawnData.pos.z - Z;
+                return dx * dx + dz * dz >= Reach * Reach;
+            }
+        }
+
+        // The decor plan of a rest: the site's spots turned into world points under the holder.
+        internal static RestDecorPlan RestPlanDecor(ChainInstance place, Transform holder, RestSite site)
+        {
+            RestDecorPlan plan = new RestDecorPlan
+            {
+                Place = place,
+                Holder = holder,
+                Label = place != null ? place.Kind + " slot " + (place.Index + 1).ToString(Inv) : "rest",
+                Seed = FinalAscentSummitScree.Mix(0x5E57u, place != null ? (uint)place.Index : 0u, place != null ? (uint)place.Percent : 0u),
+                Camp = site.At(site.Camp),
+                Statue = site.At(site.Statue),
+                Roof = site.At(site.Roof),
+                RoofRadius = site.RoofRadius,
+                RoofOut = site.RoofOut,
+                Clear = site.Clear,
+                Spring = site.Onsen.HasValue,
+                SpringAt = site.Onsen.HasValue ? site.At(site.Onsen.Value) : Vector3.zero,
+                Radius = site.Radius,
+                Below = site.Below,
+                Above = site.Above,
+                Island = site.Island,
+            };
+            plan.Beam = plan.Camp;
+            plan.Bags.Add(site.At(site.Bag1));
+            plan.Bags.Add(site.At(site.Bag2));
+            foreach (Vector2 post in site.Posts()) plan.Posts.Add(site.At(post));
+            if (site.Ground != null)
+            {
+                Func<Vector3, float> ground = site.Ground;
+                plan.GroundAt = (x, z) => ground(new Vector3(x, 0f, z));
+            }
+            return plan;
+        }
+
+        // Not recovered from the callers: what the rest still does after generation (it does nothing).
+        internal static void RestAfter(ChainInstance place)
+        {
+        }
+
+        // The rest self-tests that nothing else runs: the slab shapes, the rest plans and the roof lines.
+        internal static void RestSelfTest(Action<string, bool, string> check)
+        {
+            RestSelfTestPart("rest shapes", () => RestShapeSelfTest(check), check);
+            RestSelfTestPart("rest plans", () => RestPlanSelfTest(check), check);
+            RestSelfTestPart("rest roof", () =>
+            {
+                // Each line reads "ok   " or "FAIL ", then the name and its detail.
+                foreach (string line in RestRoofSelfTest())
+                    check(line.Length > 5 ? line.Substring(5) : line, line.StartsWith("ok", StringComparison.Ordinal), null);
+            }, check);
+        }
+
+        // Runs one part of the rest self-test; an exception counts as one failed check.
+        private static void RestSelfTestPart(string name, Action part, Action<string, bool, string> check)
+        {
+            try
+            {
+                part();
+            }
+            catch (Exception e)
+            {
+                check(name + " ran through", false, e.GetType().Name + ": " + e.Message);
+            }
+        }
+
+        // ---- Nadir: the grow steps, the census and its self-test ----
+
+        // Not recovered from the callers: how the Nadir lines are tiled when the level grows (it does nothing).
+        private static void NadirTileLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
+        {
+        }
+
+        // Not recovered from the callers: where the wreck goes when the level grows (it does nothing).
+        private static void NadirMoveWreck(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
+        {
+        }
+
+        // Not recovered from the callers: how the Nadir lines are squashed when the level shrinks (it does nothing).
+        private static void NadirSquashLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
+        {
+        }
+
+        // Lifts the Nadir tops by the growth: the first of NadirTops is a name looked for anywhere under the
+        // segment, the others are paths from it.
+        private static void NadirLiftTops(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
+        {
+            if (segment == null || NadirTops == null) return;
+            Vector3 shift = place.Root.transform.TransformVector(grow);
+            for (int i = 0; i < NadirTops.Length; i++)
+            {
+                Transform top = i == 0 ? FlatBag(segment, NadirTops[i])?.transform : segment.Find(NadirTops[i]);
+                if (top == null) continue;
+                Move(place, top, shift, true);
+                report.Tops++;
+                report.Print.Add(NadirTops[i]);
+            }
+        }
+
+        // Not recovered from the callers: which ghosts the Nadir grows (it does nothing).
+        private static void NadirGrowGhosts(ChainInstance place, Vector3 grow, NadirReport report)
+        {
+        }
+
+        // Not recovered from the callers: which mood zone is stretched (it does nothing).
+        private static void NadirStretchMood(Transform segment, Vector3 grow, NadirReport report)
+        {
+        }
+
+        // Not recovered from the callers: which ambience is moved (it does nothing).
+        private static void NadirMoveAmbience(Transform segment, Vector3 grow, int percent, NadirReport report)
+        {
+        }
+
+        // Logs how many props each Nadir content spawner holds after generation ("Default/" + its entry).
+        internal static void NadirCensus(ChainInstance place, Transform segment, int percent)
+        {
+            if (segment == null || NadirContent == null) return;
+            List<string> counts = new List<string>();
+            foreach (string content in NadirContent)
+            {
+                Transform spawner = segment.Find("Default/" + content);
+                string name = content.Substring(content.IndexOf('/') + 1);
+                counts.Add(name + " " + (spawner != null ? spawner.childCount.ToString(Inv) : "-"));
+            }
+            Plugin.Log.LogInfo(string.Format(Inv, "{0} Grow Nadir slot {1} p{2:000}: census {3}",
+                Tag, place.Index + 1, percent, string.Join(", ", counts)));
+        }
+
+        // Every Nadir content entry ("Group/Name") names one of the line groups and is listed once.
+        internal static void NadirContentSelfTest(Action<string, bool, string> check)
+        {
+            List<string> wrong = new List<string>();
+            HashSet<string> seen = new HashSet<string>();
+            foreach (string content in NadirContent ?? new string[0])
+            {
+                int cut = content.IndexOf('/');
+                string group = cut > 0 ? "Default/" + content.Substring(0, cut) : null;
+                if (group == null || Array.IndexOf(NadirLineGroups ?? new string[0], group) < 0 || !seen.Add(content)) wrong.Add(content);
+            }
+            check("Nadir content: every entry names a line group, none twice", NadirContent != null && NadirContent.Length > 0 && wrong.Count == 0,
+                wrong.Count > 0 ? string.Join(", ", wrong) : null);
+        }
+
+        // ---- Mesa: the grow steps ----
+
+        // Not recovered from the callers: how the Mesa wall grows (it does nothing).
+        internal static string MesaGrowWall(ChainInstance place, Transform root, Vector3 delta, List<object> print)
+        {
+            return "wall kept";
+        }
+
+        // Not recovered from the callers: how the Mesa spawners follow the growth (it does nothing).
+        internal static string MesaGrowSpawners(ChainInstance place, Transform root, Vector3 delta, List<object> print)
+        {
+            return "spawners kept";
+        }
+
+        // Not recovered from the callers: which sun zone is stretched (it does nothing).
+        internal static string MesaStretchSun(Transform root, Vector3 delta, List<object> print)
+        {
+            return "sun kept";
+        }
+
+        // ---- Kiln ----
+
+        // Not recovered from the callers: how the Kiln's grown surface is built (it does nothing).
+        private static void KilnSurfaceBuild(Transform root, Transform cone, Transform model, Vector3 pivot, KilnFrame frame, KilnHull hull,
+            KilnRelief relief, KilnReport report)
+        {
+        }
+
+        // ---- The flats: corals, finds, landmarks, wreck and caves ----
+
+        // Starts the coral work: the plan's coral heads, to be drawn slice by slice.
+        private static FlatCoralWork FlatCoralsBegin(FinalAscentShoreFlat.Layout plan, Vector3 origin, FlatFloorBuilt floor, Transform segment,
+            List<GameObject> rocks, List<GameObject> clusters, ref uint print)
+        {
+            FlatCoralWork work = new FlatCoralWork { Heads = FinalAscentShoreFlat.CoralHeadsOf(plan) ?? new List<FinalAscentShoreFlat.CoralHead>() };
+            if (work.Heads.Count == 0) work.Done = "no coral heads";
+            print = Print(print, "corals", work.Heads.Count);
+            return work;
+        }
+
+        // Not recovered from the callers: how a coral head is drawn; the heads count as done, none drawn.
+        private static void FlatCoralHeads(FlatCoralWork work, FinalAscentShoreFlat.Layout plan, Vector3 origin, FlatFloorBuilt floor,
+            List<GameObject> rocks, List<GameObject> clusters, ref uint print, float budgetMs)
+        {
+            work.NextHead = work.Heads.Count;
+            work.HeadsDone = true;
+        }
+
+        // Not recovered from the callers: how the drawn corals are merged per cell; with none drawn there are no cells.
+        private static void FlatCoralCells(FlatCoralWork work, Vector3 origin, FlatFloorBuilt floor, float budgetMs)
+        {
+            work.Order ??= new List<long>();
+            work.NextCell = work.Order.Count;
+        }
+
+        // What the coral work came to, for the sea floor line.
+        private static string FlatCoralSummary(FlatCoralWork work, FinalAscentShoreFlat.Layout plan)
+        {
+            if (work == null) return "corals -";
+            if (work.Done != null) return "corals: " + work.Done;
+            return string.Format(CultureInfo.InvariantCulture, "corals: {0} heads planned, {1} drawn", work.Heads.Count, work.Poses.Count);
+        }
+
+        // Not recovered from the callers: which finds are laid on the sea floor (it lays none).
+        private static string FlatFinds(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, FlatFloorBuilt floor,
+            List<PropSpawner> plateau, List<GameObject> rocks, List<GameObject> flats, ref uint print)
+        {
+            return "finds: none laid";
+        }
+
+        // Not recovered from the callers: where a castaway bag is moved to (it stays where RestSupply put it).
+        internal static void FlatBagSpot(PropSpawner bag, float x, float z, Vector3 origin, List<PropSpawner> plateau)
+        {
+        }
+
+        // Not recovered from the callers: how the tropic segment is painted (it is left as it is).
+        internal static string FlatTropicPaint(Transform segment)
+        {
+            return "tropic paint kept";
+        }
+
+        // Not recovered from the callers: how a shelter is built; the line tells what was planned.
+        internal static string FlatShelters(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, Transform holder, string variant, ref uint print)
+        {
+            return plan.Shelters.Count.ToString(CultureInfo.InvariantCulture) + " shelters planned, none built";
+        }
+
+        // Not recovered from the callers: how a camp is built; the line tells what was planned.
+        internal static string FlatCamps(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform holder, ref uint print)
+        {
+            return plan.Camps.Count.ToString(CultureInfo.InvariantCulture) + " camps planned, none built";
+        }
+
+        // Not recovered from the callers: how the capybaras are placed; the line tells what was planned.
+        internal static string FlatCapybaras(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform holder, ref uint print)
+        {
+            return plan.Capybaras.Count.ToString(CultureInfo.InvariantCulture) + " capybara spots planned, none filled";
+        }
+
+        // Not recovered from the callers: how the jungle is grown; the line tells what was planned.
+        internal static string FlatJungle(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, Transform holder, ref uint print)
+        {
+            return plan.Jungle.Count.ToString(CultureInfo.InvariantCulture) + " jungle patches planned, none grown";
+        }
+
+        // Not recovered from the callers: how the wreck is laid; the line tells what was planned.
+        internal static string FlatWreck(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
+        {
+            return plan.Pieces.Count.ToString(CultureInfo.InvariantCulture) + " wreck pieces planned, none laid";
+        }
+
+        // The fruit spawners under the flat islands' holder; the gating itself is not recovered (none is gated).
+        internal static string FlatSupplyGates(Transform holder, bool gate)
+        {
+            int spawners = holder != null ? holder.GetComponentsInChildren<PropSpawner>(true).Length : 0;
+            return spawners.ToString(CultureInfo.InvariantCulture) + " spawners, none gated";
+        }
+
+        // Not recovered from the callers: how a cave is dressed (it is left bare).
+        private static string FlatCaveDecor(ChainInstance place, FlatBuilt built, FlatCaveBuilt cave, Material palette)
+        {
+            return "cave decor: none";
+        }
+
+        // Not recovered from the callers, and nothing calls it: the canyon's play step (it does nothing).
+        internal static void FlatCanyonPlay(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
+        {
+        }
+
+        // Not recovered from the callers, and nothing calls it: the canyon's oxygen step (it does nothing).
+        internal static void FlatCanyonOxy(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
+        {
+        }
+
+        // Not recovered from the callers, and nothing calls it: the canyon's play step after generation (it does nothing).
+        internal static void FlatCanyonPlayAfter(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment)
+        {
+        }
+
+        // Not recovered from the callers, and nothing calls it: the canyon's oxygen step after generation (it does nothing).
+        internal static void FlatCanyonOxyAfter(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment)
+        {
+        }
+
+        // Not recovered from the callers: what the flat field self-test checks (it checks nothing).
+        internal static void FlatFieldSelfTest(Action<string, bool, string> check)
+        {
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System.IO;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class LostRunTests
+    {
+        public LostRunTests(PluginFixture start)
+        {
+        }
+
+        // In a run, once everyone has been down past the settling time the quicksave is set aside (so Continue
+        // does not offer a lost run); someone standing again for 1.5 s puts it back.
+        [Fact]
+        public void SaveIsSetAsideWhileEveryoneIsDownAndPutBackWhenSomeoneStands()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            var map = new GameObject("Map").AddComponent<MapHandler>();
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Character scout = body.AddComponent<Character>();
+            Character.localCharacter = scout;
+            string save = Path.Combine(Application.persistentDataPath, "quicksave.peak");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            File.WriteAllText(save, "run");
+            try
+            {
+                scout.data.passedOut = true;
+                Host.RunFrames(60 * 4);
+                Assert.True(File.Exists(save), "set aside before the run settled");
+                Host.RunFrames(60 * 2);
+                Assert.False(File.Exists(save));
+                Assert.Equal("run", File.ReadAllText(save + ".tfa-held"));
+
+                scout.data.passedOut = false;
+                Host.RunFrames(60);
+                Assert.False(File.Exists(save), "put back before 1.5 s standing");
+                Host.RunFrames(60);
+                Assert.Equal("run", File.ReadAllText(save));
+                Assert.False(File.Exists(save + ".tfa-held"));
+            }
+            finally
+            {
+                File.Delete(save);
+                File.Delete(save + ".tfa-held");
+                Object.Destroy(body);
+                Object.Destroy(map.gameObject);
+                Host.LoadScene("Airport");
+            }
+        }
+    }
+}
