@@ -11,9 +11,7 @@ namespace TrueFinalAscent
 {
     internal sealed partial class FinalAscentFlood
     {
-        private int _drawPlace = -1; // the chain place whose sea life is drawn; -1 = none (nothing in this build picks one yet)
         internal static readonly List<int> JellySeeds = new List<int>();
-        private readonly List<TideBox> _boxes = new List<TideBox>();
         internal Vector3 _sharkDir;
         // Set by the frost weather while the tide is frozen over (FinalAscentShockFrostWater).
         internal static bool TideFrozen;
@@ -33,8 +31,6 @@ namespace TrueFinalAscent
         internal readonly List<Vector3> _jellyFeel = new List<Vector3>();
         internal float _sharkRollAt;
         internal readonly Dictionary<int, float> _sharkWetSince = new Dictionary<int, float>();
-        // The tide's height over a box: the tide level, never under the box's floor.
-        private float LevelOf(float floor) => Mathf.Max(floor, _tideLevel);
         internal readonly List<Vector3> _springNear = new List<Vector3>();
         internal int _cpPlace;
         internal readonly List<Rigidbody> _cpSinking = new List<Rigidbody>();
@@ -258,12 +254,6 @@ namespace TrueFinalAscent
         internal static int _airPruneAt;
         internal static int _airOwnPruneAt;
         internal static int _airShown;
-        // The tide's surface over a point: its level in the box that holds the point, else float.MinValue.
-        private float TideAt(Vector3 at)
-        {
-            foreach (TideBox box in _boxes) if (box.Holds(at, 0f)) return LevelOf(box.Floor);
-            return float.MinValue;
-        }
         internal static readonly int RainId = Shader.PropertyToID("_Rain"); // the shader property _Rain
         internal static readonly int DepthOnlyId = Shader.PropertyToID("_DepthOnly"); // the shader property _DepthOnly
         private static readonly Material[] AirSingle = new Material[1];
@@ -355,7 +345,10 @@ namespace TrueFinalAscent
             _weather = false;
             _draining = false;
             _level = float.MinValue;
+            _active = false;
             _tideOn = false;
+            _tideSeen = false;
+            _drawPlace = -1;
             _boxes.Clear();
             if (_surface != null) Destroy(_surface);
             _surface = null;
@@ -402,8 +395,6 @@ namespace TrueFinalAscent
         internal static readonly int DepthWriteId = Shader.PropertyToID("_DepthWrite"); // the shader property _DepthWrite
         internal static readonly int DepthMaskId = Shader.PropertyToID("_DepthMask"); // the shader property _DepthMask
         private static readonly float[] BubbleTurns = { 0f, 0.5f }; // at most two turns per cycle (guess: half a cycle apart)
-        // The tide cycle's phase (0..1 over 60 s) after a shift in seconds.
-        private static float Running(double shift) => (float)(((FinalAscentWeatherCycle.Raw() - shift) / 60d) % 1d + 1d) % 1f;
         private static readonly string[] BurstSounds = { "BubbleBurst1", "BubbleBurst2" }; // guess: clip names in the larder bundle
         // Night water chills whoever it covers.
         internal static bool NightChills(Character who) => who != null && Day < 0.3f && Covers(who.Center);
@@ -537,8 +528,6 @@ namespace TrueFinalAscent
             if (_lanternFuel == null || lamp == null) return ref _lanternFuelScratch;
             return ref _lanternFuel(lamp);
         }
-        // The tide is on while a box holds water.
-        private void Tide() => _tideOn = _boxes.Count > 0;
         // The level the view is judged against: the water's level.
         private float ViewLevel() => _level;
         // Fits the surface to the drawn tide box when only the tide floods; false when there is nothing to fit.
@@ -684,32 +673,11 @@ namespace TrueFinalAscent
         private float TideRush(float want) => _tideOn ? Mathf.Max(want, 0.5f) : want;
         // The nearest tide surface point: straight above or below, at the tide's top.
         private Vector3 TideNearest(Vector3 at) => new Vector3(at.x, TideAt(at), at.z);
-        // Whether a point is in a tide box; above = the water over it there.
-        internal static bool TideBoxAt(Vector3 at, out float above)
-        {
-            above = 0f;
-            if (_instance == null) return false;
-            foreach (TideBox box in _instance._boxes)
-                if (box.Holds(at, 0f))
-                {
-                    above = _instance.LevelOf(box.Floor) - at.y;
-                    return true;
-                }
-            return false;
-        }
-        internal static bool TideWet(Vector3 at) => TideBoxAt(at, out float above) && above > 0f;
         internal static readonly Dictionary<int, List<Vector4>> PocketsByPlace = new Dictionary<int, List<Vector4>>();
         internal static int _pocketScene;
         internal static readonly List<KeyValuePair<float, Luggage>> VeilPick = new List<KeyValuePair<float, Luggage>>();
-        // The water a slide soaks in: the flood's plain level and the tide's level (NaN when there is none).
-        internal static void Snapshot(out float level, out float tide)
-        {
-            level = Active ? _instance._level : float.NaN;
-            tide = _instance != null && TideOnly ? _instance._tideLevel : float.NaN;
-        }
         // The rest level an ebb sinks to: the ground it uncovers.
         internal static float EbbRest(float bottom) => bottom;
-        internal static float TideLevelNow => _instance != null ? _instance._tideLevel : 0f;
         // A camera's depth option while the flood holds it, if it holds it.
         private static readonly Dictionary<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData, UnityEngine.Rendering.Universal.CameraOverrideOption> DepthHeld = new Dictionary<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData, UnityEngine.Rendering.Universal.CameraOverrideOption>();
 
@@ -754,14 +722,6 @@ namespace TrueFinalAscent
         internal static void HearPuff(int place, int slot, Vector3 at, Vector3 away, byte total)
         {
             Plugin.Log.LogInfo(Tag + " Puffer: puff heard at chain place " + place + ", slot " + slot + ".");
-        }
-        // The water level at x, z from a Snapshot: the tide inside its boxes, else the plain level.
-        internal static float SnapshotAt(float x, float z, float level, float tide)
-        {
-            if (!float.IsNaN(tide) && _instance != null)
-                foreach (TideBox box in _instance._boxes)
-                    if (box.Holds(new Vector3(x, 0f, z), 0f)) return float.IsNaN(level) ? tide : Mathf.Max(level, tide);
-            return level;
         }
         internal sealed class Angler
         {

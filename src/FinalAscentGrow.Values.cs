@@ -24,14 +24,14 @@ namespace TrueFinalAscent
 
         // ---- The rest tongue (a ledge grown out of a wall): numbers and colours ----
         internal const float TongueLoose = 1000f; // the test walls' top: the pond depths are read down from 999.85
-        internal const int TongueUnder = 11; // guess: underside points per section (at least 2); also the Roots revision
+        internal const int TongueUnder = 13; // the underside runs RestDir(0) to RestDir(12), one edge to the other (0 to 180 degrees)
         internal const float TongueProbeStep = 1f; // guess: a probe step in metres
         internal const float TongueOpenUp = 80f; // the Mesa tongue reach: 80 in the twin length check of FinalAscentGrow.22.cs
         internal const float TongueShellMost = 35f; // between 25.4 and 50 in the shell list
         internal const float TongueSeatBand = 100f; // guess: metres
         internal const float TongueFlat = 0.86f; // mirrors -0.86 in TongueTopQ
         internal const float TongueSlope = 0.66f; // between 0.72 and 0.6 in RestPostDepths
-        internal const float TongueFrontMost = 30f; // guess: the rock front of the far75 check
+        internal const float TongueFrontMost = 24f; // guess: at most 24: the length check walks its 68 m loft from TongueFrontMost, and 68 m walks from 24 at most
         internal const int TongueNearFits = 48; // guess: as the later passes
 
         // ---- Rests: islands, slabs, springs, oases, decor and links: numbers and colours ----
