@@ -128,6 +128,7 @@ namespace TrueFinalAscent
                     else if (one.name == WaveShaderName) _waveShader = one;
                     else if (one.name == SprayShaderName) _sprayShader = one;
                     else if (one.name == SplashShaderName) _splashShader = one;
+                    else if (one.name == FinalAscentSeaLife.ShaderName) _seaLifeShader = one;
                 }
             }
             finally
@@ -540,10 +541,13 @@ namespace TrueFinalAscent
             _surface.transform.position = new Vector3(0.5f * (b.X.x + b.X.y), LevelOf(b.Floor), 0.5f * (b.Z.x + b.Z.y));
             return true;
         }
-        // Under water the scene is fogged.
+        // The water's look each frame: the medium and the tide's sea life (FinalAscentFlood.Draw.cs), and
+        // under water the scene is fogged.
         private void Look()
         {
             Camera cam = Eye();
+            Medium(cam);
+            SeaLife(cam);
             if (cam == null) return;
             bool under = Wet(cam.transform.position);
             if (under) RenderSettings.fog = true;
