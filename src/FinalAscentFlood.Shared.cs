@@ -340,9 +340,24 @@ namespace TrueFinalAscent
             if (_surface == null) _surface = Surface();
         }
         internal float _drainFor;
-        // Ends the flood at once: no water, no surface, no tide.
+        // Ends the flood at once: no water, no surface, no tide. The sea life goes first (creatures that hold
+        // or hurt a climber let go: clam grip, eel paralysis, jelly tentacles; the host's shark), then the
+        // canyon's pieces that draw on the canyon look, then the look itself, then the water's own look,
+        // splashes and sounds; the flood's state and surface last.
         private void Clear()
         {
+            ResetClamSnaps();
+            ResetEels(true);
+            ResetFireJelly(true);
+            ResetBlueJelly(true);
+            ResetPuffers();
+            ResetShark(true);
+            ResetCanyonPlay();
+            ResetCanyonOxy();
+            ResetCanyonLook();
+            ClearWater();
+            ClearSplashes();
+            StopSea();
             _weather = false;
             _draining = false;
             _level = float.MinValue;
@@ -366,8 +381,9 @@ namespace TrueFinalAscent
         internal static readonly int CausticId = Shader.PropertyToID("_Caustic"); // the shader property _Caustic
         internal Color Soft;
         internal static readonly int SkyOnId = Shader.PropertyToID("_SkyOn"); // the shader property _SkyOn
-        internal readonly List<Vector4> WakeSpots = new List<Vector4>();
-        internal readonly List<Vector4> WakeHeads = new List<Vector4>();
+        // Eight wake slots each (Wakes writes slots 0..7 by index and sends the whole list).
+        internal readonly List<Vector4> WakeSpots = new List<Vector4>(new Vector4[8]);
+        internal readonly List<Vector4> WakeHeads = new List<Vector4>(new Vector4[8]);
         internal static readonly int WakeCountId = Shader.PropertyToID("_WakeCount"); // the shader property _WakeCount
         internal static readonly int FloodStateId = Shader.PropertyToID("_FloodState"); // the shader property _FloodState
         internal static readonly int WaterDarkId = Shader.PropertyToID("_WaterDark"); // the shader property _WaterDark
