@@ -352,6 +352,9 @@ namespace TrueFinalAscent
             ResetBlueJelly(true);
             ResetPuffers();
             ResetShark(true);
+            ResetCritters(true);
+            // A blessing still running ends with the water, so its energy bar closes.
+            if (_superUntil > 0f) EndSuperSwim("the water is gone");
             ResetCanyonPlay();
             ResetCanyonOxy();
             ResetCanyonLook();
