@@ -199,19 +199,12 @@ namespace Steamworks
     public static class SteamUser
     {
         private static uint _nextTicket;
-        private static readonly HashSet<uint> LiveTickets = new HashSet<uint>();
 
         /// <summary>Stand-in only: the local user's id (a 64-bit individual account id).</summary>
         public static ulong LocalSteamId { get; set; } = 76561198000000001UL;
 
         /// <summary>Stand-in only: whether the local user is signed in.</summary>
         public static bool LoggedOn { get; set; } = true;
-
-        /// <summary>Stand-in only: the bytes of the last ticket handed out by GetAuthTicketForWebApi.</summary>
-        public static byte[] LastTicket { get; private set; }
-
-        /// <summary>Stand-in only: the identity passed with the last ticket request.</summary>
-        public static string LastTicketIdentity { get; private set; }
 
         public static bool BLoggedOn() => LoggedOn;
 
@@ -224,9 +217,6 @@ namespace Steamworks
             var handle = new HAuthTicket(++_nextTicket);
             var ticket = new byte[234];
             RandomNumberGenerator.Fill(ticket);
-            LastTicket = ticket;
-            LastTicketIdentity = pchIdentity;
-            LiveTickets.Add(handle.m_HAuthTicket);
             var response = new GetTicketForWebApiResponse_t
             {
                 m_hAuthTicket = handle,
@@ -242,13 +232,10 @@ namespace Steamworks
             return handle;
         }
 
+        // A ticket lives only in the answer already posted: there is nothing to cancel.
         public static void CancelAuthTicket(HAuthTicket hAuthTicket)
         {
-            LiveTickets.Remove(hAuthTicket.m_HAuthTicket);
         }
-
-        /// <summary>Stand-in only: whether a ticket handle is handed out and not cancelled.</summary>
-        public static bool IsTicketLive(uint handle) => LiveTickets.Contains(handle);
     }
 
     public static class SteamFriends

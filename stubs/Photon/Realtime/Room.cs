@@ -99,29 +99,6 @@ namespace Photon.Realtime
             }
             return true;
         }
-
-        /// <summary>Removes a player; if it was the master client, the lowest remaining actor number takes over.</summary>
-        protected internal virtual void RemovePlayer(Player player)
-        {
-            players.Remove(player.ActorNumber);
-            player.RoomReference = null;
-            if (masterClientId == player.ActorNumber)
-            {
-                masterClientId = 0;
-                foreach (int actor in players.Keys)
-                {
-                    if (masterClientId == 0 || actor < masterClientId)
-                    {
-                        masterClientId = actor;
-                    }
-                }
-            }
-        }
-
-        internal void SetMasterClientId(int actorNumber)
-        {
-            masterClientId = actorNumber;
-        }
     }
 
     public class RoomOptions

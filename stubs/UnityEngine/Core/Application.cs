@@ -139,12 +139,6 @@ namespace UnityEngine
             quitting?.Invoke();
         }
 
-        internal static void RaiseFocus(bool focus)
-        {
-            isFocused = focus;
-            focusChanged?.Invoke(focus);
-        }
-
         internal static void RaiseLowMemory() => lowMemory?.Invoke();
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => true;

@@ -294,14 +294,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void StopEverything()
-        {
-            foreach (Coroutine co in Running.ToArray())
-            {
-                Finish(co);
-            }
-        }
-
         internal static int Count => Running.Count;
 
         private static unsafe bool MoveNext(IEnumerator e)
@@ -481,11 +473,6 @@ namespace UnityEngine.StandIn
         internal static bool IsInvoking(MonoBehaviour owner, string method)
         {
             return Entries.Exists(e => ReferenceEquals(e.owner, owner) && (method == null || e.method == method));
-        }
-
-        internal static void Clear()
-        {
-            Entries.Clear();
         }
 
         internal static void Step()

@@ -19,12 +19,6 @@ namespace UnityEngine.StandIn
         /// <summary>Unscaled length of one frame (seconds).</summary>
         public static float FrameDelta { get; set; } = 1f / 60f;
 
-        /// <summary>Called at the start of every frame, before scripts run (for tests that drive extra work).</summary>
-        public static event Action BeforeFrame;
-
-        /// <summary>Called at the end of every frame.</summary>
-        public static event Action AfterFrame;
-
         private static readonly List<AsyncOperation> PendingOperations = new List<AsyncOperation>();
         private static readonly System.Collections.Concurrent.ConcurrentQueue<Action> MainThreadWork = new System.Collections.Concurrent.ConcurrentQueue<Action>();
 
@@ -110,7 +104,6 @@ namespace UnityEngine.StandIn
             LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.EarlyUpdate.UpdateInputManager), () =>
             {
                 InputState.BeginFrame();
-                BeforeFrame?.Invoke();
             });
             LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.EarlyUpdate.ScriptRunDelayedStartupFrame), () => StartPending(LiveBehaviours()));
             LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate), () =>
@@ -182,7 +175,6 @@ namespace UnityEngine.StandIn
             SceneManager.LoadPending();
             LowLevel.PlayerLoop.RunOnce();
             Registry.FlushDestroyQueue(false);
-            AfterFrame?.Invoke();
         }
 
         private static void CompleteOperations()
@@ -250,50 +242,11 @@ namespace UnityEngine.StandIn
             return SceneManager.LoadNow(name, LoadSceneMode.Single);
         }
 
-        public static Scene LoadSceneAdditive(string name)
-        {
-            return SceneManager.LoadNow(name, LoadSceneMode.Additive);
-        }
-
-        /// <summary>Scene names of the game's build list, in build order.</summary>
-        public static void SetBuildScenes(params string[] names)
-        {
-            SceneManager.BuildScenes.Clear();
-            SceneManager.BuildScenes.AddRange(names);
-        }
-
         /// <summary>The key reads wasPressedThisFrame and isPressed during the next frame; wasReleasedThisFrame the frame after.</summary>
         public static void PressKey(Key key) => InputState.Press(key);
 
-        /// <summary>Holds a key down from the next frame until ReleaseKey.</summary>
-        public static void HoldKey(Key key) => InputState.Hold(key);
-
-        public static void ReleaseKey(Key key) => InputState.Release(key);
-
-        public static void SetMousePosition(Vector2 position) => InputState.mousePosition = position;
-
         /// <summary>Registers an asset under a Resources path (Resources.Load finds it). A GameObject becomes a prefab: in no scene, not found by FindObjectsOfType, not updated.</summary>
         public static void AddResource(string path, Object asset) => Resources.Add(path, asset);
-
-        /// <summary>Assets that AssetBundle.LoadFromFile(path) returns for an existing file (the bundle format itself is not read).</summary>
-        public static void AddBundleAssets(string path, params Object[] assets)
-        {
-            string key = AssetBundle.Key(path);
-            if (!AssetBundle.Contents.TryGetValue(key, out List<Object> list))
-            {
-                list = new List<Object>();
-                AssetBundle.Contents[key] = list;
-            }
-            foreach (Object a in assets)
-            {
-                if (a is GameObject go)
-                {
-                    go.sceneHandle = 0;
-                }
-                a.persistent = true;
-                list.Add(a);
-            }
-        }
 
         /// <summary>Names a layer (the game's project settings; Unity's built-in layers are named already).</summary>
         public static void SetLayerName(int layer, string name) => LayerMask.Names[layer] = name;
@@ -301,56 +254,5 @@ namespace UnityEngine.StandIn
         public static void SetDataPath(string path) => Application.dataPath = path.Replace('\\', '/');
 
         public static void SetPersistentDataPath(string path) => Application.persistentDataPath = path.Replace('\\', '/');
-
-        public static void SetConsoleLogPath(string path) => Application.consoleLogPath = path;
-
-        public static void SetVersion(string version) => Application.version = version;
-
-        public static void SetFocus(bool focused) => Application.RaiseFocus(focused);
-
-        /// <summary>Whether Debug.Log lines are also written to the console (default true).</summary>
-        public static bool EchoLogToConsole
-        {
-            get => Debug.echoToConsole;
-            set => Debug.echoToConsole = value;
-        }
-
-        /// <summary>URLs passed to Application.OpenURL.</summary>
-        public static IReadOnlyList<string> OpenedUrls => Application.openedUrls;
-
-        public static bool QuitRequested => Application.quitRequested;
-
-        /// <summary>Destroys what Destroy queued, at once.</summary>
-        public static void FlushDestroyed() => Registry.FlushDestroyQueue(true);
-
-        /// <summary>Fires Application.quitting and OnApplicationQuit as a closing game does.</summary>
-        public static void Quit()
-        {
-            foreach (MonoBehaviour mb in LiveBehaviours())
-            {
-                Lifecycle.Call(mb, Lifecycle.Hook.OnApplicationQuit);
-            }
-            Application.Quit();
-        }
-
-        /// <summary>Destroys every object, stops coroutines and timers, clears keys, registered resources and PlayerPrefs, resets Time and the scenes.</summary>
-        public static void Reset()
-        {
-            Coroutines.StopEverything();
-            Invoker.Clear();
-            Registry.Clear();
-            InputState.Reset();
-            SceneManager.ResetAll();
-            Time.Reset();
-            PlayerPrefs.DeleteAll();
-            Resources.Registered.Clear();
-            AssetBundle.Contents.Clear();
-            Application.openedUrls.Clear();
-            Application.quitRequested = false;
-            lock (PendingOperations)
-            {
-                PendingOperations.Clear();
-            }
-        }
     }
 }

@@ -478,16 +478,12 @@ namespace UnityEngine.StandIn
         internal static Vector2 mouseScroll;
 
         private static readonly HashSet<Key> PressNext = new HashSet<Key>();
-        private static readonly HashSet<Key> HoldNext = new HashSet<Key>();
-        private static readonly HashSet<Key> ReleaseNext = new HashSet<Key>();
         private static readonly HashSet<Key> Held = new HashSet<Key>();
         private static readonly HashSet<Key> PressedOnce = new HashSet<Key>();
         private static readonly Dictionary<Key, int> Pressed = new Dictionary<Key, int>();
         private static readonly Dictionary<Key, int> Released = new Dictionary<Key, int>();
 
         internal static void Press(Key key) => PressNext.Add(key);
-        internal static void Hold(Key key) => HoldNext.Add(key);
-        internal static void Release(Key key) => ReleaseNext.Add(key);
 
         /// <summary>Called at the start of each frame (after Time advanced).</summary>
         internal static void BeginFrame()
@@ -499,14 +495,6 @@ namespace UnityEngine.StandIn
                 Released[k] = frame;
             }
             PressedOnce.Clear();
-            foreach (Key k in ReleaseNext)
-            {
-                if (Held.Remove(k))
-                {
-                    Released[k] = frame;
-                }
-            }
-            ReleaseNext.Clear();
             foreach (Key k in PressNext)
             {
                 if (!Held.Contains(k))
@@ -517,15 +505,6 @@ namespace UnityEngine.StandIn
                 }
             }
             PressNext.Clear();
-            foreach (Key k in HoldNext)
-            {
-                if (!Held.Contains(k))
-                {
-                    Pressed[k] = frame;
-                    Held.Add(k);
-                }
-            }
-            HoldNext.Clear();
             mouseScroll = Vector2.zero;
         }
 
@@ -577,17 +556,5 @@ namespace UnityEngine.StandIn
             return Enum.TryParse(name, true, out key) && key != Key.None;
         }
 
-        internal static void Reset()
-        {
-            PressNext.Clear();
-            HoldNext.Clear();
-            ReleaseNext.Clear();
-            Held.Clear();
-            PressedOnce.Clear();
-            Pressed.Clear();
-            Released.Clear();
-            mousePosition = Vector2.zero;
-            mouseScroll = Vector2.zero;
-        }
     }
 }

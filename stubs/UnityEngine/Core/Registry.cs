@@ -174,20 +174,5 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void Clear()
-        {
-            foreach (GameObject go in AllGameObjects())
-            {
-                if (!go.destroyed && go.transformField.parentField == null)
-                {
-                    Object.DestroyNow(go);
-                }
-            }
-            lock (Gate)
-            {
-                GameObjects.Clear();
-                DestroyQueue.Clear();
-            }
-        }
     }
 }

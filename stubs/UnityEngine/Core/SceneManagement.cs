@@ -283,18 +283,5 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
-        internal static void ResetAll()
-        {
-            Pending.Clear();
-            foreach (SceneData d in Loaded.ToArray())
-            {
-                d.loaded = false;
-            }
-            Loaded.Clear();
-            SceneData first = new SceneData { handle = nextHandle++, name = string.Empty, path = string.Empty, buildIndex = 0, loaded = true };
-            Scenes[first.handle] = first;
-            Loaded.Add(first);
-            ActiveHandle = first.handle;
-        }
     }
 }

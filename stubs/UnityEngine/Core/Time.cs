@@ -68,20 +68,5 @@ namespace UnityEngine
             timeValue += scaledDelta;
         }
 
-        internal static void Reset()
-        {
-            timeValue = 0;
-            unscaledTimeValue = 0;
-            fixedTimeValue = 0;
-            fixedUnscaledTimeValue = 0;
-            deltaTimeValue = 0f;
-            unscaledDeltaTimeValue = 0f;
-            smoothDeltaTimeValue = 0f;
-            frameCountValue = 0;
-            levelLoadTime = 0;
-            timeScale = 1f;
-            fixedDeltaTime = 0.02f;
-            maximumDeltaTime = 0.3333333f;
-        }
     }
 }
