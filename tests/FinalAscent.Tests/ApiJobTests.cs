@@ -1,0 +1,94 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class ApiJobTests
+    {
+        private readonly PluginFixture _start;
+
+        public ApiJobTests(PluginFixture start) => _start = start;
+
+        private static TfaBiome Biome(string id) => new TfaBiome
+        {
+            Id = id,
+            Version = "1.0",
+            Build = slot => Empty(),
+            Replaces = new[] { "Alpine" },
+            Names = new Dictionary<string, string> { { "en", "Test Peaks" } },
+        };
+
+        private static IEnumerator Empty()
+        {
+            yield break;
+        }
+
+        private static string Log() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+
+        // Job 91: a good biome registers and is offered for its stage; an empty id or a duplicate is refused with why.
+        [Fact]
+        public void ModBiomeRegistersOnceAndBadOnesAreRefused()
+        {
+            Assert.True(TfaBiomes.Register(Biome("testpeaks")));
+            Assert.Contains(FinalAscentModBiomes.For("Alpine"), b => b.Id == "testpeaks");
+            Assert.DoesNotContain(FinalAscentModBiomes.For("Mesa"), b => b.Id == "testpeaks");
+
+            Assert.False(TfaBiomes.Register(Biome("testpeaks")));
+            Assert.Contains("'testpeaks' rejected: Id is already registered.", Log());
+            Assert.False(TfaBiomes.Register(Biome("")));
+            Assert.Contains("rejected: Id must be 2-24 lowercase letters or digits.", Log());
+        }
+
+        // Job 95: the run query follows the room's key; the local player's properties carry the version.
+        [Fact]
+        public void RunQueryFollowsTheRoomAndThePlayerCarriesTheVersion()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            Host.RunFrames(3);
+            Assert.Equal("3.0.4", FinalAscentVersions.VersionOf(PhotonNetwork.LocalPlayer));
+
+            try
+            {
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "FA", true } });
+                Assert.True(TfaBiomes.IsFinalAscentRun);
+            }
+            finally
+            {
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "FA", null } });
+            }
+            Assert.False(TfaBiomes.IsFinalAscentRun);
+        }
+
+        // Job 89: the Diagnose setting turns the detail log on.
+        [Fact]
+        public void DiagnoseSettingTurnsTheDetailLogOn()
+        {
+            var diagnose = _start.Plugin.Config.Bind("Final Ascent", "Diagnose", false);
+            Plugin.Detail("detail line one");
+            Assert.False(Plugin.Diagnosing);
+            try
+            {
+                diagnose.Value = true;
+                Assert.True(Plugin.Diagnosing);
+                Plugin.Detail("detail line two");
+            }
+            finally
+            {
+                diagnose.Value = false;
+            }
+            Assert.DoesNotContain("detail line one", Log());
+            Assert.Contains("detail line two", Log());
+        }
+    }
+}
