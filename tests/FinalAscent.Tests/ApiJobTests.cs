@@ -90,5 +90,38 @@ namespace FinalAscent.Tests
             Assert.DoesNotContain("detail line one", Log());
             Assert.Contains("detail line two", Log());
         }
+
+        // Job 96: the Leveling mod's award guard is let through only in a Final Ascent run on the island.
+        [Fact]
+        public void LevelingAwardPassesOnlyInAFinalAscentRun()
+        {
+            Host.LoadScene("WilIsland");
+            Leveling.LevelingAPI.AddExperience(10f, true, false);
+            Assert.False(Leveling.LevelingAPI.LastAllowed);
+            try
+            {
+                TrueFinalAscent.FinalAscent.Active = true;
+                Leveling.LevelingAPI.AddExperience(10f, true, false);
+                Assert.True(Leveling.LevelingAPI.LastAllowed);
+            }
+            finally
+            {
+                TrueFinalAscent.FinalAscent.Active = false;
+            }
+        }
+    }
+}
+
+namespace Leveling
+{
+    /// <summary>The test's host of the other mod's API, found by its full name as the mod looks for it.</summary>
+    public static class LevelingAPI
+    {
+        public static bool LastAllowed;
+
+        public static void AddExperience(float amount, bool applyAscentMultiplier = true, bool allowAwardInAirport = false)
+        {
+            LastAllowed = allowAwardInAirport;
+        }
     }
 }
