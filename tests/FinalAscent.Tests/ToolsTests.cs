@@ -1,0 +1,79 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using HarmonyLib;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class ToolsTests
+    {
+        public ToolsTests(PluginFixture start)
+        {
+        }
+
+        // Job 88: the pause menu's log panel saves the running session's logs as one zip.
+        [Fact]
+        public void LogPanelSavesTheRunningSessionAsAZip()
+        {
+            var menu = new GameObject("PauseMenu", typeof(RectTransform));
+            try
+            {
+                menu.AddComponent<PauseMenuHandler>();
+                Plugin.Log.LogInfo("[Test] a line of this session");
+                Host.RunFrames(2);
+                var save = Traverse.Create(typeof(FinalAscentLogPanel)).Field("_save").GetValue<Button>();
+                Assert.True(save.interactable);
+                save.onClick.Invoke();
+
+                string zip = Directory.GetFiles(FinalAscentStore.Saved, "TrueFinalAscent-Log-*.zip").Single();
+                using (ZipArchive archive = ZipFile.OpenRead(zip))
+                using (var reader = new StreamReader(archive.GetEntry("bepinex.log").Open()))
+                {
+                    Assert.Contains("[Test] a line of this session", reader.ReadToEnd());
+                }
+            }
+            finally
+            {
+                Object.Destroy(menu);
+            }
+        }
+
+        // Job 90: F6 opens the test menu only while the developer file lies in the mod's folder.
+        [Fact]
+        public void F6OpensTheTestMenuOnlyForTheDeveloper()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            var body = new GameObject("Character");
+            Character.localCharacter = body.AddComponent<Character>();
+            string flag = FinalAscentStore.State("developer.txt");
+            try
+            {
+                Host.PressKey(Key.F6);
+                Host.RunFrames(1);
+                Assert.Null(Object.FindObjectOfType<FinalAscentTestWindow>());
+
+                File.WriteAllText(flag, "");
+                Host.RunFrames(320);
+                Host.PressKey(Key.F6);
+                Host.RunFrames(1);
+                Assert.True(Object.FindObjectOfType<FinalAscentTestWindow>().isOpen);
+            }
+            finally
+            {
+                File.Delete(flag);
+                Host.RunFrames(320);
+                Object.Destroy(body);
+                Host.RunFrames(1);
+            }
+        }
+    }
+}
