@@ -176,9 +176,10 @@ namespace TrueFinalAscent
                     continue;
                 }
                 string prefab = CloneRootName(one.transform);
-                // The start camp check comes last because it is the costliest: IsChildOf climbs
+                // The start and foot camp checks come last because they are the costliest: IsChildOf climbs
                 // the hierarchy.
-                if (prefab == null || !byPrefab.TryGetValue(prefab, out HashSet<string> defaults) || defaults.Count == 0 || OnStartCamp(one.transform, hold))
+                if (prefab == null || !byPrefab.TryGetValue(prefab, out HashSet<string> defaults) || defaults.Count == 0 || OnStartCamp(one.transform, hold)
+                    || FinalAscentStartCamp.OnFoot(one.transform))
                 {
                     continue; // unknown, or the table knows nothing worth comparing.
                 }

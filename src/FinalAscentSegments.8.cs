@@ -2852,7 +2852,8 @@ internal static class FinalAscentSegments
 
     internal static void ShowDressing(FinalAscentStage stage)
     {
-        if (stage?.Dressing != null && !stage.Dressing.activeSelf)
+        // A wall held off behind a solo hull never flips on here.
+        if (stage?.Dressing != null && !stage.Dressing.activeSelf && !FinalAscentSolo.HeldBehind(stage.Dressing))
         {
             stage.Dressing.SetActive(true);
             Plugin.Detail(Tag + "   Exit '" + stage.Dressing.name + "' of " + stage.Kind + " slot " + (stage.Ordinal + 1) + " on.");
@@ -3439,11 +3440,33 @@ internal static class FinalAscentSegments
 
         int switched = 0;
         Transform host = stage.Root.transform;
+        bool downDome = FinalAscentChain.DownDomeAt(stage.Ordinal);
+        // A standing descent nadir is seen: its terrain and everything above it come up.
+        bool downNadir = FinalAscentChain.DownNadirAt(stage.Ordinal) && stage.Terrain != null;
+        if (downDome)
+        {
+            FinalAscentSummitScree.LeaveDown(stage.Ordinal);
+        }
+
+        if (downNadir)
+        {
+            for (Transform above = stage.Terrain.transform; above != null; above = above == host ? null : above.parent)
+            {
+                if (!above.gameObject.activeSelf)
+                {
+                    above.gameObject.SetActive(true);
+                }
+            }
+        }
+
         for (int i = 0; i < host.childCount; i++)
         {
             GameObject child = host.GetChild(i).gameObject;
-            // The terrain and both temple objects stay up. Every other root child goes off.
-            if (stage.Terrain != null && child == stage.Terrain || child.name == "Temple_Segment" || child.name == "Gloom Temple")
+            // A descent dome keeps all its blocks. Otherwise the terrain (and, on a descent nadir,
+            // what holds it), both temple objects and the shore's sea stay up. Every other root
+            // child goes off.
+            if (downDome || stage.Terrain != null && child == stage.Terrain || child.name == "Temple_Segment" || child.name == "Gloom Temple"
+                || downNadir && stage.Terrain.transform.IsChildOf(child.transform) || child.name == "FA_ShoreSea")
             {
                 continue;
             }
@@ -3474,6 +3497,18 @@ internal static class FinalAscentSegments
         foreach (SpecialDayZone zone in stage.Root.GetComponentsInChildren<SpecialDayZone>(true))
         {
             extras.Add(zone.gameObject);
+        }
+
+        // On a descent nadir the terrain's own holders stay; its "Water (1)" still goes off.
+        Transform water = downNadir ? stage.Terrain.transform.Find("Water (1)") : null;
+        if (water != null)
+        {
+            extras.Add(water.gameObject);
+        }
+
+        if (downNadir)
+        {
+            extras.RemoveAll(extra => extra != null && stage.Terrain.transform.IsChildOf(extra.transform));
         }
 
         foreach (GameObject extra in extras)

@@ -2149,7 +2149,9 @@ namespace TrueFinalAscent
 
         private static Sprite SizeGlyph(ScaleAxis axis)
         {
-            return FinalAscentApocalypsePanel.Pencil() ?? FinalAscentGlyphs.Pen();
+            bool width = axis == ScaleAxis.Length;
+            Sprite sprite = FinalAscentIcons.Ruler(width);
+            return sprite != null ? sprite : width ? FinalAscentGlyphs.Length() : FinalAscentGlyphs.Height();
         }
 
         private string SizeTip(FinalAscentSetupWindow.ChainRow row)

@@ -70,11 +70,12 @@ internal static class FinalAscentStageCampfirePatch
             return;
         }
 
-        // Rest grills never change the segment, even off the chain.
-        if (FinalAscentGrow.IsRestPart(__instance.transform))
+        // Rest and island grills never change the segment, even off the chain.
+        bool island = FinalAscentRestGrill.IsIsland(__instance);
+        if (island || FinalAscentGrow.IsRestPart(__instance.transform))
         {
             updateSegment = false;
-            Plugin.Log.LogInfo($"[FinalAscent] Rest grill '{__instance.name}' lit.");
+            Plugin.Log.LogInfo($"[FinalAscent] {(island ? "Island" : "Rest")} grill '{__instance.name}' lit.");
             return;
         }
 
