@@ -585,6 +585,108 @@ namespace TrueFinalAscent
             return ledges;
         }
 
+        /// <summary>The ledger of a descending place, turned a half turn about its root as it
+        /// stands now: the hook's ledges seen from the turned reel.</summary>
+        internal static StairLedges Posed(StairLedges ledges, Vector3 rootNow)
+        {
+            RibbonGrid grid = ledges.Grid;
+            int columns = grid.P.GetLength(0);
+            int rows = grid.P.GetLength(1);
+            float length = grid.S[grid.S.Length - 1];
+            Vector3[,] points = new Vector3[columns, rows];
+            float[] s = new float[grid.S.Length];
+            for (int col = 0; col < columns; col++)
+            {
+                // Columns are reversed so that s still rises from 0 after the turn. Points move from
+                // the hook root into the current root's frame.
+                int mirrored = columns - 1 - col;
+                s[mirrored] = length - grid.S[col];
+                for (int row = 0; row < rows; row++)
+                {
+                    points[mirrored, row] = rootNow + FinalAscentChain.Turn(grid.P[col, row] - ledges.RootAtHook);
+                }
+            }
+
+            StairLedges posed = LedgesOf(new RibbonGrid() { S = s, Rows = grid.Rows, P = points, RowS = grid.RowS, Path = grid.Path }, ledges.Plan, rootNow);
+            KeepHookQuads(posed, ledges, columns);
+            foreach (Vector3 keep in ledges.Keep)
+            {
+                // Keep holds x and z in its x and y, with a third value carried unchanged.
+                Vector3 turned = rootNow + FinalAscentChain.Turn(new Vector3(keep.x, ledges.RootAtHook.y, keep.y) - ledges.RootAtHook);
+                posed.Keep.Add(new Vector3(turned.x, turned.z, keep.z));
+            }
+            return posed;
+        }
+
+        /// <summary>Keeps only the quads of the turned grid whose mirror was a ledge quad at the
+        /// hook, and shrinks the boxes to them.</summary>
+        private static void KeepHookQuads(StairLedges world, StairLedges hook, int cols)
+        {
+            Vector3[,] points = world.Grid.P;
+            for (int step = 1; step < world.Cells.Count && step < hook.Cells.Count; step++)
+            {
+                HashSet<int> hookQuads = new HashSet<int>();
+                if (hook.Cells[step] != null)
+                {
+                    foreach (List<int> quads in hook.Cells[step].Values)
+                    {
+                        hookQuads.UnionWith(quads);
+                    }
+                }
+
+                Dictionary<long, List<int>> cells = world.Cells[step];
+                HashSet<int> dropped = new HashSet<int>();
+                HashSet<int> kept = new HashSet<int>();
+                List<long> empty = new List<long>();
+                foreach (KeyValuePair<long, List<int>> cell in cells)
+                {
+                    foreach (int quad in cell.Value)
+                    {
+                        // A world quad keyed by its left column c spans points c and c+1, which mirror
+                        // to points cols-1-c and cols-2-c, so its hook quad is keyed by cols-2-c. With
+                        // 11 columns of points, world quad 0 matches hook quad 9.
+                        int col = quad >> 12;
+                        int row = quad & 4095;
+                        (hookQuads.Contains(((cols - 2 - col) << 12) | row) ? kept : dropped).Add(quad);
+                    }
+                    cell.Value.RemoveAll(dropped.Contains);
+                    if (cell.Value.Count == 0)
+                    {
+                        empty.Add(cell.Key);
+                    }
+                }
+                foreach (long key in empty)
+                {
+                    cells.Remove(key);
+                }
+
+                // With nothing dropped, the box from LedgesOf stands. Faces falls by two per distinct
+                // dropped quad, even when that quad was listed in several cells.
+                if (dropped.Count == 0)
+                {
+                    continue;
+                }
+                world.Faces -= 2 * dropped.Count;
+                float xMin = float.MaxValue;
+                float xMax = float.MinValue;
+                float zMin = float.MaxValue;
+                float zMax = float.MinValue;
+                foreach (int quad in kept)
+                {
+                    int col = quad >> 12;
+                    int row = quad & 4095;
+                    foreach (Vector3 corner in new Vector3[] { points[col, row], points[col + 1, row], points[col + 1, row + 1], points[col, row + 1] })
+                    {
+                        xMin = Mathf.Min(xMin, corner.x);
+                        xMax = Mathf.Max(xMax, corner.x);
+                        zMin = Mathf.Min(zMin, corner.z);
+                        zMax = Mathf.Max(zMax, corner.z);
+                    }
+                }
+                world.Box[step] = xMax > xMin ? Rect.MinMaxRect(xMin, zMin, xMax, zMax) : new Rect(0f, 0f, 0f, 0f);
+            }
+        }
+
         private static bool Up(Vector3 a, Vector3 b, Vector3 c)
         {
             Vector3 n = Vector3.Cross(b - a, c - a);
@@ -669,8 +771,12 @@ namespace TrueFinalAscent
             GameObject holder = new GameObject(holderName);
             holder.transform.SetParent(under, false);
             holder.transform.SetAsLastSibling();
+            if (place.Down)
+            {
+                ledges = Posed(ledges, place.Root.transform.position);
+            }
             // Shift carries the ledger's positions from where the root stood when they were
-            // recorded to where it stands now.
+            // recorded to where it stands now; after Posed it is zero.
             Vector3 shift = place.Root.transform.position - ledges.RootAtHook;
             int dressed = 0;
             for (int step = 1; step <= ledges.Plan.Steps; step++)
