@@ -134,8 +134,29 @@ namespace TrueFinalAscent
                     }
                     plan.Breaks[i] = seg;
                 }
+                if (kind == ChainKind.Alpine && HasRest(kind, percent))
+                {
+                    // On Alpine routes with a rest, the flight line nearest 700 below the rest
+                    // middle keeps no break.
+                    plan.Breaks[StairLedgeNear(plan, RestMidY(kind, dims.y) - 700f)] = null;
+                }
             }
             return plan;
+        }
+
+        /// <summary>The inner flight line whose bound lies nearest the given rise; ties keep the
+        /// lower one, and with two flights or fewer it is line 1.</summary>
+        internal static int StairLedgeNear(StairPlan plan, float rise)
+        {
+            int nearest = 1;
+            for (int i = 2; i < plan.Steps; i++)
+            {
+                if (Mathf.Abs(plan.Bound[i] - rise) < Mathf.Abs(plan.Bound[nearest] - rise))
+                {
+                    nearest = i;
+                }
+            }
+            return nearest;
         }
 
         /// <summary>The reel's profile: the plan's corners joined by rounded arcs, with the
