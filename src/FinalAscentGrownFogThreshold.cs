@@ -57,7 +57,10 @@ internal static class FinalAscentGrownFogThreshold
         float forwardWas = __instance.currentStartForward;
         // Example: lowest player at y=100, grown origin at y=600: 100+0.18*500=190. The Max keeps
         // the start from dropping below the lowest player when the origin is beneath it.
-        __instance.currentStartHeight = Mathf.Max(minY + Share * (grown.y - minY), minY);
+        // Past the descent the fog never reaches the climbing party.
+        __instance.currentStartHeight = FinalAscentDescent.Passed(newOrigin.moveOnHeight)
+            ? float.NegativeInfinity
+            : Mathf.Max(minY + Share * (grown.y - minY), minY);
         // No clamp here: an origin behind the players puts the start behind the rearmost one.
         __instance.currentStartForward = minZ + Share * (grown.z - minZ);
 

@@ -2824,7 +2824,11 @@ internal static class FinalAscentSegments
         // An approach camp is a Nadir first stage without its own next camp. Its campfire goes on
         // at the start.
         bool approachCamp = first.Kind == ChainKind.Nadir && !first.NextOwnCamp;
-        if ((gated || approachCamp) && first.Campfire != null && !first.Campfire.activeSelf)
+        // The same for a descent first stage without its own next camp, and for a first stage
+        // whose own camp lies right before a descent dome.
+        bool downCamp = FinalAscentDescent.IsDown(first) && !first.NextOwnCamp;
+        bool downDomeAhead = first.NextOwnCamp && FinalAscentChain.DownDomeAt(first.Ordinal + 1);
+        if ((gated || approachCamp || downCamp || downDomeAhead) && first.Campfire != null && !first.Campfire.activeSelf)
         {
             first.Campfire.SetActive(true);
             on.Add("camp '" + first.Campfire.name + "' on");
@@ -3173,6 +3177,12 @@ internal static class FinalAscentSegments
             origin.moveOnHeight = height;
             origin.moveOnForward = forward;
             NoteGrownFog(origin, growthAway, shrunk);
+        }
+
+        // A descent stage's sphere always moves on in height.
+        if (FinalAscentDescent.IsDown(next) && !FinalAscentStillFog.Holds(next))
+        {
+            origin.moveOnHeight = float.NegativeInfinity;
         }
 
         float lead = origin.moveOnForward - here.z;
@@ -4854,10 +4864,10 @@ internal static class FinalAscentSegments
     {
         CampFogZ = null;
         Vector3? camp = FireOf(StrippedCamp);
-        if (camp == null && FinalAscentChain.Last == ChainKind.Nadir)
+        if (camp == null && FinalAscentChain.Last == ChainKind.Nadir && !FinalAscentChain.LastDown)
         {
-            // Without a stripped camp, a last Nadir takes its camp from the walk end of the last
-            // exit.
+            // Without a stripped camp, a last Nadir not taken downward takes its camp from the
+            // walk end of the last exit.
             camp = FinalAscentChain.ExitAt(FinalAscentChain.Run.Count - 1) - FinalAscentChain.NadirCamp + FinalAscentChain.NadirWalkEnd;
         }
 
