@@ -3,6 +3,7 @@
 // It is global, as in the game; files of src/ that mean Photon's player alias Photon.Realtime.Player.
 using Photon.Pun;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 public class Player : MonoBehaviourPun
 {
@@ -27,6 +28,7 @@ public class Player : MonoBehaviourPun
     }
 
     // Puts the item into the first empty hotbar slot.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ushort itemID, ItemInstanceData instanceData, out ItemSlot slot)
     {
         slot = null;

@@ -22,8 +22,9 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            var window = new GameObject("BoardingPass", typeof(RectTransform));
-            BoardingPass pass = window.AddComponent<BoardingPass>();
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            GameObject window = pass.gameObject;
+            pass.Open();
             var panel = new GameObject("Panel", typeof(RectTransform), typeof(Image));
             panel.transform.SetParent(window.transform, false);
             Image fill = panel.GetComponent<Image>();
@@ -51,7 +52,8 @@ namespace FinalAscent.Tests
             finally
             {
                 Plugin.DarkMode.Value = false;
-                Object.Destroy(window);
+                Object.Destroy(panel);
+                pass.Close();
             }
         }
     }

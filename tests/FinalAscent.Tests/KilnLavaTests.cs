@@ -53,12 +53,7 @@ namespace FinalAscent.Tests
 
         private static PropSpawner Spawner(string segment)
         {
-            var spawner = new GameObject("LavaRivers (1)").AddComponent<PropSpawner>();
-            spawner.transform.SetParent(new GameObject(segment).transform, false);
-            var river = new GameObject("LavaRiver");
-            river.transform.SetParent(spawner.transform, false);
-            spawner.spawned.Add(river);
-            return spawner;
+            return System.Array.Find(Object.FindObjectsByType<PropSpawner>(FindObjectsSortMode.None), s => s.transform.parent.name == segment);
         }
     }
 }

@@ -21,7 +21,6 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            var map = new GameObject("Map").AddComponent<MapHandler>();
             GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
             Character scout = body.AddComponent<Character>();
             Character.localCharacter = scout;
@@ -49,7 +48,6 @@ namespace FinalAscent.Tests
                 File.Delete(save);
                 File.Delete(save + ".tfa-held");
                 Object.Destroy(body);
-                Object.Destroy(map.gameObject);
                 Host.LoadScene("Airport");
             }
         }

@@ -1,5 +1,6 @@
 using TrueFinalAscent;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace FinalAscent.Tests
@@ -14,7 +15,8 @@ namespace FinalAscent.Tests
         [Fact]
         public void PassOpensOnFinalAscentOnlyWhenAsked()
         {
-            var pass = new GameObject("BoardingPass").AddComponent<BoardingPass>();
+            Host.LoadScene("Airport");
+            var pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
             try
             {
                 pass.ascentIndex = 2;
@@ -29,7 +31,7 @@ namespace FinalAscent.Tests
             finally
             {
                 Plugin.StartOnFinalAscent.Value = false;
-                Object.Destroy(pass.gameObject);
+                pass.Close();
             }
         }
     }

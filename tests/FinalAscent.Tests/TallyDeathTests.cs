@@ -22,7 +22,6 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("apocalypse");
             Host.LoadScene("WilIsland");
-            var map = new GameObject("Map").AddComponent<MapHandler>();
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [FinalAscentApocalypse.RoomKey] = true });
             GameObject settledBody = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
             Character settled = settledBody.AddComponent<Character>();

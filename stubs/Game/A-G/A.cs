@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 public enum ACHIEVEMENTTYPE
 {
@@ -35,11 +36,13 @@ public class AOE : MonoBehaviour
     public bool requireLineOfSigh;
     public bool explodeOnEnable;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
         if (explodeOnEnable) Explode();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Explode()
     {
         foreach (Character target in Character.AllCharacters)
@@ -72,11 +75,13 @@ public class AchievementManager : Zorro.Core.Singleton<AchievementManager>
         return maxAscent;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAchievementUnlocked(ACHIEVEMENTTYPE achievementType)
     {
         return unlocked.Contains(achievementType);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TestTimeAchievements()
     {
     }
@@ -110,30 +115,45 @@ public class AddScreenshake : MonoBehaviour
 public class AirportCheckInKiosk : MonoBehaviourPun
 {
     public bool awoken;
-    public string loadedScene;
-    public int loadedAscent;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         awoken = true;
     }
 
-    public void StartGame()
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartGame(int ascent)
     {
-        LoadIslandMaster(Ascents.currentAscent, new byte[0]);
+        LoadIslandMaster(ascent, RunSettings.GetSerializedRunSettings());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadIslandMaster(int ascent, byte[] serializedRunSettings)
     {
         photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", ascent, serializedRunSettings);
     }
 
+    // Every client takes the ascent and goes to the island behind the loading screen, which lives across the load.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void BeginIslandLoadRPC(string sceneName, int ascent, byte[] serializedRunSettings)
     {
-        loadedScene = sceneName;
-        loadedAscent = ascent;
         Ascents.currentAscent = ascent;
+        LoadingScreenHandler screen = FindFirstObjectByType<LoadingScreenHandler>();
+        if (screen == null)
+        {
+            screen = new GameObject("LoadingScreenHandler").AddComponent<LoadingScreenHandler>();
+            DontDestroyOnLoad(screen.gameObject);
+        }
+        screen.Load(new[] { LoadIsland(sceneName) });
+    }
+
+    private static System.Collections.IEnumerator LoadIsland(string sceneName)
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
+        yield return null;
+        MapHandler.InitializeMap();
     }
 }
 
@@ -175,11 +195,13 @@ public class AmbienceAudio : MonoBehaviour
     private CitadelAmbience _citadelAmbience;
     private GameObject _volcanoObj;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         _citadelAmbience = FindFirstObjectByType<CitadelAmbience>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (priorityMusicTimer > 0f) priorityMusicTimer -= Time.deltaTime;
@@ -213,6 +235,7 @@ public class AmbienceManager : MonoBehaviour
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         currentFog = Mathf.Min(currentFog, maxFog);
@@ -246,6 +269,7 @@ public class Antlion : MonoBehaviour
         timer = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         timer += Time.deltaTime;
@@ -284,11 +308,13 @@ public class ArrowShooter : MonoBehaviourPun, IPunObservable
         line.SetPosition(1, pos + forward * warningLineLength);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         counter += Time.fixedDeltaTime;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
         if (stream.IsWriting) stream.SendNext(ammo);
@@ -316,6 +342,7 @@ public class AscentUI : MonoBehaviour
 {
     public TMP_Text text;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (text != null) text.text = Ascents.currentAscent.ToString();
@@ -326,7 +353,11 @@ public static class Ascents
 {
     public static int currentAscent;
 
-    public static float fallDamageMultiplier => currentAscent >= 1 ? 2f : 1f;
+    public static float fallDamageMultiplier
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => currentAscent >= 1 ? 2f : 1f;
+    }
     public static float etcDamageMultiplier => 1f;
     public static float hungerRateMultiplier => currentAscent >= 2 ? 1.6f : 1f;
     public static int itemWeightModifier => currentAscent >= 3 ? 1 : 0;
@@ -344,6 +375,7 @@ public class AudioLevelSlider : MonoBehaviour
     public TMP_Text playerName;
     public UnityEngine.UI.Slider slider;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(Photon.Realtime.Player player)
     {
         this.player = player;

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using Peak.Afflictions;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 public class Action_ApplyAffliction : ItemAction
 {
     public Affliction affliction;
     public Affliction[] extraAfflictions;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
@@ -33,6 +35,7 @@ public class Action_AskBingBong : ItemAction
         Ask();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Ask()
     {
         if (source != null) source.Play();
@@ -74,6 +77,7 @@ public class Action_InflictPoison : ItemAction
     public float delay;
     public float poisonPerSecond;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
@@ -88,6 +92,7 @@ public class Action_ModifyStatus : ItemAction
     public float changeAmount;
     public bool ifSkeleton;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
@@ -103,6 +108,7 @@ public class Action_RandomMushroomEffect : ItemAction
     public static int[] BadEffects = new int[0];
     public int mushroomTypeIndex;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
@@ -115,12 +121,14 @@ public class Action_RaycastDart : ItemAction
     public float dartCollisionSize = 0.25f;
     public GameObject dartVFX;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         FireDart();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FireDart()
     {
         Character character = ItemActionHolder.Of(this);
@@ -138,6 +146,7 @@ public class Action_RaycastDart : ItemAction
         RPC_DartImpact(from, to);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_DartImpact(Vector3 origin, Vector3 endpoint)
     {
@@ -175,6 +184,7 @@ public class Action_Spawn : ItemAction
         RPCSpawn(transform.position, transform.rotation);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPCSpawn(Vector3 position, Quaternion rotation)
     {
@@ -186,6 +196,7 @@ public class Action_WarpToBiome : ItemAction
 {
     public Segment segmentToWarpTo;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
@@ -194,6 +205,7 @@ public class Action_WarpToBiome : ItemAction
 
 public class Action_WarpToRandomPlayer : ItemAction
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RunAction()
     {
         Character character = ItemActionHolder.Of(this);

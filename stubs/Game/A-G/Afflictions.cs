@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 // Stand-in of the game's afflictions (Peak.Afflictions, Assembly-CSharp), written from the mod's callers in src/.
 namespace Peak.Afflictions
 {
@@ -60,6 +61,7 @@ namespace Peak.Afflictions
 
         public override AfflictionType GetAfflictionType() => AfflictionType.PoisonOverTime;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffect()
         {
             if (timeElapsed > delayBeforeEffect && character != null && character.refs != null && character.refs.afflictions != null)
@@ -97,6 +99,7 @@ namespace Peak.Afflictions
     {
         public override AfflictionType GetAfflictionType() => AfflictionType.BingBongShield;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffectNetworked()
         {
         }
@@ -106,6 +109,7 @@ namespace Peak.Afflictions
     {
         public override AfflictionType GetAfflictionType() => AfflictionType.Invincibility;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffectNetworked()
         {
         }
@@ -120,6 +124,7 @@ namespace Peak.Afflictions
     {
         public override AfflictionType GetAfflictionType() => AfflictionType.Sunscreen;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffectNetworked()
         {
         }
@@ -129,6 +134,7 @@ namespace Peak.Afflictions
     {
         public override AfflictionType GetAfflictionType() => AfflictionType.ZombieBite;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffect()
         {
         }

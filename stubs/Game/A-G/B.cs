@@ -5,11 +5,13 @@ using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.CompilerServices;
 
 public class Backpack : Item
 {
     public int stashCount;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stash(Character interactor, byte backpackSlotID)
     {
         stashCount++;
@@ -26,6 +28,7 @@ public class BackpackOnBackVisuals : MonoBehaviour
     public Character character;
     public bool viewActive = true;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return interactor != null && viewActive;
@@ -59,6 +62,7 @@ public class BackpackVisuals : MonoBehaviour
 {
     public Dictionary<byte, Item> spawnedVisualItems = new Dictionary<byte, Item>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
     }
@@ -82,9 +86,11 @@ public class BadgeManager : MonoBehaviour
     public BadgeUI selectedBadge
     {
         get { return _selectedBadge; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         set { _selectedBadge = value; }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public BadgeData GetBadgeData(ACHIEVEMENTTYPE achievementType)
     {
         if (badgeData == null) return null;
@@ -101,6 +107,7 @@ public class BadgeUI : MonoBehaviour
     public BadgeData data;
     public bool interactable;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(BadgeData data, bool interactable)
     {
         this.data = data;
@@ -132,11 +139,13 @@ public class BananaPeel : ItemComponent
     public SFX_Instance[] slipSFX = new SFX_Instance[0];
     private float counter;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         counter += Time.deltaTime;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_TriggerBanana(int viewID)
     {
@@ -183,16 +192,19 @@ public class BeeSwarm : MonoBehaviourPun
     private bool dispersing;
     private Vector3 lastSawBeehivePosition;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         lastSawBeehivePosition = transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (dispersing && beeParticles != null) beeParticles.Stop();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
     }
@@ -214,6 +226,7 @@ public class Beetle : MonoBehaviourPun
 {
     public int attacks;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InflictAttack(Character character)
     {
         attacks++;
@@ -223,6 +236,7 @@ public class Beetle : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TargetValid(Character target)
     {
         return target != null && !target.data.dead;
@@ -332,17 +346,20 @@ public class BoardingPass : MenuWindow
     public override bool blocksPlayerInput => true;
     public override bool closeOnUICancel => true;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGame()
     {
         started = true;
-        if (kiosk != null) kiosk.StartGame();
+        if (kiosk != null) kiosk.StartGame(ascentIndex);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateAscent()
     {
         if (ascentTitle != null) ascentTitle.text = ascentIndex.ToString();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnClose()
     {
     }
@@ -369,6 +386,7 @@ public class Bodypart : MonoBehaviour
         if (Rig != null) Rig.AddForce(force, mode);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Drag(float drag, bool ignoreRagdoll = false)
     {
         if (Rig != null) Rig.linearVelocity *= Mathf.Clamp01(1f - drag);
@@ -400,6 +418,7 @@ public class Bonkable : ItemComponent
     public float minBonkVelocity = 10f;
     public float bonkForce = 100f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Bonk(Collision coll)
     {
         Character target = coll != null && coll.collider != null ? coll.collider.GetComponentInParent<Character>() : null;
@@ -416,6 +435,7 @@ public class Breakable : ItemComponent
 {
     public bool broken;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Break(Collision coll)
     {
         Character target = coll != null && coll.collider != null ? coll.collider.GetComponentInParent<Character>() : null;
@@ -430,11 +450,13 @@ public class BreakableBridge : MonoBehaviourPun
     private bool isBreaking;
     private Dictionary<Character, float> peopleOnBridgeDict = new Dictionary<Character, float>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         peopleOnBridge = peopleOnBridgeDict.Count;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBridgeCollision(Character character)
     {
         if (character == null) return;
@@ -448,6 +470,7 @@ public class Bugfix : MonoBehaviour
     public static Dictionary<Bugfix, Character> AllAttachedBugs = new Dictionary<Bugfix, Character>();
     private float counter;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         counter += Time.deltaTime;

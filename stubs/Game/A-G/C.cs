@@ -8,20 +8,24 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.CompilerServices;
 
 // A cactus ball: a sticky item that sticks where it touches a character.
 public class CactusBall : StickyItemComponent
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollide(Character character, Bodypart bodypart)
     {
         if (character == null || bodypart == null || stuckToCharacter != null) return;
         StickToCharacterLocal(character, bodypart, transform.position - bodypart.transform.position);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void StickToCharacterLocal(Character character, Bodypart bodypart, Vector3 worldOffset)
     {
         base.StickToCharacterLocal(character, bodypart, worldOffset);
@@ -66,6 +70,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
     private float startRot;
     private Vector2 startSize;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         if (!ALL_CAMPFIRES.Contains(this)) ALL_CAMPFIRES.Add(this);
@@ -98,11 +103,13 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         return found;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return state == FireState.Unlit && interactor != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
     }
@@ -125,6 +132,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         return transform;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetInteractionText()
     {
         return state == FireState.Unlit ? "Light" : "";
@@ -145,6 +153,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         return 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact_CastFinished(Character interactor)
     {
         if (IsInteractible(interactor)) photonView.RPC("Light_Rpc", RpcTarget.All, true, 0f);
@@ -163,6 +172,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         state = FireState.Lit;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void Light_Rpc(bool updateSegment, float burningFor)
     {
@@ -174,6 +184,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         if (!skipMoraleBoost) ApplyCampfireProtection();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void Extinguish_Rpc()
     {
@@ -181,6 +192,7 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         if (fireParticles != null) fireParticles.Stop();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyCampfireProtection()
     {
         protectionsApplied++;
@@ -225,6 +237,7 @@ public class CharacterCustomization : MonoBehaviourPun
 
     public Color PlayerColor
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             Customization set = Customization.Instance;
@@ -241,52 +254,62 @@ public class CharacterCustomization : MonoBehaviourPun
         _character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void BecomeChicken()
     {
         isChicken = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void BecomeHuman()
     {
         isChicken = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PulseStatus(Color c, float intensity)
     {
         statusColor = c;
         statusIntensity = intensity;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerDataChange(PersistentPlayerData playerData)
     {
         skinIndex = GetSkinIndex(playerData);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetSkinIndex(PersistentPlayerData playerData)
     {
         return 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetMouthIndex(PersistentPlayerData playerData)
     {
         return 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetAccessoryIndex(PersistentPlayerData playerData)
     {
         return 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCharacterSkinColor(int index)
     {
         skinIndex = index;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCharacterMouth(int index)
     {
         mouthIndex = index;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCharacterAccessory(int index)
     {
         accessoryIndex = index;
@@ -306,6 +329,7 @@ public class CharacterCustomizationData
     public int currentAccessory;
     public int currentSash;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CorrectValues()
     {
         if (currentSkin < 0) currentSkin = 0;
@@ -331,13 +355,19 @@ public class CharacterSpawner : MonoBehaviourPun
     private bool hasSpawnedPlayer;
     private bool scoutsRevived;
 
-    public bool ScoutsWereRevivedAtCurrentBaseCamp => scoutsRevived;
+    public bool ScoutsWereRevivedAtCurrentBaseCamp
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => scoutsRevived;
+    }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnHostCharacter()
     {
         SpawnMyPlayerCharacter(SpawnFlavor.Transition);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Character SpawnMyPlayerCharacter(SpawnFlavor spawnFlavor)
     {
         if (hasSpawnedPlayer) return Character.localCharacter;
@@ -349,18 +379,21 @@ public class CharacterSpawner : MonoBehaviourPun
         return character != null ? character : made.AddComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_NewPlayerSpawn(Segment currentMapStage, bool canRevive, int lastReviveSegment, PhotonMessageInfo info)
     {
         scoutsRevived = canRevive;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_ReconnectingPlayerSpawn(Segment currentMapStage, ReconnectData reconnectData, SerializableRunBasedValues achievementData, bool canRevive, int lastReviveSegment, PhotonMessageInfo info)
     {
         scoutsRevived = canRevive;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void KillImmediately()
     {
         Character local = Character.localCharacter;
@@ -393,11 +426,13 @@ public class ClimbHandle : MonoBehaviourPun, IInteractible
     public bool isPickaxe;
     public bool broken;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return !broken && interactor != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
         if (interactor != null && interactor.data != null) interactor.data.currentClimbHandle = this;
@@ -448,6 +483,7 @@ public class ClimbModifierSurface : MonoBehaviour
     public CharacterAfflictions.STATUSTYPE statusType;
     public Action<Character> onClimbAction;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClimb(Character character)
     {
         onClimbAction?.Invoke(character);
@@ -471,6 +507,7 @@ public class CloudFungus : MonoBehaviour
 {
     public bool broken;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Break()
     {
         broken = true;
@@ -509,11 +546,13 @@ public class CollisionModifier : MonoBehaviour
     public Action<Character, CollisionModifier, Collision, Bodypart> onCollide;
     private float lastCollide = -100f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanStand(Character character)
     {
         return standable && character != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Collide(Character character, ContactPoint contactPoint, Collision collision, Bodypart bodypart)
     {
         if (character == null || Time.time - lastCollide < cooldown) return;
@@ -556,6 +595,7 @@ public class CompassPointer : ItemComponent
         UpdateHeadingPirate();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateHeadingPirate()
     {
         heading = currentLuggageVector.sqrMagnitude > 0f ? currentLuggageVector.normalized : heading;
@@ -602,12 +642,14 @@ public class Condor : MonoBehaviourPun
         _lastPos = _initPos;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (_state == CondorState.Idle || _state == CondorState.Scanning) Scan();
         _lastPos = transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Scan()
     {
         _state = CondorState.Scanning;
@@ -621,6 +663,7 @@ public class Condor : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Swoop(Character character)
     {
         _targetChar = character;
@@ -633,6 +676,7 @@ public class Condor : MonoBehaviourPun
         _state = CondorState.Returning;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
     }
@@ -664,11 +708,13 @@ public class Constructable : ItemComponent
 
     public Character holderCharacter => item != null ? item.holderCharacter : null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (holderCharacter != null && holderCharacter.IsLocal) CreateOrMovePreview();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateOrMovePreview()
     {
         if (previewPrefab == null) return;
@@ -692,6 +738,7 @@ public class ConstructablePreview : MonoBehaviour
 
     public ConstructablePreviewAvoidanceSphere[] avoidanceSpheres = new ConstructablePreviewAvoidanceSphere[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CollisionValid()
     {
         foreach (ConstructablePreviewAvoidanceSphere sphere in avoidanceSpheres)
@@ -708,6 +755,7 @@ public class CookingBehavior_ReplaceItem : AdditionalCookingBehavior
     public Item replaceWith;
     public bool replaced;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void TriggerBehaviour(int cookedAmount)
     {
         replaced = true;
@@ -725,10 +773,12 @@ public class CustomOptionsWindow : MenuWindow
     public override bool blocksPlayerInput => true;
     public override bool closeOnUICancel => true;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnOpen()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenBoardingPass()
     {
         if (boardingPass != null) boardingPass.Open();
@@ -754,6 +804,7 @@ public class Customization : Zorro.Core.Singleton<Customization>
     public CustomizationOption[] sashes = new CustomizationOption[0];
     public CustomizationOption[] fits = new CustomizationOption[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<CustomizationOption> TryGetUnlockedCosmetics(BadgeData badge)
     {
         List<CustomizationOption> found = new List<CustomizationOption>();

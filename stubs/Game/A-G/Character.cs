@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Peak.Afflictions;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 public class Character : MonoBehaviourPun
 {
@@ -39,6 +40,7 @@ public class Character : MonoBehaviourPun
 
     public Vector3 Center
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             if (refs != null && refs.hip != null) return refs.hip.transform.position;
@@ -60,6 +62,7 @@ public class Character : MonoBehaviourPun
         return refs != null && refs.hip != null ? refs.hip.transform.position : transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         data = Ensure<CharacterData>();
@@ -109,6 +112,7 @@ public class Character : MonoBehaviourPun
         if (observedCharacter == this) observedCharacter = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (data == null) return;
@@ -122,33 +126,39 @@ public class Character : MonoBehaviourPun
         HandleLife();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVariablesFixed()
     {
         CalculateWorldMovementDir();
         if (CanRegenStamina()) AddStamina(Time.fixedDeltaTime * 0.2f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CalculateWorldMovementDir()
     {
         if (data == null || input == null) return;
         data.worldMovementInput = data.lookDirection_Flat * input.movementInput.y + data.lookDirection_Right * input.movementInput.x;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CanRegenStamina()
     {
         return data != null && !data.dead && data.sinceUseStamina > 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckJump()
     {
         return input != null && input.jumpWasPressed && data != null && data.isGrounded;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckSprint()
     {
         return input != null && input.sprintIsPressed && data != null && data.currentStamina > 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleLife()
     {
         if (data == null || data.dead) return;
@@ -156,6 +166,7 @@ public class Character : MonoBehaviourPun
         if (data.passedOut) HandlePassedOut();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandlePassedOut()
     {
         data.deathTimer += Time.fixedDeltaTime;
@@ -172,6 +183,7 @@ public class Character : MonoBehaviourPun
         return data.currentStamina + data.extraStamina;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseStamina(float usage, bool useBonusStamina = true, bool ignoreInfinite = false)
     {
         if (infiniteStam && !ignoreInfinite) return true;
@@ -191,6 +203,7 @@ public class Character : MonoBehaviourPun
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddStamina(float add)
     {
         data.currentStamina = Mathf.Clamp(data.currentStamina + add, 0f, GetMaxStamina());
@@ -206,6 +219,7 @@ public class Character : MonoBehaviourPun
         data.extraStamina = Mathf.Clamp01(amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsStuck()
     {
         return data != null && data.currentStickyItem != null;
@@ -225,10 +239,12 @@ public class Character : MonoBehaviourPun
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryCheckpoint()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RegainItems()
     {
     }
@@ -257,17 +273,20 @@ public class Character : MonoBehaviourPun
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSpectatePosition()
     {
         return Center;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public BodypartType GetPartType(Rigidbody rigidbody)
     {
         Bodypart part = rigidbody != null ? rigidbody.GetComponent<Bodypart>() : null;
         return part != null ? part.partType : BodypartType.Hip;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddForce(Vector3 move, float minRandomMultiplier = 1f, float maxRandomMultiplier = 1f)
     {
         float factor = Random.Range(minRandomMultiplier, maxRandomMultiplier);
@@ -278,11 +297,13 @@ public class Character : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddForceToBodyPart(Rigidbody rig, Vector3 partForce, Vector3 wholeBodyForce)
     {
         if (rig != null) rig.AddForce(partForce + wholeBodyForce, ForceMode.Acceleration);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_AddForceAtPosition(Vector3 force, Vector3 point, float radius)
     {
@@ -294,23 +315,27 @@ public class Character : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Fall(float seconds, float screenShake = 0f)
     {
         refs.view.RPC("RPCA_Fall", RpcTarget.All, seconds, screenShake);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_Fall(float seconds, float screenShake)
     {
         data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_UnFall()
     {
         data.fallSeconds = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_PassOut()
     {
@@ -318,6 +343,7 @@ public class Character : MonoBehaviourPun
         data.fullyConscious = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_UnPassOut()
     {
@@ -332,6 +358,7 @@ public class Character : MonoBehaviourPun
         RPCA_Die(Center);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_Die(Vector3 itemSpawnPoint)
     {
@@ -347,10 +374,12 @@ public class Character : MonoBehaviourPun
         data.dead = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SpawnSkeletonOnDeath()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_ReviveAtPosition(Vector3 position, bool applyStatus, int segmentToRevive)
     {
@@ -362,6 +391,7 @@ public class Character : MonoBehaviourPun
         WarpPlayer(position, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void WarpPlayer(Vector3 position, bool poof)
     {
         warping = true;
@@ -378,28 +408,33 @@ public class Character : MonoBehaviourPun
         WarpPlayer(position, poof);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishZombifying()
     {
         isZombie = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void GetFedItemRPC(int itemPhotonID)
     {
         data.sinceGrabFriend = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCEndGame()
     {
         forceWin = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryStickBodypart(Bodypart bodypart, Vector3 position, CharacterAfflictions.STATUSTYPE statusType, float statusAmount)
     {
         return bodypart != null && !data.dead;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_Stick(BodypartType bodypartType, Vector3 position)
     {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Peak.Afflictions;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 public class CharacterData : MonoBehaviourPun
 {
@@ -98,6 +99,7 @@ public class CharacterData : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPetrify(int amount)
     {
         petrifyAmount = Mathf.Clamp(amount, 0, 100);
@@ -202,6 +204,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateNormalStatuses()
     {
         MountainProgressHandler progress = Zorro.Core.Singleton<MountainProgressHandler>.Instance;
@@ -242,6 +245,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         return Mathf.Round(amount * 40f) / 40f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool playEffects = true, bool notify = true, bool ignoreInvincibility = false, bool ignoreSkeleton = false)
     {
         if (amount <= 0f) return false;
@@ -253,12 +257,14 @@ public class CharacterAfflictions : MonoBehaviourPun
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SubtractStatus(STATUSTYPE statusType, float amount, bool fromRPC = false, bool decreasedNaturally = false)
     {
         int i = (int)statusType;
         currentStatuses[i] = Mathf.Max(0f, currentStatuses[i] - Mathf.Abs(amount));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetStatus(STATUSTYPE statusType, float amount, bool pushStatus = true)
     {
         currentStatuses[(int)statusType] = Mathf.Clamp(amount, 0f, GetStatusCap(statusType));
@@ -274,17 +280,20 @@ public class CharacterAfflictions : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSunHeat(float amount)
     {
         sunHeat += amount;
         AddStatus(STATUSTYPE.Hot, amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddPetrify(int petrify)
     {
         if (character != null && character.data != null) character.data.SetPetrify(character.data.petrifyAmount + petrify);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddAffliction(Affliction affliction, bool fromRPC = false)
     {
         if (affliction == null) return false;
@@ -314,6 +323,7 @@ public class CharacterAfflictions : MonoBehaviourPun
         afflictionList.RemoveAll(a => a is Affliction_PoisonOverTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddThorn(int type, ushort thornID, bool fromRPC)
     {
         AddStatus(STATUSTYPE.Thorns, 0.05f);

@@ -6,6 +6,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 public class CharacterMovement : MonoBehaviourPun
 {
@@ -46,6 +47,7 @@ public class CharacterMovement : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (character == null) character = GetComponent<Character>();
@@ -55,6 +57,7 @@ public class CharacterMovement : MonoBehaviourPun
         CheckFallDamage();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EvaluateGroundChecks()
     {
         float lowest = float.PositiveInfinity;
@@ -69,6 +72,7 @@ public class CharacterMovement : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
         if (character == null || character.data == null || !character.data.isGrounded || fallTime <= 0f) return;
@@ -101,20 +105,24 @@ public class CharacterMovement : MonoBehaviourPun
         fallDamageCapEndTime = Time.time + seconds;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckForPalJump()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetGravityForce()
     {
         return Vector3.down * maxGravity;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMovementForce()
     {
         return 10f * movementModifier * waterMovementModifier;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyExtraDrag(float extraDrag, bool ignoreRagdoll = false)
     {
         extraDragApplied = extraDrag;
@@ -124,37 +132,44 @@ public class CharacterMovement : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyGlider(float extraDrag, float extraXZDrag, float soarForwardForce)
     {
         extraDragApplied = extraDrag + extraXZDrag;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyParasolDrag(float extraDrag, float extraXZDrag)
     {
         extraDragApplied = extraDrag + extraXZDrag;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetWaterMovementModifier(float movement, float jump, bool inWater)
     {
         waterMovementModifier = movement;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Stand()
     {
     }
 
     // The stand-in's jetpack always has fuel: asked to fire, it fires.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryJetpack()
     {
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void JetpackRPC(float fuel)
     {
         rocketActive = fuel > 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void JumpRpc(bool isPalJump)
     {
@@ -181,6 +196,7 @@ public class CharacterClimbing : MonoBehaviourPun
         view = GetComponent<PhotonView>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (character == null) character = GetComponent<Character>();
@@ -188,11 +204,13 @@ public class CharacterClimbing : MonoBehaviourPun
         if (character.data.isClimbing) Climbing();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Climbing()
     {
         character.data.climbPos = GetRequestedPostition();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetRequestedPostition()
     {
         Vector3 input = character != null && character.input != null ? (Vector3)character.input.movementInput : Vector3.zero;
@@ -200,33 +218,39 @@ public class CharacterClimbing : MonoBehaviourPun
         return character.data.climbPos + (input * climbSpeedMod + slide) * Time.deltaTime;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanClimb()
     {
         return character != null && character.data != null && !character.data.dead && character.data.currentStamina > 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryToStartWallClimb(bool forceAttempt = false, Vector3 overide = default, bool botGrab = false, float raycastDistance = 1.5f)
     {
         RaycastHit hit = SampleWall();
         if (hit.collider != null && CanClimb()) StartClimbRpc(hit.point, hit.normal);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private RaycastHit SampleWall()
     {
         Physics.Raycast(RaycastPos(), character != null ? character.data.lookDirection : transform.forward, out RaycastHit hit, 1.5f);
         return hit;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 RaycastPos()
     {
         return character != null ? character.Center : transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetVisualClimberPos(Vector3 sampleNormal)
     {
         return character.data.climbPos + sampleNormal * 0.4f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void StartClimbRpc(Vector3 climbPos, Vector3 climbNormal)
     {
@@ -236,22 +260,26 @@ public class CharacterClimbing : MonoBehaviourPun
         character.data.sinceStartClimb = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCA_ClimbJump()
     {
         character.data.sinceClimbJump = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleClimbHandle()
     {
         if (character == null || character.data.currentClimbHandle == null) return;
         character.data.climbPos = character.data.currentClimbHandle.transform.position + new Vector3(-0.7f, -0.3f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 HandlePos()
     {
         if (character == null || character.data.currentClimbHandle == null) return transform.position;
@@ -314,37 +342,45 @@ public class CharacterItems : MonoBehaviourPun
         AddParasolDrag();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HoldItem(Item item)
     {
         if (item != null && item.rig != null) item.rig.AddForce((GetItemHoldPos(item) - item.transform.position) * holdForce, ForceMode.Acceleration);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddGravity()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddMovementForce()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddDrag()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddParasolDrag()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetItemHoldPos(Item item)
     {
         return character != null ? character.Center + character.data.lookDirection * 0.6f : transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetItemPosLeft(Item item)
     {
         return character != null ? character.Center - character.data.lookDirection_Right * 0.3f : transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EquipSlot(Optionable<byte> slotID)
     {
         currentSelectedSlot = slotID;
@@ -356,6 +392,7 @@ public class CharacterItems : MonoBehaviourPun
         if (character != null) character.data.currentItem = item;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttachItem(Item item)
     {
         Equip(item);
@@ -371,23 +408,27 @@ public class CharacterItems : MonoBehaviourPun
         if (held != null) Destroy(held.gameObject);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPickupAccepted(byte slotID)
     {
         currentSelectedSlot = Optionable<byte>.Some(slotID);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void DropItemFromSlotRPC(byte slotID, Vector3 spawnPosition)
     {
         if (currentSelectedSlot.IsSome && currentSelectedSlot.Value == slotID) currentSelectedSlot = Optionable<byte>.None;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void DropItemRpc(float throwCharge, byte slotID, Vector3 spawnPos, Vector3 velocity, Quaternion rotation, ItemInstanceData itemInstanceData, bool isThrow)
     {
         if (character != null) character.data.currentItem = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_SpawnItemInHandMaster(string itemName)
     {
@@ -398,6 +439,7 @@ public class CharacterItems : MonoBehaviourPun
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InstantiateClimbingSpikePreview()
     {
         if (currentClimbingSpikeComponent != null && currentClimbingSpikeComponent.climbingSpikePreviewPrefab != null)
@@ -406,6 +448,7 @@ public class CharacterItems : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RaycastClimbingSpikeStart()
     {
         float distance = currentClimbingSpikeComponent != null ? currentClimbingSpikeComponent.climbingSpikeStartDistance : 2f;
@@ -414,6 +457,7 @@ public class CharacterItems : MonoBehaviourPun
         return Physics.Raycast(from, along, out climbingSpikeHit, distance);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool WithinClimbingSpikePreviewRange()
     {
         float distance = currentClimbingSpikeComponent != null ? currentClimbingSpikeComponent.climbingSpikePreviewDisableDistance : 2f;
@@ -447,6 +491,7 @@ public class CharacterRagdoll : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
     }
@@ -502,14 +547,17 @@ public class CharacterAnimations : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ConfigureIK()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void HandleIK()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayEmote(string emoteName)
     {
     }
@@ -529,6 +577,7 @@ public class CharacterCarrying : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartCarry(Character target)
     {
         if (character == null || target == null) return;
@@ -565,11 +614,13 @@ public class CharacterGrabbing : MonoBehaviourPun
         if (character != null && character.data != null && character.data.isReaching) Reach();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanGrab()
     {
         return character != null && character.data != null && !character.data.dead && !character.data.passedOut;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Reach()
     {
         foreach (Character other in Character.AllCharacters)
@@ -583,6 +634,7 @@ public class CharacterGrabbing : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool TargetCanBeHelped(Character target, Character helper)
     {
         return target != null && helper != null && target != helper && !target.data.dead;
@@ -598,6 +650,7 @@ public class CharacterGrabbing : MonoBehaviourPun
         KickCast(distance, range, force);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void KickCast(float distance, float range, float force)
     {
         if (character == null) return;
@@ -666,6 +719,7 @@ public class CharacterInput : MonoBehaviour
         Sample(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Sample(bool playerMovementActive)
     {
         ResetInput();
@@ -712,6 +766,7 @@ public class CharacterInteractible : MonoBehaviourPun, IInteractibleConstant
         return IsPrimaryInteractible(interactor) || IsSecondaryInteractible(interactor);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPrimaryInteractible(Character interactor)
     {
         return character != null && interactor != null && interactor != character && (character.data.passedOut || character.data.dead);
@@ -744,6 +799,7 @@ public class CharacterInteractible : MonoBehaviourPun, IInteractibleConstant
         return transform;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetInteractionText()
     {
         return "Carry";
@@ -759,11 +815,13 @@ public class CharacterInteractible : MonoBehaviourPun, IInteractibleConstant
         return IsPrimaryInteractible(interactor);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetInteractTime(Character interactor)
     {
         return 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact_CastFinished(Character interactor)
     {
         if (character != null && interactor != null && interactor.refs.carriying != null) interactor.refs.carriying.StartCarry(character);
@@ -793,10 +851,12 @@ public class CharacterBackpackHandler : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StashInBackpack(Character interactor, byte backpackSlotID)
     {
         stashCount++;
@@ -816,12 +876,14 @@ public class CharacterBalloons : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (character == null || character.refs.movement == null || tiedBalloons.Count == 0) return;
         character.refs.movement.balloonFloatMultiplier = 1f / (1f + tiedBalloons.Count);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TieNewBalloon(int colorIndex)
     {
         TiedBalloon balloon = new GameObject("TiedBalloon").AddComponent<TiedBalloon>();
@@ -839,12 +901,14 @@ public class CharacterRopeHandling : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (character == null || character.data == null || !character.data.isRopeClimbing) return;
         character.data.climbPos += Vector3.up * climbSpeedMod * Time.deltaTime;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetPosition()
     {
         return character != null ? character.data.climbPos : transform.position;
@@ -869,6 +933,7 @@ public class CharacterVineClimbing : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (character == null || character.data == null || !character.data.isVineClimbing) return;
@@ -876,10 +941,12 @@ public class CharacterVineClimbing : MonoBehaviourPun
         Climbing();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Climbing()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void GrabVineRpc(PhotonView ropeView, int segmentIndex)
     {
@@ -910,12 +977,14 @@ public class CharacterVoiceHandler : MonoBehaviourPun
         m_source = GetComponent<AudioSource>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         PushToTalk();
         audioLevel = m_currentlyTransmitting ? 1f : 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void PushToTalk()
     {
         Keyboard keyboard = Keyboard.current;
@@ -940,6 +1009,7 @@ public class CharacterStats : MonoBehaviourPun
         character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (character == null) return;
@@ -951,6 +1021,7 @@ public class CharacterStats : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Record(bool useOverridePosition, float overrideHeight)
     {
         float height = useOverridePosition ? overrideHeight : heightInMeters;
@@ -959,6 +1030,7 @@ public class CharacterStats : MonoBehaviourPun
         Simplify();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Simplify()
     {
         if (timelineInfo.Count < 3) return;
@@ -968,6 +1040,7 @@ public class CharacterStats : MonoBehaviourPun
         if (Mathf.Approximately(a.height, b.height) && Mathf.Approximately(b.height, c.height)) timelineInfo.RemoveAt(timelineInfo.Count - 2);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixLastEntry()
     {
         if (timelineInfo.Count == 0) return;
@@ -976,6 +1049,7 @@ public class CharacterStats : MonoBehaviourPun
         timelineInfo[timelineInfo.Count - 1] = new EndScreen.TimelineInfo(last.biome, (ushort)height, last.timestamp, last.Note);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int UnitsToMeters(float units)
     {
         return Mathf.RoundToInt(Mathf.Min(units * unitsToMeters, 1200f));
@@ -1005,6 +1079,7 @@ public class CharacterSyncer : MonoBehaviourPun
         m_character = GetComponent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public CharacterSyncData GetDataToWrite()
     {
         CharacterSyncData data = new CharacterSyncData();
@@ -1021,6 +1096,7 @@ public class CharacterSyncer : MonoBehaviourPun
         return data;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDataReceived(CharacterSyncData data)
     {
         lastReceived = data;
@@ -1031,6 +1107,7 @@ public class CharacterSyncer : MonoBehaviourPun
         m_character.data.isGrounded = data.isGrounded;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InterpolateRigPositions()
     {
         if (m_character == null) return;

@@ -6,6 +6,7 @@ using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.CompilerServices;
 
 public enum DataEntryKey
 {
@@ -61,6 +62,7 @@ public class DayNightManager : MonoBehaviourPun
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         timeOfDay += Time.deltaTime / Mathf.Max(0.01f, dayLengthMinutes * 60f) * 24f;
@@ -72,6 +74,7 @@ public class DayNightManager : MonoBehaviourPun
         UpdateCycle();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCycle()
     {
         isDay = timeOfDay >= 6f && timeOfDay < 18f ? 1f : 0f;
@@ -88,6 +91,7 @@ public class DayNightManager : MonoBehaviourPun
         return "_" + param;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void BlendProfiles(DayNightProfile profile)
     {
         newProfile = profile;
@@ -133,6 +137,7 @@ public class DestroyBasedOnPlayerCount : MonoBehaviourPun
 {
     public int destroyIfPlayerCountIsLessThan = 2;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator Start()
     {
         yield return null;
@@ -160,6 +165,7 @@ public class Dynamite : ItemComponent
     public bool lit;
     private Vector3 dynamitePosition;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         dynamitePosition = transform.position;
@@ -170,11 +176,13 @@ public class Dynamite : ItemComponent
         TestLightWick();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TestLightWick()
     {
         dynamitePosition = transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_Explode()
     {
@@ -249,12 +257,14 @@ public class EndScreen : MenuWindow
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         isOpen = true;
         StartCoroutine(TimelineRoutine(Character.AllCharacters));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator TimelineRoutine(List<Character> allCharacters)
     {
         cameraTop = 1300f;
@@ -274,22 +284,26 @@ public class EndScreen : MenuWindow
         yield return BadgeRoutine();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DrawPip(TimelineInfo info)
     {
         float y = info.height / 1200f;
         if (y >= 0f) pipsDrawn++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckPeak(TimelineInfo timelineInfo)
     {
         if (timelineInfo.won) peaksReached++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator BadgeRoutine()
     {
         yield return null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator CosmeticUnlockRoutine(CustomizationOption cosmetic)
     {
         if (cosmeticUnlockObject != null) cosmeticUnlockObject.SetActive(true);
@@ -303,6 +317,7 @@ public class EndScreenScoutWindow : MonoBehaviour
     public TMP_Text scoutName;
     public Character character;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(Character character)
     {
         this.character = character;
@@ -314,6 +329,7 @@ public class EruptionSpawner : MonoBehaviourPun
 {
     public float timer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         timer += Time.deltaTime;
@@ -333,6 +349,7 @@ public class EventOnItemCollision : MonoBehaviour
 {
     public int collisions;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
         collisions++;

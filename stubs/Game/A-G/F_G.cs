@@ -6,17 +6,20 @@ using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.CompilerServices;
 
 public class FakeItem : MonoBehaviour, IInteractible
 {
     public int index;
     public Item realItem;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return interactor != null && realItem != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
         if (interactor != null && realItem != null) GlobalEvents.TriggerItemRequested(realItem, interactor);
@@ -107,6 +110,7 @@ public class FogCutoutHandler : MonoBehaviour
     public FogCutoutZone[] cutoutZones = new FogCutoutZone[0];
     public int index;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         Character local = Character.localCharacter;
@@ -143,6 +147,7 @@ public class FogSphere : MonoBehaviour
     public float currentSize = 100f;
     public Vector3 fogPoint;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         fogPoint = transform.position;
@@ -196,6 +201,7 @@ public class FootStepPlayer : MonoBehaviour
         character = GetComponentInParent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (character == null || character.data == null) return;
@@ -204,6 +210,7 @@ public class FootStepPlayer : MonoBehaviour
         t = grounded;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlayStep()
     {
         stepsPlayed++;
@@ -236,6 +243,7 @@ public class FrogTongue : Mob
     private bool _thrown;
     private bool t;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void FixedUpdate()
     {
         _checkTimer -= Time.fixedDeltaTime;
@@ -248,11 +256,13 @@ public class FrogTongue : Mob
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void LateUpdate()
     {
         t = _isPulling;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckAllCharacters()
     {
         _targetCharacter = null;
@@ -267,6 +277,7 @@ public class FrogTongue : Mob
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
     }
@@ -331,6 +342,7 @@ public class GUIManager : MonoBehaviour
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshInteractablePrompt()
     {
         TMP_Text nameText = interactName != null ? interactName.GetComponentInChildren<TMP_Text>(true) : null;
@@ -338,6 +350,7 @@ public class GUIManager : MonoBehaviour
         if (interactPromptText != null) interactPromptText.text = _currentInteractable != null ? _currentInteractable.GetInteractionText() : "";
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetReticle(GameObject activeReticle)
     {
         this.activeReticle = activeReticle;
@@ -347,6 +360,7 @@ public class GUIManager : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetHeroTitle(string text, AudioClip stinger, bool mysteryTime = false)
     {
         heroTitle = text;
@@ -358,6 +372,7 @@ public class GUIManager : MonoBehaviour
         lastStinger = stinger;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenBackpackWheel(BackpackReference backpackReference)
     {
         wheelActive = true;
@@ -380,26 +395,31 @@ public class GUIManager : MonoBehaviour
         energyDrinkActive = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Quicksave()
     {
         quicksaves++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TheFogRises()
     {
         if (fogRises != null) fogRises.SetActive(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TheGhostsRise()
     {
         if (ghostsRise != null) ghostsRise.SetActive(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TheGloomRises()
     {
         if (gloomRises != null) gloomRises.SetActive(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TheLavaRises()
     {
         if (lavaRises != null) lavaRises.SetActive(true);
@@ -463,6 +483,7 @@ public class GameUtils : MonoBehaviourPun
         permanentItemsPlaced++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void InstantiateAndGrabRPC(string itemPrefabName, PhotonView characterView, int itemViewID)
     {
@@ -516,6 +537,7 @@ public class GenericOptimizer : MonoBehaviour
         UpdateOptimization();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateOptimization()
     {
         bool near = false;
@@ -540,6 +562,7 @@ public class GiantTreeAchievementZone : MonoBehaviour
 {
     public bool reached;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         Character character = other != null ? other.GetComponentInParent<Character>() : null;
@@ -555,6 +578,7 @@ public class Glider : ItemComponent
     public GameObject sfxLoop;
     private bool _gliding;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         Character holder = item != null ? item.holderCharacter : null;
@@ -610,6 +634,7 @@ namespace Peak
         public FogTypes fogType;
         public float height;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             height = transform.position.y;
@@ -625,6 +650,7 @@ namespace Peak
         public bool mysteryTime;
         public bool triggered;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
         }
@@ -643,11 +669,13 @@ namespace Peak
         private float explosionTick;
         private float tickUntilDespawn;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Awake()
         {
             tickUntilDespawn = lifetime;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             tickUntilDespawn -= Time.deltaTime;
@@ -655,31 +683,37 @@ namespace Peak
             if (photonView != null && photonView.IsMine) UpdateExplosion_Host();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateMovement()
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateExplosion_Host()
         {
             if (_readyToExplode) explosionTick += Time.deltaTime;
             if (explosionTick >= timeBeforeNoGoingBackImGonnaExplode && !exploding) Explode();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Explode()
         {
             exploding = true;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool TargetValid(Character c)
         {
             return c != null && c.data != null && !c.data.dead;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CharacterInField(Character c)
         {
             return c != null && Vector3.Distance(c.Center, transform.position) <= fieldRadius;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CharacterEscapedField(Character c)
         {
             return !CharacterInField(c);
@@ -691,6 +725,7 @@ namespace Peak
             Destroy(gameObject);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnDestroy()
         {
         }
@@ -708,6 +743,7 @@ namespace Peak
             Instance = this;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
         }
@@ -730,6 +766,7 @@ namespace Peak
             ALL_GLOOM_SAFE_ZONES.Remove(this);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool CharacterProtectedFromStatus(Character character, out GloomSafeZone zone, out float distanceFromZone)
         {
             zone = null;
@@ -754,6 +791,7 @@ namespace Peak.Island
 {
     public class GloomVoiceConfuser : MonoBehaviour
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
         }

@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 public class HandVisual : MonoBehaviour
 {
@@ -14,6 +15,7 @@ public class HeightmapMesh : MonoBehaviour
     public bool center;
     public float[,] lastHeights;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate(float[,] heights)
     {
         lastHeights = heights;
@@ -39,6 +41,7 @@ public class HotSun : MonoBehaviour
     public float rate = 1f;
     public bool inShade;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         Character local = Character.localCharacter;
@@ -78,12 +81,14 @@ public class Interaction : MonoBehaviour
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TestItemsStuckToMe(out IInteractible interactableResult)
     {
         interactableResult = null;
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoInteractableRaycasts(out IInteractible interactableResult, float overrideDistance = -1f)
     {
         interactableResult = null;
@@ -96,6 +101,7 @@ public class IsLookedAt : MonoBehaviour
     public float visibleDistance = 10f;
     public bool isLookedAt;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         isLookedAt = MainCamera.instance != null

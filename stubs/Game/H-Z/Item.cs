@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 public enum ItemState
 {
@@ -150,6 +151,7 @@ public class Item : MonoBehaviourPun, IInteractible
     }
 
     // A loose item that leaves the world (above 4000 or below -2000) is sent back.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (itemState != ItemState.Ground)
@@ -193,6 +195,7 @@ public class Item : MonoBehaviourPun, IInteractible
         return item != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetState(ItemState setState, Character character = null)
     {
         itemState = setState;
@@ -220,6 +223,7 @@ public class Item : MonoBehaviourPun, IInteractible
         photonView.RPC("SetKinematicRPC", RpcTarget.AllBuffered, value, position, rotation);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void SetKinematicRPC(bool value, Vector3 position, Quaternion rotation)
     {
@@ -228,6 +232,7 @@ public class Item : MonoBehaviourPun, IInteractible
         SetKinematic(value);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RequestPickup(PhotonView characterView)
     {
@@ -238,6 +243,7 @@ public class Item : MonoBehaviourPun, IInteractible
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_SetThrownData(int characterID, float throwCharge)
     {
@@ -246,6 +252,7 @@ public class Item : MonoBehaviourPun, IInteractible
         lastThrownTime = Time.time;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void SetItemInstanceDataRPC(ItemInstanceData instanceData)
     {
@@ -261,6 +268,7 @@ public class Item : MonoBehaviourPun, IInteractible
         pickupDenied = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_Clone()
     {
@@ -274,15 +282,18 @@ public class Item : MonoBehaviourPun, IInteractible
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartUsePrimary()
     {
         isUsingPrimary = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartUseSecondary()
     {
         isUsingSecondary = true;
@@ -300,17 +311,20 @@ public class Item : MonoBehaviourPun, IInteractible
         progress = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishCastPrimary()
     {
         isUsingPrimary = false;
         progress = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return itemState == ItemState.Ground && !blockInteraction;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
         if (interactor != null)
@@ -337,11 +351,13 @@ public class Item : MonoBehaviourPun, IInteractible
         return transform;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetInteractionText()
     {
         return "pick up";
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetName()
     {
         return UIData != null ? UIData.itemName : name;

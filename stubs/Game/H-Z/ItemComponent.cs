@@ -2,6 +2,7 @@
 using System;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // A behaviour on an item prefab that reads and writes the item's instance data.
 public class ItemComponent : MonoBehaviourPun
@@ -48,6 +49,7 @@ public class ItemCooking : ItemComponent
         timesCookedLocal++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_CookingExplode()
     {
@@ -55,6 +57,7 @@ public class ItemCooking : ItemComponent
     }
 
     // Spawns the explosion once, where the item is.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CookingExplodeImpl()
     {
         exploded = true;

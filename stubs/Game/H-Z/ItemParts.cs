@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // The sounds of handling items.
 public class ItemAudioManager : MonoBehaviour
@@ -23,6 +24,7 @@ public class ItemOptimizationManager : MonoBehaviour
     private static List<Item> ITEM_DATA_LIST = new List<Item>();
     public int passes;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         passes++;
@@ -65,6 +67,7 @@ public class ItemScaleSyncer : ItemComponent
 {
     private bool _applyDirectlyToMeshAndCollider;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyScale(float scale)
     {
         transform.localScale = Vector3.one * scale;

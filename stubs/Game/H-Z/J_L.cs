@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // Sounds and animation of using an item.
 public class ItemUseFeedback : MonoBehaviour
@@ -42,6 +43,7 @@ public class JungleVine : MonoBehaviourPun, IInteractible
         return (to - from).sqrMagnitude > 0.01f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ForceBuildVine(Vector3 from, Vector3 to, float hang, Vector3 mid)
     {
         this.from = from;
@@ -65,11 +67,13 @@ public class JungleVine : MonoBehaviourPun, IInteractible
         ForceBuildVine(from, to, hang, mid);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return built;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
     }
@@ -120,6 +124,7 @@ public class LandImpactAudio : MonoBehaviour
         character = GetComponentInParent<Character>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         float y = transform.position.y;
@@ -164,11 +169,13 @@ public class Lava : MonoBehaviour
     public float counter;
     public Vector3 lastPush;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         counter += Time.deltaTime;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()
     {
         Heat();
@@ -185,6 +192,7 @@ public class Lava : MonoBehaviour
     }
 
     // Hotter the closer the local character is to the surface.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Heat()
     {
         Character local = Character.localCharacter;
@@ -205,6 +213,7 @@ public class Lava : MonoBehaviour
     }
 
     // A character that touches the surface is thrown up.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoEffects()
     {
         Character local = Character.localCharacter;
@@ -240,6 +249,7 @@ public class LavaPost : MonoBehaviour
         rend = GetComponent<MeshRenderer>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
         if (rend != null && lavaFadeIn != null && MainCamera.instance != null)
@@ -304,6 +314,7 @@ public class LavaRising : MonoBehaviourPun
         ALL_LAVA.Remove(this);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ReadyToStart()
     {
         return !started && secondsWaitedToStart >= initialWaitTime;
@@ -327,6 +338,7 @@ public class LavaRising : MonoBehaviourPun
         return started && !ended;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (waiting && !started)
@@ -376,6 +388,7 @@ public class LavaRiver : MonoBehaviour
     public int lightsAdded;
     public int spawned;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Apply()
     {
         GenerateData();
@@ -389,6 +402,7 @@ public class LavaRiver : MonoBehaviour
         if (extrude != null) extrude.Rebuild();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void addAlongSpline()
     {
         AddLights();
@@ -417,11 +431,13 @@ public class LevelGenStep : MonoBehaviour
         yield break;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Clear()
     {
         executed = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ExecuteImmediately()
     {
         IEnumerator run = Execute();
@@ -442,11 +458,13 @@ public class LoadingScreenHandler : MonoBehaviour
 {
     public static bool loading;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(IEnumerator[] processes)
     {
         StartCoroutine(Run(processes));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadWithoutDisablingQueue(IEnumerator[] processes)
     {
         StartCoroutine(Run(processes));
@@ -494,6 +512,7 @@ public class LocalizedText : MonoBehaviour
 
     public static Dictionary<string, string> table = new Dictionary<string, string>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string GetText(string id, bool printDebug = false)
     {
         if (id != null && table.TryGetValue(id, out string text))
@@ -513,6 +532,7 @@ public class Luggage : Spawner, IInteractibleConstant
     public string displayName = "Luggage";
     private Renderer[] _mr;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         _mr = GetComponentsInChildren<Renderer>();
@@ -524,6 +544,7 @@ public class Luggage : Spawner, IInteractibleConstant
         ALL_LUGGAGE.Remove(this);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void OpenLuggageRPC(bool spawnItems)
     {
@@ -535,6 +556,7 @@ public class Luggage : Spawner, IInteractibleConstant
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsInteractible(Character interactor)
     {
         return !IsOpen;
@@ -572,6 +594,7 @@ public class Luggage : Spawner, IInteractibleConstant
         return displayName;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsConstantlyInteractable(Character interactor)
     {
         return !IsOpen;
@@ -582,6 +605,7 @@ public class Luggage : Spawner, IInteractibleConstant
         return 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Interact_CastFinished(Character interactor)
     {
         OpenLuggageRPC(true);
@@ -601,6 +625,7 @@ public class LuggageCursed : Luggage
 {
     public bool cursed;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Interact_CastFinished(Character interactor)
     {
         cursed = true;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Peak;
 using Unity.Mathematics;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // The baked light of a level: a 3D grid of light values, sampled on the CPU.
 public class LightVolume : MonoBehaviour
@@ -64,6 +65,7 @@ public class LightVolume : MonoBehaviour
     }
 
     // The grid size from the bounds and the ray spacing.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSize()
     {
         Bounds total = GetTotalBounds();
@@ -75,6 +77,7 @@ public class LightVolume : MonoBehaviour
     }
 
     // The bounds of every valid renderer under the scene parent.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Bounds GetTotalBounds()
     {
         bool any = false;
@@ -94,6 +97,7 @@ public class LightVolume : MonoBehaviour
         return total;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void IterateRenderers(Action<MeshRenderer> action)
     {
         GameObject root = sceneParent != null ? sceneParent : gameObject;
@@ -112,6 +116,7 @@ public class LightVolume : MonoBehaviour
     }
 
     // The lights of the scene, as a buffer for the bake; the count is returned.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private int BuildLights(ref ComputeBuffer lightBuffer)
     {
         Light[] lights = UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None);
@@ -128,6 +133,7 @@ public class LightVolume : MonoBehaviour
     }
 
     // A bake in passes of at most 3,000,000 voxels.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private async Task RunBake()
     {
         SetSize();
@@ -162,6 +168,7 @@ public class LightVolume : MonoBehaviour
     }
 
     // The light at a point: the sky colour where nothing was baked.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Color SamplePosition(Vector3 worldPos, bool useBlur)
     {
         return lightMapData.Uncompressed == null ? skyColor : Color.white * brightness;

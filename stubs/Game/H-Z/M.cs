@@ -4,12 +4,14 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // A bean that grows a vine where it lands.
 public class MagicBean : ItemComponent
 {
     public bool planted;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
     }
@@ -48,6 +50,7 @@ public class MainCameraMovement : MonoBehaviour
         cam = GetComponent<MainCamera>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
         Character local = Character.localCharacter;
@@ -67,6 +70,7 @@ public class MainCameraMovement : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CharacterCam()
     {
         Character local = Character.localCharacter;
@@ -78,6 +82,7 @@ public class MainCameraMovement : MonoBehaviour
         transform.position = Vector3.Lerp(transform.position, targetPlayerPovPosition, Mathf.Clamp01(Time.deltaTime * characterPovLerpRate));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spectate()
     {
         if (specCharacter != null)
@@ -91,6 +96,7 @@ public class MainMenu : MonoBehaviour
 {
     public bool started;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         started = true;
@@ -105,12 +111,14 @@ public class MainMenuMainPage : MonoBehaviour
     [SerializeField]
     private UnityEngine.UI.Button m_continueButton;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetUpContinueButton()
     {
         continueShown = Peak.Quicksave.Exists;
         if (m_continueButton != null) m_continueButton.gameObject.SetActive(continueShown);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void ContinueFromQuicksaveClicked()
     {
         continueClicked = true;
@@ -125,6 +133,7 @@ public class Mandrake : ItemComponent
     private float screamWaitTime = 2f;
     public int screams;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
     {
         base.Awake();
@@ -132,6 +141,7 @@ public class Mandrake : ItemComponent
         timeEvent = GetComponent<TimeEvent>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_Scream()
     {
@@ -145,6 +155,7 @@ public class MandrakeScreamFX : MonoBehaviour
     public AudioSource source;
     public bool playing;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartScreamFX()
     {
         playing = true;
@@ -191,6 +202,7 @@ public abstract class MenuWindow : MonoBehaviour
     public virtual bool closeOnPause => true;
     public virtual bool selectOnOpen => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open()
     {
         isOpen = true;
@@ -208,6 +220,7 @@ public abstract class MenuWindow : MonoBehaviour
         gameObject.SetActive(false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
     }
@@ -262,6 +275,7 @@ public class Mob : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Start()
     {
         rig = GetComponent<Rigidbody>();
@@ -271,6 +285,7 @@ public class Mob : MonoBehaviourPun
         lastPos = startPos;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Update()
     {
         if (mobState == MobState.Dead || sleeping)
@@ -284,21 +299,25 @@ public class Mob : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void FixedUpdate()
     {
         hitGround = DoGroundRaycast();
         lastPos = transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void LateUpdate()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool DoGroundRaycast()
     {
         return Physics.Raycast(transform.position + transform.up * 0.5f, -transform.up, 1f, HelperFunctions.terrainMapMask);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Targeting()
     {
         _timeLastCheckedForTarget = Time.time;
@@ -315,6 +334,7 @@ public class Mob : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Attacking()
     {
         if (Time.time - _timeLastAttacked < attackCooldown + postAttackRest)
@@ -326,6 +346,7 @@ public class Mob : MonoBehaviourPun
         mobState = MobState.Attacking;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TargetValid(Character target)
     {
         return target != null && !target.data.dead

@@ -6,6 +6,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // Something that reacts when a character bounces off it.
 public interface ICollisionModifierEvent
@@ -26,7 +27,11 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         public Biome.BiomeType biome;
         public bool Reached;
 
-        public string localizedTitle => LocalizedText.GetText(title, true);
+        public string localizedTitle
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => LocalizedText.GetText(title, true);
+        }
     }
 
     public ProgressPoint[] progressPoints = new ProgressPoint[0];
@@ -34,12 +39,14 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
 
     public int maxProgressPointReached { get; private set; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitProgressPoints()
     {
         _isInitialized = true;
         maxProgressPointReached = 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (!_isInitialized)
@@ -56,12 +63,14 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CheckReached(ProgressPoint point)
     {
         Character local = Character.localCharacter;
         return local != null && point.transform != null && local.Center.y >= point.transform.position.y;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TriggerReached(ProgressPoint progressPoint, bool playSound)
     {
         progressPoint.Reached = true;
@@ -78,6 +87,7 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
             && position.y >= progressPoints[progressPoints.Length - 1].transform.position.y;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSegmentComplete(int segment)
     {
         if (segment > maxProgressPointReached)
@@ -86,11 +96,13 @@ public class MountainProgressHandler : Singleton<MountainProgressHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void JumpToSegment(int segment)
     {
         maxProgressPointReached = segment;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator DisplaySegmentTitleAfterDelay(int segment)
     {
         yield return new WaitForSeconds(1f);
@@ -107,6 +119,7 @@ public class MovingLava : MonoBehaviour
     public float speed = 1f;
     public float offset;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         offset += speed * Time.deltaTime;
@@ -128,6 +141,7 @@ public class MushroomBounceBadgeTracker : MonoBehaviour, ICollisionModifierEvent
 {
     public int bounces;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBouncedCharacter(Character character)
     {
         if (character != null && character.IsLocal)
@@ -187,11 +201,13 @@ public class MushroomZombie : MonoBehaviourPun
         set { _currentState = value; }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         timeAlive = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         timeAlive += Time.deltaTime;
@@ -202,6 +218,7 @@ public class MushroomZombie : MonoBehaviourPun
         TryLookForTarget();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryLookForTarget()
     {
         if (currentTarget != null && !TargetIsValid(currentTarget))
@@ -210,6 +227,7 @@ public class MushroomZombie : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TargetIsValid(Character target)
     {
         return target != null && !target.data.dead;
@@ -224,6 +242,7 @@ public class MushroomZombie : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_PlaySFX(int index)
     {
@@ -256,6 +275,7 @@ public class MushroomZombieBiteCollider : MonoBehaviour
     public MushroomZombie parentZombie;
     public Character lastBitten;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         Character victim = other != null ? other.GetComponentInParent<Character>() : null;
@@ -273,6 +293,7 @@ public class MushroomZombieSpawner : MonoBehaviour
     public GameObject zombiePrefab;
     public bool spawned;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (cullRandomly && UnityEngine.Random.value < 0.5f)
@@ -313,6 +334,7 @@ public class NetworkedObjectSpawner : MonoBehaviourPun
     public float spawnRate = 10f;
     private float counter;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (!PhotonNetwork.IsMasterClient || objToSpawn == null)
@@ -349,6 +371,7 @@ public class NicksButtonSFX : MonoBehaviour
 // Unparents its object on start.
 public class NoParent : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         transform.SetParent(null, true);
@@ -371,11 +394,13 @@ namespace Peak
             randomOffset = UnityEngine.Random.value;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             travelled += speed * Time.deltaTime;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnTriggerStay(Collider other)
         {
         }
@@ -389,6 +414,7 @@ namespace Peak.Network
     {
         public static bool EnteringRoom;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static RoomOptions HostRoomOptions()
         {
             return new RoomOptions { MaxPlayers = 4, IsVisible = false, IsOpen = true };

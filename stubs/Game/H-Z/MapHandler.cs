@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // The stages of a run, in climbing order.
 public enum Segment
@@ -30,11 +31,13 @@ public class RespawnChest : Luggage
 
     public bool IsSpent => spent;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool IsInteractible(Character interactor)
     {
         return !spent;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Interact_CastFinished(Character interactor)
     {
         if (spent)
@@ -46,6 +49,7 @@ public class RespawnChest : Luggage
         ReviveUsed?.Invoke(this);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public new List<PhotonView> SpawnItems(List<Transform> spawnSpots)
     {
         return base.SpawnItems(spawnSpots ?? new List<Transform>());
@@ -116,6 +120,7 @@ public class MapHandler : Singleton<MapHandler>
 
     public static Campfire CurrentCampfire
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             GameObject root = GetCampfireRoot((int)CurrentSegmentNumber);
@@ -123,10 +128,15 @@ public class MapHandler : Singleton<MapHandler>
         }
     }
 
-    public static bool LastSeenCampfireIsSafe => CurrentCampfire != null;
+    public static bool LastSeenCampfireIsSafe
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => CurrentCampfire != null;
+    }
 
     public static RespawnChest CurrentScoutStatue
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             MapSegment segment = CurrentMapSegment;
@@ -136,6 +146,7 @@ public class MapHandler : Singleton<MapHandler>
 
     public static RespawnChest PreviousScoutStatue
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             int at = (int)CurrentSegmentNumber - 1;
@@ -149,6 +160,7 @@ public class MapHandler : Singleton<MapHandler>
 
     public static RespawnChest BaseCampScoutStatue
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             if (!Exists || Instance.segments.Length == 0 || Instance.segments[0].segmentParent == null)
@@ -161,6 +173,7 @@ public class MapHandler : Singleton<MapHandler>
 
     public static Transform CurrentBaseCampSpawnPoint
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             MapSegment segment = CurrentMapSegment;
@@ -182,6 +195,7 @@ public class MapHandler : Singleton<MapHandler>
         return currentSegment;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Biome.BiomeType GetCurrentBiome()
     {
         MapSegment segment = CurrentMapSegment;
@@ -193,6 +207,7 @@ public class MapHandler : Singleton<MapHandler>
         return biomes.Contains(biome);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitializeMap()
     {
         if (!Exists)
@@ -220,6 +235,7 @@ public class MapHandler : Singleton<MapHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void GoToSegment(Segment s)
     {
         if (Exists)
@@ -228,6 +244,7 @@ public class MapHandler : Singleton<MapHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void JumpToSegmentLogic(Segment newSegment, HashSet<int> playersToTeleport, bool sendToEveryone, bool updateFog)
     {
         int at = (int)newSegment;
@@ -241,12 +258,14 @@ public class MapHandler : Singleton<MapHandler>
         currentSegment = newSegment;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSegmentOnSpawn(Segment segment, int lastRevivedSegment)
     {
         currentSegment = segment;
         _lastRevivedSegment = lastRevivedSegment;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SpawnCampfireItems(GameObject campfireRoot, bool initialSpawn)
     {
         if (campfireRoot == null)
@@ -263,6 +282,7 @@ public class MapHandler : Singleton<MapHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ForceEnablePeak()
     {
         if (respawnThePeak != null)

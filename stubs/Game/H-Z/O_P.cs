@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // The fog sphere that closes in on the climbers, one origin per segment.
 public class OrbFogHandler : Singleton<OrbFogHandler>
@@ -28,6 +29,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
     private FogSphereOrigin[] origins = new FogSphereOrigin[0];
     private FogSphere sphere;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InitNewSphere(FogSphereOrigin newOrigin)
     {
         if (newOrigin != null)
@@ -40,6 +42,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         currentWaitTime = 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFogOrigin(int id)
     {
         currentID = id;
@@ -49,6 +52,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void StartMovingRPC()
     {
@@ -56,6 +60,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         IsFoggingCurrentSegment = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (isMoving)
@@ -68,6 +73,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void WaitToMove()
     {
         if (PlayersAreResting)
@@ -82,6 +88,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
     }
 
     // The sphere shrinks by its speed each frame until it is gone.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Move()
     {
         currentSize -= this.speed * Time.deltaTime;
@@ -94,6 +101,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator WaitForFogCatchUp()
     {
         while (isMoving && !hasArrived)
@@ -102,6 +110,7 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator WaitForReveal()
     {
         float t = 0f;
@@ -131,6 +140,7 @@ public class PassportButton : MonoBehaviour
     public Image icon;
     public CustomizationOption currentOption;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetButton(CustomizationOption option, int index)
     {
         currentOption = option;
@@ -152,6 +162,7 @@ public class PauseMenuAccoladesPage : MonoBehaviour
     public Button backButton;
     public bool started;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         started = true;
@@ -162,6 +173,7 @@ public class PauseMenuHandler : MonoBehaviour
 {
     public bool shown;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
         shown = true;
@@ -193,6 +205,7 @@ public class PlayerGhost : MonoBehaviourPun
     public Character m_owner;
     public Character m_target;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (m_target != null)
@@ -207,6 +220,7 @@ public class PlayerConnectionLog : MonoBehaviourPunCallbacks
 {
     public List<string> lines = new List<string>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
         lines.Add((newPlayer != null ? newPlayer.NickName : "?") + " joined");
@@ -219,6 +233,7 @@ public class PlayerCustomizationDummy : MonoBehaviour
     public CustomizationRefs refs;
     public int colorIndex;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPlayerColor(int index)
     {
         colorIndex = index;
@@ -240,6 +255,7 @@ public static class PlayerHandler
         CharacterRegistered?.Invoke(character);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static List<Character> GetAllPlayerCharacters()
     {
         if (s_FrameCharactersLastCached != Time.frameCount)
@@ -323,6 +339,7 @@ public class PlayerName : MonoBehaviour
 // Sets the global shader values of the local player.
 public class PlayerShaderParams : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         Character local = Character.localCharacter;
@@ -357,6 +374,7 @@ namespace Peak
         public bool broken;
         public int characterID = -1;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         [PunRPC]
         public void RPC_SpawnPetrifiedScout(int characterID)
         {

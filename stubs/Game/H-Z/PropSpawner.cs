@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // A rule a spawn point must pass before a prop is placed.
 [Serializable]
@@ -109,6 +110,7 @@ public class PropSpawner : LevelGenStep
     }
 
     // Tries until the count is met or too many attempts in a row failed.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator SpawnNew()
     {
         numConsecutiveAttempts = 0;
@@ -141,6 +143,7 @@ public class PropSpawner : LevelGenStep
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryToSpawn(int currentSpawnCount)
     {
         SpawnData spawnData = GetRandomPoint();
@@ -179,6 +182,7 @@ public class PropSpawner : LevelGenStep
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static bool AllConstraintsPass(IEnumerable<PropSpawnerConstraint> currentConstraints, SpawnData spawnData)
     {
         foreach (PropSpawnerConstraint constraint in currentConstraints)
@@ -192,6 +196,7 @@ public class PropSpawner : LevelGenStep
     }
 
     // A point in the area, dropped onto the ground below by a ray.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual SpawnData GetRandomPoint()
     {
         Vector3 local = new Vector3(UnityEngine.Random.Range(-0.5f, 0.5f) * area.x, 0f, UnityEngine.Random.Range(-0.5f, 0.5f) * area.y);
@@ -218,6 +223,7 @@ public class PropSpawner_Line : PropSpawner
     public float RayWiggle = 0.1f;
     public bool rayCastSpawn = true;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override SpawnData GetRandomPoint()
     {
         Vector3 along = transform.position + transform.up * UnityEngine.Random.Range(0f, height);
@@ -242,6 +248,7 @@ public class PropSpawner_Sphere : PropSpawner
     public bool rayCastSpawn = true;
     public float radius = 10f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override SpawnData GetRandomPoint()
     {
         Vector3 dir = UnityEngine.Random.onUnitSphere;
@@ -308,6 +315,7 @@ public class PSC_Embedded : PropSpawnerConstraint
     public float RaycastDistance = 2f;
     private float Deadzone = 0.1f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool CheckConstraint(PropSpawner.SpawnData spawnData)
     {
         return IsEmbeddedInCollider(spawnData.pos) == DesiredResult;
@@ -504,6 +512,7 @@ public class PSM_PlacementOffset : PropSpawnerMod
     public Vector2 maxHeight;
 
     // The offset height from the spawn's place in the area.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
     {
         Vector2 at = spawnData != null ? spawnData.placement : Vector2.zero;
@@ -615,6 +624,7 @@ public class PSM_SpecificRotation : PropSpawnerMod
     public bool addRotation;
     public float blend = 1f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void ModifyObject(GameObject spawned, PropSpawner.SpawnData spawnData)
     {
         Quaternion want = Quaternion.Euler(rotation);

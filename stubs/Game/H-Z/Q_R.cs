@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // Where a reconnecting player comes back, and whether that place is usable.
 public struct ReconnectData
@@ -13,6 +14,7 @@ public struct ReconnectData
     public bool dead;
 
     // A position above 1300 or below -2000 is not kept.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static ReconnectData CreateFromCharacter(Character character)
     {
         ReconnectData data = new ReconnectData();
@@ -34,6 +36,7 @@ public class ReconnectHandler : Singleton<ReconnectHandler>
     public Dictionary<int, ReconnectData> records = new Dictionary<int, ReconnectData>();
     public int broadcasts;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateReconnectData(Character character)
     {
         if (character == null || character.photonView == null || character.photonView.Owner == null)
@@ -43,6 +46,7 @@ public class ReconnectHandler : Singleton<ReconnectHandler>
         records[character.photonView.Owner.ActorNumber] = ReconnectData.CreateFromCharacter(character);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void BroadcastMissingPlayerDataIfHost()
     {
         if (PhotonNetwork.IsMasterClient)
@@ -87,6 +91,7 @@ public class RescueHook : ItemComponent
     private Character targetPlayer;
     public RaycastHit lastHit;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         playerHoldingItem = holderCharacter;
@@ -96,6 +101,7 @@ public class RescueHook : ItemComponent
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private RaycastHit GetHit()
     {
         Character holder = holderCharacter;
@@ -108,6 +114,7 @@ public class RescueHook : ItemComponent
         return hit;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPrimaryFinishedCast()
     {
         lastHit = GetHit();
@@ -144,6 +151,7 @@ public class RockMaterialSwapper : MonoBehaviour
         parents = grown;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (mat == null)
@@ -203,6 +211,7 @@ public class Rope : MonoBehaviourPun
     }
 
     // The last segment is held by its joint at the anchor; its collider is on while anchored.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (segments.Count == 0)
@@ -250,6 +259,7 @@ public class RopeBoneVisualizer : MonoBehaviour
         meshRenderer = GetComponentInChildren<SkinnedMeshRenderer>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckVisible()
     {
         if (meshRenderer != null && rope != null)
@@ -259,6 +269,7 @@ public class RopeBoneVisualizer : MonoBehaviour
     }
 
     // The bones follow the segments; then the owner checks the look.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         if (rope == null)
@@ -283,11 +294,13 @@ public class RopeSegment : MonoBehaviour, IInteractible
 {
     public Rope rope;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return rope != null && rope.attachmenState != Rope.ATTACHMENT.UNATTACHED;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
     }
@@ -326,6 +339,7 @@ public class RopeShooter : ItemComponent
 {
     public float maxLength = 30f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool WillAttach()
     {
         if (MainCamera.instance == null)
@@ -351,6 +365,7 @@ public class RopeTier : ItemComponent
     public float maxAnchorDistance = 4f;
     public float maxAnchorGhostDistance = 6f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (anchorPreview == null)
@@ -385,6 +400,7 @@ public class RunManager : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPC_ReceiveRunId(string guid)
     {
@@ -392,6 +408,7 @@ public class RunManager : MonoBehaviourPun
         running = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void EndGame()
     {
         running = false;
@@ -424,7 +441,11 @@ public static class RunSettings
 
     public static bool isMiniRun => GetValue(SETTINGTYPE.MiniRun, false) == 1;
 
-    public static bool blockingAchievements => IsCustomRun;
+    public static bool blockingAchievements
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => IsCustomRun;
+    }
 
     public static int GetDefaultValue(SETTINGTYPE setting)
     {
@@ -439,6 +460,7 @@ public static class RunSettings
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetValue(SETTINGTYPE setting, bool ignoreCustomRun = false)
     {
         return values.TryGetValue(setting, out int value) ? value : GetDefaultValue(setting);
@@ -501,6 +523,7 @@ namespace Peak
             public int day;
 
             // The progress of the run now; the current statue's IsSpent is read once.
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static RunProgress Create()
             {
                 RunProgress progress = new RunProgress();
@@ -524,6 +547,7 @@ namespace Peak
 
         public static RunProgress SavedRun => saved ?? default;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SaveNow()
         {
             saved = RunProgress.Create();
@@ -535,6 +559,7 @@ namespace Peak
             ShouldUseSaveData = false;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LoadSavedGameScene()
         {
             ShouldUseSaveData = Exists;
@@ -552,15 +577,18 @@ namespace Peak.Island
         public bool IsLeaving;
         private Animator anim;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
         {
             anim = GetComponentInChildren<Animator>();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetActivelyStealing(bool shouldSteal)
         {
             CurrentlyStealing = shouldSteal;
@@ -579,14 +607,17 @@ namespace Peak.Island
     {
         public VoiceThief currentRaven;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Perch(VoiceThief raven)
         {
             currentRaven = raven;
@@ -606,6 +637,7 @@ namespace Peak.LevelGeneration
     {
         public Transform target;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnLevelGenFinished()
         {
             if (target != null)

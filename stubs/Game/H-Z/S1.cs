@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Audio;
+using System.Runtime.CompilerServices;
 
 // How a sound is played.
 [Serializable]
@@ -47,6 +48,7 @@ public class SFX_PlayOneShot : MonoBehaviour
     public SFX_Instance sfx;
     public SFX_Instance[] sfxs = new SFX_Instance[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayOneShot()
     {
         SFX_Instance pick = sfx != null ? sfx : (sfxs != null && sfxs.Length > 0 ? sfxs[UnityEngine.Random.Range(0, sfxs.Length)] : null);
@@ -69,6 +71,7 @@ public class SFX_Player : MonoBehaviour
         instance = this;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public AudioSource PlaySFX(SFX_Instance SFX, Vector3 position, Transform followTransform = null, SFX_Settings overrideSettings = null, float volumeMultiplier = 1f, bool loop = false)
     {
         if (SFX == null)
@@ -105,6 +108,7 @@ public class Scorpion : Mob
 {
     public float poison = 0.25f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InflictAttack(Character character)
     {
         if (character != null)
@@ -122,6 +126,7 @@ public class ScoutCannon : MonoBehaviourPun
     public List<Item> loadedItems = new List<Item>();
 
     // Characters within the grab range are loaded.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         float range = 1f;
@@ -135,6 +140,7 @@ public class ScoutCannon : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LaunchPlayers()
     {
         float near = 0.75f;
@@ -148,6 +154,7 @@ public class ScoutCannon : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LaunchItems()
     {
         float range = 1f;
@@ -168,11 +175,13 @@ public class ScoutCannonFuse : MonoBehaviour, IInteractible
     public ScoutCannon cannon;
     public bool lit;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInteractible(Character interactor)
     {
         return !lit;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(Character interactor)
     {
         lit = true;
@@ -213,6 +222,7 @@ public class ScoutStatue : MonoBehaviourPun
     public GameObject gemPrefab;
     private bool spawnedInitialGem;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SpawnGem_Master()
     {
         if (spawnedInitialGem || !PhotonNetwork.IsMasterClient)
@@ -307,6 +317,7 @@ public class Scoutmaster : MonoBehaviourPun
         return scoutmaster != null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (chillForSeconds > 0f)
@@ -325,6 +336,7 @@ public class Scoutmaster : MonoBehaviourPun
     }
 
     // The highest climber above the aggro height, when far enough above the others.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LookForTarget()
     {
         if (_currentTarget != null || Time.time < targetForcedUntil)
@@ -349,6 +361,7 @@ public class Scoutmaster : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void VerifyTarget()
     {
         if (_currentTarget != null && (_currentTarget.data.dead || _currentTarget.Center.y < maxAggroHeight))
@@ -357,6 +370,7 @@ public class Scoutmaster : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetCurrentTarget(Character setCurrentTarget, float forceForTime = 0f)
     {
         _currentTarget = setCurrentTarget;
@@ -380,6 +394,7 @@ public class Scoutmaster : MonoBehaviourPun
     }
 
     // The throw: the target is hurt once.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator IThrow()
     {
         isThrowing = true;
@@ -454,6 +469,7 @@ public class ShakyIcicleIce : MonoBehaviourPun
     }
 
     // Climbed long enough, it shakes, then falls.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (isFalling)
@@ -479,6 +495,7 @@ public class ShakyIcicleIce : MonoBehaviourPun
         isFractured = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
         Character character = collision.collider.GetComponentInParent<Character>();
@@ -493,6 +510,7 @@ public class ShakyIcicleIce : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionStay(Collision collision)
     {
         Character character = collision.collider.GetComponentInParent<Character>();
@@ -519,6 +537,7 @@ public class ShakyRock : MonoBehaviourPun
         rig = GetComponent<Rigidbody>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (isFalling && !isFinished && rig != null)
@@ -544,6 +563,7 @@ public class ShakyRock : MonoBehaviourPun
         isFalling = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
         Character character = collision.collider.GetComponentInParent<Character>();
@@ -558,6 +578,7 @@ public class ShakyRock : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionStay(Collision collision)
     {
         Character character = collision.collider.GetComponentInParent<Character>();
@@ -574,6 +595,7 @@ public class ShelfShroom : MonoBehaviourPun
 {
     public bool broken;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Break()
     {
         broken = true;
@@ -605,6 +627,7 @@ public class Skelleton : MonoBehaviour
     }
 
     // Lays the skeleton where the target died.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnSkelly(Character target)
     {
         if (target == null)
@@ -622,6 +645,7 @@ public class SlipperyJellyfish : MonoBehaviourPun
     public SFX_Instance[] slipSFX = new SFX_Instance[0];
     public int lastTarget = -1;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         Character character = other.GetComponentInParent<Character>();
@@ -631,6 +655,7 @@ public class SlipperyJellyfish : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void Trigger(int targetID)
     {

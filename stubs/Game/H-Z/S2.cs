@@ -5,6 +5,7 @@ using Photon.Pun;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.CompilerServices;
 
 // A zone with its own light and fog, blended in near its bounds.
 public class SpecialDayZone : MonoBehaviour
@@ -40,6 +41,7 @@ public class SpecialDayManager : MonoBehaviour
         startFog = RenderSettings.fogDensity;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         foreach (SpecialDayZone zone in zones)
@@ -81,6 +83,7 @@ public class Spider : MonoBehaviourPun
     public Character heldCharacter;
     private Character targetPlayer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (SpiderManager.instance != null)
@@ -89,6 +92,7 @@ public class Spider : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {
         if (SpiderManager.instance != null)
@@ -97,6 +101,7 @@ public class Spider : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (spiderState == SpiderState.Attacking)
@@ -105,6 +110,7 @@ public class Spider : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateAttack()
     {
         RaycastHit hit = GetHit();
@@ -116,6 +122,7 @@ public class Spider : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private RaycastHit GetHit()
     {
         RaycastHit hit;
@@ -123,6 +130,7 @@ public class Spider : MonoBehaviourPun
         return hit;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void GrabCharacter(Character character)
     {
         photonView.RPC("RPCA_GrabCharacter", RpcTarget.All, character.photonView);
@@ -135,6 +143,7 @@ public class Spider : MonoBehaviourPun
         spiderState = SpiderState.Idle;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPCA_GrabCharacter(PhotonView characterView)
     {
@@ -216,6 +225,7 @@ public class StatusEmitter : MonoBehaviour
     public float outerFade = 1f;
     public bool emitterDisabledByWind;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         if (emitterDisabledByWind)
@@ -260,6 +270,7 @@ public class StatusTrigger : MonoBehaviour
     public CharacterAfflictions.STATUSTYPE statusType;
     public float statusAmount = 0.1f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         Character character = other.GetComponentInParent<Character>();
@@ -276,6 +287,7 @@ public class SteamLobbyHandler : MonoBehaviour
     public CSteamID LobbySteamId = CSteamID.Nil;
     public Dictionary<string, string> lobbyData = new Dictionary<string, string>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLobbyData()
     {
         lobbyData["ready"] = "1";
@@ -333,6 +345,7 @@ public class StickyItemComponent : ItemComponent
     public Vector3 stuckOffset;
     private bool stuck;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void StickToCharacterLocal(Character character, Bodypart bodypart, Vector3 worldOffset)
     {
         stuckToCharacter = character;
@@ -370,6 +383,7 @@ public class StormAudio : MonoBehaviour
     public StormVisual windVisual;
     public StormVisual stormVisual;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
     }
@@ -397,6 +411,7 @@ public class StormVisual : MonoBehaviour
         zone = GetComponentInParent<WindChillZone>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
     }
@@ -423,6 +438,7 @@ public class SwampMeshGen : MonoBehaviour
     public int blurRadius;
     public int blurIterations;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate()
     {
         HeightmapMesh mesh = GetComponent<HeightmapMesh>();
@@ -457,6 +473,7 @@ public class SwingingAxe : MonoBehaviourPun
     public bool soundB;
     public Rigidbody rb;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (RunManager.Instance == null)
@@ -467,6 +484,7 @@ public class SwingingAxe : MonoBehaviourPun
         soundB = sine > 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
     }
@@ -502,6 +520,7 @@ namespace Peak
 
         public abstract bool CharacterInField(Character character);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Update()
         {
             Character local = Character.localCharacter;
@@ -551,6 +570,7 @@ namespace Peak
             return character != null && new Bounds(transform.position, size).Contains(character.Center);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Update()
         {
             base.Update();
@@ -560,6 +580,7 @@ namespace Peak
             }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void TickStatus()
         {
             ticks++;
@@ -577,6 +598,7 @@ namespace Peak
     {
         public bool started;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
         {
             started = true;
@@ -591,6 +613,7 @@ namespace Peak
 
         public List<PhotonView> SpawnedItems
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 if (_spawnedItems == null)
@@ -622,6 +645,7 @@ namespace Peak
             }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public List<PhotonView> SpawnAndTrackFromItemHistory()
         {
             List<PhotonView> made = new List<PhotonView>();
@@ -645,11 +669,13 @@ namespace Peak
         public float speed = 1f;
         public float rolled;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             rolled += speed * Time.deltaTime;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCollisionEnter(Collision collision)
         {
         }
@@ -660,6 +686,7 @@ namespace Peak
     {
         public Character lastHit;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnTriggerEnter(Collider other)
         {
             lastHit = other.GetComponentInParent<Character>();

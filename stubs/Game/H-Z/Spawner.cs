@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // The loot tables, as bits.
 [Flags]
@@ -126,12 +127,14 @@ public class Spawner : MonoBehaviourPun, ISpawner
     public int playersInRoomRequirement;
     public int belowAscentRequirement = -1;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual List<PhotonView> TrySpawnItems()
     {
         List<Transform> spots = spawnSpots.Count > 0 ? spawnSpots : new List<Transform> { transform };
         return SpawnItems(spots);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<PhotonView> SpawnItems(List<Transform> spawnSpots)
     {
         List<PhotonView> spawned = new List<PhotonView>();
@@ -152,6 +155,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return spawned;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetObjectsToSpawn(int spawnCount, bool canRepeat = false)
     {
         List<GameObject> objects = new List<GameObject>();
@@ -181,6 +185,7 @@ public class Spawner : MonoBehaviourPun, ISpawner
         return pool;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
     }
@@ -194,6 +199,7 @@ public class SingleItemSpawner : MonoBehaviourPun, ISpawner
     public int playersInRoomRequirement;
     public int belowAscentRequirement = -1;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<PhotonView> TrySpawnItems()
     {
         List<PhotonView> spawned = new List<PhotonView>();

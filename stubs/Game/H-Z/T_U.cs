@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Zorro.Core;
+using System.Runtime.CompilerServices;
 
 // The fog look of a title text.
 public class TextFogEffect : MonoBehaviour
@@ -35,6 +36,7 @@ public class ThornOnMe : MonoBehaviour
     public bool isThorn = true;
     public bool stuckIn;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPulledOut()
     {
         stuckIn = false;
@@ -46,6 +48,7 @@ public class TickTrigger : MonoBehaviour
 {
     public Character lastEntered;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         lastEntered = other.GetComponentInParent<Character>();
@@ -73,6 +76,7 @@ public class TimeEvent : MonoBehaviour
     public int fired;
     private float counter;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         counter += Time.deltaTime;
@@ -96,12 +100,14 @@ public class Tornado : MonoBehaviourPun
     private List<Character> caughtCharacters = new List<Character>();
     private List<Character> ignoredCharacters = new List<Character>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         view = GetComponent<PhotonView>();
         tornadoPos = transform.position;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         lifeTime -= Time.deltaTime;
@@ -111,6 +117,7 @@ public class Tornado : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (dying)
@@ -122,6 +129,7 @@ public class Tornado : MonoBehaviourPun
         CapturedCharacter();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AttractCharacters()
     {
         foreach (Character one in Character.AllCharacters)
@@ -137,6 +145,7 @@ public class Tornado : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CapturedCharacter()
     {
         for (int i = caughtCharacters.Count - 1; i >= 0; i--)
@@ -155,11 +164,13 @@ public class Tornado : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool LetTargetGo(Character target, Vector3 orbitSpot)
     {
         return target.data.dead || Vector3.Distance(target.Center, orbitSpot) > range;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPCA_CaptureCharacter(int targetViewID)
     {
@@ -171,6 +182,7 @@ public class Tornado : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPCA_ThrowPlayer(int targetView)
     {
@@ -191,6 +203,7 @@ public class TornadoSpawner : MonoBehaviour
     public float spawnRate = 60f;
     private float counter;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         counter += Time.deltaTime;
@@ -207,6 +220,7 @@ public class TrackNetworkedObject : MonoBehaviour
 {
     public TrackableNetworkObject trackedObject;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
         if (trackedObject != null)
@@ -227,6 +241,7 @@ public class TrickLuggage : MonoBehaviour
     public AudioSource loopSFX;
     public bool shown;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
         shown = true;
@@ -239,6 +254,7 @@ public class TriggerEvent : MonoBehaviour
     public bool triggered;
     public Character enteredBy;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         Character character = other.GetComponentInParent<Character>();
@@ -249,11 +265,13 @@ public class TriggerEvent : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TriggerEntered()
     {
         Trigger();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Trigger()
     {
         triggered = true;
@@ -271,6 +289,7 @@ public class TumbleWeed : MonoBehaviour
     private List<Character> ignored = new List<Character>();
     public Character lastHit;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         rig = GetComponent<Rigidbody>();
@@ -278,6 +297,7 @@ public class TumbleWeed : MonoBehaviour
         originalScale = transform.localScale.x;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (rig != null && photonView != null && photonView.IsMine)
@@ -286,6 +306,7 @@ public class TumbleWeed : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision collision)
     {
         Character character = collision.collider.GetComponentInParent<Character>();
@@ -318,6 +339,7 @@ public class UIPlayerNames : MonoBehaviour
 {
     public PlayerName[] playerNameText = new PlayerName[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateName(int index, Vector3 position, bool visible, float distance)
     {
         if (index < 0 || index >= playerNameText.Length || playerNameText[index] == null)
@@ -334,6 +356,7 @@ public class UI_UseItemProgress : MonoBehaviour
 {
     public Image fill;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool UpdateFillAmount()
     {
         Character local = Character.localCharacter;
@@ -358,6 +381,7 @@ namespace Peak
         public float offset = 10f;
         public Vector3 direction = Vector3.up;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IEnumerator Execute()
         {
             delete();
@@ -374,6 +398,7 @@ namespace Peak
             }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void delete()
         {
             for (int i = stack.Count - 1; i >= 0; i--)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // An object that only shows in one variant of its biome.
 public class VariantObject : MonoBehaviour
@@ -39,11 +40,13 @@ public class VenusFlyTrap : MonoBehaviourPun
     private Character _targetPlayer;
     private float lastBite = -100f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         view = GetComponent<PhotonView>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateAttack()
     {
         if (_targetPlayer != null && Time.time - lastBite > cooldownTime && view != null)
@@ -52,6 +55,7 @@ public class VenusFlyTrap : MonoBehaviourPun
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_BitePlayer(PhotonView characterView)
     {
@@ -73,6 +77,7 @@ public class VineShooter : ItemComponent
     public float maxLength = 30f;
     private Action_ReduceUses actionReduceUses;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool WillAttach(out RaycastHit hit)
     {
         hit = default;
@@ -84,6 +89,7 @@ public class VineShooter : ItemComponent
         return Physics.Raycast(cam.position, cam.forward, out hit, maxLength, HelperFunctions.terrainMapMask);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPrimaryFinishedCast()
     {
         if (!WillAttach(out RaycastHit hit) || vinePrefab == null)
@@ -166,6 +172,7 @@ public class WaterZone : MonoBehaviour
         UpdateCharacters();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCharacters()
     {
         foreach (Character one in Character.AllCharacters)
@@ -198,6 +205,7 @@ public class WaterfallPusher : MonoBehaviour
 {
     public Character lastPushed;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
         lastPushed = other.GetComponentInParent<Character>();
@@ -209,6 +217,7 @@ public class WaterfallTrigger : MonoBehaviour
 {
     public Character lastInside;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerStay(Collider other)
     {
         Character character = other.GetComponentInParent<Character>();
@@ -237,6 +246,7 @@ public class WindChillZone : MonoBehaviour
     public Vector3 lastForce;
     private float timer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         Character local = Character.localCharacter;
@@ -246,6 +256,7 @@ public class WindChillZone : MonoBehaviour
         HandleTime();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleTime()
     {
         timer += Time.deltaTime;
@@ -258,6 +269,7 @@ public class WindChillZone : MonoBehaviour
         windIntensity = Mathf.MoveTowards(windIntensity, windActive ? 1f : 0f, Time.deltaTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()
     {
         Character local = Character.localCharacter;
@@ -272,16 +284,19 @@ public class WindChillZone : MonoBehaviour
         ApplyStatus(local);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddWindForceToCharacter(Character character, float mult)
     {
         lastForce = windDirection.normalized * windForce * GetWindIntensityAtPoint(character.Center) * windPlayerFactor * mult;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyStatus(Character character)
     {
         character.refs.afflictions.AddStatus(statusType, statusAmount * Time.fixedDeltaTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindIntensityAtPoint(Vector3 point)
     {
         return windZoneBounds.Contains(point) ? windIntensity : 0f;
@@ -310,6 +325,7 @@ public class WobbleSpinBounce : MonoBehaviour
         startRot = useLocalSpace ? transform.localRotation : transform.rotation;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         Vector3 bounce = Vector3.up * Mathf.Sin(Time.time) * bounceHeight;
@@ -368,6 +384,7 @@ namespace Peak
         public ParticleSystem trailFX;
         public bool warped;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCollisionEnter(Collision collision)
         {
             if (item != null && item.itemState == ItemState.Ground)

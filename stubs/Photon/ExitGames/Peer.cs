@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace ExitGames.Client.Photon
 {
@@ -120,6 +121,7 @@ namespace ExitGames.Client.Photon
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReceiveLoop()
         {
             byte[] inBuffer = new byte[this.MTU];

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 namespace Photon.Pun
 {
@@ -131,6 +132,7 @@ namespace Photon.Pun
 
         /// <summary>Incoming: offline there is no server, so the queue stays empty; the messages queued for the
         /// client are counted out only while the message queue runs.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void FixedUpdate()
         {
             if (!PhotonNetwork.IsMessageQueueRunning)
@@ -141,6 +143,7 @@ namespace Photon.Pun
         }
 
         /// <summary>Outgoing: the views' updates.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void LateUpdate()
         {
             PhotonNetwork.RunViewUpdate();
@@ -189,6 +192,7 @@ namespace Photon.Pun
             m_firstTake = true;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
             Transform tr = transform;

@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using Photon.Realtime;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 namespace Photon.Pun
 {
@@ -128,6 +129,7 @@ namespace Photon.Pun
 
         /// <summary>Collects the IPunObservable components of this object and its children (not those under
         /// another PhotonView) into ObservedComponents; with Manual search only when forced.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void FindObservables(bool force = false)
         {
             if (!force && observableSearch == ObservableSearch.Manual)

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
+using System.Runtime.CompilerServices;
 
 namespace Photon.Realtime
 {
@@ -107,6 +108,7 @@ namespace Photon.Realtime
 
         /// <summary>Applies the queued AddCallbackTarget/RemoveCallbackTarget changes to the callback containers
         /// and to EventReceived.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal void UpdateCallbackTargets()
         {
             while (callbackTargetChanges.Count > 0)
@@ -161,6 +163,7 @@ namespace Photon.Realtime
         }
 
         /// <summary>Handles an incoming event: first the client's own bookkeeping, then EventReceived.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnEvent(EventData photonEvent)
         {
             UpdateCallbackTargets();

@@ -242,6 +242,9 @@ namespace UnityEngine.StandIn
             return SceneManager.LoadNow(name, LoadSceneMode.Single);
         }
 
+        /// <summary>Registers what a scene of the game holds: on every load of that scene the builder places its objects before sceneLoaded fires.</summary>
+        public static void OnSceneLoad(string sceneName, Action<Scene> build) => SceneManager.Builders[sceneName] = build;
+
         /// <summary>The key reads wasPressedThisFrame and isPressed during the next frame; wasReleasedThisFrame the frame after.</summary>
         public static void PressKey(Key key) => InputState.Press(key);
 

@@ -101,6 +101,9 @@ namespace UnityEngine.SceneManagement
         /// <summary>Names the host registers as the game's build list (index = build index).</summary>
         internal static readonly List<string> BuildScenes = new List<string>();
 
+        /// <summary>Per scene name, what places its objects on load (Host.OnSceneLoad).</summary>
+        internal static readonly Dictionary<string, Action<Scene>> Builders = new Dictionary<string, Action<Scene>>();
+
         internal static int ActiveHandle { get; private set; }
 
         static SceneManager()
@@ -238,6 +241,10 @@ namespace UnityEngine.SceneManagement
             {
                 ActiveHandle = data.handle;
                 Time.levelLoadTime = Time.timeValue;
+            }
+            if (Builders.TryGetValue(sceneName, out Action<Scene> build))
+            {
+                build(scene);
             }
             sceneLoaded?.Invoke(scene, mode);
             if (mode == LoadSceneMode.Single)

@@ -1,6 +1,7 @@
 // Stand-in of the Universal Render Pipeline (UnityEngine.Rendering.Universal), written from the mod's callers in src/.
 // Post-processing components are parameter holders; the pipeline asset holds its settings in fields.
 using UnityEngine.Rendering;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Rendering.Universal
 {
@@ -187,6 +188,7 @@ namespace UnityEngine.Rendering.UnifiedRayTracing
         public ComputeShader scatter;
 
         // No render pipeline resources exist here, so nothing is found.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool LoadFromRenderPipelineResources()
         {
             return geometryPoolKernels != null && copyBuffer != null && copyPositions != null
@@ -198,6 +200,7 @@ namespace UnityEngine.Rendering.UnifiedRayTracing
     public sealed class RayTracingContext
     {
         // SystemInfo reports no ray tracing and no compute shaders.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsBackendSupported(RayTracingBackend backend)
         {
             return backend == RayTracingBackend.Hardware ? SystemInfo.supportsRayTracing : SystemInfo.supportsComputeShaders;

@@ -1,0 +1,237 @@
+// Stand-in of the game's scenes "Airport" and "WilIsland" (Assembly-CSharp): on load they hold the plain objects the
+// game's scenes always hold and the mod finds by type or by name, written from the mod's callers in src/. No meshes,
+// no art: empty GameObjects with the game's components, placed at the heights of the island's climb.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+internal static class StandInScenes
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Register()
+    {
+        Host.OnSceneLoad("Airport", _ => BuildAirport());
+        Host.OnSceneLoad("WilIsland", _ => BuildIsland());
+    }
+
+    private static int sceneViewIds;
+
+    private static void BuildAirport()
+    {
+        sceneViewIds = 0;
+        AirportCheckInKiosk kiosk = Place("AirportCheckInKiosk", null, Vector3.zero).AddComponent<AirportCheckInKiosk>();
+        View(kiosk.gameObject);
+        var window = new GameObject("BoardingPass", typeof(RectTransform));
+        BoardingPass pass = window.AddComponent<BoardingPass>();
+        pass.kiosk = kiosk;
+        window.SetActive(false);
+    }
+
+    // One vanilla segment of the island: where its biome sits, its terrain and its campfire.
+    private sealed class Part
+    {
+        internal string Selector;
+        internal string Root;
+        internal Biome.BiomeType Type;
+        internal string Path;
+        internal string Camp;
+        internal float Y;
+        internal float Z;
+        internal float CampY;
+        internal float CampZ;
+    }
+
+    // Bottom to top; each selector's first option is the segment, the second its variant.
+    private static readonly Part[] Parts =
+    {
+        new Part { Selector = "Biome_1", Root = "Beach", Type = Biome.BiomeType.Shore, Path = "Beach_Segment", Camp = "Beach_Campfire", Y = 0f, Z = 0f, CampY = 140f, CampZ = 300f },
+        new Part { Selector = "Biome_2", Root = "Tropics", Type = Biome.BiomeType.Tropics, Path = "Jungle_Segment", Camp = "Jungle_Campfire", Y = 140f, Z = 320f, CampY = 330f, CampZ = 650f },
+        new Part { Selector = "Biome_2", Root = "Roots", Type = Biome.BiomeType.Roots, Path = "Roots Segment", Camp = "Roots_Campfire", Y = 140f, Z = 320f, CampY = 330f, CampZ = 650f },
+        new Part { Selector = "Biome_3", Root = "Alpine", Type = Biome.BiomeType.Alpine, Path = "Snow_Segment", Camp = "Snow_Campfire", Y = 330f, Z = 670f, CampY = 560f, CampZ = 1050f },
+        new Part { Selector = "Biome_3", Root = "Mesa", Type = Biome.BiomeType.Mesa, Path = "Desert_Segment", Camp = "Desert_Campfire", Y = 330f, Z = 670f, CampY = 560f, CampZ = 1050f },
+        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Caldera_Segment", Camp = "Caldera_Campfire", Y = 560f, Z = 1070f, CampY = 760f, CampZ = 1450f },
+        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Volcano_Segment", Camp = "Volcano_Campfire", Y = 760f, Z = 1500f, CampY = 1100f, CampZ = 2000f },
+        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Swamp_Segment", Camp = "Swamp_Campfire", Y = 560f, Z = 1070f, CampY = 760f, CampZ = 1450f },
+        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Temple_Segment", Camp = "Temple_Campfire", Y = 760f, Z = 1500f, CampY = 1100f, CampZ = 2000f },
+    };
+
+    private static readonly Vector3 Summit = new Vector3(9f, 1188f, 2105f);
+
+    private static void BuildIsland()
+    {
+        sceneViewIds = 0;
+        GameObject mapRoot = Place("Map", null, Vector3.zero);
+        LevelGeneration levelGen = mapRoot.AddComponent<LevelGeneration>();
+        mapRoot.AddComponent<PropGrouper>();
+
+        var selectors = new Dictionary<string, BiomeSelector>();
+        var roots = new Dictionary<string, Biome>();
+        var segments = new List<MapHandler.MapSegment>();
+        foreach (Part part in Parts)
+        {
+            if (!selectors.TryGetValue(part.Selector, out BiomeSelector selector))
+            {
+                selector = Place(part.Selector, mapRoot.transform, Vector3.zero).AddComponent<BiomeSelector>();
+                selectors[part.Selector] = selector;
+            }
+            if (!roots.TryGetValue(part.Root, out Biome biome))
+            {
+                biome = Place(part.Root, selector.transform, Vector3.zero).AddComponent<Biome>();
+                biome.biomeType = part.Type;
+                roots[part.Root] = biome;
+                selector.Biomes.Add(new BiomeSelector.BiomeOption { biomeParent = biome });
+            }
+            GameObject terrain = PlacePath(biome.transform, part.Path, new Vector3(0f, part.Y, part.Z));
+            GameObject camp = Place(part.Camp, terrain.transform, new Vector3(0f, part.CampY, part.CampZ));
+            Campfire fire = Place("Campfire", camp.transform, camp.transform.position).AddComponent<Campfire>();
+            View(fire.gameObject);
+            segments.Add(Segment(terrain, camp, part.Type));
+        }
+
+        // The Shore: its crash site and its spawn group of the four vanilla seats.
+        Transform beach = roots["Beach"].transform.Find("Beach_Segment");
+        Place("crashed plane", beach, new Vector3(0f, 2f, 20f));
+        GameObject spawns = Place("SpawnPoints", beach, new Vector3(0f, 2f, 10f));
+        for (int i = 1; i <= 4; i++)
+        {
+            Place("SpawnPoint " + i, spawns.transform, new Vector3(i * 2f, 2f, 10f)).AddComponent<SpawnPoint>().index = i;
+        }
+
+        // The volcano's lava-river spawners, each with the river it spawned.
+        foreach (string at in new[] { "Volcano/Caldera_Segment", "Volcano/Volcano_Segment" })
+        {
+            Transform segment = roots["Caldera"].transform.Find(at);
+            PropSpawner rivers = Place("LavaRivers", segment, segment.position).AddComponent<PropSpawner>();
+            rivers.spawned.Add(Place("LavaRiver", rivers.transform, segment.position));
+        }
+
+        // The summits: the Kiln's, and the one on the Gloom's temple.
+        GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
+        kilnPeak.AddComponent<PeakHandler>();
+        Place("Flag_planted_seagull", kilnPeak.transform, Summit);
+        GameObject templePeak = Place("Peak", roots["Gloom"].transform.Find("Temple_Segment"), Summit);
+        templePeak.AddComponent<PeakHandler>();
+        Place("Flag_planted_seagull", templePeak.transform, Summit);
+        Biome peak = Place("Peak", mapRoot.transform, Summit).AddComponent<Biome>();
+        peak.biomeType = Biome.BiomeType.Peak;
+
+        // Segments as the game numbers them; the variants as the mod reads them (Mesa, Roots, Gloom, Citadel).
+        GameObject handler = Place("MapHandler", null, Vector3.zero);
+        MapHandler map = handler.AddComponent<MapHandler>();
+        map.segments = new[] { segments[0], segments[1], segments[3], segments[5], segments[6], Segment(peak.gameObject, null, Biome.BiomeType.Peak) };
+        map.variantSegments = new[] { segments[4], segments[2], segments[7], segments[8] };
+        map.respawnThePeak = peak.transform;
+        foreach (Biome biome in roots.Values)
+        {
+            biome.mapHandler = map;
+        }
+
+        MountainProgressHandler progress = Place("MountainProgressHandler", null, Vector3.zero).AddComponent<MountainProgressHandler>();
+        string[] titles = { "SHORE", "TROPICS", "ALPINE", "CALDERA", "THE KILN", "PEAK" };
+        progress.progressPoints = new MountainProgressHandler.ProgressPoint[map.segments.Length];
+        for (int i = 0; i < map.segments.Length; i++)
+        {
+            progress.progressPoints[i] = new MountainProgressHandler.ProgressPoint
+            {
+                transform = map.segments[i].segmentParent.transform,
+                title = titles[i],
+                biome = map.segments[i].biome
+            };
+        }
+
+        if (UnityEngine.Object.FindFirstObjectByType<LoadingScreenHandler>() == null)
+        {
+            Place("LoadingScreenHandler", null, Vector3.zero).AddComponent<LoadingScreenHandler>();
+        }
+        GameObject run = Place("RunManager", null, Vector3.zero);
+        View(run);
+        run.AddComponent<RunManager>();
+
+        GameObject sky = Place("DayNight", null, Vector3.zero);
+        View(sky);
+        DayNightManager dayNight = sky.AddComponent<DayNightManager>();
+        dayNight.sun = Place("Sun", sky.transform, Vector3.zero).AddComponent<Light>();
+        dayNight.sun.type = LightType.Directional;
+        dayNight.moon = Place("Moon", sky.transform, Vector3.zero).AddComponent<Light>();
+        dayNight.moon.type = LightType.Directional;
+
+        // The fog: its sphere, and an origin at the foot of each segment.
+        GameObject fog = Place("OrbFogHandler", null, Vector3.zero);
+        FogSphere sphere = Place("FogSphere", fog.transform, Vector3.zero).AddComponent<FogSphere>();
+        GameObject originRoot = Place("FogOrigins", null, Vector3.zero);
+        string[] originNames = { "Beach", "Tropics", "Alpine", "Caldera", "Volcano", "Peak" };
+        var origins = new FogSphereOrigin[originNames.Length];
+        for (int i = 0; i < origins.Length; i++)
+        {
+            origins[i] = Place(originNames[i], originRoot.transform, map.segments[i].segmentParent.transform.position).AddComponent<FogSphereOrigin>();
+        }
+        OrbFogHandler fogHandler = fog.AddComponent<OrbFogHandler>();
+        Set(fogHandler, "sphere", sphere);
+        Set(fogHandler, "origins", origins);
+
+        GameObject gui = Place("GAME", null, Vector3.zero);
+        Canvas hud = Place("Canvas_HUD", gui.transform, Vector3.zero).AddComponent<Canvas>();
+        var bar = new GameObject("BarGroup", typeof(RectTransform));
+        bar.transform.SetParent(hud.transform, false);
+        GUIManager guiManager = gui.AddComponent<GUIManager>();
+        guiManager.hudCanvas = hud;
+        guiManager.bar = bar.AddComponent<StaminaBar>();
+    }
+
+    private static MapHandler.MapSegment Segment(GameObject terrain, GameObject camp, Biome.BiomeType biome)
+    {
+        var segment = new MapHandler.MapSegment();
+        Set(segment, "_segmentParent", terrain);
+        Set(segment, "_segmentCampfire", camp);
+        Set(segment, "_biome", biome);
+        return segment;
+    }
+
+    // The scene's serialized private fields, as the scene file sets them.
+    private static void Set(object target, string field, object value)
+    {
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+
+    private static GameObject Place(string name, Transform parent, Vector3 position)
+    {
+        var go = new GameObject(name);
+        if (parent != null)
+        {
+            go.transform.SetParent(parent, false);
+        }
+        go.transform.position = position;
+        return go;
+    }
+
+    // Makes (or finds) each object of a slash path under the root; the last one stands at the position.
+    private static GameObject PlacePath(Transform root, string path, Vector3 position)
+    {
+        Transform at = root;
+        foreach (string name in path.Split('/'))
+        {
+            at = at.Find(name) ?? Place(name, at, position).transform;
+        }
+        return at.gameObject;
+    }
+
+    // A scene object's PhotonView with its scene view id.
+    private static void View(GameObject go)
+    {
+        PhotonView view = go.AddComponent<PhotonView>();
+        view.sceneViewId = ++sceneViewIds;
+        view.ViewID = view.sceneViewId;
+    }
+}
