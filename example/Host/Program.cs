@@ -34,7 +34,7 @@ namespace FinalAscentHost
         {
             Paths.SetRoot(root);
             // The player's profile folders (the mod keeps its own files under local application data).
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "AppData"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "AppData")).FullName);
             Host.SetDataPath(Path.Combine(root, "Game_Data"));
             Host.SetPersistentDataPath(Path.Combine(root, "persistent"));
             // The item library is a plug-in of its own that the loader starts first (a hard dependency).
@@ -49,6 +49,8 @@ namespace FinalAscentHost
             var plugin = manager.AddComponent<TrueFinalAscent.Plugin>();
             // The game starts Steam with its first scene.
             new GameObject("SteamManager").AddComponent<SteamManager>();
+            // The game names the player in Photon after the Steam user.
+            Photon.Pun.PhotonNetwork.NickName = Steamworks.SteamFriends.GetPersonaName();
             Host.RunFrames(3);
             return plugin;
         }

@@ -97,6 +97,7 @@ internal static class StandInScenes
             GameObject camp = Place(part.Camp, terrain.transform, new Vector3(0f, part.CampY, part.CampZ));
             Campfire fire = Place("Campfire", camp.transform, camp.transform.position).AddComponent<Campfire>();
             View(fire.gameObject);
+            View(Place("RespawnChest", terrain.transform, camp.transform.position - new Vector3(0f, 0f, 20f)).AddComponent<RespawnChest>().gameObject);
             segments.Add(Segment(terrain, camp, part.Type));
         }
 

@@ -1,3 +1,5 @@
+using System.IO;
+using HarmonyLib;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
@@ -11,8 +13,11 @@ namespace FinalAscent.Tests
     [Collection("plugin")]
     public class IslandStartTests
     {
+        private readonly PluginFixture start;
+
         public IslandStartTests(PluginFixture start)
         {
+            this.start = start;
         }
 
         // The pass's Start on a custom run: the kiosk's start (the mod's prefix and finalizer) keeps the custom-run
@@ -48,6 +53,25 @@ namespace FinalAscent.Tests
                 FinalAscentCustomRun.Pending = false;
                 RunSettings.IsCustomRun = false;
                 Host.LoadScene("Airport");
+            }
+        }
+
+        // A config file from the early builds: "Light Path = Compute" becomes "Lighting = GPU Fallback" and the old
+        // key leaves the file.
+        [Fact]
+        public void OldLightPathIsCarriedOverToLighting()
+        {
+            File.AppendAllText(start.ConfigFile, "\n[Final Ascent]\nLight Path = Compute\n");
+            start.Plugin.Config.Reload();
+            try
+            {
+                AccessTools.Method(typeof(Plugin), "MigrateLightPath").Invoke(start.Plugin, null);
+                Assert.Equal("GPU Fallback", Plugin.Lighting.Value);
+                Assert.DoesNotContain("Light Path", File.ReadAllText(start.ConfigFile));
+            }
+            finally
+            {
+                Plugin.Lighting.Value = Plugin.LightAuto;
             }
         }
     }

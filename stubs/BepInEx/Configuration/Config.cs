@@ -482,13 +482,12 @@ namespace BepInEx.Configuration
 
         public event EventHandler ConfigReloaded;
 
-        /// <summary>Whether a setting with this definition is bound (as in BepInEx 5: values only read from the
-        /// file and not bound yet do not count).</summary>
+        /// <summary>Whether a setting with this definition is bound or the file holds it unbound.</summary>
         public bool ContainsKey(ConfigDefinition key)
         {
             lock (_ioLock)
             {
-                return Entries.ContainsKey(key);
+                return Entries.ContainsKey(key) || OrphanedEntries.ContainsKey(key);
             }
         }
 

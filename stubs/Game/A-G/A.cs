@@ -335,7 +335,19 @@ public class AscentData : Zorro.Core.SingletonAsset<AscentData>
         public string localizedDescription => description;
     }
 
-    public List<AscentInstanceData> ascents = new List<AscentInstanceData>();
+    // The ladder as the mod reads it: grade n at index n + 2, from -2 up to 8 (Nadir); -1 Tenderfoot, 0 Peak.
+    public List<AscentInstanceData> ascents = Ladder();
+
+    private static List<AscentInstanceData> Ladder()
+    {
+        var ladder = new List<AscentInstanceData>();
+        for (int grade = -2; grade <= 8; grade++)
+        {
+            string title = grade == -1 ? "Tenderfoot" : grade == 0 ? "Peak" : "Ascent " + grade;
+            ladder.Add(new AscentInstanceData { title = title, description = "" });
+        }
+        return ladder;
+    }
 }
 
 public class AscentUI : MonoBehaviour

@@ -774,7 +774,7 @@ public class CustomOptionsWindow : MenuWindow
     public override bool closeOnUICancel => true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnOpen()
+    public override void OnOpen()
     {
     }
 

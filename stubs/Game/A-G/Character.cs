@@ -29,7 +29,7 @@ public class Character : MonoBehaviourPun
     public bool warping;
     public float timeLastWarped;
     public SFX_Instance[] poofSFX = new SFX_Instance[0];
-    private bool forceWin;
+    private static bool forceWin;
     private bool initialized;
 
     public bool IsLocal => refs != null && refs.view != null ? refs.view.IsMine : photonView != null && photonView.IsMine;
@@ -251,7 +251,7 @@ public class Character : MonoBehaviourPun
 
     public static bool CheckWinCondition(Character c)
     {
-        return c != null && (c.forceWin || (c.refs.stats != null && c.refs.stats.won));
+        return c != null && (forceWin || (c.refs.stats != null && c.refs.stats.won));
     }
 
     public static Vector3 DeathPos()
@@ -425,7 +425,21 @@ public class Character : MonoBehaviourPun
     [PunRPC]
     public void RPCEndGame()
     {
+    }
+
+    // The end that declares everyone a winner: forceWin holds while the end runs.
+    [PunRPC]
+    public void RPCEndGame_ForceWin()
+    {
         forceWin = true;
+        try
+        {
+            RPCEndGame();
+        }
+        finally
+        {
+            forceWin = false;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -211,6 +211,11 @@ public abstract class MenuWindow : MonoBehaviour
         {
             AllActiveWindows.Add(this);
         }
+        OnOpen();
+    }
+
+    public virtual void OnOpen()
+    {
     }
 
     public void Close()

@@ -392,6 +392,17 @@ public class RunManager : MonoBehaviourPun
         Instance = this;
     }
 
+    // The host starts the run with an id of its own and hands it to the others.
+    private void Start()
+    {
+        if (PhotonNetwork.IsMasterClient)
+        {
+            RunId = Guid.NewGuid();
+            running = true;
+            photonView.RPC("RPC_ReceiveRunId", RpcTarget.Others, RunId.ToString());
+        }
+    }
+
     private void Update()
     {
         if (running)
@@ -539,23 +550,25 @@ namespace Peak
             }
         }
 
-        private static RunProgress? saved;
+        // The save file beside the game's other player data.
+        private static string SavePath => System.IO.Path.Combine(Application.persistentDataPath, "quicksave.peak");
 
         public static bool ShouldUseSaveData;
 
-        public static bool Exists => saved.HasValue;
+        public static bool Exists => System.IO.File.Exists(SavePath);
 
-        public static RunProgress SavedRun => saved ?? default;
+        public static RunProgress SavedRun => Exists ? JsonUtility.FromJson<RunProgress>(System.IO.File.ReadAllText(SavePath)) : default;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SaveNow()
         {
-            saved = RunProgress.Create();
+            System.IO.Directory.CreateDirectory(Application.persistentDataPath);
+            System.IO.File.WriteAllText(SavePath, JsonUtility.ToJson(RunProgress.Create()));
         }
 
         public static void DestroySaveData()
         {
-            saved = null;
+            System.IO.File.Delete(SavePath);
             ShouldUseSaveData = false;
         }
 

@@ -79,7 +79,7 @@ namespace UnityEngine
 
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
         public static string temporaryCachePath => Path.GetTempPath().Replace('\\', '/');
-        public static string consoleLogPath { get; internal set; } = string.Empty;
+        public static string consoleLogPath => persistentDataPath + "/Player.log";
         public static string version { get; internal set; } = "1.0";
         public static string unityVersion => "6000.0.0f1";
         public static string productName { get; internal set; } = "Game";

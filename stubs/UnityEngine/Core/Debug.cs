@@ -1,5 +1,6 @@
-// Stand-in of UnityEngine.Debug and LogType (UnityEngine), written from the mod's callers in src/. Messages go to Application.logMessageReceived and the console.
+// Stand-in of UnityEngine.Debug and LogType (UnityEngine), written from the mod's callers in src/. Messages go to Application.logMessageReceived, the console and the player log (Application.consoleLogPath).
 using System;
+using System.IO;
 
 namespace UnityEngine
 {
@@ -27,7 +28,42 @@ namespace UnityEngine
             {
                 Console.WriteLine(message);
             }
+            WriteLogFile(message);
             Application.RaiseLog(message, stackTrace ?? string.Empty, type);
+        }
+
+        private static readonly object LogFileLock = new object();
+        private static string logFilePath;
+        private static StreamWriter logFile;
+
+        private static void WriteLogFile(string message)
+        {
+            lock (LogFileLock)
+            {
+                OpenLogFile();
+                logFile.WriteLine(message);
+            }
+        }
+
+        // As the player does: a new log per session, the last session's kept as Player-prev.log.
+        internal static void OpenLogFile()
+        {
+            lock (LogFileLock)
+            {
+                string path = Application.consoleLogPath;
+                if (path == logFilePath)
+                {
+                    return;
+                }
+                logFile?.Dispose();
+                logFilePath = path;
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                if (File.Exists(path))
+                {
+                    File.Copy(path, Path.Combine(Path.GetDirectoryName(path), "Player-prev.log"), true);
+                }
+                logFile = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
+            }
         }
 
         private static string Format(object message) => message == null ? "Null" : message.ToString();

@@ -256,6 +256,11 @@ namespace UnityEngine.StandIn
 
         public static void SetDataPath(string path) => Application.dataPath = path.Replace('\\', '/');
 
-        public static void SetPersistentDataPath(string path) => Application.persistentDataPath = path.Replace('\\', '/');
+        /// <summary>Sets the player's data folder; the player log (Application.consoleLogPath) starts there.</summary>
+        public static void SetPersistentDataPath(string path)
+        {
+            Application.persistentDataPath = path.Replace('\\', '/');
+            Debug.OpenLogFile();
+        }
     }
 }
