@@ -242,6 +242,9 @@ namespace UnityEngine.StandIn
             return SceneManager.LoadNow(name, LoadSceneMode.Single);
         }
 
+        /// <summary>Registers what a scene of the game holds: on every load of that scene the builder places its objects before sceneLoaded fires.</summary>
+        public static void OnSceneLoad(string sceneName, Action<Scene> build) => SceneManager.Builders[sceneName] = build;
+
         /// <summary>The key reads wasPressedThisFrame and isPressed during the next frame; wasReleasedThisFrame the frame after.</summary>
         public static void PressKey(Key key) => InputState.Press(key);
 
@@ -253,6 +256,11 @@ namespace UnityEngine.StandIn
 
         public static void SetDataPath(string path) => Application.dataPath = path.Replace('\\', '/');
 
-        public static void SetPersistentDataPath(string path) => Application.persistentDataPath = path.Replace('\\', '/');
+        /// <summary>Sets the player's data folder; the player log (Application.consoleLogPath) starts there.</summary>
+        public static void SetPersistentDataPath(string path)
+        {
+            Application.persistentDataPath = path.Replace('\\', '/');
+            Debug.OpenLogFile();
+        }
     }
 }

@@ -1,0 +1,78 @@
+using System.IO;
+using HarmonyLib;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+using Zorro.Core;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class IslandStartTests
+    {
+        private readonly PluginFixture start;
+
+        public IslandStartTests(PluginFixture start)
+        {
+            this.start = start;
+        }
+
+        // The pass's Start on a custom run: the kiosk's start (the mod's prefix and finalizer) keeps the custom-run
+        // flag up because the kiosk's load opened the loading screen; the island loads with its objects and the
+        // load runs InitializeMap on the island's map.
+        [Fact]
+        public void PassStartLoadsTheIslandThroughTheKiosk()
+        {
+            PhotonHost.StartOffline("start");
+            Host.LoadScene("Airport");
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.ascentIndex = 3;
+            FinalAscentCustomRun.Pending = true;
+            try
+            {
+                pass.StartGame();
+                FinalAscentCustomRun.Pending = false;
+                Assert.True(RunSettings.IsCustomRun);
+
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+                Assert.Equal("WilIsland", SceneManager.GetActiveScene().name);
+                Assert.Equal(3, Ascents.currentAscent);
+                MapHandler map = Singleton<MapHandler>.Instance;
+                Assert.Equal(6, map.segments.Length);
+                Assert.Contains(Biome.BiomeType.Peak, map.biomes);
+                Assert.NotNull(Object.FindFirstObjectByType<LevelGeneration>());
+                Assert.NotNull(Singleton<OrbFogHandler>.Instance);
+                Assert.NotNull(GUIManager.instance.bar);
+            }
+            finally
+            {
+                FinalAscentCustomRun.Pending = false;
+                RunSettings.IsCustomRun = false;
+                Host.LoadScene("Airport");
+            }
+        }
+
+        // A config file from the early builds: "Light Path = Compute" becomes "Lighting = GPU Fallback" and the old
+        // key leaves the file.
+        [Fact]
+        public void OldLightPathIsCarriedOverToLighting()
+        {
+            File.AppendAllText(start.ConfigFile, "\n[Final Ascent]\nLight Path = Compute\n");
+            start.Plugin.Config.Reload();
+            try
+            {
+                AccessTools.Method(typeof(Plugin), "MigrateLightPath").Invoke(start.Plugin, null);
+                Assert.Equal("GPU Fallback", Plugin.Lighting.Value);
+                Assert.DoesNotContain("Light Path", File.ReadAllText(start.ConfigFile));
+            }
+            finally
+            {
+                Plugin.Lighting.Value = Plugin.LightAuto;
+            }
+        }
+    }
+}
