@@ -58,6 +58,8 @@ namespace FinalAscent.Tests
             Host.RunFrames(3);
             Assert.Equal("3.0.4", FinalAscentVersions.VersionOf(PhotonNetwork.LocalPlayer));
 
+            // As a player new to the room: no normal start of this client's lies in it.
+            FinalAscentRoom.ForgetLocal();
             try
             {
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "FA", true } });
