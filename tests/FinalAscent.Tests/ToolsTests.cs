@@ -46,6 +46,37 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 85: the pause menu gets one overview line: the ascent, in the Apocalypse level's colour.
+        [Fact]
+        public void PauseMenuShowsOneAscentLineInTheApocalypseColour()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            var menu = new GameObject("PauseMenu", typeof(RectTransform));
+            Ascents.currentAscent = 3;
+            Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+                { { FinalAscentApocalypse.RoomKey, true }, { FinalAscentApoLevel.RoomKey, (int)ApoLevel.Impossible } });
+            try
+            {
+                menu.AddComponent<PauseMenuHandler>();
+                menu.SetActive(false);
+                menu.SetActive(true);
+                Host.RunFrames(2);
+                Transform line = menu.transform.Find(AscentOverviewPanel.Name);
+                Assert.Single(menu.GetComponentsInChildren<FinalAscentApocalypseLabel>(true));
+                var text = line.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
+                Assert.Equal(FinalAscentApoLevel.ColorOf(ApoLevel.Impossible), text.color);
+                Assert.StartsWith("Ascent 3", text.text);
+            }
+            finally
+            {
+                Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+                    { { FinalAscentApocalypse.RoomKey, null }, { FinalAscentApoLevel.RoomKey, null } });
+                Ascents.currentAscent = 0;
+                Object.Destroy(menu);
+            }
+        }
+
         // Job 90: F6 opens the test menu only while the developer file lies in the mod's folder.
         [Fact]
         public void F6OpensTheTestMenuOnlyForTheDeveloper()
