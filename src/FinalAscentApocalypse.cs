@@ -122,10 +122,11 @@ namespace TrueFinalAscent
             FinalAscentSize.PublishSpecial();
             FinalAscentPerma.Publish();
             FinalAscentChaos.Publish();
+            FinalAscentRapidfire.Publish();
             Plugin.Log.LogInfo("[FinalAscent] Starter's Apocalypse settings written to the room: " +
                 $"level {FinalAscentApoLevel.Chosen}, manual {FinalAscentApoLevel.ManualWanted}, " +
                 $"permanent mode {FinalAscentSize.SpecialChosen}, perma weather '{FinalAscentPerma.Chosen}', " +
-                $"Chaos {FinalAscentChaos.Chosen}, off: '{FinalAscentApoPicks.Serialize()}'.");
+                $"Chaos {FinalAscentChaos.Chosen}, Rapidfire {FinalAscentRapidfire.Chosen}, off: '{FinalAscentApoPicks.Serialize()}'.");
             return true;
         }
     }

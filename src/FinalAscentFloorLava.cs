@@ -66,6 +66,7 @@ namespace TrueFinalAscent
                 hulls++;
             }
             Plugin.Log.LogInfo($"{Tag} The Floor Is Lava: {looks} rock looks and {hulls} rock hulls measured, heat from {hold:0} s on.");
+            FinalAscentBadgeWeather.LavaBegin();
         }
 
         private void Update()
@@ -86,6 +87,7 @@ namespace TrueFinalAscent
         private void OnDestroy()
         {
             _rocks?.End();
+            FinalAscentBadgeWeather.LavaEnd();
             if (_running == this) _running = null;
             Plugin.Log.LogInfo($"{Tag} The Floor Is Lava over: {_heated:0.00} heat taken on the floor.");
         }

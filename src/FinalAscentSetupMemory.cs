@@ -91,6 +91,9 @@ internal static class FinalAscentSetupMemory {
                     case "apokalypse.chaos":
                         FinalAscentChaos.Restore(val == "1");
                         break;
+                    case "apokalypse.rapidfire":
+                        FinalAscentRapidfire.Restore(val == "1");
+                        break;
                     case "namensfarbe":
                         AscentTitle.RestoreChoice(val);
                         break;
@@ -143,6 +146,7 @@ internal static class FinalAscentSetupMemory {
             sb.AppendLine("apokalypse.groesse = " + (int)FinalAscentSize.SpecialChosen);
             sb.AppendLine("apokalypse.perma = " + FinalAscentPerma.Chosen);
             sb.AppendLine("apokalypse.chaos = " + (FinalAscentChaos.Chosen ? 1 : 0));
+            sb.AppendLine("apokalypse.rapidfire = " + (FinalAscentRapidfire.Chosen ? 1 : 0));
             sb.AppendLine("online = " + FinalAscentScoreboard.SerializeOnline());
             sb.AppendLine("scoreboard = " + FinalAscentScoreboard.Serialize());
             sb.AppendLine("namensfarbe = " + AscentTitle.Chosen);

@@ -223,6 +223,7 @@ namespace TrueFinalAscent
                 _applied = _chosen;
                 AppliedExtreme = _chosenX;
                 if (_chosen != _appliedApi) Switch(_chosen, true, api: false);
+                FinalAscentBadgeWeather.Began();
             }
             if (was != _applied) TfaWeather.Raise(new TfaWeatherChange(was, _applied, ""));
         }

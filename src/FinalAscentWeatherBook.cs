@@ -118,21 +118,9 @@ namespace TrueFinalAscent
 
         // --- clusters -----------------------------------------------------------------------
 
-        /// <summary>The dice weights of the clusters Normal, Rare and Special at the room's level:
-        /// the higher the level, the likelier the heavy weathers.</summary>
-        internal static int[] ClusterWeightsNow
-        {
-            get
-            {
-                switch (FinalAscentApoLevel.Rules(FinalAscentApoLevel.Shown))
-                {
-                    case ApoLevel.Relaxed: return new[] { 6, 3, 1 };
-                    case ApoLevel.Extreme: return new[] { 4, 3, 3 };
-                    case ApoLevel.Impossible: return new[] { 3, 3, 4 };
-                    default: return new[] { 5, 3, 2 };
-                }
-            }
-        }
+        /// <summary>The dice weights of the clusters Normal, Rare and Special: 60/30/10 at every level;
+        /// under Chaos all three are equally likely.</summary>
+        internal static int[] ClusterWeightsNow => FinalAscentChaos.Active ? new[] { 1, 1, 1 } : new[] { 6, 3, 1 };
 
         internal static string ClusterKey(WeatherCluster cluster)
         {
@@ -149,10 +137,13 @@ namespace TrueFinalAscent
         /// <summary>The cluster a weather counts in at a place.</summary>
         internal static WeatherCluster ClusterAt(WeatherEntry entry, Place place) => entry.Cluster;
 
-        /// <summary>The weather's weight at a place: a mod biome's stage sets its own, 0 leaves it out.</summary>
+        /// <summary>The weather's weight at a place: a mod biome's stage sets its own, 0 leaves it out.
+        /// Chaos lifts the place rules: every weather in every biome, even the Nadir.</summary>
         internal static int WeightAt(WeatherEntry entry, Place place, ModStageRules mod)
         {
             if (entry == null || BarredHere(entry)) return 0;
+            if (FinalAscentChaos.Active) return 1;
+            if (KeptOut(entry, place)) return 0;
             if (mod != null && mod.Weathers != null)
             {
                 int weight = mod.WeightOf(entry.Key, out bool listed);
@@ -190,6 +181,11 @@ namespace TrueFinalAscent
         }
 
         // --- places where a weather cannot come -------------------------------------------
+
+        /// <summary>The places that keep a weather out: the Scout Watch's off-limits places
+        /// (FinalAscentScoutWatch.Excluded), where he would only sleep.</summary>
+        internal static bool KeptOut(WeatherEntry entry, Place place) =>
+            entry.Key == "watch" && (place == Place.Kiln || place == Place.Gloom || place == Place.Citadel || place == Place.Nadir);
 
         /// <summary>The weather cannot run where the group is now.</summary>
         internal static bool BarredHere(WeatherEntry entry) =>
