@@ -1,7 +1,9 @@
 using System.Linq;
+using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace FinalAscent.Tests
@@ -79,6 +81,58 @@ namespace FinalAscent.Tests
                 Assert.Contains("watch", Rolls(Place.Nadir).keys);
             }
             finally { Stop(); }
+        }
+
+        // An Apocalypse run started at the airport's pass with or without Rapidfire: the room's flag, and the
+        // cycle's calm after its first weather (seconds from the weather's end to the next roll).
+        private static (object flag, double calm) FirstCalm(bool rapidfire)
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            FinalAscentApocalypse.Choose(true);
+            FinalAscentSpecialModes.SetRapidfire(rapidfire);
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.StartGame();
+            object flag = PhotonNetwork.CurrentRoom.CustomProperties[FinalAscentRapidfire.RoomKey];
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            body.AddComponent<Character>();
+            float frame = Host.FrameDelta;
+            Host.FrameDelta = 1f;
+            Random.InitState(7);
+            try
+            {
+                var room = PhotonNetwork.CurrentRoom.CustomProperties;
+                Assert.True(Host.RunFramesUntil(() => room[FinalAscentWeatherCycle.PhaseKey] is int p && p == (int)FinalAscentWeatherCycle.Phase.Running, 400));
+                Assert.True(Host.RunFramesUntil(() => room[FinalAscentWeatherCycle.PhaseKey] is int p && p == (int)FinalAscentWeatherCycle.Phase.Rest, 400));
+                return (flag, (double)room[FinalAscentWeatherCycle.UntilKey] - FinalAscentWeatherCycle.Now());
+            }
+            finally
+            {
+                Host.FrameDelta = frame;
+                Object.Destroy(body);
+                Host.LoadScene("Airport");
+                Host.RunFrames(2);
+            }
+        }
+
+        [Fact]
+        public void RapidfireChosenBeforeThePassHalvesTheCalm()
+        {
+            try
+            {
+                var without = FirstCalm(false);
+                var with = FirstCalm(true);
+                Assert.Equal(false, without.flag);
+                Assert.Equal(true, with.flag);
+                Assert.InRange(with.calm, without.calm / 2 - 0.1, without.calm / 2 + 0.1);
+            }
+            finally
+            {
+                FinalAscentSpecialModes.SetRapidfire(false);
+                Stop();
+            }
         }
     }
 }
