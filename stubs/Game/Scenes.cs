@@ -37,6 +37,11 @@ internal static class StandInScenes
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;
         window.SetActive(false);
+        // The passport's catalogue of looks: the game's pieces are art, so one blank skin stands for them.
+        Customization looks = Place("Customization", null, Vector3.zero).AddComponent<Customization>();
+        CustomizationOption skin = ScriptableObject.CreateInstance<CustomizationOption>();
+        skin.texture = new Texture2D(2, 2);
+        looks.skins = new[] { skin };
     }
 
     // One vanilla segment of the island: where its biome sits, its terrain and its campfire.

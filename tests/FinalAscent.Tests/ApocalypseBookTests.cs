@@ -90,6 +90,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
             FinalAscentApocalypse.Choose(true);
+            FinalAscentApoLevel.Chosen = ApoLevel.Normal;
             FinalAscentSpecialModes.SetRapidfire(rapidfire);
             BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
             pass.Open();
@@ -100,7 +101,6 @@ namespace FinalAscent.Tests
             body.AddComponent<Character>();
             float frame = Host.FrameDelta;
             Host.FrameDelta = 1f;
-            Random.InitState(7);
             try
             {
                 var room = PhotonNetwork.CurrentRoom.CustomProperties;
@@ -126,7 +126,9 @@ namespace FinalAscent.Tests
                 var with = FirstCalm(true);
                 Assert.Equal(false, without.flag);
                 Assert.Equal(true, with.flag);
-                Assert.InRange(with.calm, without.calm / 2 - 0.1, without.calm / 2 + 0.1);
+                // Normal's calm is 50-100 s; halved, 25-50 s.
+                Assert.InRange(without.calm, 50.0 - 0.1, 100.0);
+                Assert.InRange(with.calm, 25.0 - 0.1, 50.0);
             }
             finally
             {

@@ -1,0 +1,101 @@
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class BadgeTests
+    {
+        public BadgeTests(PluginFixture start)
+        {
+        }
+
+        private static float Meteorologist => FinalAscentBadges.Progress(FinalAscentBadges.Of("meteorologist"));
+
+        private static bool PhaseIs(FinalAscentWeatherCycle.Phase phase) =>
+            PhotonNetwork.CurrentRoom.CustomProperties[FinalAscentWeatherCycle.PhaseKey] is int p && p == (int)phase;
+
+        // A climber on the island, in a run started at the airport's pass.
+        private static GameObject Island()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include).StartGame();
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            body.AddComponent<Character>();
+            return body;
+        }
+
+        // Each weather the Apocalypse cycle starts counts once toward the meteorologist, however long it runs.
+        [Fact]
+        public void EachWeatherOfTheCycleCountsOnceForTheMeteorologist()
+        {
+            FinalAscentApocalypse.Choose(true);
+            GameObject body = Island();
+            float frame = Host.FrameDelta;
+            Host.FrameDelta = 1f;
+            Random.InitState(7);
+            try
+            {
+                float before = Meteorologist;
+                Assert.True(Host.RunFramesUntil(() => PhaseIs(FinalAscentWeatherCycle.Phase.Running), 400));
+                Host.RunFrames(20);
+                Assert.Equal(before + 1f, Meteorologist);
+                Assert.True(Host.RunFramesUntil(() => PhaseIs(FinalAscentWeatherCycle.Phase.Rest), 400));
+                Assert.True(Host.RunFramesUntil(() => PhaseIs(FinalAscentWeatherCycle.Phase.Running), 400));
+                Assert.Equal(before + 2f, Meteorologist);
+            }
+            finally
+            {
+                Host.FrameDelta = frame;
+                FinalAscentApocalypse.Choose(false);
+                Object.Destroy(body);
+                Host.LoadScene("Airport");
+                Host.RunFrames(2);
+            }
+        }
+
+        // The Floor Is Lava, run through to its end with no heat taken: cool floor.
+        [Fact]
+        public void FloorLavaSurvivedWithoutHeatEarnsCoolFloor()
+        {
+            GameObject body = Island();
+            try
+            {
+                Assert.False(FinalAscentBadges.Owned(FinalAscentBadges.Of("coolfloor")));
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "floorlava"));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.AppliedApi == "floorlava", 60 * 20));
+                Host.RunFrames(60 * 13);
+                Assert.Equal(TfaWeatherResult.Stopped, TfaWeather.Stop("testmod"));
+                Host.RunFrames(3);
+                Assert.True(FinalAscentBadges.Owned(FinalAscentBadges.Of("coolfloor")));
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Object.Destroy(body);
+                Host.LoadScene("Airport");
+                Host.RunFrames(2);
+            }
+        }
+
+        // With impostor owned, the looks it unlocks are in the scene's customization lists.
+        [Fact]
+        public void ImpostorUnlocksTheEvilGrinAndTheSmileMask()
+        {
+            FinalAscentBadges.Earn("impostor");
+            Host.LoadScene("Airport");
+            var looks = Customization.Instance.TryGetUnlockedCosmetics(FinalAscentBadges.Of("impostor").Data);
+            Assert.Contains(looks, one => one.type == Customization.Type.Mouth && one.name == "FA_Mouth_evilgrin");
+            Assert.Contains(looks, one => one.type == Customization.Type.Accessory && one.name == "FA_Accessory_smilemask");
+            Assert.Contains(looks, one => System.Array.IndexOf(Customization.Instance.mouths, one) >= 0);
+            Assert.Contains(looks, one => System.Array.IndexOf(Customization.Instance.accessories, one) >= 0);
+        }
+    }
+}
