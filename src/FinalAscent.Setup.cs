@@ -218,6 +218,9 @@ internal static class FinalAscentBeginLoadPatch
 			return;
 		}
 
+		// The loading screen waits for this run's mountain, not the last one.
+		FinalAscentBuilder.Unready();
+
 		// Rewritten through ref, so the game's method receives the grade. For example, 1342
 		// becomes 5.
 		ascent = FinalAscent.GradeOf(ascent);

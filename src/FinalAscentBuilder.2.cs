@@ -171,6 +171,8 @@ internal static partial class FinalAscentBuilder {
         FinalAscentPeakGem.Rearm();
     }
     internal static void MarkBuilt() => Awaited = false;
+    // A new island load: the last run's mountain no longer counts as ready.
+    internal static void Unready() => Ready = false;
     /// <summary>
     /// Sets Ready to true, so Start is not blocked forever waiting on a package that will never
     /// come.

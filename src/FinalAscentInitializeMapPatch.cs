@@ -94,7 +94,7 @@ internal static class FinalAscentInitializeMapPatch
             FinalAscentBuilder.Expect();
             // This runs synchronously on the calling frame. Any yielded wait instruction that is
             // not an IEnumerator is skipped, not waited on.
-            DrainDeep(FinalAscentBuilder.BuildRoutine());
+            DrainDeep(FinalAscentBuilder.Build());
             FinalAscentBuilder.MarkReady();
             // Returning true lets the same InitializeMap call go on, with the mountain already
             // standing.
@@ -310,7 +310,7 @@ internal static class FinalAscentInitializeMapPatch
 
     private static IEnumerator BuildThenInitialize()
     {
-        IEnumerator inner = FinalAscentBuilder.BuildRoutine();
+        IEnumerator inner = FinalAscentBuilder.Build();
         try
         {
             while (true)
