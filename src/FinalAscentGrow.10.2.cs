@@ -499,7 +499,7 @@ namespace TrueFinalAscent
                 {
                     switch (place.Kind)
                     {
-                        case ChainKind.Shore: AfterGenerationShore(place, place.Percent); break;
+                        case ChainKind.Shore: if (place.Flat) AfterGenerationShoreFlat(place); else AfterGenerationShore(place, place.Percent); break;
                         case ChainKind.Tropics: AfterGenerationTropics(place, place.Percent); break;
                         case ChainKind.Roots: AfterGenerationRoots(place, place.Percent); break;
                         case ChainKind.Alpine: AfterGenerationAlpine(place, place.Percent); break;

@@ -114,9 +114,9 @@ namespace TrueFinalAscent
 
         // ---- The flat islands, canyons and caves: names and paths ----
         internal const string FlatFloorName = "FlatFloorName"; // guess
-        internal const string FlatCanyonName = "FlatCanyonName"; // guess
+        internal const string FlatCanyonName = "TFA_ShoreFlatCanyon"; // FlatCanyonRockLook looks the canyon rock up under it (FinalAscentGrow.25.cs)
         internal const string FlatCanyonGrowthName = "FlatCanyonGrowthName"; // guess
-        internal const string FlatReefName = "FlatReefName"; // guess
+        internal const string FlatReefName = "TFA_ShoreFlatReef"; // the find loot looks the giant clams up under it (FinalAscentGrow.30.cs)
         internal const string FlatRockName = "FlatRockName"; // guess
         internal const string FlatCastawayName = "FlatCastawayName"; // guess
         internal const string FlatDressName = "FlatDressName"; // guess

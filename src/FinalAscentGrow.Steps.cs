@@ -249,7 +249,12 @@ namespace TrueFinalAscent
         private static FlatCoralWork FlatCoralsBegin(FinalAscentShoreFlat.Layout plan, Vector3 origin, FlatFloorBuilt floor, Transform segment,
             List<GameObject> rocks, List<GameObject> clusters, ref uint print)
         {
-            FlatCoralWork work = new FlatCoralWork { Heads = FinalAscentShoreFlat.CoralHeadsOf(plan) ?? new List<FinalAscentShoreFlat.CoralHead>() };
+            // The skins: the shell props' for the polyps, the plateau rocks' for the stone (the polyps' where the
+            // rocks have none); the reef beds are laid first.
+            floor.Polyp = CoralSource(CoralPolypSource(segment));
+            floor.Stone = CoralSource(CoralStoneSource(rocks)) ?? floor.Polyp;
+            FlatCoralWork work = new FlatCoralWork { Heads = FinalAscentShoreFlat.CoralHeadsOf(plan) ?? new List<FinalAscentShoreFlat.CoralHead>(), Map = LayerMask.NameToLayer("Map") };
+            work.Beds = FlatReefBeds(plan, origin, floor, work.Map, work.Physics, floor.Stone, ref print);
             if (work.Heads.Count == 0) work.Done = "no coral heads";
             print = Print(print, "corals", work.Heads.Count);
             return work;
@@ -274,15 +279,46 @@ namespace TrueFinalAscent
         private static string FlatCoralSummary(FlatCoralWork work, FinalAscentShoreFlat.Layout plan)
         {
             if (work == null) return "corals -";
-            if (work.Done != null) return "corals: " + work.Done;
-            return string.Format(CultureInfo.InvariantCulture, "corals: {0} heads planned, {1} drawn", work.Heads.Count, work.Poses.Count);
+            if (work.Done != null) return work.Beds + "; corals: " + work.Done;
+            return work.Beds + "; " + string.Format(CultureInfo.InvariantCulture, "corals: {0} heads planned, {1} drawn", work.Heads.Count, work.Poses.Count);
         }
 
-        // Not recovered from the callers: which finds are laid on the sea floor (it lays none).
+        // The plan's sea finds on the reef by kind (0 anchor, 1 barrels, 2 net, 3 giant clam; the clam banks and
+        // bottles are drawn by the decor), the overhangs and the loot spots; the rigs are kept for the decor, and
+        // the plateau spawners keep off the finds.
         private static string FlatFinds(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, FlatFloorBuilt floor,
             List<PropSpawner> plateau, List<GameObject> rocks, List<GameObject> flats, ref uint print)
         {
-            return "finds: none laid";
+            FlatFindsBuilt built = new FlatFindsBuilt { Shell = floor.Polyp };
+            FlatFindsKept[place.Index] = built;
+            if (floor.Stone == null || floor.Polyp == null) return "finds: no sea floor look - none laid";
+            int map = LayerMask.NameToLayer("Map");
+            HashSet<int> snappers = FinalAscentShoreFlat.SnapperClams(plan);
+            for (int i = 0; i < plan.Finds.Count; i++)
+            {
+                FinalAscentShoreFlat.SeaFind one = plan.Finds[i];
+                string id = (i + 1).ToString(CultureInfo.InvariantCulture);
+                GameObject made = null;
+                switch (one.Kind)
+                {
+                    case 0: made = FlatAnchor(plan, one, origin, floor.Reef, floor.Stone, map, id, out _); break;
+                    case 1: made = FlatBarrels(plan, one, origin, floor.Reef, floor.Stone, floor.Stone, map, id, built); break;
+                    case 2: made = FlatNet(plan, one, origin, floor, rocks, id, built); break;
+                    case 3: made = FlatGiantClam(plan, one, origin, floor.Reef, floor.Polyp, built, map, id, snappers.Contains(i) ? place.Index : -1, i); break;
+                }
+                if (made != null) print = Print(print, made.name, made.transform.position - origin);
+            }
+            for (int i = 0; i < plan.Overhangs.Count; i++)
+                FlatOverhang(plan, plan.Overhangs[i], origin, floor, rocks, flats, (i + 1).ToString(CultureInfo.InvariantCulture));
+            float[] discs = FlatFindDiscs(plan);
+            foreach (PropSpawner spawner in plateau)
+            {
+                if (spawner == null) continue;
+                spawner.constraints ??= new List<PropSpawnerConstraint>();
+                spawner.constraints.RemoveAll(c => c is FinalAscentFlatFindKeep);
+                spawner.constraints.Add(new FinalAscentFlatFindKeep { Origin = origin, Discs = discs });
+            }
+            return FinalAscentShoreFlat.FindsSummary(plan) + "; " + FlatFindLoot(place, plan, origin, segment, built);
         }
 
         // Not recovered from the callers: where a castaway bag is moved to (it stays where RestSupply put it).
@@ -339,22 +375,28 @@ namespace TrueFinalAscent
             return "cave decor: none";
         }
 
-        // Not recovered from the callers, and nothing calls it: the canyon's play step (it does nothing).
+        // Not recovered from the callers: the canyon's play step (it does nothing).
         internal static void FlatCanyonPlay(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
         {
         }
 
-        // Not recovered from the callers, and nothing calls it: the canyon's oxygen step (it does nothing).
+        // The canyon's air: the bladder kelp and the wreck with its oxygen tank, kept for the canyon decor (its bells
+        // add their pockets) and the water.
         internal static void FlatCanyonOxy(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
         {
+            CanyonOxyBuilt built = new CanyonOxyBuilt { Origin = origin };
+            FlatCanyonOxyKept[place.Index] = built;
+            string kelp = FlatCanyonBladders(plan, origin, segment, built);
+            string wreck = FlatCanyonWreck(place, plan, origin, segment, segment, built, ref print);
+            Plugin.Log.LogInfo(Tag + " Grow Shore slot " + (place.Index + 1) + ": flat canyon air: " + kelp + "; " + wreck + ".");
         }
 
-        // Not recovered from the callers, and nothing calls it: the canyon's play step after generation (it does nothing).
+        // Not recovered from the callers: the canyon's play step after generation (it does nothing).
         internal static void FlatCanyonPlayAfter(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment)
         {
         }
 
-        // Not recovered from the callers, and nothing calls it: the canyon's oxygen step after generation (it does nothing).
+        // Not recovered from the callers: the canyon's oxygen step after generation (it does nothing).
         internal static void FlatCanyonOxyAfter(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment)
         {
         }

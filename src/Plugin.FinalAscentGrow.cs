@@ -268,6 +268,15 @@ namespace TrueFinalAscent
             }
             Vector3 o = place.Root.transform.position;
             // Each pass has its own try, so one failure does not stop the rest.
+            try
+            {
+                Plugin.Log.LogInfo(Tag + " Grow Shore slot " + (place.Index + 1) + ": flat canyon growth: "
+                                   + FlatCanyonGrowth(place, built.Plan, o, built.Segment) + ".");
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning(Tag + " Grow Shore slot " + (place.Index + 1) + ": flat canyon growth failed: " + e);
+            }
             try { FlatCanyonPlayAfter(place, built.Plan, o, built.Segment); }
             catch (Exception e)
             {
@@ -408,6 +417,8 @@ namespace TrueFinalAscent
                 plan, o, segment, built, ref before)));
             lines.Add(Part("anchor chain", () => FlatCanyonChain(
                 c, o, holder.transform, stone, built, ref before)));
+            lines.Add(Part("luggage", () => FlatCanyonBags(
+                place, plan, o, segment, holder.transform, ref before)));
             print = before;
             FinalAscentShoreFlat.CanyonGrowth grow = built.Growth;
             return string.Format(CultureInfo.InvariantCulture,
@@ -498,9 +509,7 @@ namespace TrueFinalAscent
             if (walls != null)
                 foreach (MeshRenderer wall in walls.Walls)
                     if (wall != null && wall.sharedMaterial != null) return wall.sharedMaterial;
-            Transform holder = segment.Find(FlatCanyonName);
-            MeshRenderer r = holder != null ? holder.GetComponentInChildren<MeshRenderer>(true) : null;
-            return r != null ? r.sharedMaterial : null;
+            return FlatCanyonRockLook(segment);
         }
 
         private static MeshRenderer FlatCanyonRock(
