@@ -50,4 +50,35 @@ internal static class FinalAscentMode
 		  || index == FinalAscent.BuilderEntry;
 	}
 }
+
+/// The pass's arrows step past the game's last ascent onto FINAL ASCENT, then BUILDER, and back.
+[HarmonyPatch(typeof(BoardingPass), "UpdateAscent")]
+internal static class FinalAscentPassEntries
+{
+	[HarmonyPriority(Priority.First)]
+	private static bool Prefix(BoardingPass __instance)
+	{
+		int last = FinalAscentDifficulty.Highest, i = __instance.ascentIndex;
+		if (i == last + 1 || i == FinalAscent.BuilderEntry - 1) i = FinalAscent.AscentMarker;
+		else if (i == FinalAscent.AscentMarker + 1 || i == FinalAscent.BuilderEntry + 1) i = FinalAscent.BuilderEntry;
+		else if (i == FinalAscent.AscentMarker - 1) i = last;
+		__instance.ascentIndex = i;
+		if (!FinalAscentMode.IsEntry(i)) return true;
+		__instance.ascentTitle.text = FinalAscentText.Get(i == FinalAscent.BuilderEntry ? "builder.mode.title" : "mode.title");
+		return false;
+	}
+}
+
+/// Start on a Final Ascent entry opens the setup window; its own Start comes back here confirmed.
+[HarmonyPatch(typeof(BoardingPass), "StartGame")]
+internal static class FinalAscentPassSetup
+{
+	[HarmonyPriority(Priority.First)]
+	private static bool Prefix(BoardingPass __instance)
+	{
+		if (FinalAscentSetupWindow.Confirmed || !FinalAscentMode.IsChosen(__instance)) return true;
+		FinalAscentSetupWindow.Show(__instance);
+		return false;
+	}
+}
 }

@@ -77,16 +77,17 @@ internal static class FinalAscentLoadIslandPatch
 	  int ascent,
 	  byte[] serializedRunSettings)
 	{
-		// The host never loads the Builder entry index. Returning false skips the game's own load.
-		if (ascent == FinalAscent.BuilderEntry && PhotonNetwork.IsMasterClient)
+		// The host never loads an unconfirmed Builder entry index. Returning false skips the game's
+		// own load.
+		if (ascent == FinalAscent.BuilderEntry && PhotonNetwork.IsMasterClient && !FinalAscentSetupWindow.Confirmed)
 		{
 			Plugin.Log.LogWarning(
 			  "[FinalAscent] Start request with the Builder entry's pass index discarded.");
 			return false;
 		}
-		// Only the marker on the host is handled here. Everything else goes to the game's own
-		// method.
-		if (ascent != FinalAscent.AscentMarker || !PhotonNetwork.IsMasterClient)
+		// Only the two entries on the host are handled here; both load as the marker. Everything
+		// else goes to the game's own method.
+		if (!FinalAscentMode.IsEntry(ascent) || !PhotonNetwork.IsMasterClient)
 		{
 			return true;
 		}

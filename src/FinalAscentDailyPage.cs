@@ -143,7 +143,7 @@ namespace TrueFinalAscent
             for (int i = 0; i < _tabs.Length; i++)
             {
                 Button tab = FinalAscentUiKit.Push(parent, tabX + 84f + i * 176f, tabY, 168f, 50f, FinalAscentText.Get(TabKeys[i]), FinalAscentUiKit.Inset, FinalAscentUiKit.Ink, 22f);
-                TextMeshProUGUI label = tab.GetComponentInChildren<TextMeshProUGUI>();
+                TextMeshProUGUI label = tab.GetComponentInChildren<TextMeshProUGUI>(true);
                 label.textWrappingMode = TextWrappingModes.NoWrap;
                 label.overflowMode = TextOverflowModes.Ellipsis;
                 // Copied per iteration so each listener keeps its own tab index.

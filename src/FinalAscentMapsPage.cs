@@ -251,7 +251,7 @@ namespace TrueFinalAscent
             image.sprite = glyph;
             image.color = ink;
             image.raycastTarget = false;
-            var label = button.GetComponentInChildren<TextMeshProUGUI>();
+            var label = button.GetComponentInChildren<TextMeshProUGUI>(true);
             if (string.IsNullOrEmpty(caption))
             {
                 FinalAscentUiKit.Place(icon, 0f, 0f, size, size);

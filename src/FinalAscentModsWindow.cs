@@ -44,7 +44,7 @@ internal sealed class FinalAscentModsWindow: MonoBehaviour
     {
         Instance().Open(
             FinalAscentText.Get("daily.version.title"),
-            FinalAscentText.Format("daily.version.body", "3.4.0", FinalAscentAllowList.MinVersion ?? "?"),
+            FinalAscentText.Format("daily.version.body", Plugin.ModVersion, FinalAscentAllowList.MinVersion ?? "?"),
             startUnranked);
     }
 

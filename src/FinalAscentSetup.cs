@@ -41,7 +41,7 @@ namespace TrueFinalAscent
        {
             new BiomeVariants
             {
-                Key = "derelict", Kind = Kind.BiomeVariant,
+                Key = "biome.Shore", Kind = Kind.BiomeVariant,
                 Segment = "Segment_Biome_Derelict",
                 Names = catalog_derelict_Names,
                 Labels = catalog_derelict_Labels
@@ -49,7 +49,7 @@ namespace TrueFinalAscent
 
             new BiomeVariants
             {
-                Key = "jungle", Kind = Kind.BiomeVariant,
+                Key = "biome.Tropics", Kind = Kind.BiomeVariant,
                 Segment = "Segment_Biome_Jungle",
                 Names = catalog_jungle_Names,
                 Labels = catalog_jungle_Labels
@@ -57,7 +57,7 @@ namespace TrueFinalAscent
 
             new BiomeVariants
             {
-                Key = "cave", Kind = Kind.VariantObject,
+                Key = "biome.Roots", Kind = Kind.VariantObject,
                 Segment = "Segment_Biome_Cave",
                 Names = catalog_cave_Names,
                 Labels = catalog_cave_Labels
@@ -65,7 +65,7 @@ namespace TrueFinalAscent
 
             new BiomeVariants
             {
-                Key = "mesa", Kind = Kind.BiomeVariant,
+                Key = "biome.Mesa", Kind = Kind.BiomeVariant,
                 Segment = "Segment_Biome_Mesa",
                 Names = catalog_mesa_Names,
                 Labels = catalog_mesa_Labels
@@ -73,7 +73,7 @@ namespace TrueFinalAscent
 
             new BiomeVariants
             {
-                Key = "caldera", Kind = Kind.BiomeVariant,
+                Key = "biome.Caldera", Kind = Kind.BiomeVariant,
                 Segment = "Segment_Biome_Caldera",
                 Names = catalog_caldera_Names,
                 Labels = catalog_caldera_Labels

@@ -545,7 +545,7 @@ namespace TrueFinalAscent
         {
             var drop = FinalAscentUiKit.Drop(parent, x, y, width, 54f);
             var options = new List<string>();
-            int highest = FinalAscentDifficulty.Highest;
+            int highest = FinalAscentMode.HighestOffered();
             for (int ascent = -1; ascent <= highest; ascent++)
                 options.Add(FinalAscentDifficulty.TitleOf(ascent));
             if (custom)
@@ -603,7 +603,7 @@ namespace TrueFinalAscent
         {
             // Grade to index is the reverse: grade -1 shows index 0.
             int chosen = FinalAscentDifficulty.Chosen + 1;
-            int customIndex = FinalAscentDifficulty.Highest + 2;
+            int customIndex = FinalAscentMode.HighestOffered() + 2;
             foreach (var drop in _grades)
             {
                 // Only dropdowns that have a custom entry show it; the others keep showing the
