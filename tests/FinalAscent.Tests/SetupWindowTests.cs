@@ -47,5 +47,22 @@ namespace FinalAscent.Tests
             Push("button.start").onClick.Invoke();
             Assert.Equal("WilIsland", pass.kiosk.loadedScene);
         }
+    
+        [Fact]
+        public void BuilderPasteKeepsVariantsAndStartLoadsABuilderRun()
+        {
+            var pass = Airport();
+            pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker + 1;
+            HarmonyLib.AccessTools.Method(typeof(BoardingPass), "UpdateAscent").Invoke(pass, null);
+            Assert.Equal(FinalAscentText.Get("builder.mode.title"), pass.ascentTitle.text);
+            pass.StartGame();
+            GUIUtility.systemCopyBuffer = "S3,T2,R4,A";
+            Push("chain.paste").onClick.Invoke();
+            Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentSetup.Chain));
+            Ascents.currentAscent = pass.ascentIndex;
+            Push("button.start").onClick.Invoke();
+            Assert.Equal("WilIsland", pass.kiosk.loadedScene);
+            Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentChain.Run));
+        }
     }
 }
