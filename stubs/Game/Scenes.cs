@@ -36,7 +36,13 @@ internal static class StandInScenes
         var window = new GameObject("BoardingPass", typeof(RectTransform));
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;
+        pass.ascentTitle = Place("AscentTitle", window.transform, Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
         window.SetActive(false);
+        // The player's record, which lives across scenes.
+        if (Zorro.Core.Singleton<AchievementManager>.Instance == null)
+        {
+            UnityEngine.Object.DontDestroyOnLoad(Place("AchievementManager", null, Vector3.zero).AddComponent<AchievementManager>().gameObject);
+        }
     }
 
     // One vanilla segment of the island: where its biome sits, its terrain and its campfire.

@@ -1,5 +1,6 @@
+using System.IO;
 using System.Linq;
-using Photon.Pun;
+using HarmonyLib;
 using Photon.Pun.StandIn;
 using TMPro;
 using TrueFinalAscent;
@@ -7,9 +8,12 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
+using Zorro.Core;
 
 namespace FinalAscent.Tests
 {
+    // The setup window as a player reaches it: the airport's boarding pass, its arrows and Start, then the window's
+    // own tabs and buttons, up to the kiosk's load.
     [Collection("plugin")]
     public class SetupWindowTests
     {
@@ -21,48 +25,130 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            var pass = new GameObject("BoardingPass", typeof(RectTransform)).AddComponent<BoardingPass>();
-            pass.ascentTitle = new GameObject("Title", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-            var kiosk = new GameObject("Kiosk");
-            kiosk.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(0);
-            pass.kiosk = kiosk.AddComponent<AirportCheckInKiosk>();
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
             return pass;
         }
 
-        private static Button Push(string caption) =>
-            Object.FindObjectsOfType<Button>().First(b => b.gameObject.activeInHierarchy
-                && b.GetComponentInChildren<TMP_Text>(true)?.text == FinalAscentText.Get(caption));
+        // One press of the pass's arrow: the index steps and the pass relabels itself.
+        private static void Arrow(BoardingPass pass, int step)
+        {
+            pass.ascentIndex += step;
+            AccessTools.Method(typeof(BoardingPass), "UpdateAscent").Invoke(pass, null);
+        }
+
+        private static T Shown<T>(System.Func<T, bool> which) where T : Component =>
+            Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy).Last(which);
+
+        private static void Push(string caption) =>
+            Shown<Button>(b => b.GetComponentInChildren<TMP_Text>(true)?.text == FinalAscentText.Get(caption)).onClick.Invoke();
+
+        private static bool Said(string text) => Object.FindObjectsOfType<TMP_Text>().Any(t => t.text == text);
+
+        private static void Back()
+        {
+            Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10);
+            Host.LoadScene("Airport");
+        }
 
         [Fact]
-        public void StartOnFinalAscentOpensTheWindowAndItsStartLoadsTheMarkedRun()
+        public void FinalAscentOpensTheWindowWhoseStartLoadsTheRunAtTheTypedSeedAndEarnedAscent()
         {
-            var pass = Airport();
-            Plugin.StartOnFinalAscent.Value = true;
-            pass.Open();
-            Plugin.StartOnFinalAscent.Value = false;
-            pass.StartGame();
-            Assert.True(FinalAscentSetupWindow.IsOpen);
-            Ascents.currentAscent = pass.ascentIndex;
-            Push("tab.setup").onClick.Invoke();
-            Push("button.start").onClick.Invoke();
-            Assert.Equal("WilIsland", pass.kiosk.loadedScene);
+            BoardingPass pass = Airport();
+            Singleton<AchievementManager>.Instance.maxAscent = 3;
+            try
+            {
+                pass.ascentIndex = FinalAscentDifficulty.Highest;
+                Arrow(pass, 1);
+                Assert.Equal(FinalAscentText.Get("mode.title"), pass.ascentTitle.text);
+                pass.StartGame();
+                Assert.True(FinalAscentSetupWindow.IsOpen);
+                Assert.Equal(0, Ascents.currentAscent);
+
+                Push("tab.setup");
+                Shown<Toggle>(t => t.GetComponentInChildren<TMP_Text>().text == FinalAscentText.Get("seed.random")).isOn = false;
+                Shown<TMP_InputField>(f => true).text = "4242";
+                TMP_Dropdown grades = Shown<TMP_Dropdown>(d => d.options[0].text == FinalAscentDifficulty.TitleOf(-1));
+                Assert.Equal(6, grades.options.Count); // Tenderfoot, Peak, 1 to 3, Custom
+                grades.value = 4;
+                Push("button.start");
+
+                Assert.True(TrueFinalAscent.FinalAscent.Active);
+                Assert.Equal(4242, TrueFinalAscent.FinalAscent.Seed);
+                Assert.Equal(3, Ascents.currentAscent);
+            }
+            finally
+            {
+                Singleton<AchievementManager>.Instance.maxAscent = 0;
+                Back();
+            }
         }
-    
+
         [Fact]
-        public void BuilderPasteKeepsVariantsAndStartLoadsABuilderRun()
+        public void BuilderKeepsAPastedChainsVariantsAndStartsABuilderRun()
         {
-            var pass = Airport();
-            pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker + 1;
-            HarmonyLib.AccessTools.Method(typeof(BoardingPass), "UpdateAscent").Invoke(pass, null);
-            Assert.Equal(FinalAscentText.Get("builder.mode.title"), pass.ascentTitle.text);
+            BoardingPass pass = Airport();
+            try
+            {
+                pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
+                Arrow(pass, 1);
+                Assert.Equal(FinalAscentText.Get("builder.mode.title"), pass.ascentTitle.text);
+                pass.StartGame();
+
+                GUIUtility.systemCopyBuffer = "S3,T2,R4,A";
+                Push("chain.paste");
+                Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentSetup.Chain));
+                Push("button.start");
+
+                Assert.True(TrueFinalAscent.FinalAscent.Active);
+                Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentChain.Run));
+            }
+            finally
+            {
+                Back();
+            }
+        }
+
+        [Fact]
+        public void MapsTabListsASavedMapWhoseExportTheImportViewTakesIn()
+        {
+            BoardingPass pass = Airport();
+            FinalAscentMapCache.Save(new byte[] { 1, 2, 3, 4 }, 777001, "", "", "", "", "Scout", FinalAscentMapCache.OriginOwn);
+            pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
             pass.StartGame();
-            GUIUtility.systemCopyBuffer = "S3,T2,R4,A";
-            Push("chain.paste").onClick.Invoke();
-            Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentSetup.Chain));
-            Ascents.currentAscent = pass.ascentIndex;
-            Push("button.start").onClick.Invoke();
-            Assert.Equal("WilIsland", pass.kiosk.loadedScene);
-            Assert.Equal("S3,T2,R4,A", FinalAscentChain.Format(FinalAscentChain.Run));
+            Push("tab.maps");
+            Assert.NotNull(Shown<TMP_Text>(t => t.text == FinalAscentText.Format("maps.seed", 777001)));
+
+            Push("maps.export");
+            string file = null;
+            Assert.True(Host.RunFramesUntil(() => (file = Directory.GetFiles(FinalAscentMapTransfer.ExportFolder, "*.tfamap").SingleOrDefault()) != null
+                && Said(FinalAscentText.Format("maps.exported", Path.GetFileName(file))), 600, 5));
+            File.Copy(file, Path.Combine(FinalAscentMapTransfer.ImportFolder, Path.GetFileName(file)), true);
+
+            Push("maps.import");
+            Push("maps.import.do");
+            Assert.True(Host.RunFramesUntil(() => Said(FinalAscentText.Get("maps.imported")), 600, 5));
+            FinalAscentSetupWindow.CloseWithPass();
+        }
+
+        [Fact]
+        public void DailyTabStartsTheDaysSeed()
+        {
+            BoardingPass pass = Airport();
+            try
+            {
+                pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
+                pass.StartGame();
+                Push("tab.daily");
+                Push("maps.play");
+
+                Assert.Equal(FinalAscentDaily.Today, TrueFinalAscent.FinalAscent.Seed);
+                Assert.True(FinalAscentDaily.Running);
+            }
+            finally
+            {
+                Back();
+            }
         }
     }
 }
