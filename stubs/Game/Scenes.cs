@@ -36,12 +36,18 @@ internal static class StandInScenes
         var window = new GameObject("BoardingPass", typeof(RectTransform));
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;
+        pass.ascentTitle = Place("AscentTitle", window.transform, Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
         window.SetActive(false);
         // The passport's catalogue of looks: the game's pieces are art, so one blank skin stands for them.
         Customization looks = Place("Customization", null, Vector3.zero).AddComponent<Customization>();
         CustomizationOption skin = ScriptableObject.CreateInstance<CustomizationOption>();
         skin.texture = new Texture2D(2, 2);
         looks.skins = new[] { skin };
+        // The player's record, which lives across scenes.
+        if (Zorro.Core.Singleton<AchievementManager>.Instance == null)
+        {
+            UnityEngine.Object.DontDestroyOnLoad(Place("AchievementManager", null, Vector3.zero).AddComponent<AchievementManager>().gameObject);
+        }
     }
 
     // One vanilla segment of the island: where its biome sits, its terrain and its campfire.
