@@ -106,9 +106,16 @@ namespace TrueFinalAscent
             return plan;
         }
 
-        // Not recovered from the callers: what the rest still does after generation (it does nothing).
+        // After generation each rest built for the place is finished on what spawned: the view cleared, the
+        // statue set, the ground, camp, roof and beam laid, the parts joined to the map's lighting; one line each.
         internal static void RestAfter(ChainInstance place)
         {
+            foreach (RestDecorPlan plan in RestBuilt)
+            {
+                if (!ReferenceEquals(plan.Place, place) || plan.Holder == null) continue;
+                Plugin.Log.LogInfo(Tag + " Rest " + plan.Label + ": " + string.Join(", ", RestClear(plan), RestSetStatue(plan), RestGround(plan),
+                    RestLayCamp(plan), RestLayRoof(plan), RestLayBeam(plan), RestJoinLight(plan), RestRefusals(place.Index)) + ".");
+            }
         }
 
         // The rest self-tests that nothing else runs: the slab shapes, the rest plans and the roof lines.
@@ -237,10 +244,14 @@ namespace TrueFinalAscent
 
         // ---- Kiln ----
 
-        // Not recovered from the callers: how the Kiln's grown surface is built (it does nothing).
+        // The grown Kiln's surface: the vein strips along the gullies (counted for the report) and the rib
+        // rocks stood on the ridges; the axis frame sits at the pivot.
         private static void KilnSurfaceBuild(Transform root, Transform cone, Transform model, Vector3 pivot, KilnFrame frame, KilnHull hull,
             KilnRelief relief, KilnReport report)
         {
+            KilnVeinSoup veins = KilnVeins(hull, frame, relief);
+            report.Veins = string.Format(Inv, "veins {0} ({1} strip triangles)", veins.Veins, veins.Tris.Count / 3);
+            report.Rocks = KilnPlaceRocks(root, cone, pivot, KilnRocks(hull, frame, relief), report);
         }
 
         // ---- The flats: corals, finds, landmarks, wreck and caves ----
