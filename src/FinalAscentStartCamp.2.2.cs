@@ -244,7 +244,7 @@ namespace TrueFinalAscent
         private static uint PlanField(Field f, ChainInstance place)
         {
             f.Kind = place.Kind;
-            f.Style = FinalAscentStartStyles.Of(place);
+            f.Style = StartStyleOf(place);
             f.GloomLine = GloomLineOf(place);
             f.SpawnGroup = _spawnGroup;
             f.PathEnd = f.Cx;

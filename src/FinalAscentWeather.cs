@@ -108,14 +108,14 @@ namespace TrueFinalAscent
             }
             if (_chosen.Length > 0 && _chosen != key) Stop();
             _chosen = key;
-            _chosenX = extreme;
+            _chosenX = FinalAscentSaveLink.TakeWeatherExtreme(key) ?? extreme;
             Span = Mathf.Max(0f, span);
             Seq++;
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && PhotonNetwork.CurrentRoom != null)
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
                 {
                     { ChosenKey, key }, { StartKey, FinalAscentWeatherCycle.Now() }, { SpanKey, Span },
-                    { SeqKey, Seq }, { ExtremeKey, extreme }, { DirectionKey, BlowsLeft },
+                    { SeqKey, Seq }, { ExtremeKey, _chosenX }, { DirectionKey, BlowsLeft },
                 });
             Apply();
         }
