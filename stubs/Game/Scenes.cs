@@ -49,22 +49,25 @@ internal static class StandInScenes
         internal string Camp;
         internal float Y;
         internal float Z;
+        internal float CampX;
         internal float CampY;
         internal float CampZ;
     }
 
-    // Bottom to top; each selector's first option is the segment, the second its variant.
+    // Bottom to top; each selector's first option is the segment, the second its variant. Each segment stands at
+    // its foot, where the climb comes in; the camps stand where the mod's table of the game's camps has them
+    // (FinalAscentChain KnownExit, the Gloom's foot GloomVanillaFoot).
     private static readonly Part[] Parts =
     {
-        new Part { Selector = "Biome_1", Root = "Beach", Type = Biome.BiomeType.Shore, Path = "Beach_Segment", Camp = "Beach_Campfire", Y = 0f, Z = 0f, CampY = 140f, CampZ = 300f },
-        new Part { Selector = "Biome_2", Root = "Tropics", Type = Biome.BiomeType.Tropics, Path = "Jungle_Segment", Camp = "Jungle_Campfire", Y = 140f, Z = 320f, CampY = 330f, CampZ = 650f },
-        new Part { Selector = "Biome_2", Root = "Roots", Type = Biome.BiomeType.Roots, Path = "Roots Segment", Camp = "Roots_Campfire", Y = 140f, Z = 320f, CampY = 330f, CampZ = 650f },
-        new Part { Selector = "Biome_3", Root = "Alpine", Type = Biome.BiomeType.Alpine, Path = "Snow_Segment", Camp = "Snow_Campfire", Y = 330f, Z = 670f, CampY = 560f, CampZ = 1050f },
-        new Part { Selector = "Biome_3", Root = "Mesa", Type = Biome.BiomeType.Mesa, Path = "Desert_Segment", Camp = "Desert_Campfire", Y = 330f, Z = 670f, CampY = 560f, CampZ = 1050f },
-        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Caldera_Segment", Camp = "Caldera_Campfire", Y = 560f, Z = 1070f, CampY = 760f, CampZ = 1450f },
-        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Volcano_Segment", Camp = "Volcano_Campfire", Y = 760f, Z = 1500f, CampY = 1100f, CampZ = 2000f },
-        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Swamp_Segment", Camp = "Swamp_Campfire", Y = 560f, Z = 1070f, CampY = 760f, CampZ = 1450f },
-        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Temple_Segment", Camp = "Temple_Campfire", Y = 760f, Z = 1500f, CampY = 1100f, CampZ = 2000f },
+        new Part { Selector = "Biome_1", Root = "Beach", Type = Biome.BiomeType.Shore, Path = "Beach_Segment", Camp = "Beach_Campfire", Y = 0f, Z = 0f, CampX = -12.6f, CampY = 285.3f, CampZ = 100.5f },
+        new Part { Selector = "Biome_2", Root = "Tropics", Type = Biome.BiomeType.Tropics, Path = "Jungle_Segment", Camp = "Jungle_Campfire", Y = 285.3f, Z = 100.5f, CampX = -13.3f, CampY = 565f, CampZ = 523.5f },
+        new Part { Selector = "Biome_2", Root = "Roots", Type = Biome.BiomeType.Roots, Path = "Roots Segment", Camp = "Roots_Campfire", Y = 285.3f, Z = 100.5f, CampX = -14.7f, CampY = 569.9f, CampZ = 526f },
+        new Part { Selector = "Biome_3", Root = "Alpine", Type = Biome.BiomeType.Alpine, Path = "Snow_Segment", Camp = "Snow_Campfire", Y = 565f, Z = 523.5f, CampX = 0f, CampY = 861.8f, CampZ = 1208.2f },
+        new Part { Selector = "Biome_3", Root = "Mesa", Type = Biome.BiomeType.Mesa, Path = "Desert_Segment", Camp = "Desert_Campfire", Y = 565f, Z = 523.5f, CampX = -2.8f, CampY = 867f, CampZ = 1217.3f },
+        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Caldera_Segment", Camp = "Caldera_Campfire", Y = 861.8f, Z = 1208.2f, CampX = -1.5f, CampY = 860.8f, CampZ = 1959.3f },
+        new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Volcano_Segment", Camp = "Volcano_Campfire", Y = 860.8f, Z = 1959.3f, CampX = -1.8f, CampY = 1187.7f, CampZ = 2105.7f },
+        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Swamp_Segment", Camp = "Swamp_Campfire", Y = 836.7f, Z = 1216.9f, CampX = 6.8f, CampY = 805.9f, CampZ = 1978.6f },
+        new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Temple_Segment", Camp = "Temple_Campfire", Y = 805.9f, Z = 1978.6f, CampX = 7f, CampY = 1182.8f, CampZ = 2141f },
     };
 
     private static readonly Vector3 Summit = new Vector3(9f, 1188f, 2105f);
@@ -94,7 +97,7 @@ internal static class StandInScenes
                 selector.Biomes.Add(new BiomeSelector.BiomeOption { biomeParent = biome });
             }
             GameObject terrain = PlacePath(biome.transform, part.Path, new Vector3(0f, part.Y, part.Z));
-            GameObject camp = Place(part.Camp, terrain.transform, new Vector3(0f, part.CampY, part.CampZ));
+            GameObject camp = Place(part.Camp, terrain.transform, new Vector3(part.CampX, part.CampY, part.CampZ));
             Campfire fire = Place("Campfire", camp.transform, camp.transform.position).AddComponent<Campfire>();
             View(fire.gameObject);
             segments.Add(Segment(terrain, camp, part.Type));
@@ -108,6 +111,14 @@ internal static class StandInScenes
         {
             Place("SpawnPoint " + i, spawns.transform, new Vector3(i * 2f, 2f, 10f)).AddComponent<SpawnPoint>().index = i;
         }
+
+        // The variant sets the mod draws from by the seed, each under its holder in its segment.
+        Variants(beach, "Segment_Biome_Derelict", false, "Default", "BlackSand", "BlueBeach", "JellyHell", "RedBeach", "SnakeBeach");
+        Variants(roots["Tropics"].transform.Find("Jungle_Segment"), "Segment_Biome_Jungle", false, "Bombs", "Ivy", "Lava", "Pillars", "SkyJungle", "Thorny");
+        Variants(roots["Roots"].transform.Find("Roots Segment"), "Segment_Biome_Cave", true, "- Redwoods Default Variant", "- Cave Mania Variant",
+            "- Deep Water variant", "- Redwood Clearcut Variant", "- redwoods deep woods Variant");
+        Variants(roots["Mesa"].transform.Find("Desert_Segment"), "Segment_Biome_Mesa", false, "Default");
+        Variants(roots["Caldera"].transform.Find("Volcano/Caldera_Segment"), "Segment_Biome_Caldera", false, "Default");
 
         // The volcano's lava-river spawners, each with the river it spawned.
         foreach (string at in new[] { "Volcano/Caldera_Segment", "Volcano/Volcano_Segment" })
@@ -128,8 +139,8 @@ internal static class StandInScenes
         peak.biomeType = Biome.BiomeType.Peak;
 
         // Segments as the game numbers them; the variants as the mod reads them (Mesa, Roots, Gloom, Citadel).
-        GameObject handler = Place("MapHandler", null, Vector3.zero);
-        MapHandler map = handler.AddComponent<MapHandler>();
+        // The map's handler sits on the level's root, beside its generation and its prop grouper.
+        MapHandler map = mapRoot.AddComponent<MapHandler>();
         map.segments = new[] { segments[0], segments[1], segments[3], segments[5], segments[6], Segment(peak.gameObject, null, Biome.BiomeType.Peak) };
         map.variantSegments = new[] { segments[4], segments[2], segments[7], segments[8] };
         map.respawnThePeak = peak.transform;
@@ -145,7 +156,8 @@ internal static class StandInScenes
         {
             progress.progressPoints[i] = new MountainProgressHandler.ProgressPoint
             {
-                transform = map.segments[i].segmentParent.transform,
+                // Each point has a trigger of its own at the segment's foot, apart from the segment's terrain.
+                transform = Place(titles[i], progress.transform, map.segments[i].segmentParent.transform.position).transform,
                 title = titles[i],
                 biome = map.segments[i].biome
             };
@@ -197,6 +209,24 @@ internal static class StandInScenes
         Set(segment, "_segmentCampfire", camp);
         Set(segment, "_biome", biome);
         return segment;
+    }
+
+    // A holder of a segment's variants: BiomeVariant on each (VariantObject where the variants are objects inside it).
+    private static void Variants(Transform segment, string holder, bool objects, params string[] names)
+    {
+        Transform at = Place(holder, segment, segment.position).transform;
+        foreach (string name in names)
+        {
+            GameObject one = Place(name, at, at.position);
+            if (objects)
+            {
+                one.AddComponent<VariantObject>();
+            }
+            else
+            {
+                one.AddComponent<BiomeVariant>();
+            }
+        }
     }
 
     // The scene's serialized private fields, as the scene file sets them.

@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Zorro.Core;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class MountainBuildTests
+    {
+        public MountainBuildTests(PluginFixture start)
+        {
+        }
+
+        // The host's start as the kiosk's RPCs bring it: the seed and picks, then the island's load, whose
+        // InitializeMap the mod holds back for the build.
+        private static void BeginLoad(int seed, string picks)
+        {
+            PhotonHost.StartOffline("mountain");
+            Host.LoadScene("Airport");
+            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
+            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+        }
+
+        private static List<FinalAscentStage> Build(int seed, string picks)
+        {
+            BeginLoad(seed, picks);
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+            Assert.True(FinalAscentBuilder.Ready);
+            return FinalAscentSegments.AllStages().ToList();
+        }
+
+        private static Vector3? Fire(FinalAscentStage stage) =>
+            stage.Campfire != null ? stage.Campfire.GetComponentInChildren<Campfire>(true).transform.position : null;
+
+        // The variant standing in each of the island's variant sets.
+        private static string[] Variants() =>
+            Object.FindObjectsByType<BiomeVariant>(FindObjectsInactive.Include, FindObjectsSortMode.None).Select(v => v.gameObject)
+                .Concat(Object.FindObjectsByType<VariantObject>(FindObjectsInactive.Include, FindObjectsSortMode.None).Select(v => v.gameObject))
+                .Where(v => v.activeSelf).Select(v => v.transform.parent.name + "/" + v.name).OrderBy(n => n).ToArray();
+
+        // The summit the run climbs to: the one the build made current, else the one it left standing.
+        private static float Summit =>
+            (Singleton<PeakHandler>.Instance ?? Object.FindFirstObjectByType<PeakHandler>(FindObjectsInactive.Include)).transform.position.y;
+
+        // Job 1: each stage starts at the fire of the one below it, a stage followed by another in its segment has
+        // one fire that switches to the next, the summit stands above them all; the same seed builds the same
+        // mountain again.
+        [Fact]
+        public void ClassicBuildStacksTheStagesAndRepeatsForTheSameSeed()
+        {
+            try
+            {
+                List<FinalAscentStage> stages = Build(1801, "");
+                Assert.Equal(10, stages.Count);
+                for (int i = 0; i < stages.Count; i++)
+                {
+                    if (stages[i].Next != null)
+                    {
+                        Campfire fire = Assert.Single(stages[i].Campfire.GetComponentsInChildren<Campfire>(true));
+                        Assert.True(FinalAscentSegments.TryGetStage(fire, out FinalAscentStage switched) && switched == stages[i]);
+                    }
+                    if (Fire(stages[i]) is Vector3 own)
+                    {
+                        Assert.True(Summit > own.y);
+                    }
+                    if (i > 0 && Fire(stages[i - 1]) is Vector3 below)
+                    {
+                        Assert.True(Vector3.Distance(stages[i].Terrain.transform.position, below) < 50f, stages[i].Title);
+                    }
+                }
+                var placed = stages.Select(s => Fire(s)).ToList();
+                string[] variants = Variants();
+                Assert.Equal(5, variants.Length);
+
+                // The second build generates afresh instead of unpacking the map the first one saved.
+                foreach (string saved in Directory.GetFiles(FinalAscentMapCache.Folder, "1801_*"))
+                {
+                    File.Delete(saved);
+                }
+                List<FinalAscentStage> again = Build(1801, "");
+                Assert.Equal(placed, again.Select(s => Fire(s)).ToList());
+                Assert.Equal(variants, Variants());
+            }
+            finally
+            {
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Jobs 4, 5, 6: the Builder's chain stands in its order, the descending Tropics turned, the Alpine planned
+        // at twice its length, and the summit above every fire.
+        [Fact]
+        public void BuilderChainBuildsInItsOrderUnderTheSummit()
+        {
+            try
+            {
+                List<FinalAscentStage> stages = Build(1802, "ch=S,A*200,-T,M,K|cz=never");
+                Assert.Equal(new[] { ChainKind.Shore, ChainKind.Alpine, ChainKind.Tropics, ChainKind.Mesa, ChainKind.Kiln },
+                    stages.Select(s => s.Kind));
+                ChainInstance alpine = FinalAscentChain.Instances[1];
+                Assert.Equal(200, alpine.Percent);
+                Assert.True(alpine.Grow.y > 0f);
+                Assert.True(FinalAscentChain.Instances[2].Down);
+                Assert.All(stages.Where(s => s.Campfire != null), s => Assert.True(Summit > Fire(s).Value.y, s.Title));
+            }
+            finally
+            {
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 12: on a first and a second run the loading screen stays up while the mountain is built and lets go
+        // once the build has ended.
+        [Fact]
+        public void LoadingScreenHoldsUntilTheMountainStands()
+        {
+            try
+            {
+                for (int run = 0; run < 2; run++)
+                {
+                    BeginLoad(1803, "");
+                    Assert.False(FinalAscentBuilder.Ready);
+                    bool built = false;
+                    Assert.True(Host.RunFramesUntil(() =>
+                    {
+                        built |= FinalAscentBuilder.Building;
+                        Assert.True(LoadingScreenHandler.loading || FinalAscentBuilder.Ready);
+                        return !LoadingScreenHandler.loading;
+                    }, 600));
+                    Assert.True(built);
+                    Assert.False(FinalAscentBuilder.Building);
+                }
+            }
+            finally
+            {
+                Host.LoadScene("Title");
+            }
+        }
+    }
+}
