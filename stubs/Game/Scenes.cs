@@ -100,7 +100,9 @@ internal static class StandInScenes
             GameObject camp = Place(part.Camp, terrain.transform, new Vector3(part.CampX, part.CampY, part.CampZ));
             Campfire fire = Place("Campfire", camp.transform, camp.transform.position).AddComponent<Campfire>();
             View(fire.gameObject);
-            View(Place("RespawnChest", terrain.transform, camp.transform.position - new Vector3(0f, 0f, 20f)).AddComponent<RespawnChest>().gameObject);
+            // The camp's scout statue stands in its respawn group beside the fire.
+            GameObject respawn = Place("Respawn_" + part.Camp.Replace("_Campfire", ""), camp.transform, camp.transform.position - new Vector3(0f, 0f, 20f));
+            View(Place("RespawnChest", respawn.transform, respawn.transform.position).AddComponent<RespawnChest>().gameObject);
             segments.Add(Segment(terrain, camp, part.Type));
         }
 
