@@ -45,10 +45,12 @@ namespace FinalAscent.Tests
 
         private static bool Said(string text) => Object.FindObjectsOfType<TMP_Text>().Any(t => t.text == text);
 
+        // The run's build ends, then leaving for the title ends the round, as in the game.
         private static void Back()
         {
-            Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10);
-            Host.LoadScene("Airport");
+            Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900);
+            Host.LoadScene("Title");
+            Ascents.currentAscent = 0;
         }
 
         [Fact]
