@@ -91,6 +91,7 @@ namespace TrueFinalAscent
         {
             var pv = __instance.photonView;
             if (!FinalAscentBloodMoon.Summoned(pv)) return;
+            FinalAscentCrimsonHunt.Track(__instance);
             if (pv.IsMine)
             {
                 // On the owner the zombie starts chasing at once instead of idling.
@@ -140,6 +141,7 @@ namespace TrueFinalAscent
                 // Frogs are woken up but keep their stats, because their targeting is replaced by
                 // the CheckAllCharacters prefix.
                 __instance.sleeping = false;
+                FinalAscentCrimsonHunt.Track(__instance);
                 FinalAscentBloodMoon.Once(kind, pv.IsMine, "aims on its own (FinalAscentBloodMoonFrogs).");
                 return;
             }
@@ -155,6 +157,8 @@ namespace TrueFinalAscent
                 // immediately; skipped if any field cannot be found.
                 if (LastAttacked != null && Cooldown != null && Rest != null)
                     LastAttacked.SetValue(__instance, Time.time - (float)Cooldown.GetValue(__instance) - (float)Rest.GetValue(__instance));
+                // Tracked with its raised speed, which the hunt's pace builds on.
+                FinalAscentCrimsonHunt.Track(__instance);
 
                 // Only the owner of each object decides about targets.
                 if (!pv.IsMine)
@@ -302,6 +306,7 @@ namespace TrueFinalAscent
             // Halves the trap's cooldown and multiplies its poison by 1.5, e.g. 0.2 becomes 0.3.
             __instance.cooldownTime *= 0.5f;
             __instance.poisonDamage *= 1.5f;
+            FinalAscentCrimsonHunt.Track(__instance);
             FinalAscentBloodMoon.Once("Fleischfresser", pv.IsMine, "half cooldown, 1.5x poison.");
         }
     }

@@ -149,6 +149,8 @@ internal sealed class FinalAscentVolcano : MonoBehaviour
         if (_instance == null && !on) return;
         Ensure();
         _instance._wanted = on;
+        if (on) FinalAscentSupervolcano.Install();
+        FinalAscentSupervolcano.Switched(on);
         if (on)
         {
             _instance.Erupt();
@@ -671,7 +673,7 @@ internal sealed class FinalAscentVolcano : MonoBehaviour
             {
                 Land = new Vector3(pack[i], pack[i + 1], pack[i + 2]),
                 Start = new Vector3(pack[i + 3], pack[i + 4], pack[i + 5]),
-                Size = Mathf.Clamp(pack[i + 6], SizeLeast, SizeMost),
+                Size = Mathf.Clamp(pack[i + 6], SizeLeast, SizeMost) * FinalAscentSupervolcano.Grow((int)pack[i + 8]),
                 SpawnAt = now + Mathf.Clamp(pack[i + 7], 0f, 1.5f),
                 Seed = (int)pack[i + 8],
             };
@@ -817,7 +819,7 @@ internal sealed class FinalAscentVolcano : MonoBehaviour
         var body = local.Center;
         float dx = body.x - rock.Land.x;
         float dz = body.z - rock.Land.z;
-        float radius = Units(rock.Size * 0.5f + Reach);
+        float radius = Units(rock.Size * 0.5f + Reach) * FinalAscentSupervolcano.HitScale(rock.Size);
         float dy = body.y - rock.Land.y;
         // The hit zone is a cylinder around the landing point. Example: a 6 m rock reaches 4 m
         // sideways, from 1.5 m below the point to 7 m above it.

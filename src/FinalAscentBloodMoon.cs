@@ -139,7 +139,7 @@ internal sealed class FinalAscentBloodMoon : MonoBehaviour
             return;
         // Let each pack roll its size again; the next top-up fills up to the new numbers.
         foreach (Pack pack in _packs.Values)
-            pack.Want = Random.Range(FewestNow(), MostNow() + 1);
+            pack.Want = FinalAscentCrimsonHunt.More(Random.Range(FewestNow(), MostNow() + 1));
     }
 
     // Creatures to destroy, a few per frame, on the host only.
@@ -209,6 +209,7 @@ internal sealed class FinalAscentBloodMoon : MonoBehaviour
             return;
         if (on)
         {
+            FinalAscentCrimsonHunt.Install();
             // A fresh call restarts at wave 1 with the first round running at once on the next
             // frame that qualifies.
             _instance._called = false;
@@ -570,7 +571,7 @@ internal sealed class FinalAscentBloodMoon : MonoBehaviour
             {
                 pack = Reclaim(user, id) ?? new Pack
                 {
-                    Want = Random.Range(FewestNow(), MostNow() + 1),
+                    Want = FinalAscentCrimsonHunt.More(Random.Range(FewestNow(), MostNow() + 1)),
                     User = user
                 };
                 _packs[id] = pack;

@@ -158,7 +158,7 @@ internal sealed class FinalAscentCrimsonHunt : MonoBehaviour
 
     /// <summary>True while the extreme blood weather is applied and its sky is wanted.</summary>
     internal static bool On
-        => FinalAscentWeather.Applied == "blood" && FinalAscentWeather.AppliedExtreme && FinalAscentBloodMoonSky.Wanted;
+        => FinalAscentWeather.RunsExtreme("blood") && FinalAscentBloodMoonSky.Wanted;
 
     private static float Units(float meters) => meters / CharacterStats.unitsToMeters;
 

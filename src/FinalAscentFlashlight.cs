@@ -5,9 +5,9 @@ using UnityEngine.InputSystem;
 namespace TrueFinalAscent
 {
     // The darkness weather's flashlight: while the dark runs, every climber carries one; F switches
-    // the local one on and off, and a battery (the order's "battery" seconds, none when 0) runs it
-    // down. Whether a character's light burns rides on FinalAscentTorchSync; the beams themselves
-    // are FinalAscentTorches'.
+    // the local one on and off, and a battery (the order's "battery" seconds, else the longest the
+    // catalogue allows; none when 0) runs it down. Whether a character's light burns rides on
+    // FinalAscentTorchSync; the beams themselves are FinalAscentTorches'.
     internal sealed class FinalAscentFlashlight : MonoBehaviour
     {
         private const string Tag = "[FinalAscent]";
@@ -48,7 +48,7 @@ namespace TrueFinalAscent
                     _instance = host.AddComponent<FinalAscentFlashlight>();
                 }
                 _switched = true;
-                _battery = FinalAscentWeatherApi.F(Key, "battery", 0f);
+                _battery = FinalAscentWeatherApi.F(Key, "battery", FinalAscentWeatherCatalogue.Find(Key, "battery").Max);
                 _charge = _battery;
             }
             Send();
@@ -58,7 +58,7 @@ namespace TrueFinalAscent
         /// <summary>One line for the log: the key and the battery.</summary>
         internal static string Plan()
         {
-            float battery = FinalAscentWeatherApi.F(Key, "battery", 0f);
+            float battery = FinalAscentWeatherApi.F(Key, "battery", FinalAscentWeatherCatalogue.Find(Key, "battery").Max);
             return "flashlight on F, " + (battery > 0f ? "battery " + battery.ToString("0") + " s" : "no battery limit");
         }
 

@@ -597,14 +597,15 @@ namespace TrueFinalAscent
             if (depth <= 0f || float.IsInfinity(depth)) return;
             me.AddForce(Vector3.up * Mathf.Min(30f, 20f * depth));
         }
-        // The local climber's air: spent while the head is under water, refilled above it; out of air, drowning
-        // hurts (5 % injury per second, guess).
+        // The local climber's air: spent while the head is under water, refilled above it, and topped up a breath
+        // at a time from a held oxygen tank; out of air, drowning hurts (5 % injury per second, guess).
         private void Air()
         {
             Character me = Character.localCharacter;
             if (NoAir || me == null || me.data == null || me.data.dead) return;
             if (Wet(me.Head)) _air = Mathf.Max(0f, _air - Time.deltaTime);
             else _air = Mathf.Min(AirMax, _air + 4f * Time.deltaTime);
+            if (Wet(me.Head) && AirMax - _air >= FinalAscentOxygen.BreathHold) _air += FinalAscentOxygen.Breathe(me, FinalAscentOxygen.BreathHold);
             if (_air <= 0f && me.refs != null && me.refs.afflictions != null)
                 me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.05f * Time.deltaTime);
         }

@@ -201,6 +201,7 @@ namespace TrueFinalAscent
 
             FinalAscentFogVoices.Install();
             _instance._wanted = on;
+            FinalAscentFrostVeil.Run(on && FinalAscentWeather.RunsExtreme(Key));
 
             if (on)
             {

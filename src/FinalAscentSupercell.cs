@@ -7,7 +7,7 @@ using UnityEngine;
 namespace TrueFinalAscent
 {
     // Thunderstorm, the ball lightning form. It is available ONLY under an EXTREME
-    // thunderstorm (Weather.Applied == "thunder" && AppliedExtreme). In every other
+    // thunderstorm (FinalAscentWeather.RunsExtreme("thunder")). In every other
     // state the feature is compiled in but inert.
     //
     //   * the ball: a sphere with an additive glow shell, a point light and small
@@ -173,7 +173,7 @@ namespace TrueFinalAscent
         /// </summary>
         private static bool Master => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
 
-        internal static bool On => FinalAscentWeather.Applied == "thunder" && FinalAscentWeather.AppliedExtreme;
+        internal static bool On => FinalAscentWeather.RunsExtreme("thunder");
 
         /// <summary>
         /// This converts metres to world units by dividing by the game's unitsToMeters.

@@ -366,7 +366,7 @@ namespace TrueFinalAscent
                     int id = ball.Id;
                     // The strike lands first, then the others hear of the pop, then it is removed
                     // here. Only one ball pops per frame.
-                    FinalAscentThunder.Zap(BallShare, BallFreeze);
+                    if (FinalAscentThunder.Zap(BallShare, BallFreeze)) Conduct(id, false);
                     SendPop(id);
                     Popped(id, true);
                     return;

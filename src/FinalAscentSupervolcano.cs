@@ -370,7 +370,7 @@ namespace TrueFinalAscent
 
             int mark = Mark();
             if (mark != _markSeen) { _markSeen = mark; _markAt = Time.time; }
-            if (FinalAscentWeather.Applied != Key || !FinalAscentWeather.AppliedExtreme || Time.time < _retryAt) return;
+            if (!FinalAscentWeather.RunsExtreme(Key) || Time.time < _retryAt) return;
 
             int seq = FinalAscentWeatherApi.SeqOf(Key);
             Plan had = Read();

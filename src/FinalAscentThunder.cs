@@ -139,6 +139,7 @@ namespace TrueFinalAscent
             _instance._wanted = on;
             if (on)
             {
+                FinalAscentSupercell.Install();
                 _instance._nextStrike = Time.time + Spacing();
                 // The old roll is dropped before the host rolls again. A client reads the room
                 // property or falls back to 0.
@@ -484,15 +485,15 @@ namespace TrueFinalAscent
             if (FinalAscentWeatherCalm.Now)
                 return;   // The bolt's look stays, nobody is hurt.
             if (mega)
-                MegaHurt(point);
+                MegaHurt(point, seed);
             else
-                Hurt(point, sure);
+                Hurt(point, seed, sure);
             // Creatures die whether or not the local climber was near. Each machine only kills
             // what it owns.
             Kill(point, mega ? MegaHitMeters : HitMeters);
         }
 
-        private static void Hurt(Vector3 point, bool sure)
+        private static void Hurt(Vector3 point, int seed, bool sure)
         {
             Character me = Character.localCharacter;
             if (me == null || me.data == null || me.data.dead || me.refs == null)
@@ -526,10 +527,11 @@ namespace TrueFinalAscent
             _frozenUntil = Mathf.Max(_frozenUntil, Time.time + FreezeSeconds);
             _frozenMega = false;
             Aftermath(false);
+            FinalAscentSupercell.Conduct(seed, false);
         }
 
         // The big one knocks down everyone near, and a direct hit faints the climber. Below Impossible it also cures them.
-        private static void MegaHurt(Vector3 point)
+        private static void MegaHurt(Vector3 point, int seed)
         {
             Character me = Character.localCharacter;
             if (me == null || me.data == null || me.data.dead || me.refs == null || Shielded(me) || FinalAscentWeatherApi.Spares(me, Key))
@@ -547,6 +549,7 @@ namespace TrueFinalAscent
                 return;
             }
             FinalAscentWeatherApi.Deed(Key, 227, 1f);   // Struck.
+            FinalAscentSupercell.Conduct(seed, true);
 
             if (FinalAscentPlace.InRun())
                 FinalAscentBadges.Earn("lightningrod");

@@ -182,6 +182,7 @@ internal static class FinalAscentWeatherOwn
 			{
 				FinalAscentDarkSky.Wanted = on;
 				FinalAscentDarkness.Run(on);
+				FinalAscentBlackout.Run(on);
 				Plugin.Log.LogInfo($"[FinalAscent] Darkness {(on ? "descends - the light fades." : "lifts - the light returns.")}");
 			},
 		});
@@ -214,6 +215,10 @@ internal static class FinalAscentWeatherOwn
 			{
 				FinalAscentBlueMoonSky.Wanted = on;
 				FinalAscentBlueMoon.Run(on);
+				// Harvest Moon: the extreme's regrowth; a mod's order marks the warm sky itself.
+				bool harvest = on && FinalAscentWeather.RunsExtreme("moon");
+				if (on) FinalAscentBlueMoonSky.Mark(harvest);
+				FinalAscentHarvestMoon.Begin(harvest);
 				Plugin.Log.LogInfo($"[FinalAscent] Blue Moon {(on ? "rises - the night draws in." : "sets.")}");
 			},
 		});
