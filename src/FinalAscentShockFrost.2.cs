@@ -165,4 +165,15 @@ internal static class FinalAscentShockFrostIcicle
         return false;
     }
 }
+
+// Room items the world spawns while a round is on join the frozen base stock.
+[HarmonyPatch(typeof(Spawner), "SpawnItems")]
+internal static class FinalAscentShockFrostSpawns
+{
+    private static void Postfix(List<Photon.Pun.PhotonView> __result)
+    {
+        if (FinalAscentShockFrost.On && __result != null)
+            FinalAscentShockFrostItems.WorldSpawned(__result);
+    }
+}
 }
