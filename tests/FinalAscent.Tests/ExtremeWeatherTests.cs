@@ -1,0 +1,53 @@
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class ExtremeWeatherTests
+    {
+        public ExtremeWeatherTests(PluginFixture start)
+        {
+        }
+
+        private static Character Climber()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Character scout = body.AddComponent<Character>();
+            Character.localCharacter = scout;
+            Host.RunFrames(3);
+            return scout;
+        }
+
+        private static TfaWeatherParams Fierce => new TfaWeatherParams { Tier = 3, Warn = false };
+
+        [Fact]
+        public void BlackoutTiresAnUnlitClimber()
+        {
+            Character scout = Climber();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "dark", Fierce));
+            try
+            {
+                Host.RunFrames(5);
+                Assert.NotNull(GameObject.Find("FA_Blackout"));
+                Host.PressKey(Key.F);
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy) > 0f, 4000),
+                    "the dark never tired the unlit climber");
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(2);
+                Object.Destroy(scout.gameObject);
+            }
+        }
+    }
+}
