@@ -24,7 +24,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
             GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.AddComponent<Character>();
+            Character scout = body.GetComponent<Character>();
             Character.localCharacter = scout;
             scout.data.fullyConscious = true;
             scout.data.SetPetrify(30);

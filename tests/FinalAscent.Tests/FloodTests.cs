@@ -23,7 +23,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
             GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.AddComponent<Character>();
+            Character scout = body.GetComponent<Character>();
             Character.localCharacter = scout;
             body.transform.position = new Vector3(0f, 0f, 0f);
             var tryJetpack = AccessTools.Method(typeof(CharacterMovement), "TryJetpack");

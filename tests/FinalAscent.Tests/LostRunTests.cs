@@ -23,7 +23,7 @@ namespace FinalAscent.Tests
             Host.LoadScene("WilIsland");
             var map = new GameObject("Map").AddComponent<MapHandler>();
             GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.AddComponent<Character>();
+            Character scout = body.GetComponent<Character>();
             Character.localCharacter = scout;
             string save = Path.Combine(Application.persistentDataPath, "quicksave.peak");
             Directory.CreateDirectory(Application.persistentDataPath);

@@ -43,7 +43,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject root = PhotonNetwork.Instantiate("Mandrake", Vector3.zero, Quaternion.identity);
+            var root = new GameObject("Mandrake");
+            root.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(0);
             root.AddComponent<TimeEvent>();
             Mandrake mandrake = root.AddComponent<Mandrake>();
             MandrakeScreamFX fx = root.AddComponent<MandrakeScreamFX>();

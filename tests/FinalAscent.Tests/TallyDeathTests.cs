@@ -25,14 +25,14 @@ namespace FinalAscent.Tests
             var map = new GameObject("Map").AddComponent<MapHandler>();
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [FinalAscentApocalypse.RoomKey] = true });
             GameObject settledBody = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character settled = settledBody.AddComponent<Character>();
+            Character settled = settledBody.GetComponent<Character>();
             Character.localCharacter = settled;
             FinalAscentWeather.Start("rain", 0f);
             try
             {
                 Host.RunFrames(60 * 6);
                 GameObject freshBody = PhotonNetwork.Instantiate("Character", new Vector3(5f, 0f, 0f), Quaternion.identity);
-                Character fresh = freshBody.AddComponent<Character>();
+                Character fresh = freshBody.GetComponent<Character>();
                 Host.RunFrames(60);
                 fresh.RPCA_Die(fresh.Center);
                 Assert.Null(PhotonNetwork.CurrentRoom.CustomProperties["APOBD"]);

@@ -46,6 +46,10 @@ public class ItemCooking : ItemComponent
     public void FinishCooking()
     {
         timesCookedLocal++;
+        foreach (AdditionalCookingBehavior behaviour in additionalCookingBehaviors)
+        {
+            behaviour.Cook(this, timesCookedLocal);
+        }
     }
 
     [PunRPC]

@@ -164,7 +164,7 @@ namespace Photon.Pun
     }
 
     /// <summary>PUN's default prefab pool: prefabs come from Resources (cached in ResourceCache) and are returned
-    /// inactive. Stand-in: where Resources has no such prefab, an empty object of that name with a PhotonView.</summary>
+    /// inactive; a prefab Resources does not hold is an error, and null.</summary>
     public class DefaultPool : IPunPrefabPool
     {
         public readonly Dictionary<string, GameObject> ResourceCache = new Dictionary<string, GameObject>();
@@ -174,33 +174,23 @@ namespace Photon.Pun
             if (!ResourceCache.TryGetValue(prefabId, out GameObject res) || res == null)
             {
                 res = Resources.Load<GameObject>(prefabId);
-                if (res != null)
+                if (res == null)
                 {
-                    ResourceCache[prefabId] = res;
+                    Debug.LogError("DefaultPool failed to load \"" + prefabId + "\". Make sure it's in a \"Resources\" folder. Or use a custom IPunPrefabPool.");
+                    return null;
                 }
+                ResourceCache[prefabId] = res;
             }
-            GameObject instance;
-            if (res != null)
+            bool wasActive = res.activeSelf;
+            if (wasActive)
             {
-                bool wasActive = res.activeSelf;
-                if (wasActive)
-                {
-                    res.SetActive(false);
-                }
-                instance = UnityEngine.Object.Instantiate(res, position, rotation);
-                if (wasActive)
-                {
-                    res.SetActive(true);
-                }
-                return instance;
+                res.SetActive(false);
             }
-            string name = prefabId ?? "";
-            int slash = name.LastIndexOf('/');
-            instance = new GameObject((slash >= 0 ? name.Substring(slash + 1) : name) + "(Clone)");
-            instance.SetActive(false);
-            instance.transform.position = position;
-            instance.transform.rotation = rotation;
-            instance.AddComponent<PhotonView>();
+            GameObject instance = UnityEngine.Object.Instantiate(res, position, rotation);
+            if (wasActive)
+            {
+                res.SetActive(true);
+            }
             return instance;
         }
 

@@ -99,6 +99,22 @@ namespace Photon.Realtime
             }
             return true;
         }
+
+        /// <summary>Takes a player out of the room (the master client stays as it was until it is handed on).</summary>
+        protected internal virtual bool RemovePlayer(Player player)
+        {
+            if (!players.Remove(player.ActorNumber))
+            {
+                return false;
+            }
+            player.RoomReference = null;
+            return true;
+        }
+
+        internal void SetMaster(int actorNumber)
+        {
+            masterClientId = actorNumber;
+        }
     }
 
     public class RoomOptions

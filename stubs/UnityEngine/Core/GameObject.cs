@@ -440,7 +440,7 @@ namespace UnityEngine
             bool rootOnly = name.StartsWith("/");
             foreach (GameObject go in Registry.AllGameObjects())
             {
-                if (go.destroyed || !go.activeInHierarchy || go.name != parts[parts.Length - 1])
+                if (go.destroyed || !go.activeInHierarchy || go.IsAsset || go.name != parts[parts.Length - 1])
                 {
                     continue;
                 }
@@ -470,12 +470,12 @@ namespace UnityEngine
 
         public static GameObject FindGameObjectWithTag(string tag)
         {
-            return Registry.AllGameObjects().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.tagField == tag);
+            return Registry.AllGameObjects().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && !g.IsAsset && g.tagField == tag);
         }
 
         public static GameObject[] FindGameObjectsWithTag(string tag)
         {
-            return Registry.AllGameObjects().Where(g => !g.destroyed && g.activeInHierarchy && g.tagField == tag).ToArray();
+            return Registry.AllGameObjects().Where(g => !g.destroyed && g.activeInHierarchy && !g.IsAsset && g.tagField == tag).ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

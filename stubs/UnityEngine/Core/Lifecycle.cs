@@ -159,7 +159,8 @@ namespace UnityEngine.StandIn
 
         internal static void ActivateComponent(Component c)
         {
-            if (c.destroyed || c.gameObjectField == null || !c.gameObjectField.activeInHierarchy)
+            // A prefab held as an asset is never woken: its clones are.
+            if (c.destroyed || c.gameObjectField == null || !c.gameObjectField.activeInHierarchy || c.gameObjectField.IsAsset)
             {
                 return;
             }

@@ -35,6 +35,7 @@ namespace UnityEngine
     public enum ParticleSystemShapeTextureChannel { Red = 0, Green = 1, Blue = 2, Alpha = 3 }
     public enum ParticleSystemOverlapAction { Ignore = 0, Kill = 1, Callback = 2 }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         private readonly List<Particle> _particles = new List<Particle>();

@@ -264,11 +264,7 @@ namespace UnityEngine
 
         public Bounds bounds => enabled ? Renderer.TransformBounds(LocalBounds(), transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
 
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return false;
-        }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => StandIn.Queries.Hit(this, ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
 
         public Vector3 ClosestPoint(Vector3 position) => position;
     }

@@ -26,6 +26,9 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
+
+        // The vertices as held, for the physics stand-in's triangle tests (never named by src/).
+        internal Vector3[] QueryVertices => _vertices;
         private Vector3[] _normals = new Vector3[0];
         private Vector4[] _tangents = new Vector4[0];
         private Color[] _colors = new Color[0];

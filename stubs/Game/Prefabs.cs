@@ -1,0 +1,174 @@
+// Stand-in of the game's prefabs in Resources (Assembly-CSharp), written from the mod's callers in src/: the items it
+// loads or network-instantiates from "0_Items/", the characters, and the other prefabs it loads by name. Each is a
+// plain object with the components the mod reads from it; no meshes, art or sound (a sound the mod reads is a blank
+// placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start.
+using System;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+internal static class Prefabs
+{
+    [ModuleInitializer]
+    internal static void Register()
+    {
+        // Food, drinks and remedies: an item with the action it is used by.
+        Item("Airplane Food", typeof(Action_RestoreHunger));
+        Item("Antidote", typeof(Action_ModifyStatus));
+        Item("Sports Drink", typeof(Action_GiveExtraStamina));
+        Item("Energy Drink", typeof(Action_GiveExtraStamina));
+        Item("Heat Pack", typeof(Action_ModifyStatus));
+        Item("Sunscreen", typeof(Action_ApplyAffliction));
+        Item("Cure-All", typeof(Action_ClearAllStatus));
+        Item("FortifiedMilk", typeof(Action_ModifyStatus));
+        Item("AloeVera", typeof(Action_ModifyStatus));
+        Item("Winterberry Yellow", typeof(Action_RestoreHunger));
+        Item("Coconut");
+        Item("Candle");
+        Item("Flare");
+        // The lantern's knocks and equip sound, which the oxygen tank borrows.
+        GameObject lantern = Item("Lantern");
+        lantern.AddComponent<ItemImpactSFX>().impact = new[] { Sound("SFX_LanternImpact") };
+        lantern.AddComponent<ItemUseFeedback>().equip = new[] { Sound("SFX_LanternEquip") };
+        Item("Dynamite", typeof(Dynamite));
+        Item("ClimbingSpike", typeof(ClimbingSpikeComponent));
+        Item("CactusBall", typeof(CactusBall));
+        Item("Scorpion", typeof(Scorpion));
+        Item("Bugfix", typeof(Bugfix));
+        Item("PandorasBox");
+        Item("Frog", typeof(FrogTongue));
+        Plain("0_Items/HealingPuffShroomSpawn");
+        Plain("0_Items/BounceShroomSpawn");
+        foreach (string luggage in new[] { "LuggageSmall", "LuggageBig", "LuggageEpic" })
+        {
+            Plain("0_Items/" + luggage, typeof(Luggage));
+        }
+
+        Body("Character");
+        GameObject scoutmaster = Body("Character_Scoutmaster", typeof(Scoutmaster));
+        scoutmaster.GetComponent<Character>().isBot = true;
+        GameObject skeleton = Prefab("Skeleton", typeof(Skelleton));
+        Parts(skeleton.transform, false);
+        Prefab("PetrifiedScout", typeof(PhotonView), typeof(Peak.PetrifiedScout)).GetComponent<Peak.PetrifiedScout>().breakSFX = Sound("SFX_PetrifiedBreak");
+        Prefab("MushroomZombie", typeof(PhotonView), typeof(MushroomZombie));
+        Prefab("GhostBall", typeof(PhotonView), typeof(Peak.GhostBall));
+        Prefab("Tornado", typeof(PhotonView), typeof(Tornado));
+        Prefab("tumbleweed", typeof(PhotonView), typeof(Rigidbody), typeof(TumbleWeed));
+        GameObject puff = Prefab("VFX_SporeExploExploEdibleSpawn_NoKnockback");
+        new GameObject("Spores", typeof(ParticleSystem)).transform.SetParent(puff.transform, false);
+    }
+
+    /// <summary>A prefab asset: registered first, so that what is added to it is never woken.</summary>
+    private static GameObject Prefab(string path, params Type[] components)
+    {
+        var go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+        Host.AddResource(path, go);
+        foreach (Type t in components)
+        {
+            go.AddComponent(t);
+        }
+        return go;
+    }
+
+    private static GameObject Plain(string path, params Type[] components)
+    {
+        GameObject go = Prefab(path, typeof(PhotonView));
+        foreach (Type t in components)
+        {
+            go.AddComponent(t);
+        }
+        return go;
+    }
+
+    private static GameObject Item(string name, params Type[] components)
+    {
+        GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(Item), typeof(ItemCooking), typeof(LootData));
+        go.GetComponent<Item>().UIData.itemName = name;
+        foreach (Type t in components)
+        {
+            go.AddComponent(t);
+        }
+        return go;
+    }
+
+    private static SFX_Instance Sound(string name)
+    {
+        var sound = ScriptableObject.CreateInstance<SFX_Instance>();
+        sound.name = name;
+        return sound;
+    }
+
+    /// <summary>A climber: the character with its voice on the root, and the ragdoll's parts under it.</summary>
+    private static GameObject Body(string path, params Type[] components)
+    {
+        GameObject go = Plain(path, typeof(Character), typeof(CharacterVoiceHandler));
+        foreach (Type t in components)
+        {
+            go.AddComponent(t);
+        }
+        var scout = new GameObject("Scout", typeof(Animator));
+        scout.transform.SetParent(go.transform, false);
+        Parts(scout.transform, true);
+        return go;
+    }
+
+    // The ragdoll, in metres above the feet: each part a child of the part it hangs from, with its own body, a
+    // capsule on the character layer, and a joint onto its parent's body.
+    private static readonly (BodypartType part, BodypartType parent, float x, float y)[] Layout =
+    {
+        (BodypartType.Hip, BodypartType.Hip, 0f, 1.0f),
+        (BodypartType.Mid, BodypartType.Hip, 0f, 1.2f),
+        (BodypartType.Torso, BodypartType.Mid, 0f, 1.4f),
+        (BodypartType.Head, BodypartType.Torso, 0f, 1.7f),
+        (BodypartType.Arm_L, BodypartType.Torso, -0.25f, 1.45f),
+        (BodypartType.Elbow_L, BodypartType.Arm_L, -0.45f, 1.45f),
+        (BodypartType.Hand_L, BodypartType.Elbow_L, -0.65f, 1.45f),
+        (BodypartType.Arm_R, BodypartType.Torso, 0.25f, 1.45f),
+        (BodypartType.Elbow_R, BodypartType.Arm_R, 0.45f, 1.45f),
+        (BodypartType.Hand_R, BodypartType.Elbow_R, 0.65f, 1.45f),
+        (BodypartType.Leg_L, BodypartType.Hip, -0.12f, 0.75f),
+        (BodypartType.Knee_L, BodypartType.Leg_L, -0.12f, 0.45f),
+        (BodypartType.Foot_L, BodypartType.Knee_L, -0.12f, 0.1f),
+        (BodypartType.Leg_R, BodypartType.Hip, 0.12f, 0.75f),
+        (BodypartType.Knee_R, BodypartType.Leg_R, 0.12f, 0.45f),
+        (BodypartType.Foot_R, BodypartType.Knee_R, 0.12f, 0.1f),
+    };
+
+    private static void Parts(Transform root, bool physical)
+    {
+        var made = new System.Collections.Generic.Dictionary<BodypartType, Transform>();
+        int layer = LayerMask.NameToLayer("Character");
+        foreach (var (part, parent, x, y) in Layout)
+        {
+            var go = new GameObject(part.ToString());
+            Transform under = part == BodypartType.Hip ? root : made[parent];
+            go.transform.SetParent(under, false);
+            go.transform.position = root.TransformPoint(new Vector3(x, y, 0f));
+            go.AddComponent<Bodypart>().partType = part;
+            made[part] = go.transform;
+            if (!physical)
+            {
+                continue;
+            }
+            go.layer = layer;
+            go.AddComponent<Rigidbody>();
+            CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.1f;
+            capsule.height = 0.3f;
+            if (part != BodypartType.Hip)
+            {
+                go.AddComponent<ConfigurableJoint>().connectedBody = under.GetComponent<Rigidbody>();
+            }
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // The compiler's mark of a module initializer, which netstandard2.1 does not ship.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
