@@ -18,12 +18,11 @@ namespace FinalAscent.Tests
 
         private static Character Climber()
         {
-            PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.AddComponent<Character>();
-            Character.localCharacter = scout;
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
             Host.RunFrames(3);
+            Assert.Equal(scout, Character.localCharacter);
             return scout;
         }
 
