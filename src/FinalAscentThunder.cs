@@ -311,7 +311,7 @@ namespace TrueFinalAscent
             // With 4 climbers this is 0.35 + 0.05 × 3 = 0.5, and the cap of 0.7 is reached at 8
             // climbers. On Nightmare, 4 climbers give 0.7 + 0.025 × 2 = 0.75, and it reaches 1 at
             // 14 climbers. An "aim" setting replaces the whole formula.
-            float aim = FinalAscentWeatherApi.F(Key, "aim", nightmare ? Mathf.Min(1f, AimNightmare + AimNightmarePerPlayer * Mathf.Max(0, alive.Count - 2)) : Mathf.Min(AimMost, AimChance + AimPerPlayer * (alive.Count - 1)));
+            float aim = FinalAscentSupercell.Aim(FinalAscentWeatherApi.F(Key, "aim", nightmare ? Mathf.Min(1f, AimNightmare + AimNightmarePerPlayer * Mathf.Max(0, alive.Count - 2)) : Mathf.Min(AimMost, AimChance + AimPerPlayer * (alive.Count - 1))), alive);
 
             // Sometimes a strike is aimed at somebody, with a little warning first.
             if (!FinalAscentWeatherCalm.Now && Random.value < aim)
@@ -329,7 +329,7 @@ namespace TrueFinalAscent
             Vector2 away = Random.insideUnitCircle * Units(ReachMeters);
             if (Random.value < FarChance)
                 away = Random.insideUnitCircle.normalized * Units(Random.Range(ReachMeters, FarMeters));
-            Vector3 from = anyone.Center + new Vector3(away.x, Units(SkyMeters), away.y);
+            Vector3 from = FinalAscentSupercell.Bend(anyone.Center + new Vector3(away.x, Units(SkyMeters), away.y), alive);
             // The ray starts 150 m up and reaches 450 m down, so ground up to 300 m below the
             // climber still catches the bolt.
             if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, Units(SkyMeters) * 3f, Solid, QueryTriggerInteraction.Ignore))
@@ -374,7 +374,7 @@ namespace TrueFinalAscent
                     continue;
                 if (FinalAscentWeatherApi.Spares(c, Key))                       // A climber a boon keeps out of this storm is not drawn for it.
                     continue;
-                float weight = c == leader ? LeaderWeight : 1f;
+                float weight = (c == leader ? LeaderWeight : 1f) * FinalAscentSupercell.Pull(c);
                 pool.Add(c);
                 weights.Add(weight);
                 total += weight;

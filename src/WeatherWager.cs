@@ -169,7 +169,7 @@ namespace TrueFinalAscent
         internal static readonly string[] Keys =
         {
             "storm", "rain", "snow", "sand", "sun", "sleepfog", "spores", "poison",
-            "shroomrain", "cactusrain", "foodfrenzy", "floorlava", "dark", "wisps",
+            "shroomrain", "cactusrain", "foodfrenzy", "floorlava", "shockfrost", "hayfever", "dark", "wisps",
             "antigrav", "quake", "blood", "moon", "petrify", "thunder", "icefog",
             "watch", "flood", "tsunami", "avalanche", "volcano",
         };

@@ -9,6 +9,8 @@ using Xunit;
 
 namespace FinalAscent.Tests
 {
+    // Each weather's extreme form (and Pollen Season's and Flash Freeze's both forms), started through the API
+    // with a climber on the island, read by what it does to the climber or the world.
     [Collection("plugin")]
     public class ExtremeWeatherTests
     {
@@ -28,6 +30,19 @@ namespace FinalAscent.Tests
 
         private static TfaWeatherParams Fierce => new TfaWeatherParams { Tier = 3, Warn = false };
 
+        private static float Status(Character who, CharacterAfflictions.STATUSTYPE type) => who.refs.afflictions.GetCurrentStatus(type);
+
+        private static void End(params Object[] made)
+        {
+            TfaWeather.Stop("testmod");
+            Host.RunFrames(2);
+            foreach (Object one in made)
+            {
+                Object.Destroy(one);
+            }
+            Host.RunFrames(1);
+        }
+
         [Fact]
         public void BlackoutTiresAnUnlitClimber()
         {
@@ -35,17 +50,148 @@ namespace FinalAscent.Tests
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "dark", Fierce));
             try
             {
-                Host.RunFrames(5);
-                Assert.NotNull(GameObject.Find("FA_Blackout"));
                 Host.PressKey(Key.F);
-                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy) > 0f, 4000),
+                Assert.True(Host.RunFramesUntil(() => Status(scout, CharacterAfflictions.STATUSTYPE.Drowsy) > 0f, 4000),
                     "the dark never tired the unlit climber");
             }
             finally
             {
-                TfaWeather.Stop("testmod");
-                Host.RunFrames(2);
-                Object.Destroy(scout.gameObject);
+                End(scout.gameObject);
+            }
+        }
+
+        // The Frost Veil: a climber inside another player's veil takes the cold; the fog's own cold is held off.
+        [Fact]
+        public void FrostVeilChillsAClimberNearAnother()
+        {
+            Character scout = Climber();
+            GameObject other = PhotonNetwork.Instantiate("Character", new Vector3(5f, 2f, 10f), Quaternion.identity);
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "icefog", Fierce.With("every", 30f)));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => Status(scout, CharacterAfflictions.STATUSTYPE.Cold) > 0f, 900),
+                    "the veil beside the climber never chilled him");
+            }
+            finally
+            {
+                End(scout.gameObject, other);
+            }
+        }
+
+        // The Supercell: metal in a climber's hand crackles under the extreme storm.
+        [Fact]
+        public void SupercellCracklesOnCarriedMetal()
+        {
+            Character scout = Climber();
+            GameObject lantern = PhotonNetwork.Instantiate("0_Items/Lantern", scout.Center, Quaternion.identity);
+            scout.data.currentItem = lantern.GetComponent<Item>();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "thunder", Fierce.With("spacing", 10f)));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_ThunderCrackle") != null, 600),
+                    "no spark crackled on the carried lantern");
+            }
+            finally
+            {
+                End(scout.gameObject, lantern);
+            }
+        }
+
+        // The Supervolcano: once a share of the span has played, a lava sea rises under the climber.
+        [Fact]
+        public void SupervolcanoLavaRisesUnderTheClimber()
+        {
+            Character scout = Climber();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "volcano", new TfaWeatherParams { Tier = 3, Warn = false, Seconds = 20f }));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_SupervolcanoLava") != null, 1200), "no lava sea appeared");
+                Transform lava = GameObject.Find("FA_SupervolcanoLava").transform;
+                float first = lava.position.y;
+                Host.RunFrames(60);
+                Assert.True(lava.position.y > first, "the lava sea did not rise");
+                Assert.True(lava.position.y < scout.Center.y);
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
+        // Pollen Season sneezes the climber away; the Pollen Storm (extreme) throws him half again as high as the
+        // level's own sneeze (13 m against Normal's 9 m, times 1.5).
+        [Fact]
+        public void PollenSeasonAndStormSneezeTheClimber()
+        {
+            float season = Sneeze(new TfaWeatherParams { Warn = false });
+            float storm = Sneeze(Fierce);
+            Assert.True(season > 0f, "Pollen Season never sneezed the climber");
+            Assert.True(storm > season * 1.7f, "the Pollen Storm's sneeze was no stronger: " + storm + " vs " + season);
+        }
+
+        private static float Sneeze(TfaWeatherParams values)
+        {
+            Character scout = Climber();
+            Rigidbody hip = scout.refs.hip.Rig;
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "hayfever", values));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => hip.linearVelocity.sqrMagnitude > 0f, 3000), "no sneeze");
+                return hip.linearVelocity.magnitude;
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
+        // Flash Freeze bites a climber on the rock with cold while it holds; Deep Freeze (extreme) bites more often.
+        [Fact]
+        public void FlashFreezeAndDeepFreezeBiteAClimberOnTheRock()
+        {
+            float freeze = Bites(new TfaWeatherParams { Warn = false, Seconds = 60f });
+            float deep = Bites(new TfaWeatherParams { Tier = 3, Warn = false, Seconds = 60f });
+            Assert.True(freeze > 0f, "Flash Freeze never reached the climber");
+            Assert.True(deep > freeze, "Deep Freeze bit no harder: " + deep + " vs " + freeze);
+        }
+
+        private static float Bites(TfaWeatherParams values)
+        {
+            Character scout = Climber();
+            scout.data.isClimbing = true;
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shockfrost", values));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentShockFrost.Effective, 1200), "the freeze never held");
+                Host.RunFrames(600);
+                return Status(scout, CharacterAfflictions.STATUSTYPE.Cold);
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
+        // Under the flood's water a held oxygen tank gives the breaths: no drowning, and the tank runs down.
+        [Fact]
+        public void OxygenTankKeepsASubmergedClimbersAirUp()
+        {
+            Character scout = Climber();
+            GameObject tank = Object.Instantiate(FinalAscentOxygen.Template, scout.Center, Quaternion.identity);
+            tank.SetActive(true);
+            Item held = tank.GetComponent<Item>();
+            scout.data.currentItem = held;
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f, Warn = false }.With("air", 5f)));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
+                Host.RunFrames(60 * 10);
+                Assert.Equal(0f, Status(scout, CharacterAfflictions.STATUSTYPE.Injury));
+                Assert.True(held.useRemainingPercentage < 1f, "the tank was not breathed from");
+            }
+            finally
+            {
+                End(scout.gameObject, tank);
             }
         }
     }

@@ -31,8 +31,8 @@ public class CharacterMovement : MonoBehaviourPun
     public float balloonFloatMultiplier = 1f;
     public float balloonJumpMultiplier = 1f;
     public float gravityCurveSpeed = 1f;
-    public float jumpGravity = 10f;
-    public float maxGravity = 30f;
+    public float jumpGravity = -10f;
+    public float maxGravity = -30f;
     public float jumpImpulse = 500f;
     public AnimationCurve jumpGravityCurve = new AnimationCurve();
     public float sprintStaminaUsage = 0.05f;
@@ -113,7 +113,7 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetGravityForce()
     {
-        return Vector3.down * maxGravity;
+        return Vector3.up * maxGravity;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
