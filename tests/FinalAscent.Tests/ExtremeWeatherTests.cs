@@ -194,5 +194,31 @@ namespace FinalAscent.Tests
                 End(scout.gameObject, tank);
             }
         }
+
+        // The Petrifying Sun turns a climber in full sunlight to stone; at the extreme the Petrifying Shadow settles
+        // in instead and the sunlit climber stays as he is.
+        [Fact]
+        public void PetrifyingShadowSparesTheSunlitClimber()
+        {
+            Assert.True(Stone(new TfaWeatherParams { Warn = false }, false) > 0, "the Petrifying Sun never petrified the sunlit climber");
+            Assert.Equal(0f, Stone(Fierce, true));
+        }
+
+        private static float Stone(TfaWeatherParams values, bool shadow)
+        {
+            Character scout = Climber();
+            DayNightManager.instance.timeOfDay = 12f;
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "petrify", values));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentPetrifyingShadow.Settled == shadow && FinalAscentPetrifySunSky.Lift >= 1f, 3000), "the sky never lifted");
+                Host.RunFrames(600);
+                return Status(scout, CharacterAfflictions.STATUSTYPE.Petrify);
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
     }
 }
