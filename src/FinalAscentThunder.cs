@@ -139,6 +139,7 @@ namespace TrueFinalAscent
             _instance._wanted = on;
             if (on)
             {
+                FinalAscentSupercell.Install();
                 _instance._nextStrike = Time.time + Spacing();
                 // The old roll is dropped before the host rolls again. A client reads the room
                 // property or falls back to 0.
@@ -310,7 +311,7 @@ namespace TrueFinalAscent
             // With 4 climbers this is 0.35 + 0.05 × 3 = 0.5, and the cap of 0.7 is reached at 8
             // climbers. On Nightmare, 4 climbers give 0.7 + 0.025 × 2 = 0.75, and it reaches 1 at
             // 14 climbers. An "aim" setting replaces the whole formula.
-            float aim = FinalAscentWeatherApi.F(Key, "aim", nightmare ? Mathf.Min(1f, AimNightmare + AimNightmarePerPlayer * Mathf.Max(0, alive.Count - 2)) : Mathf.Min(AimMost, AimChance + AimPerPlayer * (alive.Count - 1)));
+            float aim = FinalAscentSupercell.Aim(FinalAscentWeatherApi.F(Key, "aim", nightmare ? Mathf.Min(1f, AimNightmare + AimNightmarePerPlayer * Mathf.Max(0, alive.Count - 2)) : Mathf.Min(AimMost, AimChance + AimPerPlayer * (alive.Count - 1))), alive);
 
             // Sometimes a strike is aimed at somebody, with a little warning first.
             if (!FinalAscentWeatherCalm.Now && Random.value < aim)
@@ -328,7 +329,7 @@ namespace TrueFinalAscent
             Vector2 away = Random.insideUnitCircle * Units(ReachMeters);
             if (Random.value < FarChance)
                 away = Random.insideUnitCircle.normalized * Units(Random.Range(ReachMeters, FarMeters));
-            Vector3 from = anyone.Center + new Vector3(away.x, Units(SkyMeters), away.y);
+            Vector3 from = FinalAscentSupercell.Bend(anyone.Center + new Vector3(away.x, Units(SkyMeters), away.y), alive);
             // The ray starts 150 m up and reaches 450 m down, so ground up to 300 m below the
             // climber still catches the bolt.
             if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, Units(SkyMeters) * 3f, Solid, QueryTriggerInteraction.Ignore))
@@ -373,7 +374,7 @@ namespace TrueFinalAscent
                     continue;
                 if (FinalAscentWeatherApi.Spares(c, Key))                       // A climber a boon keeps out of this storm is not drawn for it.
                     continue;
-                float weight = c == leader ? LeaderWeight : 1f;
+                float weight = (c == leader ? LeaderWeight : 1f) * FinalAscentSupercell.Pull(c);
                 pool.Add(c);
                 weights.Add(weight);
                 total += weight;
@@ -484,15 +485,15 @@ namespace TrueFinalAscent
             if (FinalAscentWeatherCalm.Now)
                 return;   // The bolt's look stays, nobody is hurt.
             if (mega)
-                MegaHurt(point);
+                MegaHurt(point, seed);
             else
-                Hurt(point, sure);
+                Hurt(point, seed, sure);
             // Creatures die whether or not the local climber was near. Each machine only kills
             // what it owns.
             Kill(point, mega ? MegaHitMeters : HitMeters);
         }
 
-        private static void Hurt(Vector3 point, bool sure)
+        private static void Hurt(Vector3 point, int seed, bool sure)
         {
             Character me = Character.localCharacter;
             if (me == null || me.data == null || me.data.dead || me.refs == null)
@@ -526,10 +527,11 @@ namespace TrueFinalAscent
             _frozenUntil = Mathf.Max(_frozenUntil, Time.time + FreezeSeconds);
             _frozenMega = false;
             Aftermath(false);
+            FinalAscentSupercell.Conduct(seed, false);
         }
 
         // The big one knocks down everyone near, and a direct hit faints the climber. Below Impossible it also cures them.
-        private static void MegaHurt(Vector3 point)
+        private static void MegaHurt(Vector3 point, int seed)
         {
             Character me = Character.localCharacter;
             if (me == null || me.data == null || me.data.dead || me.refs == null || Shielded(me) || FinalAscentWeatherApi.Spares(me, Key))
@@ -547,6 +549,7 @@ namespace TrueFinalAscent
                 return;
             }
             FinalAscentWeatherApi.Deed(Key, 227, 1f);   // Struck.
+            FinalAscentSupercell.Conduct(seed, true);
 
             if (FinalAscentPlace.InRun())
                 FinalAscentBadges.Earn("lightningrod");
