@@ -667,9 +667,10 @@ internal static class FinalAscentSupplyDrop
             if (!Physics.Raycast(near + new Vector3(offset.x, NearMost, offset.y), Vector3.down, out hit, 240f, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) continue;
             // NearLeast doubles here as the slope limit: ground steeper than 40° is skipped.
             if (Vector3.Angle(hit.normal, Vector3.up) > NearLeast) continue;
-            // A positive depth means the spot lies below the flood level; zero or less is dry.
+            // A positive depth means the spot lies below the flood level; zero or less is dry, and so is
+            // a spot with no flood level (NaN).
             float depth = FinalAscentFlood.LevelAt(hit.point) - hit.point.y;
-            if (depth <= 0f)
+            if (float.IsNaN(depth) || depth <= 0f)
             {
                 spot = hit.point;
                 return true;

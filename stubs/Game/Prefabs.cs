@@ -1,7 +1,8 @@
 // Stand-in of the game's prefabs in Resources (Assembly-CSharp), written from the mod's callers in src/: the items it
 // loads or network-instantiates from "0_Items/", the characters, and the other prefabs it loads by name. Each is a
 // plain object with the components the mod reads from it; no meshes, art or sound (a sound the mod reads is a blank
-// placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start.
+// placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start,
+// after the game's layer names (a project setting of the game) are given.
 using System;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -13,6 +14,17 @@ internal static class Prefabs
     [ModuleInitializer]
     internal static void Register()
     {
+        // The layers src/ names: Terrain, Map and OnlyCollideWithCharacter at the numbers the mod falls back to; the
+        // others on free numbers of the stand-in's choosing.
+        Host.SetLayerName(9, "OnlyCollideWithCharacter");
+        Host.SetLayerName(20, "Terrain");
+        Host.SetLayerName(21, "Map");
+        Host.SetLayerName(10, "Character");
+        Host.SetLayerName(11, "Hazard");
+        Host.SetLayerName(12, "GhostCharacter");
+        Host.SetLayerName(13, "Rope");
+        Host.SetLayerName(14, "Item");
+
         // Food, drinks and remedies: an item with the action it is used by.
         Item("Airplane Food", typeof(Action_RestoreHunger));
         Item("Antidote", typeof(Action_ModifyStatus));
