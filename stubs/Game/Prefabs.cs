@@ -60,6 +60,7 @@ internal static class Prefabs
         Body("Character");
         GameObject scoutmaster = Body("Character_Scoutmaster", typeof(Scoutmaster));
         scoutmaster.GetComponent<Character>().isBot = true;
+        scoutmaster.GetComponent<Character>().isScoutmaster = true;
         GameObject skeleton = Prefab("Skeleton", typeof(Skelleton));
         Parts(skeleton.transform, false);
         Prefab("PetrifiedScout", typeof(PhotonView), typeof(Peak.PetrifiedScout)).GetComponent<Peak.PetrifiedScout>().breakSFX = Sound("SFX_PetrifiedBreak");

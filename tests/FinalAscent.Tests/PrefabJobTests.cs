@@ -1,8 +1,10 @@
 using Photon.Pun;
 using Photon.Pun.StandIn;
+using HarmonyLib;
 using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace FinalAscent.Tests
@@ -51,6 +53,43 @@ namespace FinalAscent.Tests
                 if (crate != null) Object.Destroy(crate.gameObject);
                 Object.Destroy(body);
                 Object.Destroy(ground);
+            }
+        }
+
+        // Mini picked with the Apocalypse window's size buttons, in a run: the climber shrinks to 0.3 of its size
+        // within the 1.2 s ease, head and all.
+        [Fact]
+        public void MiniSizeButtonShrinksAClimberOfTheRun()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("WilIsland");
+            var map = new GameObject("Map").AddComponent<MapHandler>();
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Character scout = body.GetComponent<Character>();
+            var pass = new GameObject("BoardingPass").AddComponent<BoardingPass>();
+            FinalAscentApocalypse.Choose(true);
+            Button mini = null;
+            try
+            {
+                FinalAscentApoWindow.Show(pass);
+                object window = AccessTools.Field(typeof(FinalAscentApoWindow), "_instance").GetValue(null);
+                mini = (Button)AccessTools.Field(typeof(FinalAscentApoWindow), "_mini").GetValue(window);
+                float head = scout.refs.head.transform.position.y - scout.transform.position.y;
+                mini.onClick.Invoke();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSizeBody.FactorOf(scout) == FinalAscentSizeBody.Small, 300), "the climber did not shrink");
+                Assert.Equal(0.3f, scout.transform.localScale.y, 4);
+                Assert.Equal(head * 0.3f, scout.refs.head.transform.position.y - scout.transform.position.y, 3);
+            }
+            finally
+            {
+                mini?.onClick.Invoke();
+                FinalAscentApocalypse.Choose(false);
+                FinalAscentSize.Set(FinalAscentSize.Mode.None, 0f);
+                FinalAscentApoWindow.CloseWithPass();
+                Object.Destroy(body);
+                Object.Destroy(pass.gameObject);
+                Object.Destroy(map.gameObject);
+                Host.RunFrames(2);
             }
         }
     }
