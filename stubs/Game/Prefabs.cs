@@ -176,12 +176,3 @@ internal static class Prefabs
         }
     }
 }
-
-namespace System.Runtime.CompilerServices
-{
-    // The compiler's mark of a module initializer, which netstandard2.1 does not ship.
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
-    }
-}

@@ -56,26 +56,27 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Mini picked with the Apocalypse window's size buttons, in a run: the climber shrinks to 0.3 of its size
-        // within the 1.2 s ease, head and all.
+        // Mini picked with the size buttons of the Apocalypse window (opened from the airport's boarding pass): in
+        // the run on the island the climber shrinks to 0.3 of its size within the 1.2 s ease, head and all.
         [Fact]
         public void MiniSizeButtonShrinksAClimberOfTheRun()
         {
             PhotonHost.StartOffline("airport");
-            Host.LoadScene("WilIsland");
-            var map = new GameObject("Map").AddComponent<MapHandler>();
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.GetComponent<Character>();
-            var pass = new GameObject("BoardingPass").AddComponent<BoardingPass>();
+            Host.LoadScene("Airport");
             FinalAscentApocalypse.Choose(true);
+            GameObject body = null;
             Button mini = null;
             try
             {
-                FinalAscentApoWindow.Show(pass);
+                FinalAscentApoWindow.Show(Object.FindObjectOfType<BoardingPass>(true));
                 object window = AccessTools.Field(typeof(FinalAscentApoWindow), "_instance").GetValue(null);
                 mini = (Button)AccessTools.Field(typeof(FinalAscentApoWindow), "_mini").GetValue(window);
-                float head = scout.refs.head.transform.position.y - scout.transform.position.y;
                 mini.onClick.Invoke();
+                FinalAscentApoWindow.CloseWithPass();
+                Host.LoadScene("WilIsland");
+                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                Character scout = body.GetComponent<Character>();
+                float head = scout.refs.head.transform.position.y - scout.transform.position.y;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSizeBody.FactorOf(scout) == FinalAscentSizeBody.Small, 300), "the climber did not shrink");
                 Assert.Equal(0.3f, scout.transform.localScale.y, 4);
                 Assert.Equal(head * 0.3f, scout.refs.head.transform.position.y - scout.transform.position.y, 3);
@@ -85,10 +86,7 @@ namespace FinalAscent.Tests
                 mini?.onClick.Invoke();
                 FinalAscentApocalypse.Choose(false);
                 FinalAscentSize.Set(FinalAscentSize.Mode.None, 0f);
-                FinalAscentApoWindow.CloseWithPass();
-                Object.Destroy(body);
-                Object.Destroy(pass.gameObject);
-                Object.Destroy(map.gameObject);
+                if (body != null) Object.Destroy(body);
                 Host.RunFrames(2);
             }
         }

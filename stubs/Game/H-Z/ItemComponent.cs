@@ -2,6 +2,7 @@
 using System;
 using Photon.Pun;
 using UnityEngine;
+using System.Runtime.CompilerServices;
 
 // A behaviour on an item prefab that reads and writes the item's instance data.
 public class ItemComponent : MonoBehaviourPun
@@ -52,6 +53,7 @@ public class ItemCooking : ItemComponent
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     private void RPC_CookingExplode()
     {
@@ -59,6 +61,7 @@ public class ItemCooking : ItemComponent
     }
 
     // Spawns the explosion once, where the item is.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void CookingExplodeImpl()
     {
         exploded = true;
