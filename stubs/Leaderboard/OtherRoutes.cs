@@ -164,11 +164,11 @@ namespace Leaderboard
             string code;
             do
             {
-                byte[] bytes = RandomNumberGenerator.GetBytes(6);
+                byte[] bytes = RandomNumberGenerator.GetBytes(5);
                 code = new string(bytes.Select(b => CodeLetters[b % CodeLetters.Length]).ToArray());
             }
             while (Store.fires.ContainsKey(code));
-            var fire = new FireRow { code = code, key = Hex(16), mode = mode, creator = creator, lit = Now };
+            var fire = new FireRow { code = code, key = Hex(32), mode = mode, creator = creator, lit = Now };
             Store.fires[code] = fire;
             return fire;
         }

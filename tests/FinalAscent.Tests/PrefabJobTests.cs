@@ -1,6 +1,7 @@
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using HarmonyLib;
+using Leaderboard;
 using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -89,6 +90,45 @@ namespace FinalAscent.Tests
                 if (body != null) Object.Destroy(body);
                 Host.RunFrames(2);
             }
+        }
+
+        // The host of a room that is not offline lights a Summit Fire from the pause menu: the menu's fire button
+        // opens the window, its Light button asks the site (the leaderboard stand-in), and the room then carries the
+        // fire with its five-letter code.
+        [Fact]
+        public void SummitFireLightsFromThePauseMenuInARoomThatIsNotOffline()
+        {
+            using RunningBoard server = BoardServer.Start(0);
+            Plugin.ScoreboardUrl.Value = server.Url;
+            FinalAscentScoreboard.Decide(true, true);
+            PhotonHost.StartOnline("summit room");
+            Host.LoadScene("WilIsland");
+            var pause = new GameObject("PauseMenu", typeof(RectTransform));
+            pause.AddComponent<PauseMenuHandler>();
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAuth.Ready && FinalAscentSummitFire.MenuShown, 600, 5), "no fire on the host's menu");
+                Press("_fireKnob");
+                Press("_light");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Current() != null, 600, 5), "the fire was not lit");
+                string code = FinalAscentSummitFire.Current().Code;
+                Assert.Matches("^[A-Z0-9]{5}$", code);
+                Assert.StartsWith(code + "|", (string)PhotonNetwork.CurrentRoom.CustomProperties["SF"]);
+            }
+            finally
+            {
+                FinalAscentSummitFire.Douse();
+                Object.Destroy(pause);
+                PhotonHost.StartOffline("airport");
+                FinalAscentScoreboard.Decide(false, false);
+                Host.RunFrames(2);
+            }
+        }
+
+        private static void Press(string knob)
+        {
+            object held = AccessTools.Field(typeof(FinalAscentSummitPanel), knob).GetValue(null);
+            ((Button)AccessTools.Field(held.GetType(), "Button").GetValue(held)).onClick.Invoke();
         }
     }
 }
