@@ -38,7 +38,12 @@ internal static class Prefabs
         Item("Winterberry Yellow", typeof(Action_RestoreHunger));
         Item("Coconut");
         Item("Candle");
-        Item("Flare");
+        // The flare's smoke, a plain particle system under the item.
+        GameObject flare = Item("Flare", typeof(Flare));
+        var smoke = new GameObject("FlareSmoke", typeof(ParticleSystem));
+        smoke.transform.SetParent(flare.transform, false);
+        smoke.SetActive(false);
+        flare.GetComponent<Flare>().flareVFXPrefab = smoke;
         // The lantern's knocks and equip sound, which the oxygen tank borrows.
         GameObject lantern = Item("Lantern");
         lantern.AddComponent<ItemImpactSFX>().impact = new[] { Sound("SFX_LanternImpact") };

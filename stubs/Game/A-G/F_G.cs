@@ -70,6 +70,12 @@ public class FakeItemSticky : MonoBehaviour
 {
 }
 
+// The flare item: its smoke and light effect.
+public class Flare : ItemComponent
+{
+    public GameObject flareVFXPrefab;
+}
+
 public class FloatItemData : DataEntryValue
 {
     public float Value;

@@ -540,11 +540,6 @@ namespace UnityEngine
         public static float fogDensity { get; set; } = 0.01f;
     }
 
-    public sealed class Flare : Object
-    {
-        public GameObject flareVFXPrefab { get; set; }
-    }
-
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -561,7 +556,6 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
         public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime };
-        public Flare flare { get; set; }
     }
 
     public struct RenderParams
