@@ -1,7 +1,8 @@
 // Stand-in of the game's prefabs in Resources (Assembly-CSharp), written from the mod's callers in src/: the items it
 // loads or network-instantiates from "0_Items/", the characters, and the other prefabs it loads by name. Each is a
 // plain object with the components the mod reads from it; no meshes, art or sound (a sound the mod reads is a blank
-// placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start.
+// placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start,
+// after the game's layer names (a project setting of the game) are given.
 using System;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -13,6 +14,17 @@ internal static class Prefabs
     [ModuleInitializer]
     internal static void Register()
     {
+        // The layers src/ names: Terrain, Map and OnlyCollideWithCharacter at the numbers the mod falls back to; the
+        // others on free numbers of the stand-in's choosing.
+        Host.SetLayerName(9, "OnlyCollideWithCharacter");
+        Host.SetLayerName(20, "Terrain");
+        Host.SetLayerName(21, "Map");
+        Host.SetLayerName(10, "Character");
+        Host.SetLayerName(11, "Hazard");
+        Host.SetLayerName(12, "GhostCharacter");
+        Host.SetLayerName(13, "Rope");
+        Host.SetLayerName(14, "Item");
+
         // Food, drinks and remedies: an item with the action it is used by.
         Item("Airplane Food", typeof(Action_RestoreHunger));
         Item("Antidote", typeof(Action_ModifyStatus));
@@ -26,7 +38,12 @@ internal static class Prefabs
         Item("Winterberry Yellow", typeof(Action_RestoreHunger));
         Item("Coconut");
         Item("Candle");
-        Item("Flare");
+        // The flare's smoke, a plain particle system under the item.
+        GameObject flare = Item("Flare", typeof(Flare));
+        var smoke = new GameObject("FlareSmoke", typeof(ParticleSystem));
+        smoke.transform.SetParent(flare.transform, false);
+        smoke.SetActive(false);
+        flare.GetComponent<Flare>().flareVFXPrefab = smoke;
         // The lantern's knocks and equip sound, which the oxygen tank borrows.
         GameObject lantern = Item("Lantern");
         lantern.AddComponent<ItemImpactSFX>().impact = new[] { Sound("SFX_LanternImpact") };
@@ -48,6 +65,7 @@ internal static class Prefabs
         Body("Character");
         GameObject scoutmaster = Body("Character_Scoutmaster", typeof(Scoutmaster));
         scoutmaster.GetComponent<Character>().isBot = true;
+        scoutmaster.GetComponent<Character>().isScoutmaster = true;
         GameObject skeleton = Prefab("Skeleton", typeof(Skelleton));
         Parts(skeleton.transform, false);
         Prefab("PetrifiedScout", typeof(PhotonView), typeof(Peak.PetrifiedScout)).GetComponent<Peak.PetrifiedScout>().breakSFX = Sound("SFX_PetrifiedBreak");
@@ -161,14 +179,5 @@ internal static class Prefabs
                 go.AddComponent<ConfigurableJoint>().connectedBody = under.GetComponent<Rigidbody>();
             }
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    // The compiler's mark of a module initializer, which netstandard2.1 does not ship.
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }
