@@ -9,6 +9,15 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
+// netstandard2.1 lacks the attribute; the compiler finds it by name (module initializers of the stand-ins' scenes and prefabs).
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 internal static class StandInScenes
 {
     [System.Runtime.CompilerServices.ModuleInitializer]
