@@ -10,7 +10,7 @@ internal static class FinalAscentAntigravFall
 {
     /// <summary>
     /// While the field pulls, the climber's balloon float multiplier is held
-    /// at zero.
+    /// at zero. A submerged body in the flood that does not sink keeps the game's value.
     /// </summary>
     private static void Postfix(CharacterBalloons __instance)
     {
@@ -18,6 +18,7 @@ internal static class FinalAscentAntigravFall
         if (FinalAscentAntigrav.Pull() <= 0.01f || __instance == null) return;
         Character me = __instance.GetComponent<Character>();
         if (me == null || me.refs == null || me.refs.movement == null) return;
+        if (FinalAscentAntigrav.Submerged(me) && FinalAscentFlood.Covers(me.Center) && !FinalAscentSizeWater.Sinks(me)) return;
         me.refs.movement.balloonFloatMultiplier = 0f;
     }
 }

@@ -62,6 +62,7 @@ namespace TrueFinalAscent
                 // The tier is recorded at the start; the end of the run uses this one, not the
                 // tier at that time.
                 _extreme = FinalAscentWeather.RunsExtreme(Key);
+                if (_extreme) FinalAscentHighNoon.Install();
                 _level = FinalAscentFierce.LevelOf(Key);
                 FinalAscentCactusStock.Warm();
                 _instance._owed = 0f;

@@ -25,7 +25,7 @@ namespace TrueFinalAscent
             if (Crowded(spot)) return false;
             float yaw = Random.Range(0f, 360f);
             float size = Size(seed.name);
-            int id = FinalAscentShroomReaper.Ids(1);
+            int id = FinalAscentShroomKingdom.NewId();
             int stage = FinalAscentShroomReaper.StageKey();
             if (!FinalAscentShroomReaper.Broadcast("RPC_FinalAscentShroom", new object[] { spot.x, spot.y, spot.z, kind, yaw, size, id, stage }))
             {

@@ -387,7 +387,7 @@ namespace TrueFinalAscent
 
             _misses = 0;
 
-            int id = FinalAscentShroomReaper.Ids(1);
+            int id = FinalAscentShroomKingdom.Active ? FinalAscentShroomKingdom.NewId() : FinalAscentShroomReaper.Ids(1);
             FinalAscentWeatherApi.Deed("shroomrain", 203, 1f);
             if (!FinalAscentShroomReaper.Broadcast("RPC_FinalAscentShroom", new object[] { spot.x, spot.y, spot.z,
                 hunt.Kind, hunt.Yaw, hunt.Size, id, hunt.Stage }))
@@ -1076,6 +1076,11 @@ namespace TrueFinalAscent
             body.transform.SetParent(null, false);
             body.transform.SetPositionAndRotation(where, Quaternion.Euler(0f, yaw, 0f));
             body.transform.localScale = seed.transform.localScale * size;
+            if (FinalAscentShroomKingdom.IsRealm(id))
+            {
+                body.transform.localScale *= FinalAscentShroomKingdom.Grow(id);
+                FinalAscentShroomKingdom.Mark(body, id);
+            }
             body.AddComponent<FinalAscentShroomGrow>();
             body.SetActive(true);
 

@@ -27,6 +27,9 @@ namespace TrueFinalAscent
 
         private float _hotFrom;
         private float _heated;
+        /// <summary>The extreme form: the floor is cursed and blows curse in steps (<see cref="FinalAscentCursedFloor"/>).</summary>
+        private bool _cursed;
+        private float _blowDue;
 
         /// <summary>Starts the floor's heat (after the hold) or stops it.</summary>
         internal static void Run(bool on)
@@ -48,6 +51,7 @@ namespace TrueFinalAscent
         {
             float hold = FinalAscentWeatherApi.F(Key, "hold", HoldNormal);
             _hotFrom = Time.time + Mathf.Max(0f, hold);
+            _cursed = FinalAscentWeather.RunsExtreme(Key);
             _rocks = _rocks ?? new FinalAscentLavaRocks();
             _rocks.Begin(SceneManager.GetActiveScene().handle);
             int looks = 0, hulls = 0;
@@ -73,10 +77,19 @@ namespace TrueFinalAscent
             Character me = Character.localCharacter;
             if (me == null) return;
             _rocks?.Tick(me.Center);
-            if (Time.time < _hotFrom || me.data == null || !me.data.isGrounded) return;
+            if (Time.time < _hotFrom || me.data == null || !_cursed && !me.data.isGrounded) return;
             if (!Physics.Raycast(me.Center, Vector3.down, out RaycastHit hit, Probe, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore)) return;
             // Rocks and props are the way out; only the terrain itself burns.
             if (hit.collider.gameObject.layer != FinalAscentGapFill.TerrainLayer) return;
+            if (_cursed)
+            {
+                // The curse blows in steps: at full pace while standing on the floor, slower just over it.
+                if (Time.time < _blowDue) return;
+                _blowDue = Time.time + FinalAscentCursedFloor.Every(me.data.isGrounded);
+                FinalAscentWeatherApi.Inflict(Key, "x." + Key, me.refs.afflictions, CharacterAfflictions.STATUSTYPE.Curse, FinalAscentCursedFloor.Dose());
+                _heated += FinalAscentCursedFloor.Dose();
+                return;
+            }
             float heat = FinalAscentWeatherApi.F(Key, "heat", 1f) * HeatPerSecond * Time.deltaTime;
             if (heat <= 0f) return;
             FinalAscentWeatherApi.Inflict(Key, me.refs.afflictions, CharacterAfflictions.STATUSTYPE.Hot, heat);

@@ -83,7 +83,9 @@ namespace TrueFinalAscent
             // The rig is kept across scene loads.
             Object.DontDestroyOnLoad(go);
             FinalAscentRainVisual v = go.AddComponent<FinalAscentRainVisual>();
-            v.Build();
+            // A rig that fails to build is not kept, or a new one would be left behind every frame.
+            try { v.Build(); }
+            catch { Object.Destroy(go); throw; }
             return v;
         }
 

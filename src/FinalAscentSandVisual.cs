@@ -92,7 +92,9 @@ internal sealed class FinalAscentSandVisual : MonoBehaviour
         // Survives scene loads, so the one object is reused across them.
         DontDestroyOnLoad(host);
         FinalAscentSandVisual visual = host.AddComponent<FinalAscentSandVisual>();
-        visual.Build();
+        // A rig that fails to build is not kept, or a new one would be left behind every frame.
+        try { visual.Build(); }
+        catch { Destroy(host); throw; }
         return visual;
     }
 

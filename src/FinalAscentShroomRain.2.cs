@@ -42,14 +42,16 @@ namespace TrueFinalAscent
                 _instance = scroll.AddComponent<FinalAscentShroomRain>();
             }
             Wanted = on;
+            bool realm = FinalAscentShroomKingdom.Begin(on);
             if (on)
             {
                 FinalAscentShroomTrees.Warm();
-                FinalAscentShroomFinale.Prepare();
+                // The realm has no finale, so nothing is prepared for one.
+                if (!realm) FinalAscentShroomFinale.Prepare();
                 if (FinalAscentPlace.AtAirport()) Note(
                     "in the airport - berries fall under the roof, no bounce shrooms (no natural ground there).");
             }
-            else if (wasWanted) FinalAscentShroomFinale.Begin();
+            else if (wasWanted && !realm) FinalAscentShroomFinale.Begin();
             if (_instance != null && on)
             {
                 // Debt is reset so a restart does not drop a burst of berries owed from before.
@@ -57,6 +59,12 @@ namespace TrueFinalAscent
                 _instance._nextSprout = SproutNow();
                 float least, most;
                 Pace(out least, out most);
+                if (realm)
+                {
+                    Plugin.Log.LogInfo($"{Tag} Shroom Realm: bounce shroom every {least:0.##}-{most:0.##} s on every level, " +
+                                       "shrooms under the players' feet, no finale.");
+                    return;
+                }
                 Plugin.Log.LogInfo($"{Tag} Shroom Rain level {FinalAscentWeatherApi.Level(Key)}: " +
                                    $"bounce shroom every {least:0.##}-{most:0.##} s" +
                                    (FinalAscentWeatherApi.Impossible(Key)
@@ -84,17 +92,23 @@ namespace TrueFinalAscent
         {
             if (FinalAscentWeatherApi.Has(Key, "sprout"))
                 return FinalAscentWeatherApi.F(Key, "sprout", 0f) > 0f;
-            return !FinalAscentWeatherApi.Nightmare(Key);
+            return FinalAscentShroomKingdom.Active || !FinalAscentWeatherApi.Nightmare(Key);
         }
 
         private static void Pace(out float least, out float most)
         {
+            bool realm = FinalAscentShroomKingdom.Active;
             if (FinalAscentWeatherApi.Has(Key, "sprout"))
             {
-                least = FinalAscentWeatherApi.F(Key, "sprout", SproutLeast);
+                least = FinalAscentWeatherApi.F(Key, "sprout", SproutLeast) * (realm ? FinalAscentShroomKingdom.Denser : 1f);
                 // The upper bound keeps the default ratio to the lower one: a sprout of 2 gives 2
                 // to 5 s.
                 most = SproutMost * least;
+                return;
+            }
+            if (realm)
+            {
+                least = FinalAscentShroomKingdom.SproutLeast; most = FinalAscentShroomKingdom.SproutMost;
                 return;
             }
             switch (FinalAscentWeatherApi.Level(Key))
@@ -163,6 +177,9 @@ namespace TrueFinalAscent
                 _nextSprout = SproutNow();
                 FinalAscentBounceShrooms.Sprout(upright);
             }
+            if (PhotonNetwork.IsMasterClient && FinalAscentShroomKingdom.Active && SproutsGrow()
+                && !FinalAscentPlace.AtAirport())
+                FinalAscentShroomKingdom.Feet(upright);
         }
 
         internal static List<Vector3> Fields(List<Character> upright)

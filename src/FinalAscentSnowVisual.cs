@@ -99,7 +99,9 @@ internal sealed class FinalAscentSnowVisual : MonoBehaviour
         var go = new GameObject("FA_SnowVisual");
         DontDestroyOnLoad(go);
         var v = go.AddComponent<FinalAscentSnowVisual>();
-        v.Build();
+        // A rig that fails to build is not kept, or a new one would be left behind every frame.
+        try { v.Build(); }
+        catch { Destroy(go); throw; }
         return v;
     }
 

@@ -154,8 +154,7 @@ namespace TrueFinalAscent
 
         private static bool LiveHere()
         {
-            return FinalAscentWeather.Applied == Key && FinalAscentWeather.AppliedExtreme
-                && FinalAscentPlace.InRun();
+            return FinalAscentWeather.RunsExtreme(Key) && FinalAscentPlace.InRun();
         }
         private void Update()
         {

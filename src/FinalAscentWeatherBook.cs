@@ -58,6 +58,9 @@ namespace TrueFinalAscent
         {
             Of("shroomrain").WaitsForSize = true;
             Of("cactusrain").WaitsForBalls = true;
+            // The floor lava's warning wears the curse colours when its extreme is coming.
+            Of("floorlava").WarnRamp = () => FinalAscentCursedFloor.Upcoming() ? FinalAscentCursedFloor.Ramp() : null;
+            Of("floorlava").WarnDress = banner => { if (FinalAscentCursedFloor.Upcoming()) FinalAscentCursedFloor.DressWarn(banner); };
         }
 
         /// <summary>Every weather, in the order the menus list them.</summary>

@@ -146,6 +146,9 @@ namespace TrueFinalAscent
             // them as they were.
             if (type == Kind.Wind && on) SkyOnly = FinalAscentWeather.RunsExtreme("storm");
             if (type == Kind.Snow && on) HailOnly = FinalAscentWeather.RunsExtreme("snow");
+            if (type == Kind.Wind && on) FinalAscentTornado.Install();
+            if (type == Kind.Snow && on) FinalAscentHail.Install();
+            if (type == Kind.Rain && on) FinalAscentDownpour.Ensure();
             if (on)
             {
                 // Turning a storm on again, even while it runs, restarts the 5 s status ramp, the
@@ -1028,6 +1031,8 @@ namespace TrueFinalAscent
                 {
                     if (seen == null) return;
                     _dust = FinalAscentDustVisual.Make();
+                    // No wind sphere in the scene: no flying particles, the rest of the storm goes on.
+                    if (_dust == null) return;
                 }
                 _dust.Show(anchored ? where : _dust.transform.position, Blows, anchored ? Mathf.Clamp01(windIntensity) : 0f);
                 return;

@@ -17,6 +17,12 @@ public class FinalAscentWispSync : MonoBehaviour
     }
 
     [PunRPC]
+    public void RPC_FinalAscentWispsMore(float[] spots, byte[] kinds, int[] serials)
+    {
+        FinalAscentWisps.Light(spots, kinds, serials, true);
+    }
+
+    [PunRPC]
     public void RPC_FinalAscentWispGone(int serial)
     {
         FinalAscentWisp one = FinalAscentWisps.Find(serial);

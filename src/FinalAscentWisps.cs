@@ -166,6 +166,8 @@ namespace TrueFinalAscent
         }
         static void Douse()
         {
+            // One event for the whole set.
+            if (PhotonNetwork.IsMasterClient && _lit.Count > 0) FinalAscentWeatherApi.Deed(Key, 209, _lit.Count);
             for (int i = _lit.Count - 1; i >= 0; i--)
                 if (_lit[i] != null) _lit[i].Fade();
             _lit.Clear();
