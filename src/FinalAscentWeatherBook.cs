@@ -26,7 +26,7 @@ namespace TrueFinalAscent
         {
             E("storm", WeatherCluster.Normal, 90f, 180f, false),
             E("rain", WeatherCluster.Normal, 90f, 180f, false),
-            E("snow", WeatherCluster.Normal, 90f, 180f, false),
+            E("snow", WeatherCluster.Normal, 90f, 180f, false, ClockRule.NightUnlessSnow),
             E("sand", WeatherCluster.Normal, 90f, 180f, false),
             E("sun", WeatherCluster.Normal, 90f, 180f, false, ClockRule.Day),
             E("sleepfog", WeatherCluster.Normal, 90f, 150f, true),
@@ -179,6 +179,7 @@ namespace TrueFinalAscent
             {
                 case ClockRule.Night: return !day;
                 case ClockRule.Day: return day;
+                case ClockRule.NightUnlessSnow: return !day || place == Place.Alpine;
                 default: return true;
             }
         }
