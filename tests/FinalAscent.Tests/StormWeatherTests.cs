@@ -1,0 +1,106 @@
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    // The extreme forms of weathers 43-56 and the storm frames that go on without a visual, each started
+    // through the mod API with a climber on the island.
+    [Collection("plugin")]
+    public class StormWeatherTests
+    {
+        private const int Extreme = 3;
+        private static string Island = "Airport";
+
+        public StormWeatherTests(PluginFixture start)
+        {
+        }
+
+        private static Character Climber(Vector3 at)
+        {
+            PhotonHost.StartOffline("storm");
+            Host.LoadScene(Island);
+            GameObject body = PhotonNetwork.Instantiate("Character", at, Quaternion.identity);
+            Character scout = body.GetComponent<Character>() ?? body.AddComponent<Character>();
+            Character.localCharacter = scout;
+            return scout;
+        }
+
+        private static void End(Character scout)
+        {
+            TfaWeather.Stop("testmod");
+            Host.RunFrames(2);
+            Object.Destroy(scout.gameObject);
+            Host.LoadScene("Airport");
+        }
+
+        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools.
+        [Fact]
+        public void WindstormWithoutItsWindSphereStillCools()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm"));
+                Host.RunFrames(60);
+                scout.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, 0.5f);
+                Host.RunFrames(100);
+                Assert.True(scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot) < 0.49f, "the gale never cooled");
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+
+        // Antigravity pulls the balloons' float away, but a climber under the flood's water who does not sink
+        // keeps the game's float (job 51).
+        [Fact]
+        public void AntigravityLeavesTheFloatOfAClimberUnderWater()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
+                FinalAscentWeather.Start("antigrav", 0f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAntigrav.Pull() > 0.5f, 4000), "the field never pulled");
+                Host.RunFrames(2);
+                Assert.Equal(1f, scout.refs.movement.balloonFloatMultiplier);
+
+                scout.transform.position = new Vector3(0f, 300f, 0f);
+                Host.RunFrames(2);
+                Assert.Equal(0f, scout.refs.movement.balloonFloatMultiplier);
+            }
+            finally
+            {
+                FinalAscentWeather.Stop();
+                End(scout);
+            }
+        }
+
+        // The extreme wisps are a swarm: half as many again as the level's six, every one a swarm wisp.
+        [Fact]
+        public void ExtremeWispsComeAsASwarm()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "wisps", new TfaWeatherParams { Tier = Extreme }));
+                Assert.True(Host.RunFramesUntil(() => Object.FindObjectsOfType<FinalAscentWisp>().Length > 0, 2000), "no wisp was lit");
+                Host.RunFrames(200);
+                FinalAscentWisp[] lit = Object.FindObjectsOfType<FinalAscentWisp>();
+                Assert.Equal(9, lit.Length);
+                Assert.All(lit, one => Assert.Equal(8, one.Kind));
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+    }
+}
