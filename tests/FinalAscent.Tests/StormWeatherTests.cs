@@ -14,7 +14,7 @@ namespace FinalAscent.Tests
     public class StormWeatherTests
     {
         private const int Extreme = 3;
-        private static string Island = "Airport";
+        private const string Island = "WilIsland";
 
         public StormWeatherTests(PluginFixture start)
         {
