@@ -37,6 +37,9 @@ namespace FinalAscentHost
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "AppData"));
             Host.SetDataPath(Path.Combine(root, "Game_Data"));
             Host.SetPersistentDataPath(Path.Combine(root, "persistent"));
+            // The game's physics layers (a project setting) that the mod looks up by name.
+            Host.SetLayerName(20, "Terrain");
+            Host.SetLayerName(21, "Map");
             // The item library is a plug-in of its own that the loader starts first (a hard dependency).
             Chainloader.PluginInfos["com.github.PEAKModding.PEAKLib.Items"] = new PluginInfo
             {

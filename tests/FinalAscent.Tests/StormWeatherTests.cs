@@ -30,6 +30,16 @@ namespace FinalAscent.Tests
             return scout;
         }
 
+        // Flat ground on the terrain layer, laid under the climber's feet.
+        private static GameObject Ground(Vector3 top)
+        {
+            var ground = new GameObject("Ground");
+            ground.layer = 20;
+            ground.transform.position = top + Vector3.down;
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 2f, 1000f);
+            return ground;
+        }
+
         private static void End(Character scout)
         {
             TfaWeather.Stop("testmod");
@@ -38,9 +48,9 @@ namespace FinalAscent.Tests
             Host.LoadScene("Airport");
         }
 
-        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools.
+        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools and pushes.
         [Fact]
-        public void WindstormWithoutItsWindSphereStillCools()
+        public void WindstormWithoutItsWindSphereStillCoolsAndPushes()
         {
             Character scout = Climber(Vector3.zero);
             try
@@ -50,6 +60,7 @@ namespace FinalAscent.Tests
                 scout.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, 0.5f);
                 Host.RunFrames(100);
                 Assert.True(scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot) < 0.49f, "the gale never cooled");
+                Assert.True(scout.refs.hip.Rig.linearVelocity.magnitude > 0f, "the gale never pushed");
             }
             finally
             {
@@ -102,5 +113,29 @@ namespace FinalAscent.Tests
                 End(scout);
             }
         }
+
+        // The extreme storm's tornado builds up about 100 m off, touches down and drifts toward the group.
+        [Fact]
+        public void ExtremeStormSendsATornadoTowardTheClimber()
+        {
+            Character scout = Climber(new Vector3(0f, 500f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 500f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Seconds = 600f }));
+                Tornado tornado = null;
+                Assert.True(Host.RunFramesUntil(() => (tornado = Object.FindObjectOfType<Tornado>()) != null, 1200), "no tornado touched down");
+                float first = Flat(tornado.transform.position - scout.Center);
+                Assert.InRange(first, 85f, 115f);
+                Assert.True(Host.RunFramesUntil(() => Flat(tornado.transform.position - scout.Center) < 50f, 2400), "the tornado did not come closer");
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+            }
+        }
+
+        private static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude * CharacterStats.unitsToMeters;
     }
 }
