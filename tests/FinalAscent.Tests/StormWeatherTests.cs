@@ -137,5 +137,25 @@ namespace FinalAscent.Tests
         }
 
         private static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude * CharacterStats.unitsToMeters;
+
+        // The downpour brings its water up under the group though no rain visual is made here (this machine
+        // has no climber of its own in view, so the storm draws no drops).
+        [Fact]
+        public void DownpourRaisesItsWaterWithoutAVisual()
+        {
+            Character scout = Climber(new Vector3(0f, 200f, 0f));
+            Character.localCharacter = null;
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", new TfaWeatherParams { Tier = Extreme }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Center + Vector3.down * 25f), 600), "no water rose");
+                Assert.True(FinalAscentFlood.Driven);
+                Assert.Null(Object.FindObjectOfType<FinalAscentRainVisual>());
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
     }
 }
