@@ -157,5 +157,26 @@ namespace FinalAscent.Tests
                 End(scout);
             }
         }
+
+        // The extreme floor lava is a cursed floor: a climber standing on the terrain takes the level's dose of
+        // curse at its pace.
+        [Fact]
+        public void CursedFloorDosesAClimberOnTheGround()
+        {
+            Character scout = Climber(new Vector3(0f, 300f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 300f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "floorlava", new TfaWeatherParams { Tier = Extreme, Warn = false }.With("hold", 0f)));
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse) > 0f, 600), "no curse");
+                Assert.Equal(0.061f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse), 3);
+                Assert.Equal(0f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot));
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+            }
+        }
     }
 }
