@@ -178,5 +178,32 @@ namespace FinalAscent.Tests
                 Object.Destroy(ground);
             }
         }
+
+        // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of its luggage holds dynamite at Extreme.
+        [Fact]
+        public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
+        {
+            Character scout = Climber(new Vector3(0f, 5f, 0f));
+            Transform shore = Object.FindObjectOfType<MapHandler>().segments[0].segmentParent.transform;
+            var cases = new System.Collections.Generic.List<Luggage>();
+            for (int i = 0; i < 6; i++)
+            {
+                GameObject one = Object.Instantiate(Resources.Load<GameObject>("0_Items/LuggageSmall"), shore);
+                one.transform.position = new Vector3(i * 5f, 5f, 30f);
+                cases.Add(one.GetComponent<Luggage>());
+            }
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "cactusrain", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Host.RunFrames(30);
+                TfaWeather.Stop("testmod");
+                Assert.True(Host.RunFramesUntil(() => cases.Exists(FinalAscentHighNoon.IsRigged), 600), "no luggage was rigged");
+                Assert.Equal(2, cases.FindAll(FinalAscentHighNoon.IsRigged).Count);
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
     }
 }
