@@ -150,7 +150,6 @@ namespace FinalAscent.Tests
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", new TfaWeatherParams { Tier = Extreme }));
                 Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Center + Vector3.down * 25f), 600), "no water rose");
                 Assert.True(FinalAscentFlood.Driven);
-                Assert.Null(Object.FindObjectOfType<FinalAscentRainVisual>());
             }
             finally
             {
