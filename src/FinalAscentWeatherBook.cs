@@ -26,7 +26,7 @@ namespace TrueFinalAscent
         {
             E("storm", WeatherCluster.Normal, 90f, 180f, false),
             E("rain", WeatherCluster.Normal, 90f, 180f, false),
-            E("snow", WeatherCluster.Normal, 90f, 180f, false),
+            E("snow", WeatherCluster.Normal, 90f, 180f, false, ClockRule.NightUnlessSnow),
             E("sand", WeatherCluster.Normal, 90f, 180f, false),
             E("sun", WeatherCluster.Normal, 90f, 180f, false, ClockRule.Day),
             E("sleepfog", WeatherCluster.Normal, 90f, 150f, true),
@@ -58,6 +58,9 @@ namespace TrueFinalAscent
         {
             Of("shroomrain").WaitsForSize = true;
             Of("cactusrain").WaitsForBalls = true;
+            // The floor lava's warning wears the curse colours when its extreme is coming.
+            Of("floorlava").WarnRamp = () => FinalAscentCursedFloor.Upcoming() ? FinalAscentCursedFloor.Ramp() : null;
+            Of("floorlava").WarnDress = banner => { if (FinalAscentCursedFloor.Upcoming()) FinalAscentCursedFloor.DressWarn(banner); };
         }
 
         /// <summary>Every weather, in the order the menus list them.</summary>
@@ -167,6 +170,7 @@ namespace TrueFinalAscent
             {
                 case ClockRule.Night: return !day;
                 case ClockRule.Day: return day;
+                case ClockRule.NightUnlessSnow: return !day || place == Place.Alpine;
                 default: return true;
             }
         }

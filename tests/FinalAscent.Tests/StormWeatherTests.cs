@@ -1,0 +1,208 @@
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    // The extreme forms of weathers 43-56 and the storm frames that go on without a visual, each started
+    // through the mod API with a climber on the island.
+    [Collection("plugin")]
+    public class StormWeatherTests
+    {
+        private const int Extreme = 3;
+        private const string Island = "WilIsland";
+
+        public StormWeatherTests(PluginFixture start)
+        {
+        }
+
+        private static Character Climber(Vector3 at)
+        {
+            PhotonHost.StartOffline("storm");
+            Host.LoadScene(Island);
+            GameObject body = PhotonNetwork.Instantiate("Character", at, Quaternion.identity);
+            Character scout = body.GetComponent<Character>() ?? body.AddComponent<Character>();
+            Character.localCharacter = scout;
+            return scout;
+        }
+
+        // Flat ground on the terrain layer, laid under the climber's feet.
+        private static GameObject Ground(Vector3 top)
+        {
+            var ground = new GameObject("Ground");
+            ground.layer = 20;
+            ground.transform.position = top + Vector3.down;
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 2f, 1000f);
+            return ground;
+        }
+
+        private static void End(Character scout)
+        {
+            TfaWeather.Stop("testmod");
+            Host.RunFrames(2);
+            Object.Destroy(scout.gameObject);
+            Host.LoadScene("Airport");
+        }
+
+        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools and pushes.
+        [Fact]
+        public void WindstormWithoutItsWindSphereStillCoolsAndPushes()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm"));
+                Host.RunFrames(60);
+                scout.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, 0.5f);
+                Host.RunFrames(100);
+                Assert.True(scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot) < 0.49f, "the gale never cooled");
+                Assert.True(scout.refs.hip.Rig.linearVelocity.magnitude > 0f, "the gale never pushed");
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+
+        // Antigravity pulls the balloons' float away, but a climber under the flood's water who does not sink
+        // keeps the game's float (job 51).
+        [Fact]
+        public void AntigravityLeavesTheFloatOfAClimberUnderWater()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
+                FinalAscentWeather.Start("antigrav", 0f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAntigrav.Pull() > 0.5f, 4000), "the field never pulled");
+                Host.RunFrames(2);
+                Assert.Equal(1f, scout.refs.movement.balloonFloatMultiplier);
+
+                scout.transform.position = new Vector3(0f, 300f, 0f);
+                Host.RunFrames(2);
+                Assert.Equal(0f, scout.refs.movement.balloonFloatMultiplier);
+            }
+            finally
+            {
+                FinalAscentWeather.Stop();
+                End(scout);
+            }
+        }
+
+        // The extreme wisps are a swarm: half as many again as the level's six, every one a swarm wisp.
+        [Fact]
+        public void ExtremeWispsComeAsASwarm()
+        {
+            Character scout = Climber(Vector3.zero);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "wisps", new TfaWeatherParams { Tier = Extreme }));
+                Assert.True(Host.RunFramesUntil(() => Object.FindObjectsOfType<FinalAscentWisp>().Length > 0, 2000), "no wisp was lit");
+                Host.RunFrames(200);
+                FinalAscentWisp[] lit = Object.FindObjectsOfType<FinalAscentWisp>();
+                Assert.Equal(9, lit.Length);
+                Assert.All(lit, one => Assert.Equal(8, one.Kind));
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+
+        // The extreme storm's tornado builds up about 100 m off, touches down and drifts toward the group.
+        [Fact]
+        public void ExtremeStormSendsATornadoTowardTheClimber()
+        {
+            Character scout = Climber(new Vector3(0f, 500f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 500f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Seconds = 600f }));
+                Tornado tornado = null;
+                Assert.True(Host.RunFramesUntil(() => (tornado = Object.FindObjectOfType<Tornado>()) != null, 1200), "no tornado touched down");
+                float first = Flat(tornado.transform.position - scout.Center);
+                Assert.InRange(first, 85f, 115f);
+                Assert.True(Host.RunFramesUntil(() => Flat(tornado.transform.position - scout.Center) < 50f, 2400), "the tornado did not come closer");
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+            }
+        }
+
+        private static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude * CharacterStats.unitsToMeters;
+
+        // The downpour brings its water up under the group though no rain visual is made here (this machine
+        // has no climber of its own in view, so the storm draws no drops).
+        [Fact]
+        public void DownpourRaisesItsWaterWithoutAVisual()
+        {
+            Character scout = Climber(new Vector3(0f, 200f, 0f));
+            Character.localCharacter = null;
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", new TfaWeatherParams { Tier = Extreme }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Center + Vector3.down * 25f), 600), "no water rose");
+                Assert.True(FinalAscentFlood.Driven);
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+
+        // The extreme floor lava is a cursed floor: a climber standing on the terrain takes the level's dose of
+        // curse at its pace.
+        [Fact]
+        public void CursedFloorDosesAClimberOnTheGround()
+        {
+            Character scout = Climber(new Vector3(0f, 300f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 300f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "floorlava", new TfaWeatherParams { Tier = Extreme, Warn = false }.With("hold", 0f)));
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse) > 0f, 600), "no curse");
+                Assert.Equal(0.061f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse), 3);
+                Assert.Equal(0f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot));
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+            }
+        }
+
+        // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of its luggage holds dynamite at Extreme.
+        [Fact]
+        public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
+        {
+            Character scout = Climber(new Vector3(0f, 5f, 0f));
+            Transform shore = Object.FindObjectOfType<MapHandler>().segments[0].segmentParent.transform;
+            var cases = new System.Collections.Generic.List<Luggage>();
+            for (int i = 0; i < 6; i++)
+            {
+                GameObject one = Object.Instantiate(Resources.Load<GameObject>("0_Items/LuggageSmall"), shore);
+                one.transform.position = new Vector3(i * 5f, 5f, 30f);
+                cases.Add(one.GetComponent<Luggage>());
+            }
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "cactusrain", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Host.RunFrames(30);
+                TfaWeather.Stop("testmod");
+                Assert.True(Host.RunFramesUntil(() => cases.Exists(FinalAscentHighNoon.IsRigged), 600), "no luggage was rigged");
+                Assert.Equal(2, cases.FindAll(FinalAscentHighNoon.IsRigged).Count);
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+    }
+}
