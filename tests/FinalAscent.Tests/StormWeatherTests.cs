@@ -120,6 +120,8 @@ namespace FinalAscent.Tests
         {
             Character scout = Climber(new Vector3(0f, 500f, 0f));
             GameObject ground = Ground(new Vector3(0f, 500f, 0f));
+            // The tornado's path is a random walk pulled toward the group: one fixed draw of it.
+            Random.InitState(4242);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Seconds = 600f }));
