@@ -1,0 +1,138 @@
+using System;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Object = UnityEngine.Object;
+using Kind = CharacterAfflictions.STATUSTYPE;
+
+namespace FinalAscent.Tests
+{
+    // Each weather started as a mod starts it, with no banner, on a climber of the island; what it does to them.
+    [Collection("plugin")]
+    public class WeatherEffectTests
+    {
+        public WeatherEffectTests(PluginFixture start)
+        {
+        }
+
+        // The climber the weather works on: the game's character prefab on the island, held by this client.
+        private static void OnIsland(string key, TfaWeatherParams values, Action<Character> check)
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 5f, 0f), Quaternion.identity);
+            Character scout = body.GetComponent<Character>();
+            values ??= new TfaWeatherParams();
+            values.Warn = false;
+            try
+            {
+                Assert.Same(scout, Character.localCharacter);
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", key, values));
+                check(scout);
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(2);
+                Object.Destroy(body);
+                Host.LoadScene("Airport");
+            }
+        }
+
+        private static float Status(Character scout, Kind type) => scout.refs.afflictions.GetCurrentStatus(type);
+
+        // Sleeping Fog: after its 2 s warm-up, a puff of 2.5 % drowsiness every 3 s.
+        [Fact]
+        public void SleepingFogMakesTheClimberDrowsy()
+        {
+            OnIsland("sleepfog", null, scout =>
+            {
+                Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Drowsy) > 0f, 600), "no drowsiness");
+                Assert.Equal(0.025f, Status(scout, Kind.Drowsy), 4);
+            });
+        }
+
+        // Spore Cloud: once the cloud is full, 2.5 % spores every 2.5 s standing, every 5 s crouched.
+        [Fact]
+        public void SporeCloudDosesACrouchedClimberHalfAsOften()
+        {
+            OnIsland("spores", null, scout =>
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSporeSky.Full, 600), "the cloud never filled");
+                float before = Status(scout, Kind.Spores);
+                Host.RunFrames(650);
+                float standing = Status(scout, Kind.Spores) - before;
+                scout.data.isCrouching = true;
+                Host.RunFrames(650);
+                float crouched = Status(scout, Kind.Spores) - before - standing;
+                Assert.Equal(0.1f, standing, 4);
+                Assert.Equal(0.05f, crouched, 4);
+            });
+        }
+
+        // Antigravity: once the field is strong, the climber's body is pulled upward and stamina does not come back.
+        [Fact]
+        public void AntigravityLiftsTheClimberAndHoldsStaminaBack()
+        {
+            OnIsland("antigrav", null, scout =>
+            {
+                scout.data.currentStamina = 0.5f;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAntigrav.Lifting, 600), "the field never lifted");
+                Host.RunFrames(30);
+                Assert.True(scout.refs.hip.Rig.linearVelocity.y > 0.5f, "the hip was not pulled up: " + scout.refs.hip.Rig.linearVelocity);
+                Assert.Equal(0.5f, scout.data.currentStamina);
+            });
+        }
+
+        // Food Frenzy: after a 3 s grace, hunger drains at 2.5 % a second.
+        [Fact]
+        public void FoodFrenzyDrainsHunger()
+        {
+            OnIsland("foodfrenzy", null, scout =>
+            {
+                Host.RunFrames(4 * 60);
+                Assert.InRange(Status(scout, Kind.Hunger), 0.02f, 0.03f);
+            });
+        }
+
+        // Earthquake without a warning: a climber on a wall falls for the quake's 5 s and is thrown off it.
+        [Fact]
+        public void EarthquakeThrowsAClimberOffTheWall()
+        {
+            OnIsland("quake", new TfaWeatherParams().With("warn", 0f), scout =>
+            {
+                scout.data.isClimbing = true;
+                Assert.True(Host.RunFramesUntil(() => scout.data.fallSeconds > 0f, 180), "the climber kept their grip");
+                Host.RunFrames(2);
+                Assert.True(scout.refs.hip.Rig.linearVelocity.magnitude > 5f, "the climber was not thrown: " + scout.refs.hip.Rig.linearVelocity);
+            });
+        }
+
+        // Burning Sun: in the open under a strong day sun, 2.5 % heat every 2 s.
+        [Fact]
+        public void BurningSunHeatsAClimberInTheOpen()
+        {
+            OnIsland("sun", null, scout =>
+            {
+                Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Hot) > 0f, 600), "no heat");
+                Assert.Equal(0.025f, Status(scout, Kind.Hot), 4);
+            });
+        }
+
+        // Tsunami: the wave rolls in after its 17 s lead and carries the climber along with it.
+        [Fact]
+        public void TsunamiCarriesTheClimberAway()
+        {
+            OnIsland("tsunami", null, scout =>
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentTsunami.Sweeping, 60 * 60), "the wave never took the climber");
+                Host.RunFrames(10);
+                Assert.True(Mathf.Abs(scout.refs.hip.Rig.linearVelocity.x) > 10f, "not carried: " + scout.refs.hip.Rig.linearVelocity);
+            });
+        }
+    }
+}
