@@ -36,9 +36,10 @@ namespace FinalAscent.Tests
             }
             finally
             {
+                // Ending weathers fade out over seconds (Antigravity's flicker takes 3 s) before their state is clear.
                 TfaWeather.Stop("testmod");
-                Host.RunFrames(2);
                 Object.Destroy(body);
+                Host.RunFrames(4 * 60);
                 Host.LoadScene("Airport");
             }
         }
@@ -99,7 +100,8 @@ namespace FinalAscent.Tests
             });
         }
 
-        // Earthquake without a warning: a climber on a wall falls for the quake's 5 s and is thrown off it.
+        // Earthquake without a warning: a climber on a wall 5 m up (which height alone would spare) falls for the quake's
+        // 5 s and is thrown off it.
         [Fact]
         public void EarthquakeThrowsAClimberOffTheWall()
         {
