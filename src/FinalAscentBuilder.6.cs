@@ -246,86 +246,86 @@ internal static partial class FinalAscentBuilder
         Done = false;
         Ready = false;
 
-        float waitLeft = 45f;
-        bool waited = false;
-        // Waits at most 45 s, and only while connected but not yet in a room; offline it goes on
-        // at once.
-        while (waitLeft > 0f && PhotonNetwork.IsConnected && !PhotonNetwork.InRoom)
-        {
-            waited = true;
-            waitLeft -= Time.deltaTime;
-            FinalAscentKeepAlive.Tick();
-            yield return null;
-        }
-        if (waited)
-            Plugin.Log.LogInfo(Tag + " Waited for the room join - state now " +
-                $"{PhotonNetwork.NetworkClientState}, in room={PhotonNetwork.InRoom}.");
-        if (PhotonNetwork.IsConnected && !PhotonNetwork.InRoom)
-            Plugin.Log.LogWarning(Tag + " Still not in the room after 45s " +
-                $"({PhotonNetwork.NetworkClientState}) - the build continues anyway, " + "but the message queue keeps running.");
-
-        // Only a non-master client in an online room waits for the host's package; host and
-        // offline builds generate on their own.
-        FinalAscentDelivery.ClientMode = FinalAscent.Active && PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode
-            && !PhotonNetwork.IsMasterClient;
-        FinalAscentDelivery.Listen();
-        if (FinalAscentDelivery.ClientMode)
-            Plugin.Log.LogInfo(Tag + " Delivery path: this machine does not generate, it waits for the host's island package.");
-
-        int lastColliders = -1, lastViews = -1, quietFrames = 0, frames = 0;
-        float settleStart = Time.realtimeSinceStartup;
-        // The scene counts as settled after 20 frames with unchanged collider and view counts and
-        // at least 0.5 s real time; after 900 frames the build goes on regardless.
-        while (frames < 900)
-        {
-            int colliders = UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Length;
-            int views = 0;
-            foreach (var view in PhotonNetwork.PhotonViewCollection) views++;
-            if (colliders == lastColliders && views == lastViews)
-                quietFrames++;
-            else
-            {
-                quietFrames = 0;
-                lastColliders = colliders;
-                lastViews = views;
-            }
-            if (quietFrames >= 20 && Time.realtimeSinceStartup - settleStart >= 0.5f) break;
-            frames++;
-            FinalAscentKeepAlive.Tick();
-            yield return null;
-        }
-        if (frames >= 900)
-            Plugin.Log.LogWarning($"{Tag} The scene did not settle within {900} frames " +
-                $"(last {lastColliders} colliders, {lastViews} view IDs) - " +
-                "the build starts anyway. If the mountain deviates, this is the first lead.");
-        else
-            Plugin.Log.LogInfo($"{Tag} Scene arrived after {frames} frames: " +
-                $"{lastColliders} active colliders, {lastViews} view IDs, " +
-                "twenty frames without stragglers. Only now does the message queue pause.");
-
-        // The queue is paused only after the scene settles, so messages that arrive during the
-        // build stay queued rather than reaching half-built objects; a client in delivery mode
-        // keeps it running to receive the package.
-        if (PhotonNetwork.IsConnected && PhotonNetwork.InRoom && !FinalAscentDelivery.ClientMode)
-            PhotonNetwork.IsMessageQueueRunning = false;
-
         var simulation = Physics.simulationMode;
-        Physics.simulationMode = SimulationMode.Script;
         var cameraMasks = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Camera, int>>();
-        foreach (var cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-        {
-            // Cameras that already draw nothing are left out, so the restore does not give them a
-            // mask they never had.
-            if (cam == null || cam.cullingMask == 0) continue;
-            cameraMasks.Add(new System.Collections.Generic.KeyValuePair<Camera, int>(cam, cam.cullingMask));
-            cam.cullingMask = 0;
-        }
-        Plugin.Log.LogInfo($"{Tag} {cameraMasks.Count} cameras draw nothing during the build.");
-        FinalAscentKeepAlive.Begin();
-        FinalAscentLoadHud.Show();
-        FinalAscentFrames.Mark();
         try
         {
+            float waitLeft = 45f;
+            bool waited = false;
+            // Waits at most 45 s, and only while connected but not yet in a room; offline it goes on
+            // at once.
+            while (waitLeft > 0f && PhotonNetwork.IsConnected && !PhotonNetwork.InRoom)
+            {
+                waited = true;
+                waitLeft -= Time.deltaTime;
+                FinalAscentKeepAlive.Tick();
+                yield return null;
+            }
+            if (waited)
+                Plugin.Log.LogInfo(Tag + " Waited for the room join - state now " +
+                    $"{PhotonNetwork.NetworkClientState}, in room={PhotonNetwork.InRoom}.");
+            if (PhotonNetwork.IsConnected && !PhotonNetwork.InRoom)
+                Plugin.Log.LogWarning(Tag + " Still not in the room after 45s " +
+                    $"({PhotonNetwork.NetworkClientState}) - the build continues anyway, " + "but the message queue keeps running.");
+
+            // Only a non-master client in an online room waits for the host's package; host and
+            // offline builds generate on their own.
+            FinalAscentDelivery.ClientMode = FinalAscent.Active && PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode
+                && !PhotonNetwork.IsMasterClient;
+            FinalAscentDelivery.Listen();
+            if (FinalAscentDelivery.ClientMode)
+                Plugin.Log.LogInfo(Tag + " Delivery path: this machine does not generate, it waits for the host's island package.");
+
+            int lastColliders = -1, lastViews = -1, quietFrames = 0, frames = 0;
+            float settleStart = Time.realtimeSinceStartup;
+            // The scene counts as settled after 20 frames with unchanged collider and view counts and
+            // at least 0.5 s real time; after 900 frames the build goes on regardless.
+            while (frames < 900)
+            {
+                int colliders = UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Length;
+                int views = 0;
+                foreach (var view in PhotonNetwork.PhotonViewCollection) views++;
+                if (colliders == lastColliders && views == lastViews)
+                    quietFrames++;
+                else
+                {
+                    quietFrames = 0;
+                    lastColliders = colliders;
+                    lastViews = views;
+                }
+                if (quietFrames >= 20 && Time.realtimeSinceStartup - settleStart >= 0.5f) break;
+                frames++;
+                FinalAscentKeepAlive.Tick();
+                yield return null;
+            }
+            if (frames >= 900)
+                Plugin.Log.LogWarning($"{Tag} The scene did not settle within {900} frames " +
+                    $"(last {lastColliders} colliders, {lastViews} view IDs) - " +
+                    "the build starts anyway. If the mountain deviates, this is the first lead.");
+            else
+                Plugin.Log.LogInfo($"{Tag} Scene arrived after {frames} frames: " +
+                    $"{lastColliders} active colliders, {lastViews} view IDs, " +
+                    "twenty frames without stragglers. Only now does the message queue pause.");
+
+            // The queue is paused only after the scene settles, so messages that arrive during the
+            // build stay queued rather than reaching half-built objects; a client in delivery mode
+            // keeps it running to receive the package.
+            if (PhotonNetwork.IsConnected && PhotonNetwork.InRoom && !FinalAscentDelivery.ClientMode)
+                PhotonNetwork.IsMessageQueueRunning = false;
+
+            Physics.simulationMode = SimulationMode.Script;
+            foreach (var cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            {
+                // Cameras that already draw nothing are left out, so the restore does not give them a
+                // mask they never had.
+                if (cam == null || cam.cullingMask == 0) continue;
+                cameraMasks.Add(new System.Collections.Generic.KeyValuePair<Camera, int>(cam, cam.cullingMask));
+                cam.cullingMask = 0;
+            }
+            Plugin.Log.LogInfo($"{Tag} {cameraMasks.Count} cameras draw nothing during the build.");
+            FinalAscentKeepAlive.Begin();
+            FinalAscentLoadHud.Show();
+            FinalAscentFrames.Mark();
             foreach (var step in FinalAscentFrames.Through(BuildInner()))
                 yield return step;
         }
