@@ -22,7 +22,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
             GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character scout = body.AddComponent<Character>();
+            Character scout = body.GetComponent<Character>();
             Character.localCharacter = scout;
             string save = Path.Combine(Application.persistentDataPath, "quicksave.peak");
             Directory.CreateDirectory(Application.persistentDataPath);

@@ -47,6 +47,10 @@ public class ItemCooking : ItemComponent
     public void FinishCooking()
     {
         timesCookedLocal++;
+        foreach (AdditionalCookingBehavior behaviour in additionalCookingBehaviors)
+        {
+            behaviour.Cook(this, timesCookedLocal);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
