@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
 using HarmonyLib;
+using Leaderboard;
+using Photon.Pun;
+using Photon.Pun.StandIn;
 using TMPro;
 using TrueFinalAscent;
 using UnityEngine;
@@ -56,6 +59,132 @@ namespace FinalAscent.Tests
                 Object.Destroy(title);
                 FinalAscentScoreboard.RestoreOnline(online == null ? "" : online.Value ? "1" : "0");
                 FinalAscentScoreboard.Restore(joined == null ? "" : joined.Value ? "1" : "0");
+            }
+        }
+
+        // Online and listed on a board of this process, with a session of that board: going offline for a frame
+        // drops a session from an earlier board.
+        private static RunningBoard Listed()
+        {
+            RunningBoard server = BoardServer.Start(0);
+            Plugin.ScoreboardUrl.Value = server.Url;
+            FinalAscentScoreboard.Decide(false, false);
+            Host.RunFrames(1);
+            FinalAscentScoreboard.Decide(true, true);
+            Assert.True(Host.RunFramesUntil(() => FinalAscentAuth.Ready, 600, 5), "no board session");
+            return server;
+        }
+
+        private static void Unlisted(RunningBoard server, string url, bool? online, bool? joined)
+        {
+            FinalAscentScoreboard.RestoreOnline(online == null ? "" : online.Value ? "1" : "0");
+            FinalAscentScoreboard.Restore(joined == null ? "" : joined.Value ? "1" : "0");
+            Plugin.ScoreboardUrl.Value = url;
+            Host.RunFrames(1);
+            server.Dispose();
+        }
+
+        // Job 81: entering the airport posts the owned and missing badges; the next visit with the same state posts
+        // nothing.
+        [Fact]
+        public void AirportVisitPostsTheBadgesOnce()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            RunningBoard server = Listed();
+            try
+            {
+                Host.LoadScene("Airport");
+                Assert.True(Host.RunFramesUntil(() => server.Store.badges.Count > 0, 600, 5), "no badge report");
+                var row = server.Store.badges.Values.Single();
+                Assert.Equal(FinalAscentBadges.All.Count(), row.owned.Count + row.missing.Count);
+                Assert.Contains(FinalAscentBadges.All.First().Key, row.owned.Concat(row.missing));
+
+                Host.LoadScene("Airport");
+                Host.RunFramesUntil(() => false, 60, 5);
+                Assert.Same(row, server.Store.badges.Values.Single());
+            }
+            finally
+            {
+                Unlisted(server, url, online, joined);
+            }
+        }
+
+        // An Apocalypse run at Normal started at the airport's pass, with a climber on the island.
+        private static Character ApocalypseRun()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            FinalAscentApocalypse.Choose(true);
+            FinalAscentApoLevel.Chosen = ApoLevel.Normal;
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.StartGame();
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+        }
+
+        private static void LeaveRun(Character scout)
+        {
+            if (scout != null) Object.Destroy(scout.gameObject);
+            FinalAscentApocalypse.Choose(false);
+            Host.LoadScene("Airport");
+            Host.RunFrames(2);
+        }
+
+        // Job 79: the end screen of an Apocalypse run posts the run's chronicle, after the settle time.
+        [Fact]
+        public void ApocalypseRunEndPostsItsChronicle()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            RunningBoard server = Listed();
+            Character scout = null;
+            GameObject end = null;
+            try
+            {
+                scout = ApocalypseRun();
+                end = new GameObject("EndScreen");
+                end.AddComponent<EndScreen>().Open();
+                Assert.True(Host.RunFramesUntil(() => server.Store.apocalypse.Count > 0, 1200, 2), "no chronicle");
+                Assert.Equal((int)ApoLevel.Normal, (int)server.Store.apocalypse[0].run["level"]);
+            }
+            finally
+            {
+                if (end != null) Object.Destroy(end);
+                LeaveRun(scout);
+                Unlisted(server, url, online, joined);
+            }
+        }
+
+        // Job 84: a dead climber's end in an Apocalypse run unlocks nothing; a climber alive at the goal unlocks the
+        // Apocalypse colour and its seal goes into the seal file.
+        [Fact]
+        public void ApocalypseWinAtTheGoalUnlocksItsColour()
+        {
+            var award = Traverse.Create(typeof(AscentTitle)).Field("Apocalypse");
+            string seals = FinalAscentStore.State("TrueFinalAscent.Siegel.txt");
+            string kept = File.Exists(seals) ? File.ReadAllText(seals) : null;
+            Character scout = null;
+            try
+            {
+                scout = ApocalypseRun();
+                scout.refs.stats.won = true;
+                scout.data.dead = true;
+                scout.RPCEndGame();
+                Assert.False(AscentTitle.ApocalypseDone);
+
+                scout.data.dead = false;
+                scout.RPCEndGame();
+                Assert.True(AscentTitle.ApocalypseDone);
+                Assert.Contains("apokalypse", File.ReadAllText(seals));
+            }
+            finally
+            {
+                award.Field("Confirmed").SetValue(false);
+                award.Field("Text").SetValue(null);
+                if (kept == null) File.Delete(seals); else File.WriteAllText(seals, kept);
+                LeaveRun(scout);
             }
         }
     }
