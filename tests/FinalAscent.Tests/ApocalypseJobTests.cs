@@ -117,5 +117,84 @@ namespace FinalAscent.Tests
                 Stop();
             }
         }
+
+        // An Apocalypse run at the level, started at the airport's pass, with a climber on the island; the cycle's
+        // clock runs a second a frame until Stop.
+        private static Character CycleRun(ApoLevel level)
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            FinalAscentApocalypse.Choose(true);
+            FinalAscentApoLevel.Chosen = level;
+            StartRun(Object.FindObjectOfType<BoardingPass>(true));
+            Host.FrameDelta = 1f;
+            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+        }
+
+        private static void StopCycle(Character scout, float frame)
+        {
+            Host.FrameDelta = frame;
+            if (scout != null) Object.Destroy(scout.gameObject);
+            Stop();
+        }
+
+        // Job 38: a dead climber's card offers the round's weathers and modifiers; the picked weather runs next,
+        // with the picked modifier.
+        [Fact]
+        public void DeadClimbersVotePicksTheNextWeatherAndModifier()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                scout = CycleRun(ApoLevel.Normal);
+                scout.data.dead = true;
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_GhostVote") != null, 400), "no vote card");
+                FinalAscentGhostVote.Round round = FinalAscentGhostVote.Current;
+                string weather = round.Weathers.Last(k => !string.IsNullOrEmpty(k));
+                string mod = round.Mods.First(k => k != null && k != "reroll" && k != "chaosroll" && k != "extreme");
+                var card = GameObject.Find("FA_GhostVote");
+                foreach (string key in new[] { weather, mod })
+                    card.GetComponentsInChildren<Button>().Single(b => b.name == "Option " + key).onClick.Invoke();
+
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen.Length > 0, 400), "no weather after the vote");
+                Assert.Equal(weather, FinalAscentWeather.Chosen);
+                Assert.Equal(mod, FinalAscentGhostVote.ActiveMod);
+            }
+            finally
+            {
+                if (scout != null) scout.data.dead = false;
+                StopCycle(scout, frame);
+            }
+        }
+
+        // Job 21: a campfire lit during a storm ends it, and the cycle rolls nothing while the climber stays at the
+        // fire; once the climber leaves the fire's radius the storm comes again.
+        [Fact]
+        public void LitCampfireEndsTheStormAndHoldsTheCycleUntilThePartyLeaves()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                FinalAscentApoPicks.Restore(string.Join(",", FinalAscentWeatherBook.All.Select(w => w.Key).Where(k => k != "storm")));
+                scout = CycleRun(ApoLevel.Normal);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "no storm");
+                Campfire fire = Object.FindObjectsOfType<Campfire>().First(f => f.transform.parent.name == "Beach_Campfire");
+                scout.transform.position = fire.transform.position;
+                fire.Light_Rpc(true, 0f);
+                Assert.Equal("", FinalAscentWeather.Chosen);
+                Host.RunFrames(300);
+                Assert.Equal("", FinalAscentWeather.Chosen);
+
+                scout.transform.position = fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "the cycle stayed held");
+            }
+            finally
+            {
+                FinalAscentApoPicks.AllOn();
+                StopCycle(scout, frame);
+            }
+        }
     }
 }
