@@ -118,10 +118,11 @@ namespace FinalAscent.Tests
             }
         }
 
-        // An Apocalypse run at the level, started at the airport's pass, with a climber on the island; the cycle's
-        // clock runs a second a frame until Stop.
+        // An Apocalypse run at the level, started at the airport's pass with no weather left running, with a climber
+        // on the island; the cycle's clock runs a second a frame until StopCycle.
         private static Character CycleRun(ApoLevel level)
         {
+            FinalAscentWeather.Stop();
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
             FinalAscentApocalypse.Choose(true);
@@ -135,6 +136,7 @@ namespace FinalAscent.Tests
         {
             Host.FrameDelta = frame;
             if (scout != null) Object.Destroy(scout.gameObject);
+            FinalAscentWeather.Stop();
             Stop();
         }
 
@@ -193,6 +195,31 @@ namespace FinalAscent.Tests
             finally
             {
                 FinalAscentApoPicks.AllOn();
+                StopCycle(scout, frame);
+            }
+        }
+
+        // Job 37: at Nightmare the roll after a weather's end queues the next weather as extreme; it starts extreme
+        // and the run's tally counts it under x.<key>. The dice are seeded so that a roll hits within the frames.
+        [Fact]
+        public void NightmareRollQueuesAnExtremeWeather()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            var dice = Random.state;
+            try
+            {
+                scout = CycleRun(ApoLevel.Nightmare);
+                Random.InitState(3);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFierce.Pending, 3000), "no extreme roll");
+                Assert.DoesNotContain(FinalAscentWeatherTally.Read().Keys, k => k.StartsWith("x."));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeatherTally.Read().Keys.Any(k => k.StartsWith("x.")), 600), "no extreme weather");
+                Assert.False(FinalAscentFierce.Pending);
+            }
+            finally
+            {
+                Random.state = dice;
+                FinalAscentFierce.Reset();
                 StopCycle(scout, frame);
             }
         }
