@@ -1,0 +1,227 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class ApocalypseJobTests
+    {
+        public ApocalypseJobTests(PluginFixture start)
+        {
+        }
+
+        // The Apocalypse window opened from the airport's boarding pass.
+        private static BoardingPass OpenWindow()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            FinalAscentApocalypse.Choose(true);
+            FinalAscentApoLevel.Chosen = ApoLevel.Normal;
+            BoardingPass pass = Object.FindObjectOfType<BoardingPass>(true);
+            FinalAscentApoWindow.Show(pass);
+            return pass;
+        }
+
+        private static T Window<T>(string field) =>
+            (T)AccessTools.Field(typeof(FinalAscentApoWindow), field)
+                .GetValue(AccessTools.Field(typeof(FinalAscentApoWindow), "_instance").GetValue(null));
+
+        // The pass's start with the window's choices: the island is loaded.
+        private static void StartRun(BoardingPass pass)
+        {
+            FinalAscentApoWindow.CloseWithPass();
+            pass.Open();
+            pass.StartGame();
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+        }
+
+        private static void Stop()
+        {
+            FinalAscentApoLevel.Chosen = ApoLevel.Normal;
+            FinalAscentApocalypse.Choose(false);
+            Host.LoadScene("Airport");
+            Host.RunFrames(2);
+        }
+
+        // Every weather the cycle rolls at every place, 300 rolls each.
+        private static HashSet<string> Rolled()
+        {
+            var dice = new System.Random(1234);
+            var keys = new HashSet<string>();
+            foreach (Place place in System.Enum.GetValues(typeof(Place)))
+                for (int i = 0; i < 300; i++)
+                {
+                    WeatherRoll roll = FinalAscentWeatherCycle.Roll(place, true, (a, b) => dice.Next(a, b));
+                    if (!roll.Empty) keys.Add(roll.Entry.Key);
+                }
+            return keys;
+        }
+
+        // Job 33: unticking every weather in the window keeps the last one ticked; the others go into the room at
+        // the start and the cycle rolls only the last.
+        [Fact]
+        public void UntickedWeathersGoIntoTheRoomAndAreNeverRolled()
+        {
+            try
+            {
+                BoardingPass pass = OpenWindow();
+                var checks = Window<Dictionary<string, Toggle>>("_checks");
+                foreach (Toggle check in checks.Values) check.isOn = false;
+                string last = checks.Keys.Last();
+                Assert.True(checks[last].isOn);
+
+                StartRun(pass);
+                var room = (string)PhotonNetwork.CurrentRoom.CustomProperties[FinalAscentApoPicks.RoomKey];
+                Assert.Contains(checks.Keys.First(), room.Split(','));
+                Assert.DoesNotContain(last, room.Split(','));
+                Assert.Equal(new[] { last }, Rolled());
+            }
+            finally
+            {
+                FinalAscentApoPicks.AllOn();
+                Stop();
+            }
+        }
+
+        // Job 40: the Cactus Ball button makes the local climber a ball once landed on the island, and the cycle
+        // never rolls the Cactus Rain.
+        [Fact]
+        public void CactusBallButtonRollsTheClimberUpAndDropsTheCactusRain()
+        {
+            Button ball = null;
+            GameObject body = null;
+            try
+            {
+                BoardingPass pass = OpenWindow();
+                ball = Window<Button>("_ball");
+                ball.onClick.Invoke();
+                StartRun(pass);
+                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                Character scout = body.GetComponent<Character>();
+                scout.data.isGrounded = true;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
+                Assert.DoesNotContain("cactusrain", Rolled());
+            }
+            finally
+            {
+                if (body != null) Object.Destroy(body);
+                FinalAscentSpecialModes.SetSize(FinalAscentSize.Mode.None);
+                Stop();
+            }
+        }
+
+        // An Apocalypse run at the level, started at the airport's pass with no weather left running, with a climber
+        // on the island; the cycle's clock runs a second a frame until StopCycle.
+        private static Character CycleRun(ApoLevel level)
+        {
+            FinalAscentWeather.Stop();
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            FinalAscentApocalypse.Choose(true);
+            FinalAscentApoLevel.Chosen = level;
+            StartRun(Object.FindObjectOfType<BoardingPass>(true));
+            Host.FrameDelta = 1f;
+            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+        }
+
+        private static void StopCycle(Character scout, float frame)
+        {
+            Host.FrameDelta = frame;
+            if (scout != null) Object.Destroy(scout.gameObject);
+            FinalAscentWeather.Stop();
+            Stop();
+        }
+
+        // Job 38: a dead climber's card offers the round's weathers and modifiers; the picked weather runs next,
+        // with the picked modifier.
+        [Fact]
+        public void DeadClimbersVotePicksTheNextWeatherAndModifier()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                scout = CycleRun(ApoLevel.Normal);
+                scout.data.dead = true;
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_GhostVote") != null, 400), "no vote card");
+                FinalAscentGhostVote.Round round = FinalAscentGhostVote.Current;
+                string weather = round.Weathers.Last(k => !string.IsNullOrEmpty(k));
+                string mod = round.Mods.First(k => k != null && k != "reroll" && k != "chaosroll" && k != "extreme");
+                var card = GameObject.Find("FA_GhostVote");
+                foreach (string key in new[] { weather, mod })
+                    card.GetComponentsInChildren<Button>().Single(b => b.name == "Option " + key).onClick.Invoke();
+
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen.Length > 0, 400), "no weather after the vote");
+                Assert.Equal(weather, FinalAscentWeather.Chosen);
+                Assert.Equal(mod, FinalAscentGhostVote.ActiveMod);
+            }
+            finally
+            {
+                if (scout != null) scout.data.dead = false;
+                StopCycle(scout, frame);
+            }
+        }
+
+        // Job 21: a campfire lit during a storm ends it, and the cycle rolls nothing while the climber stays at the
+        // fire; once the climber leaves the fire's radius the storm comes again.
+        [Fact]
+        public void LitCampfireEndsTheStormAndHoldsTheCycleUntilThePartyLeaves()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                FinalAscentApoPicks.Restore(string.Join(",", FinalAscentWeatherBook.All.Select(w => w.Key).Where(k => k != "storm")));
+                scout = CycleRun(ApoLevel.Normal);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "no storm");
+                Campfire fire = Object.FindObjectsOfType<Campfire>().First(f => f.transform.parent.name == "Beach_Campfire");
+                scout.transform.position = fire.transform.position;
+                fire.Light_Rpc(true, 0f);
+                Assert.Equal("", FinalAscentWeather.Chosen);
+                Host.RunFrames(300);
+                Assert.Equal("", FinalAscentWeather.Chosen);
+
+                scout.transform.position = fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "the cycle stayed held");
+            }
+            finally
+            {
+                FinalAscentApoPicks.AllOn();
+                StopCycle(scout, frame);
+            }
+        }
+
+        // Job 37: at Nightmare the roll after a weather's end queues the next weather as extreme; it starts extreme
+        // and the run's tally counts it under x.<key>. The dice are seeded so that a roll hits within the frames.
+        [Fact]
+        public void NightmareRollQueuesAnExtremeWeather()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            var dice = Random.state;
+            try
+            {
+                scout = CycleRun(ApoLevel.Nightmare);
+                Random.InitState(3);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFierce.Pending, 3000), "no extreme roll");
+                Assert.DoesNotContain(FinalAscentWeatherTally.Read().Keys, k => k.StartsWith("x."));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeatherTally.Read().Keys.Any(k => k.StartsWith("x.")), 600), "no extreme weather");
+                Assert.False(FinalAscentFierce.Pending);
+            }
+            finally
+            {
+                Random.state = dice;
+                FinalAscentFierce.Reset();
+                StopCycle(scout, frame);
+            }
+        }
+    }
+}
