@@ -198,6 +198,7 @@ internal static partial class FinalAscentBuilder {
         FinalAscentHeightmap.Reset();
         FinalAscentSummitScree.Reset();
         FinalAscentStartCamp.Reset();
+        FinalAscentDescent.Reset();
         FinalAscentTombEntrance.Reset();
         FinalAscentHeights.Reset();
         FinalAscentScoutmaster.Raised = 0f;
@@ -395,6 +396,10 @@ internal static partial class FinalAscentBuilder {
         if (_chainRun != null) {
             if (FinalAscentChain.HasSolo(_chainRun)) Step("Solo footings", FinalAscentSolo.AfterModBiomes);
             Step("Startplatz bauen", FinalAscentStartCamp.Build);
+            foreach (var frame in FinalAscentFrames.Through(StepThrough("Build descent feet", FinalAscentStartCamp.BuildFeet())))
+                yield return frame;
+            Step("Lay dome floors", FinalAscentDescent.BuildDomeFloors);
+            Step("Lay descent seams", FinalAscentDescent.BuildSeams);
             foreach (var frame in FinalAscentFrames.Through(StepThrough("Gipfel-Umland bauen", FinalAscentSummitScree.BuildAll())))
                 yield return frame;
             foreach (var frame in FinalAscentFrames.Through(StepThrough("Luecken am Biom-Anfang schliessen", FinalAscentGapFill.BuildSteps())))

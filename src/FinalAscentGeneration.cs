@@ -119,13 +119,29 @@ namespace TrueFinalAscent
             if (grouper == null) yield break;
             var steps = new List<LevelGenStep>(grouper.GetComponentsInChildren<LevelGenStep>(false));
             steps = FinalAscentGrow.Order(steps) ?? steps;
+            // The loading screen's units: each step counts under the place key of the block it stands in.
+            var counts = new Dictionary<string, int>();
+            foreach (string place in FinalAscentLoadHud.MapPlaces()) counts[place] = 0;
+            foreach (LevelGenStep step in steps)
+            {
+                if (step == null || FinalAscentVoid.Owns(step.transform)) continue;
+                string key = UnitOf(step);
+                if (key.Length == 0) continue;
+                counts.TryGetValue(key, out int n);
+                counts[key] = n + 1;
+            }
+            FinalAscentLoadHud.Biomes(new List<KeyValuePair<string, int>>(counts));
             var clock = Stopwatch.StartNew();
             int ran = 0, failed = 0;
             foreach (LevelGenStep step in steps)
             {
                 if (step == null || FinalAscentVoid.Owns(step.transform)) continue;
+                string unit = UnitOf(step);
+                FinalAscentLoadHud.BiomeBegin(unit);
+                FinalAscentLoadHud.DetailBiome(unit, step.name);
                 if (RunOne(step)) ran++;
                 else failed++;
+                FinalAscentLoadHud.BiomeStep(unit);
                 if (clock.ElapsedMilliseconds >= FrameBudgetMs)
                 {
                     yield return null;
@@ -133,6 +149,13 @@ namespace TrueFinalAscent
                 }
             }
             Plugin.Log.LogInfo(Tag + " Generation: " + ran + " step(s) run" + (failed > 0 ? ", " + failed + " failed" : "") + ".");
+        }
+
+        /// <summary>The loading screen's unit of a step: its place key, else the type of the biome it stands in.</summary>
+        private static string UnitOf(LevelGenStep step)
+        {
+            Biome biome = step.GetComponentInParent<Biome>(true);
+            return FinalAscentLoadHud.KeyOf(step.transform, biome != null ? biome.biomeType.ToString() : "");
         }
 
         /// <summary>

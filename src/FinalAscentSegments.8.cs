@@ -420,6 +420,19 @@ internal static class FinalAscentSegments
     }
 
     /// <summary>
+    ///     The foot camp of a descending slot: a copy of its top camp whose fire stands at the
+    ///     slot's foot, dressed with the top camp's props on the foot plateau.
+    /// </summary>
+    private static GameObject DescentCamps(MapHandler map, ChainInstance place, GameObject terrain, GameObject top, GameObject next, SpawnPool pool)
+    {
+        GameObject foot = CreateKilnSummitCampfire(map, terrain, top, pool, place.Index, "FA_DescentFootCampfire~" + (place.Index + 1),
+            FinalAscentDescent.FootFire(place.Index));
+        Plugin.Log.LogInfo(Tag + " Builder descending " + place.Kind + " slot " + (place.Index + 1) + ": foot camp "
+            + (foot != null ? "'" + foot.name + "', " + FinalAscentDescent.DressFoot(place, top, foot, next) : "MISSING") + ".");
+        return foot;
+    }
+
+    /// <summary>
     ///     Clones a scout statue into the summit campfire. Source: the own biome's respawn
     ///     chest, else the alphabetically first chest in a Volcano biome, else any respawn
     ///     group at a campfire.
@@ -4335,6 +4348,13 @@ internal static class FinalAscentSegments
                     "FA_NadirCampfire~" + (FinalAscentChain.CopyAt(i) + 1), FinalAscentChain.ExitAt(i), seat);
                 FinalAscentNadirBlock.KeepSummitFloor(roots[i], camp);
                 TellNadirSeat(camp);
+            }
+            else if (run[i].Down && !FinalAscentChain.IsDome(kind) && kind != ChainKind.Nadir && places.Count == count)
+            {
+                camp = DescentCamps(map, places[i], terrains[i], camp, i < count - 1 ? roots[i + 1] : null,
+                    FinalAscentChain.LuggagePool(run[i < count - 1 ? i + 1 : i].Kind));
+                camps[i] = camp;
+                places[i].Campfire = camp;
             }
 
             // A following slot with its own entry camp takes the camp's place; the built
