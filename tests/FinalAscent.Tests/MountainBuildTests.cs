@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Photon.Pun;
 using Photon.Pun.StandIn;
+using TMPro;
 using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -138,6 +139,50 @@ namespace FinalAscent.Tests
                     Assert.True(built);
                     Assert.False(FinalAscentBuilder.Building);
                 }
+            }
+            finally
+            {
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Jobs 6, 10: a descending Tropics gets its foot plateau and the floor patch from the camp before, its stage
+        // ends at the foot camp; a Kiln turned down after the Citadel gets the dome floor between them.
+        [Fact]
+        public void DescendingBlocksGetTheirFeetFloorsAndFootCamp()
+        {
+            try
+            {
+                List<FinalAscentStage> stages = Build(1804, "ch=S,A,-T,M,Z,-K|cz=never");
+                Assert.Equal(FinalAscentDescent.FootFire(2), Fire(stages[2]));
+                Assert.Equal("FA_DescentFoot~3", FinalAscentDescent.GroundOf(2).name);
+                Assert.NotNull(FinalAscentChain.AddOnParent(FinalAscentChain.Instances[2]).Find("FA_DescentCampFloor~3"));
+                Assert.NotNull(FinalAscentDescent.DomeFloorOf(5));
+            }
+            finally
+            {
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 12: while the mountain is built the loading screen lists the build's units and ticks each off once the
+        // generation has run its steps.
+        [Fact]
+        public void LoadingScreenTicksOffTheBuildsUnits()
+        {
+            try
+            {
+                BeginLoad(1805, "ch=S,A,K|cz=never");
+                string strip = null;
+                Assert.True(Host.RunFramesUntil(() =>
+                {
+                    if (FinalAscentBuilder.Building && GameObject.Find("FA_LoadHud") is GameObject hud)
+                    {
+                        strip = hud.GetComponentsInChildren<TMP_Text>(true)[1].text;
+                    }
+                    return !LoadingScreenHandler.loading;
+                }, 600));
+                Assert.Contains("<color=#78D97A>" + FinalAscentChain.TitleOf(ChainKind.Kiln), strip);
             }
             finally
             {
