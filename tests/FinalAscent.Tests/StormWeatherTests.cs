@@ -114,14 +114,13 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The extreme storm's tornado builds up about 100 m off, touches down and drifts toward the group.
+        // The extreme storm's tornado builds up about 100 m off, touches down and drifts toward the group (its path is a
+        // random walk whose pull toward the group grows over the first 40 s: it is given two minutes).
         [Fact]
         public void ExtremeStormSendsATornadoTowardTheClimber()
         {
             Character scout = Climber(new Vector3(0f, 500f, 0f));
             GameObject ground = Ground(new Vector3(0f, 500f, 0f));
-            // The tornado's path is a random walk pulled toward the group: one fixed draw of it.
-            Random.InitState(4242);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Seconds = 600f }));
@@ -129,7 +128,7 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => (tornado = Object.FindObjectOfType<Tornado>()) != null, 1200), "no tornado touched down");
                 float first = Flat(tornado.transform.position - scout.Center);
                 Assert.InRange(first, 85f, 115f);
-                Assert.True(Host.RunFramesUntil(() => Flat(tornado.transform.position - scout.Center) < 50f, 2400), "the tornado did not come closer");
+                Assert.True(Host.RunFramesUntil(() => Flat(tornado.transform.position - scout.Center) < 50f, 7200), "the tornado did not come closer");
             }
             finally
             {
