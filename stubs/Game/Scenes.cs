@@ -135,6 +135,11 @@ internal static class StandInScenes
         Variants(roots["Mesa"].transform.Find("Desert_Segment"), "Segment_Biome_Mesa", false, "Default");
         Variants(roots["Caldera"].transform.Find("Volcano/Caldera_Segment"), "Segment_Biome_Caldera", false, "Default");
 
+        // A bounce shroom of the Roots, its bouncing cap two levels under the plant.
+        Transform redwoods = roots["Roots"].transform.Find("Roots Segment");
+        GameObject cap = Place("Cap", Place("BounceShroom", redwoods, redwoods.position).transform, redwoods.position);
+        Place("Bounce", cap.transform, redwoods.position).AddComponent<MushroomBounceBadgeTracker>().gameObject.AddComponent<CollisionModifier>();
+
         // The volcano's lava-river spawners, each with the river it spawned.
         foreach (string at in new[] { "Volcano/Caldera_Segment", "Volcano/Volcano_Segment" })
         {

@@ -205,5 +205,26 @@ namespace FinalAscent.Tests
                 End(scout);
             }
         }
+
+        // The extreme shroom rain is the Shroom Realm: its caps sprout around the climber, each marked and grown by its rank.
+        [Fact]
+        public void ShroomRealmPlantsItsCapsAroundTheClimber()
+        {
+            Character scout = Climber(new Vector3(0f, 400f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 400f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shroomrain", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                FinalAscentRealmShroom cap = null;
+                Assert.True(Host.RunFramesUntil(() => (cap = Object.FindObjectOfType<FinalAscentRealmShroom>()) != null, 1200), "no realm cap sprouted");
+                Assert.True(FinalAscentShroomKingdom.IsRealm(cap.Id));
+                Assert.True(FinalAscentShroomKingdom.Live > 0);
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+            }
+        }
     }
 }
