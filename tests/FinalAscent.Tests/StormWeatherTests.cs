@@ -206,7 +206,7 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The extreme shroom rain is the Shroom Realm: its caps sprout around the climber, each marked and grown by its rank.
+        // The extreme shroom rain is the Shroom Realm: its caps sprout around the climber, and it ends without the rain's finale.
         [Fact]
         public void ShroomRealmPlantsItsCapsAroundTheClimber()
         {
@@ -219,6 +219,8 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => (cap = Object.FindObjectOfType<FinalAscentRealmShroom>()) != null, 1200), "no realm cap sprouted");
                 Assert.True(FinalAscentShroomKingdom.IsRealm(cap.Id));
                 Assert.True(FinalAscentShroomKingdom.Live > 0);
+                TfaWeather.Stop("testmod");
+                Assert.False(FinalAscentShroomFinale.SizeAhead, "the realm ended in the rain's finale");
             }
             finally
             {
