@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Bootstrap;
+using ExitGames.Client.Photon;
+using HarmonyLib;
+using Peak.Island;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class RunJobTests
+    {
+        public RunJobTests(PluginFixture start)
+        {
+        }
+
+        // Job 28: push-to-talk opens the mic of a conscious climber; once passed out, the key no longer transmits.
+        [Fact]
+        public void PassedOutClimberPressingPushToTalkDoesNotTransmit()
+        {
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Character scout = body.GetComponent<Character>();
+            CharacterVoiceHandler voice = body.GetComponent<CharacterVoiceHandler>();
+            var sending = AccessTools.FieldRefAccess<CharacterVoiceHandler, bool>("m_currentlyTransmitting");
+            try
+            {
+                Host.PressKey(Key.V);
+                Host.RunFrames(1);
+                Assert.True(sending(voice));
+                scout.RPCA_PassOut();
+                Host.PressKey(Key.V);
+                Host.RunFrames(1);
+                Assert.False(sending(voice));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(body);
+                Host.RunFrames(1);
+            }
+        }
+
+        // Job 30: in a Final Ascent run on the island a waiting raven far from every climber is sent off and a
+        // near one kept; a swinging axe far away goes kinematic and swings again once the climber comes near.
+        [Fact]
+        public void ThriftSendsFarRavensOffAndFreezesFarAxesUntilApproached()
+        {
+            PhotonHost.StartOffline("thrift");
+            TrueFinalAscent.FinalAscent.Active = true;
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            VoiceThief near = Raven(new Vector3(20f, 0f, 0f));
+            VoiceThief far = Raven(new Vector3(1000f, 0f, 0f));
+            var axeObject = new GameObject("SwingingAxe", typeof(PhotonView));
+            axeObject.transform.position = new Vector3(0f, 0f, 1000f);
+            SwingingAxe axe = axeObject.AddComponent<SwingingAxe>();
+            axe.rb = axeObject.AddComponent<Rigidbody>();
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => far.IsLeaving && axe.rb.isKinematic, 120), "the far raven and axe were left as they were");
+                Assert.False(near.IsLeaving);
+                body.transform.position = new Vector3(0f, 0f, 950f);
+                Assert.True(Host.RunFramesUntil(() => !axe.rb.isKinematic, 10), "the approached axe stayed still");
+            }
+            finally
+            {
+                TrueFinalAscent.FinalAscent.Active = false;
+                UnityEngine.Object.Destroy(body);
+                Host.LoadScene("Title");
+                Host.RunFrames(2);
+            }
+        }
+
+        private static VoiceThief Raven(Vector3 at)
+        {
+            var raven = new GameObject("Raven", typeof(PhotonView));
+            raven.transform.position = at;
+            raven.GetComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(0);
+            return raven.AddComponent<VoiceThief>();
+        }
+
+        // Job 19: with the expedition save mod loaded, a save archives the run's tallies beside it; loading that
+        // save in another run puts the tallies back into the room.
+        [Fact]
+        public void ExpeditionSaveBringsTheRunsTalliesBackInAnotherRun()
+        {
+            PhotonHost.StartOffline("expedition");
+            Host.LoadScene("WilIsland");
+            var holder = new GameObject("ExpeditionSaveManager");
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            var esm = holder.AddComponent<ExpeditionSaveManager.Plugin>();
+            Chainloader.PluginInfos[esm.Info.Metadata.GUID] = esm.Info;
+            // The loader has started the other mod before this one: the link looks for it afresh.
+            AccessTools.Field(typeof(FinalAscentSaveLink), "_installTried").SetValue(null, false);
+            string save = Path.Combine(Path.GetTempPath(), "esm-" + Guid.NewGuid().ToString("N") + ".json");
+            try
+            {
+                Host.RunFrames(2);
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "APOBF", "4|7" } });
+                Guid first = RunManager.Instance.RunId;
+                esm.CaptureSnapshot(save);
+
+                Host.LoadScene("WilIsland");
+                Host.RunFrames(2);
+                Assert.NotEqual(first, RunManager.Instance.RunId);
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "APOBF", null } });
+                esm.LoadSaveRoutineCore(save);
+                esm.RestoreRunMetadata();
+                Assert.True(Host.RunFramesUntil(() => "4|7".Equals(PhotonNetwork.CurrentRoom.CustomProperties["APOBF"]), 60), "the tallies did not come back");
+            }
+            finally
+            {
+                Chainloader.PluginInfos.Remove(esm.Info.Metadata.GUID);
+                UnityEngine.Object.Destroy(holder);
+                File.Delete(save);
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "APOBF", null } });
+                Host.LoadScene("Title");
+                Host.RunFrames(2);
+            }
+        }
+    }
+}
+
+namespace ExpeditionSaveManager
+{
+    /// <summary>The test's host of the expedition save mod: its save writes the metadata head, its load marks itself
+    /// loading until the run's metadata is restored.</summary>
+    [BepInPlugin("com.scr.peakexpeditionsavemanager", "ExpeditionSaveManager", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public bool isLoading;
+
+        public class Metadata
+        {
+            public DateTime savedAtUtc;
+        }
+
+        public class Snapshot
+        {
+            public Metadata metadata;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Snapshot CaptureSnapshot(string fullPath)
+        {
+            var snapshot = new Snapshot { metadata = new Metadata { savedAtUtc = DateTime.UtcNow } };
+            File.WriteAllText(fullPath, "{\"metadata\":{\"savedAtUtc\":\"" + snapshot.metadata.savedAtUtc.ToString("o") + "\"}}");
+            return snapshot;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LoadSaveRoutineCore(string fullPath)
+        {
+            isLoading = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RestoreRunMetadata()
+        {
+            isLoading = false;
+        }
+    }
+}
