@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.Linq;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using Zorro.Core;
+
+namespace FinalAscent.Tests
+{
+    [Collection("plugin")]
+    public class StageJobTests
+    {
+        public StageJobTests(PluginFixture start)
+        {
+        }
+
+        // The host's start through the kiosk, as MountainBuildTests does it, until the mountain stands.
+        private static List<FinalAscentStage> Build(int seed, string picks = "")
+        {
+            PhotonHost.StartOffline("stages");
+            Host.LoadScene("Airport");
+            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
+            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+            return FinalAscentSegments.AllStages().ToList();
+        }
+
+        private static void End()
+        {
+            Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+            Host.LoadScene("Title");
+        }
+
+        // Job 20: lighting the fire of a stage that has a next one in its segment brings that next stage up.
+        [Fact]
+        public void LitStageFireMovesTheRunToTheNextStage()
+        {
+            try
+            {
+                FinalAscentStage stage = Build(2001).First(s => s.Next != null && s.Campfire != null);
+                Campfire fire = stage.Campfire.GetComponentInChildren<Campfire>(true);
+                fire.Light_Rpc(true, 0f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentRoom.Stage == FinalAscentSegments.KeyOf(stage.Next), 600), "the next stage did not come up");
+                Assert.True(stage.Next.Root.activeInHierarchy);
+            }
+            finally
+            {
+                End();
+            }
+        }
+
+        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the fog's wait and the
+        // weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
+        // down as the build's rest dressing lays it.
+        [Fact]
+        public void RestAreaPausesFogAndWeatherWhileTheClimbersStandInIt()
+        {
+            GameObject body = null;
+            GameObject holder = null;
+            try
+            {
+                Build(2002, "ch=S,A,M,K|cz=never");
+                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                // The run puts its climber where it starts; the area is laid where it stands.
+                Host.RunFrames(120);
+                holder = new GameObject("TFA_Rest");
+                holder.transform.position = body.GetComponent<Character>().Center;
+                FinalAscentRestPause.Register(holder.AddComponent<FinalAscentRestArea>());
+                OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on");
+                float waited = fog.currentWaitTime;
+                double clock = FinalAscentWeatherCycle.Now();
+                Host.RunFrames(30);
+                Assert.Equal(waited, fog.currentWaitTime);
+                Assert.Equal(clock, FinalAscentWeatherCycle.Now());
+            }
+            finally
+            {
+                if (body != null) Object.Destroy(body);
+                if (holder != null) Object.Destroy(holder);
+                End();
+            }
+        }
+
+        // Job 23: on a Final Ascent run a height above the old island's top (1200) is recorded as climbed.
+        [Fact]
+        public void HeightRecordAboveTheOldTopCountsOnAFinalAscentRun()
+        {
+            PhotonHost.StartOffline("heights");
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            CharacterStats stats = body.GetComponent<CharacterStats>();
+            TrueFinalAscent.FinalAscent.Active = true;
+            try
+            {
+                stats.Record(true, 1400f);
+                Assert.Equal(1400, stats.timelineInfo.Last().height);
+            }
+            finally
+            {
+                TrueFinalAscent.FinalAscent.Active = false;
+                Object.Destroy(body);
+                Host.LoadScene("Title");
+            }
+        }
+    }
+}
