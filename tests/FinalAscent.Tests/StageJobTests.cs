@@ -74,7 +74,8 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on");
                 float waited = fog.currentWaitTime;
                 double clock = FinalAscentWeatherCycle.Now();
-                Host.RunFrames(30);
+                // Thirty frames over a good tenth of a second of the room's clock.
+                Host.RunFramesUntil(() => false, 30, 5);
                 Assert.Equal(waited, fog.currentWaitTime);
                 Assert.Equal(clock, FinalAscentWeatherCycle.Now());
             }
