@@ -89,6 +89,32 @@ namespace FinalAscent.Tests
             return raven.AddComponent<VoiceThief>();
         }
 
+        // Job 22: a guest whose climber arrives in the host's Apocalypse run a minute after it started gets the short
+        // invulnerability.
+        [Fact]
+        public void LateJoinerGetsTheShortInvulnerability()
+        {
+            PhotonHost.StartOnline("late room");
+            PhotonHost.SetMaster(PhotonHost.Join("host", "host-id"));
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { FinalAscentApocalypse.RoomKey, true }, { "APOT0", PhotonNetwork.Time - 60d } });
+            GameObject body = null;
+            try
+            {
+                Host.LoadScene("WilIsland");
+                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                CharacterAfflictions afflictions = body.GetComponent<Character>().refs.afflictions;
+                Assert.True(Host.RunFramesUntil(() => afflictions.HasAfflictionType(Peak.Afflictions.Affliction.AfflictionType.Invincibility, out _), 300, 5),
+                    "the late joiner was not made invulnerable");
+            }
+            finally
+            {
+                if (body != null) UnityEngine.Object.Destroy(body);
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Title");
+                Host.RunFrames(2);
+            }
+        }
+
         // Job 19: with the expedition save mod loaded, a save archives the run's tallies beside it; loading that
         // save in another run puts the tallies back into the room.
         [Fact]
