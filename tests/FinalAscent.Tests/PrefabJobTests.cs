@@ -94,7 +94,7 @@ namespace FinalAscent.Tests
 
         // The host of a room that is not offline lights a Summit Fire from the pause menu: the menu's fire button
         // opens the window, its Light button asks the site (the leaderboard stand-in), and the room then carries the
-        // fire with its five-letter code.
+        // fire with its five-letter code; a confirmed reroll changes the code and the same button douses it.
         [Fact]
         public void SummitFireLightsFromThePauseMenuInARoomThatIsNotOffline()
         {
@@ -114,6 +114,14 @@ namespace FinalAscent.Tests
                 string code = FinalAscentSummitFire.Current().Code;
                 Assert.Matches("^[A-Z0-9]{5}$", code);
                 Assert.StartsWith(code + "|", (string)PhotonNetwork.CurrentRoom.CustomProperties["SF"]);
+
+                Press("_reroll");
+                Press("_reroll");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Current()?.Code != code, 600, 5), "no new code");
+                Assert.Matches("^[A-Z0-9]{5}$", FinalAscentSummitFire.Current().Code);
+                Press("_light");
+                Assert.Null(FinalAscentSummitFire.Current());
+                Assert.Null(PhotonNetwork.CurrentRoom.CustomProperties["SF"]);
             }
             finally
             {
