@@ -1,4 +1,6 @@
 using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
 using System.Linq;
 using HarmonyLib;
 using Leaderboard;
@@ -185,6 +187,66 @@ namespace FinalAscent.Tests
                 award.Field("Text").SetValue(null);
                 if (kept == null) File.Delete(seals); else File.WriteAllText(seals, kept);
                 LeaveRun(scout);
+            }
+        }
+
+        // The warning window the daily Start opens, its text and its buttons.
+        private static Traverse Warning => Traverse.Create(typeof(FinalAscentModsWindow)).Field("_instance");
+
+        private static void Answer(string caption) => Warning.Field("_window").GetValue<FinalAscentOnlineMenu>()
+            .GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<TMP_Text>()?.text == FinalAscentText.Get(caption)).onClick.Invoke();
+
+        private static void DailyStart()
+        {
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
+            pass.StartGame();
+            SetupWindowTests.Push("tab.daily");
+            SetupWindowTests.Push("maps.play");
+        }
+
+        // Job 76: a plug-in outside the board's allowed list is named in the warning window the daily Start opens;
+        // with the board's minimum above the plug-in's version the window names both versions and its Start begins
+        // the day unranked.
+        [Fact]
+        public void DisallowedPluginAndOldVersionStartTheDayUnranked()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value, minimum = FinalAscentAllowList.MinVersion;
+            RunningBoard server = Listed();
+            var fake = new PluginInfo { Metadata = new BepInPlugin("test.unlisted.tool", "Unlisted Tool", "1.2.3") };
+            Chainloader.PluginInfos[fake.Metadata.GUID] = fake;
+            try
+            {
+                PhotonHost.Leave();
+                Host.RunFrames(1);
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAllowList.Issues().Count > 0, 600, 5), "no allowed list");
+                DailyStart();
+                Assert.Contains("Unlisted Tool 1.2.3", Warning.Field("_body").GetValue<TMP_Text>().text);
+                Answer("button.cancel");
+
+                server.Settings.minVersion = "9.9.9";
+                Host.LoadScene("Airport");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentAllowList.Outdated, 600, 5), "no minimum version");
+                DailyStart();
+                Assert.Contains("9.9.9", Warning.Field("_body").GetValue<TMP_Text>().text);
+                Answer("daily.mods.start");
+                Assert.True(FinalAscentDaily.Running);
+                Assert.True(FinalAscentAllowList.Unranked);
+            }
+            finally
+            {
+                SetupWindowTests.Back();
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "FAdur", null } });
+                Traverse.Create(typeof(FinalAscentAllowList)).Field("_minVersion").SetValue(minimum);
+                Chainloader.PluginInfos.Remove(fake.Metadata.GUID);
+                PhotonHost.Leave();
+                Host.RunFrames(1);
+                PhotonHost.StartOffline("airport");
+                Unlisted(server, url, online, joined);
             }
         }
     }

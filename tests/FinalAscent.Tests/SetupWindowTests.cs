@@ -40,13 +40,13 @@ namespace FinalAscent.Tests
         private static T Shown<T>(System.Func<T, bool> which) where T : Component =>
             Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy).Last(which);
 
-        private static void Push(string caption) =>
+        internal static void Push(string caption) =>
             Shown<Button>(b => b.GetComponentInChildren<TMP_Text>(true)?.text == FinalAscentText.Get(caption)).onClick.Invoke();
 
         private static bool Said(string text) => Object.FindObjectsOfType<TMP_Text>().Any(t => t.text == text);
 
         // The run's build ends, then leaving for the title ends the round, as in the game.
-        private static void Back()
+        internal static void Back()
         {
             Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900);
             Host.LoadScene("Title");
