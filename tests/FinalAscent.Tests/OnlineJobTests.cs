@@ -4,6 +4,7 @@ using BepInEx.Bootstrap;
 using System.Linq;
 using HarmonyLib;
 using Leaderboard;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TMPro;
@@ -206,9 +207,9 @@ namespace FinalAscent.Tests
             SetupWindowTests.Push("maps.play");
         }
 
-        // Job 76: a plug-in outside the board's allowed list is named in the warning window the daily Start opens;
-        // with the board's minimum above the plug-in's version the window names both versions and its Start begins
-        // the day unranked.
+        // Job 76: with the board's minimum above the plug-in's version the warning window the daily Start opens names
+        // it; a plug-in outside the board's allowed list is named there too, and the window's Start begins the day
+        // unranked.
         [Fact]
         public void DisallowedPluginAndOldVersionStartTheDayUnranked()
         {
@@ -222,17 +223,18 @@ namespace FinalAscent.Tests
                 PhotonHost.Leave();
                 Host.RunFrames(1);
                 PhotonHost.StartOffline("airport");
-                Host.LoadScene("Airport");
-                Assert.True(Host.RunFramesUntil(() => FinalAscentAllowList.Issues().Count > 0, 600, 5), "no allowed list");
-                DailyStart();
-                Assert.Contains("Unlisted Tool 1.2.3", Warning.Field("_body").GetValue<TMP_Text>().text);
-                Answer("button.cancel");
-
                 server.Settings.minVersion = "9.9.9";
                 Host.LoadScene("Airport");
                 Assert.True(Host.RunFramesUntil(() => FinalAscentAllowList.Outdated, 600, 5), "no minimum version");
                 DailyStart();
                 Assert.Contains("9.9.9", Warning.Field("_body").GetValue<TMP_Text>().text);
+                Answer("button.cancel");
+
+                server.Settings.minVersion = "3.0.4";
+                Host.LoadScene("Airport");
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentAllowList.Outdated && FinalAscentAllowList.Issues().Count > 0, 600, 5));
+                DailyStart();
+                Assert.Contains("Unlisted Tool 1.2.3", Warning.Field("_body").GetValue<TMP_Text>().text);
                 Answer("daily.mods.start");
                 Assert.True(FinalAscentDaily.Running);
                 Assert.True(FinalAscentAllowList.Unranked);
@@ -246,6 +248,44 @@ namespace FinalAscent.Tests
                 PhotonHost.Leave();
                 Host.RunFrames(1);
                 PhotonHost.StartOffline("airport");
+                Unlisted(server, url, online, joined);
+            }
+        }
+
+        // Job 77: a ranked daily run, from the Daily tab's Start to the end screen, posts its trace with the loaded
+        // plug-ins and the patch list.
+        [Fact]
+        public void RankedDailyRunPostsItsTrace()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            RunningBoard server = Listed();
+            Character scout = null;
+            GameObject end = null;
+            try
+            {
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+                DailyStart();
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900));
+                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                GUIManager.instance.SetHeroTitle("Shore", null);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentDailyRun.Ticket.Length > 0, 1200, 5), "no run ticket");
+                Host.RunFramesUntil(() => false, 60, 20);
+                scout.refs.stats.won = true;
+                scout.RPCEndGame();
+                end = new GameObject("EndScreen");
+                end.AddComponent<EndScreen>().Open();
+                Assert.True(Host.RunFramesUntil(() => server.Store.traces.Count > 0, 600, 5), "no trace");
+                var trace = server.Store.traces.Values.Single();
+                Assert.Contains(FinalAscentScoreboard.PluginDetails().First(), trace["plugins"].Values<string>());
+                Assert.NotNull(trace["patches"]);
+            }
+            finally
+            {
+                if (end != null) Object.Destroy(end);
+                if (scout != null) Object.Destroy(scout.gameObject);
+                SetupWindowTests.Back();
                 Unlisted(server, url, online, joined);
             }
         }
