@@ -103,6 +103,9 @@ internal static class Prefabs
     {
         GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(Item), typeof(ItemCooking), typeof(LootData));
         go.GetComponent<Item>().UIData.itemName = name;
+        // The game's item database holds each of its items under its id.
+        go.GetComponent<Item>().itemID = (ushort)ItemDatabase.Instance.itemLookup.Count;
+        ItemDatabase.Instance.itemLookup[go.GetComponent<Item>().itemID] = go.GetComponent<Item>();
         foreach (Type t in components)
         {
             go.AddComponent(t);

@@ -126,6 +126,12 @@ internal static class StandInScenes
         {
             Place("SpawnPoint " + i, spawns.transform, new Vector3(i * 2f, 2f, 10f)).AddComponent<SpawnPoint>().index = i;
         }
+        // Berry bushes along the shore, each with the spot its berry hangs from.
+        for (int i = 1; i <= 4; i++)
+        {
+            BerryBush bush = Place("BerryBush", beach, new Vector3(i * 6f - 15f, 2f, 25f)).AddComponent<BerryBush>();
+            bush.spawnSpots.Add(Place("SpawnSpot", bush.transform, bush.transform.position + Vector3.up).transform);
+        }
 
         // The variant sets the mod draws from by the seed, each under its holder in its segment.
         Variants(beach, "Segment_Biome_Derelict", false, "Default", "BlackSand", "BlueBeach", "JellyHell", "RedBeach", "SnakeBeach");

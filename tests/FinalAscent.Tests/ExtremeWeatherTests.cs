@@ -262,5 +262,25 @@ namespace FinalAscent.Tests
             }
             return glows;
         }
+    
+
+        // The Harvest Moon: berries grow back on the island's bushes under the extreme blue moon.
+        [Fact]
+        public void HarvestMoonRegrowsABerry()
+        {
+            Character scout = Climber();
+            DayNightManager.instance.timeOfDay = 22f;
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "moon", Fierce));
+            Item berry = null;
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => (berry = System.Array.Find(Object.FindObjectsOfType<Item>(), one => one.name.StartsWith("Winterberry"))) != null, 3000),
+                    "no berry grew back");
+            }
+            finally
+            {
+                End(berry != null ? new Object[] { scout.gameObject, berry.gameObject } : new Object[] { scout.gameObject });
+            }
+        }
     }
 }
