@@ -210,8 +210,11 @@ namespace FinalAscent.Tests
             try
             {
                 scout = CycleRun(ApoLevel.Nightmare);
-                Random.InitState(3);
-                Assert.True(Host.RunFramesUntil(() => FinalAscentFierce.Pending, 3000), "no extreme roll");
+                // One roll in twenty hits at Nightmare, and a roll comes only after a weather ends: four seconds a
+                // frame give the cycle over a hundred rolls.
+                Host.FrameDelta = 4f;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFierce.Pending, 6000), "no extreme roll");
+                Host.FrameDelta = 1f;
                 Assert.DoesNotContain(FinalAscentWeatherTally.Read().Keys, k => k.StartsWith("x."));
                 Assert.True(Host.RunFramesUntil(() => FinalAscentWeatherTally.Read().Keys.Any(k => k.StartsWith("x.")), 600), "no extreme weather");
                 Assert.False(FinalAscentFierce.Pending);
