@@ -995,13 +995,7 @@ namespace TrueFinalAscent
                 return;
             }
 
-            // Driven water takes its level from outside and counts as fully risen.
-            if (_weather && _driven)
-            {
-                _level = _drivenLevel;
-                _k = 1f;
-            }
-            else if (_weather)
+            if (_weather)
             {
                 Orphan();
                 // _k stays 0 until _startedAt, which holds the level at _from during the lead.

@@ -149,8 +149,11 @@ namespace FinalAscent.Tests
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", new TfaWeatherParams { Tier = Extreme }));
-                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Center + Vector3.down * 25f), 600), "no water rose");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Center + Vector3.down * 25f), 600), "no water came");
                 Assert.True(FinalAscentFlood.Driven);
+                float start = FinalAscentFlood.WeatherLevel;
+                Host.RunFrames(300);
+                Assert.True(FinalAscentFlood.WeatherLevel > start + 5f, "the water did not rise");
             }
             finally
             {
