@@ -1,5 +1,6 @@
 // Stand-in-only control of the Photon stand-in (PhotonUnityNetworking), never named by src/: what the game does to go
 // offline or online and open its room, and the other players who join and leave it.
+using System;
 using System.Linq;
 using Photon.Realtime;
 
@@ -7,6 +8,10 @@ namespace Photon.Pun.StandIn
 {
     public static class PhotonHost
     {
+        /// <summary>The wire to the other players: called with each event the local player raises (its code, content
+        /// and options), for the host to hand to whom it is meant for.</summary>
+        public static Action<byte, object, RaiseEventOptions> Sent;
+
         /// <summary>Goes offline (PhotonNetwork.OfflineMode = true) and opens the offline room with the local player
         /// (actor 1) as master client; the matchmaking callbacks OnCreatedRoom and OnJoinedRoom follow. A room that
         /// is not offline is left first.</summary>
