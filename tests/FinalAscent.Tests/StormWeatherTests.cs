@@ -179,6 +179,27 @@ namespace FinalAscent.Tests
             }
         }
 
+        // The hailstorm's stones fall onto a climber in the open and add cold.
+        [Fact]
+        public void HailChillsAClimberInTheOpen()
+        {
+            Character scout = Climber(new Vector3(0f, 600f, 0f));
+            var eye = new GameObject("Main Camera", typeof(Camera), typeof(MainCamera)) { tag = "MainCamera" };
+            eye.transform.position = scout.Head;
+            GameObject ground = Ground(new Vector3(0f, 600f, 0f));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "snow", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) > 0f, 1200), "no stone chilled the climber");
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+                Object.Destroy(eye);
+            }
+        }
+
         // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of its luggage holds dynamite at Extreme.
         [Fact]
         public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()

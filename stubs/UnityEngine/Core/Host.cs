@@ -146,6 +146,7 @@ namespace UnityEngine.StandIn
                 Coroutines.Step(Phase.Update);
                 Registry.FlushDestroyQueue(false);
             });
+            LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.PreLateUpdate.ParticleSystemBeginUpdateAll), ParticleSystem.UpdateAll);
             LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), () =>
             {
                 CallAll(LiveBehaviours(), Lifecycle.Hook.LateUpdate);
@@ -160,7 +161,7 @@ namespace UnityEngine.StandIn
 
         /// <summary>
         /// Runs one frame by walking the current player loop: Time advances, keys pressed by PressKey turn current,
-        /// Start (once) then FixedUpdate, Update, Invoke timers and coroutines, LateUpdate, end-of-frame coroutines,
+        /// Start (once) then FixedUpdate, Update, Invoke timers and coroutines, particles, LateUpdate, end-of-frame coroutines,
         /// Destroy; systems the mod inserted in the loop run at their places. Scene loads asked for by
         /// SceneManager.LoadScene happen first.
         /// </summary>

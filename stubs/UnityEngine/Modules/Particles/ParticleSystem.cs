@@ -1,7 +1,9 @@
 // Stand-in of the particle module (UnityEngine): ParticleSystem with its modules, ParticleSystemRenderer and the
-// ParticleSystem* enums, written from the mod's callers in src/. Nothing simulates: modules hold their values
-// (as classes, so a module read into a local writes through to its system, as Unity's module structs do);
-// Emit adds particles with their start values to a list that GetParticles/SetParticles read and write.
+// ParticleSystem* enums, written from the mod's callers in src/. Modules hold their values (as classes, so a module
+// read into a local writes through to its system, as Unity's module structs do); Emit adds particles with their start
+// values to a list that GetParticles/SetParticles read and write. Each frame of the host's loop the particles move by
+// their velocity (bent by the main module's gravity modifier times Physics.gravity), their lifetime runs down and
+// spent ones go; nothing else simulates (no collisions, forces or other modules).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -301,6 +303,48 @@ namespace UnityEngine
                 rotation = m.startRotation.Evaluate(0f, Random.value) * Mathf.Rad2Deg,
                 randomSeed = (uint)Random.Range(int.MinValue, int.MaxValue)
             };
+        }
+
+        // The frame's particle update, at the loop's ParticleSystemBeginUpdateAll: every live, unpaused system.
+        internal static void UpdateAll()
+        {
+            foreach (GameObject go in StandIn.Registry.AllGameObjects())
+            {
+                if (go.destroyed || !go.activeInHierarchy || go.IsAsset)
+                {
+                    continue;
+                }
+                foreach (Component c in go.components)
+                {
+                    if (c is ParticleSystem ps && !ps._paused && ps._particles.Count > 0)
+                    {
+                        ps.Step();
+                    }
+                }
+            }
+        }
+
+        private void Step()
+        {
+            var m = main;
+            float dt = (m.useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * m.simulationSpeed;
+            Vector3 pull = Physics.gravity * m.gravityModifier.Evaluate(0f);
+            int kept = 0;
+            for (int i = 0; i < _particles.Count; i++)
+            {
+                Particle p = _particles[i];
+                p.remainingLifetime -= dt;
+                if (p.remainingLifetime <= 0f)
+                {
+                    continue;
+                }
+                p.velocity += pull * dt;
+                p.position += p.velocity * dt;
+                _particles[kept++] = p;
+            }
+            _particles.RemoveRange(kept, _particles.Count - kept);
+            // A stopped system whose last particle died is no longer playing.
+            _playing = _playing && (_emitting || kept > 0);
         }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
