@@ -55,6 +55,7 @@ internal static class Prefabs
         Item("Bugfix", typeof(Bugfix));
         Item("PandorasBox");
         Item("Frog", typeof(FrogTongue));
+        Item("Parasol", typeof(Parasol));
         Plain("0_Items/HealingPuffShroomSpawn");
         Plain("0_Items/BounceShroomSpawn");
         foreach (string luggage in new[] { "LuggageSmall", "LuggageBig", "LuggageEpic" })

@@ -197,6 +197,13 @@ internal static class StandInScenes
         View(run);
         run.AddComponent<RunManager>();
 
+        // The game camera, which follows the local character.
+        GameObject eye = Place("MainCamera", null, Vector3.zero);
+        eye.tag = "MainCamera";
+        eye.AddComponent<Camera>();
+        eye.AddComponent<MainCamera>();
+        eye.AddComponent<MainCameraMovement>();
+
         GameObject sky = Place("DayNight", null, Vector3.zero);
         View(sky);
         DayNightManager dayNight = sky.AddComponent<DayNightManager>();

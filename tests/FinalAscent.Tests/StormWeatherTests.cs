@@ -179,24 +179,32 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The hailstorm's stones fall onto a climber in the open and add cold.
+        // The hailstorm's stones glance off the open parasol a climber holds; once it closes they chill him.
         [Fact]
-        public void HailChillsAClimberInTheOpen()
+        public void HailChillsAClimberInTheOpenButNotUnderAParasol()
         {
+            Character before = Character.localCharacter;
             Character scout = Climber(new Vector3(0f, 600f, 0f));
-            var eye = new GameObject("Main Camera", typeof(Camera), typeof(MainCamera)) { tag = "MainCamera" };
-            eye.transform.position = scout.Head;
             GameObject ground = Ground(new Vector3(0f, 600f, 0f));
+            GameObject held = PhotonNetwork.Instantiate("0_Items/Parasol", scout.Center, Quaternion.identity);
+            Parasol parasol = held.GetComponent<Parasol>();
+            parasol.isOpen = true;
+            scout.data.currentItem = held.GetComponent<Item>();
             try
             {
+                Host.RunFrames(120);
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "snow", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Host.RunFrames(600);
+                Assert.Equal(0f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
+                parasol.isOpen = false;
                 Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) > 0f, 1200), "no stone chilled the climber");
             }
             finally
             {
                 End(scout);
                 Object.Destroy(ground);
-                Object.Destroy(eye);
+                Object.Destroy(held);
+                Character.localCharacter = before;
             }
         }
 
