@@ -192,7 +192,7 @@ namespace FinalAscent.Tests
             scout.data.currentItem = held.GetComponent<Item>();
             try
             {
-                Host.RunFrames(120);
+                Host.RunFrames(120); // the scene's camera follows the climber up; the stones fall around it
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "snow", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Host.RunFrames(600);
                 Assert.Equal(0f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
