@@ -182,6 +182,35 @@ namespace FinalAscent.Tests
             }
         }
 
+        // The hailstorm's stones glance off the open parasol a climber holds; once it closes they chill him.
+        [Fact]
+        public void HailChillsAClimberInTheOpenButNotUnderAParasol()
+        {
+            Character before = Character.localCharacter;
+            Character scout = Climber(new Vector3(0f, 600f, 0f));
+            GameObject ground = Ground(new Vector3(0f, 600f, 0f));
+            GameObject held = PhotonNetwork.Instantiate("0_Items/Parasol", scout.Center, Quaternion.identity);
+            Parasol parasol = held.GetComponent<Parasol>();
+            parasol.isOpen = true;
+            scout.data.currentItem = held.GetComponent<Item>();
+            try
+            {
+                Host.RunFrames(120); // the scene's camera follows the climber up; the stones fall around it
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "snow", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Host.RunFrames(600);
+                Assert.Equal(0f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
+                parasol.isOpen = false;
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) > 0f, 1200), "no stone chilled the climber");
+            }
+            finally
+            {
+                End(scout);
+                Object.Destroy(ground);
+                Object.Destroy(held);
+                Character.localCharacter = before;
+            }
+        }
+
         // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of its luggage holds dynamite at Extreme.
         [Fact]
         public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
