@@ -4,6 +4,7 @@ using BepInEx.Bootstrap;
 using System.Linq;
 using HarmonyLib;
 using Leaderboard;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TMPro;
@@ -247,6 +248,47 @@ namespace FinalAscent.Tests
                 PhotonHost.Leave();
                 Host.RunFrames(1);
                 PhotonHost.StartOffline("airport");
+                Unlisted(server, url, online, joined);
+            }
+        }
+
+        // Job 77: a ranked daily run, from the Daily tab's Start to the end screen, posts its trace with the loaded
+        // plug-ins and the patch list.
+        [Fact]
+        public void RankedDailyRunPostsItsTrace()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            RunningBoard server = Listed();
+            Character scout = null;
+            GameObject end = null;
+            try
+            {
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+                // A frame in the airport's room first, as a player spends before the Start: the run's first frame in
+                // a room it has not seen would clear the run it starts.
+                Host.RunFrames(1);
+                DailyStart();
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900));
+                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                GUIManager.instance.SetHeroTitle("Shore", null);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentDailyRun.Ticket.Length > 0, 1200, 5), "no run ticket");
+                Host.RunFramesUntil(() => false, 60, 20);
+                scout.refs.stats.won = true;
+                scout.RPCEndGame();
+                end = new GameObject("EndScreen");
+                end.AddComponent<EndScreen>().Open();
+                Assert.True(Host.RunFramesUntil(() => server.Store.traces.Count > 0, 600, 5), "no trace");
+                var trace = server.Store.traces.Values.Single();
+                Assert.Contains(FinalAscentScoreboard.PluginDetails().First(), trace["plugins"].Values<string>());
+                Assert.NotNull(trace["patches"]);
+            }
+            finally
+            {
+                if (end != null) Object.Destroy(end);
+                if (scout != null) Object.Destroy(scout.gameObject);
+                SetupWindowTests.Back();
                 Unlisted(server, url, online, joined);
             }
         }
