@@ -1,6 +1,7 @@
 // Stand-in of the game's scenes "Airport" and "WilIsland" (Assembly-CSharp): on load they hold the plain objects the
-// game's scenes always hold and the mod finds by type or by name, written from the mod's callers in src/. No meshes,
-// no art: empty GameObjects with the game's components, placed at the heights of the island's climb.
+// game's scenes always hold and the mod finds by type or by name, written from the mod's callers in src/. No art:
+// empty GameObjects with the game's components, placed at the heights of the island's climb; where the mod reshapes a
+// mesh of the island (the Kiln's hull) or measures a prop's mesh (the Kiln's rock), a plain shape stands for it.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -154,6 +155,15 @@ internal static class StandInScenes
             rivers.spawned.Add(Place("LavaRiver", rivers.transform, segment.position));
         }
 
+        // The Kiln's cone: its hull model as one plain tile, a frustum round the Kiln's axis from under to over the
+        // heights the mod stretches; and the rock the segment's edge spawner places.
+        Transform caldera = roots["Caldera"].transform;
+        GameObject cone = Place("VolcanoModel", caldera, new Vector3(0f, 884.69f, 2047f));
+        Place("VolcanoModel_1", Place("VolcanoModel", cone.transform, cone.transform.position).transform, cone.transform.position)
+            .AddComponent<MeshFilter>().sharedMesh = Frustum(new Vector3(3.1f, 0f, 4f), 15.3f, 200f, 265.3f, 110f, 60, 25);
+        Transform edges = Place("Edges", caldera.Find("Volcano/Volcano_Segment"), caldera.Find("Volcano/Volcano_Segment").position).transform;
+        Place("Rocks", edges, edges.position).AddComponent<PropSpawner>().props = new[] { rock ??= Rock() };
+
         // The summits: the Kiln's, and the one on the Gloom's temple.
         GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
         kilnPeak.AddComponent<PeakHandler>();
@@ -226,6 +236,48 @@ internal static class StandInScenes
         GUIManager guiManager = gui.AddComponent<GUIManager>();
         guiManager.hudCanvas = hud;
         guiManager.bar = bar.AddComponent<StaminaBar>();
+    }
+
+    // The side of a frustum round a vertical axis: rings of n corners, m + 1 of them from the lower to the upper.
+    private static Mesh Frustum(Vector3 axis, float y0, float r0, float y1, float r1, int n, int m)
+    {
+        var corners = new Vector3[(m + 1) * n];
+        var triangles = new int[6 * n * m];
+        for (int k = 0; k <= m; k++)
+        {
+            float r = Mathf.Lerp(r0, r1, (float)k / m);
+            for (int i = 0; i < n; i++)
+            {
+                float a = 2f * Mathf.PI * i / n;
+                corners[k * n + i] = axis + new Vector3(Mathf.Cos(a) * r, Mathf.Lerp(y0, y1, (float)k / m), Mathf.Sin(a) * r);
+                if (k < m)
+                {
+                    int j = (i + 1) % n, low = k * n, high = low + n;
+                    int[] quad = { low + i, high + i, low + j, low + j, high + i, high + j };
+                    quad.CopyTo(triangles, 6 * (k * n + i));
+                }
+            }
+        }
+        return new Mesh { name = "VolcanoModel_1", vertices = corners, triangles = triangles };
+    }
+
+    private static GameObject rock;
+
+    // A rock prefab: a plain box with its collider.
+    private static GameObject Rock()
+    {
+        var go = new GameObject("Rock");
+        Host.AddResource("Rock", go);
+        var box = new Mesh { name = "Rock" };
+        box.vertices = new[]
+        {
+            new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(1f, 0f, 1f), new Vector3(-1f, 0f, 1f),
+            new Vector3(-1f, 2f, -1f), new Vector3(1f, 2f, -1f), new Vector3(1f, 2f, 1f), new Vector3(-1f, 2f, 1f),
+        };
+        box.triangles = new[] { 0, 1, 2, 0, 2, 3, 4, 6, 5, 4, 7, 6, 0, 4, 5, 0, 5, 1, 1, 5, 6, 1, 6, 2, 2, 6, 7, 2, 7, 3, 3, 7, 4, 3, 4, 0 };
+        go.AddComponent<MeshFilter>().sharedMesh = box;
+        go.AddComponent<MeshCollider>().sharedMesh = box;
+        return go;
     }
 
     private static MapHandler.MapSegment Segment(GameObject terrain, GameObject camp, Biome.BiomeType biome)
