@@ -164,6 +164,14 @@ internal static class StandInScenes
         Transform edges = Place("Edges", caldera.Find("Volcano/Volcano_Segment"), caldera.Find("Volcano/Volcano_Segment").position).transform;
         Place("Rocks", edges, edges.position).AddComponent<PropSpawner>().props = new[] { rock ??= Rock() };
 
+        // The swamp's water, and its ground: a plain flat square on the terrain layer with a blank material.
+        Transform swamp = roots["Gloom"].transform.Find("Swamp_Segment");
+        Place("WaterHazard_Swamp", Place("Misc", swamp, swamp.position).transform, swamp.position);
+        GameObject ground = Place("Terrain", swamp, swamp.position);
+        ground.layer = LayerMask.NameToLayer("Terrain");
+        ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
+        ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
+
         // The summits: the Kiln's, and the one on the Gloom's temple.
         GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
         kilnPeak.AddComponent<PeakHandler>();
