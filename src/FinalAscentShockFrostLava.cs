@@ -37,7 +37,6 @@ namespace TrueFinalAscent
         private static List<Renderer> _seedSurfaces, _seedStrays, _seedFalls, _seedSplashes;
 
         private static Material _lavaIce;
-        private static Material _fallIce;
 
         /// <summary>The frozen lava's look: dark, glassy, a glow of red deep under the ice.</summary>
         internal static Material LavaIceLook
@@ -46,16 +45,6 @@ namespace TrueFinalAscent
             {
                 if (_lavaIce == null) _lavaIce = Ice("FA_LavaIce", new Color(0.3f, 0.1f, 0.09f, 1f), new Color(0.5f, 0.08f, 0.02f, 1f));
                 return _lavaIce;
-            }
-        }
-
-        private static Material FallIceLook
-        {
-            get
-            {
-                if (_fallIce == null) _fallIce = FinalAscentShockFrostLook.WorldMaterial
-                    ?? Ice("FA_FallIce", new Color(0.78f, 0.9f, 1f, 1f), Color.black);
-                return _fallIce;
             }
         }
 
@@ -167,7 +156,7 @@ namespace TrueFinalAscent
         internal static void Freeze()
         {
             Material lavaIce = LavaIceLook;
-            Material fallIce = FallIceLook;
+            Material fallIce = FinalAscentShockFrostIce.FallLook();
             foreach (Renderer look in Surfaces) Coat(look, lavaIce, LavaIce);
             foreach (Renderer look in Strays) Coat(look, lavaIce, LavaIce);
             foreach (Renderer look in Falls) Coat(look, fallIce, FallIce);
@@ -207,7 +196,7 @@ namespace TrueFinalAscent
             foreach (Coating coat in Coats)
             {
                 if (coat.Look == null) continue;
-                Material want = LavaIce.Contains(coat.Added) || Surfaces.Contains(coat.Look) || Strays.Contains(coat.Look) ? LavaIceLook : FallIceLook;
+                Material want = LavaIce.Contains(coat.Added) || Surfaces.Contains(coat.Look) || Strays.Contains(coat.Look) ? LavaIceLook : FinalAscentShockFrostIce.FallLook();
                 if (coat.Look.sharedMaterial != want)
                 {
                     var mats = new Material[Mathf.Max(1, coat.Was.Length)];

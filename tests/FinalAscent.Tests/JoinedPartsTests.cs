@@ -1,0 +1,51 @@
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    // Parts that stood uncalled beside their job, each seen through the job's start.
+    [Collection("plugin")]
+    public class JoinedPartsTests
+    {
+        public JoinedPartsTests(PluginFixture start)
+        {
+        }
+
+        // Flash Freeze turns the island's waterfall into ice to climb, dressed in the frost bundle's fall look.
+        [Fact]
+        public void FlashFreezeDressesTheWaterfallInTheFallLook()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
+            var fall = new GameObject("Waterfall");
+            fall.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            MeshRenderer look = fall.AddComponent<MeshRenderer>();
+            look.sharedMaterial = new Material(Shader.Find("Peak/Waterfall"));
+            Material was = FinalAscentShockFrost.FallMaterial;
+            // What the frost bundle gives (the bundle itself is not here).
+            FinalAscentShockFrost.FallMaterial = new Material(Shader.Find("TrueFinalAscent/FrostFall"));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shockfrost", new TfaWeatherParams { Warn = false, Seconds = 60f }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentShockFrostIce.Solid, 1200), "the ice never set");
+                Assert.Same(FinalAscentShockFrost.FallMaterial, look.sharedMaterial);
+                Assert.True(FinalAscentShockFrostLava.OnWaterFall(fall.GetComponent<Collider>()));
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(2);
+                FinalAscentShockFrost.FallMaterial = was;
+                Object.Destroy(fall);
+                Object.Destroy(scout.gameObject);
+                Host.RunFrames(1);
+            }
+        }
+    }
+}
