@@ -133,12 +133,16 @@ namespace TrueFinalAscent
             FinalAscentLoadHud.Biomes(new List<KeyValuePair<string, int>>(counts));
             var clock = Stopwatch.StartNew();
             int ran = 0, failed = 0;
+            // Giant blocks: the short spawner cutoff, and each giant's steps run with only its near roots solid.
+            FinalAscentGiants.Begin();
+            FinalAscentGiants.PassBegins();
             foreach (LevelGenStep step in steps)
             {
                 if (step == null || FinalAscentVoid.Owns(step.transform)) continue;
                 string unit = UnitOf(step);
                 FinalAscentLoadHud.BiomeBegin(unit);
                 FinalAscentLoadHud.DetailBiome(unit, step.name);
+                FinalAscentGiants.IsolateFor(step.transform);
                 if (RunOne(step)) ran++;
                 else failed++;
                 FinalAscentLoadHud.BiomeStep(unit);
@@ -148,6 +152,7 @@ namespace TrueFinalAscent
                     clock.Restart();
                 }
             }
+            FinalAscentGiants.End();
             Plugin.Log.LogInfo(Tag + " Generation: " + ran + " step(s) run" + (failed > 0 ? ", " + failed + " failed" : "") + ".");
         }
 

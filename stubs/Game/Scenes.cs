@@ -154,6 +154,10 @@ internal static class StandInScenes
             rivers.spawned.Add(Place("LavaRiver", rivers.transform, segment.position));
         }
 
+        // A rock spawner of the Mesa's wall (the mod's Mesa table names it); no ground here for its rays to land on.
+        Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
+        PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
+
         // The summits: the Kiln's, and the one on the Gloom's temple.
         GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
         kilnPeak.AddComponent<PeakHandler>();

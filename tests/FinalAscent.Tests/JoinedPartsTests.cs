@@ -1,3 +1,4 @@
+using System.Reflection;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -45,6 +46,29 @@ namespace FinalAscent.Tests
                 Object.Destroy(fall);
                 Object.Destroy(scout.gameObject);
                 Host.RunFrames(1);
+            }
+        }
+
+        // Job 5: a block at 300 % is a giant, and its spawners give up after 200 failed tries instead of the game's 1500.
+        [Fact]
+        public void AGiantBlocksSpawnersGiveUpEarly()
+        {
+            try
+            {
+                PhotonHost.StartOffline("mountain");
+                Host.LoadScene("Airport");
+                PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+                kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, 1824, "ch=S,M*300|cz=never");
+                kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+                PropSpawner edge = FinalAscentChain.Instances[1].Root.transform.Find("Desert_Segment/Wall/Rocks/Edge").GetComponent<PropSpawner>();
+                FieldInfo tries = typeof(PropSpawner).GetField("numConsecutiveAttempts", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Equal(FinalAscentGiants.GiveUpAfter, tries.GetValue(edge));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
             }
         }
     }
