@@ -133,9 +133,11 @@ namespace TrueFinalAscent
             FinalAscentLoadHud.Biomes(new List<KeyValuePair<string, int>>(counts));
             var clock = Stopwatch.StartNew();
             int ran = 0, failed = 0;
-            // Giant blocks: the short spawner cutoff, and each giant's steps run with only its near roots solid.
+            // Giant blocks: the short spawner cutoff, and each giant's steps run with only its near roots solid; a solo
+            // block's late-hidden parts are solid for its own steps only.
             FinalAscentGiants.Begin();
             FinalAscentGiants.PassBegins();
+            FinalAscentSolo.ShieldLateHides();
             foreach (LevelGenStep step in steps)
             {
                 if (step == null || FinalAscentVoid.Owns(step.transform)) continue;
@@ -143,6 +145,7 @@ namespace TrueFinalAscent
                 FinalAscentLoadHud.BiomeBegin(unit);
                 FinalAscentLoadHud.DetailBiome(unit, step.name);
                 FinalAscentGiants.IsolateFor(step.transform);
+                FinalAscentSolo.ShieldFor(step.transform);
                 if (RunOne(step)) ran++;
                 else failed++;
                 FinalAscentLoadHud.BiomeStep(unit);
@@ -152,6 +155,7 @@ namespace TrueFinalAscent
                     clock.Restart();
                 }
             }
+            FinalAscentSolo.UnshieldLateHides();
             FinalAscentGiants.End();
             Plugin.Log.LogInfo(Tag + " Generation: " + ran + " step(s) run" + (failed > 0 ? ", " + failed + " failed" : "") + ".");
         }
