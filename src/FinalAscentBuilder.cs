@@ -336,6 +336,7 @@ namespace TrueFinalAscent
             }
 
             FinalAscentShoreMid.Prepare();
+            FinalAscentCloneDiet.StripGizmos();
 
             if (copies > 0)
                 Plugin.Log.LogInfo($"{Tag} Builder: {copies} root copy(ies) ready under Map/FA_Biomes.");
@@ -378,9 +379,12 @@ namespace TrueFinalAscent
             // are stripped.
             var rebirthHolder = new GameObject("FA_RootBirth");
             rebirthHolder.SetActive(false);
+            var grass = FinalAscentCloneDiet.EmptyGrass(source);
             // The true argument keeps world placement, so the clone starts exactly where the
             // source root is. The chain offset is added to that position later.
             GameObject clone = UnityEngine.Object.Instantiate(source, rebirthHolder.transform, true);
+            FinalAscentCloneDiet.RestoreGrass(grass);
+            FinalAscentCloneDiet.StripGrass(clone, grass);
             clone.SetActive(false);
             FinalAscentNames.Unbrand(clone);
             clone.name = FinalAscentChain.CloneName(source.name, copy);

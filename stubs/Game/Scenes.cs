@@ -154,6 +154,13 @@ internal static class StandInScenes
             rivers.spawned.Add(Place("LavaRiver", rivers.transform, segment.position));
         }
 
+        // The Alpine's grass, a chunk of points with its renderer, and an editor gizmo left in the segment.
+        Transform snow = roots["Alpine"].transform.Find("Snow_Segment");
+        GameObject grass = Place("Grass", snow, snow.position);
+        grass.AddComponent<GrassChunk>().GrassPoints.Add(new GrassPoint { position = snow.position, normal = Vector3.up });
+        grass.AddComponent<GrassRenderer>();
+        Place("Gizmo", snow, snow.position).AddComponent<LazyGizmo>();
+
         // A rock spawner of the Mesa's wall (the mod's Mesa table names it); no ground here for its rays to land on.
         Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
         PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();

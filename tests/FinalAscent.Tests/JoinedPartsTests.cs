@@ -55,12 +55,7 @@ namespace FinalAscent.Tests
         {
             try
             {
-                PhotonHost.StartOffline("mountain");
-                Host.LoadScene("Airport");
-                PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
-                kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, 1824, "ch=S,M*300|cz=never");
-                kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
-                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+                Build(1824, "ch=S,M*300|cz=never");
                 PropSpawner edge = FinalAscentChain.Instances[1].Root.transform.Find("Desert_Segment/Wall/Rocks/Edge").GetComponent<PropSpawner>();
                 FieldInfo tries = typeof(PropSpawner).GetField("numConsecutiveAttempts", BindingFlags.NonPublic | BindingFlags.Instance);
                 Assert.Equal(FinalAscentGiants.GiveUpAfter, tries.GetValue(edge));
@@ -70,6 +65,36 @@ namespace FinalAscent.Tests
                 Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
                 Host.LoadScene("Title");
             }
+        }
+
+        // Job 4: a block's copy comes without the grass and the editor gizmos of its original, which keeps its grass.
+        [Fact]
+        public void ABlocksCopyLeavesItsGrassAndGizmosBehind()
+        {
+            try
+            {
+                Build(1825, "ch=S,A,A|cz=never");
+                GameObject original = FinalAscentChain.Instances[1].Root, copy = FinalAscentChain.Instances[2].Root;
+                Assert.Single(original.GetComponentInChildren<GrassChunk>(true).GrassPoints);
+                Assert.Null(copy.GetComponentInChildren<GrassChunk>(true));
+                Assert.Null(copy.GetComponentInChildren<GrassRenderer>(true));
+                Assert.Null(copy.GetComponentInChildren<LazyGizmo>(true));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        private static void Build(int seed, string picks)
+        {
+            PhotonHost.StartOffline("mountain");
+            Host.LoadScene("Airport");
+            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
+            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
         }
     }
 }
