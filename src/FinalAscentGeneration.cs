@@ -144,8 +144,8 @@ namespace TrueFinalAscent
                 string unit = UnitOf(step);
                 FinalAscentLoadHud.BiomeBegin(unit);
                 FinalAscentLoadHud.DetailBiome(unit, step.name);
-                FinalAscentGiants.IsolateFor(step.transform);
                 FinalAscentSolo.ShieldFor(step.transform);
+                FinalAscentGiants.IsolateFor(step.transform);
                 if (RunOne(step)) ran++;
                 else failed++;
                 FinalAscentLoadHud.BiomeStep(unit);
