@@ -133,12 +133,19 @@ namespace TrueFinalAscent
             FinalAscentLoadHud.Biomes(new List<KeyValuePair<string, int>>(counts));
             var clock = Stopwatch.StartNew();
             int ran = 0, failed = 0;
+            // Giant blocks: the short spawner cutoff, and each giant's steps run with only its near roots solid; a solo
+            // block's late-hidden parts are solid for its own steps only.
+            FinalAscentGiants.Begin();
+            FinalAscentGiants.PassBegins();
+            FinalAscentSolo.ShieldLateHides();
             foreach (LevelGenStep step in steps)
             {
                 if (step == null || FinalAscentVoid.Owns(step.transform)) continue;
                 string unit = UnitOf(step);
                 FinalAscentLoadHud.BiomeBegin(unit);
                 FinalAscentLoadHud.DetailBiome(unit, step.name);
+                FinalAscentSolo.ShieldFor(step.transform);
+                FinalAscentGiants.IsolateFor(step.transform);
                 if (RunOne(step)) ran++;
                 else failed++;
                 FinalAscentLoadHud.BiomeStep(unit);
@@ -148,6 +155,8 @@ namespace TrueFinalAscent
                     clock.Restart();
                 }
             }
+            FinalAscentSolo.UnshieldLateHides();
+            FinalAscentGiants.End();
             Plugin.Log.LogInfo(Tag + " Generation: " + ran + " step(s) run" + (failed > 0 ? ", " + failed + " failed" : "") + ".");
         }
 

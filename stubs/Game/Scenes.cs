@@ -172,6 +172,17 @@ internal static class StandInScenes
         ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
         ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
 
+        // The Alpine's grass, a chunk of points with its renderer, and an editor gizmo left in the segment.
+        Transform snow = roots["Alpine"].transform.Find("Snow_Segment");
+        GameObject grass = Place("Grass", snow, snow.position);
+        grass.AddComponent<GrassChunk>().GrassPoints.Add(new GrassPoint { position = snow.position, normal = Vector3.up });
+        grass.AddComponent<GrassRenderer>();
+        Place("Gizmo", snow, snow.position).AddComponent<LazyGizmo>();
+
+        // A rock spawner of the Mesa's wall (the mod's Mesa table names it); no ground here for its rays to land on.
+        Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
+        PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
+
         // The summits: the Kiln's, and the one on the Gloom's temple.
         GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
         kilnPeak.AddComponent<PeakHandler>();

@@ -1,0 +1,100 @@
+using System.Reflection;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using TrueFinalAscent;
+using TrueFinalAscent.Api;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    // Parts that stood uncalled beside their job, each seen through the job's start.
+    [Collection("plugin")]
+    public class JoinedPartsTests
+    {
+        public JoinedPartsTests(PluginFixture start)
+        {
+        }
+
+        // Flash Freeze turns the island's waterfall into ice to climb, dressed in the frost bundle's fall look.
+        [Fact]
+        public void FlashFreezeDressesTheWaterfallInTheFallLook()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
+            var fall = new GameObject("Waterfall");
+            fall.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            MeshRenderer look = fall.AddComponent<MeshRenderer>();
+            look.sharedMaterial = new Material(Shader.Find("Peak/Waterfall"));
+            Material was = FinalAscentShockFrost.FallMaterial;
+            // What the frost bundle gives (the bundle itself is not here).
+            FinalAscentShockFrost.FallMaterial = new Material(Shader.Find("TrueFinalAscent/FrostFall"));
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shockfrost", new TfaWeatherParams { Warn = false, Seconds = 60f }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentShockFrostIce.Solid, 1200), "the ice never set");
+                Assert.Same(FinalAscentShockFrost.FallMaterial, look.sharedMaterial);
+                Assert.True(FinalAscentShockFrostLava.OnWaterFall(fall.GetComponent<Collider>()));
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(2);
+                FinalAscentShockFrost.FallMaterial = was;
+                Object.Destroy(fall);
+                Object.Destroy(scout.gameObject);
+                Host.RunFrames(1);
+            }
+        }
+
+        // Job 5: a block at 300 % is a giant, and its spawners give up after 200 failed tries instead of the game's 1500.
+        [Fact]
+        public void AGiantBlocksSpawnersGiveUpEarly()
+        {
+            try
+            {
+                Build(1824, "ch=S,M*300|cz=never");
+                PropSpawner edge = FinalAscentChain.Instances[1].Root.transform.Find("Desert_Segment/Wall/Rocks/Edge").GetComponent<PropSpawner>();
+                FieldInfo tries = typeof(PropSpawner).GetField("numConsecutiveAttempts", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Equal(FinalAscentGiants.GiveUpAfter, tries.GetValue(edge));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 4: a block's copy comes without the grass and the editor gizmos of its original, which keeps its grass.
+        [Fact]
+        public void ABlocksCopyLeavesItsGrassAndGizmosBehind()
+        {
+            try
+            {
+                Build(1825, "ch=S,A,A|cz=never");
+                GameObject original = FinalAscentChain.Instances[1].Root, copy = FinalAscentChain.Instances[2].Root;
+                Assert.Single(original.GetComponentInChildren<GrassChunk>(true).GrassPoints);
+                Assert.Null(copy.GetComponentInChildren<GrassChunk>(true));
+                Assert.Null(copy.GetComponentInChildren<GrassRenderer>(true));
+                Assert.Null(copy.GetComponentInChildren<LazyGizmo>(true));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        private static void Build(int seed, string picks)
+        {
+            PhotonHost.StartOffline("mountain");
+            Host.LoadScene("Airport");
+            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
+            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+        }
+    }
+}
