@@ -183,6 +183,21 @@ internal static class StandInScenes
         Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
         PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
 
+        // The Alpine's ground, a plain flat square on the terrain layer with a blank material; its boulder spawner; and
+        // a boulder of its cliffs in the segment's ice.
+        GameObject snowGround = Place("Terrain", snow, snow.position);
+        snowGround.layer = LayerMask.NameToLayer("Terrain");
+        snowGround.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
+        snowGround.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Snow" };
+        if (boulder == null)
+        {
+            boulder = Rock("Bl_Rock39");
+            boulder.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Rock" };
+        }
+        Place("Rocks", snow, snow.position).AddComponent<PropSpawner>().props = new[] { boulder };
+        UnityEngine.Object.Instantiate(boulder, snow.position, Quaternion.identity, snow).GetComponent<MeshRenderer>().sharedMaterial =
+            new Material(Shader.Find("Standard")) { name = "M_Rock_ice" };
+
         // The summits: the Kiln's, and the one on the Gloom's temple.
         GameObject kilnPeak = Place("Peak_Kiln Variant", roots["Caldera"].transform.Find("Volcano/Volcano_Segment"), Summit);
         kilnPeak.AddComponent<PeakHandler>();
@@ -288,13 +303,14 @@ internal static class StandInScenes
     }
 
     private static GameObject rock;
+    private static GameObject boulder;
 
     // A rock prefab: a plain box with its collider.
-    private static GameObject Rock()
+    private static GameObject Rock(string name = "Rock")
     {
-        var go = new GameObject("Rock");
-        Host.AddResource("Rock", go);
-        var box = new Mesh { name = "Rock" };
+        var go = new GameObject(name);
+        Host.AddResource(name, go);
+        var box = new Mesh { name = name };
         box.vertices = new[]
         {
             new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(1f, 0f, 1f), new Vector3(-1f, 0f, 1f),
