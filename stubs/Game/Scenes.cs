@@ -111,11 +111,11 @@ internal static class StandInScenes
             }
             GameObject terrain = PlacePath(biome.transform, part.Path, new Vector3(0f, part.Y, part.Z));
             GameObject camp = Place(part.Camp, terrain.transform, new Vector3(part.CampX, part.CampY, part.CampZ));
-            Campfire fire = Place("Campfire", camp.transform, camp.transform.position).AddComponent<Campfire>();
-            View(fire.gameObject);
-            // The camp's scout statue stands in its respawn group beside the fire.
-            GameObject respawn = Place("Respawn_" + part.Camp.Replace("_Campfire", ""), camp.transform, camp.transform.position - new Vector3(0f, 0f, 20f));
-            View(Place("RespawnChest", respawn.transform, respawn.transform.position).AddComponent<RespawnChest>().gameObject);
+            // The camp's fire and its scout statue, each placed by its spawner: the statue's respawn group beside the
+            // fire (the Alpine's is the Tundra's, as the mod's table of camp statues names it).
+            Spawned(camp.transform, "Campfire", campfire ??= CampfirePrefab(), camp.transform.position);
+            Spawned(camp.transform, "Respawn_" + (part.Root == "Alpine" ? "Tundra" : part.Camp.Replace("_Campfire", "")), statue ??= StatuePrefab(),
+                camp.transform.position - new Vector3(0f, 0f, 20f));
             segments.Add(Segment(terrain, camp, part.Type));
         }
 
@@ -133,6 +133,10 @@ internal static class StandInScenes
             BerryBush bush = Place("BerryBush", beach, new Vector3(i * 6f - 15f, 2f, 25f)).AddComponent<BerryBush>();
             bush.spawnSpots.Add(Place("SpawnSpot", bush.transform, bush.transform.position + Vector3.up).transform);
         }
+
+        // The jungle camp's bushes, whose bush the rests' roofs copy for their leaves.
+        Transform jungleCamp = roots["Tropics"].transform.Find("Jungle_Segment/Jungle_Campfire");
+        PlacePath(jungleCamp, "Props/Bushes", jungleCamp.position).AddComponent<PropSpawner>().props = new[] { bush ??= BushPrefab() };
 
         // The variant sets the mod draws from by the seed, each under its holder in its segment.
         Variants(beach, "Segment_Biome_Derelict", false, "Default", "BlackSand", "BlueBeach", "JellyHell", "RedBeach", "SnakeBeach");
@@ -306,6 +310,73 @@ internal static class StandInScenes
         return go;
     }
 
+    private static GameObject campfire;
+    private static GameObject statue;
+    private static GameObject bush;
+
+    // A camp's fire prefab: the fire with its logs, a plain log-long box with a blank material.
+    private static GameObject CampfirePrefab()
+    {
+        var go = new GameObject("Campfire");
+        Host.AddResource("Campfire", go);
+        go.AddComponent<PhotonView>();
+        Campfire fire = go.AddComponent<Campfire>();
+        fire.logRoot = Blank("Logs", go.transform, new Vector3(0.3f, 0.3f, 2f)).transform;
+        return go;
+    }
+
+    // The scout statue prefab: the chest with its figure, a plain box.
+    private static GameObject StatuePrefab()
+    {
+        var go = new GameObject("RespawnChest");
+        Host.AddResource("RespawnChest", go);
+        go.AddComponent<PhotonView>();
+        go.AddComponent<RespawnChest>();
+        Blank("Figure", go.transform, new Vector3(1f, 2f, 1f));
+        return go;
+    }
+
+    // A bush prefab: a plain box.
+    private static GameObject BushPrefab()
+    {
+        var go = new GameObject("Bush");
+        Host.AddResource("Bush", go);
+        Blank("Leaves", go.transform, new Vector3(2f, 1.5f, 2f));
+        return go;
+    }
+
+    // A part of a prefab drawn as a plain box standing on its origin, with a blank material.
+    private static GameObject Blank(string name, Transform prefab, Vector3 size)
+    {
+        GameObject go = Place(name, prefab, Vector3.zero);
+        Vector3 h = new Vector3(size.x / 2f, size.y, size.z / 2f);
+        var box = new Mesh { name = name };
+        box.vertices = new[]
+        {
+            new Vector3(-h.x, 0f, -h.z), new Vector3(h.x, 0f, -h.z), new Vector3(h.x, 0f, h.z), new Vector3(-h.x, 0f, h.z),
+            new Vector3(-h.x, h.y, -h.z), new Vector3(h.x, h.y, -h.z), new Vector3(h.x, h.y, h.z), new Vector3(-h.x, h.y, h.z),
+        };
+        box.triangles = new[] { 0, 1, 2, 0, 2, 3, 4, 6, 5, 4, 7, 6, 0, 4, 5, 0, 5, 1, 1, 5, 6, 1, 6, 2, 2, 6, 7, 2, 7, 3, 3, 7, 4, 3, 4, 0 };
+        go.AddComponent<MeshFilter>().sharedMesh = box;
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+        return go;
+    }
+
+    // A spawner of the scene with the prop it placed under it, as the scene file holds them. No ground stands
+    // here, so it places its one prop at its own point, as it did when the scene was made.
+    private static void Spawned(Transform parent, string name, GameObject prefab, Vector3 at)
+    {
+        PropSpawner spawner = Place(name, parent, at).AddComponent<PropSpawner>();
+        spawner.props = new[] { prefab };
+        spawner.nrOfSpawns = 1;
+        spawner.area = Vector2.zero;
+        spawner.raycastPosition = false;
+        GameObject made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity, spawner.transform);
+        made.name = prefab.name;
+        spawner.spawned.Add(made);
+        View(made);
+    }
+
     private static MapHandler.MapSegment Segment(GameObject terrain, GameObject camp, Biome.BiomeType biome)
     {
         var segment = new MapHandler.MapSegment();
@@ -364,7 +435,7 @@ internal static class StandInScenes
     // A scene object's PhotonView with its scene view id.
     private static void View(GameObject go)
     {
-        PhotonView view = go.AddComponent<PhotonView>();
+        PhotonView view = go.GetComponent<PhotonView>() ?? go.AddComponent<PhotonView>();
         view.sceneViewId = ++sceneViewIds;
         view.ViewID = view.sceneViewId;
     }

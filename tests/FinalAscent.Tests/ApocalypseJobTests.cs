@@ -182,7 +182,7 @@ namespace FinalAscent.Tests
                 FinalAscentApoPicks.Restore(string.Join(",", FinalAscentWeatherBook.All.Select(w => w.Key).Where(k => k != "storm")));
                 scout = CycleRun(ApoLevel.Normal);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "no storm");
-                Campfire fire = Object.FindObjectsOfType<Campfire>().First(f => f.transform.parent.name == "Beach_Campfire");
+                Campfire fire = Object.FindObjectsOfType<Campfire>().First(f => f.transform.parent.parent.name == "Beach_Campfire");
                 scout.transform.position = fire.transform.position;
                 fire.Light_Rpc(true, 0f);
                 Assert.Equal("", FinalAscentWeather.Chosen);
