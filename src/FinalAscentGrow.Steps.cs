@@ -72,36 +72,43 @@ namespace TrueFinalAscent
             }
         }
 
-        // The decor plan of a rest: the site's spots turned into world points under the holder.
+        // The decor plan of a rest: the site's spots turned into points in the holder's frame.
         internal static RestDecorPlan RestPlanDecor(ChainInstance place, Transform holder, RestSite site)
         {
+            Func<Vector2, Vector3> at = spot => holder.InverseTransformPoint(site.At(spot));
             RestDecorPlan plan = new RestDecorPlan
             {
                 Place = place,
                 Holder = holder,
                 Label = place != null ? place.Kind + " slot " + (place.Index + 1).ToString(Inv) : "rest",
                 Seed = FinalAscentSummitScree.Mix(0x5E57u, place != null ? (uint)place.Index : 0u, place != null ? (uint)place.Percent : 0u),
-                Camp = site.At(site.Camp),
-                Statue = site.At(site.Statue),
-                Roof = site.At(site.Roof),
+                Camp = at(site.Camp),
+                Statue = at(site.Statue),
+                Roof = at(site.Roof),
                 RoofRadius = site.RoofRadius,
                 RoofOut = site.RoofOut,
                 Clear = site.Clear,
                 Spring = site.Onsen.HasValue,
-                SpringAt = site.Onsen.HasValue ? site.At(site.Onsen.Value) : Vector3.zero,
+                SpringAt = site.Onsen.HasValue ? at(site.Onsen.Value) : Vector3.zero,
                 Radius = site.Radius,
                 Below = site.Below,
                 Above = site.Above,
                 Island = site.Island,
             };
             plan.Beam = plan.Camp;
-            plan.Bags.Add(site.At(site.Bag1));
-            plan.Bags.Add(site.At(site.Bag2));
-            foreach (Vector2 post in site.Posts()) plan.Posts.Add(site.At(post));
+            plan.Bags.Add(at(site.Bag1));
+            plan.Bags.Add(at(site.Bag2));
+            foreach (Vector2 post in site.Posts()) plan.Posts.Add(at(post));
             if (site.Ground != null)
             {
+                // The site's ground is over the world as it stands now; the holder may move with its root later.
                 Func<Vector3, float> ground = site.Ground;
-                plan.GroundAt = (x, z) => ground(new Vector3(x, 0f, z));
+                Matrix4x4 toWorld = holder.localToWorldMatrix, toHolder = holder.worldToLocalMatrix;
+                plan.GroundAt = (x, z) =>
+                {
+                    Vector3 world = toWorld.MultiplyPoint3x4(new Vector3(x, 0f, z));
+                    return toHolder.MultiplyPoint3x4(new Vector3(world.x, ground(world), world.z)).y;
+                };
             }
             return plan;
         }

@@ -363,7 +363,9 @@ internal static class StandInScenes
     }
 
     // A spawner of the scene with the prop it placed under it, as the scene file holds them. No ground stands
-    // here, so it places its one prop at its own point, as it did when the scene was made.
+    // here, so it places its one prop at its own point, as it did when the scene was made; a copy that casts its
+    // rays reaches every physical layer (the mod copies the statue's spawner onto rest islands it lays on the
+    // default layer).
     private static void Spawned(Transform parent, string name, GameObject prefab, Vector3 at)
     {
         PropSpawner spawner = Place(name, parent, at).AddComponent<PropSpawner>();
@@ -371,6 +373,7 @@ internal static class StandInScenes
         spawner.nrOfSpawns = 1;
         spawner.area = Vector2.zero;
         spawner.raycastPosition = false;
+        spawner.layerType = HelperFunctions.LayerType.AllPhysical;
         GameObject made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity, spawner.transform);
         made.name = prefab.name;
         spawner.spawned.Add(made);

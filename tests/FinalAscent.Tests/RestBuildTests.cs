@@ -1,3 +1,4 @@
+using System.Linq;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -15,9 +16,10 @@ namespace FinalAscent.Tests
         }
 
         // Job 20: a Gloom at four times its size gets a rest on an island in its swamp, finished after generation
-        // with the roof on its posts and the light beam over the camp.
+        // with the roof on its posts, leaves copied from the jungle camp's bush on it, the light beam over the camp
+        // and three seats of the camp fire's log around it.
         [Fact]
-        public void LongGloomsRestGetsItsRoofAndBeam()
+        public void LongGloomsRestGetsItsRoofBeamSeatsAndLeaves()
         {
             try
             {
@@ -33,7 +35,11 @@ namespace FinalAscent.Tests
                 Transform roof = rest.Find("TFA_RestRoof");
                 Assert.NotNull(roof);
                 Assert.Equal(4, roof.GetComponentsInChildren<CapsuleCollider>().Length);
-                Assert.NotNull(rest.Find("TFA_RestBeam"));
+                Assert.Contains(roof.GetComponentsInChildren<Transform>(), t => t.name == "TFA_RestLeaves");
+                Transform beam = rest.Find("TFA_RestBeam");
+                Transform[] seats = rest.Cast<Transform>().Where(t => t.name == "TFA_RestSeat").ToArray();
+                Assert.Equal(3, seats.Length);
+                Assert.All(seats, seat => Assert.True(Vector3.Distance(seat.position, beam.position) < 4f));
             }
             finally
             {
