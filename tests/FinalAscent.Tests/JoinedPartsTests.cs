@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using Photon.Pun;
 using Photon.Pun.StandIn;
@@ -79,6 +80,76 @@ namespace FinalAscent.Tests
                 Assert.Null(copy.GetComponentInChildren<GrassChunk>(true));
                 Assert.Null(copy.GetComponentInChildren<GrassRenderer>(true));
                 Assert.Null(copy.GetComponentInChildren<LazyGizmo>(true));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 5: a Kiln at twice its size gets the rib rocks of its grown surface, stood on the cone's stretched hull
+        // from the stock rock kit of the segment's edges, up above where the vanilla hull ends.
+        [Fact]
+        public void KilnAtTwiceItsSizeGetsItsSurfaceRocks()
+        {
+            try
+            {
+                Build(1811, "ch=S,K*200|cz=never");
+                Transform root = FinalAscentChain.Instances[1].Root.transform;
+                Transform rocks = root.Find("VolcanoModel/" + FinalAscentGrow.KilnRocksName);
+                Assert.NotNull(rocks);
+                Transform[] placed = rocks.Cast<Transform>().ToArray();
+                Assert.NotEmpty(placed);
+                Assert.All(placed, r => Assert.Equal("TFA_KilnRock Rock", r.name));
+                Assert.Contains(placed, r => r.position.y > root.position.y + FinalAscentGrow.KilnBands[1]);
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 20: a Gloom at four times its size gets a rest on an island in its swamp, finished after generation
+        // with the roof on its posts, leaves copied from the jungle camp's bush on it, the light beam over the camp
+        // and three seats of the camp fire's log around it.
+        [Fact]
+        public void LongGloomsRestGetsItsRoofBeamSeatsAndLeaves()
+        {
+            try
+            {
+                Build(1812, "ch=S,G*400|cz=never");
+                Transform rest = FinalAscentChain.Instances[1].Root.transform.Find("Swamp_Segment/" + FinalAscentGrow.RestHolderName);
+                Assert.NotNull(rest);
+                Transform roof = rest.Find("TFA_RestRoof");
+                Assert.NotNull(roof);
+                Assert.Equal(4, roof.GetComponentsInChildren<CapsuleCollider>().Length);
+                Assert.Contains(roof.GetComponentsInChildren<Transform>(), t => t.name == "TFA_RestLeaves");
+                Transform beam = rest.Find("TFA_RestBeam");
+                Transform[] seats = rest.Cast<Transform>().Where(t => t.name == "TFA_RestSeat").ToArray();
+                Assert.Equal(3, seats.Length);
+                Assert.All(seats, seat => Assert.True(Vector3.Distance(seat.position, beam.position) < 4f));
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 10: a run opening on the Alpine gets its start camp's plateau in the Alpine's start style: the gate
+        // over the hiker path stands of the boulders the style names, in the ice the style paints its rocks with.
+        [Fact]
+        public void AlpineStartCampsGateStandsInTheStylesIce()
+        {
+            try
+            {
+                Build(1813, "ch=A,M|cz=never");
+                Transform[] gate = FinalAscentStartCamp.Holder.GetComponentsInChildren<Transform>()
+                    .Where(t => t.name == "FA_StartGateRock").ToArray();
+                Assert.Equal(2, gate.Length);
+                Assert.All(gate, r => Assert.Equal("M_Rock_ice", r.GetComponent<MeshRenderer>().sharedMaterial.name));
             }
             finally
             {
