@@ -222,22 +222,13 @@ namespace FinalAscent.Tests
         }
     
 
-        private static GameObject Ground(Vector3 top)
-        {
-            var ground = new GameObject("Ground");
-            ground.layer = 20;
-            ground.transform.position = top + Vector3.down;
-            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 2f, 1000f);
-            return ground;
-        }
-
         // The Crimson Hunt: the blood moon's pack is two fifths bigger (5 becomes 7), and every one of it hunts
         // with its red glow.
         [Fact]
         public void CrimsonHuntSendsABiggerGlowingPack()
         {
             Character scout = Climber();
-            GameObject ground = Ground(new Vector3(0f, 2f, 10f));
+            GameObject ground = StormWeatherTests.Ground(new Vector3(0f, 2f, 10f));
             DayNightManager.instance.timeOfDay = 22f;
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "blood", Fierce.With("pack", 5f).With("cap", 50f)));
             try

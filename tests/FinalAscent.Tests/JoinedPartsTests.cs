@@ -158,14 +158,6 @@ namespace FinalAscent.Tests
             }
         }
 
-        private static void Build(int seed, string picks)
-        {
-            PhotonHost.StartOffline("mountain");
-            Host.LoadScene("Airport");
-            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
-            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
-            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
-            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
-        }
+        private static void Build(int seed, string picks) => MountainBuildTests.Build(seed, picks);
     }
 }

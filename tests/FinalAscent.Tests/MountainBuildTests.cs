@@ -30,7 +30,7 @@ namespace FinalAscent.Tests
             kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
         }
 
-        private static List<FinalAscentStage> Build(int seed, string picks)
+        internal static List<FinalAscentStage> Build(int seed, string picks)
         {
             BeginLoad(seed, picks);
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));

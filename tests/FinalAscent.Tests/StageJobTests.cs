@@ -17,17 +17,8 @@ namespace FinalAscent.Tests
         {
         }
 
-        // The host's start through the kiosk, as MountainBuildTests does it, until the mountain stands.
-        private static List<FinalAscentStage> Build(int seed, string picks = "")
-        {
-            PhotonHost.StartOffline("stages");
-            Host.LoadScene("Airport");
-            PhotonView kiosk = Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
-            kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, seed, picks);
-            kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
-            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
-            return FinalAscentSegments.AllStages().ToList();
-        }
+        // The host's start through the kiosk, until the mountain stands.
+        private static List<FinalAscentStage> Build(int seed, string picks = "") => MountainBuildTests.Build(seed, picks);
 
         private static void End()
         {

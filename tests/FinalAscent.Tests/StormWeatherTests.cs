@@ -31,7 +31,7 @@ namespace FinalAscent.Tests
         }
 
         // Flat ground on the terrain layer, laid under the climber's feet.
-        private static GameObject Ground(Vector3 top)
+        internal static GameObject Ground(Vector3 top)
         {
             var ground = new GameObject("Ground");
             ground.layer = 20;
