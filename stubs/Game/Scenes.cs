@@ -20,7 +20,7 @@ namespace System.Runtime.CompilerServices
     }
 }
 
-internal static class StandInScenes
+internal static partial class StandInScenes
 {
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Register()
