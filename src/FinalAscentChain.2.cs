@@ -20,6 +20,7 @@ namespace TrueFinalAscent
         /// </summary>
         private const string Letters = "STRAMCKGZN?";
         internal const int MinBlocks = 1;
+        internal const int MostRows = 50;
         internal const int HintAt = 20;
         internal const int WarnAt = 35;
         internal const int PasteGuard = 500;
@@ -1256,7 +1257,7 @@ namespace TrueFinalAscent
                 }
             }
             at = -1;
-            return null;
+            return Rows(blocks) > MostRows ? "chain.toolong" : null;
         }
 
         /// <summary>

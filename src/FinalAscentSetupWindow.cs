@@ -1606,6 +1606,8 @@ namespace TrueFinalAscent
                     return ScaleNotchReason();
                 case "chain.short":
                     return FinalAscentText.Format(_chainProblem, 1);
+                case "chain.toolong":
+                    return FinalAscentText.Format(_chainProblem, FinalAscentChain.MostRows);
                 case "chain.kiln":
                     return FinalAscentText.Format(_chainProblem, FinalAscentChain.TitleOf(ChainKind.Kiln), FinalAscentChain.TitleOf(ChainKind.Caldera));
                 case "chain.citadel":
@@ -2835,7 +2837,7 @@ namespace TrueFinalAscent
 
         private bool CanGrow(int rowCount)
         {
-            return !FinalAscentChain.IsCostProblem(_chainProblem) && _chainProblem != "chain.toomany";
+            return !FinalAscentChain.IsCostProblem(_chainProblem) && _chainProblem != "chain.toomany" && rowCount < FinalAscentChain.MostRows;
         }
 
         private void AddBlock()

@@ -111,6 +111,32 @@ namespace FinalAscent.Tests
             }
         }
 
+        // The chain's check refuses a 51st row, and the window says why and starts nothing.
+        [Fact]
+        public void BuilderRefusesAChainOfMoreThanFiftyRows()
+        {
+            BoardingPass pass = Airport();
+            try
+            {
+                pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
+                Arrow(pass, 1);
+                pass.StartGame();
+                GUIUtility.systemCopyBuffer = string.Join(",", Enumerable.Repeat("S", 51));
+                Push("chain.paste");
+                Push("button.start");
+                Assert.False(TrueFinalAscent.FinalAscent.Active);
+                Assert.True(Said("At most 50 rows."));
+
+                GUIUtility.systemCopyBuffer = string.Join(",", Enumerable.Repeat("S", 50));
+                Push("chain.paste");
+                Assert.Null(FinalAscentChain.ProblemHere(FinalAscentChain.Probe(FinalAscentSetup.Chain), out _));
+            }
+            finally
+            {
+                FinalAscentSetupWindow.CloseWithPass();
+            }
+        }
+
         [Fact]
         public void MapsTabListsASavedMapWhoseExportTheImportViewTakesIn()
         {
