@@ -98,7 +98,10 @@ namespace TrueFinalAscent
                         Plugin.Log.LogInfo($"{Tag} {type} stays disabled (not planned yet).");
                         continue;
                     }
-                    if (offset != Vector3.zero) root.transform.position += offset;
+                    // A descending block's root is turned into its frame; any other is only offset.
+                    ChainInstance down = FinalAscentChain.DownOfRoot(root);
+                    if (down != null) FinalAscentChain.Repose(root.transform, down);
+                    else if (offset != Vector3.zero) root.transform.position += offset;
                     root.SetActive(true);
                     Plugin.Log.LogInfo($"{Tag} {type} '{root.name}' active, offset {Fmt(offset)}, position {Fmt(root.transform.position)}.");
 
@@ -115,7 +118,8 @@ namespace TrueFinalAscent
                     // otherwise be moved twice.
                     if (inst.Copy == 0 || inst.Owner != inst.Index || inst.Root == null) continue;
                     GameObject root = inst.Root;
-                    root.transform.position += inst.Offset;
+                    if (inst.Down) FinalAscentChain.Repose(root.transform, inst);
+                    else root.transform.position += inst.Offset;
                     root.SetActive(true);
                     Plugin.Log.LogInfo($"{Tag} {inst.RootType} '{root.name}' (slot {inst.Index + 1}) active, " +
                                        $"offset {Fmt(inst.Offset)}.");

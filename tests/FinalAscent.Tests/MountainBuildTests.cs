@@ -158,6 +158,12 @@ namespace FinalAscent.Tests
                 Assert.Equal("FA_DescentFoot~3", FinalAscentDescent.GroundOf(2).name);
                 Assert.NotNull(FinalAscentChain.AddOnParent(FinalAscentChain.Instances[2]).Find("FA_DescentCampFloor~3"));
                 Assert.NotNull(FinalAscentDescent.DomeFloorOf(5));
+                // Each descending block's root stands turned in its frame, the ground its feet and camps are laid on.
+                foreach (ChainInstance down in FinalAscentChain.Instances.Where(i => i.Down))
+                {
+                    FinalAscentChain.FrameOf(down, out Vector3 origin, out Quaternion turn);
+                    Assert.Equal((origin, turn), (down.Root.transform.position, down.Root.transform.rotation));
+                }
             }
             finally
             {
