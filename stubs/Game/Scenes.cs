@@ -25,6 +25,7 @@ internal static partial class StandInScenes
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Register()
     {
+        Host.OnSceneLoad("Title", _ => BuildTitle());
         Host.OnSceneLoad("Airport", _ => BuildAirport());
         Host.OnSceneLoad("WilIsland", _ => BuildIsland());
     }
@@ -40,6 +41,8 @@ internal static partial class StandInScenes
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;
         pass.ascentTitle = Place("AscentTitle", window.transform, Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
+        pass.ascentDesc = Ui("AscentDesc", window.transform).AddComponent<TMPro.TextMeshProUGUI>();
+        pass.customOptionsWindow = CustomOptions(pass);
         window.SetActive(false);
         // The passport's catalogue of looks: the game's pieces are art, so one blank skin stands for them.
         Customization looks = Place("Customization", null, Vector3.zero).AddComponent<Customization>();
@@ -282,6 +285,7 @@ internal static partial class StandInScenes
         GUIManager guiManager = gui.AddComponent<GUIManager>();
         guiManager.hudCanvas = hud;
         guiManager.bar = bar.AddComponent<StaminaBar>();
+        Hud(guiManager);
     }
 
     // The side of a frustum round a vertical axis: rings of n corners, m + 1 of them from the lower to the upper.

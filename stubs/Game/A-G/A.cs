@@ -140,6 +140,12 @@ public class AirportCheckInKiosk : MonoBehaviourPun
     public void BeginIslandLoadRPC(string sceneName, int ascent, byte[] serializedRunSettings)
     {
         Ascents.currentAscent = ascent;
+        LoadThroughScreen(sceneName);
+    }
+
+    // The scene behind the loading screen, then its map (the kiosk's load and the title's Continue).
+    internal static void LoadThroughScreen(string sceneName)
+    {
         LoadingScreenHandler screen = FindFirstObjectByType<LoadingScreenHandler>();
         if (screen == null)
         {

@@ -256,34 +256,37 @@ public class BerryVine : Spawner
 
 public class Biome : MonoBehaviour
 {
+    // Two names share a value where the mod names one biome twice (the Builder's names of the climb's roots,
+    // FinalAscentChain.RootType and StageType). ToString gives the name the runtime's search of the values lands on:
+    // declared in value order, as here, that is the second of a pair (the first for the last pair), so each pair is
+    // ordered to give the name the mod's texts use.
     public enum BiomeType
     {
+        Shelf = 0,
         Shore = 0,
         Tropics = 1,
         Alpine = 2,
         Volcano = 3,
+        Caldera = 3,
         Colony = 4,
         Peak = 5,
+        Rime = 6,
         Mesa = 6,
+        Desert = 7,
         Roots = 7,
+        Trench = 8,
         Gloom = 8,
+        Temple = 9,
         Citadel = 9,
         Kiln = 10,
-        // The Builder's names of the climb's roots (FinalAscentChain.RootType, StageType) for the same biomes.
-        Caldera = Volcano,
         Nadir = 12,
         Beach = 13,
         Jungle = 14,
-        Desert = Roots,
         Arctic = 16,
         InnerCaldera = 17,
         PeakTemple = 18,
         Void = 19,
         Nature = 20,
-        Trench = Gloom,
-        Temple = Citadel,
-        Shelf = Shore,
-        Rime = Mesa,
         AncientJungle = 25,
         VoidSpecialDay = 26,
         SunnySky = 27,

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Photon.Pun;
+using Photon.Pun.StandIn;
 using UnityEngine;
 using Zorro.Core;
 using System.Runtime.CompilerServices;
@@ -111,6 +112,12 @@ public class MainMenuMainPage : MonoBehaviour
     [SerializeField]
     private UnityEngine.UI.Button m_continueButton;
 
+    private void Start()
+    {
+        SetUpContinueButton();
+        if (m_continueButton != null) m_continueButton.onClick.AddListener(ContinueFromQuicksaveClicked);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetUpContinueButton()
     {
@@ -122,6 +129,12 @@ public class MainMenuMainPage : MonoBehaviour
     private void ContinueFromQuicksaveClicked()
     {
         continueClicked = true;
+        // The saved run's room is hosted with the save in use (offline where it was played offline), then its scene loads.
+        Peak.Quicksave.ShouldUseSaveData = true;
+        Photon.Realtime.RoomOptions options = Peak.Network.NetworkingUtilities.HostRoomOptions();
+        if (Peak.Quicksave.SavedRun.LobbyType == Peak.Quicksave.LobbyMode.PlayOffline) PhotonHost.StartOffline("continue", options: options);
+        else PhotonHost.StartOnline("continue", options: options);
+        Peak.Quicksave.LoadSavedGameScene();
     }
 }
 

@@ -424,6 +424,8 @@ public class RunManager : MonoBehaviourPun
     {
         running = false;
         ended = true;
+        // The game opens its end screen.
+        if (GUIManager.instance != null && GUIManager.instance.endScreen != null) GUIManager.instance.endScreen.Open();
     }
 }
 
@@ -576,6 +578,9 @@ namespace Peak
         public static void LoadSavedGameScene()
         {
             ShouldUseSaveData = Exists;
+            // The saved run's ascent, and its island through the loading screen as the kiosk's load goes.
+            Ascents.currentAscent = SavedRun.ascent;
+            AirportCheckInKiosk.LoadThroughScreen("WilIsland");
         }
     }
 }
