@@ -18,15 +18,19 @@ namespace FinalAscent.Tests
         {
         }
 
-        // The Apocalypse window opened from the airport's boarding pass.
+        // Jobs 32, 33: the Apocalypse box ticked on the airport's boarding pass, and the window its pen opens.
         private static BoardingPass OpenWindow()
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            FinalAscentApocalypse.Choose(true);
             FinalAscentApoLevel.Chosen = ApoLevel.Normal;
             BoardingPass pass = Object.FindObjectOfType<BoardingPass>(true);
-            FinalAscentApoWindow.Show(pass);
+            pass.Open();
+            AccessTools.Method(typeof(BoardingPass), "UpdateAscent").Invoke(pass, null);
+            GameObject box = GameObject.Find("FA_Apocalypse");
+            box.GetComponentInChildren<Toggle>().isOn = true;
+            Assert.True(FinalAscentApocalypse.Wanted);
+            box.transform.Find("Edit").GetComponent<Button>().onClick.Invoke();
             return pass;
         }
 
@@ -171,7 +175,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 21: a campfire lit during a storm ends it, and the cycle rolls nothing while the climber stays at the
-        // fire; once the climber leaves the fire's radius the storm comes again.
+        // fire, whose plate the HUD shows; once the climber leaves the fire's radius the storm comes again.
         [Fact]
         public void LitCampfireEndsTheStormAndHoldsTheCycleUntilThePartyLeaves()
         {
@@ -188,6 +192,7 @@ namespace FinalAscent.Tests
                 Assert.Equal("", FinalAscentWeather.Chosen);
                 Host.RunFrames(300);
                 Assert.Equal("", FinalAscentWeather.Chosen);
+                Assert.NotNull(GameObject.Find("TellaVel_CampfirePlate"));
 
                 scout.transform.position = fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "the cycle stayed held");

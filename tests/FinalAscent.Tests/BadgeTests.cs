@@ -32,6 +32,27 @@ namespace FinalAscent.Tests
             return body;
         }
 
+        // Job 84: the name the HUD shows over a player is set up in the mod's style, a size larger.
+        [Fact]
+        public void NameOverAPlayerTakesTheModsStyle()
+        {
+            GameObject body = Island();
+            try
+            {
+                UIPlayerNames names = Object.FindFirstObjectByType<UIPlayerNames>();
+                PlayerName row = names.playerNameText[0];
+                row.characterInteractable = body.GetComponent<Character>().refs.interactible;
+                float size = row.text.fontSize;
+                names.UpdateName(0, Vector3.up, true, 5f);
+                Assert.Equal(size * 1.15f, row.text.fontSize, 3);
+            }
+            finally
+            {
+                Object.Destroy(body);
+                Host.LoadScene("Title");
+            }
+        }
+
         // Each weather the Apocalypse cycle starts counts once toward the meteorologist, however long it runs.
         [Fact]
         public void EachWeatherOfTheCycleCountsOnceForTheMeteorologist()

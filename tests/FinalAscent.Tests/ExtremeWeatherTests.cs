@@ -43,6 +43,22 @@ namespace FinalAscent.Tests
             Host.RunFrames(1);
         }
 
+        // Jobs 32, 37: a weather started with its warning announces itself with a banner on the HUD.
+        [Fact]
+        public void WarnedWeatherShowsItsBanner()
+        {
+            Character scout = Climber();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "dark", new TfaWeatherParams { Tier = 3, Warn = true }));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_Banner") != null, 600), "no banner");
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
         [Fact]
         public void BlackoutTiresAnUnlitClimber()
         {

@@ -5,6 +5,7 @@ using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 using Zorro.Core;
 
@@ -52,6 +53,45 @@ namespace FinalAscent.Tests
             {
                 FinalAscentCustomRun.Pending = false;
                 RunSettings.IsCustomRun = false;
+                Host.LoadScene("Airport");
+            }
+        }
+
+        // Job 18: a run saved on the island is offered on the title screen; its Continue hosts the run's room with the
+        // mod's saved values and loads the saved ascent onto the island through the loading screen.
+        [Fact]
+        public void ContinueOnTheTitleLoadsTheSavedRunOntoTheIsland()
+        {
+            PhotonHost.StartOffline("start");
+            Host.LoadScene("Airport");
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.ascentIndex = 2;
+            pass.StartGame();
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+                Host.RunFrames(1);
+                Peak.Quicksave.SaveNow();
+                PhotonHost.Leave();
+                Ascents.currentAscent = 0;
+                Host.LoadScene("Title");
+                Host.RunFrames(1);
+                Button resume = Traverse.Create(Object.FindFirstObjectByType<MainMenuMainPage>()).Field("m_continueButton").GetValue<Button>();
+                Assert.True(resume.gameObject.activeSelf);
+                resume.onClick.Invoke();
+
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+                Assert.Equal("WilIsland", SceneManager.GetActiveScene().name);
+                Assert.Equal(2, Ascents.currentAscent);
+                Assert.True(FinalAscentContinue.RoomRestored);
+            }
+            finally
+            {
+                Peak.Quicksave.DestroySaveData();
+                FinalAscentContinue.Disarm();
+                PhotonHost.Leave();
+                PhotonHost.StartOffline("airport");
                 Host.LoadScene("Airport");
             }
         }

@@ -165,8 +165,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 12: while the mountain is built the loading screen lists the build's units and ticks each off once the
-        // generation has run its steps.
+        // Job 12: while the mountain is built the loading screen lists the build's units by name and ticks each off
+        // once the generation has run its steps.
         [Fact]
         public void LoadingScreenTicksOffTheBuildsUnits()
         {
@@ -183,6 +183,7 @@ namespace FinalAscent.Tests
                     return !LoadingScreenHandler.loading;
                 }, 600));
                 Assert.Contains("<color=#78D97A>" + FinalAscentChain.TitleOf(ChainKind.Kiln), strip);
+                Assert.DoesNotContain("biome.", strip);
             }
             finally
             {

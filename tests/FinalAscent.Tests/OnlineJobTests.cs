@@ -143,20 +143,43 @@ namespace FinalAscent.Tests
             string url = Plugin.ScoreboardUrl.Value;
             RunningBoard server = Listed();
             Character scout = null;
-            GameObject end = null;
             try
             {
                 scout = ApocalypseRun();
-                end = new GameObject("EndScreen");
-                end.AddComponent<EndScreen>().Open();
+                RunManager.Instance.EndGame();
                 Assert.True(Host.RunFramesUntil(() => server.Store.apocalypse.Count > 0, 1200, 2), "no chronicle");
                 Assert.Equal((int)ApoLevel.Normal, (int)server.Store.apocalypse[0].run["level"]);
             }
             finally
             {
-                if (end != null) Object.Destroy(end);
                 LeaveRun(scout);
                 Unlisted(server, url, online, joined);
+            }
+        }
+
+        // Job 42: the end of an Apocalypse run opens the end screen with the weather report beside its card; the
+        // report's Save writes the card and the report as one picture.
+        [Fact]
+        public void RunEndShowsTheWeatherReportThatSavesItWithTheCard()
+        {
+            Character scout = null;
+            try
+            {
+                scout = ApocalypseRun();
+                RunManager.Instance.EndGame();
+                CanvasGroup box = null;
+                Assert.True(Host.RunFramesUntil(() => (box = GameObject.Find("FA_WeatherReport")?.GetComponent<CanvasGroup>()) != null && box.alpha > 0.95f, 600), "no report");
+                string[] before = Directory.GetFiles(FinalAscentStore.Saved, "TFA_WeatherReport_*.png");
+                box.GetComponentsInChildren<Button>().Single(b => b.name == "Save").onClick.Invoke();
+                string png = null;
+                Assert.True(Host.RunFramesUntil(() => (png = Directory.GetFiles(FinalAscentStore.Saved, "TFA_WeatherReport_*.png").Except(before).FirstOrDefault()) != null, 300));
+                byte[] head = File.ReadAllBytes(png);
+                // The PNG header's height: the card's, not one row.
+                Assert.True((head[20] << 24 | head[21] << 16 | head[22] << 8 | head[23]) > 1);
+            }
+            finally
+            {
+                LeaveRun(scout);
             }
         }
 
@@ -261,7 +284,6 @@ namespace FinalAscent.Tests
             string url = Plugin.ScoreboardUrl.Value;
             RunningBoard server = Listed();
             Character scout = null;
-            GameObject end = null;
             try
             {
                 PhotonHost.StartOffline("airport");
@@ -277,8 +299,7 @@ namespace FinalAscent.Tests
                 Host.RunFramesUntil(() => false, 60, 20);
                 scout.refs.stats.won = true;
                 scout.RPCEndGame();
-                end = new GameObject("EndScreen");
-                end.AddComponent<EndScreen>().Open();
+                RunManager.Instance.EndGame();
                 Assert.True(Host.RunFramesUntil(() => server.Store.traces.Count > 0, 600, 5), "no trace");
                 var trace = server.Store.traces.Values.Single();
                 Assert.Contains(FinalAscentScoreboard.PluginDetails().First(), trace["plugins"].Values<string>());
@@ -286,7 +307,6 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                if (end != null) Object.Destroy(end);
                 if (scout != null) Object.Destroy(scout.gameObject);
                 SetupWindowTests.Back();
                 Unlisted(server, url, online, joined);

@@ -102,9 +102,7 @@ namespace FinalAscent.Tests
             Plugin.ScoreboardUrl.Value = server.Url;
             FinalAscentScoreboard.Decide(true, true);
             PhotonHost.StartOnline("summit room");
-            Host.LoadScene("WilIsland");
-            var pause = new GameObject("PauseMenu", typeof(RectTransform));
-            pause.AddComponent<PauseMenuHandler>();
+            GameObject pause = ToolsTests.OpenPauseMenu();
             try
             {
                 Assert.True(Host.RunFramesUntil(() => FinalAscentAuth.Ready && FinalAscentSummitFire.MenuShown, 600, 5), "no fire on the host's menu");
@@ -126,7 +124,7 @@ namespace FinalAscent.Tests
             finally
             {
                 FinalAscentSummitFire.Douse();
-                Object.Destroy(pause);
+                pause.SetActive(false);
                 PhotonHost.StartOffline("airport");
                 FinalAscentScoreboard.Decide(false, false);
                 Host.RunFrames(2);

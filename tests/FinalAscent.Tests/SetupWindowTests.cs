@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -82,6 +83,35 @@ namespace FinalAscent.Tests
             finally
             {
                 Singleton<AchievementManager>.Instance.maxAscent = 0;
+                Back();
+            }
+        }
+
+        // Job 3: the Custom grade's pen opens the pass's Customize window with its Mini Run locked; its Back unlocks it.
+        [Fact]
+        public void CustomGradesPenOpensTheCustomizeWindowWithMiniRunLocked()
+        {
+            BoardingPass pass = Airport();
+            try
+            {
+                pass.ascentIndex = FinalAscentDifficulty.Highest;
+                Arrow(pass, 1);
+                pass.StartGame();
+                Push("tab.setup");
+                TMP_Dropdown grades = Shown<TMP_Dropdown>(d => d.options[0].text == FinalAscentDifficulty.TitleOf(-1));
+                grades.value = grades.options.Count - 1;
+                Shown<Button>(b => Traverse.Create(Object.FindObjectOfType<FinalAscentSetupWindow>()).Field("_pens").GetValue<List<Button>>().Contains(b)).onClick.Invoke();
+                CustomOptionsWindow custom = pass.customOptionsWindow;
+                Assert.True(custom.isOpen);
+                Assert.False(custom.miniRunButton.interactable);
+                custom.OpenBoardingPass();
+                Assert.True(custom.miniRunButton.interactable);
+            }
+            finally
+            {
+                FinalAscentCustomRun.Chosen = false;
+                pass.customOptionsWindow.Close();
+                FinalAscentSetupWindow.CloseWithPass();
                 Back();
             }
         }

@@ -44,8 +44,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the fog's wait and the
-        // weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
+        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the HUD shows the rest
+        // plate and the fog's wait and the weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
         // down as the build's rest dressing lays it.
         [Fact]
         public void RestAreaPausesFogAndWeatherWhileTheClimbersStandInIt()
@@ -63,6 +63,7 @@ namespace FinalAscent.Tests
                 FinalAscentRestPause.Register(holder.AddComponent<FinalAscentRestArea>());
                 OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on");
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("TellaVel_RestPlate") != null, 60), "no rest plate on the HUD");
                 float waited = fog.currentWaitTime;
                 double clock = FinalAscentWeatherCycle.Now();
                 // Thirty frames over a good tenth of a second of the room's clock.

@@ -19,14 +19,23 @@ namespace FinalAscent.Tests
         {
         }
 
+        // The island's pause menu, opened.
+        internal static GameObject OpenPauseMenu()
+        {
+            Host.LoadScene("WilIsland");
+            GameObject menu = Object.FindFirstObjectByType<PauseMenuHandler>(FindObjectsInactive.Include).gameObject;
+            menu.SetActive(true);
+            return menu;
+        }
+
         // Job 88: the pause menu's log panel saves the running session's logs as one zip.
         [Fact]
         public void LogPanelSavesTheRunningSessionAsAZip()
         {
-            var menu = new GameObject("PauseMenu", typeof(RectTransform));
+            PhotonHost.StartOffline("airport");
+            OpenPauseMenu();
             try
             {
-                menu.AddComponent<PauseMenuHandler>();
                 Plugin.Log.LogInfo("[Test] a line of this session");
                 Host.RunFrames(2);
                 var save = Traverse.Create(typeof(FinalAscentLogPanel)).Field("_save").GetValue<Button>();
@@ -42,7 +51,7 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                Object.Destroy(menu);
+                Host.LoadScene("Title");
             }
         }
 
@@ -51,16 +60,12 @@ namespace FinalAscent.Tests
         public void PauseMenuShowsOneAscentLineInTheApocalypseColour()
         {
             PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
-            var menu = new GameObject("PauseMenu", typeof(RectTransform));
             Ascents.currentAscent = 3;
             Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 { { FinalAscentApocalypse.RoomKey, true }, { FinalAscentApoLevel.RoomKey, (int)ApoLevel.Impossible } });
             try
             {
-                menu.AddComponent<PauseMenuHandler>();
-                menu.SetActive(false);
-                menu.SetActive(true);
+                GameObject menu = OpenPauseMenu();
                 Host.RunFrames(2);
                 Transform line = menu.transform.Find(AscentOverviewPanel.Name);
                 Assert.Single(menu.GetComponentsInChildren<FinalAscentApocalypseLabel>(true));
@@ -73,7 +78,27 @@ namespace FinalAscent.Tests
                 Photon.Pun.PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                     { { FinalAscentApocalypse.RoomKey, null }, { FinalAscentApoLevel.RoomKey, null } });
                 Ascents.currentAscent = 0;
-                Object.Destroy(menu);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 82: the pause menu's Accolades page gets the switch to the mod's badge board, which then titles the page.
+        [Fact]
+        public void AccoladesPageSwitchesToTheModsBadgeBoard()
+        {
+            bool wore = FinalAscentBadgeSash.Tfa;
+            try
+            {
+                GameObject menu = OpenPauseMenu();
+                Host.RunFrames(1);
+                menu.transform.Find("Accolades").GetComponentsInChildren<Button>().Single(b => b.name == "FA_TabTfa").onClick.Invoke();
+                Host.RunFrames(1);
+                Assert.Equal(FinalAscentText.Get("badge.sash.title"), menu.GetComponentInChildren<PauseBadgesMenu>().scoutTitleText.text);
+            }
+            finally
+            {
+                FinalAscentBadgeSash.Tfa = wore;
+                Host.LoadScene("Title");
             }
         }
 

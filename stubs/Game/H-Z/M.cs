@@ -238,6 +238,12 @@ public abstract class MenuWindow : MonoBehaviour
         gameObject.SetActive(false);
     }
 
+    // A window gone with its scene is open no more.
+    private void OnDestroy()
+    {
+        AllActiveWindows.Remove(this);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
