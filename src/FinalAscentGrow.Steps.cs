@@ -153,20 +153,76 @@ namespace TrueFinalAscent
 
         // ---- Nadir: the grow steps, the census and its self-test ----
 
-        // Not recovered from the callers: how the Nadir lines are tiled when the level grows (it does nothing).
+        // Tiles the Nadir's lines up the grown wall, as the Kiln's: each line rides the route (the growth per metre
+        // of height) by the rise of its foot, and copies fill the length it gained.
         private static void NadirTileLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
         {
+            Vector3 route = place.Root.transform.TransformVector(grow) / grow.y;
+            foreach (PropSpawner_Line line in NadirLines(place, segment, report))
+            {
+                float low = NadirFoot(place, line), rise = NadirRaise(low, grow.y) - low;
+                float gain = NadirRaise(low + line.height, grow.y) - low - line.height - rise;
+                Move(place, line.transform, route * rise);
+                foreach (PropSpawner tile in TileStack(place, line, route, line.height, gain, StackExtent.LineHeight))
+                {
+                    report.Tiles++;
+                    report.Print.Add(tile.name);
+                }
+            }
         }
 
-        // Not recovered from the callers: where the wreck goes when the level grows (it does nothing).
+        // Moves the wreck (the plane) by the growth, as the tops.
         private static void NadirMoveWreck(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
         {
+            Transform wreck = segment.Find("Default/Props/Plane");
+            if (wreck == null) return;
+            Move(place, wreck, place.Root.transform.TransformVector(grow), true);
+            report.Wreck = "wreck '" + wreck.name + "' to " + FinalAscentBuilder.Fmt(wreck.position);
+            report.Print.Add(wreck.position);
         }
 
-        // Not recovered from the callers: how the Nadir lines are squashed when the level shrinks (it does nothing).
+        // Squashes the Nadir's lines into the shrunk wall: each line rides the route by the drop of its foot and
+        // keeps the share of its length and count that is left.
         private static void NadirSquashLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
         {
+            Vector3 route = place.Root.transform.TransformVector(grow) / grow.y;
+            foreach (PropSpawner_Line line in NadirLines(place, segment, report))
+            {
+                float low = NadirFoot(place, line), lower = NadirRaise(low, grow.y);
+                float share = (NadirRaise(low + line.height, grow.y) - lower) / line.height;
+                Move(place, line.transform, route * (lower - low - line.height * (1f - share) * 0.5f));
+                Extend(line, StackExtent.LineHeight, share);
+                SetCount(line, Mathf.RoundToInt(line.nrOfSpawns * share));
+                report.Print.Add(line.height);
+            }
         }
+
+        // The upright lines of the Nadir's line groups (not their copies), counted, those of the content entries too.
+        private static List<PropSpawner_Line> NadirLines(ChainInstance place, Transform segment, NadirReport report)
+        {
+            List<PropSpawner_Line> lines = new List<PropSpawner_Line>();
+            foreach (string path in NadirLineGroups)
+            {
+                Transform group = segment.Find(path);
+                for (int i = 0; group != null && i < group.childCount; i++)
+                {
+                    PropSpawner_Line line = group.GetChild(i).GetComponent<PropSpawner_Line>();
+                    if (line == null || line.name.IndexOf('~') >= 0 || !(line.height > 0f) || Mathf.Abs(line.transform.up.y) < 0.999f) continue;
+                    lines.Add(line);
+                    report.Lines++;
+                    if (Array.IndexOf(NadirContent, path.Substring(path.LastIndexOf('/') + 1) + "/" + line.name) >= 0) report.Content++;
+                    report.Print.Add(line.name);
+                }
+            }
+            return lines;
+        }
+
+        // A line's foot in the root's height (the line stands centred on its point).
+        private static float NadirFoot(ChainInstance place, PropSpawner_Line line) =>
+            place.Root.transform.InverseTransformPoint(line.transform.position).y - line.height * 0.5f;
+
+        // A height in the root after the growth: the wall from NadirFloor up NadirWhole stretches by dY, above it rises by dY.
+        private static float NadirRaise(float y, float dY) => DomeRaise(new[] { NadirFloor, NadirFloor + NadirWhole }, dY, y);
 
         // Lifts the Nadir tops by the growth: the first of NadirTops is a name looked for anywhere under the
         // segment, the others are paths from it.
@@ -184,19 +240,43 @@ namespace TrueFinalAscent
             }
         }
 
-        // Not recovered from the callers: which ghosts the Nadir grows (it does nothing).
+        // Raises the tops of the Nadir's ghosts (its rising fields) by the growth; their rise keeps its speed.
         private static void NadirGrowGhosts(ChainInstance place, Vector3 grow, NadirReport report)
         {
+            float dY = place.Root.transform.TransformVector(grow).y;
+            List<string> raised = new List<string>();
+            foreach (LavaRising ghost in place.Root.GetComponentsInChildren<LavaRising>(true))
+            {
+                if (ghost.risingFieldType != LavaRising.RisingFieldType.Field || ghost.topTransform == null) continue;
+                if (ghost.lava != null) ghost.travelTime = RiseTravel(ghost.travelTime, ghost.topTransform.position.y - ghost.lava.position.y, dY);
+                ghost.topTransform.position += new Vector3(0f, dY, 0f);
+                report.Print.Add(ghost.topTransform.position.y);
+                raised.Add(ghost.name);
+            }
+            report.Ghosts = string.Format(Inv, "ghosts {0} raised {1:+0.0;-0.0}", raised.Count > 0 ? string.Join(", ", raised) : "-", dY);
         }
 
-        // Not recovered from the callers: which mood zone is stretched (it does nothing).
+        // Stretches the void's mood ("Void special day") up and back by the growth.
         private static void NadirStretchMood(Transform segment, Vector3 grow, NadirReport report)
         {
+            Transform mood = segment.Find("Void special day");
+            if (mood == null) return;
+            Vector3 world = segment.TransformVector(grow);
+            int n = StretchZone(mood, Vector3.up, world.y) + StretchZone(mood, Vector3.forward, world.z);
+            report.Zone = "zone '" + mood.name + "' stretched to " + FinalAscentBuilder.Fmt(mood.position) + " (" + n + " bounds)";
+            report.Print.Add(mood.position);
         }
 
-        // Not recovered from the callers: which ambience is moved (it does nothing).
+        // Moves the Nadir's ambience with the wall at its height.
         private static void NadirMoveAmbience(Transform segment, Vector3 grow, int percent, NadirReport report)
         {
+            Transform bed = segment.Find("NadirAmbience");
+            if (bed == null) return;
+            Transform root = segment.parent.parent;
+            float y = root.InverseTransformPoint(bed.position).y;
+            bed.position += root.TransformVector(grow) / grow.y * (NadirRaise(y, grow.y) - y);
+            report.Ambience++;
+            report.Print.Add(bed.position);
         }
 
         // Logs how many props each Nadir content spawner holds after generation ("Default/" + its entry).
@@ -231,22 +311,104 @@ namespace TrueFinalAscent
 
         // ---- Mesa: the grow steps ----
 
-        // Not recovered from the callers: how the Mesa wall grows (it does nothing).
+        // Stretches the Mesa's wall over the growth: each vertex of its meshes above the cut (MesaBandHigh, in the
+        // root's frame) moves by the growth, so the faces across the cut stretch; spawned props are left alone.
         internal static string MesaGrowWall(ChainInstance place, Transform root, Vector3 delta, List<object> print)
         {
-            return "wall kept";
+            Transform wall = root.Find("Desert_Segment/Wall");
+            List<string> meshes = new List<string>();
+            int raised = 0;
+            foreach (MeshFilter filter in wall != null ? wall.GetComponentsInChildren<MeshFilter>(true) : new MeshFilter[0])
+            {
+                Mesh mesh = filter.sharedMesh;
+                if (mesh == null || !mesh.isReadable || filter.GetComponentInParent<PropSpawner>(true) != null) continue;
+                Matrix4x4 toRoot = root.worldToLocalMatrix * filter.transform.localToWorldMatrix, back = toRoot.inverse;
+                Vector3[] points = mesh.vertices;
+                for (int i = 0; i < points.Length; i++)
+                {
+                    Vector3 p = toRoot.MultiplyPoint3x4(points[i]);
+                    if (p.y <= MesaBandHigh) continue;
+                    points[i] = back.MultiplyPoint3x4(p + delta);
+                    raised++;
+                }
+                Mesh grown = UnityEngine.Object.Instantiate(mesh);
+                grown.vertices = points;
+                foreach (MeshCollider collider in filter.GetComponents<MeshCollider>())
+                    if (collider.sharedMesh == mesh) collider.sharedMesh = grown;
+                filter.sharedMesh = grown;
+                meshes.Add(filter.name);
+            }
+            print.Add(raised);
+            return "wall " + (meshes.Count > 0 ? string.Join(", ", meshes) : "-") + " (" + raised + " vertices raised)";
         }
 
-        // Not recovered from the callers: how the Mesa spawners follow the growth (it does nothing).
+        // The Mesa's table spawners follow the growth: each becomes the pieces of its plan (MesaPlanOf), a piece
+        // without a suffix the spawner itself, the others copies of it made before it changes.
         internal static string MesaGrowSpawners(ChainInstance place, Transform root, Vector3 delta, List<object> print)
         {
-            return "spawners kept";
+            List<string> spawners = new List<string>();
+            int tiles = 0;
+            foreach (string path in MesaTable.Keys)
+            {
+                PropSpawner spawner = root.Find(path)?.GetComponent<PropSpawner>();
+                if (spawner == null) continue;
+                Transform t = spawner.transform;
+                List<MesaPiece> plan = MesaPlanOf(new MesaSpawner
+                {
+                    Path = path,
+                    Position = root.InverseTransformPoint(t.position),
+                    Up = root.InverseTransformDirection(t.up),
+                    Forward = root.InverseTransformDirection(t.forward),
+                    Area = spawner.area,
+                    Count = spawner.nrOfSpawns,
+                    Rays = spawner.raycastPosition,
+                    Variant = t.GetComponentInParent<BiomeVariant>(true) != null || t.GetComponentInParent<VariantObject>(true) != null
+                }, delta);
+                List<PropSpawner> made = new List<PropSpawner>();
+                foreach (MesaPiece piece in plan)
+                    made.Add(piece.Suffix == null ? spawner : MakeTile(place, spawner, piece.Suffix.Length > 0 ? piece.Suffix : null).GetComponent<PropSpawner>());
+                for (int i = 0; i < plan.Count; i++)
+                {
+                    MesaPlace(place, root, made[i], plan[i]);
+                    tiles += made[i] != spawner ? 1 : 0;
+                    print.Add(made[i].name);
+                    print.Add(made[i].transform.position);
+                }
+                if (plan.Count > 0) spawners.Add(spawner.name);
+            }
+            return "spawners " + (spawners.Count > 0 ? string.Join(", ", spawners) : "-") + " (" + tiles + " tiles)";
         }
 
-        // Not recovered from the callers: which sun zone is stretched (it does nothing).
+        // Lays one piece of a Mesa spawner's plan on its spawner or copy (heights in the root's frame).
+        private static void MesaPlace(ChainInstance place, Transform root, PropSpawner tile, MesaPiece piece)
+        {
+            Transform t = tile.transform;
+            if (piece.Upright)
+            {
+                t.position = root.TransformPoint(piece.At);
+                t.rotation = root.rotation * Quaternion.LookRotation(Vector3.ProjectOnPlane(root.InverseTransformDirection(t.forward), Vector3.up), Vector3.up);
+            }
+            t.position += root.TransformVector(piece.Recentre);
+            if (piece.Min > float.NegativeInfinity || piece.Max < float.PositiveInfinity) Window(tile, piece.Min, piece.Max);
+            Move(place, t, root.TransformVector(piece.Lift), true);
+            if (piece.AreaY >= 0f) tile.area = new Vector2(tile.area.x, piece.AreaY);
+            if (piece.Count >= 0) SetCount(tile, piece.Count);
+            if (piece.Noise >= 0) Noise(tile, piece.Noise, piece.Lean, MesaBandHigh);
+        }
+
+        // Widens the Mesa's sun boxes (a HotSun's position and scale) over the growth: the far side moves by it.
         internal static string MesaStretchSun(Transform root, Vector3 delta, List<object> print)
         {
-            return "sun kept";
+            Vector3 world = root.TransformVector(delta);
+            List<string> boxes = new List<string>();
+            foreach (HotSun sun in root.GetComponentsInChildren<HotSun>(true))
+            {
+                sun.transform.position += world * 0.5f;
+                sun.transform.localScale += new Vector3(Mathf.Abs(world.x), Mathf.Abs(world.y), Mathf.Abs(world.z));
+                print.Add(sun.transform.localScale);
+                boxes.Add(sun.name + " " + FinalAscentBuilder.Fmt(sun.transform.localScale));
+            }
+            return "sun " + (boxes.Count > 0 ? string.Join(", ", boxes) : "-");
         }
 
         // ---- Kiln ----

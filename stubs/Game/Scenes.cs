@@ -77,7 +77,7 @@ internal static partial class StandInScenes
         new Part { Selector = "Biome_2", Root = "Tropics", Type = Biome.BiomeType.Tropics, Path = "Jungle_Segment", Camp = "Jungle_Campfire", Y = 285.3f, Z = 100.5f, CampX = -13.3f, CampY = 565f, CampZ = 523.5f },
         new Part { Selector = "Biome_2", Root = "Roots", Type = Biome.BiomeType.Roots, Path = "Roots Segment", Camp = "Roots_Campfire", Y = 285.3f, Z = 100.5f, CampX = -14.7f, CampY = 569.9f, CampZ = 526f },
         new Part { Selector = "Biome_3", Root = "Alpine", Type = Biome.BiomeType.Alpine, Path = "Snow_Segment", Camp = "Snow_Campfire", Y = 565f, Z = 523.5f, CampX = 0f, CampY = 861.8f, CampZ = 1208.2f },
-        new Part { Selector = "Biome_3", Root = "Mesa", Type = Biome.BiomeType.Mesa, Path = "Desert_Segment", Camp = "Desert_Campfire", Y = 565f, Z = 523.5f, CampX = -2.8f, CampY = 867f, CampZ = 1217.3f },
+        new Part { Selector = "Biome_3", Root = "Mesa", Type = Biome.BiomeType.Mesa, Path = "Desert_Segment", Camp = "Desert_Campfire/Snow_Campfire", Y = 565f, Z = 523.5f, CampX = -2.8f, CampY = 867f, CampZ = 1217.3f },
         new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Caldera_Segment", Camp = "Caldera_Campfire", Y = 861.8f, Z = 1208.2f, CampX = -1.5f, CampY = 860.8f, CampZ = 1959.3f },
         new Part { Selector = "Biome_4", Root = "Caldera", Type = Biome.BiomeType.Volcano, Path = "Volcano/Volcano_Segment", Camp = "Volcano_Campfire", Y = 860.8f, Z = 1959.3f, CampX = -1.8f, CampY = 1187.7f, CampZ = 2105.7f },
         new Part { Selector = "Biome_4", Root = "Gloom", Type = Biome.BiomeType.Gloom, Path = "Swamp_Segment", Camp = "Swamp_Campfire", Y = 836.7f, Z = 1216.9f, CampX = 6.8f, CampY = 805.9f, CampZ = 1978.6f },
@@ -111,11 +111,13 @@ internal static partial class StandInScenes
                 selector.Biomes.Add(new BiomeSelector.BiomeOption { biomeParent = biome });
             }
             GameObject terrain = PlacePath(biome.transform, part.Path, new Vector3(0f, part.Y, part.Z));
-            GameObject camp = Place(part.Camp, terrain.transform, new Vector3(part.CampX, part.CampY, part.CampZ));
+            // A camp given by a path stands in its holder on the biome's root (the Mesa's in the Alpine's look).
+            GameObject camp = part.Camp.Contains("/") ? PlacePath(biome.transform, part.Camp, new Vector3(part.CampX, part.CampY, part.CampZ))
+                : Place(part.Camp, terrain.transform, new Vector3(part.CampX, part.CampY, part.CampZ));
             // The camp's fire and its scout statue, each placed by its spawner: the statue's respawn group beside the
-            // fire (the Alpine's is the Tundra's, as the mod's table of camp statues names it).
+            // fire (the Alpine-looking camps' is the Tundra's, as the mod's table of camp statues names it).
             Spawned(camp.transform, "Campfire", campfire ??= CampfirePrefab(), camp.transform.position);
-            Spawned(camp.transform, "Respawn_" + (part.Root == "Alpine" ? "Tundra" : part.Camp.Replace("_Campfire", "")), statue ??= StatuePrefab(),
+            Spawned(camp.transform, "Respawn_" + (camp.name == "Snow_Campfire" ? "Tundra" : part.Camp.Replace("_Campfire", "")), statue ??= StatuePrefab(),
                 camp.transform.position - new Vector3(0f, 0f, 20f));
             segments.Add(Segment(terrain, camp, part.Type));
         }
@@ -187,6 +189,7 @@ internal static partial class StandInScenes
         // A rock spawner of the Mesa's wall (the mod's Mesa table names it); no ground here for its rays to land on.
         Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
         PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
+        BuildVoid(mapRoot.transform, roots["Mesa"].transform);
 
         // The Alpine's ground, a plain flat square on the terrain layer with a blank material; its boulder spawner; and
         // a boulder of its cliffs in the segment's ice.
