@@ -158,7 +158,7 @@ namespace TrueFinalAscent
         private static void NadirTileLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
         {
             Vector3 route = place.Root.transform.TransformVector(grow) / grow.y;
-            foreach (PropSpawner_Line line in NadirLines(place, segment, report))
+            foreach (PropSpawner_Line line in NadirLines(segment, report))
             {
                 float low = NadirFoot(place, line), rise = NadirRaise(low, grow.y) - low;
                 float gain = NadirRaise(low + line.height, grow.y) - low - line.height - rise;
@@ -186,7 +186,7 @@ namespace TrueFinalAscent
         private static void NadirSquashLines(ChainInstance place, Transform segment, Vector3 grow, NadirReport report)
         {
             Vector3 route = place.Root.transform.TransformVector(grow) / grow.y;
-            foreach (PropSpawner_Line line in NadirLines(place, segment, report))
+            foreach (PropSpawner_Line line in NadirLines(segment, report))
             {
                 float low = NadirFoot(place, line), lower = NadirRaise(low, grow.y);
                 float share = (NadirRaise(low + line.height, grow.y) - lower) / line.height;
@@ -198,7 +198,7 @@ namespace TrueFinalAscent
         }
 
         // The upright lines of the Nadir's line groups (not their copies), counted, those of the content entries too.
-        private static List<PropSpawner_Line> NadirLines(ChainInstance place, Transform segment, NadirReport report)
+        private static List<PropSpawner_Line> NadirLines(Transform segment, NadirReport report)
         {
             List<PropSpawner_Line> lines = new List<PropSpawner_Line>();
             foreach (string path in NadirLineGroups)
