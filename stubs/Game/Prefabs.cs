@@ -121,10 +121,10 @@ internal static class Prefabs
         return sound;
     }
 
-    /// <summary>A climber: the character with its voice on the root, and the ragdoll's parts under it.</summary>
+    /// <summary>A climber: the character with its voice and its voice's source on the root, and the ragdoll's parts under it.</summary>
     private static GameObject Body(string path, params Type[] components)
     {
-        GameObject go = Plain(path, typeof(Character), typeof(CharacterVoiceHandler));
+        GameObject go = Plain(path, typeof(Character), typeof(AudioSource), typeof(CharacterVoiceHandler));
         foreach (Type t in components)
         {
             go.AddComponent(t);

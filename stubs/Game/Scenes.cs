@@ -223,6 +223,7 @@ internal static partial class StandInScenes
         {
             biome.mapHandler = map;
         }
+        BuildIslandParts(mapRoot, map);
 
         MountainProgressHandler progress = Place("MountainProgressHandler", null, Vector3.zero).AddComponent<MountainProgressHandler>();
         string[] titles = { "SHORE", "TROPICS", "ALPINE", "CALDERA", "THE KILN", "PEAK" };

@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
@@ -270,24 +272,28 @@ namespace Leaderboard
             return Json(new { accepted = 1 });
         }
 
-        // POST /v1/daily/prints/ask {ticket, shas} -> {missing: the DLLs the board has no fingerprint of, texts: []}
+        // POST /v1/daily/prints/ask {ticket, shas} -> {missing: the DLLs the board has no fingerprint of, texts: the
+        // changed methods of those it has}
         private string PrintsAsk(Call call)
         {
             var missing = new List<string>();
+            var texts = new List<object>();
             if (call.Body["shas"] is JArray shas)
             {
                 foreach (string sha in shas.Values<string>())
                 {
                     if (!string.IsNullOrEmpty(sha) && !Store.prints.ContainsKey(sha) && !missing.Contains(sha)) missing.Add(sha);
+                    else if (!string.IsNullOrEmpty(sha) && Changed(Store.prints[sha]) is object want) texts.Add(want);
                 }
             }
-            return Json(new { missing, texts = new object[0] });
+            return Json(new { missing, texts });
         }
 
-        // POST /v1/daily/prints {ticket, items: [{sha, guid, version, data}]} -> {accepted, texts: []}
+        // POST /v1/daily/prints {ticket, items: [{sha, guid, version, data}]} -> {accepted, texts: the changed methods}
         private string Prints(Call call)
         {
             int accepted = 0;
+            var texts = new List<object>();
             foreach (JObject item in Items(call))
             {
                 string sha = item.Value<string>("sha") ?? "";
@@ -295,9 +301,43 @@ namespace Leaderboard
                 item["ticket"] = call.Str("ticket");
                 Store.prints[sha] = item;
                 accepted++;
+                if (Changed(item) is object want) texts.Add(want);
             }
             call.Changed = accepted > 0;
-            return Json(new { accepted, texts = new object[0] });
+            return Json(new { accepted, texts });
+        }
+
+        // The methods of a print whose checksums differ from those of another print the board holds for the same
+        // plug-in and version, and whose texts it lacks: {sha, sigs}, or null.
+        private object Changed(JObject print)
+        {
+            string sha = print.Value<string>("sha");
+            Dictionary<string, string> mine = Methods(print);
+            var sigs = new List<string>();
+            foreach (JObject held in Store.prints.Values)
+            {
+                if (held.Value<string>("sha") == sha || held.Value<string>("guid") != print.Value<string>("guid")
+                    || held.Value<string>("version") != print.Value<string>("version")) continue;
+                foreach (KeyValuePair<string, string> method in Methods(held))
+                {
+                    if (mine.TryGetValue(method.Key, out string sum) && sum != method.Value && !sigs.Contains(method.Key)
+                        && !Store.printTexts.ContainsKey(sha + " " + method.Key)) sigs.Add(method.Key);
+                }
+            }
+            return sigs.Count == 0 ? null : new { sha, sigs };
+        }
+
+        // A print's data, gzipped "signature<TAB>checksum" lines in base64: checksum by signature.
+        private static Dictionary<string, string> Methods(JObject print)
+        {
+            var methods = new Dictionary<string, string>();
+            using var gzip = new GZipStream(new MemoryStream(Convert.FromBase64String(print.Value<string>("data") ?? "")), CompressionMode.Decompress);
+            foreach (string line in new StreamReader(gzip).ReadToEnd().Split('\n'))
+            {
+                int tab = line.LastIndexOf('\t');
+                if (tab > 0) methods[line.Substring(0, tab)] = line.Substring(tab + 1);
+            }
+            return methods;
         }
 
         // POST /v1/daily/prints/texts {ticket, items: [{sha, sig, text}]} -> {accepted}

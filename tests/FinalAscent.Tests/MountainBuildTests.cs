@@ -189,5 +189,40 @@ namespace FinalAscent.Tests
                 Host.LoadScene("Title");
             }
         }
+
+        // Job 13: the build bakes its blocks' light into the island's light volume, and the light of the block the
+        // climbers stand in is put up.
+        [Fact]
+        public void BuildBakesItsBlocksLight()
+        {
+            try
+            {
+                Build(1806, "ch=S,K|cz=never");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentLightRegions.Live, 600), "no light put up");
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
+
+        // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth.
+        [Fact]
+        public void SoloKilnGetsItsBridgeFromTheBlockBefore()
+        {
+            try
+            {
+                Build(1807, "ch=S,K,A|cz=never");
+                Transform bridge = FinalAscentChain.Instances[1].Root.transform.Find(FinalAscentKilnBridge.BridgeName);
+                Assert.NotNull(bridge);
+                Assert.NotEmpty(bridge.GetComponentInChildren<MeshFilter>().sharedMesh.triangles);
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using BepInEx;
 using BepInEx.Bootstrap;
 using System.Linq;
@@ -253,7 +254,8 @@ namespace FinalAscent.Tests
         }
 
         // Job 77: a ranked daily run, from the Daily tab's Start to the end screen, posts its trace with the loaded
-        // plug-ins and the patch list.
+        // plug-ins and the patch list; a method whose checksum differs from the board's print of the same plug-in
+        // and version goes up as text.
         [Fact]
         public void RankedDailyRunPostsItsTrace()
         {
@@ -264,6 +266,11 @@ namespace FinalAscent.Tests
             GameObject end = null;
             try
             {
+                // The board's print of an earlier build of this plug-in, one method's checksum apart.
+                var own = FinalAscentScoreboard.PluginFiles().Single();
+                string[] methods = Unzip(FinalAscentModPrints.Of(typeof(Plugin).Assembly, out _));
+                methods[0] = methods[0].Split('\t')[0] + "\t0";
+                server.Store.prints["earlier"] = JObject.FromObject(new { sha = "earlier", guid = own.Value.Guid, version = own.Value.Version, data = Zip(methods) });
                 PhotonHost.StartOffline("airport");
                 Host.LoadScene("Airport");
                 // A frame in the airport's room first, as a player spends before the Start: the run's first frame in
@@ -283,12 +290,53 @@ namespace FinalAscent.Tests
                 var trace = server.Store.traces.Values.Single();
                 Assert.Contains(FinalAscentScoreboard.PluginDetails().First(), trace["plugins"].Values<string>());
                 Assert.NotNull(trace["patches"]);
+                Assert.True(Host.RunFramesUntil(() => server.Store.printTexts.ContainsKey(own.Key + " " + methods[0].Split('\t')[0]), 600, 5), "no method text");
             }
             finally
             {
                 if (end != null) Object.Destroy(end);
                 if (scout != null) Object.Destroy(scout.gameObject);
                 SetupWindowTests.Back();
+                Unlisted(server, url, online, joined);
+            }
+        }
+
+        private static string[] Unzip(string data) =>
+            new StreamReader(new GZipStream(new MemoryStream(System.Convert.FromBase64String(data)), CompressionMode.Decompress)).ReadToEnd().Split('\n');
+
+        private static string Zip(string[] lines)
+        {
+            var store = new MemoryStream();
+            using (var gzip = new GZipStream(store, CompressionMode.Compress, true))
+            {
+                gzip.Write(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", lines)));
+            }
+            return System.Convert.ToBase64String(store.ToArray());
+        }
+
+        // Job 78: a climber's death on the vanilla island goes up with the island's index in the game's level list.
+        [Fact]
+        public void VanillaDeathIsPostedWithItsLevel()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            RunningBoard server = Listed();
+            Character scout = null;
+            try
+            {
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+                Object.FindFirstObjectByType<AirportCheckInKiosk>().StartGame(0);
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 60));
+                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout.RPCA_Die(scout.Center);
+                Assert.True(Host.RunFramesUntil(() => server.Store.deaths.ContainsKey("vanilla"), 600, 5), "no vanilla death");
+                Assert.Equal(0, (int)server.Store.deaths["vanilla"].Single()["levelIndex"]);
+            }
+            finally
+            {
+                if (scout != null) Object.Destroy(scout.gameObject);
+                Host.LoadScene("Airport");
                 Unlisted(server, url, online, joined);
             }
         }

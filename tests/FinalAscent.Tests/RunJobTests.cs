@@ -23,7 +23,8 @@ namespace FinalAscent.Tests
         {
         }
 
-        // Job 28: push-to-talk opens the mic of a conscious climber; once passed out, the key no longer transmits.
+        // Job 28: push-to-talk opens the mic of a conscious climber; once passed out, the key no longer transmits and
+        // the voice falls silent.
         [Fact]
         public void PassedOutClimberPressingPushToTalkDoesNotTransmit()
         {
@@ -42,6 +43,7 @@ namespace FinalAscent.Tests
                 Host.PressKey(Key.V);
                 Host.RunFrames(1);
                 Assert.False(sending(voice));
+                Assert.Equal(0f, body.GetComponent<AudioSource>().volume);
             }
             finally
             {

@@ -44,6 +44,26 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 20: in a chain run, lighting the last fire of a segment's stages moves the map on to the next segment,
+        // whose first stage the run climbs then.
+        [Fact]
+        public void LitLastFireOfASegmentMovesTheMapOn()
+        {
+            try
+            {
+                List<FinalAscentStage> stages = Build(2003, "ch=S,A,M,K|cz=never");
+                FinalAscentStage last = stages.First(s => s.Next == null && s.Campfire != null);
+                Campfire fire = last.Campfire.GetComponentInChildren<Campfire>(true);
+                fire.Light_Rpc(true, 0f);
+                Assert.Equal(last.SegmentIndex + 1, (int)MapHandler.CurrentSegmentNumber);
+                Assert.Same(stages[stages.IndexOf(last) + 1], FinalAscentSegments.CurrentStage);
+            }
+            finally
+            {
+                End();
+            }
+        }
+
         // Job 20: while the only living climber (100 % of the party) stands in a rest area, the fog's wait and the
         // weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
         // down as the build's rest dressing lays it.

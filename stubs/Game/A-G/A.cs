@@ -131,7 +131,9 @@ public class AirportCheckInKiosk : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadIslandMaster(int ascent, byte[] serializedRunSettings)
     {
-        photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", ascent, serializedRunSettings);
+        // The next level of the level list.
+        string level = Zorro.Core.SingletonAsset<MapBaker>.Instance.GetLevel(GameHandler.GetService<NextLevelService>().NextLevelIndexOrFallback + NextLevelService.debugLevelIndexOffset);
+        photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, System.IO.Path.GetFileNameWithoutExtension(level), ascent, serializedRunSettings);
     }
 
     // Every client takes the ascent and goes to the island behind the loading screen, which lives across the load.

@@ -182,6 +182,8 @@ public class Campfire : MonoBehaviourPun, IInteractibleConstant
         if (disableWhenLit != null) disableWhenLit.SetActive(false);
         if (fireParticles != null) fireParticles.Play();
         if (!skipMoraleBoost) ApplyCampfireProtection();
+        // The fire of a camp moves the map on to its next segment.
+        if (updateSegment) MapHandler.GoToSegment(advanceToSegment);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

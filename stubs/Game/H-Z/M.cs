@@ -166,11 +166,11 @@ public class MandrakeScreamFX : MonoBehaviour
     }
 }
 
-// The list of level scenes, per biome.
+// The list of level scenes, per biome: the island, the one level scene here.
 public class MapBaker : SingletonAsset<MapBaker>
 {
-    public List<string> AllLevels = new List<string>();
-    public List<string> BiomeIDs = new List<string>();
+    public List<string> AllLevels = new List<string> { "Assets/Scenes/WilIsland.unity" };
+    public List<string> BiomeIDs = new List<string> { "ShoreTropicsAlpineCaldera" };
 
     private int GetLevelIndex(int levelIndex)
     {

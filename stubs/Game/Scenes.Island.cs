@@ -1,0 +1,62 @@
+// Stand-in of parts of the game's scene "WilIsland" (Assembly-CSharp), written from the mod's callers in src/: the
+// island's light volume, the jungle's spore shrooms, the Kiln cone's rock material and where each camp's fire moves
+// the map on. No art: plain boxes and blank materials.
+using UnityEngine;
+using UnityEngine.StandIn;
+
+internal static partial class StandInScenes
+{
+    private static GameObject poisonCloud;
+    private static GameObject explosion;
+
+    private static void BuildIslandParts(GameObject mapRoot, MapHandler map)
+    {
+        // The baked light over the whole map (FinalAscentLight finds it by type).
+        Place("LightVolume", null, Vector3.zero).AddComponent<LightVolume>().sceneParent = mapRoot;
+
+        // The jungle's spore shrooms: the poison one and the bomb one, each with its trigger and the cloud it spawns.
+        Transform jungle = mapRoot.transform.Find("Biome_2/Tropics/Jungle_Segment");
+        Shroom("Jungle_SporeMushroom", jungle, jungle.position + new Vector3(5f, 0f, 30f), poisonCloud ??= Cloud("PoisonCloud", CharacterAfflictions.STATUSTYPE.Poison));
+        Shroom("Jungle_SporeMushroomExplo", jungle, jungle.position + new Vector3(-5f, 0f, 30f), explosion ??= Cloud("Explosion", CharacterAfflictions.STATUSTYPE.Injury));
+
+        // The Kiln cone's hull tile in its rock.
+        mapRoot.transform.Find("Biome_4/Caldera/VolcanoModel/VolcanoModel/VolcanoModel_1").gameObject.AddComponent<MeshRenderer>().sharedMaterial =
+            new Material(Shader.Find("Standard")) { name = "Rock" };
+
+        // Each camp's fire moves the map on to the segment after its own (a variant's to the one after the segment
+        // it stands for).
+        for (int i = 0; i < map.segments.Length - 1; i++)
+        {
+            Advance(map.segments[i], (global::Segment)(i + 1));
+        }
+        Advance(map.variantSegments[0], global::Segment.Caldera);
+        Advance(map.variantSegments[1], global::Segment.Alpine);
+        Advance(map.variantSegments[2], global::Segment.TheKiln);
+        Advance(map.variantSegments[3], global::Segment.Peak);
+    }
+
+    private static void Advance(MapHandler.MapSegment segment, global::Segment next)
+    {
+        segment.segmentCampfire.GetComponentInChildren<Campfire>().advanceToSegment = next;
+    }
+
+    // A spore shroom: a plain box cap, its trigger and what it spawns when it goes off.
+    private static void Shroom(string name, Transform parent, Vector3 at, GameObject spawns)
+    {
+        GameObject shroom = Place(name, parent, at);
+        Blank("Cap", shroom.transform, new Vector3(0.6f, 0.9f, 0.6f)).transform.localPosition = Vector3.zero;
+        shroom.AddComponent<SphereCollider>().isTrigger = true;
+        shroom.AddComponent<TriggerEvent>();
+        shroom.AddComponent<SpawnGameObject>().toSpawn = spawns;
+    }
+
+    // A shroom's cloud prefab: its particles and the status it gives around it.
+    private static GameObject Cloud(string name, CharacterAfflictions.STATUSTYPE status)
+    {
+        var go = new GameObject(name);
+        Host.AddResource(name, go);
+        go.AddComponent<ParticleSystem>();
+        go.AddComponent<AOE>().statusType = status;
+        return go;
+    }
+}
