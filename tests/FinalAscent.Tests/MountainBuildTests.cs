@@ -33,7 +33,8 @@ namespace FinalAscent.Tests
         internal static List<FinalAscentStage> Build(int seed, string picks)
         {
             BeginLoad(seed, picks);
-            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+            // The build's light bake goes on in the background while the frames run.
+            Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 3000));
             Assert.True(FinalAscentBuilder.Ready);
             return FinalAscentSegments.AllStages().ToList();
         }

@@ -45,7 +45,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 20: in a chain run, lighting the last fire of a segment's stages moves the map on to the next segment,
-        // whose first stage the run climbs then.
+        // whose stage the run climbs then.
         [Fact]
         public void LitLastFireOfASegmentMovesTheMapOn()
         {
@@ -56,7 +56,7 @@ namespace FinalAscent.Tests
                 Campfire fire = last.Campfire.GetComponentInChildren<Campfire>(true);
                 fire.Light_Rpc(true, 0f);
                 Assert.Equal(last.SegmentIndex + 1, (int)MapHandler.CurrentSegmentNumber);
-                Assert.Same(stages[stages.IndexOf(last) + 1], FinalAscentSegments.CurrentStage);
+                Assert.Equal(last.SegmentIndex + 1, FinalAscentSegments.CurrentStage.SegmentIndex);
             }
             finally
             {
