@@ -1,6 +1,7 @@
 // Stand-in of the game's Player (Assembly-CSharp, global namespace): a player's inventory — three hotbar
 // slots, the temporary slot (250) and the backpack slot (3) — written from the mod's callers in src/.
-// It is global, as in the game; files of src/ that mean Photon's player alias Photon.Realtime.Player.
+// It is global, as in the game; files of src/ that mean Photon's player alias Photon.Realtime.Player. PlayerSeats places
+// one for each player in the room.
 using Photon.Pun;
 using Zorro.Core;
 using System.Runtime.CompilerServices;
@@ -84,4 +85,41 @@ public class Player : MonoBehaviourPun
     {
         if (photonView == null || photonView.IsMine) localPlayer = this;
     }
+}
+
+// The Player of each player in the room, as the game always has it: the local one when the room opens, one for each
+// player seated later (instantiated by their own machine, so owned by them), each gone when its player leaves. It
+// lives across scene loads, as the inventory does.
+internal sealed class PlayerSeats : Photon.Realtime.IMatchmakingCallbacks, Photon.Realtime.IInRoomCallbacks
+{
+    [ModuleInitializer]
+    internal static void Register() => PhotonNetwork.AddCallbackTarget(new PlayerSeats());
+
+    private static void Seat(Photon.Realtime.Player who)
+    {
+        int[] ids = { PhotonNetwork.AllocateViewID(who.ActorNumber) };
+        UnityEngine.Object.DontDestroyOnLoad(PhotonNetwork.NetworkInstantiate(new InstantiateParameters("Player", UnityEngine.Vector3.zero,
+            UnityEngine.Quaternion.identity, 0, null, PhotonNetwork.currentLevelPrefix, ids, who, PhotonNetwork.ServerTimestamp), false, true));
+    }
+
+    private static void Unseat(int actor)
+    {
+        foreach (Player one in UnityEngine.Object.FindObjectsByType<Player>(UnityEngine.FindObjectsSortMode.None))
+        {
+            if (actor < 0 || one.photonView.OwnerActorNr == actor) UnityEngine.Object.Destroy(one.gameObject);
+        }
+    }
+
+    public void OnJoinedRoom() => Seat(PhotonNetwork.LocalPlayer);
+    public void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer) => Seat(newPlayer);
+    public void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer) => Unseat(otherPlayer.ActorNumber);
+    public void OnLeftRoom() => Unseat(-1);
+    public void OnFriendListUpdate(System.Collections.Generic.List<Photon.Realtime.FriendInfo> friendList) { }
+    public void OnCreatedRoom() { }
+    public void OnCreateRoomFailed(short returnCode, string message) { }
+    public void OnJoinRoomFailed(short returnCode, string message) { }
+    public void OnJoinRandomFailed(short returnCode, string message) { }
+    public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged) { }
+    public void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps) { }
+    public void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) { }
 }

@@ -56,6 +56,8 @@ internal static class Prefabs
         Item("PandorasBox");
         Item("Frog", typeof(FrogTongue));
         Item("Parasol", typeof(Parasol));
+        // The beehive, with the bee swarm it lets out.
+        Item("Beehive", typeof(Beehive)).GetComponent<Beehive>().beeSwarmPrefab = Prefab("BeeSwarm", typeof(PhotonView), typeof(BeeSwarm)).GetComponent<BeeSwarm>();
         Plain("0_Items/HealingPuffShroomSpawn");
         Plain("0_Items/BounceShroomSpawn");
         foreach (string luggage in new[] { "LuggageSmall", "LuggageBig", "LuggageEpic" })
@@ -63,6 +65,7 @@ internal static class Prefabs
             Plain("0_Items/" + luggage, typeof(Luggage));
         }
 
+        Prefab("Player", typeof(PhotonView), typeof(Player));
         Body("Character");
         GameObject scoutmaster = Body("Character_Scoutmaster", typeof(Scoutmaster));
         scoutmaster.GetComponent<Character>().isBot = true;

@@ -123,6 +123,7 @@ internal static partial class StandInScenes
         // The Shore: its crash site and its spawn group of the four vanilla seats.
         Transform beach = roots["Beach"].transform.Find("Beach_Segment");
         Place("crashed plane", beach, new Vector3(0f, 2f, 20f));
+        Beach(beach);
         GameObject spawns = Place("SpawnPoints", beach, new Vector3(0f, 2f, 10f));
         for (int i = 1; i <= 4; i++)
         {
@@ -169,12 +170,13 @@ internal static partial class StandInScenes
         Transform edges = Place("Edges", caldera.Find("Volcano/Volcano_Segment"), caldera.Find("Volcano/Volcano_Segment").position).transform;
         Place("Rocks", edges, edges.position).AddComponent<PropSpawner>().props = new[] { rock ??= Rock() };
 
-        // The swamp's water, and its ground: a plain flat square on the terrain layer with a blank material.
+        // The swamp's water, and its ground: a plain flat square on the terrain layer, facing up, with its collider and
+        // a blank material.
         Transform swamp = roots["Gloom"].transform.Find("Swamp_Segment");
         Place("WaterHazard_Swamp", Place("Misc", swamp, swamp.position).transform, swamp.position);
         GameObject ground = Place("Terrain", swamp, swamp.position);
         ground.layer = LayerMask.NameToLayer("Terrain");
-        ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
+        ground.AddComponent<MeshCollider>().sharedMesh = ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 400f, 0f, 0f, 4, 1);
         ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
 
         // The Alpine's grass, a chunk of points with its renderer, and an editor gizmo left in the segment.
@@ -188,11 +190,11 @@ internal static partial class StandInScenes
         Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
         PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
 
-        // The Alpine's ground, a plain flat square on the terrain layer with a blank material; its boulder spawner; and
-        // a boulder of its cliffs in the segment's ice.
+        // The Alpine's ground, a plain flat square on the terrain layer, facing up, with its collider and a blank
+        // material; its boulder spawner; and a boulder of its cliffs in the segment's ice.
         GameObject snowGround = Place("Terrain", snow, snow.position);
         snowGround.layer = LayerMask.NameToLayer("Terrain");
-        snowGround.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
+        snowGround.AddComponent<MeshCollider>().sharedMesh = snowGround.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 400f, 0f, 0f, 4, 1);
         snowGround.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Snow" };
         if (boulder == null)
         {

@@ -145,6 +145,80 @@ namespace FinalAscent.Tests
             }
         }
 
+        // The Pollen Storm sends the game's bee swarms (its Beehive's) after a climber: one hovers in, tuned as the
+        // storm's, beyond the 14 m kept clear of him.
+        [Fact]
+        public void PollenStormSendsBeeSwarmsAfterTheClimber()
+        {
+            Character scout = Climber();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "hayfever", Fierce));
+            try
+            {
+                BeeSwarm swarm = null;
+                Assert.True(Host.RunFramesUntil(() => (swarm = Object.FindObjectOfType<BeeSwarm>()) != null, 600), "no swarm came");
+                Host.RunFrames(1);
+                Assert.Equal(1e6f, swarm.maxHiveDistance);
+                Assert.InRange(Vector3.Distance(swarm.transform.position, scout.Center) * CharacterStats.unitsToMeters, 14f, 30f);
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
+        // Holding secondary (the right mouse button) with an empty hand through the tingle covers the sneeze: it throws
+        // nothing.
+        [Fact]
+        public void HoldingSecondaryCoversTheSneeze()
+        {
+            Character scout = Climber();
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "hayfever", new TfaWeatherParams { Warn = false }));
+            Host.HoldMouseButton(1);
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentHayFever.Covering(scout), 3000), "the sneeze was never covered");
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentHayFever.Tingling, 600), "no sneeze");
+                Host.RunFrames(2);
+                Assert.Equal(0f, scout.refs.hip.Rig.linearVelocity.magnitude);
+            }
+            finally
+            {
+                Host.ReleaseMouseButton(1);
+                End(scout.gameObject);
+            }
+        }
+
+        // The day's sun and moon follow the hour; Darkness dims them, and once it ends they come back.
+        [Fact]
+        public void DaysLightsFollowTheHourAndComeBackAfterDarkness()
+        {
+            Character scout = Climber();
+            Host.RunFrames(600); // the skies of weathers before fade out
+            DayNightManager day = DayNightManager.instance;
+            day.timeOfDay = 0f;
+            Host.RunFrames(1);
+            Assert.Equal(0f, day.sun.intensity);
+            Assert.True(day.moon.intensity > 0.9f, "no moon at midnight");
+            day.timeOfDay = 12f;
+            Host.RunFrames(1);
+            float noon = day.sun.intensity;
+            Assert.True(noon > 0.9f && day.moon.intensity == 0f, "no sun at noon");
+            Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "dark", new TfaWeatherParams { Warn = false }));
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => FinalAscentDarkSky.Full, 600), "the dark never fell");
+                Assert.True(day.sun.intensity < 0.01f, "the sun was not dimmed");
+                TfaWeather.Stop("testmod");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentDarkSky.Lift <= 0f, 600), "the dark never lifted");
+                Host.RunFrames(1);
+                Assert.InRange(day.sun.intensity, noon * 0.95f, noon * 1.05f);
+            }
+            finally
+            {
+                End(scout.gameObject);
+            }
+        }
+
         // Flash Freeze bites a climber on the rock with cold while it holds; Deep Freeze (extreme) bites more often.
         [Fact]
         public void FlashFreezeAndDeepFreezeBiteAClimberOnTheRock()
@@ -228,7 +302,6 @@ namespace FinalAscent.Tests
         public void CrimsonHuntSendsABiggerGlowingPack()
         {
             Character scout = Climber();
-            GameObject ground = StormWeatherTests.Ground(new Vector3(0f, 2f, 10f));
             DayNightManager.instance.timeOfDay = 22f;
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "blood", Fierce.With("pack", 5f).With("cap", 50f)));
             try
@@ -240,7 +313,7 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                End(scout.gameObject, ground);
+                End(scout.gameObject);
             }
         }
 

@@ -17,43 +17,41 @@ namespace FinalAscent.Tests
         {
         }
 
-        // A summoned supply drop finds ground 40-60 m from the climber (a box collider laid under them), and a
+        // A summoned supply drop finds ground 40-60 m from the climber (the Alpine's flat square he stands on), and a
         // luggage crate from the game's prefabs falls from 250-300 m above it. Where the fall stops (set here, as
-        // nothing simulates), the crate is laid on the box's top, sunk 3 cm.
+        // nothing simulates), the crate is laid on the ground, sunk 3 cm.
         [Fact]
         public void SupplyDropLandsACrateOnTheGroundUnderTheClimber()
         {
-            PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
-            var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };
-            ground.transform.position = new Vector3(0f, -1f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(300f, 2f, 300f);
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            Vector3 snow = Object.FindObjectOfType<MapHandler>().segments[2].segmentParent.transform.position;
+            GameObject body = PhotonNetwork.Instantiate("Character", snow, Quaternion.identity);
             FinalAscentSupplyCrate crate = null;
             try
             {
                 FinalAscentSupplyDrop.Summon();
                 Assert.True(Host.RunFramesUntil(() => (crate = Object.FindObjectOfType<FinalAscentSupplyCrate>()) != null, 900), "no crate fell");
-                Vector3 sky = crate.transform.position;
+                Vector3 sky = crate.transform.position - snow;
                 Assert.InRange(new Vector2(sky.x, sky.z).magnitude, 39f, 61f);
                 Assert.InRange(sky.y, 250f, 300f);
                 Assert.NotNull(crate.GetComponent<Luggage>());
 
-                crate.transform.position = new Vector3(sky.x, 0.8f, sky.z);
+                crate.transform.position = snow + new Vector3(sky.x, 0.8f, sky.z);
                 crate.transform.rotation = Quaternion.identity;
                 Rigidbody rig = crate.GetComponent<Rigidbody>();
                 rig.linearVelocity = Vector3.zero;
                 rig.angularVelocity = Vector3.zero;
                 Assert.True(Host.RunFramesUntil(() => crate.Rested, 120), "the crate never came to rest");
                 Assert.True(FinalAscentSupplyDrop.Waiting(crate.GetComponent<PhotonView>().ViewID, out Pose pose));
-                Assert.Equal(0.5f - 0.03f, pose.position.y, 3);
-                Assert.Equal(sky.x, pose.position.x, 3);
+                Assert.Equal(snow.y + 0.5f - 0.03f, pose.position.y, 3);
+                Assert.Equal(snow.x + sky.x, pose.position.x, 3);
             }
             finally
             {
                 if (crate != null) Object.Destroy(crate.gameObject);
                 Object.Destroy(body);
-                Object.Destroy(ground);
+                Host.LoadScene("Airport");
             }
         }
 

@@ -114,6 +114,31 @@ namespace FinalAscent.Tests
             });
         }
 
+        // The Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, and leaves him once he
+        // is back with them.
+        [Fact]
+        public void WatchHuntsAStrayAndLeavesHimWhenHeReturns()
+        {
+            OnIsland("watch", null, scout =>
+            {
+                GameObject mate = PhotonNetwork.Instantiate("Character", new Vector3(3f, 5f, 0f), Quaternion.identity);
+                GameObject stray = PhotonNetwork.Instantiate("Character", new Vector3(40f, 5f, 0f), Quaternion.identity);
+                try
+                {
+                    Scoutmaster him = null;
+                    Assert.True(Host.RunFramesUntil(() => Scoutmaster.GetPrimaryScoutmaster(out him) && him.currentTarget != null, 1200), "he hunted no one");
+                    Assert.Same(stray.GetComponent<Character>(), him.currentTarget);
+                    stray.transform.position = new Vector3(6f, 5f, 0f);
+                    Assert.True(Host.RunFramesUntil(() => him.currentTarget == null, 60), "he kept hunting the climber back in the group");
+                }
+                finally
+                {
+                    Object.Destroy(mate);
+                    Object.Destroy(stray);
+                }
+            });
+        }
+
         // Burning Sun: in the open under a strong day sun, 2.5 % heat every 2 s.
         [Fact]
         public void BurningSunHeatsAClimberInTheOpen()

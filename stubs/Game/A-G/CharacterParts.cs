@@ -680,8 +680,9 @@ public class CharacterGrabbing : MonoBehaviourPun
 
 public class CharacterInput : MonoBehaviour
 {
-    public static InputAction action_usePrimary;
-    public static InputAction action_useSecondary;
+    // The use buttons, bound to the mouse's left and right buttons as the game binds them.
+    public static InputAction action_usePrimary = new InputAction("UsePrimary", InputActionType.Button, "<Mouse>/leftButton");
+    public static InputAction action_useSecondary = new InputAction("UseSecondary", InputActionType.Button, "<Mouse>/rightButton");
 
     public Vector2 movementInput;
     public Vector2 lookInput;
@@ -724,6 +725,12 @@ public class CharacterInput : MonoBehaviour
     {
         ResetInput();
         if (!playerMovementActive) return;
+        usePrimaryIsPressed = action_usePrimary.IsPressed();
+        usePrimaryWasPressed = action_usePrimary.WasPressedThisFrame();
+        usePrimaryWasReleased = action_usePrimary.WasReleasedThisFrame();
+        useSecondaryIsPressed = action_useSecondary.IsPressed();
+        useSecondaryWasPressed = action_useSecondary.WasPressedThisFrame();
+        useSecondaryWasReleased = action_useSecondary.WasReleasedThisFrame();
         Keyboard keyboard = Keyboard.current;
         if (keyboard == null) return;
         float x = (keyboard[Key.D].isPressed ? 1f : 0f) - (keyboard[Key.A].isPressed ? 1f : 0f);

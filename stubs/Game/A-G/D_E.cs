@@ -79,6 +79,11 @@ public class DayNightManager : MonoBehaviourPun
     {
         isDay = timeOfDay >= 6f && timeOfDay < 18f ? 1f : 0f;
         if (earth != null) earth.rotation = Quaternion.Euler(timeOfDayNormalized * 360f, 0f, 0f);
+        // The lights follow the hour: the sun over the day's arc, up to the profile's sun intensity at noon; the moon
+        // over the night's, full at midnight.
+        float arc = Mathf.Sin((timeOfDay - 6f) / 12f * Mathf.PI);
+        if (sun != null) sun.intensity = Mathf.Max(0f, arc) * (currentProfile != null ? currentProfile.sunIntensity : 1f);
+        if (moon != null) moon.intensity = Mathf.Max(0f, -arc);
         if (currentProfile == null || currentProfile.animatedGlobalShaderFloats == null) return;
         foreach (AnimatedShaderParameters one in currentProfile.animatedGlobalShaderFloats)
         {

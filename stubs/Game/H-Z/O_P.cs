@@ -240,7 +240,7 @@ public class PlayerCustomizationDummy : MonoBehaviour
     }
 }
 
-// Every player character of the room (the live characters), by actor.
+// Every player character of the room (the live characters but the bots), by actor.
 public static class PlayerHandler
 {
     private static List<Character> s_CharacterCache = new List<Character>();
@@ -263,7 +263,7 @@ public static class PlayerHandler
             s_CharacterCache = new List<Character>();
             foreach (Character one in Character.AllCharacters)
             {
-                if (one != null)
+                if (one != null && !one.isBot)
                 {
                     s_CharacterCache.Add(one);
                 }

@@ -462,7 +462,6 @@ public static class RunSettings
     {
         switch (setting)
         {
-            case SETTINGTYPE.Scale:
             case SETTINGTYPE.Hook:
             case SETTINGTYPE.Scoutmaster:
                 return 1;

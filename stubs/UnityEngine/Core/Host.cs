@@ -249,6 +249,16 @@ namespace UnityEngine.StandIn
         /// <summary>The key reads wasPressedThisFrame and isPressed during the next frame; wasReleasedThisFrame the frame after.</summary>
         public static void PressKey(Key key) => InputState.Press(key);
 
+        /// <summary>Holds the key down from the next frame on (wasPressedThisFrame that frame) until ReleaseKey; wasReleasedThisFrame the frame after that.</summary>
+        public static void HoldKey(Key key) => InputState.Hold(key, true);
+
+        public static void ReleaseKey(Key key) => InputState.Hold(key, false);
+
+        /// <summary>Holds a mouse button (0 left, 1 right, 2 middle) as HoldKey holds a key.</summary>
+        public static void HoldMouseButton(int button) => InputState.Hold(InputState.MouseLeft + button, true);
+
+        public static void ReleaseMouseButton(int button) => InputState.Hold(InputState.MouseLeft + button, false);
+
         /// <summary>Registers an asset under a Resources path (Resources.Load finds it). A GameObject becomes a prefab: in no scene, not found by FindObjectsOfType, not updated.</summary>
         public static void AddResource(string path, Object asset) => Resources.Add(path, asset);
 

@@ -342,7 +342,7 @@ namespace UnityEngine.InputSystem
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
 
-        /// <summary>Pressed when a keyboard key of one of its bindings is held (or the host set a value).</summary>
+        /// <summary>Pressed when a key or mouse button of one of its bindings is held (or the host set a value).</summary>
         public bool IsPressed()
         {
             if (value is bool b)
@@ -364,6 +364,18 @@ namespace UnityEngine.InputSystem
             foreach (InputBinding binding in bindingList)
             {
                 if (InputState.TryKeyOfPath(binding.effectivePath, out Key key) && InputState.PressFrame(key) == Time.frameCount)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public bool WasReleasedThisFrame()
+        {
+            foreach (InputBinding binding in bindingList)
+            {
+                if (InputState.TryKeyOfPath(binding.effectivePath, out Key key) && InputState.ReleaseFrame(key) == Time.frameCount)
                 {
                     return true;
                 }
@@ -483,7 +495,23 @@ namespace UnityEngine.StandIn
         private static readonly Dictionary<Key, int> Pressed = new Dictionary<Key, int>();
         private static readonly Dictionary<Key, int> Released = new Dictionary<Key, int>();
 
+        private static readonly HashSet<Key> Kept = new HashSet<Key>();
+
         internal static void Press(Key key) => PressNext.Add(key);
+
+        /// <summary>Held from the next frame until let go; let go, it reads released the frame after.</summary>
+        internal static void Hold(Key key, bool down)
+        {
+            if (down)
+            {
+                Kept.Add(key);
+                PressNext.Add(key);
+            }
+            else if (Kept.Remove(key))
+            {
+                PressedOnce.Add(key);
+            }
+        }
 
         /// <summary>Called at the start of each frame (after Time advanced).</summary>
         internal static void BeginFrame()
@@ -501,7 +529,10 @@ namespace UnityEngine.StandIn
                 {
                     Pressed[k] = frame;
                     Held.Add(k);
-                    PressedOnce.Add(k);
+                    if (!Kept.Contains(k))
+                    {
+                        PressedOnce.Add(k);
+                    }
                 }
             }
             PressNext.Clear();
@@ -540,6 +571,12 @@ namespace UnityEngine.StandIn
         internal static bool TryKeyOfPath(string path, out Key key)
         {
             key = Key.None;
+            int button = Array.IndexOf(new[] { "<Mouse>/leftButton", "<Mouse>/rightButton", "<Mouse>/middleButton" }, path);
+            if (button >= 0)
+            {
+                key = MouseLeft + button;
+                return true;
+            }
             if (string.IsNullOrEmpty(path) || !path.StartsWith("<Keyboard>/", StringComparison.OrdinalIgnoreCase))
             {
                 return false;
