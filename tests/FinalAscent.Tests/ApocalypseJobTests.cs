@@ -135,7 +135,13 @@ namespace FinalAscent.Tests
         private static void StopCycle(Character scout, float frame)
         {
             Host.FrameDelta = frame;
-            if (scout != null) Object.Destroy(scout.gameObject);
+            if (scout != null)
+            {
+                // Dead first, so that a throw the cycle's weather still has him in (an avalanche's) ends with him.
+                scout.data.dead = true;
+                Host.RunFrames(1);
+                Object.Destroy(scout.gameObject);
+            }
             FinalAscentWeather.Stop();
             Stop();
         }
