@@ -139,6 +139,18 @@ namespace FinalAscent.Tests
             });
         }
 
+        // Avalanche: it slides down from the Tropics' camp over the Shore's ground onto a climber on the beach and hurts
+        // him.
+        [Fact]
+        public void AvalancheSlidesOverTheBeachOntoTheClimber()
+        {
+            OnIsland("avalanche", null, scout =>
+            {
+                scout.transform.position = new Vector3(0f, 2f, 10f);
+                Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Injury) > 0f, 6000), "the avalanche never reached the climber");
+            });
+        }
+
         // Burning Sun: in the open under a strong day sun, 2.5 % heat every 2 s.
         [Fact]
         public void BurningSunHeatsAClimberInTheOpen()
