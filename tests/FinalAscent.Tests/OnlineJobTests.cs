@@ -316,6 +316,7 @@ namespace FinalAscent.Tests
             finally
             {
                 if (scout != null) Object.Destroy(scout.gameObject);
+                FinalAscentDaily.Publish(false);
                 SetupWindowTests.Back();
                 Unlisted(server, url, online, joined);
             }
