@@ -100,12 +100,13 @@ internal static class FinalAscentNadirBank
         // The seed comes from the island's name, so the same name gives the same shape.
         FinalAscentExitLip.Ribbon ribbon = Shape((uint)FinalAscentGeneration.StableHash("nadirbank|" + place.Root.name));
         int quads, triangles;
-        // A descent is laid at zero and then reposed; any other placing is laid at its snapped
-        // offset.
+        // A descent is set back to level-4 zero out of its already turned island and then reposed;
+        // any other placing is laid at its snapped offset.
         GameObject frame = FinalAscentExitLip.Lay(ribbon, FinalAscentChain.AddOnParent(place), Name, place.Down ? Vector3.zero : FinalAscentExitLip.Snap(place.Offset),
             mesh.sharedMaterial, 0, ribbon.Count - 1, new FinalAscentExitLip.Hems { First = FrontHem, Last = BackHem, Sides = SideHem }, out quads, out triangles);
         if (place.Down && frame != null)
         {
+            frame.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             FinalAscentChain.Repose(frame.transform, place);
         }
         told.Add(place.Root.name + (place.Down ? " (descent, turned)" : "") + ' ' + quads + " quads, " + triangles + " triangles, "

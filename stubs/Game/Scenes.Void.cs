@@ -19,6 +19,10 @@ internal static partial class StandInScenes
         {
             PlacePath(segment, "Default/" + content[i], new Vector3(4f, 780f + 25f * i, 180f + 30f * i)).AddComponent<PropSpawner_Line>().height = 50f;
         }
+        // The island's ground at the entry, a plain flat square with a blank material (the bank at its front takes it).
+        GameObject ground = Place("Ground", segment, new Vector3(4f, 726.1f, 143f));
+        ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 100f, 4, 1);
+        ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
         // The tops, the plane's wreck up at the camp, the ambience in the middle of the wall.
         Place("Nadir Peak", segment, new Vector3(7f, 1001.5f, 440f));
         PlacePath(segment, "Default/Basalt final", new Vector3(0f, 990f, 420f));

@@ -147,13 +147,14 @@ namespace FinalAscent.Tests
         }
 
         // Jobs 6, 10: a descending Tropics gets its foot plateau and the floor patch from the camp before, its stage
-        // ends at the foot camp; a Kiln turned down after the Citadel gets the dome floor between them.
+        // ends at the foot camp; a Kiln turned down after the Citadel gets the dome floor between them; the turned
+        // Kiln's bridge and the turned Nadir's bank stand in their blocks' frames.
         [Fact]
         public void DescendingBlocksGetTheirFeetFloorsAndFootCamp()
         {
             try
             {
-                List<FinalAscentStage> stages = Build(1804, "ch=S,A,-T,M,Z,-K|cz=never");
+                List<FinalAscentStage> stages = Build(1804, "ch=S,A,-T,M,Z,-K,G,-N|cz=never");
                 Assert.Equal(FinalAscentDescent.FootFire(2), Fire(stages[2]));
                 Assert.Equal("FA_DescentFoot~3", FinalAscentDescent.GroundOf(2).name);
                 Assert.NotNull(FinalAscentChain.AddOnParent(FinalAscentChain.Instances[2]).Find("FA_DescentCampFloor~3"));
@@ -163,6 +164,9 @@ namespace FinalAscent.Tests
                 {
                     FinalAscentChain.FrameOf(down, out Vector3 origin, out Quaternion turn);
                     Assert.Equal((origin, turn), (down.Root.transform.position, down.Root.transform.rotation));
+                    // The Kiln's bridge and the Nadir's bank, laid on the turned root, stand in the same frame: turned once.
+                    Transform laid = down.Root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name is "FA_KilnBridge" or "FA_NadirBank");
+                    if (down.Kind != ChainKind.Tropics) Assert.Equal((origin, turn), (laid.position, laid.rotation));
                 }
             }
             finally
