@@ -100,13 +100,13 @@ internal static class FinalAscentNadirBank
         // The seed comes from the island's name, so the same name gives the same shape.
         FinalAscentExitLip.Ribbon ribbon = Shape((uint)FinalAscentGeneration.StableHash("nadirbank|" + place.Root.name));
         int quads, triangles;
-        // A descent is set back to level-4 zero out of its already turned island and then reposed;
-        // any other placing is laid at its snapped offset.
+        // The bank's points are in level-4 coordinates, and its island already stands moved (a descent also
+        // turned): it is set in the world at its snapped offset, a descent at level-4 zero and then reposed.
         GameObject frame = FinalAscentExitLip.Lay(ribbon, FinalAscentChain.AddOnParent(place), Name, place.Down ? Vector3.zero : FinalAscentExitLip.Snap(place.Offset),
             mesh.sharedMaterial, 0, ribbon.Count - 1, new FinalAscentExitLip.Hems { First = FrontHem, Last = BackHem, Sides = SideHem }, out quads, out triangles);
-        if (place.Down && frame != null)
+        if (frame != null)
         {
-            frame.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+            frame.transform.SetPositionAndRotation(place.Down ? Vector3.zero : FinalAscentExitLip.Snap(place.Offset), Quaternion.identity);
             FinalAscentChain.Repose(frame.transform, place);
         }
         told.Add(place.Root.name + (place.Down ? " (descent, turned)" : "") + ' ' + quads + " quads, " + triangles + " triangles, "

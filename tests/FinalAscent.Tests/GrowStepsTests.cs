@@ -43,6 +43,8 @@ namespace FinalAscent.Tests
                 Assert.Equal(Mood(before) + grow.y, Mood(root), 2);
                 Assert.Equal(2, root.Find(Segment + "Default/Trees").Cast<Transform>().Count(t => t.name == "Palms"));
                 Assert.Contains("wreck 'Plane' to", Log());
+                // The bank under its front stands with its island, at the island's snapped offset.
+                Assert.True(Vector3.Distance(root.position, root.GetComponentsInChildren<Transform>(true).First(t => t.name == "FA_NadirBank").position) < 1f);
 
                 MountainBuildTests.Build(1832, "ch=S,N*50|cz=never");
                 string spine = Segment + "Default/Base Rocks/NadirSpine";
