@@ -102,7 +102,7 @@ internal static class Prefabs
 
     private static GameObject Item(string name, params Type[] components)
     {
-        GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(Item), typeof(ItemCooking), typeof(LootData));
+        GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(BoxCollider), typeof(Item), typeof(ItemCooking), typeof(LootData));
         go.GetComponent<Item>().UIData.itemName = name;
         // The game's item database holds each of its items under its id.
         go.GetComponent<Item>().itemID = (ushort)ItemDatabase.Instance.itemLookup.Count;
@@ -174,7 +174,8 @@ internal static class Prefabs
                 continue;
             }
             go.layer = layer;
-            go.AddComponent<Rigidbody>();
+            // Damped as the game's character code drags its parts (0.9 of the speed kept a 0.02 s step).
+            go.AddComponent<Rigidbody>().linearDamping = 5.5f;
             CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
             capsule.radius = 0.1f;
             capsule.height = 0.3f;

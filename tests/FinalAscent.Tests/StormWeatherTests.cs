@@ -239,6 +239,7 @@ namespace FinalAscent.Tests
             }
             finally
             {
+                FinalAscentBallMode.Clear("test over");
                 End(scout);
             }
         }

@@ -121,6 +121,21 @@ namespace UnityEngine.StandIn
                     Time.inFixedStep = false;
                 }
             });
+            LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.FixedUpdate.PhysicsFixedUpdate), () =>
+            {
+                if (Physics.simulationMode == SimulationMode.FixedUpdate)
+                {
+                    Time.inFixedStep = true;
+                    try
+                    {
+                        Simulation.Step(Time.fixedDeltaTime);
+                    }
+                    finally
+                    {
+                        Time.inFixedStep = false;
+                    }
+                }
+            });
             LowLevel.PlayerLoop.SetNative(typeof(PlayerLoop.FixedUpdate.ScriptRunDelayedFixedFrameRate), () =>
             {
                 Time.inFixedStep = true;
@@ -161,7 +176,7 @@ namespace UnityEngine.StandIn
 
         /// <summary>
         /// Runs one frame by walking the current player loop: Time advances, keys pressed by PressKey turn current,
-        /// Start (once) then FixedUpdate, Update, Invoke timers and coroutines, particles, LateUpdate, end-of-frame coroutines,
+        /// Start (once) then FixedUpdate, the physics step, Update, Invoke timers and coroutines, particles, LateUpdate, end-of-frame coroutines,
         /// Destroy; systems the mod inserted in the loop run at their places. Scene loads asked for by
         /// SceneManager.LoadScene happen first.
         /// </summary>

@@ -281,6 +281,12 @@ namespace UnityEngine.StandIn
             {
                 go.AddComponent(collider);
             }
+            // The primitive's plain mesh, which its mesh collider (plane, quad, cylinder) holds too.
+            go.GetComponent<MeshFilter>().sharedMesh = Primitives.Of(type);
+            if (go.GetComponent<MeshCollider>() is MeshCollider mesh)
+            {
+                mesh.sharedMesh = Primitives.Of(type);
+            }
         }
     }
 }

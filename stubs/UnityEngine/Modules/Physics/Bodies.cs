@@ -1,6 +1,6 @@
 // Stand-in of the physics components (UnityEngine): Rigidbody, colliders, CharacterController, joints,
 // ConstantForce, PhysicsMaterial, Collision and ContactPoint, written from the mod's callers in src/.
-// Plain state: forces change the stored velocity as the force mode says; nothing is simulated.
+// Plain state: forces change the stored velocity as the force mode says; StandIn.Simulation moves the bodies.
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 // Stand-in of the physics module (UnityEngine): Physics, PhysicsScene, RaycastHit, RaycastCommand, QueryParameters,
 // contact modification types and enums, written from the mod's callers in src/.
-// No physics engine runs here: Simulate advances nothing. Rays, sphere casts and capsule checks are tested against
+// Simulate runs the stand-in's plain step (StandIn.Simulation), as the frame's physics slot does. Rays, sphere casts and capsule checks are tested against
 // the scene's active colliders (StandIn.Queries); the other overlap queries find nothing.
 using System;
 using System.Collections.Generic;
@@ -224,9 +224,7 @@ namespace UnityEngine
         {
         }
 
-        public static void Simulate(float step)
-        {
-        }
+        public static void Simulate(float step) => StandIn.Simulation.Step(step);
 
         public static void BakeMesh(int meshID, bool convex)
         {
@@ -254,6 +252,12 @@ namespace UnityEngine
             {
                 IgnoredPairs.Remove(key);
             }
+        }
+
+        internal static bool Ignored(Collider a, Collider b)
+        {
+            int x = a.GetInstanceID(), y = b.GetInstanceID();
+            return IgnoredPairs.Contains(x < y ? (x, y) : (y, x));
         }
 
         private static long LayerKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;

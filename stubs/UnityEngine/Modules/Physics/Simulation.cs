@@ -1,0 +1,206 @@
+// Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
+// Physics.Simulate: a non-kinematic body falls by Physics.gravity when useGravity, its damping wears its velocity off,
+// and it moves by its velocity until its bounds meet a solid collider's bounds, where it stops; a body held by a joint
+// keeps and wears off its velocity but stays where it is (no joints here). Then every pair of active colliders whose
+// bounds meet (one of them on a body; layers per the collision matrix) sends OnTriggerEnter once on each side and
+// OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision to both. No rotation, friction,
+// bounce or joints.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.StandIn
+{
+    internal static class Simulation
+    {
+        // The gap a stopped body keeps from the solid it stands on; bounds this close count as touching.
+        private const float Skin = 0.001f;
+
+        // The pairs that touched after the last step (by the colliders' ids), and whether each is a trigger pair.
+        private static Dictionary<(int, int), (Collider, Collider, bool)> touching = new Dictionary<(int, int), (Collider, Collider, bool)>();
+
+        internal static void Step(float dt)
+        {
+            List<Collider> live = Queries.Live().FindAll(c => c.bounds.size != Vector3.zero);
+            var owner = new Dictionary<Collider, Rigidbody>();
+            foreach (Collider c in live)
+            {
+                owner[c] = c.attachedRigidbody;
+            }
+            var held = new HashSet<Rigidbody>();
+            var joined = new HashSet<(Rigidbody, Rigidbody)>();
+            foreach (Object o in Registry.Find(typeof(Joint), false, false, false))
+            {
+                var joint = (Joint)o;
+                Rigidbody own = joint.GetComponent<Rigidbody>();
+                held.Add(own);
+                if (joint.connectedBody != null)
+                {
+                    held.Add(joint.connectedBody);
+                    if (!joint.enableCollision)
+                    {
+                        joined.Add((own, joint.connectedBody));
+                        joined.Add((joint.connectedBody, own));
+                    }
+                }
+            }
+            var hitAt = new Dictionary<Rigidbody, Vector3>();
+            foreach (Object o in Registry.Find(typeof(Rigidbody), false, false, false))
+            {
+                var body = (Rigidbody)o;
+                if (body.isKinematic)
+                {
+                    continue;
+                }
+                bool free = !held.Contains(body);
+                Vector3 v = body.linearVelocity + (body.useGravity && free ? Physics.gravity * dt : Vector3.zero);
+                body.linearVelocity = v / (1f + dt * body.linearDamping);
+                if (free)
+                {
+                    Move(body, dt, live, owner, joined, hitAt);
+                }
+            }
+            Contacts(live, owner, joined, hitAt);
+        }
+
+        private static bool Meets(Collider a, Rigidbody ra, Collider b, Rigidbody rb, HashSet<(Rigidbody, Rigidbody)> joined)
+        {
+            int la = a.gameObject.layer, lb = b.gameObject.layer;
+            int excludeA = a.excludeLayers.value | (ra != null ? ra.excludeLayers.value : 0);
+            int excludeB = b.excludeLayers.value | (rb != null ? rb.excludeLayers.value : 0);
+            return !Physics.GetIgnoreLayerCollision(la, lb) && !Physics.Ignored(a, b) && (excludeA & (1 << lb)) == 0
+                && (excludeB & (1 << la)) == 0 && (ra == null || rb == null || !joined.Contains((ra, rb)));
+        }
+
+        // The body's bounds swept along its motion: it stops short of the first solid bounds met (bounds it already
+        // overlaps do not hold it), its velocity then zero.
+        private static void Move(Rigidbody body, float dt, List<Collider> live, Dictionary<Collider, Rigidbody> owner, HashSet<(Rigidbody, Rigidbody)> joined, Dictionary<Rigidbody, Vector3> hitAt)
+        {
+            Vector3 d = body.linearVelocity * dt;
+            RigidbodyConstraints frozen = body.constraints;
+            d = new Vector3((frozen & RigidbodyConstraints.FreezePositionX) != 0 ? 0f : d.x, (frozen & RigidbodyConstraints.FreezePositionY) != 0 ? 0f : d.y, (frozen & RigidbodyConstraints.FreezePositionZ) != 0 ? 0f : d.z);
+            float length = d.magnitude;
+            if (length < 1e-9f)
+            {
+                return;
+            }
+            List<Collider> own = live.FindAll(c => owner[c] == body && !c.isTrigger);
+            float reach = length;
+            if (own.Count > 0)
+            {
+                Bounds box = own[0].bounds;
+                own.ForEach(c => box.Encapsulate(c.bounds));
+                foreach (Collider c in live)
+                {
+                    if (c.isTrigger || owner[c] == body || !own.Exists(o => Meets(o, body, c, owner[c], joined)))
+                    {
+                        continue;
+                    }
+                    Bounds solid = c.bounds;
+                    solid.extents += box.extents;
+                    if (!solid.Contains(box.center) && solid.IntersectRay(new Ray(box.center, d), out float at) && at < reach + Skin)
+                    {
+                        reach = Math.Max(0f, at - Skin);
+                    }
+                }
+            }
+            body.transform.position += d * (reach / length);
+            if (reach < length)
+            {
+                hitAt[body] = body.linearVelocity;
+                body.linearVelocity = Vector3.zero;
+            }
+        }
+
+        private static void Contacts(List<Collider> live, Dictionary<Collider, Rigidbody> owner, HashSet<(Rigidbody, Rigidbody)> joined, Dictionary<Rigidbody, Vector3> hitAt)
+        {
+            var now = new Dictionary<(int, int), (Collider, Collider, bool)>();
+            var sends = new List<Action>();
+            foreach (Collider a in live)
+            {
+                Rigidbody ra = owner[a];
+                if (ra == null)
+                {
+                    continue;
+                }
+                Bounds near = a.bounds;
+                near.Expand(Skin * 2f);
+                foreach (Collider b in live)
+                {
+                    Rigidbody rb = owner[b];
+                    if (rb == ra || (rb != null && b.GetInstanceID() < a.GetInstanceID()) || !near.Intersects(b.bounds) || !Meets(a, ra, b, rb, joined))
+                    {
+                        continue;
+                    }
+                    bool trigger = a.isTrigger || b.isTrigger;
+                    if (!trigger && ra.isKinematic && (rb == null || rb.isKinematic))
+                    {
+                        continue;
+                    }
+                    var key = (a.GetInstanceID(), b.GetInstanceID());
+                    now[key] = (a, b, trigger);
+                    if (touching.ContainsKey(key))
+                    {
+                        continue;
+                    }
+                    if (trigger)
+                    {
+                        sends.Add(() => Send(a, ra, "OnTriggerEnter", b));
+                        sends.Add(() => Send(b, rb, "OnTriggerEnter", a));
+                    }
+                    else
+                    {
+                        Vector3 va = hitAt.TryGetValue(ra, out Vector3 was) ? was : ra.linearVelocity;
+                        Vector3 vb = rb == null ? Vector3.zero : hitAt.TryGetValue(rb, out Vector3 wasB) ? wasB : rb.linearVelocity;
+                        sends.Add(() => Send(a, ra, "OnCollisionEnter", Touch(a, b, va - vb)));
+                        sends.Add(() => Send(b, rb, "OnCollisionEnter", Touch(b, a, vb - va)));
+                    }
+                }
+            }
+            foreach (KeyValuePair<(int, int), (Collider, Collider, bool)> pair in touching)
+            {
+                (Collider a, Collider b, bool trigger) = pair.Value;
+                if (trigger && !now.ContainsKey(pair.Key) && Object.IsAlive(a) && Object.IsAlive(b))
+                {
+                    sends.Add(() => Send(a, a.attachedRigidbody, "OnTriggerExit", b));
+                    sends.Add(() => Send(b, b.attachedRigidbody, "OnTriggerExit", a));
+                }
+            }
+            touching = now;
+            sends.ForEach(send => send());
+        }
+
+        // The collision as self sees it: the other collider, one contact in the middle of where the bounds meet, its
+        // normal along the axis they overlap least, pointing from the other to self.
+        private static Collision Touch(Collider self, Collider other, Vector3 relative)
+        {
+            Bounds a = self.bounds, b = other.bounds;
+            Vector3 lo = Vector3.Max(a.min, b.min), hi = Vector3.Min(a.max, b.max);
+            int axis = 0;
+            for (int i = 1; i < 3; i++)
+            {
+                if (hi[i] - lo[i] < hi[axis] - lo[axis])
+                {
+                    axis = i;
+                }
+            }
+            Vector3 normal = Vector3.zero;
+            normal[axis] = a.center[axis] >= b.center[axis] ? 1f : -1f;
+            var contact = new ContactPoint { m_This = self, m_Other = other, point = (lo + hi) * 0.5f, normal = normal };
+            return new Collision { m_Collider = other, m_Contacts = new[] { contact }, relativeVelocity = relative };
+        }
+
+        // A message goes to the collider's object and to its body's object when that is another.
+        private static void Send(Collider self, Rigidbody body, string message, object value)
+        {
+            if (!Object.IsAlive(self) || !self.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            self.gameObject.SendMessage(message, value, SendMessageOptions.DontRequireReceiver);
+            if (Object.IsAlive(body) && body.gameObject != self.gameObject)
+            {
+                body.gameObject.SendMessage(message, value, SendMessageOptions.DontRequireReceiver);
+            }
+        }
+    }
+}
