@@ -102,7 +102,9 @@ internal static class Prefabs
 
     private static GameObject Item(string name, params Type[] components)
     {
-        GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(BoxCollider), typeof(Item), typeof(ItemCooking), typeof(LootData));
+        GameObject go = Plain("0_Items/" + name, typeof(Rigidbody), typeof(Item), typeof(ItemCooking), typeof(LootData));
+        // A plain box stands for the item's collider.
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
         go.GetComponent<Item>().UIData.itemName = name;
         // The game's item database holds each of its items under its id.
         go.GetComponent<Item>().itemID = (ushort)ItemDatabase.Instance.itemLookup.Count;

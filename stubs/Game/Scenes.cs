@@ -188,11 +188,12 @@ internal static partial class StandInScenes
         Transform desert = roots["Mesa"].transform.Find("Desert_Segment");
         PlacePath(desert, "Wall/Rocks/Edge", desert.position).AddComponent<PropSpawner>();
 
-        // The Alpine's ground, a plain flat square on the terrain layer with a blank material; its boulder spawner; and
+        // The Alpine's ground, a plain flat square facing up with its collider on the terrain layer and a blank material; its boulder spawner; and
         // a boulder of its cliffs in the segment's ice.
         GameObject snowGround = Place("Terrain", snow, snow.position);
         snowGround.layer = LayerMask.NameToLayer("Terrain");
-        snowGround.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 0f, 0f, 400f, 4, 1);
+        snowGround.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 400f, 0f, 0f, 4, 1);
+        snowGround.AddComponent<MeshCollider>().sharedMesh = snowGround.GetComponent<MeshFilter>().sharedMesh;
         snowGround.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Snow" };
         if (boulder == null)
         {

@@ -17,43 +17,35 @@ namespace FinalAscent.Tests
         {
         }
 
-        // A summoned supply drop finds ground 40-60 m from the climber (a box collider laid under them), and a
-        // luggage crate from the game's prefabs falls from 250-300 m above it. Where the fall stops (set here, as
-        // nothing simulates), the crate is laid on the box's top, sunk 3 cm.
+        // Job 41: a summoned crate falls 250-300 m onto the ground 40-60 m from the climber, is laid on it sunk 3 cm,
+        // and opened spills its loot onto the ground.
         [Fact]
-        public void SupplyDropLandsACrateOnTheGroundUnderTheClimber()
+        public void SupplyCrateLandsBesideTheClimberAndSpillsItsItems()
         {
-            PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
-            var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };
-            ground.transform.position = new Vector3(0f, -1f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(300f, 2f, 300f);
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            FinalAscentSupplyCrate crate = null;
+            Character scout = ContactJobTests.Climber();
+            GameObject crate = null;
             try
             {
                 FinalAscentSupplyDrop.Summon();
-                Assert.True(Host.RunFramesUntil(() => (crate = Object.FindObjectOfType<FinalAscentSupplyCrate>()) != null, 900), "no crate fell");
+                Assert.True(Host.RunFramesUntil(() => (crate = Object.FindObjectOfType<FinalAscentSupplyCrate>()?.gameObject) != null, 900), "no crate fell");
                 Vector3 sky = crate.transform.position;
-                Assert.InRange(new Vector2(sky.x, sky.z).magnitude, 39f, 61f);
-                Assert.InRange(sky.y, 250f, 300f);
-                Assert.NotNull(crate.GetComponent<Luggage>());
-
-                crate.transform.position = new Vector3(sky.x, 0.8f, sky.z);
-                crate.transform.rotation = Quaternion.identity;
-                Rigidbody rig = crate.GetComponent<Rigidbody>();
-                rig.linearVelocity = Vector3.zero;
-                rig.angularVelocity = Vector3.zero;
-                Assert.True(Host.RunFramesUntil(() => crate.Rested, 120), "the crate never came to rest");
-                Assert.True(FinalAscentSupplyDrop.Waiting(crate.GetComponent<PhotonView>().ViewID, out Pose pose));
-                Assert.Equal(0.5f - 0.03f, pose.position.y, 3);
+                Assert.InRange(new Vector2(sky.x - scout.Center.x, sky.z - scout.Center.z).magnitude, 39f, 61f);
+                Assert.InRange(sky.y - ContactJobTests.Alpine.y, 250f, 300f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSupplyDrop.Waiting(crate.GetComponent<PhotonView>().ViewID, out _), 1500), "the crate never came to rest");
+                FinalAscentSupplyDrop.Waiting(crate.GetComponent<PhotonView>().ViewID, out Pose pose);
+                Assert.Equal(ContactJobTests.Alpine.y + 0.5f - 0.03f, pose.position.y, 2);
                 Assert.Equal(sky.x, pose.position.x, 3);
+
+                int before = Item.ALL_ITEMS.Count;
+                crate.GetComponent<Luggage>().Interact_CastFinished(scout);
+                Assert.Equal(before + 1, Item.ALL_ITEMS.Count);
+                Item loot = Item.ALL_ITEMS[before];
+                Host.RunFrames(60);
+                Assert.Equal(ContactJobTests.Alpine.y, loot.GetComponent<Collider>().bounds.min.y, 2);
             }
             finally
             {
-                if (crate != null) Object.Destroy(crate.gameObject);
-                Object.Destroy(body);
-                Object.Destroy(ground);
+                ContactJobTests.End(scout.gameObject, crate);
             }
         }
 

@@ -48,7 +48,8 @@ namespace FinalAscent.Tests
             Host.LoadScene("Airport");
         }
 
-        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools and pushes.
+        // Without the scene's wind sphere the dust visual is null on purpose; the gale still cools and pushes, the body's
+        // damping levelling its speed off (well under 100 m/s after six seconds more).
         [Fact]
         public void WindstormWithoutItsWindSphereStillCoolsAndPushes()
         {
@@ -61,6 +62,8 @@ namespace FinalAscent.Tests
                 Host.RunFrames(100);
                 Assert.True(scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot) < 0.49f, "the gale never cooled");
                 Assert.True(scout.refs.hip.Rig.linearVelocity.magnitude > 0f, "the gale never pushed");
+                Host.RunFrames(300);
+                Assert.InRange(scout.refs.hip.Rig.linearVelocity.magnitude, 1f, 100f);
             }
             finally
             {

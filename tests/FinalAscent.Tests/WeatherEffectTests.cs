@@ -75,7 +75,8 @@ namespace FinalAscent.Tests
             });
         }
 
-        // Antigravity: once the field is strong, the climber's body is pulled upward and stamina does not come back.
+        // Antigravity: once the field is strong, the climber's body is pulled upward at a speed that stops growing, and
+        // stamina does not come back.
         [Fact]
         public void AntigravityLiftsTheClimberAndHoldsStaminaBack()
         {
@@ -85,6 +86,11 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => FinalAscentAntigrav.Lifting, 600), "the field never lifted");
                 Host.RunFrames(30);
                 Assert.True(scout.refs.hip.Rig.linearVelocity.y > 0.5f, "the hip was not pulled up: " + scout.refs.hip.Rig.linearVelocity);
+                // The body's damping wears the pull's speed off: the rise levels off.
+                Host.RunFrames(300);
+                float rising = scout.refs.hip.Rig.linearVelocity.y;
+                Host.RunFrames(300);
+                Assert.Equal(rising, scout.refs.hip.Rig.linearVelocity.y, 1);
                 Assert.Equal(0.5f, scout.data.currentStamina);
             });
         }

@@ -1,5 +1,5 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
-// Physics.Simulate: a non-kinematic body falls by Physics.gravity when useGravity, its damping wears its velocity off,
+// Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping wears its velocities off,
 // and it moves by its velocity until its bounds meet a solid collider's bounds, where it stops; a body held by a joint
 // keeps and wears off its velocity but stays where it is (no joints here). Then every pair of active colliders whose
 // bounds meet (one of them on a body; layers per the collision matrix) sends OnTriggerEnter once on each side and
@@ -47,13 +47,14 @@ namespace UnityEngine.StandIn
             foreach (Object o in Registry.Find(typeof(Rigidbody), false, false, false))
             {
                 var body = (Rigidbody)o;
-                if (body.isKinematic)
+                if (body.isKinematic || body.IsSleeping())
                 {
                     continue;
                 }
                 bool free = !held.Contains(body);
                 Vector3 v = body.linearVelocity + (body.useGravity && free ? Physics.gravity * dt : Vector3.zero);
                 body.linearVelocity = v / (1f + dt * body.linearDamping);
+                body.angularVelocity /= 1f + dt * body.angularDamping;
                 if (free)
                 {
                     Move(body, dt, live, owner, joined, hitAt);
