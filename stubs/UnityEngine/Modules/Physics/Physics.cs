@@ -1,7 +1,8 @@
 // Stand-in of the physics module (UnityEngine): Physics, PhysicsScene, RaycastHit, RaycastCommand, QueryParameters,
 // contact modification types and enums, written from the mod's callers in src/.
-// Simulate runs the stand-in's plain step (StandIn.Simulation), as the frame's physics slot does. Rays, sphere casts and capsule checks are tested against
-// the scene's active colliders (StandIn.Queries); the other overlap queries find nothing.
+// Simulate runs the stand-in's plain step (StandIn.Simulation), as the frame's physics slot does. Rays, sphere casts
+// and capsule checks are tested against the scene's active colliders (StandIn.Queries); the other overlap queries find
+// nothing.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;

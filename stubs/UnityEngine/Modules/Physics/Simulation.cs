@@ -1,10 +1,10 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
-// Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping wears its velocities off,
-// and it moves by its velocity until its bounds meet a solid collider's bounds, where it stops; a body held by a joint
-// keeps and wears off its velocity but stays where it is (no joints here). Then every pair of active colliders whose
-// bounds meet (one of them on a body; layers per the collision matrix) sends OnTriggerEnter once on each side and
-// OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision to both. No rotation, friction,
-// bounce or joints.
+// Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
+// wears its velocities off, and it moves by its velocity until its bounds meet a solid collider's bounds, where it
+// stops; a body held by a joint keeps and wears off its velocity but stays where it is (no joints here). Then every
+// pair of active colliders whose bounds meet (one of them on a body; layers per the collision matrix) sends
+// OnTriggerEnter once on each side and OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision
+// to both. No rotation, friction, bounce or joints.
 using System;
 using System.Collections.Generic;
 
