@@ -321,6 +321,8 @@ namespace TrueFinalAscent
         internal static Vector3 GrowthOf(ChainBlock block)
         {
             if (block.Scale == 0) return Vector3.zero;
+            // A flat Shore grows along its layout only, so its exit stays on the flats.
+            if (FinalAscentShoreFlat.IsFlat(block)) return new Vector3(0f, 0f, Round16((block.Percent / 100f - 1f) * FlatWhole));
             PlanRow row = PlanOf(block.Kind);
             // Growth applies only to unmodded blocks with a nonzero scale whose percent is an
             // exact key in the row's table; anything else grows by nothing.
@@ -426,7 +428,8 @@ namespace TrueFinalAscent
 
         internal static void Apply()
         {
-            bool scaled = FinalAscentBuilder.ChainBuild && FinalAscentChain.HasScale(FinalAscentChain.Run);
+            // A flat Shore is built at any percent, so its run counts as scaled.
+            bool scaled = FinalAscentBuilder.ChainBuild && (FinalAscentChain.HasScale(FinalAscentChain.Run) || FinalAscentShoreFlat.Places.Count > 0);
             // The grown-root set and the tile maps belong to one plan. When scaling is off, or the
             // first instance is no longer the one they were built for, they are cleared so keys
             // from a previous build cannot make a fresh root look already grown.
@@ -451,7 +454,7 @@ namespace TrueFinalAscent
                 {
                     switch (place.Kind)
                     {
-                        case ChainKind.Shore: GrowShore(place, place.Percent); break;
+                        case ChainKind.Shore: if (place.Flat) GrowShoreFlat(place); else GrowShore(place, place.Percent); break;
                         case ChainKind.Tropics: GrowTropics(place, place.Percent); break;
                         case ChainKind.Roots: GrowRoots(place, place.Percent); break;
                         case ChainKind.Alpine: GrowAlpine(place, place.Percent); break;
@@ -492,7 +495,7 @@ namespace TrueFinalAscent
 
         internal static void AfterGeneration()
         {
-            if (!FinalAscentBuilder.ChainBuild || !FinalAscentChain.HasScale(FinalAscentChain.Run)) return;
+            if (!FinalAscentBuilder.ChainBuild || !FinalAscentChain.HasScale(FinalAscentChain.Run) && FinalAscentShoreFlat.Places.Count == 0) return;
             foreach (ChainInstance place in Scaled())
             {
                 try
@@ -539,9 +542,9 @@ namespace TrueFinalAscent
 
         internal static bool Grows(ChainInstance place)
         {
-            // Only unmodded places whose size is not 100 grow. They must own themselves, except
-            // dome kinds, which grow even when owned by another place.
-            return place != null && place.Percent != 100 && place.ModId == null
+            // Only unmodded places whose size is not 100 grow, and flat Shores at any size. They must
+            // own themselves, except dome kinds, which grow even when owned by another place.
+            return place != null && (place.Percent != 100 || place.Flat) && place.ModId == null
                 && (place.Owner == place.Index || FinalAscentChain.IsDome(place.Kind));
         }
 

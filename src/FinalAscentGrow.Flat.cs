@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -15,6 +16,159 @@ namespace TrueFinalAscent
     /// </summary>
     internal static partial class FinalAscentGrow
     {
+        /// <summary>
+        /// The Flat Shore build: the cliff moved down and back, the arrival front cleared, the field's
+        /// ground laid on the terrain layer, then the canyon, the island tiles, the rest, the statue and
+        /// caves, the canyon's air and decor, the sea floor and the paint, each as one step; the build
+        /// is kept for after generation.
+        /// </summary>
+        private static void GrowShoreFlat(ChainInstance place)
+        {
+            var plan = FinalAscentShoreFlat.LayoutFor(place);
+            Transform root = place.Root.transform;
+            Transform segment = FinalAscentBuilder.DeepFindPublic(root, ShoreSegmentName);
+            Transform terrain = place.Terrain != null ? place.Terrain.transform : null;
+            Transform camp = place.Campfire != null ? place.Campfire.transform : null;
+            // The ground is the terrain's own child on the terrain layer.
+            Transform ground = null;
+            for (int c = 0; terrain != null && c < terrain.childCount; c++)
+                if (terrain.GetChild(c).gameObject.layer == TerrainLayer) ground = terrain.GetChild(c);
+            if (plan == null || segment == null || camp == null || ground == null)
+            {
+                Plugin.Log.LogError(Tag + " Grow Shore slot " + (place.Index + 1) + ": flat parts missing (plan " + (plan != null)
+                    + ", segment " + (segment != null) + ", camp " + (camp != null) + ", ground " + (ground != null) + ") - left as built.");
+                return;
+            }
+            ForgetFlatMeshes = FlatForgetMeshes;
+            FlatTimes.Clear();
+            string say = Tag + " Grow Shore slot " + (place.Index + 1) + " p" + place.Percent.ToString("000") + ": flat ";
+            try
+            {
+                Vector3 o = root.position;
+                Transform bottom = FinalAscentBuilder.DeepFindPublic(root, "WallBottom");
+                Transform top = FinalAscentBuilder.DeepFindPublic(root, "WallTop");
+                Material sand = FinalAscentGapFill.GroundMaterial(ground.gameObject, TerrainLayer);
+                MeshRenderer chunk = bottom != null ? bottom.GetComponentInChildren<MeshRenderer>(true) : null;
+                Material stone = chunk != null ? chunk.sharedMaterial : sand;
+                var sands = new List<Transform>();
+                var rocks = new List<Transform>();
+                uint print = Print("flat", place.Percent, place.Grow.z);
+                // The segment's spawners where they stand, and the plateau's among them.
+                var before = new Dictionary<PropSpawner, Vector3>();
+                var plateau = new List<PropSpawner>();
+                foreach (PropSpawner spawner in segment.GetComponentsInChildren<PropSpawner>(true))
+                {
+                    before[spawner] = spawner.transform.position;
+                    string group = spawner.transform.parent.name;
+                    if (group == "PlateauProps" || group == "PlateauRocks") plateau.Add(spawner);
+                }
+                float wash = o.y + 13f;
+                Plugin.Log.LogInfo(say + "cliff: " + FlatStep(place, "cliff", () =>
+                {
+                    List<MeshFilter> bottomChunks = bottom != null ? ShoreChunks(bottom) : new List<MeshFilter>();
+                    List<MeshFilter> topChunks = top != null ? ShoreChunks(top) : new List<MeshFilter>();
+                    ShoreLower(place, place.Percent, -FinalAscentShoreFlat.CliffDrop, segment, camp, bottomChunks, topChunks, null, 0,
+                        new List<ShoreJob>(), TileCountOf(place), new ShoreSquashMap { F = FinalAscentShoreFlat.Cliff, Run = plan.Shift, Wall = bottom != null ? bottom.parent : null, Wash = wash });
+                    return "moved down " + FinalAscentShoreFlat.CliffDrop.ToString("0.##", Inv) + " and back " + plan.Shift.ToString("0.##", Inv);
+                }) + ".");
+                Plugin.Log.LogInfo(say + "front: " + FlatStep(place, "front", () => FlatDropFront(place, root, ground, before)) + ".");
+                FinalAscentExitLip.Field f = null;
+                FlatCanyonMarch march = null;
+                Plugin.Log.LogInfo(say + "field: " + FlatStep(place, "field", () =>
+                {
+                    f = FinalAscentExitLip.Sample(new FinalAscentExitLip.Profile
+                    {
+                        X0 = -200f, Z0 = FinalAscentShoreFlat.FrontZ, Nx = 100,
+                        Nz = Mathf.CeilToInt((plan.FieldEnd - FinalAscentShoreFlat.FrontZ) / FinalAscentExitLip.Cell),
+                        Height = (x, z) => FinalAscentShoreFlat.Height(plan, x, z), Inside = (x, z) => true
+                    });
+                    FlatFields[place.Index] = f;
+                    FlatCavesReady = FlatCaveAheadOf(plan, f);
+                    if (plan.Canyon != null)
+                    {
+                        var watch = Stopwatch.StartNew();
+                        march = new FlatCanyonMarch { Hole = FinalAscentShoreFlat.CanyonHoles(plan, f), Fine = new bool[f.Shape.Nx, f.Shape.Nz] };
+                        march.Regions = FinalAscentShoreFlat.CanyonRegionsOf(plan, f, march.Hole);
+                        march.Pieces = march.Regions.Select(r => FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, r)).ToArray();
+                        march.Far = march.Regions.Select(r => FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, FinalAscentShoreFlat.CanyonFarRegionOf(r))).ToArray();
+                        march.Ms = watch.ElapsedMilliseconds;
+                        FlatCanyonMarched.Add(place.Index);
+                    }
+                    print = Print(print, FinalAscentExitLip.Print(f));
+                    return FlatGround(plan, f, march != null ? march.Hole : null, o, segment, sand, sands);
+                }) + ".");
+                if (march != null)
+                {
+                    Plugin.Log.LogInfo(say + "canyon: " + FlatStep(place, "canyon", () =>
+                    {
+                        string laid = FlatCanyonLay(place, plan, march, o, segment, sand, stone, sands, ref print, out GameObject rock, out GameObject floor);
+                        rocks.Add(rock.transform);
+                        return laid + ", " + FlatGrowthStart(place, plan);
+                    }) + ".");
+                }
+                Plugin.Log.LogInfo(say + "island tiles: " + FlatStep(place, "island tiles", () => FlatDressTiles(place, plan, o, segment, wash, plateau, ref print)) + ".");
+                if (plan.Rest != null)
+                    Plugin.Log.LogInfo(say + "rest: " + FlatStep(place, "rest", () => FlatRest(place, plan, o, segment, sand, sands, plateau, ref print)) + ".");
+                Plugin.Log.LogInfo(say + "statue and caves: " + FlatStep(place, "statue and caves", () => FlatStatueAndCaves(place, plan, o, segment, sand, stone, sands, plateau, ref print)) + ".");
+                if (plan.Canyon != null)
+                {
+                    Plugin.Log.LogInfo(say + "canyon hooks: " + FlatCanyonHooks(place, plan, o, segment, ref print) + ".");
+                    Plugin.Log.LogInfo(say + "canyon decor: " + FlatStep(place, "canyon decor", () => FlatCanyonDecor(place, plan, o, segment, CanyonOxyOf(place.Index), ref print)) + ".");
+                }
+                var run = new FlatFloorRun { Print = print };
+                IEnumerator floorParts = FlatSeaFloorParts(place, plan, o, segment, plateau, run);
+                while (FlatNextPart(place, "sea floor", floorParts)) { }
+                Plugin.Log.LogInfo(say + "sea floor: " + run.Said + ".");
+                Plugin.Log.LogInfo(say + "paint: " + FlatStep(place, "paint", () => FlatPaint(segment, ground, new[] { bottom, top }, sands, rocks) + " painters") + ".");
+                Plugin.Log.LogInfo(say + "own ground: " + FlatStep(place, "own ground", () => FlatOwnGround(place) + " spawners") + ".");
+                FlatKept[place.Index] = new FlatBuilt { Place = place, Plan = plan, Segment = segment };
+                LogPrint(place, "flat build", run.Print);
+            }
+            finally
+            {
+                FlatBuildEnd();
+                Plugin.Log.LogInfo(say + "build ms: " + FlatTimesOf() + ".");
+            }
+        }
+
+        /// <summary>The field's ground: its laid cells off the canyon and the caves, in chunks of 16 by 16 cells
+        /// on the terrain layer, each with its collider; the chunks join the sands.</summary>
+        private static string FlatGround(FinalAscentShoreFlat.Layout plan, FinalAscentExitLip.Field f, bool[,] hole, Vector3 o,
+            Transform segment, Material sand, List<Transform> sands)
+        {
+            bool[,] caves = FlatCaveHoles(plan, f);
+            int nx = f.Shape.Nx, nz = f.Shape.Nz, chunks = 0, cells = 0, triangles = 0;
+            for (int cx = 0; cx < nx; cx += 16)
+                for (int cz = 0; cz < nz; cz += 16)
+                {
+                    var part = new FinalAscentExitLip.Field { Shape = f.Shape, Corner = f.Corner, In = new bool[nx, nz] };
+                    for (int i = cx; i < Mathf.Min(nx, cx + 16); i++)
+                        for (int j = cz; j < Mathf.Min(nz, cz + 16); j++)
+                            part.In[i, j] = f.In[i, j] && (hole == null || !hole[i, j]) && !caves[i, j];
+                    GameObject go = FinalAscentExitLip.Lay(part, segment, FlatFieldName + " " + chunks.ToString(Inv), Vector3.zero, sand,
+                        null, null, out int laid, out int tris);
+                    if (go == null) continue;
+                    go.transform.position = o;
+                    go.layer = TerrainLayer;
+                    FlatBedMeshes.Add(go.GetComponent<MeshFilter>().sharedMesh);
+                    sands.Add(go.transform);
+                    chunks++;
+                    cells += laid;
+                    triangles += tris;
+                }
+            return string.Format(Inv, "{0} x {1} cells sampled, ground {2} chunks, {3} cells, {4} triangles", nx, nz, chunks, cells, triangles);
+        }
+
+        /// <summary>Destroys the flats' own meshes at the run's end; returns how many.</summary>
+        private static int FlatForgetMeshes()
+        {
+            int gone = 0;
+            foreach (Mesh mesh in FlatBedMeshes)
+                if (mesh != null) { UnityEngine.Object.Destroy(mesh); gone++; }
+            FlatBedMeshes.Clear();
+            return gone;
+        }
+
         private static string FlatRest(ChainInstance place, FinalAscentShoreFlat.Layout plan,
             Vector3 o, Transform segment, Material sand, List<Transform> sands,
             List<PropSpawner> plateau, ref uint print)

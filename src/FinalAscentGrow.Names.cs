@@ -34,7 +34,7 @@ namespace TrueFinalAscent
         internal const string AlpineStormPath = "AlpineStormPath"; // guess
 
         // ---- Shore: names and paths ----
-        internal const string ShoreSegmentName = "ShoreSegmentName"; // guess
+        internal const string ShoreSegmentName = "Segment_Biome_Derelict"; // the Shore's variant holder: ShoreRowsFor matches it against the catalogue's Segment
         internal const string ShoreCampName = "ShoreCampName"; // guess
         internal const string ShoreBottomPath = "ShoreBottomPath"; // guess
         internal const string ShoreTopPath = "ShoreTopPath"; // guess

@@ -335,9 +335,9 @@ namespace TrueFinalAscent
 
         internal static void RestFor(ChainInstance place)
         {
-            // Caldera gets no rest here even when HasRest allows one.
+            // Caldera gets no rest here even when HasRest allows one; a flat Shore dresses its own (FlatRest).
             if (place == null || place.Root == null || !HasRest(place.Kind, place.Percent)
-                || place.Kind == ChainKind.Caldera)
+                || place.Kind == ChainKind.Caldera || place.Flat)
             {
                 return;
             }

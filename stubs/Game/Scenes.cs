@@ -141,6 +141,7 @@ internal static partial class StandInScenes
 
         // The variant sets the mod draws from by the seed, each under its holder in its segment.
         Variants(beach, "Segment_Biome_Derelict", false, "Default", "BlackSand", "BlueBeach", "JellyHell", "RedBeach", "SnakeBeach");
+        BuildShore(beach);
         Variants(roots["Tropics"].transform.Find("Jungle_Segment"), "Segment_Biome_Jungle", false, "Bombs", "Ivy", "Lava", "Pillars", "SkyJungle", "Thorny");
         Variants(roots["Roots"].transform.Find("Roots Segment"), "Segment_Biome_Cave", true, "- Redwoods Default Variant", "- Cave Mania Variant",
             "- Deep Water variant", "- Redwood Clearcut Variant", "- redwoods deep woods Variant");
