@@ -26,10 +26,10 @@ namespace TrueFinalAscent
             for (int i = 0; i < plan.Ruins.Count; i++)
             {
                 FinalAscentShoreFlat.FloorSpot g = plan.Ruins[i];
-                Transform look = looks[Mathf.Clamp(g.Look, 0, looks.Length - 1)];
+                Transform look = looks.Length > 0 ? looks[Mathf.Clamp(g.Look, 0, looks.Length - 1)] : null;
                 // If the planned look is empty, this takes the first filled slot instead. When
-                // every slot is empty, look stays null.
-                for (int j = 0; looks[Mathf.Clamp(g.Look, 0, looks.Length - 1)] == null && j < looks.Length && look == null; j++) look = looks[j];
+                // every slot is empty (or no ruin is named), look stays null.
+                for (int j = 0; j < looks.Length && looks[Mathf.Clamp(g.Look, 0, looks.Length - 1)] == null && look == null; j++) look = looks[j];
                 // The looks never change inside this loop, so if one ruin finds none, no later
                 // ruin can either.
                 if (look == null) break;

@@ -89,8 +89,16 @@ namespace TrueFinalAscent
                         var watch = Stopwatch.StartNew();
                         march = new FlatCanyonMarch { Hole = FinalAscentShoreFlat.CanyonHoles(plan, f), Fine = new bool[f.Shape.Nx, f.Shape.Nz] };
                         march.Regions = FinalAscentShoreFlat.CanyonRegionsOf(plan, f, march.Hole);
-                        march.Pieces = march.Regions.Select(r => FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, r)).ToArray();
-                        march.Far = march.Regions.Select(r => FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, FinalAscentShoreFlat.CanyonFarRegionOf(r))).ToArray();
+                        march.Pieces = new FinalAscentShoreFlat.CanyonPiece[march.Regions.Count];
+                        march.Far = new FinalAscentShoreFlat.CanyonPiece[march.Regions.Count];
+                        // Each region marches on its own, as the canyon's self-test marches them; a tile, not a
+                        // detail box, gets its coarser far twin.
+                        System.Threading.Tasks.Parallel.For(0, march.Regions.Count, k =>
+                        {
+                            march.Pieces[k] = FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, march.Regions[k]);
+                            if (!march.Regions[k].Box)
+                                march.Far[k] = FinalAscentShoreFlat.CanyonPieceOf(plan, f, march.Hole, FinalAscentShoreFlat.CanyonFarRegionOf(march.Regions[k]));
+                        });
                         march.Ms = watch.ElapsedMilliseconds;
                         FlatCanyonMarched.Add(place.Index);
                     }
