@@ -278,19 +278,122 @@ namespace TrueFinalAscent
             return work;
         }
 
-        // Not recovered from the callers: how a coral head is drawn; the heads count as done, none drawn.
+        // Draws the coral heads from NextHead on within the budget: a base that carries a piece becomes its foot
+        // (FlatCoralBase, which settles it and gives its top), and every piece becomes reef-parented collider geometry
+        // (FlatCoralPiece) dropped by its base's planned top less its settled top, a free piece onto the sand
+        // (FlatCoralSand); the perching pieces are kept for the starfish. The heads are done when all are drawn.
         private static void FlatCoralHeads(FlatCoralWork work, FinalAscentShoreFlat.Layout plan, Vector3 origin, FlatFloorBuilt floor,
             List<GameObject> rocks, List<GameObject> clusters, ref uint print, float budgetMs)
         {
-            work.NextHead = work.Heads.Count;
-            work.HeadsDone = true;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (work.NextHead < work.Heads.Count && watch.ElapsedMilliseconds < budgetMs)
+            {
+                int k = work.NextHead++;
+                FinalAscentShoreFlat.CoralHead planned = work.Heads[k];
+                var head = new FlatHeadBuilt();
+                var drops = new float[planned.Bases.Count];
+                for (int b = 0; b < planned.Bases.Count; b++)
+                {
+                    FinalAscentShoreFlat.CoralBase cb = planned.Bases[b];
+                    if (b == 0) head.Foot = origin + new Vector3(cb.X, cb.Ground, cb.Z);
+                    if (!CoralCarried(planned, b) || rocks.Count + clusters.Count == 0) continue;
+                    GameObject foot = FlatCoralBase(cb, origin, floor, rocks, clusters, k, b, out float top);
+                    if (foot == null) continue;
+                    head.Pieces.Add(foot);
+                    work.BaseCount++;
+                    drops[b] = origin.y + cb.Ground + cb.Rise - top;
+                }
+                for (int i = 0; i < planned.Pieces.Count; i++)
+                {
+                    FinalAscentShoreFlat.CoralPiece piece = planned.Pieces[i];
+                    float drop = piece.OnBase >= 0 && piece.OnBase < drops.Length ? drops[piece.OnBase] : piece.Y - FlatCoralSand(plan, piece);
+                    GameObject made = FlatCoralPiece(piece, origin, floor, work.Map, work.Physics, drop,
+                        "TFA_Coral" + (k + 1).ToString(CultureInfo.InvariantCulture) + "_" + (i + 1).ToString(CultureInfo.InvariantCulture), work.Poses);
+                    head.Pieces.Add(made);
+                    work.PerKind[Mathf.Clamp((int)piece.Kind, 0, work.PerKind.Length - 1)]++;
+                    if (FinalAscentShoreFlat.CoralScenery(piece.Kind)) work.Scenery++; else work.Solid++;
+                    if (piece.Perch) head.Perches.Add(made.transform.position);
+                    print = Print(print, made.name, made.transform.position - origin);
+                }
+                floor.Heads.Add(head);
+            }
+            work.HeadsDone = work.NextHead >= work.Heads.Count;
         }
 
-        // Not recovered from the callers: how the drawn corals are merged per cell; with none drawn there are no cells.
+        // Merges the drawn corals cell by cell (64 m) within the budget: per cell one near and one far mesh of the coral
+        // kit's detail and far data, a submesh per skin, under the reef and kept with the floor's corals.
         private static void FlatCoralCells(FlatCoralWork work, Vector3 origin, FlatFloorBuilt floor, float budgetMs)
         {
-            work.Order ??= new List<long>();
-            work.NextCell = work.Order.Count;
+            if (work.Order == null)
+            {
+                work.ByCell = new Dictionary<long, List<FlatCoralPose>>();
+                work.Order = new List<long>();
+                foreach (FlatCoralPose pose in work.Poses)
+                {
+                    long key = ((long)Mathf.FloorToInt((pose.At.x - origin.x) / 64f) << 32) | (uint)Mathf.FloorToInt((pose.At.z - origin.z) / 64f);
+                    if (!work.ByCell.TryGetValue(key, out List<FlatCoralPose> cell)) { work.ByCell[key] = cell = new List<FlatCoralPose>(); work.Order.Add(key); }
+                    cell.Add(pose);
+                }
+            }
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (work.NextCell < work.Order.Count && watch.ElapsedMilliseconds < budgetMs)
+            {
+                List<FlatCoralPose> cell = work.ByCell[work.Order[work.NextCell++]];
+                Vector3 centre = cell[0].At;
+                Mesh near = FlatCoralMerge(cell, centre, false, out Material[] used);
+                Mesh far = FlatCoralMerge(cell, centre, true, out _);
+                if (near == null) continue;
+                var go = new GameObject("TFA_CoralCell" + work.NextCell.ToString(CultureInfo.InvariantCulture));
+                go.transform.SetParent(floor.Reef, false);
+                go.transform.position = centre;
+                MeshFilter filter = go.AddComponent<MeshFilter>();
+                filter.sharedMesh = near;
+                go.AddComponent<MeshRenderer>().sharedMaterials = used;
+                floor.Corals.Add(new FlatCoralBuilt { Filter = filter, Near = near, Far = far ?? near });
+                work.Skins += used.Length;
+                work.Calls++;
+                work.Tris += near.triangles.Length / 3;
+            }
+        }
+
+        // The poses' coral kit data (detail or far) about the centre in one mesh, a submesh per skin (the body skin on
+        // the kit's first part, the tips skin on the others); null with nothing to merge.
+        private static Mesh FlatCoralMerge(List<FlatCoralPose> poses, Vector3 centre, bool far, out Material[] used)
+        {
+            var data = new FlatMergeData();
+            var skins = new List<Material>();
+            var subs = new List<List<int>>();
+            foreach (FlatCoralPose pose in poses)
+            {
+                FinalAscentCoralKit.Baked kit = far ? FinalAscentCoralKit.Lod1Data(pose.Piece.Kind, pose.Piece.Variant) : FinalAscentCoralKit.Lod0Data(pose.Piece.Kind, pose.Piece.Variant);
+                if (kit == null) continue;
+                int start = data.V.Count;
+                for (int k = 0; k < kit.V.Length; k++)
+                {
+                    data.V.Add(pose.Turn * (kit.V[k] * pose.Piece.Scale) + pose.At - centre);
+                    data.N.Add(pose.Turn * kit.N[k]);
+                    data.Uv.Add(kit.U[k]);
+                }
+                for (int part = 0; part < kit.Sub.Length; part++)
+                {
+                    if (kit.Sub[part] == null) continue;
+                    Material skin = part == 0 ? pose.Body : pose.Tips;
+                    int at = skins.IndexOf(skin);
+                    if (at < 0) { skins.Add(skin); subs.Add(new List<int>()); at = skins.Count - 1; }
+                    foreach (int x in kit.Sub[part]) subs[at].Add(start + x);
+                }
+            }
+            used = skins.ToArray();
+            if (data.V.Count == 0 || skins.Count == 0) return null;
+            var mesh = new Mesh { name = far ? "TFA_CoralFar" : "TFA_CoralNear", indexFormat = data.V.Count > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16 };
+            mesh.SetVertices(data.V);
+            mesh.SetNormals(data.N);
+            mesh.SetUVs(0, data.Uv);
+            mesh.subMeshCount = subs.Count;
+            for (int i = 0; i < subs.Count; i++) mesh.SetTriangles(subs[i], i);
+            mesh.RecalculateBounds();
+            FlatBedMeshes.Add(mesh);
+            return mesh;
         }
 
         // What the coral work came to, for the sea floor line.
@@ -339,9 +442,12 @@ namespace TrueFinalAscent
             return FinalAscentShoreFlat.FindsSummary(plan) + "; " + FlatFindLoot(place, plan, origin, segment, built);
         }
 
-        // Not recovered from the callers: where a castaway bag is moved to (it stays where RestSupply put it).
+        // Keeps the plateau spawners off a castaway bag (it stays where RestSupply put it): each spawner whose area
+        // reaches the bag's spot gets a mask around it.
         internal static void FlatBagSpot(PropSpawner bag, float x, float z, Vector3 origin, List<PropSpawner> plateau)
         {
+            foreach (PropSpawner spawner in plateau)
+                if (spawner != null && spawner != bag && FlatReaches(spawner, origin, x, z, 2.5f)) FlatKeepOff(spawner, origin, x, z, 2.5f);
         }
 
         // Not recovered from the callers: how the tropic segment is painted (it is left as it is).
@@ -350,34 +456,113 @@ namespace TrueFinalAscent
             return "tropic paint kept";
         }
 
-        // Not recovered from the callers: how a shelter is built; the line tells what was planned.
+        // The shelters' places: one spot on its island's ground, facing the plan's direction (what stands there is not
+        // recovered from the callers).
         internal static string FlatShelters(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, Transform holder, string variant, ref uint print)
         {
-            return plan.Shelters.Count.ToString(CultureInfo.InvariantCulture) + " shelters planned, none built";
+            return FlatSpots(plan, plan.Shelters, "TFA_FlatShelter", origin, holder, ref print) + " shelter spot(s)";
         }
 
-        // Not recovered from the callers: how a camp is built; the line tells what was planned.
+        // The camps' places, as the shelters'.
         internal static string FlatCamps(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform holder, ref uint print)
         {
-            return plan.Camps.Count.ToString(CultureInfo.InvariantCulture) + " camps planned, none built";
+            return FlatSpots(plan, plan.Camps, "TFA_FlatCamp", origin, holder, ref print) + " camp spot(s)";
         }
 
-        // Not recovered from the callers: how the capybaras are placed; the line tells what was planned.
+        // One spot a landmark: at its ground, turned to its compass direction; returns how many.
+        private static int FlatSpots(FinalAscentShoreFlat.Layout plan, List<FinalAscentShoreFlat.Landmark> marks, string name, Vector3 origin,
+            Transform holder, ref uint print)
+        {
+            for (int i = 0; i < marks.Count; i++)
+            {
+                FinalAscentShoreFlat.Landmark one = marks[i];
+                Transform spot = new GameObject(name + (i + 1).ToString(CultureInfo.InvariantCulture)).transform;
+                spot.SetParent(holder, false);
+                spot.SetPositionAndRotation(origin + new Vector3(one.X, FinalAscentShoreFlat.Height(plan, one.X, one.Z), one.Z),
+                    Quaternion.LookRotation(FinalAscentShoreFlat.Compass(one.Dir), Vector3.up));
+                print = Print(print, spot.name, spot.position - origin);
+            }
+            return marks.Count;
+        }
+
+        // The cove's capybaras: a copy of the capybara prop of the segment's "Default/Props/Capybaras" on each spot,
+        // standing on the ground and facing the plan's direction.
         internal static string FlatCapybaras(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform holder, ref uint print)
         {
-            return plan.Capybaras.Count.ToString(CultureInfo.InvariantCulture) + " capybara spots planned, none filled";
+            if (plan.Capybaras.Count == 0) return "no capybaras";
+            Transform from = ShoreFind(holder.parent, "Default/Props/Capybaras");
+            PropSpawner spawner = from != null ? from.GetComponent<PropSpawner>() : null;
+            GameObject capy = spawner != null && spawner.props != null ? Array.Find(spawner.props, p => p != null && p.GetComponentInChildren<MeshFilter>(true) != null) : null;
+            if (capy == null) return "no capybara prop under 'Default/Props/Capybaras' - no capybaras";
+            int seated = 0;
+            for (int i = 0; i < plan.Capybaras.Count; i++)
+            {
+                FinalAscentShoreFlat.Landmark one = plan.Capybaras[i];
+                GameObject made = FinalAscentSummitScree.Copy(capy, holder, "TFA_FlatCapybara" + (i + 1).ToString(CultureInfo.InvariantCulture));
+                if (!FlatPlace(made, Quaternion.LookRotation(FinalAscentShoreFlat.Compass(one.Dir), Vector3.up), 1f, origin, one.X, one.Z,
+                        origin.y + FinalAscentShoreFlat.Height(plan, one.X, one.Z))) continue;
+                seated++;
+                print = Print(print, made.name, made.transform.position - origin);
+            }
+            return string.Format(CultureInfo.InvariantCulture, "{0} capybara(s) '{1}'", seated, capy.name);
         }
 
-        // Not recovered from the callers: how the jungle is grown; the line tells what was planned.
+        // The tropics islands' jungle: each plant a copy of the map's prop of its kind's name (found on the map's spawners
+        // as the bridges are), turned by its yaw and sized between its kind's least and most; a kind without a name or
+        // a prop is left out.
         internal static string FlatJungle(FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, Transform holder, ref uint print)
         {
-            return plan.Jungle.Count.ToString(CultureInfo.InvariantCulture) + " jungle patches planned, none grown";
+            if (plan.Jungle.Count == 0) return "no jungle";
+            var props = new Dictionary<string, GameObject>();
+            MapHandler map = Zorro.Core.Singleton<MapHandler>.Instance;
+            foreach (PropSpawner spawner in map != null ? map.GetComponentsInChildren<PropSpawner>(true) : segment.GetComponentsInChildren<PropSpawner>(true))
+                foreach (GameObject prop in spawner.props ?? new GameObject[0])
+                    if (prop != null && !props.ContainsKey(FinalAscentNames.Plain(prop.name))) props[FinalAscentNames.Plain(prop.name)] = prop;
+            int grown = 0;
+            for (int i = 0; i < plan.Jungle.Count; i++)
+            {
+                var plant = plan.Jungle[i];
+                string name = FinalAscentShoreFlat.JungleNames[plant.Kind];
+                if (name == null || !props.TryGetValue(name, out GameObject prop)) continue;
+                GameObject made = FinalAscentSummitScree.Copy(prop, holder, "TFA_FlatJungle" + (i + 1).ToString(CultureInfo.InvariantCulture));
+                float size = Mathf.Lerp(FinalAscentShoreFlat.JungleSizeMin[plant.Kind], FinalAscentShoreFlat.JungleSizeMax[plant.Kind], plant.Size);
+                if (!FlatPlace(made, Quaternion.Euler(0f, plant.Yaw, 0f), size, origin, plant.X, plant.Z,
+                        origin.y + FinalAscentShoreFlat.Height(plan, plant.X, plant.Z))) continue;
+                grown++;
+                print = Print(print, made.name, made.transform.position - origin);
+            }
+            return string.Format(CultureInfo.InvariantCulture, "{0} of {1} jungle plant(s)", grown, plan.Jungle.Count);
         }
 
-        // Not recovered from the callers: how the wreck is laid; the line tells what was planned.
+        // The wreck trail: each piece a copy of its part of the parked start-camp wreck (a part that is not a whole half
+        // keeps only its own mesh, as the canyon's wreck), turned by its lean over its yaw, sized, and sunk into the
+        // ground at its spot.
         internal static string FlatWreck(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
         {
-            return plan.Pieces.Count.ToString(CultureInfo.InvariantCulture) + " wreck pieces planned, none laid";
+            Transform wreck = FinalAscentStartCamp.Wreck;
+            if (plan.Pieces.Count == 0) return "no wreck pieces planned";
+            if (wreck == null) return plan.Pieces.Count.ToString(CultureInfo.InvariantCulture) + " wreck pieces planned, no parked wreck - none laid";
+            Transform holder = new GameObject("TFA_ShoreFlatWreck").transform;
+            holder.SetParent(segment, false);
+            holder.SetAsLastSibling();
+            int laid = 0, missing = 0;
+            for (int i = 0; i < plan.Pieces.Count; i++)
+            {
+                FinalAscentShoreFlat.Piece piece = plan.Pieces[i];
+                Transform part = wreck.Find(FinalAscentShoreFlat.WreckParts[piece.Part]);
+                if (part == null) { missing++; continue; }
+                GameObject made = FinalAscentSummitScree.Copy(part.gameObject, holder, "TFA_FlatWreck" + (i + 1).ToString(CultureInfo.InvariantCulture));
+                if (!FinalAscentShoreFlat.WreckWhole(piece.Part))
+                    for (int k = made.transform.childCount - 1; k >= 0; k--) UnityEngine.Object.DestroyImmediate(made.transform.GetChild(k).gameObject);
+                Quaternion turn = Quaternion.AngleAxis(piece.Lean, Quaternion.AngleAxis(piece.LeanAxis, Vector3.up) * Vector3.forward)
+                    * Quaternion.AngleAxis(piece.Yaw, Vector3.up) * (Quaternion.Inverse(wreck.rotation) * part.rotation);
+                if (!FlatPlace(made, turn, piece.Scale * part.lossyScale.x, origin, piece.X, piece.Z,
+                        origin.y + FinalAscentShoreFlat.Height(plan, piece.X, piece.Z) - piece.Sink)) continue;
+                laid++;
+                print = Print(print, made.name, made.transform.position - origin);
+            }
+            return string.Format(CultureInfo.InvariantCulture, "{0} of {1} wreck piece(s) laid{2}", laid, plan.Pieces.Count,
+                missing > 0 ? ", " + missing.ToString(CultureInfo.InvariantCulture) + " part(s) not in the parked wreck" : "");
         }
 
         // The fruit spawners under the flat islands' holder; the gating itself is not recovered (none is gated).

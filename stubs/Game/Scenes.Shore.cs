@@ -21,12 +21,12 @@ internal static partial class StandInScenes
         Transform camp = beach.Find("Beach_Campfire");
         Blank("WallChunk", Place("WallTop", camp, camp.position).transform, new Vector3(200f, 20f, 20f)).transform.position = camp.position;
 
-        // The segment's own water, and the default kit's sea shells and plateau rocks, each a spawner of one plain prop
-        // (the sea floor's looks are read from them).
+        // The segment's own water, and the default kit's sea shells, plateau rocks and capybaras, each a spawner of one
+        // plain prop (the sea floor's looks are read from them, the cove's capybaras copied).
         Transform segment = beach.Find("Segment_Biome_Derelict");
         Blank("Water", Place("Water (1)", segment, segment.position).transform, new Vector3(400f, 0f, 400f));
         Transform kit = segment.Find("Default");
-        string[] paths = { "PlateauProps/SeaShells", "PlateauRocks/RocksSmall", "PlateauRocks/RocksBig", "PlateauRocks/BassaltClusters", "PlateauRocks/Rocks Flat" };
+        string[] paths = { "PlateauProps/SeaShells", "PlateauRocks/RocksSmall", "PlateauRocks/RocksBig", "PlateauRocks/BassaltClusters", "PlateauRocks/Rocks Flat", "Props/Capybaras" };
         if (shoreProps == null)
         {
             shoreProps = new GameObject[paths.Length];
@@ -35,12 +35,25 @@ internal static partial class StandInScenes
                 string name = paths[i].Substring(paths[i].IndexOf('/') + 1);
                 shoreProps[i] = new GameObject(name);
                 Host.AddResource(name, shoreProps[i]);
-                Blank(i == 0 ? "Shell" : "Rock", shoreProps[i].transform, Vector3.one);
+                Blank(i == 0 ? "Shell" : name == "Capybaras" ? "Cube" : "Rock", shoreProps[i].transform, Vector3.one);
             }
         }
         for (int i = 0; i < paths.Length; i++)
         {
             PlacePath(kit, paths[i], kit.position).AddComponent<PropSpawner>().props = new[] { shoreProps[i] };
+        }
+
+        // The crash site's two halves and their parts, whose copies the flats' wreck trail and canyon lay.
+        Transform plane = beach.Find("crashed plane");
+        Blank("front half", plane, new Vector3(4f, 3f, 8f)).transform.position = plane.position;
+        Blank("Back Half", plane, new Vector3(4f, 3f, 8f)).transform.position = plane.position + new Vector3(0f, 0f, -8f);
+        foreach (string part in new[] { "Back Half/Wings.001", "Back Half/Tail.001", "Back Half/ground.001", "Back Half/Wings.002", "Wings.003",
+            "Back Half/Frame.001", "Back Half/Frame.002", "Back Half/Frame.003", "Back Half/Frame.004", "Back Half/Frame.005", "Back Half/Frame.006",
+            "front half/Door", "front half/Door.001", "front half/Frame.007", "front half/Frame.008" })
+        {
+            int cut = part.LastIndexOf('/');
+            Transform half = cut > 0 ? plane.Find(part.Substring(0, cut)) : plane;
+            Blank(part.Substring(cut + 1), half, new Vector3(1f, 1f, 2f)).transform.position = half.position;
         }
 
         // The vanilla sea: its mesh, its body and its wade zone under Misc.

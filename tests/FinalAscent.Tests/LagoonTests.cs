@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using TrueFinalAscent;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace FinalAscent.Tests
+{
+    // The lagoon: a Shore row in the flat form, built by its own build from the kiosk's start.
+    [Collection("plugin")]
+    public class LagoonTests
+    {
+        public LagoonTests(PluginFixture start)
+        {
+        }
+
+        private static void End()
+        {
+            Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+            Host.LoadScene("Title");
+        }
+
+        // Job 33: a flat Shore at four times its size stands on its field's ground, laid on the terrain layer with
+        // colliders, holds its rest island, and its sea finds stand on the reef by the kinds the plan gives them.
+        [Fact]
+        public void FlatShoreStandsOnItsFieldWithItsRestIslandAndFinds()
+        {
+            try
+            {
+                MountainBuildTests.Build(3301, "ch==S*400,T|cz=never");
+                ChainInstance place = FinalAscentChain.Instances[0];
+                Transform segment = place.Root.transform.Find("Beach_Segment/" + FinalAscentGrow.ShoreSegmentName);
+                Transform[] ground = segment.Cast<Transform>().Where(t => t.name.StartsWith(FinalAscentGrow.FlatFieldName)).ToArray();
+                Assert.NotEmpty(ground);
+                Assert.All(ground, t => Assert.True(t.gameObject.layer == FinalAscentGrow.TerrainLayer && t.GetComponent<MeshCollider>() != null));
+                Assert.NotNull(segment.Find(FinalAscentGrow.FlatRestName));
+                Transform reef = segment.Find(FinalAscentGrow.FlatReefName);
+                var names = new Dictionary<int, string> { { 0, "TFA_FindAnchor" }, { 1, "TFA_FindBarrels" }, { 3, "TFA_FindGiantClam" } };
+                List<FinalAscentShoreFlat.SeaFind> finds = FinalAscentShoreFlat.LayoutFor(place).Finds;
+                Assert.Contains(finds, f => names.ContainsKey(f.Kind));
+                for (int i = 0; i < finds.Count; i++)
+                {
+                    if (names.TryGetValue(finds[i].Kind, out string name)) Assert.NotNull(reef.Find(name + (i + 1)));
+                }
+            }
+            finally
+            {
+                End();
+            }
+        }
+
+        // Job 31: the first flat Shore whose plan marks a giant clam holds the pearl in it; when the run comes up to
+        // that stage, the clam's loot spot gives the pearl.
+        [Fact]
+        public void FlatShoresMarkedGiantClamGivesThePearl()
+        {
+            try
+            {
+                // The flat Shore (slot 4) follows the Caldera in the map's second segment, where the game moves the map on.
+                FinalAscentStage caldera = MountainBuildTests.Build(3302, "ch=A,M,C,=S*400|cz=never")[2];
+                MapHandler.GoToSegment((Segment)caldera.SegmentIndex);
+                Host.RunFrames(5);
+                Assert.Null(Object.FindFirstObjectByType<FinalAscentPearlItem>());
+                caldera.Campfire.GetComponentInChildren<Campfire>(true).Light_Rpc(true, 0f);
+                Assert.True(Host.RunFramesUntil(() => Object.FindFirstObjectByType<FinalAscentPearlItem>() != null, 600), "no pearl came out of the clam");
+            }
+            finally
+            {
+                End();
+            }
+        }
+    }
+}
