@@ -578,9 +578,39 @@ namespace TrueFinalAscent
             return "cave decor: none";
         }
 
-        // Not recovered from the callers: the canyon's play step (it does nothing).
+        // The canyon's hot springs: on each hot-spring slot a mound of the canyon rock with its rim, settled on the canyon
+        // floor under it, a floor glow round it and an orange light (off until the water lights it near the camera); the
+        // feet and lights are kept for the water's vents. Its other play is not recovered from the callers.
         internal static void FlatCanyonPlay(ChainInstance place, FinalAscentShoreFlat.Layout plan, Vector3 origin, Transform segment, ref uint print)
         {
+            var springs = new List<FinalAscentShoreFlat.CanyonSlot>(FinalAscentShoreFlat.CanyonSlotsOf(plan, FinalAscentShoreFlat.CanyonSlotKind.HotSpring));
+            FlatCanyonKept.TryGetValue(place.Index, out FlatCaveBuilt walls);
+            var floor = new SpringFloor(walls, springs, 6f);
+            var feet = new List<Vector3>();
+            var lights = new List<Light>();
+            CanyonSpringFeet[place.Index] = feet;
+            CanyonSpringLights[place.Index] = lights;
+            Material skin = FlatCanyonStone(segment, walls);
+            for (int i = 0; i < springs.Count; i++)
+            {
+                Vector3 at = springs[i].At;
+                float y = floor.Down(i, at.x, at.z, at.y + 8f, 14f);
+                if (!float.IsNaN(y)) at.y = y;
+                Transform spring = new GameObject("TFA_CanyonSpring" + (i + 1).ToString(CultureInfo.InvariantCulture)).transform;
+                spring.SetParent(segment, false);
+                spring.position = origin + at;
+                FlatSpringMound(spring, springs[i].Seed, skin);
+                FlatSpringFloorGlow(spring, floor, i, at);
+                Light glow = new GameObject("TFA_SpringLight").AddComponent<Light>();
+                glow.transform.SetParent(spring, false);
+                glow.type = LightType.Point;
+                glow.color = new Color(1f, 0.5f, 0.16f);
+                glow.range = 8f;
+                glow.enabled = false;
+                lights.Add(glow);
+                feet.Add(at);
+                print = Print(print, spring.name, at);
+            }
         }
 
         // The canyon's air: the bladder kelp and the wreck with its oxygen tank, kept for the canyon decor (its bells

@@ -56,9 +56,11 @@ internal static partial class StandInScenes
             Blank(part.Substring(cut + 1), half, new Vector3(1f, 1f, 2f)).transform.position = half.position;
         }
 
-        // The vanilla sea: its mesh, its body and its wade zone under Misc.
+        // The vanilla sea under Misc: its mesh, and its body, the wade zone with the sea floor's collision under it.
         GameObject misc = Place("Misc", null, Vector3.zero);
         Blank("Sea", Place("WaterMesh", misc.transform, Vector3.zero).transform, new Vector3(2000f, 0f, 2000f));
-        Place("Water", misc.transform, Vector3.zero).AddComponent<WaterZone>();
+        GameObject water = Place("Water", misc.transform, Vector3.zero);
+        water.AddComponent<WaterZone>();
+        Place("Collision", water.transform, new Vector3(0f, -30f, 0f)).AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
     }
 }
