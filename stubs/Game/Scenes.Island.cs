@@ -1,6 +1,6 @@
 // Stand-in of parts of the game's scene "WilIsland" (Assembly-CSharp), written from the mod's callers in src/: the
-// island's light volume, the jungle's spore shrooms, the Kiln cone's rock material and where each camp's fire moves
-// the map on. No art: plain boxes and blank materials.
+// island's light volume, the jungle's spore shrooms, the level's GameUtils, the Kiln cone's rock material and where
+// each camp's fire moves the map on. No art: plain boxes and blank materials.
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -18,6 +18,9 @@ internal static partial class StandInScenes
         Transform jungle = mapRoot.transform.Find("Biome_2/Tropics/Jungle_Segment");
         Shroom("Jungle_SporeMushroom", jungle, jungle.position + new Vector3(5f, 0f, 30f), poisonCloud ??= Cloud("PoisonCloud", CharacterAfflictions.STATUSTYPE.Poison));
         Shroom("Jungle_SporeMushroomExplo", jungle, jungle.position + new Vector3(-5f, 0f, 30f), explosion ??= Cloud("Explosion", CharacterAfflictions.STATUSTYPE.Injury));
+
+        // The level's GameUtils (the mod fires a shroom's trigger only where it is).
+        Place("GameUtils", null, Vector3.zero).AddComponent<GameUtils>();
 
         // The Kiln cone's hull tile in its rock.
         mapRoot.transform.Find("Biome_4/Caldera/VolcanoModel/VolcanoModel/VolcanoModel_1").gameObject.AddComponent<MeshRenderer>().sharedMaterial =

@@ -270,26 +270,27 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 49: Poison Fog's end plants bomb shrooms, taken from the jungle's, around the climber; its extreme form,
-        // Toxic Sprouts, sprouts them beside the climber.
+        // Job 49: Poison Fog's end plants bomb shrooms, taken from the jungle's, around the climber on the beach, and one
+        // bursts when the climber steps on it; its extreme form, Toxic Sprouts, sprouts them beside the climber.
         [Fact]
         public void PoisonFogPlantsTheJunglesShroomsAroundTheClimber()
         {
-            Character scout = Climber(new Vector3(0f, 400f, 0f));
-            GameObject ground = Ground(new Vector3(0f, 400f, 0f));
+            Character scout = Climber(new Vector3(0f, 2f, 0f));
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Warn = false }));
                 Host.RunFrames(30);
                 TfaWeather.Stop("testmod");
-                Assert.True(Host.RunFramesUntil(() => Object.FindObjectOfType<FinalAscentBombFuse>() != null, 600), "no bomb shroom grew");
+                FinalAscentBombFuse fuse = null;
+                Assert.True(Host.RunFramesUntil(() => (fuse = Object.FindObjectOfType<FinalAscentBombFuse>()) != null, 600), "no bomb shroom grew");
+                scout.transform.position = fuse.transform.position;
+                Assert.True(Host.RunFramesUntil(() => fuse.Spent && fuse.Wick.triggered, 5), "the shroom stepped on did not burst");
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Assert.True(Host.RunFramesUntil(() => Object.FindObjectOfType<FinalAscentSproutMark>() != null, 1200), "no toxic sprout");
             }
             finally
             {
                 End(scout);
-                Object.Destroy(ground);
             }
         }
     }

@@ -514,10 +514,10 @@ public class CharacterRagdoll : MonoBehaviourPun
 
     public void MoveAllRigsInDirection(Vector3 delta)
     {
+        // The parts hang from each other: moving the topmost ones moves every part once.
         foreach (Bodypart part in partList)
         {
-            if (part == null) continue;
-            if (part.Rig != null) part.Rig.position += delta;
+            if (part == null || part.transform.parent.GetComponentInParent<Bodypart>() != null) continue;
             part.transform.position += delta;
         }
     }
