@@ -36,19 +36,21 @@ namespace FinalAscent.Tests
         [Fact]
         public void NameOverAPlayerTakesTheModsStyle()
         {
-            GameObject body = Island();
+            GameObject body = Island(), mate = null;
             try
             {
-                UIPlayerNames names = Object.FindFirstObjectByType<UIPlayerNames>();
-                PlayerName row = names.playerNameText[0];
-                row.characterInteractable = body.GetComponent<Character>().refs.interactible;
+                PlayerName row = Object.FindFirstObjectByType<UIPlayerNames>().playerNameText[0];
                 float size = row.text.fontSize;
-                names.UpdateName(0, Vector3.up, true, 5f);
+                mate = PhotonNetwork.Instantiate("Character", Vector3.forward * 3f, Quaternion.identity);
+                mate.GetComponent<PhotonView>().OwnerActorNr = PhotonHost.Join("mate", "mate-id").ActorNumber;
+                Host.RunFrames(2);
+                Assert.Same(mate.GetComponent<Character>(), row.characterInteractable.character);
                 Assert.Equal(size * 1.15f, row.text.fontSize, 3);
             }
             finally
             {
                 Object.Destroy(body);
+                if (mate != null) Object.Destroy(mate);
                 Host.LoadScene("Title");
             }
         }

@@ -339,6 +339,19 @@ public class UIPlayerNames : MonoBehaviour
 {
     public PlayerName[] playerNameText = new PlayerName[0];
 
+    // Each frame a row follows each other player's character, its name over the character.
+    private void Update()
+    {
+        int row = 0;
+        foreach (Character one in Character.AllCharacters)
+        {
+            if (one == null || one.IsLocal || !one.IsPlayerControlled || row >= playerNameText.Length) continue;
+            playerNameText[row].characterInteractable = one.refs.interactible;
+            Vector3 eye = MainCamera.instance != null ? MainCamera.instance.transform.position : one.Center;
+            UpdateName(row++, one.Center + Vector3.up, true, Vector3.Distance(eye, one.Center));
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateName(int index, Vector3 position, bool visible, float distance)
     {
