@@ -30,6 +30,9 @@ namespace FinalAscent.Tests
             return scout;
         }
 
+        // The island's beach, its flat ground on the terrain layer where the climbers spawn.
+        private static readonly Vector3 Beach = new Vector3(0f, 2f, 0f);
+
         // Flat ground on the terrain layer, laid under the climber's feet.
         internal static GameObject Ground(Vector3 top)
         {
@@ -122,8 +125,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void ExtremeStormSendsATornadoTowardTheClimber()
         {
-            Character scout = Climber(new Vector3(0f, 500f, 0f));
-            GameObject ground = Ground(new Vector3(0f, 500f, 0f));
+            Character scout = Climber(Beach);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Seconds = 600f }));
@@ -136,7 +138,6 @@ namespace FinalAscent.Tests
             finally
             {
                 End(scout);
-                Object.Destroy(ground);
             }
         }
 
@@ -169,8 +170,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void CursedFloorDosesAClimberOnTheGround()
         {
-            Character scout = Climber(new Vector3(0f, 300f, 0f));
-            GameObject ground = Ground(new Vector3(0f, 300f, 0f));
+            Character scout = Climber(Beach);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "floorlava", new TfaWeatherParams { Tier = Extreme, Warn = false }.With("hold", 0f)));
@@ -181,7 +181,6 @@ namespace FinalAscent.Tests
             finally
             {
                 End(scout);
-                Object.Destroy(ground);
             }
         }
 
@@ -190,8 +189,7 @@ namespace FinalAscent.Tests
         public void HailChillsAClimberInTheOpenButNotUnderAParasol()
         {
             Character before = Character.localCharacter;
-            Character scout = Climber(new Vector3(0f, 600f, 0f));
-            GameObject ground = Ground(new Vector3(0f, 600f, 0f));
+            Character scout = Climber(Beach);
             GameObject held = PhotonNetwork.Instantiate("0_Items/Parasol", scout.Center, Quaternion.identity);
             Parasol parasol = held.GetComponent<Parasol>();
             parasol.isOpen = true;
@@ -213,7 +211,6 @@ namespace FinalAscent.Tests
             finally
             {
                 End(scout);
-                Object.Destroy(ground);
                 Object.Destroy(held);
                 Character.localCharacter = before;
             }
@@ -275,7 +272,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void PoisonFogPlantsTheJunglesShroomsAroundTheClimber()
         {
-            Character scout = Climber(new Vector3(0f, 2f, 0f));
+            Character scout = Climber(Beach);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Warn = false }));
