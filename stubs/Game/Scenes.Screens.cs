@@ -71,6 +71,7 @@ internal static partial class StandInScenes
         Text("Label", back.transform).text = "Back";
         page.AddComponent<PauseMenuAccoladesPage>().backButton = back;
         pause.SetActive(false);
+        Set(gui, "pauseMenu", pause);
 
         // The names over the players, a row for each seat, shown when the player is looked at.
         UIPlayerNames names = Ui("PlayerNames", hud).AddComponent<UIPlayerNames>();

@@ -23,9 +23,9 @@ namespace FinalAscent.Tests
         internal static GameObject OpenPauseMenu()
         {
             Host.LoadScene("WilIsland");
-            GameObject menu = Object.FindFirstObjectByType<PauseMenuHandler>(FindObjectsInactive.Include).gameObject;
-            menu.SetActive(true);
-            return menu;
+            Host.PressKey(UnityEngine.InputSystem.Key.Escape);
+            Host.RunFrames(1);
+            return Object.FindFirstObjectByType<PauseMenuHandler>().gameObject;
         }
 
         // Job 88: the pause menu's log panel saves the running session's logs as one zip.

@@ -337,6 +337,17 @@ public class GUIManager : MonoBehaviour
 
     public static bool InPauseMenu => MenuWindow.AllActiveWindows.Count > 0;
 
+    // The pause menu of the HUD, which the pause key opens and closes.
+    private GameObject pauseMenu;
+
+    private void Update()
+    {
+        if (pauseMenu != null && UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Escape].wasPressedThisFrame)
+        {
+            pauseMenu.SetActive(!pauseMenu.activeSelf);
+        }
+    }
+
     public IInteractible currentInteractable
     {
         get { return _currentInteractable; }
