@@ -154,9 +154,9 @@ internal static partial class StandInScenes
         Variants(roots["Mesa"].transform.Find("Desert_Segment"), "Segment_Biome_Mesa", false, "Default");
         Variants(roots["Caldera"].transform.Find("Volcano/Caldera_Segment"), "Segment_Biome_Caldera", false, "Default");
 
-        // A bounce shroom of the Roots, its bouncing cap two levels under the plant.
+        // A bounce shroom of the Roots, its bouncing cap (a plain box) two levels under the plant.
         Transform redwoods = roots["Roots"].transform.Find("Roots Segment");
-        GameObject cap = Place("Cap", Place("BounceShroom", redwoods, redwoods.position).transform, redwoods.position);
+        GameObject cap = Blank("Cap", Place("BounceShroom", redwoods, redwoods.position).transform, new Vector3(3f, 3f, 3f));
         Place("Bounce", cap.transform, redwoods.position).AddComponent<MushroomBounceBadgeTracker>().gameObject.AddComponent<CollisionModifier>();
 
         // The volcano's lava-river spawners, each with the river it spawned.
@@ -376,7 +376,7 @@ internal static partial class StandInScenes
     // A part of a prefab drawn as a plain box standing on its origin, with a blank material.
     private static GameObject Blank(string name, Transform prefab, Vector3 size)
     {
-        GameObject go = Place(name, prefab, Vector3.zero);
+        GameObject go = Place(name, prefab, prefab.position);
         Vector3 h = new Vector3(size.x / 2f, size.y, size.z / 2f);
         var box = new Mesh { name = name };
         box.vertices = new[]

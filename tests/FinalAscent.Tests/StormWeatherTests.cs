@@ -33,16 +33,6 @@ namespace FinalAscent.Tests
         // The island's beach, its flat ground on the terrain layer where the climbers spawn.
         private static readonly Vector3 Beach = new Vector3(0f, 2f, 0f);
 
-        // Flat ground on the terrain layer, laid under the climber's feet.
-        internal static GameObject Ground(Vector3 top)
-        {
-            var ground = new GameObject("Ground");
-            ground.layer = 20;
-            ground.transform.position = top + Vector3.down;
-            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 2f, 1000f);
-            return ground;
-        }
-
         private static void End(Character scout)
         {
             TfaWeather.Stop("testmod");
@@ -248,8 +238,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void ShroomRealmPlantsItsCapsAroundTheClimber()
         {
-            Character scout = Climber(new Vector3(0f, 400f, 0f));
-            GameObject ground = Ground(new Vector3(0f, 400f, 0f));
+            Character scout = Climber(Beach);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shroomrain", new TfaWeatherParams { Tier = Extreme, Warn = false }));
@@ -263,7 +252,6 @@ namespace FinalAscent.Tests
             finally
             {
                 End(scout);
-                Object.Destroy(ground);
             }
         }
 
