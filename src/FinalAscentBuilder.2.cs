@@ -389,7 +389,7 @@ internal static partial class FinalAscentBuilder {
         LogMemory(packHere ? "after generation" : "after unpacking");
 
         if (_chainRun != null && FinalAscentChain.HasSolo(_chainRun)) Step("Solo exits", FinalAscentSolo.AfterGeneration);
-        if (_chainRun != null && FinalAscentChain.HasScale(_chainRun)) Step("Grow after generation", FinalAscentGrow.AfterGeneration);
+        if (_chainRun != null && (FinalAscentChain.HasScale(_chainRun) || FinalAscentShoreFlat.Places.Count > 0)) Step("Grow after generation", FinalAscentGrow.AfterGeneration);
 
         foreach (var frame in FinalAscentFrames.Through(StepThrough("Mod-Biome bauen", FinalAscentModBiomes.BuildAll())))
             yield return frame;

@@ -205,8 +205,8 @@ internal static class FinalAscentKilnBridge
             Plugin.Log.LogWarning(string.Format("{0} Solo Kiln slot {1}: no deck or no ground material - no bridge.", Tag, place.Index + 1));
             return;
         }
-        // A descending bridge is laid unshifted, at level-4 zero out of its already turned root, and
-        // turned into its frame by Repose at the end; an ascending one is laid in the Kiln's shifted frame.
+        // The deck's points are in level-4 coordinates, and the Kiln's root already stands moved: the bridge is
+        // set in the world at the Kiln's shift, a descending one at level-4 zero and turned by Repose at the end.
         Vector3 shift = place.Down ? Vector3.zero : FinalAscentSolo.KilnShift(place);
         FinalAscentExitLip.Field field = FinalAscentExitLip.Sample(deck.Profile());
         // The print folds the shift in at 1/16 unit, so a shift x of 1.53 adds 24; the same field
@@ -217,7 +217,7 @@ internal static class FinalAscentKilnBridge
         print = FinalAscentSummitScree.Fold(print, Mathf.RoundToInt(shift.z * 16f));
         GameObject bridge = FinalAscentExitLip.Lay(field, place.Root.transform, NameOf(place), shift, material,
             null, Skirts, out int cells, out int triangles);
-        if (place.Down) bridge.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+        bridge.transform.SetPositionAndRotation(shift, Quaternion.identity);
         string rocks;
         // A failure while placing rocks leaves the bridge standing and puts the message in the log
         // line instead.

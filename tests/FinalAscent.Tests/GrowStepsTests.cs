@@ -26,14 +26,15 @@ namespace FinalAscent.Tests
 
         private static string Log() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
-        // Job 5: a Nadir at twice its size moves its wreck by the growth, raises its ghost's top, stretches its mood,
-        // moves its ambience with the wall and tiles its lines up the wall; at half its size its lines are squashed.
+        // Job 5: a Nadir at twice its size moves its wreck by the growth, raises its ghost's top, stretches its mood up
+        // and back by the growth, moves its ambience with the wall and tiles its lines up the wall; at half its size its
+        // lines are squashed. (The Nadir is not the last block: a last one's mood reaches on past the summit.)
         [Fact]
         public void NadirGrowsAndSquashesWhatStandsInIt()
         {
             try
             {
-                MountainBuildTests.Build(1831, "ch=S,N*200|cz=never");
+                MountainBuildTests.Build(1831, "ch=S,N*200,A|cz=never");
                 Transform before = FinalAscentVoid.Find().transform, root = FinalAscentChain.Instances[1].Root.transform;
                 Vector3 grow = FinalAscentChain.Instances[1].Grow;
                 Near(At(before, Segment + "Default/Props/Plane") + grow, At(root, Segment + "Default/Props/Plane"));
@@ -41,6 +42,8 @@ namespace FinalAscent.Tests
                 Assert.Equal(At(before, "Ghost/Top").y + grow.y, At(root, "Ghost/Top").y, 2);
                 float Mood(Transform r) => r.Find(Segment + "Void special day").GetComponent<SpecialDayZone>().bounds.size.y;
                 Assert.Equal(Mood(before) + grow.y, Mood(root), 2);
+                float Back(Transform r) => r.InverseTransformPoint(r.Find(Segment + "Void special day").GetComponent<SpecialDayZone>().bounds.max).z;
+                Assert.Equal(Back(before) + grow.z, Back(root), 2);
                 Assert.Equal(2, root.Find(Segment + "Default/Trees").Cast<Transform>().Count(t => t.name == "Palms"));
                 Assert.Contains("wreck 'Plane' to", Log());
                 // The bank under its front stands with its island, at the island's snapped offset.

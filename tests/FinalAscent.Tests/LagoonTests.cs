@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using BepInEx;
 using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -43,6 +45,27 @@ namespace FinalAscent.Tests
                 {
                     if (names.TryGetValue(finds[i].Kind, out string name)) Assert.NotNull(reef.Find(name + (i + 1)));
                 }
+            }
+            finally
+            {
+                End();
+            }
+        }
+
+        // Job 33: a flat Shore at its own size gets its after-generation step as at four times its size: the planned
+        // pieces of its wreck lie in its trail, and its landmarks are laid as planned.
+        [Fact]
+        public void FlatShoreAtItsOwnSizeLaysItsWreckAndLandmarks()
+        {
+            try
+            {
+                MountainBuildTests.Build(3303, "ch==S,T|cz=never");
+                ChainInstance place = FinalAscentChain.Instances[0];
+                Transform segment = place.Root.transform.Find("Beach_Segment/" + FinalAscentGrow.ShoreSegmentName);
+                List<FinalAscentShoreFlat.Piece> pieces = FinalAscentShoreFlat.LayoutFor(place).Pieces;
+                Assert.NotEmpty(pieces);
+                Assert.Equal(pieces.Count, segment.Find("TFA_ShoreFlatWreck").childCount);
+                Assert.Contains("Grow Shore slot 1 p100: flat landmarks:", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
             }
             finally
             {

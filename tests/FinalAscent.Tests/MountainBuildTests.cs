@@ -219,16 +219,22 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth.
+        // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth, standing once at the
+        // Kiln's offset: a ray down the lane at the mouth meets it.
         [Fact]
         public void SoloKilnGetsItsBridgeFromTheBlockBefore()
         {
             try
             {
                 Build(1807, "ch=S,K,A|cz=never");
-                Transform bridge = FinalAscentChain.Instances[1].Root.transform.Find(FinalAscentKilnBridge.BridgeName);
+                Transform root = FinalAscentChain.Instances[1].Root.transform;
+                Transform bridge = root.Find(FinalAscentKilnBridge.BridgeName);
                 Assert.NotNull(bridge);
                 Assert.NotEmpty(bridge.GetComponentInChildren<MeshFilter>().sharedMesh.triangles);
+                Assert.True(Vector3.Distance(root.position, bridge.position) < 1f, bridge.position + " / " + root.position);
+                // The lane (x 2) at the mouth's edge (z 1790), in the Kiln's own frame.
+                Assert.True(Physics.Raycast(root.TransformPoint(new Vector3(2f, 900f, 1790f)), Vector3.down, out RaycastHit hit, 200f));
+                Assert.True(hit.collider.transform.IsChildOf(bridge), hit.collider.name);
             }
             finally
             {
