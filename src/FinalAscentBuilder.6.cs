@@ -243,6 +243,7 @@ internal static partial class FinalAscentBuilder
         FinalAscentVoidGuard.Reset();
         FinalAscentJumpGate.Reset();
         FinalAscentRoster.Latch();
+        FinalAscentBaked.Announce();
         Done = false;
         Ready = false;
 

@@ -2243,6 +2243,7 @@ namespace TrueFinalAscent
             PublishOwn();
             Plugin.Log.LogInfo(Tag + " ISLAND PACKAGE READY: " + objects + " objects, " + (_package.Length / 1024) +
                 " KB. It is delivered on request, throttled - no longer in a burst.");
+            FinalAscentBaked.Save(_package, objects);
         }
 
         private static void PublishOwn()

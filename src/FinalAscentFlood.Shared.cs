@@ -288,10 +288,11 @@ namespace TrueFinalAscent
             look.SetFloat("_Rise", rise);
             return true;
         }
-        // A bubble popped at a point: heard when near.
+        // A bubble popped at a point: heard when near; popped at the local climber, its air counts as taken (oxygenjunkie).
         private void Popped(Vector3 at, bool near)
         {
             if (near && BurstSounds.Length > 0) Play(BurstSounds[UnityEngine.Random.Range(0, BurstSounds.Length)], 0.4f);
+            if (near && _weather) FinalAscentWeatherApi.Deed("flood", FinalAscentWeatherHarm.DeedBubbles);
         }
         internal static readonly int GlowFogShareId = Shader.PropertyToID("_GlowFogShare"); // the shader property _GlowFogShare
         // Keeps a place's dolphin states (this machine's copy).
@@ -588,14 +589,20 @@ namespace TrueFinalAscent
             if (_dolVoice != null && !_active) _dolVoice.Stop();
         }
         // Water holds a swimmer up: the local character under the surface gets a lift toward it (guess: 20 per
-        // unit of depth, capped at 30).
+        // unit of depth, capped at 30). Each step it makes with its head under the flood's water is swum (prodiver).
+        private Vector3? _swumFrom;
         private void Swim()
         {
             Character me = Character.localCharacter;
+            Vector3? from = _swumFrom;
+            _swumFrom = null;
             if (me == null || me.data == null || me.data.dead || Towed(me)) return;
             float depth = SurfaceAt(me.Center) - me.Center.y;
             if (depth <= 0f || float.IsInfinity(depth)) return;
             me.AddForce(Vector3.up * Mathf.Min(30f, 20f * depth));
+            if (!_weather || !Wet(me.Head)) return;
+            if (from.HasValue) FinalAscentWeatherApi.Deed("flood", FinalAscentWeatherHarm.DeedSwum, Vector3.Distance(from.Value, me.Center) * CharacterStats.unitsToMeters);
+            _swumFrom = me.Center;
         }
         // The local climber's air: spent while the head is under water, refilled above it, and topped up a breath
         // at a time from a held oxygen tank; out of air, drowning hurts (5 % injury per second, guess).

@@ -1026,6 +1026,8 @@ internal static class FinalAscentWeatherCycle
         else if (Master) { FinalAscentWeatherTally.Clear(); FinalAscentGhostVote.Clear(); }
         else FinalAscentWeatherHarm.Clear();
 
+        // The chosen weather ends with the run, in a room or out of one; its room fields go below.
+        Hashtable ended = FinalAscentWeather.Chosen.Length > 0 ? FinalAscentWeather.StopTogether() : null;
         if (Master && PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null
             && PhotonNetwork.CurrentRoom.CustomProperties != null)
         {
@@ -1033,11 +1035,10 @@ internal static class FinalAscentWeatherCycle
             // the old phase, memory, zero point or foretelling.
             var props = new Hashtable { { PhaseKey, null }, { UntilKey, null }, { MemoKey, null }, { "APOSD", null }, { StartKey, null }, { "APOWN", null } };
             FinalAscentFierce.Wipe(props);
-            if (FinalAscentWeather.Chosen.Length > 0)
+            if (ended != null)
             {
                 // next run starts a clean slate: the weather's values go too
-                props["APOW"] = "";
-                props["APOWU"] = null;
+                foreach (var field in ended) props[field.Key] = field.Value;
                 props["APOCK"] = null;
             }
             PhotonNetwork.CurrentRoom.SetCustomProperties(props);
