@@ -93,6 +93,36 @@ namespace FinalAscent.Tests
             Assert.Contains("detail line two", Log());
         }
 
+        // Job 89: in diagnose mode the host's build writes its island package as the island dump, and the build's
+        // start tells whether one lies ready.
+        [Fact]
+        public void DiagnoseBuildWritesTheIslandDump()
+        {
+            var diagnose = _start.Plugin.Config.Bind("Final Ascent", "Diagnose", false);
+            string dump = FinalAscentStore.Note(FinalAscentBaked.FileName);
+            File.Delete(dump);
+            PhotonHost.StartOffline("diagnose");
+            try
+            {
+                diagnose.Value = true;
+                Host.LoadScene("Airport");
+                PhotonView kiosk = UnityEngine.Object.FindFirstObjectByType<AirportCheckInKiosk>().photonView;
+                kiosk.RPC("RPC_FinalAscentSetup", RpcTarget.All, 1889, "");
+                kiosk.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", TrueFinalAscent.FinalAscent.AscentMarker, new byte[0]);
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 600));
+                Assert.Contains("Keine gebackene Insel vorhanden", Log());
+                Assert.True(File.Exists(dump), "no island dump");
+            }
+            finally
+            {
+                diagnose.Value = false;
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                File.Delete(dump);
+                Host.LoadScene("Title");
+                Host.RunFrames(2);
+            }
+        }
+
         // Job 96: the Leveling mod's award guard is let through only in a Final Ascent run on the island.
         [Fact]
         public void LevelingAwardPassesOnlyInAFinalAscentRun()

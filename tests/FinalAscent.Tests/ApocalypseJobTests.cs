@@ -150,6 +150,28 @@ namespace FinalAscent.Tests
             Stop();
         }
 
+        // A weather the cycle chose ends with the run: back at the airport none is applied, and the room holds none.
+        [Fact]
+        public void ChosenWeatherEndsWhenThePartyIsBackAtTheAirport()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                scout = CycleRun(ApoLevel.Normal);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Applied.Length > 0, 400), "no weather");
+                Host.LoadScene("Airport");
+                Host.RunFrames(2);
+                Assert.Equal("", FinalAscentWeather.Chosen);
+                Assert.Equal("", FinalAscentWeather.Applied);
+                Assert.Equal("", PhotonNetwork.CurrentRoom.CustomProperties[FinalAscentWeather.ChosenKey]);
+            }
+            finally
+            {
+                StopCycle(scout, frame);
+            }
+        }
+
         // Job 38: a dead climber's card offers the round's weathers and modifiers; the picked weather runs next,
         // with the picked modifier.
         [Fact]

@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -105,6 +106,45 @@ namespace FinalAscent.Tests
                 Object.Destroy(body);
                 Host.LoadScene("Airport");
                 Host.RunFrames(2);
+            }
+        }
+
+        private static float Progress(string key) => FinalAscentBadges.Progress(FinalAscentBadges.Of(key));
+
+        // Job 82: in an Apocalypse flood, the metres the climber swims with its head under the water count for
+        // prodiver, and the bubbles a shut bag under the water sends up, popped at the climber, for oxygenjunkie.
+        [Fact]
+        public void FloodSwimAndItsBubblesAdvanceProdiverAndOxygenjunkie()
+        {
+            FinalAscentApocalypse.Choose(true);
+            PhotonHost.StartOffline("airport");
+            Host.LoadScene("Airport");
+            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity), bag = null;
+            Character scout = body.GetComponent<Character>();
+            float swum = Progress("prodiver"), bubbles = Progress("oxygenjunkie");
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f, Warn = false }));
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
+                for (int i = 0; i < 10; i++)
+                {
+                    body.transform.position += Vector3.forward;
+                    Host.RunFrames(1);
+                }
+                Assert.Equal(swum + 10f * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
+
+                // The flood's own surface shader comes in its bundle, which is not here: the bubbles are drawn with it.
+                AccessTools.Field(typeof(FinalAscentFlood), "_surfaceLook").SetValue(Object.FindFirstObjectByType<FinalAscentFlood>(), new Material(Shader.Find("Standard")));
+                bag = PhotonNetwork.Instantiate("0_Items/LuggageSmall", scout.Center + Vector3.down * 2.5f, Quaternion.identity);
+                Assert.True(Host.RunFramesUntil(() => Progress("oxygenjunkie") > bubbles, 1200), "no bubble taken");
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                FinalAscentApocalypse.Choose(false);
+                Host.RunFrames(2);
+                Object.Destroy(body);
+                if (bag != null) Object.Destroy(bag);
             }
         }
 

@@ -43,7 +43,7 @@ namespace FinalAscent.Tests
             Host.RunFrames(1);
         }
 
-        // Jobs 32, 37: a weather started with its warning announces itself with a banner on the HUD.
+        // Jobs 32, 37: a weather started with its warning announces itself with a banner on the HUD, in its text.
         [Fact]
         public void WarnedWeatherShowsItsBanner()
         {
@@ -52,6 +52,9 @@ namespace FinalAscent.Tests
             try
             {
                 Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_Banner") != null, 600), "no banner");
+                string text = GameObject.Find("FA_Banner").GetComponentInChildren<TMPro.TextMeshProUGUI>().text;
+                Assert.Equal(FinalAscentText.Get("warn.dark"), text);
+                Assert.NotEqual("warn.dark", text);
             }
             finally
             {

@@ -1,6 +1,8 @@
+using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using TrueFinalAscent.Api;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -37,6 +39,37 @@ namespace FinalAscent.Tests
             Host.RunFrames(5);
             Assert.False(TfaWeather.IsRunning("rain"));
             Assert.Equal("", TfaWeather.ModWeather);
+        }
+
+        // Jobs 93, 49: a Poison Fog order with Harm off, after a harmful one that gave way to the rain, plants
+        // nothing at its end: the order that ends answers for itself, no shroom scatter starts.
+        [Fact]
+        public void HarmlessPoisonFogPlantsNothingAtItsEnd()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            var quiet = new TfaWeatherParams { Warn = false };
+            GameObject body = null;
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", quiet));
+                Host.RunFrames(5);
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", quiet));
+                Host.RunFrames(5);
+                body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Warn = false, Harm = false }));
+                Host.RunFrames(30);
+                Assert.True(FinalAscentWeatherApi.Harmless("poison"));
+                TfaWeather.Stop("testmod");
+                Assert.Null(GameObject.Find("FA_ShroomScatter"));
+            }
+            finally
+            {
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(2);
+                if (body != null) Object.Destroy(body);
+                Host.LoadScene("Airport");
+            }
         }
     }
 }
