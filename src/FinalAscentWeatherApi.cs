@@ -383,9 +383,9 @@ namespace TrueFinalAscent
         }
         private static Order Lookup(string key, bool any, bool old = false)
         {
-            // A Gone record is only returned when old is asked and _now is not this name (an ended
-            // _now of this name is the order that is ending), when _now is not this name, or
-            // when _now does not count.
+            // With old asked, the Gone record answers unless _now holds this name: an ended _now of
+            // this name is the order that is ending. Otherwise a Gone record is only returned when
+            // _now is not this name, or when _now does not count.
             Gone.TryGetValue(key, out Order elder);
             if (old && elder != null && (_now == null || _now.Key != key)) return elder;
             if (_now != null && _now.Key == key && (any || Alive(_now))) return _now;
