@@ -56,8 +56,14 @@ internal static class Prefabs
         Item("PandorasBox");
         Item("Frog", typeof(FrogTongue));
         Item("Parasol", typeof(Parasol));
-        // The beehive, with the bee swarm it lets out.
-        Item("Beehive", typeof(Beehive)).GetComponent<Beehive>().beeSwarmPrefab = Prefab("BeeSwarm", typeof(PhotonView), typeof(BeeSwarm)).GetComponent<BeeSwarm>();
+        // The beehive, with the bee swarm it lets out: a body that flies (no gravity) and its stinger's poison field.
+        BeeSwarm swarm = Prefab("BeeSwarm", typeof(PhotonView), typeof(Rigidbody), typeof(BeeSwarm)).GetComponent<BeeSwarm>();
+        swarm.GetComponent<Rigidbody>().useGravity = false;
+        var stinger = new GameObject("Stinger");
+        stinger.transform.SetParent(swarm.transform, false);
+        swarm.stingerField = stinger.AddComponent<StatusField>();
+        swarm.stingerField.statusType = CharacterAfflictions.STATUSTYPE.Poison;
+        Item("Beehive", typeof(Beehive)).GetComponent<Beehive>().beeSwarmPrefab = swarm;
         Plain("0_Items/HealingPuffShroomSpawn");
         Plain("0_Items/BounceShroomSpawn");
         foreach (string luggage in new[] { "LuggageSmall", "LuggageBig", "LuggageEpic" })

@@ -53,13 +53,16 @@ internal static partial class StandInScenes
         shroom.AddComponent<SpawnGameObject>().toSpawn = spawns;
     }
 
-    // A shroom's cloud prefab: its particles and the status it gives around it.
+    // A shroom's cloud prefab: its particles and the status it gives around it once it appears.
     private static GameObject Cloud(string name, CharacterAfflictions.STATUSTYPE status)
     {
         var go = new GameObject(name);
         Host.AddResource(name, go);
         go.AddComponent<ParticleSystem>();
-        go.AddComponent<AOE>().statusType = status;
+        AOE aoe = go.AddComponent<AOE>();
+        aoe.statusType = status;
+        aoe.statusAmount = 0.5f;
+        aoe.explodeOnEnable = true;
         return go;
     }
 }

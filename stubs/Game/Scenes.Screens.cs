@@ -1,7 +1,7 @@
 // Stand-in of the game's screens in the stand-in scenes (Assembly-CSharp), written from the mod's callers in src/: the
 // boarding pass's Customize window, and the HUD's parts the mod hangs on (the stamina bar's full bar, the rising
-// banners, the end screen with its card, the pause menu with its Accolades page, the names over the players). No art:
-// plain rects, buttons, images and texts.
+// banners, the end screen with its card and a row for each scout, the pause menu with its Accolades page, the names
+// over the players). No art: plain rects, buttons, images and texts.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -50,7 +50,16 @@ internal static partial class StandInScenes
         GameObject end = Ui("EndScreen", hud);
         end.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         gui.endScreen = end.AddComponent<EndScreen>();
-        ((RectTransform)Ui("BG", Ui("Panel", end.transform).transform).transform).sizeDelta = new Vector2(800f, 600f);
+        Transform panel = Ui("Panel", end.transform).transform;
+        ((RectTransform)Ui("BG", panel).transform).sizeDelta = new Vector2(800f, 600f);
+        // The card's rows, one for each seat, each with its scout's name.
+        gui.endScreen.scoutWindows = new EndScreenScoutWindow[4];
+        for (int i = 0; i < gui.endScreen.scoutWindows.Length; i++)
+        {
+            EndScreenScoutWindow row = Ui("ScoutWindow", panel).AddComponent<EndScreenScoutWindow>();
+            row.scoutName = Text("ScoutName", row.transform);
+            gui.endScreen.scoutWindows[i] = row;
+        }
         end.SetActive(false);
 
         // The pause menu, closed, with its Accolades page: the badge board (a slot for each of the game's badges), its

@@ -32,9 +32,10 @@ namespace FinalAscent.Tests
             return body;
         }
 
-        // Job 84: the name the HUD shows over a player is set up in the mod's style, a size larger.
+        // Job 84: the name the HUD shows over a player, and each player's name on the end card, is set up in the mod's
+        // style, a size larger.
         [Fact]
-        public void NameOverAPlayerTakesTheModsStyle()
+        public void NamesOverAPlayerAndOnTheEndCardTakeTheModsStyle()
         {
             GameObject body = Island(), mate = null;
             try
@@ -45,7 +46,15 @@ namespace FinalAscent.Tests
                 mate.GetComponent<PhotonView>().OwnerActorNr = PhotonHost.Join("mate", "mate-id").ActorNumber;
                 Host.RunFrames(2);
                 Assert.Same(mate.GetComponent<Character>(), row.characterInteractable.character);
+                Assert.Equal(mate.GetComponent<Character>().characterName, row.text.text);
                 Assert.Equal(size * 1.15f, row.text.fontSize, 3);
+
+                RunManager.Instance.EndGame();
+                Host.RunFrames(2);
+                EndScreenScoutWindow[] card = EndScreen.instance.GetComponentsInChildren<EndScreenScoutWindow>();
+                Assert.Equal(Character.AllCharacters.Count, card.Length);
+                Assert.All(card, one => Assert.Equal(one.character.characterName, one.scoutName.text));
+                Assert.All(card, one => Assert.Equal(size * 1.15f, one.scoutName.fontSize, 3));
             }
             finally
             {

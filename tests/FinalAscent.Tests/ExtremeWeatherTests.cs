@@ -161,8 +161,9 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The Pollen Storm sends the game's bee swarms (its Beehive's) after a climber: one hovers in, tuned as the
-        // storm's, beyond the 14 m kept clear of him.
+        // Job 57: the Pollen Storm sends the game's bee swarms (its Beehive's) after a climber: one hovers in, tuned as
+        // the storm's, beyond the 14 m kept clear of him; a climber 12 m off it, within the storm's 15 m aggro ring, is
+        // chased and stung.
         [Fact]
         public void PollenStormSendsBeeSwarmsAfterTheClimber()
         {
@@ -175,6 +176,10 @@ namespace FinalAscent.Tests
                 Host.RunFrames(1);
                 Assert.Equal(1e6f, swarm.maxHiveDistance);
                 Assert.InRange(Vector3.Distance(swarm.transform.position, scout.Center) * CharacterStats.unitsToMeters, 14f, 30f);
+
+                scout.transform.position = swarm.transform.position + Vector3.right * (12f / CharacterStats.unitsToMeters);
+                Assert.True(Host.RunFramesUntil(() => Status(scout, CharacterAfflictions.STATUSTYPE.Poison) > 0f, 600), "the swarm never stung");
+                Assert.Same(scout, swarm.currentAggroCharacter);
             }
             finally
             {

@@ -87,7 +87,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 3: the Custom grade's pen opens the pass's Customize window with its Mini Run locked; its Back unlocks it.
+        // Job 3: the Custom grade's pen opens the pass's Customize window with its Mini Run locked; its Back unlocks it and
+        // closes the window.
         [Fact]
         public void CustomGradesPenOpensTheCustomizeWindowWithMiniRunLocked()
         {
@@ -106,6 +107,7 @@ namespace FinalAscent.Tests
                 Assert.False(custom.miniRunButton.interactable);
                 custom.OpenBoardingPass();
                 Assert.True(custom.miniRunButton.interactable);
+                Assert.False(custom.isOpen);
             }
             finally
             {

@@ -255,8 +255,9 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 49: Poison Fog's end plants bomb shrooms, taken from the jungle's, around the climber on the beach, and one
-        // bursts when the climber steps on it; its extreme form, Toxic Sprouts, sprouts them beside the climber.
+        // Jobs 49, 31: Poison Fog's end plants bomb shrooms, taken from the jungle's, around the climber on the beach, and
+        // one bursts into its cloud, which gives its status, when the climber steps on it; its extreme form, Toxic
+        // Sprouts, sprouts them beside the climber.
         [Fact]
         public void PoisonFogPlantsTheJunglesShroomsAroundTheClimber()
         {
@@ -268,8 +269,11 @@ namespace FinalAscent.Tests
                 TfaWeather.Stop("testmod");
                 FinalAscentBombFuse fuse = null;
                 Assert.True(Host.RunFramesUntil(() => (fuse = Object.FindObjectOfType<FinalAscentBombFuse>()) != null, 600), "no bomb shroom grew");
+                AOE cloud = fuse.GetComponent<SpawnGameObject>().toSpawn.GetComponent<AOE>();
+                float before = scout.refs.afflictions.GetCurrentStatus(cloud.statusType);
                 scout.transform.position = fuse.transform.position;
                 Assert.True(Host.RunFramesUntil(() => fuse.Spent && fuse.Wick.triggered, 5), "the shroom stepped on did not burst");
+                Assert.True(scout.refs.afflictions.GetCurrentStatus(cloud.statusType) > before, "the cloud gave nothing");
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Assert.True(Host.RunFramesUntil(() => Object.FindObjectOfType<FinalAscentSproutMark>() != null, 1200), "no toxic sprout");
             }

@@ -82,7 +82,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 82: the pause menu's Accolades page gets the switch to the mod's badge board, which then titles the page.
+        // Job 82: the pause menu's Accolades page gets the switch to the mod's badge board, which then titles the page;
+        // back on the game's board each slot holds the game's badge.
         [Fact]
         public void AccoladesPageSwitchesToTheModsBadgeBoard()
         {
@@ -91,9 +92,13 @@ namespace FinalAscent.Tests
             {
                 GameObject menu = OpenPauseMenu();
                 Host.RunFrames(1);
-                menu.transform.Find("Accolades").GetComponentsInChildren<Button>().Single(b => b.name == "FA_TabTfa").onClick.Invoke();
+                Button[] tabs = menu.transform.Find("Accolades").GetComponentsInChildren<Button>();
+                tabs.Single(b => b.name == "FA_TabTfa").onClick.Invoke();
                 Host.RunFrames(1);
                 Assert.Equal(FinalAscentText.Get("badge.sash.title"), menu.GetComponentInChildren<PauseBadgesMenu>().scoutTitleText.text);
+                tabs.Single(b => b.name == "FA_TabPeak").onClick.Invoke();
+                BadgeManager board = menu.GetComponentInChildren<BadgeManager>();
+                Assert.Equal(board.badgeData, board.GetComponentsInChildren<BadgeUI>().Select(slot => slot.data));
             }
             finally
             {

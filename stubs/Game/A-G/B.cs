@@ -83,6 +83,21 @@ public class BadgeManager : MonoBehaviour
     public TMP_Text badgePopupDescription;
     private BadgeUI _selectedBadge;
 
+    // The game's badges: one for each achievement, in the achievements' order.
+    private void Awake()
+    {
+        var badges = new List<BadgeData>();
+        foreach (ACHIEVEMENTTYPE achievement in Enum.GetValues(typeof(ACHIEVEMENTTYPE)))
+        {
+            if (achievement == ACHIEVEMENTTYPE.NONE) continue;
+            BadgeData badge = ScriptableObject.CreateInstance<BadgeData>();
+            badge.name = badge.displayName = achievement.ToString();
+            badge.linkedAchievement = achievement;
+            badges.Add(badge);
+        }
+        badgeData = badges.ToArray();
+    }
+
     public BadgeUI selectedBadge
     {
         get { return _selectedBadge; }
@@ -204,9 +219,35 @@ public class BeeSwarm : MonoBehaviourPun
         if (dispersing && beeParticles != null) beeParticles.Stop();
     }
 
+    // Keeps its mark within its de-aggro distance, else takes the nearest living character within its aggro distance;
+    // flies at its mark by its movement force, and its stinger poisons at its rate while it has one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
+        if (currentAggroCharacter != null && (currentAggroCharacter.data.dead || Vector3.Distance(transform.position, currentAggroCharacter.Center) > deAggroDistance))
+        {
+            currentAggroCharacter = null;
+        }
+        float nearest = defaultAggroDistance;
+        Character mark = currentAggroCharacter;
+        foreach (Character one in Character.AllCharacters)
+        {
+            if (currentAggroCharacter == null && !dispersing && one != null && !one.data.dead && Vector3.Distance(transform.position, one.Center) <= nearest)
+            {
+                nearest = Vector3.Distance(transform.position, one.Center);
+                mark = one;
+            }
+        }
+        currentAggroCharacter = mark;
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (currentAggroCharacter != null && body != null)
+        {
+            body.AddForce((currentAggroCharacter.Center - transform.position).normalized * movementForce);
+        }
+        if (stingerField != null)
+        {
+            stingerField.statusAmountPerSecond = currentAggroCharacter != null ? poisonOverTime : 0f;
+        }
     }
 
     [PunRPC]

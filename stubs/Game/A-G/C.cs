@@ -783,6 +783,7 @@ public class CustomOptionsWindow : MenuWindow
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenBoardingPass()
     {
+        Close();
         if (boardingPass != null) boardingPass.Open();
     }
 }

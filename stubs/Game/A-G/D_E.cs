@@ -256,16 +256,23 @@ public class EndScreen : MenuWindow
     public float cameraTop;
     public int peaksReached;
     public int pipsDrawn;
+    public EndScreenScoutWindow[] scoutWindows = new EndScreenScoutWindow[0];
 
     private void Awake()
     {
         instance = this;
     }
 
+    // Opens with a row for each character, the rows past them hidden.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         isOpen = true;
+        for (int i = 0; i < scoutWindows.Length; i++)
+        {
+            scoutWindows[i].gameObject.SetActive(i < Character.AllCharacters.Count);
+            if (i < Character.AllCharacters.Count) scoutWindows[i].Init(Character.AllCharacters[i]);
+        }
         StartCoroutine(TimelineRoutine(Character.AllCharacters));
     }
 

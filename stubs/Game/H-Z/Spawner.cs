@@ -233,6 +233,11 @@ public class SpawnList : MonoBehaviour
 public class SpawnGameObject : MonoBehaviour
 {
     public GameObject toSpawn;
+
+    public void Spawn()
+    {
+        if (toSpawn != null) Instantiate(toSpawn, transform.position, transform.rotation);
+    }
 }
 
 // A player start spot.

@@ -248,7 +248,7 @@ public class TrickLuggage : MonoBehaviour
     }
 }
 
-// Raises its event when a character enters it.
+// Raises its event when a character enters it: the spawners beside it spawn what they hold.
 public class TriggerEvent : MonoBehaviour
 {
     public bool triggered;
@@ -275,6 +275,10 @@ public class TriggerEvent : MonoBehaviour
     public void Trigger()
     {
         triggered = true;
+        foreach (SpawnGameObject spawner in GetComponents<SpawnGameObject>())
+        {
+            spawner.Spawn();
+        }
     }
 }
 
@@ -361,6 +365,10 @@ public class UIPlayerNames : MonoBehaviour
         }
         playerNameText[index].gameObject.SetActive(visible);
         playerNameText[index].transform.position = position;
+        if (visible && playerNameText[index].characterInteractable != null)
+        {
+            playerNameText[index].text.text = playerNameText[index].characterInteractable.GetName();
+        }
     }
 }
 
