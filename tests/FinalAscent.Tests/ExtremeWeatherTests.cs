@@ -290,6 +290,30 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 31: a held oxygen tank holds off the poison of the cloud a spore shroom bursts into when stepped on, and
+        // runs down for it.
+        [Fact]
+        public void OxygenTankHoldsOffAShroomCloudsPoison()
+        {
+            Character scout = Climber();
+            GameObject tank = Object.Instantiate(FinalAscentOxygen.Template, scout.Center, Quaternion.identity);
+            tank.SetActive(true);
+            Item held = tank.GetComponent<Item>();
+            scout.data.currentItem = held;
+            try
+            {
+                TriggerEvent shroom = GameObject.Find("Jungle_SporeMushroom").GetComponent<TriggerEvent>();
+                scout.transform.position = shroom.transform.position;
+                Assert.True(Host.RunFramesUntil(() => shroom.triggered, 5), "the shroom stepped on did not burst");
+                Assert.Equal(0f, Status(scout, CharacterAfflictions.STATUSTYPE.Poison));
+                Assert.True(held.useRemainingPercentage < 1f, "the tank held nothing off");
+            }
+            finally
+            {
+                End(scout.gameObject, tank);
+            }
+        }
+
         // The Petrifying Sun turns a climber in full sunlight to stone; at the extreme the Petrifying Shadow settles
         // in instead and the sunlit climber stays as he is.
         [Fact]
