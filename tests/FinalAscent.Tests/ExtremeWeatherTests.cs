@@ -164,8 +164,9 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The Pollen Storm sends the game's bee swarms (its Beehive's) after a climber: one hovers in, tuned as the
-        // storm's, beyond the 14 m kept clear of him.
+        // Job 57: the Pollen Storm sends the game's bee swarms (its Beehive's) after a climber: one hovers in, tuned as
+        // the storm's, beyond the 14 m kept clear of him; a climber 12 m off it, within the storm's 15 m aggro ring, is
+        // chased and stung.
         [Fact]
         public void PollenStormSendsBeeSwarmsAfterTheClimber()
         {
@@ -178,6 +179,10 @@ namespace FinalAscent.Tests
                 Host.RunFrames(1);
                 Assert.Equal(1e6f, swarm.maxHiveDistance);
                 Assert.InRange(Vector3.Distance(swarm.transform.position, scout.Center) * CharacterStats.unitsToMeters, 14f, 30f);
+
+                scout.transform.position = swarm.transform.position + Vector3.right * (12f / CharacterStats.unitsToMeters);
+                Assert.True(Host.RunFramesUntil(() => Status(scout, CharacterAfflictions.STATUSTYPE.Poison) > 0f, 600), "the swarm never stung");
+                Assert.Same(scout, swarm.currentAggroCharacter);
             }
             finally
             {
@@ -281,6 +286,30 @@ namespace FinalAscent.Tests
                 Host.RunFrames(60 * 10);
                 Assert.Equal(0f, Status(scout, CharacterAfflictions.STATUSTYPE.Injury));
                 Assert.True(held.useRemainingPercentage < 1f, "the tank was not breathed from");
+            }
+            finally
+            {
+                End(scout.gameObject, tank);
+            }
+        }
+
+        // Job 31: a held oxygen tank holds off the poison of the cloud a spore shroom bursts into when stepped on, and
+        // runs down for it.
+        [Fact]
+        public void OxygenTankHoldsOffAShroomCloudsPoison()
+        {
+            Character scout = Climber();
+            GameObject tank = Object.Instantiate(FinalAscentOxygen.Template, scout.Center, Quaternion.identity);
+            tank.SetActive(true);
+            Item held = tank.GetComponent<Item>();
+            scout.data.currentItem = held;
+            try
+            {
+                TriggerEvent shroom = GameObject.Find("Jungle_SporeMushroom").GetComponent<TriggerEvent>();
+                scout.transform.position = shroom.transform.position;
+                Assert.True(Host.RunFramesUntil(() => shroom.triggered, 5), "the shroom stepped on did not burst");
+                Assert.Equal(0f, Status(scout, CharacterAfflictions.STATUSTYPE.Poison));
+                Assert.True(held.useRemainingPercentage < 1f, "the tank held nothing off");
             }
             finally
             {
