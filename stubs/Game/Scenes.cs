@@ -26,8 +26,19 @@ internal static partial class StandInScenes
     internal static void Register()
     {
         Host.OnSceneLoad("Title", _ => BuildTitle());
-        Host.OnSceneLoad("Airport", _ => BuildAirport());
-        Host.OnSceneLoad("WilIsland", _ => BuildIsland());
+        Host.OnSceneLoad("Airport", _ => { BuildAirport(); SpawnLocal(); });
+        Host.OnSceneLoad("WilIsland", _ => { BuildIsland(); SpawnLocal(); });
+    }
+
+    // A level loaded in a room spawns the local player's climber from the "Character" prefab at the player's spawn point.
+    private static void SpawnLocal()
+    {
+        if (!PhotonNetwork.InRoom)
+        {
+            return;
+        }
+        Transform at = SpawnPoint.LocalSpawnPoint.transform;
+        Character.localCharacter = PhotonNetwork.Instantiate("Character", at.position, at.rotation).GetComponent<Character>();
     }
 
     private static int sceneViewIds;
@@ -37,6 +48,7 @@ internal static partial class StandInScenes
         sceneViewIds = 0;
         AirportCheckInKiosk kiosk = Place("AirportCheckInKiosk", null, Vector3.zero).AddComponent<AirportCheckInKiosk>();
         View(kiosk.gameObject);
+        Place("SpawnPoint", null, Vector3.zero).AddComponent<SpawnPoint>();
         var window = new GameObject("BoardingPass", typeof(RectTransform));
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;

@@ -97,8 +97,7 @@ namespace FinalAscent.Tests
             pass.StartGame();
             object flag = PhotonNetwork.CurrentRoom.CustomProperties[FinalAscentRapidfire.RoomKey];
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            body.AddComponent<Character>();
+            GameObject body = Character.localCharacter.gameObject;
             float frame = Host.FrameDelta;
             Host.FrameDelta = 1f;
             try

@@ -108,7 +108,7 @@ namespace FinalAscent.Tests
                 ball = Window<Button>("_ball");
                 ball.onClick.Invoke();
                 StartRun(pass);
-                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                body = Character.localCharacter.gameObject;
                 Character scout = body.GetComponent<Character>();
                 scout.data.isGrounded = true;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
@@ -133,7 +133,7 @@ namespace FinalAscent.Tests
             FinalAscentApoLevel.Chosen = level;
             StartRun(Object.FindObjectOfType<BoardingPass>(true));
             Host.FrameDelta = 1f;
-            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+            return Character.localCharacter;
         }
 
         private static void StopCycle(Character scout, float frame)

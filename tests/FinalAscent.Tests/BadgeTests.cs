@@ -27,9 +27,7 @@ namespace FinalAscent.Tests
             Host.LoadScene("Airport");
             Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include).StartGame();
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            body.AddComponent<Character>();
-            return body;
+            return Character.localCharacter.gameObject;
         }
 
         // Job 84: the name the HUD shows over a player is set up in the mod's style, a size larger.

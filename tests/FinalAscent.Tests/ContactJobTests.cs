@@ -27,9 +27,9 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("contact");
             Host.LoadScene("WilIsland");
-            Character scout = PhotonNetwork.Instantiate("Character", Alpine + new Vector3(0f, 0f, -5f), Quaternion.identity).GetComponent<Character>();
+            Character scout = Character.localCharacter;
+            scout.transform.position = Alpine + new Vector3(0f, 0f, -5f);
             Host.RunFrames(3);
-            Assert.Equal(scout, Character.localCharacter);
             return scout;
         }
 

@@ -23,9 +23,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            Character.localCharacter = scout;
             scout.data.fullyConscious = true;
             scout.data.SetPetrify(30);
             CharacterAfflictions afflictions = scout.refs.afflictions;

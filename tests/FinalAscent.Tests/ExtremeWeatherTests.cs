@@ -22,9 +22,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
+            Character scout = Character.localCharacter;
             Host.RunFrames(3);
-            Assert.Equal(scout, Character.localCharacter);
             return scout;
         }
 

@@ -22,9 +22,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            Character.localCharacter = scout;
             body.transform.position = new Vector3(0f, 0f, 0f);
             var tryJetpack = AccessTools.Method(typeof(CharacterMovement), "TryJetpack");
             Assert.True((bool)tryJetpack.Invoke(scout.refs.movement, null));

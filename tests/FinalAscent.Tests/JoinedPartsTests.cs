@@ -24,7 +24,7 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
+            Character scout = Character.localCharacter;
             var fall = new GameObject("Waterfall");
             fall.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             MeshRenderer look = fall.AddComponent<MeshRenderer>();

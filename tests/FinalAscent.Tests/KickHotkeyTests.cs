@@ -20,9 +20,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            Character.localCharacter = scout;
             scout.data.isGrounded = true;
             scout.data.fullyConscious = true;
             scout.data.currentStamina = 1f;

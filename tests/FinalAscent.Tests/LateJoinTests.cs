@@ -31,7 +31,7 @@ namespace FinalAscent.Tests
                 Host.LoadScene("WilIsland");
                 MapHandler.InitializeMap();
                 Assert.True(Host.RunFramesUntil(() => FinalAscentBuilder.Done && !FinalAscentBuilder.Building, 600));
-                joiner = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                joiner = Character.localCharacter.gameObject;
                 party = PhotonNetwork.Instantiate("Character", new Vector3(0f, 350f, 200f), Quaternion.identity);
                 party.GetComponent<PhotonView>().OwnerActorNr = mate.ActorNumber;
                 CharacterData data = joiner.GetComponent<Character>().data;

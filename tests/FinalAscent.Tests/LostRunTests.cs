@@ -20,10 +20,12 @@ namespace FinalAscent.Tests
         public void SaveIsSetAsideWhileEveryoneIsDownAndPutBackWhenSomeoneStands()
         {
             PhotonHost.StartOffline("island");
+            // The run is entered from the airport, where the mod's watch sees no run for half a second.
+            Host.LoadScene("Airport");
+            Host.RunFrames(30);
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            Character.localCharacter = scout;
             string save = Path.Combine(Application.persistentDataPath, "quicksave.peak");
             Directory.CreateDirectory(Application.persistentDataPath);
             File.WriteAllText(save, "run");

@@ -125,7 +125,7 @@ namespace FinalAscent.Tests
             pass.Open();
             pass.StartGame();
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+            return Character.localCharacter;
         }
 
         private static void LeaveRun(Character scout)
@@ -300,7 +300,7 @@ namespace FinalAscent.Tests
                 Host.RunFrames(1);
                 DailyStart();
                 Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900));
-                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout = Character.localCharacter;
                 GUIManager.instance.SetHeroTitle("Shore", null);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentDailyRun.Ticket.Length > 0, 1200, 5), "no run ticket");
                 Host.RunFramesUntil(() => false, 60, 20);
@@ -349,7 +349,7 @@ namespace FinalAscent.Tests
                 Host.LoadScene("Airport");
                 Object.FindFirstObjectByType<AirportCheckInKiosk>().StartGame(0);
                 Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 60));
-                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout = Character.localCharacter;
                 scout.RPCA_Die(scout.Center);
                 Assert.True(Host.RunFramesUntil(() => server.Store.deaths.ContainsKey("vanilla"), 600, 5), "no vanilla death");
                 Assert.Equal(0, (int)server.Store.deaths["vanilla"].Single()["levelIndex"]);

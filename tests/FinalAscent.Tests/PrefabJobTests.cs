@@ -67,7 +67,7 @@ namespace FinalAscent.Tests
                 mini.onClick.Invoke();
                 FinalAscentApoWindow.CloseWithPass();
                 Host.LoadScene("WilIsland");
-                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                body = Character.localCharacter.gameObject;
                 Character scout = body.GetComponent<Character>();
                 float head = scout.refs.head.transform.position.y - scout.transform.position.y;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSizeBody.FactorOf(scout) == FinalAscentSizeBody.Small, 300), "the climber did not shrink");

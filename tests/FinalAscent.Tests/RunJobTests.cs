@@ -30,7 +30,7 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
             CharacterVoiceHandler voice = body.GetComponent<CharacterVoiceHandler>();
             var sending = AccessTools.FieldRefAccess<CharacterVoiceHandler, bool>("m_currentlyTransmitting");
@@ -60,7 +60,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("thrift");
             TrueFinalAscent.FinalAscent.Active = true;
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             VoiceThief near = Raven(new Vector3(20f, 0f, 0f));
             VoiceThief far = Raven(new Vector3(1000f, 0f, 0f));
             var axeObject = new GameObject("SwingingAxe", typeof(PhotonView));
@@ -103,7 +103,7 @@ namespace FinalAscent.Tests
             try
             {
                 Host.LoadScene("WilIsland");
-                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                body = Character.localCharacter.gameObject;
                 CharacterAfflictions afflictions = body.GetComponent<Character>().refs.afflictions;
                 Assert.True(Host.RunFramesUntil(() => afflictions.HasAfflictionType(Peak.Afflictions.Affliction.AfflictionType.Invincibility, out _), 300, 5),
                     "the late joiner was not made invulnerable");

@@ -75,7 +75,7 @@ namespace FinalAscent.Tests
             try
             {
                 Build(2002, "ch=S,A,M,K|cz=never");
-                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                body = Character.localCharacter.gameObject;
                 // The run puts its climber where it starts; the area is laid where it stands.
                 Host.RunFrames(120);
                 holder = new GameObject("TFA_Rest");
@@ -105,7 +105,7 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("heights");
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             CharacterStats stats = body.GetComponent<CharacterStats>();
             TrueFinalAscent.FinalAscent.Active = true;
             try

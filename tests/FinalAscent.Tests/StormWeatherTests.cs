@@ -24,9 +24,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("storm");
             Host.LoadScene(Island);
-            GameObject body = PhotonNetwork.Instantiate("Character", at, Quaternion.identity);
-            Character scout = body.GetComponent<Character>() ?? body.AddComponent<Character>();
-            Character.localCharacter = scout;
+            Character scout = Character.localCharacter;
+            scout.transform.position = at;
             return scout;
         }
 

@@ -23,9 +23,7 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("apocalypse");
             Host.LoadScene("WilIsland");
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [FinalAscentApocalypse.RoomKey] = true });
-            GameObject settledBody = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            Character settled = settledBody.GetComponent<Character>();
-            Character.localCharacter = settled;
+            Character settled = Character.localCharacter;
             FinalAscentWeather.Start("rain", 0f);
             try
             {

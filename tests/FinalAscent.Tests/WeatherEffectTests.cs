@@ -24,13 +24,13 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 5f, 0f), Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
+            body.transform.position = new Vector3(0f, 5f, 0f);
             values ??= new TfaWeatherParams();
             values.Warn = false;
             try
             {
-                Assert.Same(scout, Character.localCharacter);
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", key, values));
                 check(scout);
             }
