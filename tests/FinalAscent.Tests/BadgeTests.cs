@@ -87,6 +87,8 @@ namespace FinalAscent.Tests
         public void FloorLavaSurvivedWithoutHeatEarnsCoolFloor()
         {
             GameObject body = Island();
+            // The climber keeps off the floor (he hangs on the wall) all through.
+            body.GetComponent<Character>().data.isGrounded = false;
             try
             {
                 Assert.False(FinalAscentBadges.Owned(FinalAscentBadges.Of("coolfloor")));
