@@ -31,10 +31,9 @@ namespace FinalAscent.Tests
             bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
             FinalAscentScoreboard.RestoreOnline("");
             FinalAscentScoreboard.Restore("");
-            var title = new GameObject("MainMenu");
             try
             {
-                title.AddComponent<MainMenu>();
+                Host.LoadScene("Title");
                 Host.RunFrames(1);
                 var window = Object.FindObjectOfType<FinalAscentOnlineMenu>();
                 Assert.True(window.isOpen);
@@ -52,15 +51,12 @@ namespace FinalAscent.Tests
                 Assert.True(FinalAscentScoreboard.Online);
                 Assert.False(FinalAscentScoreboard.Joined);
 
-                Object.Destroy(title);
-                title = new GameObject("MainMenu");
-                title.AddComponent<MainMenu>();
+                Host.LoadScene("Title");
                 Host.RunFrames(1);
                 Assert.False(window.isOpen);
             }
             finally
             {
-                Object.Destroy(title);
                 FinalAscentScoreboard.RestoreOnline(online == null ? "" : online.Value ? "1" : "0");
                 FinalAscentScoreboard.Restore(joined == null ? "" : joined.Value ? "1" : "0");
             }

@@ -16,6 +16,8 @@ namespace FinalAscent.Tests
             Root = Path.Combine(Path.GetTempPath(), "FinalAscentTests-" + Guid.NewGuid().ToString("N"));
             Plugin = FinalAscentHost.Program.Start(Root);
             StartLog = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+            // The player answered the title's online question (offline) in an earlier session, so no title asks it.
+            TrueFinalAscent.FinalAscentScoreboard.RestoreOnline("0");
         }
 
         /// <summary>What the plug-in logged from its Awake through its Start.</summary>
