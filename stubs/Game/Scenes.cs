@@ -1,6 +1,7 @@
 // Stand-in of the game's scenes "Airport" and "WilIsland" (Assembly-CSharp): on load they hold the plain objects the
 // game's scenes always hold and the mod finds by type or by name, written from the mod's callers in src/. No art:
-// empty GameObjects with the game's components, placed at the heights of the island's climb; where the mod reshapes a
+// empty GameObjects with the game's components, placed at the heights of the island's climb, and the local player's
+// climber, spawned at the player's spawn point when a level loads in a room; where the mod reshapes a
 // mesh of the island (the Kiln's hull) or measures a prop's mesh (the Kiln's rock, the camp fire's logs, the statue's
 // figure, the camp bush), a plain shape stands for it.
 using System;
