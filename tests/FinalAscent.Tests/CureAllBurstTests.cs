@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Peak.Afflictions;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Reflection;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using TrueFinalAscent.Api;

@@ -1,5 +1,4 @@
 using System.IO;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using UnityEngine;
 using UnityEngine.StandIn;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
