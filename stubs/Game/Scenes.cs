@@ -1,6 +1,7 @@
 // Stand-in of the game's scenes "Airport" and "WilIsland" (Assembly-CSharp): on load they hold the plain objects the
 // game's scenes always hold and the mod finds by type or by name, written from the mod's callers in src/. No art:
-// empty GameObjects with the game's components, placed at the heights of the island's climb; where the mod reshapes a
+// empty GameObjects with the game's components, placed at the heights of the island's climb, and the local player's
+// climber, spawned at the player's spawn point when a level loads in a room; where the mod reshapes a
 // mesh of the island (the Kiln's hull) or measures a prop's mesh (the Kiln's rock, the camp fire's logs, the statue's
 // figure, the camp bush), a plain shape stands for it.
 using System;
@@ -26,8 +27,19 @@ internal static partial class StandInScenes
     internal static void Register()
     {
         Host.OnSceneLoad("Title", _ => BuildTitle());
-        Host.OnSceneLoad("Airport", _ => BuildAirport());
-        Host.OnSceneLoad("WilIsland", _ => BuildIsland());
+        Host.OnSceneLoad("Airport", _ => { BuildAirport(); SpawnLocal(); });
+        Host.OnSceneLoad("WilIsland", _ => { BuildIsland(); SpawnLocal(); });
+    }
+
+    // A level loaded in a room spawns the local player's climber from the "Character" prefab at the player's spawn point.
+    private static void SpawnLocal()
+    {
+        if (!PhotonNetwork.InRoom)
+        {
+            return;
+        }
+        Transform at = SpawnPoint.LocalSpawnPoint.transform;
+        Character.localCharacter = PhotonNetwork.Instantiate("Character", at.position, at.rotation).GetComponent<Character>();
     }
 
     private static int sceneViewIds;
@@ -37,6 +49,7 @@ internal static partial class StandInScenes
         sceneViewIds = 0;
         AirportCheckInKiosk kiosk = Place("AirportCheckInKiosk", null, Vector3.zero).AddComponent<AirportCheckInKiosk>();
         View(kiosk.gameObject);
+        Place("SpawnPoint", null, Vector3.zero).AddComponent<SpawnPoint>();
         var window = new GameObject("BoardingPass", typeof(RectTransform));
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;

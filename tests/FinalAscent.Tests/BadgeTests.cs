@@ -28,9 +28,7 @@ namespace FinalAscent.Tests
             Host.LoadScene("Airport");
             Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include).StartGame();
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            body.AddComponent<Character>();
-            return body;
+            return Character.localCharacter.gameObject;
         }
 
         // Job 84: the name the HUD shows over a player, and each player's name on the end card, is set up in the mod's
@@ -99,6 +97,8 @@ namespace FinalAscent.Tests
         public void FloorLavaSurvivedWithoutHeatEarnsCoolFloor()
         {
             GameObject body = Island();
+            // The climber keeps off the floor (he hangs on the wall) all through.
+            body.GetComponent<Character>().data.isGrounded = false;
             try
             {
                 Assert.False(FinalAscentBadges.Owned(FinalAscentBadges.Of("coolfloor")));

@@ -1,6 +1,5 @@
 using System.Linq;
 using Peak.Afflictions;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
@@ -22,9 +21,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            Character.localCharacter = scout;
             CharacterAfflictions afflictions = scout.refs.afflictions;
             try
             {

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Reflection;
-using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using TrueFinalAscent.Api;
@@ -24,7 +23,7 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            Character scout = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 10f), Quaternion.identity).GetComponent<Character>();
+            Character scout = Character.localCharacter;
             var fall = new GameObject("Waterfall");
             fall.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             MeshRenderer look = fall.AddComponent<MeshRenderer>();

@@ -31,10 +31,9 @@ namespace FinalAscent.Tests
             bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
             FinalAscentScoreboard.RestoreOnline("");
             FinalAscentScoreboard.Restore("");
-            var title = new GameObject("MainMenu");
             try
             {
-                title.AddComponent<MainMenu>();
+                Host.LoadScene("Title");
                 Host.RunFrames(1);
                 var window = Object.FindObjectOfType<FinalAscentOnlineMenu>();
                 Assert.True(window.isOpen);
@@ -52,15 +51,12 @@ namespace FinalAscent.Tests
                 Assert.True(FinalAscentScoreboard.Online);
                 Assert.False(FinalAscentScoreboard.Joined);
 
-                Object.Destroy(title);
-                title = new GameObject("MainMenu");
-                title.AddComponent<MainMenu>();
+                Host.LoadScene("Title");
                 Host.RunFrames(1);
                 Assert.False(window.isOpen);
             }
             finally
             {
-                Object.Destroy(title);
                 FinalAscentScoreboard.RestoreOnline(online == null ? "" : online.Value ? "1" : "0");
                 FinalAscentScoreboard.Restore(joined == null ? "" : joined.Value ? "1" : "0");
             }
@@ -125,7 +121,7 @@ namespace FinalAscent.Tests
             pass.Open();
             pass.StartGame();
             Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-            return PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+            return Character.localCharacter;
         }
 
         private static void LeaveRun(Character scout)
@@ -300,7 +296,7 @@ namespace FinalAscent.Tests
                 Host.RunFrames(1);
                 DailyStart();
                 Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 900));
-                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout = Character.localCharacter;
                 GUIManager.instance.SetHeroTitle("Shore", null);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentDailyRun.Ticket.Length > 0, 1200, 5), "no run ticket");
                 Host.RunFramesUntil(() => false, 60, 20);
@@ -349,7 +345,7 @@ namespace FinalAscent.Tests
                 Host.LoadScene("Airport");
                 Object.FindFirstObjectByType<AirportCheckInKiosk>().StartGame(0);
                 Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 60));
-                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout = Character.localCharacter;
                 scout.RPCA_Die(scout.Center);
                 Assert.True(Host.RunFramesUntil(() => server.Store.deaths.ContainsKey("vanilla"), 600, 5), "no vanilla death");
                 Assert.Equal(0, (int)server.Store.deaths["vanilla"].Single()["levelIndex"]);
