@@ -128,8 +128,8 @@ namespace FinalAscent.Tests
             FinalAscentApocalypse.Choose(true);
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity), bag = null;
-            Character scout = body.GetComponent<Character>();
+            Character scout = Character.localCharacter;
+            GameObject body = scout.gameObject, bag = null;
             float swum = Progress("prodiver"), bubbles = Progress("oxygenjunkie");
             try
             {
@@ -152,7 +152,6 @@ namespace FinalAscent.Tests
                 TfaWeather.Stop("testmod");
                 FinalAscentApocalypse.Choose(false);
                 Host.RunFrames(2);
-                Object.Destroy(body);
                 if (bag != null) Object.Destroy(bag);
             }
         }

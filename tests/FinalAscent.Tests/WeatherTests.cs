@@ -49,14 +49,12 @@ namespace FinalAscent.Tests
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
             var quiet = new TfaWeatherParams { Warn = false };
-            GameObject body = null;
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", quiet));
                 Host.RunFrames(5);
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "rain", quiet));
                 Host.RunFrames(5);
-                body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Warn = false, Harm = false }));
                 Host.RunFrames(30);
                 Assert.True(FinalAscentWeatherApi.Harmless("poison"));
@@ -67,7 +65,6 @@ namespace FinalAscent.Tests
             {
                 TfaWeather.Stop("testmod");
                 Host.RunFrames(2);
-                if (body != null) Object.Destroy(body);
                 Host.LoadScene("Airport");
             }
         }
