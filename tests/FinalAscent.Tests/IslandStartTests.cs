@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -85,6 +86,47 @@ namespace FinalAscent.Tests
                 Assert.Equal("WilIsland", SceneManager.GetActiveScene().name);
                 Assert.Equal(2, Ascents.currentAscent);
                 Assert.True(FinalAscentContinue.RoomRestored);
+            }
+            finally
+            {
+                Peak.Quicksave.DestroySaveData();
+                FinalAscentContinue.Disarm();
+                PhotonHost.Leave();
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+            }
+        }
+
+        // Job 18: a mod run saved at the first segment's last fire continues onto the saved segment and stage: the
+        // build's stashed jump is replayed once the mountain stands.
+        [Fact]
+        public void ContinueLandsOnTheSavedSegmentAndStage()
+        {
+            try
+            {
+                PhotonHost.StartOffline("start");
+                Host.LoadScene("Airport");
+                BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+                pass.Open();
+                pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker + 1;
+                AccessTools.Method(typeof(BoardingPass), "UpdateAscent").Invoke(pass, null);
+                pass.StartGame();
+                GUIUtility.systemCopyBuffer = "S,A,M,K";
+                SetupWindowTests.Push("chain.paste");
+                SetupWindowTests.Push("button.start");
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 3000));
+                FinalAscentStage last = FinalAscentSegments.AllStages().First(s => s.Next == null && s.Campfire != null);
+                last.Campfire.GetComponentInChildren<Campfire>(true).Light_Rpc(true, 0f);
+                int stage = FinalAscentSegments.KeyOf(FinalAscentSegments.CurrentStage);
+                Peak.Quicksave.SaveNow();
+                PhotonHost.Leave();
+                Host.LoadScene("Title");
+                Host.RunFrames(1);
+                Traverse.Create(Object.FindFirstObjectByType<MainMenuMainPage>()).Field("m_continueButton").GetValue<Button>().onClick.Invoke();
+
+                Assert.True(Host.RunFramesUntil(() => !FinalAscentBuilder.Building && !LoadingScreenHandler.loading, 3000));
+                Assert.Equal(last.SegmentIndex + 1, (int)MapHandler.CurrentSegmentNumber);
+                Assert.Equal(stage, FinalAscentSegments.KeyOf(FinalAscentSegments.CurrentStage));
             }
             finally
             {

@@ -240,22 +240,22 @@ public class MapHandler : Singleton<MapHandler>
     {
         if (Exists)
         {
-            Instance.JumpToSegmentLogic(s, new HashSet<int>(), true, true);
+            JumpToSegmentLogic(s, new HashSet<int>(), true, true);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void JumpToSegmentLogic(Segment newSegment, HashSet<int> playersToTeleport, bool sendToEveryone, bool updateFog)
+    public static void JumpToSegmentLogic(Segment newSegment, HashSet<int> playersToTeleport, bool sendToEveryone, bool updateFog)
     {
         int at = (int)newSegment;
-        for (int i = 0; i < segments.Length; i++)
+        for (int i = 0; i < Instance.segments.Length; i++)
         {
-            if (segments[i].segmentParent != null)
+            if (Instance.segments[i].segmentParent != null)
             {
-                segments[i].segmentParent.SetActive(i == at);
+                Instance.segments[i].segmentParent.SetActive(i == at);
             }
         }
-        currentSegment = newSegment;
+        Instance.currentSegment = newSegment;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
