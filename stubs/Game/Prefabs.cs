@@ -126,10 +126,10 @@ internal static class Prefabs
         return sound;
     }
 
-    /// <summary>A climber: the character with its voice and its voice's source on the root, and the ragdoll's parts under it.</summary>
+    /// <summary>A climber: the character with its voice, its voice's source and recorder and its syncer on the root, and the ragdoll's parts under it.</summary>
     private static GameObject Body(string path, params Type[] components)
     {
-        GameObject go = Plain(path, typeof(Character), typeof(AudioSource), typeof(CharacterVoiceHandler));
+        GameObject go = Plain(path, typeof(Character), typeof(AudioSource), typeof(Photon.Voice.Unity.Recorder), typeof(CharacterVoiceHandler), typeof(CharacterSyncer));
         foreach (Type t in components)
         {
             go.AddComponent(t);

@@ -108,9 +108,8 @@ namespace FinalAscent.Tests
                 ball = Window<Button>("_ball");
                 ball.onClick.Invoke();
                 StartRun(pass);
-                body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+                body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
                 Character scout = body.GetComponent<Character>();
-                scout.data.isGrounded = true;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
                 Assert.DoesNotContain("cactusrain", Rolled());
             }

@@ -55,6 +55,29 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 82: a grab of a mate within reach, the first for a while, counts toward the helping hand.
+        [Fact]
+        public void GrabbingAMateCountsForTheHelpingHand()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
+            GameObject mate = PhotonNetwork.Instantiate("Character", new Vector3(1f, 2f, 0f), Quaternion.identity);
+            try
+            {
+                float before = FinalAscentBadges.Progress(FinalAscentBadges.Of("helpinghand"));
+                Host.RunFrames(60);
+                body.GetComponent<Character>().refs.grabbing.Reach();
+                Assert.Equal(before + 1f, FinalAscentBadges.Progress(FinalAscentBadges.Of("helpinghand")));
+            }
+            finally
+            {
+                Object.Destroy(body);
+                Object.Destroy(mate);
+                Host.LoadScene("Title");
+            }
+        }
+
         // Each weather the Apocalypse cycle starts counts once toward the meteorologist, however long it runs.
         [Fact]
         public void EachWeatherOfTheCycleCountsOnceForTheMeteorologist()

@@ -19,11 +19,10 @@ namespace FinalAscent.Tests
         public void KeyKicksThroughTheGamesKickAndTheFlagClearsAfterTheAnimation()
         {
             PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
             Character scout = body.GetComponent<Character>();
             Character.localCharacter = scout;
-            scout.data.isGrounded = true;
             scout.data.fullyConscious = true;
             scout.data.currentStamina = 1f;
             try

@@ -23,8 +23,8 @@ namespace FinalAscent.Tests
         {
         }
 
-        // Job 28: push-to-talk opens the mic of a conscious climber; once passed out, the key no longer transmits and
-        // the voice falls silent.
+        // Job 28: push-to-talk opens the mic of a conscious climber; once passed out, the key no longer transmits, the
+        // recorder's mic is switched off and the voice falls silent.
         [Fact]
         public void PassedOutClimberPressingPushToTalkDoesNotTransmit()
         {
@@ -43,6 +43,7 @@ namespace FinalAscent.Tests
                 Host.PressKey(Key.V);
                 Host.RunFrames(1);
                 Assert.False(sending(voice));
+                Assert.False(body.GetComponent<Photon.Voice.Unity.Recorder>().TransmitEnabled);
                 Assert.Equal(0f, body.GetComponent<AudioSource>().volume);
             }
             finally

@@ -67,8 +67,9 @@ namespace FinalAscent.Tests
                 float before = Status(scout, Kind.Spores);
                 Host.RunFrames(650);
                 float standing = Status(scout, Kind.Spores) - before;
-                scout.data.isCrouching = true;
+                Host.HoldKey(UnityEngine.InputSystem.Key.LeftCtrl);
                 Host.RunFrames(650);
+                Host.ReleaseKey(UnityEngine.InputSystem.Key.LeftCtrl);
                 float crouched = Status(scout, Kind.Spores) - before - standing;
                 Assert.Equal(0.1f, standing, 4);
                 Assert.Equal(0.05f, crouched, 4);
@@ -120,8 +121,8 @@ namespace FinalAscent.Tests
             });
         }
 
-        // The Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, and leaves him once he
-        // is back with them.
+        // Job 66, the Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, reaches him, and
+        // leaves him once he is back with them.
         [Fact]
         public void WatchHuntsAStrayAndLeavesHimWhenHeReturns()
         {
@@ -134,6 +135,8 @@ namespace FinalAscent.Tests
                     Scoutmaster him = null;
                     Assert.True(Host.RunFramesUntil(() => Scoutmaster.GetPrimaryScoutmaster(out him) && him.currentTarget != null, 1200), "he hunted no one");
                     Assert.Same(stray.GetComponent<Character>(), him.currentTarget);
+                    // Far off, he arrives 35 to 45 m from the stray.
+                    Assert.True(Host.RunFramesUntil(() => Vector3.Distance(him.GetComponent<Character>().Center, stray.GetComponent<Character>().Center) < 46f, 120), "he never reached the stray");
                     stray.transform.position = new Vector3(6f, 5f, 0f);
                     Assert.True(Host.RunFramesUntil(() => him.currentTarget == null, 60), "he kept hunting the climber back in the group");
                 }

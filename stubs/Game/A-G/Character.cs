@@ -117,6 +117,12 @@ public class Character : MonoBehaviourPun
     {
         if (data == null) return;
         data.sinceUseStamina += Time.deltaTime;
+        data.sinceGrabFriend += Time.deltaTime;
+        if (input != null)
+        {
+            data.isCrouching = input.crouchIsPressed;
+            data.isSprinting = CheckSprint();
+        }
         if (data.fallSeconds > 0f) data.fallSeconds = Mathf.Max(0f, data.fallSeconds - Time.deltaTime);
     }
 
@@ -397,8 +403,8 @@ public class Character : MonoBehaviourPun
         warping = true;
         timeLastWarped = Time.time;
         Vector3 offset = position - Center;
+        // The rigs hang under the root: moving it moves them with it, once.
         transform.position += offset;
-        if (refs.ragdoll != null) refs.ragdoll.MoveAllRigsInDirection(offset);
         warping = false;
     }
 

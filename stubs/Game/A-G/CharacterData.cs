@@ -20,7 +20,7 @@ public class CharacterData : MonoBehaviourPun
     public bool zombified;
     public bool isSkeleton;
     public bool isScoutmaster;
-    public bool isGrounded = true;
+    public bool isGrounded;
     public bool isClimbing;
     public bool isRopeClimbing;
     public bool isVineClimbing;

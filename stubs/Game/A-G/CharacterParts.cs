@@ -1,4 +1,4 @@
-// Stand-in of the game's Character* components (Assembly-CSharp), written from the mod's callers in src/.
+// Stand-in of the game's Character* components (Assembly-CSharp) and its voice's Recorder (Photon Voice), written from the mod's callers in src/.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -60,6 +60,16 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EvaluateGroundChecks()
     {
+        // The ground under the character: a short ray down from the hip, past the feet, against the scene's solids.
+        if (character != null && character.data != null)
+        {
+            character.data.isGrounded = Physics.Raycast(character.HipPos(), Vector3.down, out RaycastHit ground, character.data.targetHipHeight + 0.3f, HelperFunctions.AllPhysicalExceptCharacter, QueryTriggerInteraction.Ignore);
+            if (character.data.isGrounded)
+            {
+                character.data.groundPos = ground.point;
+                character.data.groundNormal = ground.normal;
+            }
+        }
         float lowest = float.PositiveInfinity;
         foreach (PlayerGroundSample sample in groundSamples)
         {
@@ -982,6 +992,7 @@ public class CharacterVoiceHandler : MonoBehaviourPun
     {
         m_character = GetComponent<Character>();
         m_source = GetComponent<AudioSource>();
+        m_Recorder = GetComponent<Photon.Voice.Unity.Recorder>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -996,6 +1007,16 @@ public class CharacterVoiceHandler : MonoBehaviourPun
     {
         Keyboard keyboard = Keyboard.current;
         m_currentlyTransmitting = keyboard != null && keyboard[Key.V].isPressed;
+        if (m_Recorder != null) ((Photon.Voice.Unity.Recorder)m_Recorder).TransmitEnabled = m_currentlyTransmitting;
+    }
+}
+
+namespace Photon.Voice.Unity
+{
+    // The voice's recorder: the mic sends while TransmitEnabled is on.
+    public class Recorder : MonoBehaviour
+    {
+        public bool TransmitEnabled { get; set; }
     }
 }
 
