@@ -135,8 +135,8 @@ namespace FinalAscent.Tests
                     Scoutmaster him = null;
                     Assert.True(Host.RunFramesUntil(() => Scoutmaster.GetPrimaryScoutmaster(out him) && him.currentTarget != null, 1200), "he hunted no one");
                     Assert.Same(stray.GetComponent<Character>(), him.currentTarget);
-                    // Far off, he arrives 35 to 45 m from the stray.
-                    Assert.True(Host.RunFramesUntil(() => Vector3.Distance(him.GetComponent<Character>().Center, stray.GetComponent<Character>().Center) < 46f, 120), "he never reached the stray");
+                    // Brought 300 m off, he has arrived by warps within his hunt's reach (70 m) of the stray.
+                    Assert.True(Host.RunFramesUntil(() => Vector3.Distance(him.GetComponent<Character>().Center, stray.GetComponent<Character>().Center) < 70f, 120), "he never reached the stray");
                     stray.transform.position = new Vector3(6f, 5f, 0f);
                     Assert.True(Host.RunFramesUntil(() => him.currentTarget == null, 60), "he kept hunting the climber back in the group");
                 }
