@@ -110,7 +110,6 @@ namespace FinalAscent.Tests
                 StartRun(pass);
                 body = Character.localCharacter.gameObject;
                 Character scout = body.GetComponent<Character>();
-                scout.data.isGrounded = true;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
                 Assert.DoesNotContain("cactusrain", Rolled());
             }

@@ -19,10 +19,9 @@ namespace FinalAscent.Tests
         public void KeyKicksThroughTheGamesKickAndTheFlagClearsAfterTheAnimation()
         {
             PhotonHost.StartOffline("airport");
-            Host.LoadScene("Airport");
+            Host.LoadScene("WilIsland");
             GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
-            scout.data.isGrounded = true;
             scout.data.fullyConscious = true;
             scout.data.currentStamina = 1f;
             try
@@ -54,7 +53,6 @@ namespace FinalAscent.Tests
             finally
             {
                 Plugin.KickHotkeyOn.Value = true;
-                Object.Destroy(body);
             }
         }
     }
