@@ -44,6 +44,7 @@ namespace FinalAscentHost
             Chainloader.PluginInfos["com.github.PEAKModding.PEAKLib.Items"] = new PluginInfo
             {
                 Metadata = new BepInPlugin("com.github.PEAKModding.PEAKLib.Items", "PEAKLib.Items", "1.0.0"),
+                Location = typeof(PEAKLib.Items.ItemContent).Assembly.Location,
             };
             PluginInfo info = PluginInfo.For(typeof(TrueFinalAscent.Plugin));
             Chainloader.PluginInfos[info.Metadata.GUID] = info;

@@ -11,8 +11,10 @@ internal static partial class StandInScenes
 
     private static void BuildIslandParts(GameObject mapRoot, MapHandler map)
     {
-        // The baked light over the whole map (FinalAscentLight finds it by type).
-        Place("LightVolume", null, Vector3.zero).AddComponent<LightVolume>().sceneParent = mapRoot;
+        // The baked light over the whole map (FinalAscentLight finds it by type), shaded by the map's layers.
+        LightVolume light = Place("LightVolume", null, Vector3.zero).AddComponent<LightVolume>();
+        light.sceneParent = mapRoot;
+        light.occluderMask = HelperFunctions.terrainMapMask;
 
         // The jungle's spore shrooms: the poison one and the bomb one, each with its trigger and the cloud it spawns.
         Transform jungle = mapRoot.transform.Find("Biome_2/Tropics/Jungle_Segment");

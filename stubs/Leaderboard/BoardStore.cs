@@ -218,6 +218,10 @@ namespace Leaderboard
         public DateTime lit;
         public int beats;
         public JObject beat;
+        /// <summary>Until when each opening of the fire's page counts as a viewer.</summary>
+        public List<DateTime> watched = new List<DateTime>();
+        /// <summary>The votes cast on the fire's page by round: three weather columns, then three modifier columns.</summary>
+        public Dictionary<int, int[]> votes = new Dictionary<int, int[]>();
     }
 
     /// <summary>One allowed mod: a GUID, or a GUID prefix ending in '*'.</summary>

@@ -283,7 +283,7 @@ namespace Leaderboard
                 foreach (string sha in shas.Values<string>())
                 {
                     if (!string.IsNullOrEmpty(sha) && !Store.prints.ContainsKey(sha) && !missing.Contains(sha)) missing.Add(sha);
-                    else if (!string.IsNullOrEmpty(sha) && Changed(Store.prints[sha]) is object want) texts.Add(want);
+                    else if (!string.IsNullOrEmpty(sha) && Store.prints.TryGetValue(sha, out JObject held) && Changed(held) is object want) texts.Add(want);
                 }
             }
             return Json(new { missing, texts });

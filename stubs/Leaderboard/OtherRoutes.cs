@@ -1,5 +1,5 @@
 // Stand-in of the daily map's leaderboard server: Steam sign-in, chronicles, live runs, run passes, badges,
-// vanilla maps and Summit Fire, written from the mod's callers in src/ (FinalAscentAuth, FinalAscentApoRun,
+// vanilla maps and Summit Fire (and the fire's page, where viewers watch and vote), written from the mod's callers in src/ (FinalAscentAuth, FinalAscentApoRun,
 // FinalAscentLive, FinalAscentRunPass, BadgeFinalAscent, FinalAscentVanillaDeaths, FinalAscentSummitFire).
 using System;
 using System.Collections.Generic;
@@ -138,7 +138,7 @@ namespace Leaderboard
         }
 
         // POST /v1/summit/beat {code, key, place, biome, ..., vote} -> {accepted, viewers, fire: the round's tally}
-        // Viewers watch and vote on the board's web page; none come to the stand-in, so the counts stay 0.
+        // Viewers watch and vote on the fire's page (/fire/<code>).
         private string SummitBeat(Call call)
         {
             FireRow fire = Fire(call);
@@ -148,10 +148,59 @@ namespace Leaderboard
             string mode = call.Str("mode");
             if (mode.Length > 0) fire.mode = mode;
             call.Changed = true;
-            object tally = call.Body["vote"] is JObject vote
-                ? new { round = vote.Value<int?>("id") ?? 0, weather = new int[3], mod = new int[3] }
-                : null;
-            return Json(new { accepted = 1, viewers = 0, fire = tally });
+            object tally = null;
+            if (call.Body["vote"] is JObject vote)
+            {
+                int round = vote.Value<int?>("id") ?? 0;
+                int[] votes = fire.votes.TryGetValue(round, out int[] cast) ? cast : new int[6];
+                tally = new { round, weather = votes.Take(3), mod = votes.Skip(3) };
+            }
+            return Json(new { accepted = 1, viewers = Viewers(fire), fire = tally });
+        }
+
+        /// <summary>How long an opening of a fire's page counts as a viewer, in seconds.</summary>
+        private const int Watching = 30;
+
+        // GET /fire/<code> (the page the mod's Copy link gives) -> {code, viewers, vote: the round open at the fire}.
+        // Opening it counts a viewer for a while.
+        private string FirePage(Call call, string code, out int status)
+        {
+            status = 200;
+            if (!Store.fires.TryGetValue(code, out FireRow fire))
+            {
+                status = 404;
+                return "not found";
+            }
+            fire.watched.Add(Now.AddSeconds(Watching));
+            call.Changed = true;
+            return Json(new { code, viewers = Viewers(fire), vote = fire.beat?["vote"] });
+        }
+
+        // POST /fire/<code> {weather, mod} -> {accepted}: a viewer's vote (column 0..2 of each row, -1 or none for no
+        // vote) in the round open at the fire.
+        private string FireVote(Call call, string code, out int status)
+        {
+            status = 200;
+            if (!Store.fires.TryGetValue(code, out FireRow fire))
+            {
+                status = 404;
+                return "not found";
+            }
+            int round = fire.beat?["vote"]?.Value<int?>("id") ?? 0;
+            if (round == 0) return Json(new { accepted = 0, reason = "no vote" });
+            if (!fire.votes.TryGetValue(round, out int[] votes)) fire.votes[round] = votes = new int[6];
+            int weather = call.Body.Value<int?>("weather") ?? -1;
+            int mod = call.Body.Value<int?>("mod") ?? -1;
+            if (weather >= 0 && weather < 3) votes[weather]++;
+            if (mod >= 0 && mod < 3) votes[3 + mod]++;
+            call.Changed = true;
+            return Json(new { accepted = 1 });
+        }
+
+        private int Viewers(FireRow fire)
+        {
+            fire.watched.RemoveAll(until => until <= Now);
+            return fire.watched.Count;
         }
 
         private FireRow Fire(Call call)

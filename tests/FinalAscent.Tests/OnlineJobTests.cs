@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.IO.Compression;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -184,6 +185,63 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 80: while the fire's page (the address of the Copy link) is open, the board counts a viewer: the host
+        // reports each second, a ghost vote opens for the fire, and the vote cast on the page counts in the round.
+        [Fact]
+        public void WatchedSummitFireBeatsEachSecondAndItsPageVoteCounts()
+        {
+            bool? online = FinalAscentScoreboard.Online, joined = FinalAscentScoreboard.Joined;
+            string url = Plugin.ScoreboardUrl.Value;
+            float frame = Host.FrameDelta;
+            RunningBoard server = Listed();
+            Character scout = null;
+            try
+            {
+                PhotonHost.StartOnline("fire room");
+                Host.LoadScene("Airport");
+                FinalAscentApocalypse.Choose(true);
+                BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+                pass.Open();
+                pass.StartGame();
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                FinalAscentSummitFire.Light();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Current() != null, 600, 5), "the fire was not lit");
+                using var viewer = new HttpClient();
+                string page = FinalAscentSummitFire.Link(FinalAscentSummitFire.Current().Code);
+                viewer.GetStringAsync(page).Wait();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Viewers == 1, 600, 5), "no viewer");
+                FireRow fire = server.Store.fires.Values.Single();
+                int beats = fire.beats;
+                Host.RunFramesUntil(() => false, 300, 5);
+                Assert.InRange(fire.beats - beats, 4, 6);
+
+                Host.FrameDelta = 1f;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.Current != null, 400, 5), "no vote for the fire");
+                Host.FrameDelta = 0.05f;
+                FinalAscentGhostVote.Round round = FinalAscentGhostVote.Current;
+                int column = System.Array.FindIndex(round.Weathers, k => !string.IsNullOrEmpty(k));
+                Assert.True(Host.RunFramesUntil(() => (int?)fire.beat["vote"]?["id"] == round.Id, 100, 5), "the round is not on the board");
+                viewer.PostAsync(page, new StringContent("{\"weather\": " + column + "}")).Wait();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.TallyFor(round.Id)?.weather[column] == 1, 100, 5), "no tally");
+                Host.FrameDelta = 1f;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.Current == null, 40, 5), "the round did not close");
+                var tally = FinalAscentGhostVote.ReadTally().Single(one => one.Key == FinalAscentGhostVote.FireName).Value;
+                Assert.Equal(1, tally["w." + round.Weathers[column]]);
+            }
+            finally
+            {
+                Host.FrameDelta = frame;
+                FinalAscentSummitFire.Douse();
+                if (scout != null) Object.Destroy(scout.gameObject);
+                FinalAscentWeather.Stop();
+                FinalAscentApocalypse.Choose(false);
+                PhotonHost.StartOffline("airport");
+                Host.LoadScene("Airport");
+                Unlisted(server, url, online, joined);
+            }
+        }
+
         // Job 84: a dead climber's end in an Apocalypse run unlocks nothing; a climber alive at the goal unlocks the
         // Apocalypse colour and its seal goes into the seal file.
         [Fact]
@@ -278,7 +336,7 @@ namespace FinalAscent.Tests
 
         // Job 77: a ranked daily run, from the Daily tab's Start to the end screen, posts its trace with the loaded
         // plug-ins and the patch list; a method whose checksum differs from the board's print of the same plug-in
-        // and version goes up as text.
+        // and version goes up as text, and the item library's print goes up too.
         [Fact]
         public void RankedDailyRunPostsItsTrace()
         {
@@ -289,7 +347,7 @@ namespace FinalAscent.Tests
             try
             {
                 // The board's print of an earlier build of this plug-in, one method's checksum apart.
-                var own = FinalAscentScoreboard.PluginFiles().Single();
+                var own = FinalAscentScoreboard.PluginFiles().Single(file => file.Value.Guid == Plugin.Instance.Info.Metadata.GUID);
                 string[] methods = Unzip(FinalAscentModPrints.Of(typeof(Plugin).Assembly, out _));
                 methods[0] = methods[0].Split('\t')[0] + "\t0";
                 server.Store.prints["earlier"] = JObject.FromObject(new { sha = "earlier", guid = own.Value.Guid, version = own.Value.Version, data = Zip(methods) });
@@ -312,6 +370,8 @@ namespace FinalAscent.Tests
                 Assert.Contains(FinalAscentScoreboard.PluginDetails().First(), trace["plugins"].Values<string>());
                 Assert.NotNull(trace["patches"]);
                 Assert.True(Host.RunFramesUntil(() => server.Store.printTexts.ContainsKey(own.Key + " " + methods[0].Split('\t')[0]), 600, 5), "no method text");
+                string library = FinalAscentScoreboard.PluginFiles().Single(file => file.Value.Guid == "com.github.PEAKModding.PEAKLib.Items").Key;
+                Assert.True(Host.RunFramesUntil(() => server.Store.prints.ContainsKey(library), 600, 5), "no print of the item library");
             }
             finally
             {

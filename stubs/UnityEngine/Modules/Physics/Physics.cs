@@ -1,8 +1,8 @@
 // Stand-in of the physics module (UnityEngine): Physics, PhysicsScene, RaycastHit, RaycastCommand, QueryParameters,
 // contact modification types and enums, written from the mod's callers in src/.
 // Simulate runs the stand-in's plain step (StandIn.Simulation), as the frame's physics slot does. Rays, sphere casts
-// and capsule checks are tested against the scene's active colliders (StandIn.Queries); the other overlap queries find
-// nothing.
+// and the sphere, box and capsule checks and overlaps are tested against the scene's active colliders
+// (StandIn.Queries).
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -133,16 +133,31 @@ namespace UnityEngine
             {
                 results[i] = default;
             }
+            // The colliders each layer mask and trigger rule may meet, and their transforms' matrices, sorted out
+            // once for the batch; then the rays fly side by side, as on the job workers.
             List<Collider> live = Queries.Live();
+            var met = new Dictionary<(int, QueryTriggerInteraction), List<Collider>>();
+            var held = new Dictionary<Transform, Matrix4x4>();
             for (int i = 0; i < commands.Length; i++)
             {
+                var rule = (commands[i].queryParameters.layerMask, commands[i].queryParameters.hitTriggers);
+                if (!met.ContainsKey(rule))
+                {
+                    met[rule] = live.FindAll(one => Queries.Counts(one, rule.layerMask, rule.hitTriggers));
+                    met[rule].ForEach(one => held[one.transform] = one.transform.worldToLocalMatrix);
+                }
+            }
+            Queries.Held = held;
+            System.Threading.Tasks.Parallel.For(0, commands.Length, i =>
+            {
                 RaycastCommand c = commands[i];
-                List<RaycastHit> hits = Queries.Cast(live, c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
+                List<RaycastHit> hits = Queries.Cast(met[(c.queryParameters.layerMask, c.queryParameters.hitTriggers)], c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
                 for (int k = 0; k < hits.Count && k < maxHits && i * maxHits + k < results.Length; k++)
                 {
                     results[i * maxHits + k] = hits[k];
                 }
-            }
+            });
+            Queries.Held = null;
             return default;
         }
 
@@ -285,7 +300,7 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        private static int Fill(List<RaycastHit> hits, RaycastHit[] results)
+        private static int Fill<T>(List<T> hits, T[] results)
         {
             int n = Math.Min(hits.Count, results?.Length ?? 0);
             for (int i = 0; i < n; i++)
@@ -329,21 +344,21 @@ namespace UnityEngine
         // Overlaps
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.Touches(position, position, radius, layerMask, queryTriggerInteraction);
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.InBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Count > 0;
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.Touches(start, end, radius, layermask, queryTriggerInteraction);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.Overlap(position, position, radius, layerMask, queryTriggerInteraction).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Queries.Overlap(position, position, radius, layerMask, queryTriggerInteraction), results);
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.InBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Queries.InBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Queries.Overlap(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
 
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Queries.Overlap(point0, point1, radius, layerMask, queryTriggerInteraction), results);
 
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {

@@ -1,5 +1,5 @@
-// Stand-in machinery of the physics module's queries (never named by src/): rays, sphere casts and capsule checks
-// tested against the scene's active colliders (box, sphere, capsule, character controller, mesh triangles), as
+// Stand-in machinery of the physics module's queries (never named by src/): rays, sphere casts, capsule and box
+// overlaps tested against the scene's active colliders (box, sphere, capsule, character controller, mesh triangles), as
 // plain geometry. Nothing moves or collides here; a query only answers what lies where.
 using System;
 using System.Collections.Generic;
@@ -75,6 +75,48 @@ namespace UnityEngine.StandIn
             return false;
         }
 
+        /// <summary>Every collider on the mask that comes within radius of the segment from a to b.</summary>
+        internal static List<Collider> Overlap(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction triggers) =>
+            Live().FindAll(c => Counts(c, layerMask, triggers) && Near(c, a, b, radius));
+
+        /// <summary>Every collider on the mask that overlaps the turned box: the nearest point of the shape and the
+        /// nearest point of the box are drawn towards each other in turn until they meet or stop moving.</summary>
+        internal static List<Collider> InBox(Vector3 center, Vector3 half, Quaternion turn, int layerMask, QueryTriggerInteraction triggers)
+        {
+            if (turn.x == 0f && turn.y == 0f && turn.z == 0f && turn.w == 0f)
+            {
+                turn = Quaternion.identity;
+            }
+            Quaternion back = Quaternion.Inverse(turn);
+            Vector3 h = new Vector3(Math.Abs(half.x), Math.Abs(half.y), Math.Abs(half.z));
+            Vector3 ax = turn * new Vector3(h.x, 0f, 0f), ay = turn * new Vector3(0f, h.y, 0f), az = turn * new Vector3(0f, 0f, h.z);
+            var around = new Bounds(center, 2f * new Vector3(
+                Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z)));
+            return Live().FindAll(c =>
+            {
+                if (!Counts(c, layerMask, triggers) || !c.bounds.Intersects(around))
+                {
+                    return false;
+                }
+                Vector3 p = center;
+                for (int i = 0; i < 32; i++)
+                {
+                    Vector3 q = Closest(c, p);
+                    Vector3 r = center + turn * Vector3.Max(-h, Vector3.Min(h, back * (q - center)));
+                    if ((r - q).sqrMagnitude <= 1e-8f)
+                    {
+                        return true;
+                    }
+                    if ((r - p).sqrMagnitude <= 1e-10f)
+                    {
+                        return false;
+                    }
+                    p = r;
+                }
+                return false;
+            });
+        }
+
         internal static bool Hit(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
@@ -119,6 +161,13 @@ namespace UnityEngine.StandIn
             hit.triangleIndex = triangle;
             return true;
         }
+
+        /// <summary>While a batch of rays runs, the world-to-local matrices of the transforms it may meet, worked out
+        /// once (nothing moves within a batch); null outside one.</summary>
+        internal static Dictionary<Transform, Matrix4x4> Held;
+
+        private static Matrix4x4 ToLocal(Transform tr) =>
+            Held != null && Held.TryGetValue(tr, out Matrix4x4 m) ? m : tr.worldToLocalMatrix;
 
         private static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
 
@@ -211,7 +260,7 @@ namespace UnityEngine.StandIn
         {
             t = 0f;
             normal = Vector3.zero;
-            Matrix4x4 toLocal = tr.worldToLocalMatrix;
+            Matrix4x4 toLocal = ToLocal(tr);
             Vector3 lo = toLocal.MultiplyPoint3x4(o) - center;
             // The local direction is left unnormalised, so the ray's parameter stays in world metres.
             Vector3 ld = toLocal.MultiplyVector(d);
@@ -274,7 +323,7 @@ namespace UnityEngine.StandIn
             {
                 return false;
             }
-            Matrix4x4 toLocal = mc.transform.worldToLocalMatrix;
+            Matrix4x4 toLocal = ToLocal(mc.transform);
             Vector3 lo = toLocal.MultiplyPoint3x4(o);
             Vector3 ld = toLocal.MultiplyVector(d);
             Bounds b = mesh.bounds;
