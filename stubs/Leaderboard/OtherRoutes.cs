@@ -186,7 +186,7 @@ namespace Leaderboard
                 status = 404;
                 return "not found";
             }
-            int round = fire.beat?["vote"]?.Value<int?>("id") ?? 0;
+            int round = (fire.beat?["vote"] as JObject)?.Value<int?>("id") ?? 0;
             if (round == 0) return Json(new { accepted = 0, reason = "no vote" });
             if (!fire.votes.TryGetValue(round, out int[] votes)) fire.votes[round] = votes = new int[6];
             int weather = call.Body.Value<int?>("weather") ?? -1;

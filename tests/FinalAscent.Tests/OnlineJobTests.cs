@@ -210,9 +210,11 @@ namespace FinalAscent.Tests
                 using var viewer = new HttpClient();
                 string page = FinalAscentSummitFire.Link(FinalAscentSummitFire.Current().Code);
                 viewer.GetStringAsync(page).Wait();
-                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Viewers == 1, 600, 5), "no viewer");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Viewers == 1, 900, 2), "no viewer");
                 FireRow fire = server.Store.fires.Values.Single();
                 int beats = fire.beats;
+                Assert.True(Host.RunFramesUntil(() => fire.beats > beats, 900, 2), "no beat after the viewer came");
+                beats = fire.beats;
                 Host.RunFramesUntil(() => false, 300, 5);
                 Assert.InRange(fire.beats - beats, 4, 6);
 
@@ -221,7 +223,7 @@ namespace FinalAscent.Tests
                 Host.FrameDelta = 0.05f;
                 FinalAscentGhostVote.Round round = FinalAscentGhostVote.Current;
                 int column = System.Array.FindIndex(round.Weathers, k => !string.IsNullOrEmpty(k));
-                Assert.True(Host.RunFramesUntil(() => (int?)fire.beat["vote"]?["id"] == round.Id, 100, 5), "the round is not on the board");
+                Assert.True(Host.RunFramesUntil(() => (int?)(fire.beat["vote"] as JObject)?["id"] == round.Id, 100, 5), "the round is not on the board");
                 viewer.PostAsync(page, new StringContent("{\"weather\": " + column + "}")).Wait();
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.TallyFor(round.Id)?.weather[column] == 1, 100, 5), "no tally");
                 Host.FrameDelta = 1f;
