@@ -203,7 +203,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 13: the build bakes its blocks' light into the island's light volume, and the light of the block the
-        // climbers stand in is put up.
+        // climbers stand in is put up, shaded by the map: above the beach the ground hides about half the sky.
         [Fact]
         public void BuildBakesItsBlocksLight()
         {
@@ -211,6 +211,8 @@ namespace FinalAscent.Tests
             {
                 Build(1806, "ch=S,K|cz=never");
                 Assert.True(Host.RunFramesUntil(() => FinalAscentLightRegions.Live, 600), "no light put up");
+                Assert.True(FinalAscentLightRegions.TrySample(LightVolume.Instance(), new Vector3(0f, 4f, 0f), out Color beach));
+                Assert.InRange(beach.a, 0.3f, 0.7f);
             }
             finally
             {
