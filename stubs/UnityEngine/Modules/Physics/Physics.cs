@@ -133,21 +133,29 @@ namespace UnityEngine
             {
                 results[i] = default;
             }
-            // The colliders each layer mask and trigger rule may meet, and their transforms' matrices, sorted out
-            // once for the batch; then the rays fly side by side, as on the job workers.
+            // The colliders each layer mask and trigger rule may meet, their transforms' matrices and their bounds,
+            // sorted out once for the batch; then the rays fly side by side, as on the job workers.
             List<Collider> live = Queries.Live();
             var met = new Dictionary<(int, QueryTriggerInteraction), List<Collider>>();
             var held = new Dictionary<Transform, Matrix4x4>();
+            var around = new Dictionary<Collider, Bounds>();
             for (int i = 0; i < commands.Length; i++)
             {
                 var rule = (commands[i].queryParameters.layerMask, commands[i].queryParameters.hitTriggers);
                 if (!met.ContainsKey(rule))
                 {
                     met[rule] = live.FindAll(one => Queries.Counts(one, rule.layerMask, rule.hitTriggers));
-                    met[rule].ForEach(one => held[one.transform] = one.transform.worldToLocalMatrix);
+                    foreach (Collider one in met[rule])
+                    {
+                        held[one.transform] = one.transform.worldToLocalMatrix;
+                        Bounds wide = one.bounds;
+                        wide.Expand(0.01f);
+                        around[one] = wide;
+                    }
                 }
             }
             Queries.Held = held;
+            Queries.Around = around;
             System.Threading.Tasks.Parallel.For(0, commands.Length, i =>
             {
                 RaycastCommand c = commands[i];
@@ -158,6 +166,7 @@ namespace UnityEngine
                 }
             });
             Queries.Held = null;
+            Queries.Around = null;
             return default;
         }
 

@@ -120,6 +120,10 @@ namespace UnityEngine.StandIn
         internal static bool Hit(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
+            if (Around != null && Around.TryGetValue(c, out Bounds near) && (!near.IntersectRay(new Ray(origin, dir), out float enter) || enter > maxDistance + radius))
+            {
+                return false;
+            }
             float t;
             Vector3 normal;
             int triangle = -1;
@@ -165,6 +169,10 @@ namespace UnityEngine.StandIn
         /// <summary>While a batch of rays runs, the world-to-local matrices of the transforms it may meet, worked out
         /// once (nothing moves within a batch); null outside one.</summary>
         internal static Dictionary<Transform, Matrix4x4> Held;
+
+        /// <summary>While a batch of rays runs, the world bounds of the colliders it may meet, a little wider: a ray that
+        /// misses them misses the shape. Null outside one.</summary>
+        internal static Dictionary<Collider, Bounds> Around;
 
         private static Matrix4x4 ToLocal(Transform tr) =>
             Held != null && Held.TryGetValue(tr, out Matrix4x4 m) ? m : tr.worldToLocalMatrix;
@@ -332,7 +340,7 @@ namespace UnityEngine.StandIn
                 return false;
             }
             Vector3[] v = mesh.QueryVertices;
-            int[] tris = mesh.triangles;
+            int[] tris = mesh.QueryTriangles;
             bool backfaces = Physics.queriesHitBackfaces;
             Vector3 best = Vector3.zero;
             for (int i = 0; i + 2 < tris.Length; i += 3)
@@ -461,7 +469,7 @@ namespace UnityEngine.StandIn
             }
             Matrix4x4 toWorld = mc.transform.localToWorldMatrix;
             Vector3[] v = mesh.QueryVertices;
-            int[] tris = mesh.triangles;
+            int[] tris = mesh.QueryTriangles;
             float bestD = float.PositiveInfinity;
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {

@@ -29,6 +29,8 @@ namespace UnityEngine
 
         // The vertices as held, for the physics stand-in's triangle tests (never named by src/).
         internal Vector3[] QueryVertices => _vertices;
+        // The triangles as held when there is one submesh of them (held arrays are never changed in place), else a copy.
+        internal int[] QueryTriangles => _indices.Count == 1 && _subMeshes[0].topology == MeshTopology.Triangles ? _indices[0] : triangles;
         private Vector3[] _normals = new Vector3[0];
         private Vector4[] _tangents = new Vector4[0];
         private Color[] _colors = new Color[0];
