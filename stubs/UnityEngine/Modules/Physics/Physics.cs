@@ -156,17 +156,23 @@ namespace UnityEngine
             }
             Queries.Held = held;
             Queries.Around = around;
-            System.Threading.Tasks.Parallel.For(0, commands.Length, i =>
+            try
             {
-                RaycastCommand c = commands[i];
-                List<RaycastHit> hits = Queries.Cast(met[(c.queryParameters.layerMask, c.queryParameters.hitTriggers)], c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
-                for (int k = 0; k < hits.Count && k < maxHits && i * maxHits + k < results.Length; k++)
+                System.Threading.Tasks.Parallel.For(0, commands.Length, i =>
                 {
-                    results[i * maxHits + k] = hits[k];
-                }
-            });
-            Queries.Held = null;
-            Queries.Around = null;
+                    RaycastCommand c = commands[i];
+                    List<RaycastHit> hits = Queries.Cast(met[(c.queryParameters.layerMask, c.queryParameters.hitTriggers)], c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
+                    for (int k = 0; k < hits.Count && k < maxHits && i * maxHits + k < results.Length; k++)
+                    {
+                        results[i * maxHits + k] = hits[k];
+                    }
+                });
+            }
+            finally
+            {
+                Queries.Held = null;
+                Queries.Around = null;
+            }
             return default;
         }
 
