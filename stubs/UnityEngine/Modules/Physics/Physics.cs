@@ -133,45 +133,40 @@ namespace UnityEngine
             {
                 results[i] = default;
             }
-            // The colliders each layer mask and trigger rule may meet, their transforms' matrices and their bounds,
+            // The colliders each layer mask and trigger rule may meet, their bounds and their transforms' matrices,
             // sorted out once for the batch; then the rays fly side by side, as on the job workers.
             List<Collider> live = Queries.Live();
-            var met = new Dictionary<(int, QueryTriggerInteraction), List<Collider>>();
+            var met = new Dictionary<(int, QueryTriggerInteraction), (List<Collider>, List<Bounds>)>();
             var held = new Dictionary<Transform, Matrix4x4>();
-            var around = new Dictionary<Collider, Bounds>();
             for (int i = 0; i < commands.Length; i++)
             {
                 var rule = (commands[i].queryParameters.layerMask, commands[i].queryParameters.hitTriggers);
                 if (!met.ContainsKey(rule))
                 {
-                    met[rule] = live.FindAll(one => Queries.Counts(one, rule.layerMask, rule.hitTriggers));
-                    foreach (Collider one in met[rule])
-                    {
-                        held[one.transform] = one.transform.worldToLocalMatrix;
-                        Bounds wide = one.bounds;
-                        wide.Expand(0.01f);
-                        around[one] = wide;
-                    }
+                    List<Collider> some = live.FindAll(one => Queries.Counts(one, rule.layerMask, rule.hitTriggers));
+                    some.ForEach(one => held[one.transform] = one.transform.worldToLocalMatrix);
+                    // A little wider, so that a ray that misses the bounds surely misses the shape.
+                    met[rule] = (some, some.ConvertAll(one => new Bounds(one.bounds.center, one.bounds.size + new Vector3(0.02f, 0.02f, 0.02f))));
                 }
             }
             Queries.Held = held;
-            Queries.Around = around;
             try
             {
-                System.Threading.Tasks.Parallel.For(0, commands.Length, i =>
+                System.Threading.Tasks.Parallel.For(0, commands.Length, () => new List<RaycastHit>(), (i, loop, hits) =>
                 {
                     RaycastCommand c = commands[i];
-                    List<RaycastHit> hits = Queries.Cast(met[(c.queryParameters.layerMask, c.queryParameters.hitTriggers)], c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers);
+                    (List<Collider> some, List<Bounds> around) = met[(c.queryParameters.layerMask, c.queryParameters.hitTriggers)];
+                    Queries.Cast(some, c.from, c.direction, 0f, c.distance, c.queryParameters.layerMask, c.queryParameters.hitTriggers, around, hits);
                     for (int k = 0; k < hits.Count && k < maxHits && i * maxHits + k < results.Length; k++)
                     {
                         results[i * maxHits + k] = hits[k];
                     }
-                });
+                    return hits;
+                }, hits => { });
             }
             finally
             {
                 Queries.Held = null;
-                Queries.Around = null;
             }
             return default;
         }

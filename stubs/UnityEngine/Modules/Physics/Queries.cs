@@ -38,18 +38,20 @@ namespace UnityEngine.StandIn
 
         /// <summary>Every collider the ray (radius 0) or the swept sphere meets within maxDistance, nearest first.
         /// A shape that already holds the ray's origin (or overlaps the sphere at its start) is not met.</summary>
-        internal static List<RaycastHit> Cast(List<Collider> colliders, Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        internal static List<RaycastHit> Cast(List<Collider> colliders, Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers, List<Bounds> around = null, List<RaycastHit> into = null)
         {
-            var hits = new List<RaycastHit>();
+            List<RaycastHit> hits = into ?? new List<RaycastHit>();
+            hits.Clear();
             float length = direction.magnitude;
             if (length < 1e-8f || maxDistance < 0f || float.IsNaN(maxDistance))
             {
                 return hits;
             }
             Vector3 dir = direction / length;
-            foreach (Collider c in colliders)
+            for (int k = 0; k < colliders.Count; k++)
             {
-                if (c == null || !c.enabled || !Counts(c, layerMask, triggers))
+                Collider c = colliders[k];
+                if (c == null || !c.enabled || !Counts(c, layerMask, triggers) || around != null && !Crosses(around[k], origin, dir, maxDistance + radius))
                 {
                     continue;
                 }
@@ -120,10 +122,6 @@ namespace UnityEngine.StandIn
         internal static bool Hit(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            if (Around != null && Around.TryGetValue(c, out Bounds near) && (!near.IntersectRay(new Ray(origin, dir), out float enter) || enter > maxDistance + radius))
-            {
-                return false;
-            }
             float t;
             Vector3 normal;
             int triangle = -1;
@@ -170,12 +168,28 @@ namespace UnityEngine.StandIn
         /// once (nothing moves within a batch); null outside one.</summary>
         internal static Dictionary<Transform, Matrix4x4> Held;
 
-        /// <summary>While a batch of rays runs, the world bounds of the colliders it may meet, a little wider: a ray that
-        /// misses them misses the shape. Null outside one.</summary>
-        internal static Dictionary<Collider, Bounds> Around;
-
         private static Matrix4x4 ToLocal(Transform tr) =>
             Held != null && Held.TryGetValue(tr, out Matrix4x4 m) ? m : tr.worldToLocalMatrix;
+
+        // Whether the ray from o along the unit direction d meets the box within max (the slab test).
+        private static bool Crosses(Bounds box, Vector3 o, Vector3 d, float max)
+        {
+            Vector3 lo = box.min, hi = box.max;
+            float enter = 0f, exit = max;
+            return Slab(o.x, d.x, lo.x, hi.x, ref enter, ref exit) && Slab(o.y, d.y, lo.y, hi.y, ref enter, ref exit) && Slab(o.z, d.z, lo.z, hi.z, ref enter, ref exit);
+        }
+
+        private static bool Slab(float o, float d, float lo, float hi, ref float enter, ref float exit)
+        {
+            if (Math.Abs(d) < 1e-12f)
+            {
+                return o >= lo && o <= hi;
+            }
+            float t1 = (lo - o) / d, t2 = (hi - o) / d;
+            enter = Math.Max(enter, Math.Min(t1, t2));
+            exit = Math.Min(exit, Math.Max(t1, t2));
+            return enter <= exit;
+        }
 
         private static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
 
