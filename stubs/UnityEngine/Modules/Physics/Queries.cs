@@ -1,5 +1,5 @@
-// Stand-in machinery of the physics module's queries (never named by src/): rays, sphere casts and capsule checks
-// tested against the scene's active colliders (box, sphere, capsule, character controller, mesh triangles), as
+// Stand-in machinery of the physics module's queries (never named by src/): rays, sphere casts, capsule and box
+// overlaps tested against the scene's active colliders (box, sphere, capsule, character controller, mesh triangles), as
 // plain geometry. Nothing moves or collides here; a query only answers what lies where.
 using System;
 using System.Collections.Generic;
@@ -38,18 +38,20 @@ namespace UnityEngine.StandIn
 
         /// <summary>Every collider the ray (radius 0) or the swept sphere meets within maxDistance, nearest first.
         /// A shape that already holds the ray's origin (or overlaps the sphere at its start) is not met.</summary>
-        internal static List<RaycastHit> Cast(List<Collider> colliders, Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        internal static List<RaycastHit> Cast(List<Collider> colliders, Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers, List<Bounds> around = null, List<RaycastHit> into = null)
         {
-            var hits = new List<RaycastHit>();
+            List<RaycastHit> hits = into ?? new List<RaycastHit>();
+            hits.Clear();
             float length = direction.magnitude;
             if (length < 1e-8f || maxDistance < 0f || float.IsNaN(maxDistance))
             {
                 return hits;
             }
             Vector3 dir = direction / length;
-            foreach (Collider c in colliders)
+            for (int k = 0; k < colliders.Count; k++)
             {
-                if (c == null || !c.enabled || !Counts(c, layerMask, triggers))
+                Collider c = colliders[k];
+                if (c == null || !c.enabled || !Counts(c, layerMask, triggers) || around != null && !Crosses(around[k], origin, dir, maxDistance + radius))
                 {
                     continue;
                 }
@@ -73,6 +75,48 @@ namespace UnityEngine.StandIn
                 }
             }
             return false;
+        }
+
+        /// <summary>Every collider on the mask that comes within radius of the segment from a to b.</summary>
+        internal static List<Collider> Overlap(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction triggers) =>
+            Live().FindAll(c => Counts(c, layerMask, triggers) && Near(c, a, b, radius));
+
+        /// <summary>Every collider on the mask that overlaps the turned box: the nearest point of the shape and the
+        /// nearest point of the box are drawn towards each other in turn until they meet or stop moving.</summary>
+        internal static List<Collider> InBox(Vector3 center, Vector3 half, Quaternion turn, int layerMask, QueryTriggerInteraction triggers)
+        {
+            if (turn.x == 0f && turn.y == 0f && turn.z == 0f && turn.w == 0f)
+            {
+                turn = Quaternion.identity;
+            }
+            Quaternion back = Quaternion.Inverse(turn);
+            Vector3 h = new Vector3(Math.Abs(half.x), Math.Abs(half.y), Math.Abs(half.z));
+            Vector3 ax = turn * new Vector3(h.x, 0f, 0f), ay = turn * new Vector3(0f, h.y, 0f), az = turn * new Vector3(0f, 0f, h.z);
+            var around = new Bounds(center, 2f * new Vector3(
+                Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z)));
+            return Live().FindAll(c =>
+            {
+                if (!Counts(c, layerMask, triggers) || !c.bounds.Intersects(around))
+                {
+                    return false;
+                }
+                Vector3 p = center;
+                for (int i = 0; i < 32; i++)
+                {
+                    Vector3 q = Closest(c, p);
+                    Vector3 r = center + turn * Vector3.Max(-h, Vector3.Min(h, back * (q - center)));
+                    if ((r - q).sqrMagnitude <= 1e-8f)
+                    {
+                        return true;
+                    }
+                    if ((r - p).sqrMagnitude <= 1e-10f)
+                    {
+                        return false;
+                    }
+                    p = r;
+                }
+                return false;
+            });
         }
 
         internal static bool Hit(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
@@ -118,6 +162,33 @@ namespace UnityEngine.StandIn
             hit.point = origin + dir * t - normal * radius;
             hit.triangleIndex = triangle;
             return true;
+        }
+
+        /// <summary>While a batch of rays runs, the world-to-local matrices of the transforms it may meet, worked out
+        /// once (nothing moves within a batch); null outside one.</summary>
+        internal static Dictionary<Transform, Matrix4x4> Held;
+
+        private static Matrix4x4 ToLocal(Transform tr) =>
+            Held != null && Held.TryGetValue(tr, out Matrix4x4 m) ? m : tr.worldToLocalMatrix;
+
+        // Whether the ray from o along the unit direction d meets the box within max (the slab test).
+        private static bool Crosses(Bounds box, Vector3 o, Vector3 d, float max)
+        {
+            Vector3 lo = box.min, hi = box.max;
+            float enter = 0f, exit = max;
+            return Slab(o.x, d.x, lo.x, hi.x, ref enter, ref exit) && Slab(o.y, d.y, lo.y, hi.y, ref enter, ref exit) && Slab(o.z, d.z, lo.z, hi.z, ref enter, ref exit);
+        }
+
+        private static bool Slab(float o, float d, float lo, float hi, ref float enter, ref float exit)
+        {
+            if (Math.Abs(d) < 1e-12f)
+            {
+                return o >= lo && o <= hi;
+            }
+            float t1 = (lo - o) / d, t2 = (hi - o) / d;
+            enter = Math.Max(enter, Math.Min(t1, t2));
+            exit = Math.Min(exit, Math.Max(t1, t2));
+            return enter <= exit;
         }
 
         private static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
@@ -211,7 +282,7 @@ namespace UnityEngine.StandIn
         {
             t = 0f;
             normal = Vector3.zero;
-            Matrix4x4 toLocal = tr.worldToLocalMatrix;
+            Matrix4x4 toLocal = ToLocal(tr);
             Vector3 lo = toLocal.MultiplyPoint3x4(o) - center;
             // The local direction is left unnormalised, so the ray's parameter stays in world metres.
             Vector3 ld = toLocal.MultiplyVector(d);
@@ -274,7 +345,7 @@ namespace UnityEngine.StandIn
             {
                 return false;
             }
-            Matrix4x4 toLocal = mc.transform.worldToLocalMatrix;
+            Matrix4x4 toLocal = ToLocal(mc.transform);
             Vector3 lo = toLocal.MultiplyPoint3x4(o);
             Vector3 ld = toLocal.MultiplyVector(d);
             Bounds b = mesh.bounds;
@@ -283,7 +354,7 @@ namespace UnityEngine.StandIn
                 return false;
             }
             Vector3[] v = mesh.QueryVertices;
-            int[] tris = mesh.triangles;
+            int[] tris = mesh.QueryTriangles;
             bool backfaces = Physics.queriesHitBackfaces;
             Vector3 best = Vector3.zero;
             for (int i = 0; i + 2 < tris.Length; i += 3)
@@ -412,7 +483,7 @@ namespace UnityEngine.StandIn
             }
             Matrix4x4 toWorld = mc.transform.localToWorldMatrix;
             Vector3[] v = mesh.QueryVertices;
-            int[] tris = mesh.triangles;
+            int[] tris = mesh.QueryTriangles;
             float bestD = float.PositiveInfinity;
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
