@@ -4,6 +4,7 @@
 // placeholder). They are registered when the game's assembly loads, as the game's Resources are there from its start,
 // after the game's layer names (a project setting of the game) are given.
 using System;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -60,9 +61,32 @@ internal static class Prefabs
         Item("Beehive", typeof(Beehive)).GetComponent<Beehive>().beeSwarmPrefab = Prefab("BeeSwarm", typeof(PhotonView), typeof(BeeSwarm)).GetComponent<BeeSwarm>();
         Plain("0_Items/HealingPuffShroomSpawn");
         Plain("0_Items/BounceShroomSpawn");
-        foreach (string luggage in new[] { "LuggageSmall", "LuggageBig", "LuggageEpic" })
+        // The mandrake, with the timer of its scream and the scream's sound.
+        GameObject mandrake = Item("Mandrake", typeof(TimeEvent), typeof(Mandrake), typeof(AudioSource), typeof(MandrakeScreamFX));
+        mandrake.GetComponent<MandrakeScreamFX>().source = mandrake.GetComponent<AudioSource>();
+        typeof(MandrakeScreamFX).GetField("mandrake", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mandrake.GetComponent<MandrakeScreamFX>(), mandrake.GetComponent<Mandrake>());
+        // Where the items spawn from: the loot pools the spawners draw from (the statue's bag is NeverSpawn).
+        foreach (var (name, pool) in new[]
         {
-            Plain("0_Items/" + luggage, typeof(Luggage));
+            ("Airplane Food", SpawnPool.Beach | SpawnPool.Resources), ("Coconut", SpawnPool.Beach), ("ClimbingSpike", SpawnPool.Beach | SpawnPool.Alpine),
+            ("Antidote", SpawnPool.Tropics | SpawnPool.Resources), ("Sports Drink", SpawnPool.Alpine | SpawnPool.Resources),
+            ("Energy Drink", SpawnPool.Mesa | SpawnPool.Resources), ("Heat Pack", SpawnPool.Alpine), ("Sunscreen", SpawnPool.Mesa),
+            ("Lantern", SpawnPool.Caldera), ("Cure-All", SpawnPool.RespawnChest | SpawnPool.NeverSpawn), ("FortifiedMilk", SpawnPool.RespawnChest),
+        })
+        {
+            Resources.Load<GameObject>("0_Items/" + name).GetComponent<LootData>().spawnLocations = pool;
+        }
+        // The luggage, each with the spots its loot spawns at, side by side over its lid.
+        foreach (var (luggage, spots) in new[] { ("LuggageSmall", 0), ("LuggageBig", 3), ("LuggageEpic", 5) })
+        {
+            Luggage bag = Plain("0_Items/" + luggage, typeof(Luggage)).GetComponent<Luggage>();
+            for (int i = 0; i < spots; i++)
+            {
+                var spot = new GameObject("SpawnSpot");
+                spot.transform.SetParent(bag.transform, false);
+                spot.transform.localPosition = new Vector3((i - (spots - 1) / 2f) * 0.5f, 0.5f, 0f);
+                bag.spawnSpots.Add(spot.transform);
+            }
         }
 
         Prefab("Player", typeof(PhotonView), typeof(Player));
@@ -73,7 +97,9 @@ internal static class Prefabs
         GameObject skeleton = Prefab("Skeleton", typeof(Skelleton));
         Parts(skeleton.transform, false);
         Prefab("PetrifiedScout", typeof(PhotonView), typeof(Peak.PetrifiedScout)).GetComponent<Peak.PetrifiedScout>().breakSFX = Sound("SFX_PetrifiedBreak");
-        Prefab("MushroomZombie", typeof(PhotonView), typeof(MushroomZombie));
+        GameObject zombie = Body("MushroomZombie", typeof(MushroomZombie));
+        zombie.GetComponent<Character>().isBot = true;
+        zombie.GetComponent<Character>().isZombie = true;
         Prefab("GhostBall", typeof(PhotonView), typeof(Peak.GhostBall));
         Prefab("Tornado", typeof(PhotonView), typeof(Tornado));
         Prefab("tumbleweed", typeof(PhotonView), typeof(Rigidbody), typeof(TumbleWeed));

@@ -25,6 +25,7 @@ internal static partial class StandInScenes
         // The Kiln cone's hull tile in its rock.
         mapRoot.transform.Find("Biome_4/Caldera/VolcanoModel/VolcanoModel/VolcanoModel_1").gameObject.AddComponent<MeshRenderer>().sharedMaterial =
             new Material(Shader.Find("Standard")) { name = "Rock" };
+        BuildContent(mapRoot.transform);
 
         // Each camp's fire moves the map on to the segment after its own (a variant's to the one after the segment
         // it stands for).

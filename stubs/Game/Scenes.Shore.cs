@@ -1,7 +1,7 @@
 // Stand-in of the game's island scene "WilIsland" (Assembly-CSharp), its Shore part and its vanilla sea: the plain
 // objects the mod's flat Shore build (src/FinalAscentGrow.Flat.cs) and its mid-chain Shore (src/FinalAscentShoreMid.cs)
 // look up, written from those callers. No art: the wall chunks and the sea are plain flat squares and
-// boxes with blank materials.
+// boxes with blank materials; the wall chunks, the crash site's parts and the plateau rocks are solid on the map's layer.
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -12,10 +12,10 @@ internal static partial class StandInScenes
     private static void BuildShore(Transform beach)
     {
         // The cliff's wall chunks under the wall and over the camp (the beach's ground is laid by Beach).
-        Blank("WallChunk", Place("WallBottom", Place("Wall", beach, beach.position).transform, beach.position).transform, new Vector3(200f, 100f, 20f))
+        Solid(Blank("WallChunk", Place("WallBottom", Place("Wall", beach, beach.position).transform, beach.position).transform, new Vector3(200f, 100f, 20f)))
             .transform.position = beach.position + new Vector3(0f, 40f, 60f);
         Transform camp = beach.Find("Beach_Campfire");
-        Blank("WallChunk", Place("WallTop", camp, camp.position).transform, new Vector3(200f, 20f, 20f)).transform.position = camp.position;
+        Solid(Blank("WallChunk", Place("WallTop", camp, camp.position).transform, new Vector3(200f, 20f, 20f))).transform.position = camp.position;
 
         // The segment's own water, and the default kit's sea shells, plateau rocks and capybaras, each a spawner of one
         // plain prop (the sea floor's looks are read from them, the cove's capybaras copied).
@@ -31,7 +31,11 @@ internal static partial class StandInScenes
                 string name = paths[i].Substring(paths[i].IndexOf('/') + 1);
                 shoreProps[i] = new GameObject(name);
                 Host.AddResource(name, shoreProps[i]);
-                Blank(i == 0 ? "Shell" : name == "Capybaras" ? "Cube" : "Rock", shoreProps[i].transform, Vector3.one);
+                GameObject look = Blank(i == 0 ? "Shell" : name == "Capybaras" ? "Cube" : "Rock", shoreProps[i].transform, Vector3.one);
+                if (paths[i].StartsWith("PlateauRocks"))
+                {
+                    Solid(look);
+                }
             }
         }
         for (int i = 0; i < paths.Length; i++)
@@ -41,15 +45,15 @@ internal static partial class StandInScenes
 
         // The crash site's two halves and their parts, whose copies the flats' wreck trail and canyon lay.
         Transform plane = beach.Find("crashed plane");
-        Blank("front half", plane, new Vector3(4f, 3f, 8f)).transform.position = plane.position;
-        Blank("Back Half", plane, new Vector3(4f, 3f, 8f)).transform.position = plane.position + new Vector3(0f, 0f, -8f);
+        Solid(Blank("front half", plane, new Vector3(4f, 3f, 8f))).transform.position = plane.position;
+        Solid(Blank("Back Half", plane, new Vector3(4f, 3f, 8f))).transform.position = plane.position + new Vector3(0f, 0f, -8f);
         foreach (string part in new[] { "Back Half/Wings.001", "Back Half/Tail.001", "Back Half/ground.001", "Back Half/Wings.002", "Wings.003",
             "Back Half/Frame.001", "Back Half/Frame.002", "Back Half/Frame.003", "Back Half/Frame.004", "Back Half/Frame.005", "Back Half/Frame.006",
             "front half/Door", "front half/Door.001", "front half/Frame.007", "front half/Frame.008" })
         {
             int cut = part.LastIndexOf('/');
             Transform half = cut > 0 ? plane.Find(part.Substring(0, cut)) : plane;
-            Blank(part.Substring(cut + 1), half, new Vector3(1f, 1f, 2f)).transform.position = half.position;
+            Solid(Blank(part.Substring(cut + 1), half, new Vector3(1f, 1f, 2f))).transform.position = half.position;
         }
 
         // The vanilla sea under Misc: its mesh, and its body, the wade zone with the sea floor's collision under it.
@@ -58,5 +62,13 @@ internal static partial class StandInScenes
         GameObject water = Place("Water", misc.transform, Vector3.zero);
         water.AddComponent<WaterZone>();
         Place("Collision", water.transform, new Vector3(0f, -30f, 0f)).AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+    }
+
+    // A part of the map's rock or wreck: its box's collider on the map's layer, so it stands in rays and casts shade.
+    private static GameObject Solid(GameObject part)
+    {
+        part.layer = LayerMask.NameToLayer("Map");
+        part.AddComponent<MeshCollider>().sharedMesh = part.GetComponent<MeshFilter>().sharedMesh;
+        return part;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in of the game's scene "WilIsland" (Assembly-CSharp), its void and its Mesa's heights: the plain objects the mod
 // finds there by name or type, written from the mod's callers in src/ (the Nadir's and the Mesa's grow steps, the
-// void's search). No art: empty GameObjects with the game's components, a plain box for the Mesa's wall.
+// void's search, the Nadir block's strip). No art: empty GameObjects with the game's components, plain boxes and flat
+// squares with blank materials for the Mesa's wall, the Nadir's bridge, sea and kill plane.
 using UnityEngine;
 
 internal static partial class StandInScenes
@@ -29,6 +30,26 @@ internal static partial class StandInScenes
         PlacePath(segment, "Default/Rock Tower", new Vector3(14f, 995f, 430f));
         PlacePath(segment, "Default/Props/Plane", new Vector3(-10f, 1001.5f, 410f));
         Place("NadirAmbience", segment, new Vector3(4f, 863.8f, 280f)).AddComponent<AudioSource>();
+        // What the Nadir's copies strip or keep: the veil at the entry, the top's bridge (a plain box), flare and moon
+        // gate, the soul statue with its pillar's stinger, music and release sound, the altar, the boat, the sea with its
+        // surface (a flat square) and its zone, the beach's ambience.
+        Place("VoidInvisWall", segment, new Vector3(4f, 726.1f, 160f)).AddComponent<VoidInvisWall>();
+        Transform top = segment.Find("Nadir Peak");
+        Blank("Peak Bridge.001", top, new Vector3(4f, 1f, 10f));
+        Place("Flare", top, top.position);
+        Place("Peak Gate Moon", top, top.position);
+        GameObject soul = Place("Soul Statue", segment, new Vector3(3.7f, 742.7f, 199.5f));
+        ScoutmasterSoulPillar pillar = soul.AddComponent<ScoutmasterSoulPillar>();
+        pillar.music = Place("Music", soul.transform, soul.transform.position).AddComponent<AudioSource>();
+        pillar.stinger = AudioClip.Create("Stinger", 1, 1, 44100, false);
+        PlacePath(soul.transform, "Scoutmaster Ghost/SFX", soul.transform.position);
+        PlacePath(segment, "Platform/Soul Spawner", new Vector3(3.7f, 742.7f, 205f));
+        Place("Boat", segment, new Vector3(0f, 726.1f, 130f));
+        Blank("Visual", Place("Water (1)", segment, new Vector3(4f, 720f, 143f)).transform, new Vector3(400f, 0f, 400f));
+        Place("WaterZone (1)", segment, new Vector3(4f, 720f, 143f));
+        Place("Ambience Beach", segment.parent, segment.position).AddComponent<AudioSource>();
+        // The black sea's kill plane under the walk, a flat square with its renderer.
+        Blank("KillPlane", segment, new Vector3(400f, 0f, 400f)).AddComponent<KillPlane>().transform.position = new Vector3(4f, 700f, 280f);
         // The void's mood over the walk, and a ghost: a rising field from the entry up to the camp.
         SpecialDayZone mood = Place("Void special day", segment, new Vector3(4f, 863.8f, 284.5f)).AddComponent<SpecialDayZone>();
         mood.bounds = new Bounds(mood.transform.position, new Vector3(200f, 300f, 300f));

@@ -219,16 +219,21 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth.
+        // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth; the Nadir after it is
+        // stripped of the void's boat, soul statue and altar, keeps the soul's music and moves its veil 20 m forward.
         [Fact]
         public void SoloKilnGetsItsBridgeFromTheBlockBefore()
         {
             try
             {
-                Build(1807, "ch=S,K,A|cz=never");
+                Build(1807, "ch=S,K,N|cz=never");
                 Transform bridge = FinalAscentChain.Instances[1].Root.transform.Find(FinalAscentKilnBridge.BridgeName);
                 Assert.NotNull(bridge);
                 Assert.NotEmpty(bridge.GetComponentInChildren<MeshFilter>().sharedMesh.triangles);
+                Transform nadir = FinalAscentChain.Instances[2].Root.transform, segment = nadir.Find("Beach/Beach_Segment");
+                Assert.Null(segment.Find("Boat") ?? segment.Find("Soul Statue") ?? segment.Find("Platform/Soul Spawner"));
+                Assert.NotNull(segment.Find("FA_SoulMusic"));
+                Assert.Equal(180f, nadir.InverseTransformPoint(segment.Find("VoidInvisWall").position).z, 3);
             }
             finally
             {
