@@ -95,8 +95,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 40: the Cactus Ball button makes the local climber a ball once landed on the island, and the cycle
-        // never rolls the Cactus Rain.
+        // Job 40: the Cactus Ball button makes the local climber a ball once landed on the island, the cycle never rolls
+        // the Cactus Rain, and no luggage spills a climbing aid.
         [Fact]
         public void CactusBallButtonRollsTheClimberUpAndDropsTheCactusRain()
         {
@@ -113,6 +113,12 @@ namespace FinalAscent.Tests
                 scout.data.isGrounded = true;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
                 Assert.DoesNotContain("cactusrain", Rolled());
+                // The beach's big luggage spills an item at each spot, its climbing spike swapped for another.
+                Luggage big = System.Array.Find(Object.FindObjectsOfType<Luggage>(), one => one.name == "LuggageBig");
+                int before = Item.ALL_ITEMS.Count;
+                big.Interact_CastFinished(scout);
+                Assert.Equal(before + big.spawnSpots.Count, Item.ALL_ITEMS.Count);
+                Assert.DoesNotContain(Item.ALL_ITEMS.GetRange(before, big.spawnSpots.Count), item => item.GetComponent<ClimbingSpikeComponent>() != null);
             }
             finally
             {

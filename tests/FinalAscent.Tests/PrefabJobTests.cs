@@ -18,7 +18,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 41: a summoned crate falls 250-300 m onto the ground 40-60 m from the climber, is laid on it sunk 3 cm,
-        // and opened spills its loot onto the ground.
+        // and opened spills its loot, an item at each of its spots, onto the ground.
         [Fact]
         public void SupplyCrateLandsBesideTheClimberAndSpillsItsItems()
         {
@@ -38,10 +38,12 @@ namespace FinalAscent.Tests
 
                 int before = Item.ALL_ITEMS.Count;
                 crate.GetComponent<Luggage>().Interact_CastFinished(scout);
-                Assert.Equal(before + 1, Item.ALL_ITEMS.Count);
-                Item loot = Item.ALL_ITEMS[before];
+                // One spot each for the crate's pulls; the mod's own oxygen tank, which may be pulled, spawns none here.
+                int spots = crate.GetComponent<Luggage>().spawnSpots.Count;
+                Assert.InRange(Item.ALL_ITEMS.Count - before, spots - 1, spots);
                 Host.RunFrames(60);
-                Assert.Equal(ContactJobTests.Alpine.y, loot.GetComponent<Collider>().bounds.min.y, 2);
+                Assert.All(Item.ALL_ITEMS.GetRange(before, Item.ALL_ITEMS.Count - before),
+                    loot => Assert.Equal(ContactJobTests.Alpine.y, loot.GetComponent<Collider>().bounds.min.y, 2));
             }
             finally
             {

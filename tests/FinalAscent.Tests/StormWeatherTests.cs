@@ -206,26 +206,24 @@ namespace FinalAscent.Tests
             }
         }
 
-        // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of its luggage holds dynamite at Extreme.
+        // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of the beach's luggage holds dynamite at
+        // Extreme, and opened spills it.
         [Fact]
         public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
         {
             Character scout = Climber(new Vector3(0f, 5f, 0f));
-            Transform shore = Object.FindObjectOfType<MapHandler>().segments[0].segmentParent.transform;
-            var cases = new System.Collections.Generic.List<Luggage>();
-            for (int i = 0; i < 6; i++)
-            {
-                GameObject one = Object.Instantiate(Resources.Load<GameObject>("0_Items/LuggageSmall"), shore);
-                one.transform.position = new Vector3(i * 5f, 5f, 30f);
-                cases.Add(one.GetComponent<Luggage>());
-            }
+            var cases = new System.Collections.Generic.List<Luggage>(Object.FindObjectOfType<MapHandler>().segments[0].segmentParent.GetComponentsInChildren<Luggage>());
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "cactusrain", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Host.RunFrames(30);
                 TfaWeather.Stop("testmod");
                 Assert.True(Host.RunFramesUntil(() => cases.Exists(FinalAscentHighNoon.IsRigged), 600), "no luggage was rigged");
-                Assert.Equal(2, cases.FindAll(FinalAscentHighNoon.IsRigged).Count);
+                Luggage rigged = Assert.Single(cases.FindAll(FinalAscentHighNoon.IsRigged));
+                int before = Item.ALL_ITEMS.Count;
+                rigged.Interact_CastFinished(scout);
+                Assert.NotEqual(before, Item.ALL_ITEMS.Count);
+                Assert.All(Item.ALL_ITEMS.GetRange(before, Item.ALL_ITEMS.Count - before), item => Assert.NotNull(item.GetComponent<Dynamite>()));
             }
             finally
             {
