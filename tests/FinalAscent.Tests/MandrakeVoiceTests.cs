@@ -43,13 +43,9 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("airport");
             Host.LoadScene("Airport");
-            var root = new GameObject("Mandrake");
-            root.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(0);
-            root.AddComponent<TimeEvent>();
-            Mandrake mandrake = root.AddComponent<Mandrake>();
-            MandrakeScreamFX fx = root.AddComponent<MandrakeScreamFX>();
-            fx.source = root.AddComponent<AudioSource>();
-            AccessTools.Field(typeof(MandrakeScreamFX), "mandrake").SetValue(fx, mandrake);
+            GameObject root = PhotonNetwork.InstantiateItemRoom("Mandrake", Vector3.zero, Quaternion.identity);
+            Mandrake mandrake = root.GetComponent<Mandrake>();
+            MandrakeScreamFX fx = root.GetComponent<MandrakeScreamFX>();
             var hold = AccessTools.Field(typeof(Mandrake), "screamWaitTime");
             try
             {

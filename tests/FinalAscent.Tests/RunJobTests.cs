@@ -52,26 +52,25 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 30: in a Final Ascent run on the island a waiting raven far from every climber is sent off and a
-        // near one kept; a swinging axe far away goes kinematic and swings again once the climber comes near.
+        // Job 30: in a Final Ascent run on the island the Roots' waiting raven is kept while a climber is near and sent
+        // off once every climber is far; the temple's swinging axe, far away, goes kinematic and swings again once the
+        // climber comes near.
         [Fact]
         public void ThriftSendsFarRavensOffAndFreezesFarAxesUntilApproached()
         {
             PhotonHost.StartOffline("thrift");
             TrueFinalAscent.FinalAscent.Active = true;
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity);
-            VoiceThief near = Raven(new Vector3(20f, 0f, 0f));
-            VoiceThief far = Raven(new Vector3(1000f, 0f, 0f));
-            var axeObject = new GameObject("SwingingAxe", typeof(PhotonView));
-            axeObject.transform.position = new Vector3(0f, 0f, 1000f);
-            SwingingAxe axe = axeObject.AddComponent<SwingingAxe>();
-            axe.rb = axeObject.AddComponent<Rigidbody>();
+            VoiceThief raven = UnityEngine.Object.FindObjectOfType<VoiceThief>();
+            SwingingAxe axe = UnityEngine.Object.FindObjectOfType<SwingingAxe>();
+            GameObject body = PhotonNetwork.Instantiate("Character", raven.transform.position + new Vector3(20f, 0f, 0f), Quaternion.identity);
             try
             {
-                Assert.True(Host.RunFramesUntil(() => far.IsLeaving && axe.rb.isKinematic, 120), "the far raven and axe were left as they were");
-                Assert.False(near.IsLeaving);
-                body.transform.position = new Vector3(0f, 0f, 950f);
+                Assert.True(Host.RunFramesUntil(() => axe.rb.isKinematic, 120), "the far axe was left as it was");
+                Assert.False(raven.IsLeaving);
+                body.transform.position = raven.transform.position + new Vector3(1000f, 0f, 0f);
+                Assert.True(Host.RunFramesUntil(() => raven.IsLeaving, 120), "the raven far from every climber stayed");
+                body.transform.position = axe.transform.position + new Vector3(50f, 0f, 0f);
                 Assert.True(Host.RunFramesUntil(() => !axe.rb.isKinematic, 10), "the approached axe stayed still");
             }
             finally
@@ -81,14 +80,6 @@ namespace FinalAscent.Tests
                 Host.LoadScene("Title");
                 Host.RunFrames(2);
             }
-        }
-
-        private static VoiceThief Raven(Vector3 at)
-        {
-            var raven = new GameObject("Raven", typeof(PhotonView));
-            raven.transform.position = at;
-            raven.GetComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID(0);
-            return raven.AddComponent<VoiceThief>();
         }
 
         // Job 22: a guest whose climber arrives in the host's Apocalypse run a minute after it started gets the short

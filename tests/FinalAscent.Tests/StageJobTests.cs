@@ -64,14 +64,15 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the HUD shows the rest
-        // plate and the fog's wait and the weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
+        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the mushroom zombies die, the
+        // HUD shows the rest plate and the fog's wait and the weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
         // down as the build's rest dressing lays it.
         [Fact]
         public void RestAreaPausesFogAndWeatherWhileTheClimbersStandInIt()
         {
             GameObject body = null;
             GameObject holder = null;
+            GameObject zombie = null;
             try
             {
                 Build(2002, "ch=S,A,M,K|cz=never");
@@ -80,9 +81,11 @@ namespace FinalAscent.Tests
                 Host.RunFrames(120);
                 holder = new GameObject("TFA_Rest");
                 holder.transform.position = body.GetComponent<Character>().Center;
+                zombie = PhotonNetwork.Instantiate("MushroomZombie", holder.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity);
                 FinalAscentRestPause.Register(holder.AddComponent<FinalAscentRestArea>());
                 OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on");
+                Assert.Equal(MushroomZombie.State.Dead, zombie.GetComponent<MushroomZombie>().currentState);
                 Assert.True(Host.RunFramesUntil(() => GameObject.Find("TellaVel_RestPlate") != null, 60), "no rest plate on the HUD");
                 float waited = fog.currentWaitTime;
                 double clock = FinalAscentWeatherCycle.Now();
@@ -95,6 +98,7 @@ namespace FinalAscent.Tests
             {
                 if (body != null) Object.Destroy(body);
                 if (holder != null) Object.Destroy(holder);
+                if (zombie != null) Object.Destroy(zombie);
                 End();
             }
         }

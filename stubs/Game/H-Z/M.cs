@@ -164,6 +164,7 @@ public class Mandrake : ItemComponent
 
 public class MandrakeScreamFX : MonoBehaviour
 {
+    [SerializeField]
     private Mandrake mandrake;
     public AudioSource source;
     public bool playing;
