@@ -108,6 +108,32 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 22: on a Final Ascent run the island's ReconnectHandler keeps a climber above the old island's top (1300)
+        // as a valid place to come back to.
+        [Fact]
+        public void ReconnectDataAboveTheOldTopStaysValid()
+        {
+            PhotonHost.StartOffline("reconnect");
+            TrueFinalAscent.FinalAscent.Active = true;
+            Host.LoadScene("WilIsland");
+            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
+            try
+            {
+                Host.RunFrames(70);
+                body.transform.position += Vector3.up * 1400f;
+                ReconnectHandler keeper = Zorro.Core.Singleton<ReconnectHandler>.Instance;
+                keeper.UpdateReconnectData(body.GetComponent<Character>());
+                Assert.True(keeper.records[PhotonNetwork.LocalPlayer.ActorNumber].isValid);
+            }
+            finally
+            {
+                TrueFinalAscent.FinalAscent.Active = false;
+                UnityEngine.Object.Destroy(body);
+                Host.LoadScene("Title");
+                Host.RunFrames(2);
+            }
+        }
+
         // Job 19: with the expedition save mod loaded, a save archives the run's tallies beside it; loading that
         // save in another run puts the tallies back into the room.
         [Fact]

@@ -145,6 +145,21 @@ namespace FinalAscent.Tests
             });
         }
 
+        // Job 66: when the Watch ends on a solo climber, the Scoutmaster comes to salute and leaves a gift from the
+        // statue's bag.
+        [Fact]
+        public void WatchEndsWithTheScoutmastersSaluteGift()
+        {
+            OnIsland("watch", null, scout =>
+            {
+                Assert.True(Host.RunFramesUntil(() => Scoutmaster.GetPrimaryScoutmaster(out _), 1200), "he never came");
+                int before = Item.ALL_ITEMS.Count;
+                TfaWeather.Stop("testmod");
+                Assert.True(Host.RunFramesUntil(() => Item.ALL_ITEMS.Count > before, 1800), "no gift was left");
+                Assert.NotEqual(SpawnPool.None, Item.ALL_ITEMS[before].GetComponent<LootData>().spawnLocations & SpawnPool.NeverSpawn);
+            });
+        }
+
         // Avalanche: it slides down from the Tropics' camp over the Shore's ground onto a climber on the beach and hurts
         // him.
         [Fact]
@@ -157,7 +172,8 @@ namespace FinalAscent.Tests
             });
         }
 
-        // Burning Sun: in the open under a strong day sun, 2.5 % heat every 2 s.
+        // Burning Sun: in the open under a strong day sun, 2.5 % heat every 2 s; in the shade of the beach's crashed plane
+        // none.
         [Fact]
         public void BurningSunHeatsAClimberInTheOpen()
         {
@@ -165,6 +181,10 @@ namespace FinalAscent.Tests
             {
                 Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Hot) > 0f, 600), "no heat");
                 Assert.Equal(0.025f, Status(scout, Kind.Hot), 4);
+                // Behind the plane's front half from the sun, for more than two burns' time.
+                scout.transform.position = GameObject.Find("crashed plane").transform.Find("front half").position + DayNightManager.instance.sun.transform.forward * 8f;
+                float last = Status(scout, Kind.Hot);
+                Assert.False(Host.RunFramesUntil(() => { float now = Status(scout, Kind.Hot), before = last; last = now; return now > before; }, 300), "burnt in the shade");
             });
         }
 
