@@ -3,7 +3,6 @@
 // swinging axe in the Gloom's temple and the level's ReconnectHandler. No art: empty GameObjects with the game's
 // components.
 using Peak.Island;
-using Photon.Pun;
 using UnityEngine;
 
 internal static partial class StandInScenes
