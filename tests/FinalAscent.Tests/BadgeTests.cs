@@ -69,7 +69,8 @@ namespace FinalAscent.Tests
         {
             PhotonHost.StartOffline("island");
             Host.LoadScene("WilIsland");
-            GameObject body = PhotonNetwork.Instantiate("Character", new Vector3(0f, 2f, 0f), Quaternion.identity);
+            GameObject body = Character.localCharacter.gameObject;
+            body.transform.position = new Vector3(0f, 2f, 0f);
             GameObject mate = PhotonNetwork.Instantiate("Character", new Vector3(1f, 2f, 0f), Quaternion.identity);
             try
             {
@@ -80,7 +81,6 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                Object.Destroy(body);
                 Object.Destroy(mate);
                 Host.LoadScene("Title");
             }

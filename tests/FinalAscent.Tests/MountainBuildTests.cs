@@ -222,13 +222,14 @@ namespace FinalAscent.Tests
         }
 
         // Job 8: a solo Kiln after the Shore gets its bridge from the Shore's exit to its mouth, standing once at the
-        // Kiln's offset: a ray down the lane at the mouth meets it.
+        // Kiln's offset: a ray down the lane at the mouth meets it; the Nadir after it is stripped of the void's boat,
+        // soul statue and altar, keeps the soul's music and moves its veil 20 m forward.
         [Fact]
         public void SoloKilnGetsItsBridgeFromTheBlockBefore()
         {
             try
             {
-                Build(1807, "ch=S,K,A|cz=never");
+                Build(1807, "ch=S,K,N|cz=never");
                 Transform root = FinalAscentChain.Instances[1].Root.transform;
                 Transform bridge = root.Find(FinalAscentKilnBridge.BridgeName);
                 Assert.NotNull(bridge);
@@ -237,6 +238,10 @@ namespace FinalAscent.Tests
                 // The lane (x 2) at the mouth's edge (z 1790), in the Kiln's own frame.
                 Assert.True(Physics.Raycast(root.TransformPoint(new Vector3(2f, 900f, 1790f)), Vector3.down, out RaycastHit hit, 200f));
                 Assert.True(hit.collider.transform.IsChildOf(bridge), hit.collider.name);
+                Transform nadir = FinalAscentChain.Instances[2].Root.transform, segment = nadir.Find("Beach/Beach_Segment");
+                Assert.Null(segment.Find("Boat") ?? segment.Find("Soul Statue") ?? segment.Find("Platform/Soul Spawner"));
+                Assert.NotNull(segment.Find("FA_SoulMusic"));
+                Assert.Equal(180f, nadir.InverseTransformPoint(segment.Find("VoidInvisWall").position).z, 3);
             }
             finally
             {

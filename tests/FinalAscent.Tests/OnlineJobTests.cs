@@ -200,7 +200,7 @@ namespace FinalAscent.Tests
                 pass.Open();
                 pass.StartGame();
                 Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
-                scout = PhotonNetwork.Instantiate("Character", Vector3.zero, Quaternion.identity).GetComponent<Character>();
+                scout = Character.localCharacter;
                 FinalAscentSummitFire.Light();
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Current() != null, 600, 5), "the fire was not lit");
                 using var viewer = new HttpClient();
