@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
