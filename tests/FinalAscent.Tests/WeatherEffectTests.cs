@@ -122,7 +122,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 66, the Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, reaches him, and
-        // leaves him once he is back with them.
+        // leaves him once he is back with them; strayed again, he is grabbed and thrown (the throw's 30 % injury).
         [Fact]
         public void WatchHuntsAStrayAndLeavesHimWhenHeReturns()
         {
@@ -139,6 +139,10 @@ namespace FinalAscent.Tests
                     Assert.True(Host.RunFramesUntil(() => Vector3.Distance(him.GetComponent<Character>().Center, stray.GetComponent<Character>().Center) < 70f, 120), "he never reached the stray");
                     stray.transform.position = new Vector3(6f, 5f, 0f);
                     Assert.True(Host.RunFramesUntil(() => him.currentTarget == null, 60), "he kept hunting the climber back in the group");
+                    stray.transform.position = new Vector3(40f, 2f, 0f);
+                    Assert.True(Host.RunFramesUntil(() => Status(stray.GetComponent<Character>(), Kind.Injury) >= 0.3f, 1800), "he never threw the stray");
+                    Host.RunFrames(120);
+                    Assert.Equal(0.3f, Status(stray.GetComponent<Character>(), Kind.Injury), 2);
                 }
                 finally
                 {

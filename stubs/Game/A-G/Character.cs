@@ -118,6 +118,7 @@ public class Character : MonoBehaviourPun
         if (data == null) return;
         data.sinceUseStamina += Time.deltaTime;
         data.sinceGrabFriend += Time.deltaTime;
+        data.sinceClimb = data.isClimbing ? 0f : data.sinceClimb + Time.deltaTime;
         if (input != null)
         {
             data.isCrouching = input.crouchIsPressed;
@@ -470,6 +471,7 @@ public class Character : MonoBehaviourPun
     [PunRPC]
     public void RPCA_GrabUnattach()
     {
+        if (data.grabJoint != null) Destroy(data.grabJoint);
         data.grabJoint = null;
     }
 }

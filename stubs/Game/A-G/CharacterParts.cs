@@ -725,9 +725,11 @@ public class CharacterInput : MonoBehaviour
     public bool selectSlotBackwardWasPressed;
     public bool unselectSlotWasPressed;
 
+    // The keys steer the players; a bot's input is set by its own steering.
     private void Update()
     {
-        Sample(true);
+        Character character = GetComponent<Character>();
+        if (character == null || !character.isBot) Sample(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

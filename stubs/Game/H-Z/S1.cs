@@ -271,6 +271,7 @@ public class Scoutmaster : MonoBehaviourPun
         character.input.sprintIsPressed = false;
         character.input.jumpIsPressed = false;
         character.input.jumpWasPressed = false;
+        character.input.useSecondaryIsPressed = false;
     }
 
     private void LookAt(Vector3 lookAtPos)
@@ -298,12 +299,27 @@ public class Scoutmaster : MonoBehaviourPun
         character.input.movementInput = input.sqrMagnitude > 0.0001f ? input.normalized * mult : Vector2.zero;
     }
 
-    // Keeps the target held in front of him, at arm's length.
+    // Keeps the target held in front of him, at arm's length, and throws him.
     private void HoldPlayer()
     {
         if (character == null || _currentTarget == null || character.data == null) return;
         LookAt(_currentTarget.Head);
         _currentTarget.WarpPlayer(character.Center + character.data.lookDirection, false);
+        if (!isThrowing) StartCoroutine(IThrow());
+    }
+
+    // His body has no legs: its root walks from his input, and his secondary use grabs his target within arm's reach.
+    private void LateUpdate()
+    {
+        if (character == null || character.input == null || character.data == null || character.data.isClimbing) return;
+        Vector2 move = character.input.movementInput;
+        Vector3 ahead = Vector3.ProjectOnPlane(character.data.lookDirection, Vector3.up).normalized;
+        character.transform.position += (ahead * move.y + Vector3.Cross(Vector3.up, ahead) * move.x) * 4f * Time.deltaTime;
+        if (character.input.useSecondaryIsPressed && character.data.grabJoint == null && _currentTarget != null && Vector3.Distance(character.Center, _currentTarget.Center) < 4f)
+        {
+            character.data.grabJoint = character.refs.hip.gameObject.AddComponent<FixedJoint>();
+            character.data.grabJoint.connectedBody = _currentTarget.refs.hip.Rig;
+        }
     }
 
     private void OnDestroy()
@@ -393,12 +409,13 @@ public class Scoutmaster : MonoBehaviourPun
         tpCounter = 0f;
     }
 
-    // The throw: the target is hurt once.
+    // The throw: he lets go of the target and hurts him once.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator IThrow()
     {
         isThrowing = true;
         yield return new WaitForSeconds(1f);
+        character.RPCA_GrabUnattach();
         Character target = _currentTarget;
         if (target != null)
         {
