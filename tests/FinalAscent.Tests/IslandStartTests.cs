@@ -153,7 +153,7 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                Plugin.Lighting.Value = Plugin.LightAuto;
+                Plugin.Lighting.Value = Plugin.LightNone;
             }
         }
     }

@@ -17,18 +17,9 @@ namespace FinalAscent.Tests
         {
         }
 
-        // The lagoon's jobs are not its light: with the field's ground as colliders, its CPU bake takes over ten
-        // minutes here, so these builds run with the mod's "None" lighting.
-        private static List<FinalAscentStage> Build(int seed, string picks)
-        {
-            Plugin.Lighting.Value = Plugin.LightNone;
-            return MountainBuildTests.Build(seed, picks);
-        }
-
         private static void End()
         {
             Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
-            Plugin.Lighting.Value = Plugin.LightAuto;
             Host.LoadScene("Title");
         }
 
@@ -39,7 +30,7 @@ namespace FinalAscent.Tests
         {
             try
             {
-                Build(3301, "ch==S*400,T|cz=never");
+                MountainBuildTests.Build(3301, "ch==S*400,T|cz=never");
                 ChainInstance place = FinalAscentChain.Instances[0];
                 Transform segment = place.Root.transform.Find("Beach_Segment/" + FinalAscentGrow.ShoreSegmentName);
                 Transform[] ground = segment.Cast<Transform>().Where(t => t.name.StartsWith(FinalAscentGrow.FlatFieldName)).ToArray();
@@ -68,7 +59,7 @@ namespace FinalAscent.Tests
         {
             try
             {
-                Build(3303, "ch==S,T|cz=never");
+                MountainBuildTests.Build(3303, "ch==S,T|cz=never");
                 ChainInstance place = FinalAscentChain.Instances[0];
                 Transform segment = place.Root.transform.Find("Beach_Segment/" + FinalAscentGrow.ShoreSegmentName);
                 List<FinalAscentShoreFlat.Piece> pieces = FinalAscentShoreFlat.LayoutFor(place).Pieces;
@@ -90,7 +81,7 @@ namespace FinalAscent.Tests
             try
             {
                 // The flat Shore (slot 4) follows the Caldera in the map's second segment, where the game moves the map on.
-                FinalAscentStage caldera = Build(3302, "ch=A,M,C,=S*400|cz=never")[2];
+                FinalAscentStage caldera = MountainBuildTests.Build(3302, "ch=A,M,C,=S*400|cz=never")[2];
                 MapHandler.GoToSegment((Segment)caldera.SegmentIndex);
                 Host.RunFrames(5);
                 Assert.Null(Object.FindFirstObjectByType<FinalAscentPearlItem>());

@@ -209,6 +209,7 @@ namespace FinalAscent.Tests
         {
             try
             {
+                Plugin.Lighting.Value = Plugin.LightAuto;
                 Build(1806, "ch=S,K|cz=never");
                 Assert.True(Host.RunFramesUntil(() => FinalAscentLightRegions.Live, 600), "no light put up");
                 Assert.True(FinalAscentLightRegions.TrySample(LightVolume.Instance(), new Vector3(0f, 4f, 0f), out Color beach));
@@ -217,6 +218,7 @@ namespace FinalAscent.Tests
             finally
             {
                 Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Plugin.Lighting.Value = Plugin.LightNone;
                 Host.LoadScene("Title");
             }
         }

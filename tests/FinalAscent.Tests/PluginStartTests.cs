@@ -15,7 +15,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void AwakeBindsEveryKeyAndEveryStepCompletes()
         {
-            string config = File.ReadAllText(_start.ConfigFile);
+            string config = _start.StartConfig;
             foreach (string key in new[] { "[Final Ascent]", "Diagnose =", "Lighting = Auto", "Generate Lava Falls in Kiln = true",
                 "[Daily Map]", "Leaderboard Server =", "Show Run Timer = true", "Run Timer Key = F8",
                 "[Extras]", "Network Patience = true", "Kick Hotkey = true", "Kick Key = F", "Energy Drink Combo = true",
