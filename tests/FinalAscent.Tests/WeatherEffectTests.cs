@@ -122,11 +122,12 @@ namespace FinalAscent.Tests
         }
 
         // Job 66, the Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, reaches him, and
-        // leaves him once he is back with them; strayed again, he is grabbed and thrown (the throw's 30 % injury).
+        // leaves him once he is back with them; strayed again, he is grabbed and thrown (the throw's 30 % injury). Both
+        // hunts take longer than the Watch's own span.
         [Fact]
         public void WatchHuntsAStrayAndLeavesHimWhenHeReturns()
         {
-            OnIsland("watch", null, scout =>
+            OnIsland("watch", new TfaWeatherParams { Seconds = 120f }, scout =>
             {
                 GameObject mate = PhotonNetwork.Instantiate("Character", new Vector3(3f, 5f, 0f), Quaternion.identity);
                 GameObject stray = PhotonNetwork.Instantiate("Character", new Vector3(40f, 5f, 0f), Quaternion.identity);
