@@ -113,6 +113,8 @@ internal static class FinalAscentKilnApron
         print = FinalAscentSummitScree.Fold(print, Mathf.RoundToInt(shift.z * DecorMouthRun));
         var holder = FinalAscentExitLip.Lay(field, FinalAscentChain.AddOnParent(place), NameOf(place), shift, material, null,
             Skirts, out var cells, out var triangles);
+        // The grid is in level-4 coordinates and the Kiln already stands moved: the apron is set in the world at the shift.
+        if (holder != null) holder.transform.SetPositionAndRotation(shift, Quaternion.identity);
         // Makes transforms set by Lay reach the physics scene before Decor runs.
         Physics.SyncTransforms();
         Plugin.Log.LogInfo($"{Tag} Solo Kiln slot {place.Index + 1}: apron after the Citadel, {cells} cells, {triangles} triangles, " +

@@ -251,5 +251,27 @@ namespace FinalAscent.Tests
                 Host.LoadScene("Title");
             }
         }
+
+        // Job 8: a solo Kiln after the Citadel gets its rock apron, standing once at the Kiln's
+        // offset: a ray down the lane before the mouth, in the Kiln's own frame, meets the apron at its level top.
+        [Fact]
+        public void SoloKilnAfterTheCitadelGetsItsApronInItsFrame()
+        {
+            try
+            {
+                Build(1808, "ch=S,Z,K|cz=never");
+                ChainInstance kiln = FinalAscentChain.Instances[2];
+                Transform root = kiln.Root.transform, apron = FinalAscentChain.AddOnParent(kiln).Find(FinalAscentKilnApron.ApronName);
+                // The Kiln's stage stands off until it is reached, so the ray asks the apron's own collider.
+                Ray lane = new Ray(root.TransformPoint(new Vector3(2f, 900f, 1760f)), Vector3.down);
+                Assert.True(apron.GetComponent<MeshCollider>().Raycast(lane, out RaycastHit hit, 200f), apron.position + " / " + root.position);
+                Assert.Equal(822.625f, root.InverseTransformPoint(hit.point).y, 2);
+            }
+            finally
+            {
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Host.LoadScene("Title");
+            }
+        }
     }
 }
