@@ -280,6 +280,8 @@ public class Scoutmaster : MonoBehaviourPun
         Vector3 direction = lookAtPos - character.Head;
         if (direction.sqrMagnitude < 0.0001f) return;
         character.data.lookDirection = direction.normalized;
+        character.data.lookDirection_Flat = Vector3.ProjectOnPlane(direction, Vector3.up).normalized;
+        character.data.lookDirection_Right = Vector3.Cross(Vector3.up, character.data.lookDirection_Flat);
     }
 
     // Faces the spot and walks forward, at the given share of full input.
@@ -312,9 +314,7 @@ public class Scoutmaster : MonoBehaviourPun
     private void LateUpdate()
     {
         if (character == null || character.input == null || character.data == null || character.data.isClimbing) return;
-        Vector2 move = character.input.movementInput;
-        Vector3 ahead = Vector3.ProjectOnPlane(character.data.lookDirection, Vector3.up).normalized;
-        character.transform.position += (ahead * move.y + Vector3.Cross(Vector3.up, ahead) * move.x) * 4f * Time.deltaTime;
+        character.transform.position += character.data.worldMovementInput * 4f * Time.deltaTime;
         if (character.input.useSecondaryIsPressed && character.data.grabJoint == null && _currentTarget != null && Vector3.Distance(character.Center, _currentTarget.Center) < 4f)
         {
             character.data.grabJoint = character.refs.hip.gameObject.AddComponent<FixedJoint>();
