@@ -1,4 +1,3 @@
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -165,8 +164,6 @@ namespace FinalAscent.Tests
                 }
                 Assert.Equal(swum + 10f * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
 
-                // The flood's own surface shader comes in its bundle, which is not here: the bubbles are drawn with it.
-                AccessTools.Field(typeof(FinalAscentFlood), "_surfaceLook").SetValue(Object.FindFirstObjectByType<FinalAscentFlood>(), new Material(Shader.Find("Standard")));
                 bag = PhotonNetwork.Instantiate("0_Items/LuggageSmall", scout.Center + Vector3.down * 2.5f, Quaternion.identity);
                 Assert.True(Host.RunFramesUntil(() => Progress("oxygenjunkie") > bubbles, 1200), "no bubble taken");
             }

@@ -28,9 +28,6 @@ namespace FinalAscent.Tests
             fall.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             MeshRenderer look = fall.AddComponent<MeshRenderer>();
             look.sharedMaterial = new Material(Shader.Find("Peak/Waterfall"));
-            Material was = FinalAscentShockFrost.FallMaterial;
-            // What the frost bundle gives (the bundle itself is not here).
-            FinalAscentShockFrost.FallMaterial = new Material(Shader.Find("TrueFinalAscent/FrostFall"));
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "shockfrost", new TfaWeatherParams { Warn = false, Seconds = 60f }));
@@ -42,7 +39,6 @@ namespace FinalAscent.Tests
             {
                 TfaWeather.Stop("testmod");
                 Host.RunFrames(2);
-                FinalAscentShockFrost.FallMaterial = was;
                 Object.Destroy(fall);
                 Object.Destroy(scout.gameObject);
                 Host.RunFrames(1);

@@ -1,5 +1,6 @@
 // Stand-in of UnityEngine.Resources, ResourceRequest, AssetBundle, AssetBundleCreateRequest and AssetBundleRequest (UnityEngine), written from the mod's callers in src/.
-// The game's assets are not here: Resources and bundles hold what the host registers (StandIn.Host.AddResource / AddBundleAssets), else nothing.
+// The game's assets are not here: Resources hold what the host registers (StandIn.Host.AddResource), else nothing; a bundle file is
+// the stand-in's own plain text, a line "Shader <name>" for each blank shader it holds (no real bundle format is read).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -112,7 +113,6 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        internal static readonly Dictionary<string, List<Object>> Contents = new Dictionary<string, List<Object>>(StringComparer.Ordinal);
         private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
         private List<Object> assets = new List<Object>();
         private string path;
@@ -123,7 +123,7 @@ namespace UnityEngine
 
         internal static string Key(string path) => Path.GetFullPath(path).Replace('\\', '/');
 
-        /// <summary>Null when the file is absent; else a bundle holding what the host registered for that file (the format is not read).</summary>
+        /// <summary>Null when the file is absent; else a bundle holding the blank shaders its lines name (a line "Shader" and the name each).</summary>
         public static AssetBundle LoadFromFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
@@ -141,9 +141,13 @@ namespace UnityEngine
                 }
             }
             AssetBundle bundle = new AssetBundle { path = key, name = Path.GetFileName(path) };
-            if (Contents.TryGetValue(key, out List<Object> list))
+            foreach (string line in File.ReadAllLines(path))
             {
-                bundle.assets = new List<Object>(list);
+                string[] kindName = line.Trim().Split(new[] { ' ' }, 2);
+                if (kindName.Length == 2 && kindName[0] == "Shader")
+                {
+                    bundle.assets.Add(Shader.Find(kindName[1].Trim()));
+                }
             }
             Loaded.Add(bundle);
             return bundle;
