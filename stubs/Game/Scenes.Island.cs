@@ -1,6 +1,7 @@
 // Stand-in of parts of the game's scene "WilIsland" (Assembly-CSharp), written from the mod's callers in src/: the
 // island's light volume, the jungle's spore shrooms, the level's GameUtils, the Kiln cone's rock material and where
 // each camp's fire moves the map on. No art: plain boxes and blank materials.
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -8,6 +9,7 @@ internal static partial class StandInScenes
 {
     private static GameObject poisonCloud;
     private static GameObject explosion;
+    private static readonly Dictionary<global::Segment, GameObject> campfires = new Dictionary<global::Segment, GameObject>();
 
     private static void BuildIslandParts(GameObject mapRoot, MapHandler map)
     {
@@ -41,9 +43,17 @@ internal static partial class StandInScenes
         Advance(map.variantSegments[3], global::Segment.Peak);
     }
 
+    // The camp's fire, and the fire prefab its spawner places again (one for each segment aimed at), aim at next.
     private static void Advance(MapHandler.MapSegment segment, global::Segment next)
     {
-        segment.segmentCampfire.GetComponentInChildren<Campfire>().advanceToSegment = next;
+        Campfire fire = segment.segmentCampfire.GetComponentInChildren<Campfire>();
+        if (!campfires.TryGetValue(next, out GameObject prefab))
+        {
+            campfires[next] = prefab = CampfirePrefab();
+            prefab.GetComponent<Campfire>().advanceToSegment = next;
+        }
+        fire.advanceToSegment = next;
+        fire.GetComponentInParent<PropSpawner>().props = new[] { prefab };
     }
 
     // A spore shroom: a plain box cap, its trigger and what it spawns when it goes off.

@@ -138,14 +138,14 @@ internal static partial class StandInScenes
             segments.Add(Segment(terrain, camp, part.Type));
         }
 
-        // The Shore: its crash site and its spawn group of the four vanilla seats.
+        // The Shore: its crash site and its spawn group of the four vanilla seats, on the open beach before the wreck.
         Transform beach = roots["Beach"].transform.Find("Beach_Segment");
         Place("crashed plane", beach, new Vector3(0f, 2f, 20f));
         Beach(beach);
-        GameObject spawns = Place("SpawnPoints", beach, new Vector3(0f, 2f, 10f));
+        GameObject spawns = Place("SpawnPoints", beach, new Vector3(0f, 2f, 0f));
         for (int i = 1; i <= 4; i++)
         {
-            Place("SpawnPoint " + i, spawns.transform, new Vector3(i * 2f, 2f, 10f)).AddComponent<SpawnPoint>().index = i;
+            Place("SpawnPoint " + i, spawns.transform, new Vector3(i * 2f, 2f, 0f)).AddComponent<SpawnPoint>().index = i;
         }
         // Berry bushes along the shore, each with the spot its berry hangs from.
         for (int i = 1; i <= 4; i++)
@@ -172,12 +172,19 @@ internal static partial class StandInScenes
         GameObject cap = Blank("Cap", Place("BounceShroom", redwoods, redwoods.position).transform, new Vector3(3f, 3f, 3f));
         Place("Bounce", cap.transform, redwoods.position).AddComponent<MushroomBounceBadgeTracker>().gameObject.AddComponent<CollisionModifier>();
 
-        // The volcano's lava-river spawners, each with the river it spawned.
+        // The volcano's lava-river spawners, each with its river prefab, the river it spawned, and its spawns placed in
+        // its area (no ground here for rays to land on).
         foreach (string at in new[] { "Volcano/Caldera_Segment", "Volcano/Volcano_Segment" })
         {
             Transform segment = roots["Caldera"].transform.Find(at);
             PropSpawner rivers = Place("LavaRivers", segment, segment.position).AddComponent<PropSpawner>();
             rivers.spawned.Add(Place("LavaRiver", rivers.transform, segment.position));
+            if (river == null)
+            {
+                Host.AddResource("LavaRiver", river = new GameObject("LavaRiver"));
+            }
+            rivers.props = new[] { river };
+            rivers.raycastPosition = false;
         }
 
         // The Kiln's cone: its hull model as one plain tile, a frustum round the Kiln's axis from under to over the
@@ -352,6 +359,7 @@ internal static partial class StandInScenes
     }
 
     private static GameObject campfire;
+    private static GameObject river;
     private static GameObject statue;
     private static GameObject bush;
 

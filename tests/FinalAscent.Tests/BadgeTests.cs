@@ -45,7 +45,7 @@ namespace FinalAscent.Tests
                 mate.GetComponent<PhotonView>().OwnerActorNr = PhotonHost.Join("mate", "mate-id").ActorNumber;
                 Host.RunFrames(2);
                 Assert.Same(mate.GetComponent<Character>(), row.characterInteractable.character);
-                Assert.Equal(mate.GetComponent<Character>().characterName, row.text.text);
+                Assert.Equal("mate", row.text.text);
                 Assert.Equal(size * 1.15f, row.text.fontSize, 3);
 
                 RunManager.Instance.EndGame();

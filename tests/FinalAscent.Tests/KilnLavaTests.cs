@@ -1,6 +1,5 @@
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -16,27 +15,23 @@ namespace FinalAscent.Tests
         {
         }
 
-        // "Generate Lava Falls in Kiln" off: the host announces a map without lava and the build's clearing step
-        // empties the Kiln's lava-river spawners, not the Caldera's. The daily map keeps its lava whatever the setting.
+        // Job 14, "Generate Lava Falls in Kiln" off: the host announces a map without lava and the build clears the
+        // rivers of the Kiln's lava-river spawners, not the Caldera's. The daily map keeps its lava whatever the setting.
         [Fact]
         public void SettingOffClearsTheKilnsLavaRiversButNotTheDailyMapsOrTheCalderas()
         {
-            PhotonHost.StartOffline("kiln");
-            Host.LoadScene("WilIsland");
-            PropSpawner kiln = Spawner("Volcano_Segment");
-            PropSpawner caldera = Spawner("Caldera_Segment");
             try
             {
-                Assert.Equal("lava", FinalAscentDelivery.LavaNote());
                 Plugin.KilnLavaFallsOn.Value = false;
+                MountainBuildTests.Build(1401, "");
                 Assert.Equal("nolava", FinalAscentDelivery.LavaNote());
-
-                FinalAscentKilnLava.Clear();
+                PropSpawner kiln = Spawner("Volcano_Segment");
+                PropSpawner caldera = Spawner("Caldera_Segment");
                 Assert.Empty(kiln.spawned);
                 Assert.Equal(0, kiln.transform.childCount);
                 Assert.Equal(0, kiln.nrOfSpawns);
-                Assert.Single(caldera.spawned);
-                Assert.Equal(10, caldera.nrOfSpawns);
+                Assert.Equal(caldera.nrOfSpawns, caldera.transform.childCount);
+                Assert.NotEmpty(caldera.spawned);
 
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { ["FAv"] = "" });
                 Ascent.Active = true;
@@ -45,15 +40,16 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                Ascent.Active = false;
                 Plugin.KilnLavaFallsOn.Value = true;
+                Host.RunFramesUntil(() => !FinalAscentBuilder.Building, 600);
+                Ascent.Active = false;
                 Host.LoadScene("Airport");
             }
         }
 
         private static PropSpawner Spawner(string segment)
         {
-            return System.Array.Find(Object.FindObjectsByType<PropSpawner>(FindObjectsSortMode.None), s => s.transform.parent.name == segment);
+            return System.Array.Find(Object.FindObjectsByType<PropSpawner>(FindObjectsInactive.Include, FindObjectsSortMode.None), s => s.name == "LavaRivers" && s.transform.parent.name == segment);
         }
     }
 }

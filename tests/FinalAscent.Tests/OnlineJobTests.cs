@@ -125,6 +125,9 @@ namespace FinalAscent.Tests
             return Character.localCharacter;
         }
 
+        // Where a climber reaches the peak: the mountain's progress point of the peak.
+        private static Vector3 Peak => System.Array.Find(MountainProgressHandler.Instance.progressPoints, p => p.biome == Biome.BiomeType.Peak).transform.position;
+
         private static void LeaveRun(Character scout)
         {
             if (scout != null) Object.Destroy(scout.gameObject);
@@ -240,8 +243,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 84: a dead climber's end in an Apocalypse run unlocks nothing; a climber alive at the goal unlocks the
-        // Apocalypse colour and its seal goes into the seal file.
+        // Job 84: the end of an Apocalypse run unlocks nothing for a climber short of the summit or dead on it; a climber
+        // alive at the goal unlocks the Apocalypse colour and its seal goes into the seal file.
         [Fact]
         public void ApocalypseWinAtTheGoalUnlocksItsColour()
         {
@@ -252,7 +255,10 @@ namespace FinalAscent.Tests
             try
             {
                 scout = ApocalypseRun();
-                scout.refs.stats.won = true;
+                scout.RPCEndGame();
+                Assert.False(AscentTitle.ApocalypseDone);
+
+                scout.transform.position = Peak;
                 scout.data.dead = true;
                 scout.RPCEndGame();
                 Assert.False(AscentTitle.ApocalypseDone);
@@ -360,7 +366,7 @@ namespace FinalAscent.Tests
                 GUIManager.instance.SetHeroTitle("Shore", null);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentDailyRun.Ticket.Length > 0, 1200, 5), "no run ticket");
                 Host.RunFramesUntil(() => false, 60, 20);
-                scout.refs.stats.won = true;
+                scout.transform.position = Peak;
                 scout.RPCEndGame();
                 RunManager.Instance.EndGame();
                 Assert.True(Host.RunFramesUntil(() => server.Store.traces.Count > 0, 600, 5), "no trace");

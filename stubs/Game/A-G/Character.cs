@@ -19,7 +19,8 @@ public class Character : MonoBehaviourPun
     public CharacterInput input;
     public Player player;
     public PlayerGhost Ghost;
-    public string characterName = "Scout";
+    // The name its owner goes by.
+    public string characterName => photonView?.Owner?.NickName ?? string.Empty;
     public bool isBot;
     public bool isZombie;
     public bool isScoutmaster;
@@ -428,10 +429,17 @@ public class Character : MonoBehaviourPun
         data.sinceGrabFriend = 0f;
     }
 
+    // The end of the game: each living climber who reached the peak's progress point has won (every one when forced).
     [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RPCEndGame()
     {
+        MountainProgressHandler progress = MountainProgressHandler.Instance;
+        MountainProgressHandler.ProgressPoint peak = progress != null ? System.Array.Find(progress.progressPoints, p => p.biome == Biome.BiomeType.Peak) : null;
+        foreach (Character c in AllCharacters)
+        {
+            c.refs.stats.won |= forceWin || !c.data.dead && peak != null && c.Center.y >= peak.transform.position.y;
+        }
     }
 
     // The end that declares everyone a winner: forceWin holds while the end runs.
