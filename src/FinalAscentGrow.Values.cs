@@ -182,7 +182,7 @@ namespace TrueFinalAscent
         internal const float FlatGreenOutside = 0.5f; // guess: a share
         internal static readonly Color FlatChamberTint = new Color(0.6f, 0.8f, 0.9f);
         internal const float FlatCliffFootZ = 0f; // guess: only logged
-        internal const float FlatWhole = 100f; // guess: metres per +100 %
+        internal const float FlatWhole = 812.5f; // metres per +100 %: the flat Shore length of the size self-test (FinalAscentChain.6.cs)
         internal static readonly Color FlatBladderTint = new Color(0.6f, 0.55f, 0.3f);
 
         // ---- Coral: numbers and colours ----

@@ -3,7 +3,8 @@ namespace TrueFinalAscent
     /// <summary>
     /// The shape of a shore island. The first eight are the shapes the layout draws, in the order the
     /// island summary and self test count them (one slot each, 0 to 7); Round is 0, whose reach comes from
-    /// its radius alone. Plain and Dry are the kinds the role checks also ask for.
+    /// its radius alone. Plain and Dry are the names the role checks use for it: a plain island and a large dry one
+    /// (a low top) are drawn Round.
     /// </summary>
     internal enum IslandKind
     {
@@ -15,7 +16,7 @@ namespace TrueFinalAscent
         Dune = 5,
         Skerry = 6,
         Stack = 7,
-        Plain = 8,
-        Dry = 9
+        Plain = Round,
+        Dry = Round
     }
 }
