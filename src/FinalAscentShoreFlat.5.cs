@@ -527,8 +527,8 @@ internal static partial class FinalAscentShoreFlat
         {
             return "no canyon";
         }
-        // Each slot kind value must be below 16, or this indexing throws.
-        int[] kindCounts = new int[16];
+        // One count per slot kind.
+        int[] kindCounts = new int[System.Enum.GetValues(typeof(CanyonSlotKind)).Length];
         foreach (CanyonSlot slot in canyon.Slots)
         {
             kindCounts[(int)slot.Kind]++;

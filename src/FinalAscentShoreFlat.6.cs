@@ -28,9 +28,8 @@ namespace TrueFinalAscent
             for (int s = 0; s < sizes.Length; s++)
             {
                 int w = sizes[s];
-                // Every CanyonSlotKind value must be below 16, or this tally throws; got adds up
-                // all eight seeds for the report.
-                int[] got = new int[16];
+                // One tally slot per CanyonSlotKind; got adds up all eight seeds for the report.
+                int[] got = new int[Enum.GetValues(typeof(CanyonSlotKind)).Length];
                 for (int seed = 0; seed < 8; seed++)
                 {
                     // The XOR salt keeps the decor layouts apart from the growth test's layouts
@@ -39,7 +38,7 @@ namespace TrueFinalAscent
                     var ca = tile.Canyon;
 
                     // --- counts
-                    var kinds = new int[16];
+                    var kinds = new int[got.Length];
                     foreach (var slot in ca.Slots)
                     {
                         kinds[(int)slot.Kind]++;
