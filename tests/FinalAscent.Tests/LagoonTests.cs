@@ -23,8 +23,26 @@ namespace FinalAscent.Tests
             Host.LoadScene("Title");
         }
 
+        // Job 7: the place's plan puts large islands in the field and landmarks on them; each planned shelter and camp
+        // stands under the dress holder, and the slot's last landmark line names what was laid (the stand-in scene holds
+        // no ring or snake rock for the arches and serpents).
+        private static void LandmarksStand(ChainInstance place, Transform segment)
+        {
+            FinalAscentShoreFlat.Layout plan = FinalAscentShoreFlat.LayoutFor(place);
+            Assert.True(plan.PlacedLarge > 0, "no large island placed");
+            var planned = new Dictionary<string, int> { { "TFA_FlatShelter", plan.Shelters.Count }, { "TFA_FlatCamp", plan.Camps.Count } };
+            Assert.True(planned.Values.Sum() > 0, "no shelter or camp planned on " + plan.PlacedLarge + " large islands");
+            Transform dress = segment.Find(FinalAscentGrow.FlatDressName);
+            Assert.NotNull(dress);
+            foreach (var kind in planned) Assert.Equal(kind.Value, dress.Cast<Transform>().Count(t => t.name.StartsWith(kind.Key)));
+            string line = File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"))
+                .Last(l => l.Contains("Grow Shore slot " + (place.Index + 1) + " p" + place.Percent.ToString("000") + ": flat landmarks: "));
+            Assert.DoesNotContain("none planned", line);
+        }
+
         // Job 33: a flat Shore at four times its size stands on its field's ground, laid on the terrain layer with
-        // colliders, holds its rest island, and its sea finds stand on the reef by the kinds the plan gives them.
+        // colliders, holds its rest island, and its sea finds stand on the reef by the kinds the plan gives them; its
+        // large islands carry their landmarks.
         [Fact]
         public void FlatShoreStandsOnItsFieldWithItsRestIslandAndFinds()
         {
@@ -45,6 +63,7 @@ namespace FinalAscent.Tests
                 {
                     if (names.TryGetValue(finds[i].Kind, out string name)) Assert.NotNull(reef.Find(name + (i + 1)));
                 }
+                LandmarksStand(place, segment);
             }
             finally
             {
@@ -65,7 +84,7 @@ namespace FinalAscent.Tests
                 List<FinalAscentShoreFlat.Piece> pieces = FinalAscentShoreFlat.LayoutFor(place).Pieces;
                 Assert.NotEmpty(pieces);
                 Assert.Equal(pieces.Count, segment.Find("TFA_ShoreFlatWreck").childCount);
-                Assert.Contains("Grow Shore slot 1 p100: flat landmarks:", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+                LandmarksStand(place, segment);
             }
             finally
             {
