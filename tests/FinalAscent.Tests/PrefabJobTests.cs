@@ -71,10 +71,10 @@ namespace FinalAscent.Tests
                 Host.LoadScene("WilIsland");
                 body = Character.localCharacter.gameObject;
                 Character scout = body.GetComponent<Character>();
-                float head = scout.refs.head.transform.position.y - scout.transform.position.y;
+                float head = scout.refs.head.transform.position.y - scout.refs.hip.transform.position.y;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSizeBody.FactorOf(scout) == FinalAscentSizeBody.Small, 300), "the climber did not shrink");
                 Assert.Equal(0.3f, scout.transform.localScale.y, 4);
-                Assert.Equal(head * 0.3f, scout.refs.head.transform.position.y - scout.transform.position.y, 3);
+                Assert.Equal(head * 0.3f, scout.refs.head.transform.position.y - scout.refs.hip.transform.position.y, 3);
             }
             finally
             {

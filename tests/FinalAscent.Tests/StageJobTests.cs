@@ -77,10 +77,15 @@ namespace FinalAscent.Tests
             {
                 Build(2002, "ch=S,A,M,K|cz=never");
                 body = Character.localCharacter.gameObject;
-                // The run puts its climber where it starts; the area is laid where it stands.
+                // The run puts its climber where it starts; the area is laid where he is, with a floor under him (the
+                // stand-in's start has no ground: the game's camp is set down by rays on its terrain).
                 Host.RunFrames(120);
                 holder = new GameObject("TFA_Rest");
                 holder.transform.position = body.GetComponent<Character>().Center;
+                GameObject floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                floor.transform.SetParent(holder.transform);
+                floor.transform.position = holder.transform.position + Vector3.down * 1.2f;
+                floor.transform.localScale = new Vector3(20f, 0.2f, 20f);
                 zombie = PhotonNetwork.Instantiate("MushroomZombie", holder.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity);
                 FinalAscentRestPause.Register(holder.AddComponent<FinalAscentRestArea>());
                 OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
@@ -99,6 +104,24 @@ namespace FinalAscent.Tests
                 if (body != null) Object.Destroy(body);
                 if (holder != null) Object.Destroy(holder);
                 if (zombie != null) Object.Destroy(zombie);
+                End();
+            }
+        }
+
+        // Job 23: on a Final Ascent run a climber left off the map falls, and after 20 s of free fall the void fall hurts him.
+        [Fact]
+        public void ClimberFallingOffTheMapIsHurtByTheVoidFall()
+        {
+            try
+            {
+                Build(2004, "ch=S,A|cz=never");
+                Character scout = Character.localCharacter;
+                scout.transform.position = new Vector3(6000f, 2000f, 6000f);
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > 0f, 1800), "no void fall: " + scout.Center);
+                Assert.True(scout.Center.y < 1880f, "he did not fall: " + scout.Center);
+            }
+            finally
+            {
                 End();
             }
         }

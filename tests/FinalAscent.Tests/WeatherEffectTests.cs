@@ -138,9 +138,9 @@ namespace FinalAscent.Tests
                     Assert.Same(stray.GetComponent<Character>(), him.currentTarget);
                     // Brought 300 m off, he has arrived by warps within his hunt's reach (70 m) of the stray.
                     Assert.True(Host.RunFramesUntil(() => Vector3.Distance(him.GetComponent<Character>().Center, stray.GetComponent<Character>().Center) < 70f, 120), "he never reached the stray");
-                    stray.transform.position = new Vector3(6f, 5f, 0f);
+                    stray.transform.position += new Vector3(6f, 6f, 0f) - stray.GetComponent<Character>().Center;
                     Assert.True(Host.RunFramesUntil(() => him.currentTarget == null, 60), "he kept hunting the climber back in the group");
-                    stray.transform.position = new Vector3(40f, 2f, 0f);
+                    stray.transform.position += new Vector3(40f, 3f, 0f) - stray.GetComponent<Character>().Center;
                     Assert.True(Host.RunFramesUntil(() => Status(stray.GetComponent<Character>(), Kind.Injury) >= 0.3f, 1800), "he never threw the stray");
                     Host.RunFrames(120);
                     Assert.Equal(0.3f, Status(stray.GetComponent<Character>(), Kind.Injury), 2);
@@ -190,7 +190,7 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Hot) > 0f, 600), "no heat");
                 Assert.Equal(0.025f, Status(scout, Kind.Hot), 4);
                 // Behind the plane's front half from the sun, for more than two burns' time.
-                scout.transform.position = GameObject.Find("crashed plane").transform.Find("front half").position + DayNightManager.instance.sun.transform.forward * 8f;
+                scout.transform.position += GameObject.Find("crashed plane").transform.Find("front half").position + DayNightManager.instance.sun.transform.forward * 8f + Vector3.up - scout.Center;
                 float last = Status(scout, Kind.Hot);
                 Assert.False(Host.RunFramesUntil(() => { float now = Status(scout, Kind.Hot), before = last; last = now; return now > before; }, 300), "burnt in the shade");
             });

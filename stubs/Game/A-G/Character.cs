@@ -31,6 +31,7 @@ public class Character : MonoBehaviourPun
     public SFX_Instance[] poofSFX = new SFX_Instance[0];
     private static bool forceWin;
     private bool initialized;
+    private Vector3? lastCenter;
 
     public bool IsLocal => refs != null && refs.view != null ? refs.view.IsMine : photonView != null && photonView.IsMine;
 
@@ -137,6 +138,9 @@ public class Character : MonoBehaviourPun
     public void UpdateVariablesFixed()
     {
         CalculateWorldMovementDir();
+        // The body's motion over the last step (a warp carries the last place along).
+        data.avarageVelocity = lastCenter.HasValue ? (Center - lastCenter.Value) / Time.fixedDeltaTime : Vector3.zero;
+        lastCenter = Center;
         if (CanRegenStamina()) AddStamina(Time.fixedDeltaTime * 0.2f);
     }
 
@@ -406,6 +410,7 @@ public class Character : MonoBehaviourPun
         Vector3 offset = position - Center;
         // The rigs hang under the root: moving it moves them with it, once.
         transform.position += offset;
+        lastCenter += offset;
         warping = false;
     }
 

@@ -34,7 +34,8 @@ public class CharacterMovement : MonoBehaviourPun
     public float jumpGravity = -10f;
     public float maxGravity = -30f;
     public float jumpImpulse = 500f;
-    public AnimationCurve jumpGravityCurve = new AnimationCurve();
+    // guess: none of the gravity for the first half second off the ground (the mod holds a lifted body there), all of it a second later.
+    public AnimationCurve jumpGravityCurve = AnimationCurve.Linear(0.5f, 0f, 1.5f, 1f);
     public float sprintStaminaUsage = 0.05f;
     public float standForce = 100f;
     public float standSmooth = 1f;
@@ -53,7 +54,13 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
         EvaluateGroundChecks();
-        if (!character.data.isGrounded) fallTime += Time.fixedDeltaTime;
+        character.data.sinceGrounded = character.data.isGrounded ? 0f : character.data.sinceGrounded + Time.fixedDeltaTime;
+        if (!character.data.isGrounded)
+        {
+            fallTime += Time.fixedDeltaTime;
+            // The movement's own gravity pulls the airborne body's parts.
+            character.refs.ragdoll?.partList.ForEach(part => part.AddForce(GetGravityForce(), ForceMode.Acceleration));
+        }
         CheckFallDamage();
     }
 
@@ -123,7 +130,7 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetGravityForce()
     {
-        return Vector3.up * maxGravity;
+        return Vector3.up * (maxGravity * jumpGravityCurve.Evaluate(character.data.sinceGrounded * gravityCurveSpeed));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -266,7 +266,7 @@ namespace UnityEngine
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => StandIn.Queries.Hit(this, ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
 
-        public Vector3 ClosestPoint(Vector3 position) => position;
+        public Vector3 ClosestPoint(Vector3 position) => StandIn.Queries.Closest(this, position);
     }
 
     public class BoxCollider : Collider

@@ -1,7 +1,9 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
 // Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
-// wears its velocities off, and it moves by its velocity until its bounds meet a solid collider's bounds, where it
-// stops; a body held by a joint keeps and wears off its velocity but stays where it is (no joints here). Then every
+// wears its velocities off, and it moves by its velocity, axis by axis, until its bounds meet a solid collider's bounds,
+// where that part of its velocity stops (a solid whose reach already holds it holds it from going further in). Bodies
+// joined by joints move as one set by the velocity of their root, the body their joints lead to that has no joint of its
+// own; the others keep and wear off their velocity, and a set held by a joint to the world stays where it is. Then every
 // pair of active colliders whose bounds meet (one of them on a body; layers per the collision matrix) sends
 // OnTriggerEnter once on each side and OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision
 // to both. No rotation, friction, bounce or joints.
@@ -26,16 +28,19 @@ namespace UnityEngine.StandIn
             {
                 owner[c] = c.attachedRigidbody;
             }
-            var held = new HashSet<Rigidbody>();
+            var lead = new Dictionary<Rigidbody, Rigidbody>();
             var joined = new HashSet<(Rigidbody, Rigidbody)>();
             foreach (Object o in Registry.Find(typeof(Joint), false, false, false))
             {
                 var joint = (Joint)o;
                 Rigidbody own = joint.GetComponent<Rigidbody>();
-                held.Add(own);
+                if (own == null)
+                {
+                    continue;
+                }
+                lead[own] = lead.TryGetValue(own, out Rigidbody was) && was == null ? null : joint.connectedBody;
                 if (joint.connectedBody != null)
                 {
-                    held.Add(joint.connectedBody);
                     if (!joint.enableCollision)
                     {
                         joined.Add((own, joint.connectedBody));
@@ -44,20 +49,29 @@ namespace UnityEngine.StandIn
                 }
             }
             var hitAt = new Dictionary<Rigidbody, Vector3>();
-            foreach (Object o in Registry.Find(typeof(Rigidbody), false, false, false))
+            List<Rigidbody> bodies = Registry.Find(typeof(Rigidbody), false, false, false).ConvertAll(o => (Rigidbody)o);
+            var sets = new Dictionary<Rigidbody, List<Rigidbody>>();
+            foreach (Rigidbody body in bodies)
             {
-                var body = (Rigidbody)o;
+                Rigidbody root = Root(body, lead);
+                if (root != null)
+                {
+                    (sets.TryGetValue(root, out List<Rigidbody> set) ? set : sets[root] = new List<Rigidbody>()).Add(body);
+                }
+            }
+            foreach (Rigidbody body in bodies)
+            {
                 if (body.isKinematic || body.IsSleeping())
                 {
                     continue;
                 }
-                bool free = !held.Contains(body);
+                bool free = sets.ContainsKey(body);
                 Vector3 v = body.linearVelocity + (body.useGravity && free ? Physics.gravity * dt : Vector3.zero);
                 body.linearVelocity = v / (1f + dt * body.linearDamping);
                 body.angularVelocity /= 1f + dt * body.angularDamping;
                 if (free)
                 {
-                    Move(body, dt, live, owner, joined, hitAt);
+                    Move(body, sets[body], dt, live, owner, joined, hitAt);
                 }
             }
             Contacts(live, owner, joined, hitAt);
@@ -72,43 +86,74 @@ namespace UnityEngine.StandIn
                 && (excludeB & (1 << la)) == 0 && (ra == null || rb == null || !joined.Contains((ra, rb)));
         }
 
-        // The body's bounds swept along its motion: it stops short of the first solid bounds met (bounds it already
-        // overlaps do not hold it), its velocity then zero.
-        private static void Move(Rigidbody body, float dt, List<Collider> live, Dictionary<Collider, Rigidbody> owner, HashSet<(Rigidbody, Rigidbody)> joined, Dictionary<Rigidbody, Vector3> hitAt)
+        // The body a joined body's joints lead to that has no joint of its own; null when a joint holds it to the world.
+        private static Rigidbody Root(Rigidbody body, Dictionary<Rigidbody, Rigidbody> lead)
+        {
+            for (int i = 0; i < 64 && body != null && lead.TryGetValue(body, out Rigidbody next); i++)
+            {
+                body = next;
+            }
+            return body != null && !lead.ContainsKey(body) ? body : null;
+        }
+
+        // The set's bounds swept along its root's motion, axis by axis: each axis stops short of the first solid
+        // bounds met across it, or at once when the set's bounds already reach into a still solid that its centre is
+        // outside of and the motion goes toward it, and that axis' velocity is then zero. The set's bodies that hang under none
+        // of its others move along.
+        private static void Move(Rigidbody body, List<Rigidbody> set, float dt, List<Collider> live, Dictionary<Collider, Rigidbody> owner, HashSet<(Rigidbody, Rigidbody)> joined, Dictionary<Rigidbody, Vector3> hitAt)
         {
             Vector3 d = body.linearVelocity * dt;
             RigidbodyConstraints frozen = body.constraints;
             d = new Vector3((frozen & RigidbodyConstraints.FreezePositionX) != 0 ? 0f : d.x, (frozen & RigidbodyConstraints.FreezePositionY) != 0 ? 0f : d.y, (frozen & RigidbodyConstraints.FreezePositionZ) != 0 ? 0f : d.z);
-            float length = d.magnitude;
-            if (length < 1e-9f)
+            if (d.sqrMagnitude < 1e-18f)
             {
                 return;
             }
-            List<Collider> own = live.FindAll(c => owner[c] == body && !c.isTrigger);
-            float reach = length;
+            List<Collider> own = live.FindAll(c => set.Contains(owner[c]) && !c.isTrigger);
+            Vector3 moved = d;
             if (own.Count > 0)
             {
                 Bounds box = own[0].bounds;
                 own.ForEach(c => box.Encapsulate(c.bounds));
-                foreach (Collider c in live)
+                List<Collider> solids = live.FindAll(c => !c.isTrigger && !set.Contains(owner[c]) && own.Exists(o => Meets(o, owner[o], c, owner[c], joined)));
+                for (int i = 0; i < 3; i++)
                 {
-                    if (c.isTrigger || owner[c] == body || !own.Exists(o => Meets(o, body, c, owner[c], joined)))
+                    float reach = Math.Abs(d[i]);
+                    Vector3 at = box.center + Vector3.Scale(moved, new Vector3(i > 0 ? 1f : 0f, i > 1 ? 1f : 0f, 0f));
+                    foreach (Collider c in solids)
                     {
-                        continue;
+                        Bounds solid = c.bounds;
+                        float half = solid.extents[i];
+                        solid.extents += box.extents;
+                        int j = (i + 1) % 3, k = (i + 2) % 3;
+                        if (reach == 0f || at[j] <= solid.min[j] || at[j] >= solid.max[j] || at[k] <= solid.min[k] || at[k] >= solid.max[k])
+                        {
+                            continue;
+                        }
+                        float gap = d[i] > 0f ? solid.min[i] - at[i] : at[i] - solid.max[i];
+                        // Within a still solid's reach, outside the solid itself and going toward it: the set stays where it is.
+                        bool reached = gap < 0f && Math.Abs(at[i] - solid.center[i]) > half && (solid.center[i] - at[i]) * d[i] > 0f && (owner[c] == null || owner[c].isKinematic);
+                        if (reached || (gap >= 0f && gap < reach + Skin))
+                        {
+                            reach = reached ? 0f : Math.Max(0f, gap - Skin);
+                        }
                     }
-                    Bounds solid = c.bounds;
-                    solid.extents += box.extents;
-                    if (!solid.Contains(box.center) && solid.IntersectRay(new Ray(box.center, d), out float at) && at < reach + Skin)
+                    if (reach < Math.Abs(d[i]))
                     {
-                        reach = Math.Max(0f, at - Skin);
+                        moved[i] = Math.Sign(d[i]) * reach;
+                        hitAt[body] = hitAt.TryGetValue(body, out Vector3 was) ? was : body.linearVelocity;
+                        Vector3 v = body.linearVelocity;
+                        v[i] = 0f;
+                        body.linearVelocity = v;
                     }
                 }
             }
-            body.transform.position += d * (reach / length);
-            if (reach < length)
+            foreach (Rigidbody one in set)
             {
-                hitAt[body] = body.linearVelocity;
-                body.linearVelocity = Vector3.zero;
+                if (one == body || !set.Exists(o => o != one && one.transform.IsChildOf(o.transform)))
+                {
+                    one.transform.position += moved;
+                }
             }
         }
 
