@@ -220,14 +220,18 @@ namespace FinalAscent.Tests
                 scout = CycleRun(ApoLevel.Normal);
                 Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "no storm");
                 Campfire fire = Object.FindObjectsOfType<Campfire>().First(f => f.transform.parent.parent.name == "Beach_Campfire");
-                scout.transform.position = fire.transform.position;
+                scout.transform.position += fire.transform.position + Vector3.up - scout.Center;
                 fire.Light_Rpc(true, 0f);
                 Assert.Equal("", FinalAscentWeather.Chosen);
-                Host.RunFrames(300);
-                Assert.Equal("", FinalAscentWeather.Chosen);
+                // He stays at the fire, against the storm's wind (the stand-in camp has no ground to stand on).
+                Assert.False(Host.RunFramesUntil(() =>
+                {
+                    scout.transform.position += fire.transform.position + Vector3.up - scout.Center;
+                    return FinalAscentWeather.Chosen != "";
+                }, 300), "the storm came at the fire");
                 Assert.NotNull(GameObject.Find("TellaVel_CampfirePlate"));
 
-                scout.transform.position = fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f);
+                scout.transform.position += fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f) + Vector3.up - scout.Center;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Chosen == "storm", 400), "the cycle stayed held");
             }
             finally

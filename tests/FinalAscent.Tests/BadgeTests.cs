@@ -158,12 +158,16 @@ namespace FinalAscent.Tests
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f, Warn = false }));
                 Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
+                // Each frame a unit forward, as he sinks (the airport has no floor under the water).
+                float path = 0f;
                 for (int i = 0; i < 10; i++)
                 {
+                    Vector3 was = scout.Center;
                     body.transform.position += Vector3.forward;
                     Host.RunFrames(1);
+                    path += Vector3.Distance(was, scout.Center);
                 }
-                Assert.Equal(swum + 10f * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
+                Assert.Equal(swum + path * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
 
                 // The flood's own surface shader comes in its bundle, which is not here: the bubbles are drawn with it.
                 AccessTools.Field(typeof(FinalAscentFlood), "_surfaceLook").SetValue(Object.FindFirstObjectByType<FinalAscentFlood>(), new Material(Shader.Find("Standard")));
