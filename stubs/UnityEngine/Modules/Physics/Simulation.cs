@@ -1,12 +1,12 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
 // Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
 // wears its velocities off, and it moves by its velocity, axis by axis, until its bounds meet a solid collider's bounds,
-// where that part of its velocity stops (a solid whose reach already holds it holds it from going further in). Bodies
+// where that part of its velocity stops (a still solid it starts within reach of, its centre outside, holds it). Bodies
 // joined by joints move as one set by the velocity of their root, the body their joints lead to that has no joint of its
 // own; the others keep and wear off their velocity, and a set held by a joint to the world stays where it is. Then every
 // pair of active colliders whose bounds meet (one of them on a body; layers per the collision matrix) sends
 // OnTriggerEnter once on each side and OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision
-// to both. No rotation, friction, bounce or joints.
+// to both. No rotation, friction, bounce or joint forces.
 using System;
 using System.Collections.Generic;
 
