@@ -179,8 +179,13 @@ namespace FinalAscent.Tests
                 Assert.Equal(1e6f, swarm.maxHiveDistance);
                 Assert.InRange(Vector3.Distance(swarm.transform.position, scout.Center) * CharacterStats.unitsToMeters, 14f, 30f);
 
-                scout.transform.position = swarm.transform.position + Vector3.right * (12f / CharacterStats.unitsToMeters);
-                Assert.True(Host.RunFramesUntil(() => Status(scout, CharacterAfflictions.STATUSTYPE.Poison) > 0f, 600), "the swarm never stung");
+                // He stays 12 m off where it hovered (no ground there to stand on).
+                Vector3 spot = swarm.transform.position + Vector3.right * (12f / CharacterStats.unitsToMeters);
+                Assert.True(Host.RunFramesUntil(() =>
+                {
+                    scout.transform.position += spot - scout.Center;
+                    return Status(scout, CharacterAfflictions.STATUSTYPE.Poison) > 0f;
+                }, 600), "the swarm never stung");
                 Assert.Same(scout, swarm.currentAggroCharacter);
             }
             finally
