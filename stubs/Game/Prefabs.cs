@@ -32,7 +32,10 @@ internal static class Prefabs
         Item("Sports Drink", typeof(Action_GiveExtraStamina));
         Item("Energy Drink", typeof(Action_GiveExtraStamina));
         Item("Heat Pack", typeof(Action_ModifyStatus));
-        Item("Sunscreen", typeof(Action_ApplyAffliction));
+        // The sunscreen's use puts it on for a minute.
+        var sunscreen = Item("Sunscreen", typeof(Action_ApplyAffliction)).GetComponent<Action_ApplyAffliction>();
+        sunscreen.OnCastFinished = true;
+        sunscreen.affliction = new Peak.Afflictions.Affliction_Sunscreen { totalTime = 60f };
         Item("Cure-All", typeof(Action_ClearAllStatus));
         Item("FortifiedMilk", typeof(Action_ModifyStatus));
         Item("AloeVera", typeof(Action_ModifyStatus));

@@ -80,8 +80,7 @@ namespace FinalAscent.Tests
                 FinalAscentWisp wisp = null;
                 Assert.True(Host.RunFramesUntil(() => (wisp = Array.Find(Object.FindObjectsOfType<FinalAscentWisp>(), one => !float.IsNaN(gift(one.Kind)))) != null, 2000), "no wisp was lit");
                 float before = gift(wisp.Kind);
-                scout.transform.position += wisp.transform.position - scout.Center;
-                Assert.True(Host.RunFramesUntil(() => gift(wisp.Kind) > before, 5), "the wisp gave nothing");
+                Assert.True(Walking.WalkUntil(scout, () => wisp.transform.position, () => gift(wisp.Kind) > before, 3000), "the wisp gave nothing");
             }
             finally
             {

@@ -30,14 +30,14 @@ namespace FinalAscent.Tests
             File.WriteAllText(save, "run");
             try
             {
-                scout.data.passedOut = true;
+                scout.RPCA_PassOut();
                 Host.RunFrames(60 * 4);
                 Assert.True(File.Exists(save), "set aside before the run settled");
                 Host.RunFrames(60 * 2);
                 Assert.False(File.Exists(save));
                 Assert.Equal("run", File.ReadAllText(save + ".tfa-held"));
 
-                scout.data.passedOut = false;
+                scout.RPCA_UnPassOut();
                 Host.RunFrames(60);
                 Assert.False(File.Exists(save), "put back before 1.5 s standing");
                 Host.RunFrames(60);

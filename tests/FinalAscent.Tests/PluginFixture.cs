@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BepInEx;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace FinalAscent.Tests
@@ -30,6 +31,37 @@ namespace FinalAscent.Tests
         public string StartConfig { get; }
 
         public string ConfigFile => Path.Combine(Paths.ConfigPath, "com.DortaTra.peak.truefinalascent.cfg");
+    }
+
+    /// <summary>The keys walk the local climber, who faces +z as he spawns: W and S along z, D and A along x.</summary>
+    internal static class Walking
+    {
+        /// <summary>Holds, frame by frame, the keys that walk the climber over the spot, until done holds; true when it does.</summary>
+        internal static bool WalkUntil(Character scout, Func<UnityEngine.Vector3> spot, Func<bool> done, int frames)
+        {
+            try
+            {
+                return UnityEngine.StandIn.Host.RunFramesUntil(() =>
+                {
+                    UnityEngine.Vector3 to = spot() - scout.Center;
+                    Hold(Key.W, to.z > 0.2f);
+                    Hold(Key.S, to.z < -0.2f);
+                    Hold(Key.D, to.x > 0.2f);
+                    Hold(Key.A, to.x < -0.2f);
+                    return done();
+                }, frames);
+            }
+            finally
+            {
+                Array.ForEach(new[] { Key.W, Key.S, Key.D, Key.A }, key => Hold(key, false));
+            }
+        }
+
+        private static void Hold(Key key, bool down)
+        {
+            if (down) UnityEngine.StandIn.Host.HoldKey(key);
+            else UnityEngine.StandIn.Host.ReleaseKey(key);
+        }
     }
 
     [CollectionDefinition("plugin")]

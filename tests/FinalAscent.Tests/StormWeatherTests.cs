@@ -1,3 +1,4 @@
+using System.Linq;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -181,17 +182,17 @@ namespace FinalAscent.Tests
             Character scout = Climber(Beach);
             GameObject held = PhotonNetwork.Instantiate("0_Items/Parasol", scout.Center, Quaternion.identity);
             Parasol parasol = held.GetComponent<Parasol>();
-            parasol.isOpen = true;
-            scout.data.currentItem = held.GetComponent<Item>();
+            scout.refs.items.Equip(held.GetComponent<Item>());
             try
             {
+                Use();
                 Host.RunFrames(120); // the scene's camera follows the climber up; the stones fall around it
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "snow", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Host.RunFrames(300); // the storm comes up to strength
                 float was = scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold);
                 Host.RunFrames(600);
                 float under = scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) - was;
-                parasol.isOpen = false;
+                Use();
                 Host.RunFrames(600);
                 float open = scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold) - was - under;
                 // A slanted stone may slip in under the canopy's rim now and then; the open sky chills several times more.
@@ -203,6 +204,15 @@ namespace FinalAscent.Tests
                 Object.Destroy(held);
                 Character.localCharacter = before;
             }
+        }
+
+        // A click of the use button: the held item's use.
+        private static void Use()
+        {
+            Host.HoldMouseButton(0);
+            Host.RunFrames(1);
+            Host.ReleaseMouseButton(0);
+            Host.RunFrames(1);
         }
 
         // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of the beach's luggage holds dynamite at
@@ -253,7 +263,7 @@ namespace FinalAscent.Tests
         }
 
         // Jobs 49, 31: Poison Fog's end plants bomb shrooms, taken from the jungle's, around the climber on the beach, and
-        // one bursts into its cloud, which gives its status, when the climber steps on it; its extreme form, Toxic
+        // one bursts into its cloud, which gives its status, when the climber walks into it; its extreme form, Toxic
         // Sprouts, sprouts them beside the climber.
         [Fact]
         public void PoisonFogPlantsTheJunglesShroomsAroundTheClimber()
@@ -265,11 +275,12 @@ namespace FinalAscent.Tests
                 Host.RunFrames(30);
                 TfaWeather.Stop("testmod");
                 FinalAscentBombFuse fuse = null;
-                Assert.True(Host.RunFramesUntil(() => (fuse = Object.FindObjectOfType<FinalAscentBombFuse>()) != null, 600), "no bomb shroom grew");
+                // The nearest on the beach's level, where the climber walks.
+                Assert.True(Host.RunFramesUntil(() => (fuse = Object.FindObjectsOfType<FinalAscentBombFuse>().Where(one => Mathf.Abs(one.transform.position.y - Beach.y) < 1f)
+                    .OrderBy(one => Vector3.Distance(one.transform.position, Beach)).FirstOrDefault()) != null, 600), "no bomb shroom grew");
                 AOE cloud = fuse.GetComponent<SpawnGameObject>().toSpawn.GetComponent<AOE>();
                 float before = scout.refs.afflictions.GetCurrentStatus(cloud.statusType);
-                scout.transform.position = fuse.transform.position;
-                Assert.True(Host.RunFramesUntil(() => fuse.Spent && fuse.Wick.triggered, 5), "the shroom stepped on did not burst");
+                Assert.True(Walking.WalkUntil(scout, () => fuse.transform.position, () => fuse.Spent && fuse.Wick.triggered, 3000), "the shroom walked into did not burst");
                 Assert.True(scout.refs.afflictions.GetCurrentStatus(cloud.statusType) > before, "the cloud gave nothing");
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "poison", new TfaWeatherParams { Tier = Extreme, Warn = false }));
                 Assert.True(Host.RunFramesUntil(() => Object.FindObjectOfType<FinalAscentSproutMark>() != null, 1200), "no toxic sprout");

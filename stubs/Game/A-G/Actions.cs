@@ -7,11 +7,13 @@ using System.Runtime.CompilerServices;
 
 public class Action_ApplyAffliction : ItemAction
 {
+    [SerializeReference]
     public Affliction affliction;
+    [SerializeReference]
     public Affliction[] extraAfflictions;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         Character target = character;
@@ -29,7 +31,7 @@ public class Action_AskBingBong : ItemAction
 {
     public AudioSource source;
 
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         Ask();
@@ -47,7 +49,7 @@ public class Action_ClearAllStatus : ItemAction
     public bool excludeCurse;
     public List<CharacterAfflictions.STATUSTYPE> otherExclusions = new List<CharacterAfflictions.STATUSTYPE>();
 
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character == null || character.refs == null || character.refs.afflictions == null) return;
@@ -64,7 +66,7 @@ public class Action_GiveExtraStamina : ItemAction
 {
     public float amount;
 
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character != null) character.AddExtraStamina(amount);
@@ -78,7 +80,7 @@ public class Action_InflictPoison : ItemAction
     public float poisonPerSecond;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character == null || character.refs == null || character.refs.afflictions == null) return;
@@ -93,7 +95,7 @@ public class Action_ModifyStatus : ItemAction
     public bool ifSkeleton;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character == null || character.refs == null || character.refs.afflictions == null) return;
@@ -109,7 +111,7 @@ public class Action_RandomMushroomEffect : ItemAction
     public int mushroomTypeIndex;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
     }
@@ -122,7 +124,7 @@ public class Action_RaycastDart : ItemAction
     public GameObject dartVFX;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         FireDart();
@@ -156,7 +158,7 @@ public class Action_RaycastDart : ItemAction
 
 public class Action_ReduceUses : ItemAction
 {
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
     }
@@ -166,7 +168,7 @@ public class Action_RestoreHunger : ItemAction
 {
     public float restorationAmount;
 
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character == null || character.refs == null || character.refs.afflictions == null) return;
@@ -178,7 +180,7 @@ public class Action_Spawn : ItemAction
 {
     public GameObject objectToSpawn;
 
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         RPCSpawn(transform.position, transform.rotation);
@@ -197,7 +199,7 @@ public class Action_WarpToBiome : ItemAction
     public Segment segmentToWarpTo;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
     }
@@ -206,7 +208,7 @@ public class Action_WarpToBiome : ItemAction
 public class Action_WarpToRandomPlayer : ItemAction
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunAction()
+    public override void RunAction()
     {
         Character character = ItemActionHolder.Of(this);
         if (character == null) return;

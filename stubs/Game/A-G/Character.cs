@@ -176,7 +176,10 @@ public class Character : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandlePassedOut()
     {
+        // The pass-out deepens to full over two seconds.
         data.deathTimer += Time.fixedDeltaTime;
+        data.passOutValue = Mathf.MoveTowards(data.passOutValue, 1f, Time.fixedDeltaTime / 2f);
+        data.fullyPassedOut = data.passOutValue >= 1f;
     }
 
     public float GetMaxStamina()
@@ -356,6 +359,7 @@ public class Character : MonoBehaviourPun
     {
         data.passedOut = false;
         data.fullyPassedOut = false;
+        data.passOutValue = 0f;
         data.fullyConscious = true;
         data.deathTimer = 0f;
     }
@@ -393,6 +397,7 @@ public class Character : MonoBehaviourPun
         data.dead = false;
         data.passedOut = false;
         data.fullyPassedOut = false;
+        data.passOutValue = 0f;
         data.fullyConscious = true;
         data.deathTimer = 0f;
         WarpPlayer(position, false);

@@ -202,6 +202,7 @@ public class CharacterAfflictions : MonoBehaviourPun
             one.UpdateEffectNetworked();
             if (one.totalTime > 0f && one.timeElapsed >= one.totalTime) afflictionList.Remove(one);
         }
+        if (character != null && character.data != null) character.data.wearingSunscreen = HasAfflictionType(Affliction.AfflictionType.Sunscreen, out _);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

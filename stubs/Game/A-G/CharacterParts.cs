@@ -55,6 +55,13 @@ public class CharacterMovement : MonoBehaviourPun
         EvaluateGroundChecks();
         if (!character.data.isGrounded) fallTime += Time.fixedDeltaTime;
         CheckFallDamage();
+        Walk();
+    }
+
+    // The body has no legs here: off the wall, its root walks from the character's world movement input.
+    private void Walk()
+    {
+        if (!character.data.isClimbing) character.transform.position += character.data.worldMovementInput * 4f * Time.fixedDeltaTime;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -68,6 +75,7 @@ public class CharacterMovement : MonoBehaviourPun
             {
                 character.data.groundPos = ground.point;
                 character.data.groundNormal = ground.normal;
+                character.data.lastGroundedHeight = character.Center.y;
             }
         }
         float lowest = float.PositiveInfinity;
@@ -217,7 +225,10 @@ public class CharacterClimbing : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Climbing()
     {
+        // The climb carries the body: it moves as its climb position moves.
+        Vector3 was = character.data.climbPos;
         character.data.climbPos = GetRequestedPostition();
+        character.transform.position += character.data.climbPos - was;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -352,6 +363,15 @@ public class CharacterItems : MonoBehaviourPun
         AddParasolDrag();
     }
 
+    // The use button uses the held item; a cast takes no time here, so the use finishes as it starts.
+    private void Update()
+    {
+        Item held = character != null && character.data != null ? character.data.currentItem : null;
+        if (held == null || character.input == null || !character.input.usePrimaryWasPressed) return;
+        held.StartUsePrimary();
+        held.FinishCastPrimary();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HoldItem(Item item)
     {
@@ -399,7 +419,9 @@ public class CharacterItems : MonoBehaviourPun
 
     public void Equip(Item item)
     {
-        if (character != null) character.data.currentItem = item;
+        if (character == null) return;
+        character.data.currentItem = item;
+        if (item != null) item.SetState(ItemState.Held, character);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

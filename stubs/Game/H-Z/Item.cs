@@ -316,6 +316,12 @@ public class Item : MonoBehaviourPun, IInteractible
     {
         isUsingPrimary = false;
         progress = 0f;
+        // The use is done: the actions that act then run, and the item's components hear of it.
+        foreach (ItemAction action in GetComponents<ItemAction>())
+        {
+            if (action.OnCastFinished) action.RunAction();
+        }
+        SendMessage("OnPrimaryFinishedCast", SendMessageOptions.DontRequireReceiver);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

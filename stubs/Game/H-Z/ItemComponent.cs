@@ -87,4 +87,8 @@ public class ItemAction : ItemActionBase
 {
     public bool OnCastFinished;
     public bool OnConsumed;
+
+    public virtual void RunAction()
+    {
+    }
 }

@@ -122,10 +122,15 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
     }
 }
 
-// A parasol item: it slows the fall while open.
+// A parasol item: it slows the fall while open; its use opens it, and the next folds it.
 public class Parasol : ItemComponent
 {
     public bool isOpen;
+
+    public void OnPrimaryFinishedCast()
+    {
+        isOpen = !isOpen;
+    }
 }
 
 // Switches particle systems off when far from the camera.

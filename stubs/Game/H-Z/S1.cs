@@ -310,11 +310,10 @@ public class Scoutmaster : MonoBehaviourPun
         if (!isThrowing) StartCoroutine(IThrow());
     }
 
-    // His body has no legs: its root walks from his input, and his secondary use grabs his target within arm's reach.
+    // His body walks from his input as every character's does (CharacterMovement); his secondary use grabs his target within arm's reach.
     private void LateUpdate()
     {
         if (character == null || character.input == null || character.data == null || character.data.isClimbing) return;
-        character.transform.position += character.data.worldMovementInput * 4f * Time.deltaTime;
         if (character.input.useSecondaryIsPressed && character.data.grabJoint == null && _currentTarget != null && Vector3.Distance(character.Center, _currentTarget.Center) < 4f)
         {
             character.data.grabJoint = character.refs.hip.gameObject.AddComponent<FixedJoint>();

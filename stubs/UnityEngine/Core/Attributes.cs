@@ -50,6 +50,12 @@ namespace UnityEngine
     {
     }
 
+    // A field kept by reference: Instantiate copies it whatever its type (the game's item actions hold their afflictions so).
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeReference : Attribute
+    {
+    }
+
     public class UnityException : SystemException
     {
         public UnityException() : base("A Unity Runtime error occurred!")

@@ -159,9 +159,9 @@ namespace UnityEngine.StandIn
                         {
                             continue;
                         }
-                        if (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
+                        if (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false))
                         {
-                            if (IsSerializableType(f.FieldType))
+                            if (IsSerializableType(f.FieldType) || f.IsDefined(typeof(SerializeReference), false))
                             {
                                 list.Add(f);
                             }
