@@ -204,6 +204,7 @@ public class CharacterClimbing : MonoBehaviourPun
     private Character character;
     private PhotonView view;
     private bool sprintHasBeenPressedSinceClimb;
+    private Vector3? hipUnderRoot;
     public float climbSpeedMod = 1f;
     public float climbingStamMinimumMultiplier = 1f;
     public Vector3 playerSlide;
@@ -220,15 +221,20 @@ public class CharacterClimbing : MonoBehaviourPun
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
         if (character.data.isClimbing) Climbing();
+        else hipUnderRoot = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Climbing()
     {
-        // The climb carries the body: it moves as its climb position moves.
+        // The climb carries the body as its climb position moves; on the wall the hip keeps its place under the root
+        // (it does not fall), from the climb's first frame.
         Vector3 was = character.data.climbPos;
         character.data.climbPos = GetRequestedPostition();
         character.transform.position += character.data.climbPos - was;
+        if (character.refs.hip == null) return;
+        hipUnderRoot ??= character.refs.hip.transform.position - character.transform.position;
+        character.refs.hip.transform.position = character.transform.position + hipUnderRoot.Value;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
