@@ -62,6 +62,13 @@ public class CharacterMovement : MonoBehaviourPun
             character.refs.ragdoll?.partList.ForEach(part => part.AddForce(GetGravityForce(), ForceMode.Acceleration));
         }
         CheckFallDamage();
+        Walk();
+    }
+
+    // The body has no legs here: off the wall, its root walks from the character's world movement input.
+    private void Walk()
+    {
+        if (!character.data.isClimbing) character.transform.position += character.data.worldMovementInput * 4f * Time.fixedDeltaTime;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -75,6 +82,7 @@ public class CharacterMovement : MonoBehaviourPun
             {
                 character.data.groundPos = ground.point;
                 character.data.groundNormal = ground.normal;
+                character.data.lastGroundedHeight = character.Center.y;
             }
         }
         float lowest = float.PositiveInfinity;
@@ -203,6 +211,7 @@ public class CharacterClimbing : MonoBehaviourPun
     private Character character;
     private PhotonView view;
     private bool sprintHasBeenPressedSinceClimb;
+    private Vector3? hipUnderRoot;
     public float climbSpeedMod = 1f;
     public float climbingStamMinimumMultiplier = 1f;
     public Vector3 playerSlide;
@@ -219,12 +228,20 @@ public class CharacterClimbing : MonoBehaviourPun
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
         if (character.data.isClimbing) Climbing();
+        else hipUnderRoot = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Climbing()
     {
+        // The climb carries the body as its climb position moves; on the wall the hip keeps its place under the root
+        // (it does not fall), from the climb's first frame.
+        Vector3 was = character.data.climbPos;
         character.data.climbPos = GetRequestedPostition();
+        character.transform.position += character.data.climbPos - was;
+        if (character.refs.hip == null) return;
+        hipUnderRoot ??= character.refs.hip.transform.position - character.transform.position;
+        character.refs.hip.transform.position = character.transform.position + hipUnderRoot.Value;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -359,6 +376,15 @@ public class CharacterItems : MonoBehaviourPun
         AddParasolDrag();
     }
 
+    // The use button uses the held item; a cast takes no time here, so the use finishes as it starts.
+    private void Update()
+    {
+        Item held = character != null && character.data != null ? character.data.currentItem : null;
+        if (held == null || character.input == null || !character.input.usePrimaryWasPressed) return;
+        held.StartUsePrimary();
+        held.FinishCastPrimary();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HoldItem(Item item)
     {
@@ -406,7 +432,9 @@ public class CharacterItems : MonoBehaviourPun
 
     public void Equip(Item item)
     {
-        if (character != null) character.data.currentItem = item;
+        if (character == null) return;
+        character.data.currentItem = item;
+        if (item != null) item.SetState(ItemState.Held, character);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
