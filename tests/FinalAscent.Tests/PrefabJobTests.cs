@@ -36,6 +36,9 @@ namespace FinalAscent.Tests
                 Assert.Equal(ContactJobTests.Alpine.y + 0.5f - 0.03f, pose.position.y, 2);
                 Assert.Equal(sky.x, pose.position.x, 3);
 
+                // The opening is a cast of the luggage's interact time (1 s), begun once the crate rests; by its end the
+                // crate is laid flat, its spots level over its lid.
+                Host.RunFrames(60);
                 int before = Item.ALL_ITEMS.Count;
                 crate.GetComponent<Luggage>().Interact_CastFinished(scout);
                 // One spot each for the crate's pulls; the mod's own oxygen tank, which may be pulled, spawns none here.
