@@ -177,6 +177,8 @@ namespace FinalAscent.Tests
             {
                 scout.transform.position = new Vector3(0f, 2f, 10f);
                 Assert.True(Host.RunFramesUntil(() => Status(scout, Kind.Injury) > 0f, 6000), "the avalanche never reached the climber");
+                // The slide plays on to its end (68 s) across scenes: it is run out here, else it carries the next test's climber.
+                Host.RunFrames(68 * 60);
             });
         }
 
