@@ -120,6 +120,7 @@ namespace FinalAscent.Tests
         {
             GameObject body = Island();
             // The climber keeps off the floor (he hangs on the wall) all through.
+            body.GetComponent<Character>().data.isClimbing = true;
             body.transform.position += Vector3.up * 20f;
             try
             {
