@@ -41,7 +41,7 @@ namespace FinalAscent.Tests
                 Host.RunFrames(60);
                 int before = Item.ALL_ITEMS.Count;
                 crate.GetComponent<Luggage>().Interact_CastFinished(scout);
-                // One spot each for the crate's pulls; the mod's own oxygen tank, which may be pulled, spawns none here.
+                // One spot each for the crate's pulls, give or take one.
                 int spots = crate.GetComponent<Luggage>().spawnSpots.Count;
                 Assert.InRange(Item.ALL_ITEMS.Count - before, spots - 1, spots);
                 Host.RunFrames(60);
