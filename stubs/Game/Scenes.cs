@@ -196,14 +196,23 @@ internal static partial class StandInScenes
         Transform edges = Place("Edges", caldera.Find("Volcano/Volcano_Segment"), caldera.Find("Volcano/Volcano_Segment").position).transform;
         Place("Rocks", edges, edges.position).AddComponent<PropSpawner>().props = new[] { rock ??= Rock() };
 
-        // The swamp's water, and its ground: a plain flat square on the terrain layer, facing up, with its collider and
-        // a blank material.
+        // The swamp's water, and its ground "SwampGround": a flat heightmap square on the terrain layer, 800 m wide,
+        // with its collider and a blank material, laid by its SwampMeshGen (no terrain under it, so its heights clamp
+        // to its own level).
         Transform swamp = roots["Gloom"].transform.Find("Swamp_Segment");
         Place("WaterHazard_Swamp", Place("Misc", swamp, swamp.position).transform, swamp.position);
-        GameObject ground = Place("Terrain", swamp, swamp.position);
+        GameObject ground = Place("SwampGround", swamp, swamp.position);
         ground.layer = LayerMask.NameToLayer("Terrain");
-        ground.AddComponent<MeshCollider>().sharedMesh = ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 400f, 0f, 0f, 4, 1);
+        ground.AddComponent<MeshFilter>();
+        ground.AddComponent<MeshCollider>();
         ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
+        ground.AddComponent<HeightmapMesh>();
+        SwampMeshGen swampGen = ground.AddComponent<SwampMeshGen>();
+        swampGen.resolution = 9;
+        swampGen.cellSize = 100f;
+        swampGen.layerMask = LayerMask.GetMask("Terrain");
+        swampGen.clampHeights = true;
+        swampGen.Generate();
 
         // The Alpine's grass, a chunk of points with its renderer, and an editor gizmo left in the segment.
         Transform snow = roots["Alpine"].transform.Find("Snow_Segment");

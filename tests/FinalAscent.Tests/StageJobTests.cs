@@ -65,31 +65,24 @@ namespace FinalAscent.Tests
         }
 
         // Job 20: while the only living climber (100 % of the party) stands in a rest area, the mushroom zombies die, the
-        // HUD shows the rest plate and the fog's wait and the weather clock stand. The stand-in island has no wall meshes for the build's rest sites, so the area is laid
-        // down as the build's rest dressing lays it.
+        // HUD shows the rest plate and the fog's wait and the weather clock stand. The rest area is the one the build
+        // lays in a Gloom at four times its size, on the swamp floor the grow step stretched under it.
         [Fact]
         public void RestAreaPausesFogAndWeatherWhileTheClimbersStandInIt()
         {
-            GameObject body = null;
-            GameObject holder = null;
             GameObject zombie = null;
             try
             {
-                Build(2002, "ch=S,A,M,K|cz=never");
-                body = Character.localCharacter.gameObject;
-                // The run puts its climber where it starts; the area is laid where he is, with a floor under him (the
-                // stand-in's start has no ground: the game's camp is set down by rays on its terrain).
-                Host.RunFrames(120);
-                holder = new GameObject("TFA_Rest");
-                holder.transform.position = body.GetComponent<Character>().Center;
-                GameObject floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                floor.transform.SetParent(holder.transform);
-                floor.transform.position = holder.transform.position + Vector3.down * 1.2f;
-                floor.transform.localScale = new Vector3(20f, 0.2f, 20f);
-                zombie = PhotonNetwork.Instantiate("MushroomZombie", holder.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity);
-                FinalAscentRestPause.Register(holder.AddComponent<FinalAscentRestArea>());
+                Build(2002, "ch=S,G*400|cz=never");
+                Transform rest = FinalAscentChain.Instances[1].Root.transform.Find("Swamp_Segment/" + FinalAscentGrow.RestHolderName);
+                Character scout = Character.localCharacter;
+                // He is let go inside the area, off its island, over the swamp floor.
+                scout.transform.position = rest.position + new Vector3(20f, 1f, 0f);
+                zombie = PhotonNetwork.Instantiate("MushroomZombie", rest.position + new Vector3(-30f, 1f, 0f), Quaternion.identity);
                 OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
-                Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentRestPause.Paused, 300), "the rest pause did not come on: " + scout.Center);
+                Host.RunFrames(120);
+                Assert.True(scout.data.isGrounded && FinalAscentRestPause.Paused, "he does not stand in the rest area: " + scout.Center);
                 Assert.Equal(MushroomZombie.State.Dead, zombie.GetComponent<MushroomZombie>().currentState);
                 Assert.True(Host.RunFramesUntil(() => GameObject.Find("TellaVel_RestPlate") != null, 60), "no rest plate on the HUD");
                 float waited = fog.currentWaitTime;
@@ -101,8 +94,6 @@ namespace FinalAscent.Tests
             }
             finally
             {
-                if (body != null) Object.Destroy(body);
-                if (holder != null) Object.Destroy(holder);
                 if (zombie != null) Object.Destroy(zombie);
                 End();
             }

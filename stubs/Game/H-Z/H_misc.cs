@@ -8,7 +8,8 @@ public class HandVisual : MonoBehaviour
 {
 }
 
-// A terrain mesh made from a height grid.
+// A terrain mesh made from a height grid: one vertex per height (rows along z, columns along x, a cell apart,
+// centred on the object when center is set), two triangles per cell facing up, laid into its MeshFilter.
 public class HeightmapMesh : MonoBehaviour
 {
     public float cellSize = 1f;
@@ -19,6 +20,31 @@ public class HeightmapMesh : MonoBehaviour
     public void Generate(float[,] heights)
     {
         lastHeights = heights;
+        int rows = heights.GetLength(0), cols = heights.GetLength(1);
+        Vector3 corner = center ? new Vector3(-(cols - 1) * cellSize * 0.5f, 0f, -(rows - 1) * cellSize * 0.5f) : Vector3.zero;
+        var vertices = new Vector3[rows * cols];
+        var triangles = new List<int>();
+        for (int row = 0; row < rows; row++)
+        {
+            for (int col = 0; col < cols; col++)
+            {
+                vertices[row * cols + col] = corner + new Vector3(col * cellSize, heights[row, col], row * cellSize);
+                if (row > 0 && col > 0)
+                {
+                    int a = (row - 1) * cols + col - 1, b = a + 1, c = a + cols, d = c + 1;
+                    triangles.AddRange(new[] { a, c, b, b, c, d });
+                }
+            }
+        }
+        MeshFilter filter = GetComponent<MeshFilter>();
+        if (filter == null)
+        {
+            return;
+        }
+        var mesh = new Mesh { name = name, vertices = vertices, triangles = triangles.ToArray() };
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        filter.sharedMesh = mesh;
     }
 }
 

@@ -417,8 +417,9 @@ public class StormVisual : MonoBehaviour
     }
 }
 
-// Builds the swamp floor mesh from raycasts on a grid.
-public class SwampMeshGen : MonoBehaviour
+// Builds the swamp floor mesh from raycasts on a grid (centred on it when center is set), clamped and offset, and
+// gives its collider the new mesh; a step of the level's generation, which generates the floor.
+public class SwampMeshGen : LevelGenStep
 {
     public int resolution = 64;
     public float cellSize = 1f;
@@ -438,6 +439,12 @@ public class SwampMeshGen : MonoBehaviour
     public int blurRadius;
     public int blurIterations;
 
+    public override System.Collections.IEnumerator Execute()
+    {
+        Generate();
+        return base.Execute();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Generate()
     {
@@ -448,20 +455,30 @@ public class SwampMeshGen : MonoBehaviour
         }
         float[,] heights = new float[resolution, resolution];
         Vector3 origin = transform.position;
+        float half = center ? (resolution - 1) * cellSize * 0.5f : 0f;
         for (int row = 0; row < resolution; row++)
         {
             for (int col = 0; col < resolution; col++)
             {
-                Vector3 from = origin + new Vector3(col * cellSize, 0f, row * cellSize);
-                heights[row, col] = Physics.Raycast(new Ray(from, Vector3.down), out RaycastHit hit, maxRaycastLength, layerMask, triggerInteraction)
+                Vector3 from = origin + new Vector3(col * cellSize - half, 0f, row * cellSize - half);
+                float height = Physics.Raycast(new Ray(from, Vector3.down), out RaycastHit hit, maxRaycastLength, layerMask, triggerInteraction)
                     ? hit.point.y - origin.y
                     : -maxRaycastLength;
-                heights[row, col] = (heights[row, col] + heightOffset) * heightScale;
+                if (clampHeights)
+                {
+                    height = Mathf.Clamp(height, minHeight, maxHeight);
+                }
+                heights[row, col] = (height + heightOffset) * heightScale;
             }
         }
         mesh.cellSize = cellSize;
         mesh.center = center;
         mesh.Generate(heights);
+        MeshCollider collider = GetComponent<MeshCollider>();
+        if (collider != null)
+        {
+            collider.sharedMesh = GetComponent<MeshFilter>()?.sharedMesh;
+        }
     }
 }
 
