@@ -76,7 +76,9 @@ namespace FinalAscent.Tests
                 Build(2002, "ch=S,G*400|cz=never");
                 Transform rest = FinalAscentChain.Instances[1].Root.transform.Find("Swamp_Segment/" + FinalAscentGrow.RestHolderName);
                 Character scout = Character.localCharacter;
-                // He is let go inside the area, off its island, over the swamp floor.
+                // The run lets its climber go where it starts; then he is let go inside the area, off its island, over
+                // the swamp floor.
+                Host.RunFrames(120);
                 scout.transform.position = rest.position + new Vector3(20f, 1f, 0f);
                 zombie = PhotonNetwork.Instantiate("MushroomZombie", rest.position + new Vector3(-30f, 1f, 0f), Quaternion.identity);
                 OrbFogHandler fog = Singleton<OrbFogHandler>.Instance;
