@@ -1,13 +1,15 @@
 // Stand-in of the game's island scene "WilIsland" (Assembly-CSharp), its Shore part and its vanilla sea: the plain
 // objects the mod's flat Shore build (src/FinalAscentGrow.Flat.cs) and its mid-chain Shore (src/FinalAscentShoreMid.cs)
 // look up, written from those callers. No art: the wall chunks and the sea are plain flat squares and
-// boxes with blank materials; the wall chunks, the crash site's parts and the plateau rocks are solid on the map's layer.
+// boxes with blank materials; the wall chunks, the crash site's parts, the plateau rocks and the ring and
+// snake rocks are solid on the map's layer.
 using UnityEngine;
 using UnityEngine.StandIn;
 
 internal static partial class StandInScenes
 {
     private static GameObject[] shoreProps;
+    private static GameObject[][] landmarkProps;
 
     private static void BuildShore(Transform beach)
     {
@@ -41,6 +43,40 @@ internal static partial class StandInScenes
         for (int i = 0; i < paths.Length; i++)
         {
             PlacePath(kit, paths[i], kit.position).AddComponent<PropSpawner>().props = new[] { shoreProps[i] };
+        }
+
+        // The landmarks' kits, each a spawner of plain props under the game's names: the default wall's ring rock and
+        // the snake beach's snake rock (solid), the wall's jungle plants and its palms (the lagoon's arches, serpents
+        // and jungle copy them).
+        string[] kits = { "Default/WallRocks/Rings", "SnakeBeach/WallRocks/Snake", "Default/WallProps/Bushes", "Default/WallProps/Trees" };
+        string[][] names =
+        {
+            new[] { "rock_Ring" }, new[] { "rock_Snake" },
+            new[] { "Jungle_Aleo", "Jungle_Monstera", "Jungle_Monstera_Thick", "Jungle_Tiny", "Jungle_Bush", "Jungle_Weed_Small", "Jungle_Weed_Big" },
+            new[] { "Jungle_PalmTree_Thin", "Jungle_PalmTree_Crook" },
+        };
+        Vector3[] sizes = { new Vector3(2f, 8f, 8f), new Vector3(8f, 3f, 3f), Vector3.one, new Vector3(1f, 6f, 1f) };
+        if (landmarkProps == null)
+        {
+            landmarkProps = new GameObject[kits.Length][];
+            for (int i = 0; i < kits.Length; i++)
+            {
+                landmarkProps[i] = new GameObject[names[i].Length];
+                for (int j = 0; j < names[i].Length; j++)
+                {
+                    landmarkProps[i][j] = new GameObject(names[i][j]);
+                    Host.AddResource(names[i][j], landmarkProps[i][j]);
+                    GameObject look = Blank(i < 2 ? "Rock" : "Leaves", landmarkProps[i][j].transform, sizes[i]);
+                    if (i < 2)
+                    {
+                        Solid(look);
+                    }
+                }
+            }
+        }
+        for (int i = 0; i < kits.Length; i++)
+        {
+            PlacePath(segment, kits[i], segment.position).AddComponent<PropSpawner>().props = landmarkProps[i];
         }
 
         // The crash site's two halves and their parts, whose copies the flats' wreck trail and canyon lay.

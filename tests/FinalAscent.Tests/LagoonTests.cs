@@ -24,8 +24,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 7: the place's plan puts large islands in the field and landmarks on them; each planned shelter and camp
-        // stands under the dress holder, and the slot's last landmark line names what was laid (the stand-in scene holds
-        // no ring or snake rock for the arches and serpents).
+        // stands under the dress holder, and the slot's last landmark line names what was laid.
         private static void LandmarksStand(ChainInstance place, Transform segment)
         {
             FinalAscentShoreFlat.Layout plan = FinalAscentShoreFlat.LayoutFor(place);
@@ -42,7 +41,7 @@ namespace FinalAscent.Tests
 
         // Job 33: a flat Shore at four times its size stands on its field's ground, laid on the terrain layer with
         // colliders, holds its rest island, and its sea finds stand on the reef by the kinds the plan gives them; its
-        // large islands carry their landmarks.
+        // large islands carry their landmarks, each planned arch and named jungle plant among them, and its serpents.
         [Fact]
         public void FlatShoreStandsOnItsFieldWithItsRestIslandAndFinds()
         {
@@ -64,6 +63,14 @@ namespace FinalAscent.Tests
                     if (names.TryGetValue(finds[i].Kind, out string name)) Assert.NotNull(reef.Find(name + (i + 1)));
                 }
                 LandmarksStand(place, segment);
+                FinalAscentShoreFlat.Layout plan = FinalAscentShoreFlat.LayoutFor(place);
+                Transform[] dress = segment.Find(FinalAscentGrow.FlatDressName).Cast<Transform>().ToArray();
+                Assert.NotEmpty(plan.Arches);
+                Assert.Equal(plan.Arches.Count, dress.Count(t => t.name.StartsWith("TFA_FlatArch")));
+                Assert.Contains(dress, t => t.name.StartsWith("TFA_FlatSerpent"));
+                int named = plan.Jungle.Count(p => FinalAscentShoreFlat.JungleNames[p.Kind] != null);
+                Assert.True(named > 0, "no named jungle plant planned");
+                Assert.Equal(named, dress.Count(t => t.name.StartsWith("TFA_FlatJungle")));
             }
             finally
             {
