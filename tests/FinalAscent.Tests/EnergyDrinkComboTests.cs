@@ -1,5 +1,6 @@
 using System.Linq;
 using Peak.Afflictions;
+using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
 using UnityEngine;
@@ -24,16 +25,17 @@ namespace FinalAscent.Tests
             GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
             CharacterAfflictions afflictions = scout.refs.afflictions;
+            GameObject first = PhotonNetwork.Instantiate("0_Items/Energy Drink", scout.Center, Quaternion.identity);
+            GameObject second = PhotonNetwork.Instantiate("0_Items/Energy Drink", scout.Center, Quaternion.identity);
             try
             {
-                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
-                Assert.Single(afflictions.afflictionList);
+                Drink(scout, first);
+                Assert.Single(afflictions.afflictionList, a => a is Affliction_FasterBoi);
 
-                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
-                Host.RunFrames(1);
+                Drink(scout, second);
                 Assert.Contains(afflictions.afflictionList, a => a is Affliction_FasterBoi && a.totalTime == 13f);
                 Assert.Contains(afflictions.afflictionList, a => a is Affliction_InfiniteStamina);
-                Assert.DoesNotContain(afflictions.afflictionList, a => a is Affliction_FasterBoi && a.totalTime == 5f && a != afflictions.afflictionList[0]);
+                Assert.Equal(2, afflictions.afflictionList.Count(a => a is Affliction_FasterBoi));
 
                 Host.RunFrames(60 * 24);
                 // Ten ticks of 0.1, less what the game lets drowsiness fade meanwhile.
@@ -42,17 +44,28 @@ namespace FinalAscent.Tests
                 // With the setting off, a second drink stacks as the game has it.
                 Plugin.EnergyComboOn.Value = false;
                 afflictions.afflictionList.Clear();
-                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
-                afflictions.AddAffliction(new Affliction_FasterBoi { totalTime = 5f }, false);
-                Host.RunFrames(1);
+                Drink(scout, first);
+                Drink(scout, second);
                 Assert.Equal(2, afflictions.afflictionList.Count(a => a is Affliction_FasterBoi));
                 Assert.DoesNotContain(afflictions.afflictionList, a => a is Affliction_InfiniteStamina);
             }
             finally
             {
                 Plugin.EnergyComboOn.Value = true;
+                Object.Destroy(first);
+                Object.Destroy(second);
                 Object.Destroy(body);
             }
+        }
+
+        // The drink in hand, a click of the use button.
+        private static void Drink(Character scout, GameObject drink)
+        {
+            scout.refs.items.Equip(drink.GetComponent<Item>());
+            Host.HoldMouseButton(0);
+            Host.RunFrames(1);
+            Host.ReleaseMouseButton(0);
+            Host.RunFrames(1);
         }
     }
 }
