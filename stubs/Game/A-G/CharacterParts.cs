@@ -760,11 +760,11 @@ public class CharacterInput : MonoBehaviour
     public bool selectSlotBackwardWasPressed;
     public bool unselectSlotWasPressed;
 
-    // The keys steer the players; a bot's input is set by its own steering.
+    // The keys steer the local player's own character; a mate's input comes from its owner, a bot's from its steering.
     private void Update()
     {
         Character character = GetComponent<Character>();
-        if (character == null || !character.isBot) Sample(true);
+        if (character != null && character.IsLocal && !character.isBot) Sample(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1035,7 +1035,8 @@ public class CharacterVoiceHandler : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        PushToTalk();
+        // Only the local player's own voice reads the push-to-talk key; a mate's comes from its owner.
+        if (m_character != null && m_character.IsLocal) PushToTalk();
         audioLevel = m_currentlyTransmitting ? 1f : 0f;
     }
 
