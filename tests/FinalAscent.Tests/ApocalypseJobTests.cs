@@ -207,6 +207,38 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 38: the vote's Energy modifier gives the living climber the Energy Drink's energy until the modifier's end,
+        // without the drink's drowsy tail. The dice are seeded so that the first card offers it.
+        [Fact]
+        public void DeadClimbersVoteForEnergyBoostsTheLivingClimber()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            var dice = Random.state;
+            try
+            {
+                scout = CycleRun(ApoLevel.Normal);
+                Random.InitState(7);
+                scout.data.dead = true;
+                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_GhostVote") != null, 400), "no vote card");
+                Assert.Contains("energy", FinalAscentGhostVote.Current.Mods);
+                GameObject.Find("FA_GhostVote").GetComponentsInChildren<Button>().Single(b => b.name == "Option energy").onClick.Invoke();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.ActiveMod == "energy", 400), "the Energy modifier did not come");
+
+                scout.data.dead = false;
+                Peak.Afflictions.Affliction boost = null;
+                Assert.True(Host.RunFramesUntil(() => scout.refs.afflictions.HasAfflictionType(Peak.Afflictions.Affliction.AfflictionType.FasterBoi, out boost), 5), "no energy boost");
+                Assert.Equal(0f, ((Peak.Afflictions.Affliction_FasterBoi)boost).drowsyOnEnd);
+                Assert.True(boost.totalTime > 5f, "the boost lasts only the drink's own time");
+            }
+            finally
+            {
+                Random.state = dice;
+                if (scout != null) scout.data.dead = false;
+                StopCycle(scout, frame);
+            }
+        }
+
         // Job 21: a campfire lit during a storm ends it, and the cycle rolls nothing while the climber stays at the
         // fire, whose plate the HUD shows; once the climber leaves the fire's radius the storm comes again.
         [Fact]
