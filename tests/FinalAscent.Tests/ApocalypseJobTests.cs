@@ -208,7 +208,7 @@ namespace FinalAscent.Tests
         }
 
         // Job 38: the vote's Energy modifier gives the living climber the Energy Drink's energy until the modifier's end,
-        // without the drink's drowsy tail. The dice are seeded so that the first card offers it.
+        // without the drink's drowsy tail. The dice are seeded until the card comes, so that it offers Energy.
         [Fact]
         public void DeadClimbersVoteForEnergyBoostsTheLivingClimber()
         {
@@ -218,9 +218,12 @@ namespace FinalAscent.Tests
             try
             {
                 scout = CycleRun(ApoLevel.Normal);
-                Random.InitState(7);
                 scout.data.dead = true;
-                Assert.True(Host.RunFramesUntil(() => GameObject.Find("FA_GhostVote") != null, 400), "no vote card");
+                Assert.True(Host.RunFramesUntil(() =>
+                {
+                    Random.InitState(7);
+                    return GameObject.Find("FA_GhostVote") != null;
+                }, 400), "no vote card");
                 Assert.Contains("energy", FinalAscentGhostVote.Current.Mods);
                 GameObject.Find("FA_GhostVote").GetComponentsInChildren<Button>().Single(b => b.name == "Option energy").onClick.Invoke();
                 Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.ActiveMod == "energy", 400), "the Energy modifier did not come");
