@@ -30,10 +30,10 @@ internal static class Prefabs
         Item("Airplane Food", typeof(Action_RestoreHunger));
         Item("Antidote", typeof(Action_ModifyStatus));
         Item("Sports Drink", typeof(Action_GiveExtraStamina));
-        // The energy drink's use gives its energy (FasterBoi) for a while.
+        // The energy drink's use gives its energy (FasterBoi) for a while; the drowsiness it names for its end is data only.
         var energy = Item("Energy Drink", typeof(Action_ApplyAffliction)).GetComponent<Action_ApplyAffliction>();
         energy.OnCastFinished = true;
-        energy.affliction = new Peak.Afflictions.Affliction_FasterBoi { totalTime = 5f };
+        energy.affliction = new Peak.Afflictions.Affliction_FasterBoi { totalTime = 5f, drowsyOnEnd = 0.1f };
         Item("Heat Pack", typeof(Action_ModifyStatus));
         // The sunscreen's use puts it on for a minute.
         var sunscreen = Item("Sunscreen", typeof(Action_ApplyAffliction)).GetComponent<Action_ApplyAffliction>();
