@@ -8,9 +8,20 @@ internal static partial class StandInScenes
     // blank material, as the swamp and the Alpine have.
     private static void Beach(Transform beach)
     {
-        GameObject ground = Place("Terrain", beach, beach.position + new Vector3(0f, 2f, 0f));
+        Ground(beach, beach.position + new Vector3(0f, 2f, 0f), 400f, "Sand");
+    }
+
+    // A plain flat ground: a square of the half width round the point on the terrain layer, facing up, with its
+    // collider and a blank material.
+    private static GameObject Ground(Transform parent, Vector3 at, float half, string material)
+    {
+        GameObject ground = Place("Terrain", parent, at);
         ground.layer = LayerMask.NameToLayer("Terrain");
-        ground.AddComponent<MeshCollider>().sharedMesh = ground.AddComponent<MeshFilter>().sharedMesh = Frustum(Vector3.zero, 0f, 400f, 0f, 0f, 4, 1);
-        ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Sand" };
+        var square = new Mesh { name = "Terrain" };
+        square.vertices = new[] { new Vector3(-half, 0f, -half), new Vector3(half, 0f, -half), new Vector3(half, 0f, half), new Vector3(-half, 0f, half) };
+        square.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+        ground.AddComponent<MeshCollider>().sharedMesh = ground.AddComponent<MeshFilter>().sharedMesh = square;
+        ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
+        return ground;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in of parts of the game's scene "WilIsland" (Assembly-CSharp), written from the mod's callers in src/: the
 // island's light volume, the jungle's spore shrooms, the level's GameUtils, the Kiln cone's rock material and where
-// each camp's fire moves the map on. No art: plain boxes and blank materials.
+// each camp's fire moves the map on, with the next segment's ground there. No art: plain boxes, blank materials
+// and flat squares.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -36,6 +37,9 @@ internal static partial class StandInScenes
         for (int i = 0; i < map.segments.Length - 1; i++)
         {
             Advance(map.segments[i], (global::Segment)(i + 1));
+            // The next segment's ground where its climb comes in, at the camp: it stays under the party when the
+            // fire switches the camp's segment off (the Tropics' holds its spore shrooms too).
+            Ground(map.segments[i + 1].segmentParent.transform, map.segments[i].segmentCampfire.transform.position, 40f, "Ground");
         }
         Advance(map.variantSegments[0], global::Segment.Caldera);
         Advance(map.variantSegments[1], global::Segment.Alpine);

@@ -3,7 +3,7 @@
 // empty GameObjects with the game's components, placed at the heights of the island's climb, and the local player's
 // climber, spawned at the player's spawn point when a level loads in a room; where the mod reshapes a
 // mesh of the island (the Kiln's hull) or measures a prop's mesh (the Kiln's rock, the camp fire's logs, the statue's
-// figure, the camp bush), a plain shape stands for it.
+// figure, the camp bush), a plain shape stands for it; a flat square of ground lies under each camp and the airport's spawn.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -50,6 +50,7 @@ internal static partial class StandInScenes
         AirportCheckInKiosk kiosk = Place("AirportCheckInKiosk", null, Vector3.zero).AddComponent<AirportCheckInKiosk>();
         View(kiosk.gameObject);
         Place("SpawnPoint", null, Vector3.zero).AddComponent<SpawnPoint>();
+        Ground(null, Vector3.zero, 50f, "Floor");
         var window = new GameObject("BoardingPass", typeof(RectTransform));
         BoardingPass pass = window.AddComponent<BoardingPass>();
         pass.kiosk = kiosk;
@@ -135,6 +136,8 @@ internal static partial class StandInScenes
             Spawned(camp.transform, "Campfire", campfire ??= CampfirePrefab(), camp.transform.position);
             Spawned(camp.transform, "Respawn_" + (camp.name == "Snow_Campfire" ? "Tundra" : part.Camp.Replace("_Campfire", "")), statue ??= StatuePrefab(),
                 camp.transform.position - new Vector3(0f, 0f, 20f));
+            // The camp's ground, in its segment.
+            Ground(terrain.transform, camp.transform.position, 25f, "Ground");
             segments.Add(Segment(terrain, camp, part.Type));
         }
 

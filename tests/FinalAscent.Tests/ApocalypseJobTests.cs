@@ -208,7 +208,8 @@ namespace FinalAscent.Tests
         }
 
         // Job 21: a campfire lit during a storm ends it, and the cycle rolls nothing while the climber stays at the
-        // fire, whose plate the HUD shows; once the climber leaves the fire's radius the storm comes again.
+        // fire, whose plate the HUD shows, standing there as the fire moves the map on; once the climber leaves the
+        // fire's radius the storm comes again.
         [Fact]
         public void LitCampfireEndsTheStormAndHoldsTheCycleUntilThePartyLeaves()
         {
@@ -223,12 +224,9 @@ namespace FinalAscent.Tests
                 scout.transform.position += fire.transform.position + Vector3.up - scout.Center;
                 fire.Light_Rpc(true, 0f);
                 Assert.Equal("", FinalAscentWeather.Chosen);
-                // He stays at the fire, against the storm's wind (the stand-in camp has no ground to stand on).
-                Assert.False(Host.RunFramesUntil(() =>
-                {
-                    scout.transform.position += fire.transform.position + Vector3.up - scout.Center;
-                    return FinalAscentWeather.Chosen != "";
-                }, 300), "the storm came at the fire");
+                Assert.Equal(Segment.Tropics, MapHandler.CurrentSegmentNumber);
+                Assert.False(Host.RunFramesUntil(() => FinalAscentWeather.Chosen != "", 300), "the storm came at the fire");
+                Assert.True(Vector3.Distance(scout.Center, fire.transform.position) < fire.moraleBoostRadius, "the climber left the fire");
                 Assert.NotNull(GameObject.Find("TellaVel_CampfirePlate"));
 
                 scout.transform.position += fire.transform.position + Vector3.forward * (fire.moraleBoostRadius + 5f) + Vector3.up - scout.Center;

@@ -297,7 +297,7 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 31: a held oxygen tank holds off the poison of the cloud a spore shroom bursts into when stepped on, and
+        // Job 31: a held oxygen tank holds off the poison of the cloud a spore shroom bursts into when walked into, and
         // runs down for it.
         [Fact]
         public void OxygenTankHoldsOffAShroomCloudsPoison()
@@ -310,8 +310,8 @@ namespace FinalAscent.Tests
             try
             {
                 TriggerEvent shroom = GameObject.Find("Jungle_SporeMushroom").GetComponent<TriggerEvent>();
-                scout.transform.position = shroom.transform.position;
-                Assert.True(Host.RunFramesUntil(() => shroom.triggered, 5), "the shroom stepped on did not burst");
+                scout.transform.position += shroom.transform.position + new Vector3(0f, 1f, -6f) - scout.Center;
+                Assert.True(Walking.WalkUntil(scout, () => shroom.transform.position, () => shroom.triggered, 600), "the shroom walked into did not burst");
                 Assert.Equal(0f, Status(scout, CharacterAfflictions.STATUSTYPE.Poison));
                 Assert.True(held.useRemainingPercentage < 1f, "the tank held nothing off");
             }
