@@ -158,7 +158,7 @@ namespace FinalAscent.Tests
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f, Warn = false }));
                 Assert.True(Host.RunFramesUntil(() => FinalAscentFlood.Covers(scout.Head), 4000), "the water never covered the climber");
-                // Each frame a unit forward, as he sinks (the airport has no floor under the water).
+                // Each frame a unit forward along the airport's floor under the water.
                 float path = 0f;
                 for (int i = 0; i < 10; i++)
                 {
@@ -169,7 +169,7 @@ namespace FinalAscent.Tests
                 }
                 Assert.Equal(swum + path * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
 
-                bag = PhotonNetwork.Instantiate("0_Items/LuggageSmall", scout.Center + Vector3.down * 2.5f, Quaternion.identity);
+                bag = PhotonNetwork.Instantiate("0_Items/LuggageSmall", scout.Center + Vector3.down, Quaternion.identity);
                 Assert.True(Host.RunFramesUntil(() => Progress("oxygenjunkie") > bubbles, 1200), "no bubble taken");
             }
             finally
