@@ -176,7 +176,7 @@ internal static partial class StandInScenes
         Place("Bounce", cap.transform, redwoods.position).AddComponent<MushroomBounceBadgeTracker>().gameObject.AddComponent<CollisionModifier>();
 
         // The volcano's lava-river spawners, each with its river prefab, the river it spawned, and its spawns placed in
-        // its area (no ground here for rays to land on).
+        // its area, without rays.
         foreach (string at in new[] { "Volcano/Caldera_Segment", "Volcano/Volcano_Segment" })
         {
             Transform segment = roots["Caldera"].transform.Find(at);
@@ -414,8 +414,8 @@ internal static partial class StandInScenes
         return go;
     }
 
-    // A spawner of the scene with the prop it placed under it, as the scene file holds them. No ground stands
-    // here, so it places its one prop at its own point, as it did when the scene was made; a copy that casts its
+    // A spawner of the scene with the prop it placed under it, as the scene file holds them. It places its one
+    // prop at its own point, as it did when the scene was made; a copy that casts its
     // rays reaches every physical layer (the mod copies the statue's spawner onto rest islands it lays on the
     // default layer).
     private static void Spawned(Transform parent, string name, GameObject prefab, Vector3 at)
