@@ -407,7 +407,7 @@ internal sealed class FinalAscentWeatherReport : MonoBehaviour
                 faintTotal += row.Faints;
                 deathTotal += row.Deaths;
                 var count = Text(content.transform, row.Starts + _times, RowSize, TMPro.TextAlignmentOptions.TopRight, FinalAscentUiKit.Orange);
-                var name = Text(content.transform, FinalAscentText.Get("weather." + row.Key), RowSize, TMPro.TextAlignmentOptions.TopLeft, FinalAscentUiKit.Chalk);
+                var name = Text(content.transform, FinalAscentFierce.Title(row.Key), RowSize, TMPro.TextAlignmentOptions.TopLeft, FinalAscentUiKit.Chalk);
                 var faints = Toll(content.transform, row.Faints, FaintInk);
                 var deaths = Toll(content.transform, row.Deaths, DeathInk);
                 var weather = row.Key;

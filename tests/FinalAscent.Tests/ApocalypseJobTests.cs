@@ -3,8 +3,10 @@ using System.Linq;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Pun.StandIn;
+using TMPro;
 using TrueFinalAscent;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
@@ -237,6 +239,44 @@ namespace FinalAscent.Tests
             finally
             {
                 FinalAscentApoPicks.AllOn();
+                StopCycle(scout, frame);
+            }
+        }
+
+        // Job 42: an extreme Rain started from the F9 menu of a Manual run (FIERCE ticked) is named in the end
+        // report's row by its title, no row by a bare key.
+        [Fact]
+        public void ExtremeRainFromTheMenuIsTitledInTheEndReport()
+        {
+            float frame = Host.FrameDelta;
+            Character scout = null;
+            try
+            {
+                FinalAscentWeather.Stop();
+                BoardingPass pass = OpenWindow();
+                Window<Toggle>("_manual").isOn = true;
+                StartRun(pass);
+                scout = Character.localCharacter;
+                Host.PressKey(Key.F9);
+                Host.RunFrames(1);
+                GameObject menu = GameObject.Find("FA_WeatherWindow");
+                Button rain = menu.GetComponentsInChildren<Button>().Single(b => b.name == "Row"
+                    && b.GetComponentInChildren<TextMeshProUGUI>().text == FinalAscentWeather.Find("rain").Label);
+                menu.GetComponentsInChildren<Transform>().Single(t => t.name == "FierceRow").GetComponentInChildren<Toggle>().isOn = true;
+                rain.onClick.Invoke();
+                Host.FrameDelta = 1f;
+                Assert.True(Host.RunFramesUntil(() => FinalAscentWeather.Applied == "rain", 400), "no extreme rain");
+
+                RunManager.Instance.EndGame();
+                CanvasGroup box = null;
+                Assert.True(Host.RunFramesUntil(() => (box = GameObject.Find("FA_WeatherReport")?.GetComponent<CanvasGroup>()) != null && box.alpha > 0.95f, 600), "no report");
+                string[] texts = box.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
+                Assert.Contains(string.Format(FinalAscentText.Get("weather.extreme"), FinalAscentText.Get("weather.rain")), texts);
+                Assert.DoesNotContain(texts, t => t.StartsWith("weather."));
+            }
+            finally
+            {
+                FinalAscentSpecialModes.SetManual(false);
                 StopCycle(scout, frame);
             }
         }
