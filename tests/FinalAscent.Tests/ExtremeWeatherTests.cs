@@ -385,6 +385,8 @@ namespace FinalAscent.Tests
         public void HarvestMoonRegrowsABerry()
         {
             Character scout = Climber();
+            // The beach's bushes stand 25 units ahead of the spawn; the moon grows those within 35 m (22 units).
+            scout.transform.position += Vector3.forward * 15f;
             DayNightManager.instance.timeOfDay = 22f;
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "moon", Fierce));
             Item berry = null;
