@@ -170,7 +170,13 @@ namespace FinalAscent.Tests
                 Assert.Equal(swum + path * CharacterStats.unitsToMeters, Progress("prodiver"), 2);
 
                 bag = PhotonNetwork.Instantiate("0_Items/LuggageSmall", scout.Center + Vector3.down * 2.5f, Quaternion.identity);
-                Assert.True(Host.RunFramesUntil(() => Progress("oxygenjunkie") > bubbles, 1200), "no bubble taken");
+                // He stays over the bag (sinking, he would leave its bubbles behind).
+                Vector3 over = scout.Center;
+                Assert.True(Host.RunFramesUntil(() =>
+                {
+                    scout.transform.position += over - scout.Center;
+                    return Progress("oxygenjunkie") > bubbles;
+                }, 1200), "no bubble taken");
             }
             finally
             {
