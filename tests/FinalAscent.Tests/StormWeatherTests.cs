@@ -216,7 +216,7 @@ namespace FinalAscent.Tests
         }
 
         // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of the beach's luggage holds dynamite at
-        // Extreme, and opened spills it.
+        // Extreme, and opened spills it onto the beach.
         [Fact]
         public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
         {
@@ -232,7 +232,11 @@ namespace FinalAscent.Tests
                 int before = Item.ALL_ITEMS.Count;
                 rigged.Interact_CastFinished(scout);
                 Assert.NotEqual(before, Item.ALL_ITEMS.Count);
-                Assert.All(Item.ALL_ITEMS.GetRange(before, Item.ALL_ITEMS.Count - before), item => Assert.NotNull(item.GetComponent<Dynamite>()));
+                var spilt = Item.ALL_ITEMS.GetRange(before, Item.ALL_ITEMS.Count - before);
+                Assert.All(spilt, item => Assert.NotNull(item.GetComponent<Dynamite>()));
+                // Spilt at the case's foot, it rests on the beach.
+                Host.RunFrames(60);
+                Assert.All(spilt, item => Assert.Equal(Beach.y, item.transform.position.y, 2));
             }
             finally
             {

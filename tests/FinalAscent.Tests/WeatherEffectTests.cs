@@ -121,6 +121,33 @@ namespace FinalAscent.Tests
             });
         }
 
+        // Job 59, Seismic Shock (the Extreme quake) on a climber standing on the beach: each quake of its series throws
+        // him, and each time he comes down on the ground and gets up where he fell, his root under his body (the first
+        // time on the beach).
+        [Fact]
+        public void SeismicShockThrowsAStandingClimberAtEachQuake()
+        {
+            OnIsland("quake", new TfaWeatherParams { Tier = 3, Seconds = 300f }.With("warn", 0f), scout =>
+            {
+                string log = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log");
+                int from = System.IO.File.ReadAllText(log).Length;
+                int series = int.MaxValue;
+                for (int k = 1; k <= series; k++)
+                {
+                    Assert.True(Host.RunFramesUntil(() => scout.refs.hip.Rig.linearVelocity.magnitude > 20f, 1200), "quake " + k + " threw nothing");
+                    var quakes = System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(log).Substring(from), @"Seismic Shock: quake \d+/(\d+)");
+                    Assert.Equal(k, quakes.Count);
+                    series = int.Parse(quakes[0].Groups[1].Value);
+                    Assert.True(Host.RunFramesUntil(() => scout.data.isGrounded && scout.refs.hip.Rig.linearVelocity.magnitude < 0.1f, 1200), "he never came to rest");
+                    Host.RunFrames(2);
+                    Vector3 under = scout.Center - scout.transform.position;
+                    Assert.Equal(0f, new Vector2(under.x, under.z).magnitude, 3);
+                    Assert.InRange(scout.transform.position.y - scout.data.groundPos.y, -0.1f, 0.1f);
+                    if (k == 1) Assert.Equal(2f, scout.data.groundPos.y, 3);
+                }
+            });
+        }
+
         // Job 66, the Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, reaches him, and
         // leaves him once he is back with them; strayed again, he is grabbed and thrown (the throw's 30 % injury). Both
         // hunts take longer than the Watch's own span.

@@ -23,6 +23,7 @@ public class CharacterMovement : MonoBehaviourPun
     private float fallDamageCapEndTime;
     private float fallDamageTime = 1.5f;
     private float fallTime;
+    private Vector3? standing;
 
     public float drag = 0.9f;
     public float movementModifier = 1f;
@@ -62,10 +63,24 @@ public class CharacterMovement : MonoBehaviourPun
             character.refs.ragdoll?.partList.ForEach(part => part.AddForce(GetGravityForce(), ForceMode.Acceleration));
         }
         CheckFallDamage();
+        GetUp();
         Walk();
     }
 
-    // The body has no legs here: off the wall, its root walks from the character's world movement input.
+    // Once the body rests on the ground, the climber gets up where he fell: his root comes to stand under his body.
+    private void GetUp()
+    {
+        Bodypart hip = character.refs.hip;
+        if (hip == null || hip.Rig == null) return;
+        standing ??= hip.transform.localPosition;
+        if (character.data.isClimbing || !character.data.isGrounded || hip.Rig.linearVelocity.sqrMagnitude > 0.01f) return;
+        Vector3 drift = hip.transform.localPosition - standing.Value;
+        if (drift.sqrMagnitude < 1e-6f) return;
+        character.transform.position += hip.transform.parent.TransformVector(drift);
+        hip.transform.localPosition = standing.Value;
+    }
+
+    // The body has no legs here: off the wall, its root walks from the character's world movement input, carrying the body.
     private void Walk()
     {
         if (!character.data.isClimbing) character.transform.position += character.data.worldMovementInput * 4f * Time.fixedDeltaTime;

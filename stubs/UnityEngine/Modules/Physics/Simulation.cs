@@ -1,9 +1,10 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
 // Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
 // wears its velocities off, and it moves by its velocity, axis by axis, until its bounds meet a solid collider's bounds,
-// where that part of its velocity stops (a still solid it starts within reach of, its centre outside, holds it). Bodies
-// joined by joints move as one set by the velocity of their root, the body their joints lead to that has no joint of its
-// own; the others keep and wear off their velocity, and a set held by a joint to the world stays where it is. Then every
+// where that part of its velocity stops (a still solid it starts within reach of, its centre outside or just past the
+// face, as at a flat ground's top, holds it). Bodies joined by joints move as one set from their root, the body their
+// joints lead to that has no joint of its own, at their momentum over their whole mass, and a set held by a joint to
+// the world stays where it is. Then every
 // pair of active colliders whose bounds meet (one of them on a body; layers per the collision matrix) sends
 // OnTriggerEnter once on each side and OnTriggerExit when they part, or, both solid, OnCollisionEnter with a Collision
 // to both. No rotation, friction, bounce or joint forces.
@@ -16,6 +17,9 @@ namespace UnityEngine.StandIn
     {
         // The gap a stopped body keeps from the solid it stands on; bounds this close count as touching.
         private const float Skin = 0.001f;
+
+        // How far past a still solid's face a body's centre may start and still be held on that face.
+        private const float Depth = 0.05f;
 
         // The pairs that touched after the last step (by the colliders' ids), and whether each is a trigger pair.
         private static Dictionary<(int, int), (Collider, Collider, bool)> touching = new Dictionary<(int, int), (Collider, Collider, bool)>();
@@ -51,17 +55,36 @@ namespace UnityEngine.StandIn
             var hitAt = new Dictionary<Rigidbody, Vector3>();
             List<Rigidbody> bodies = Registry.Find(typeof(Rigidbody), false, false, false).ConvertAll(o => (Rigidbody)o);
             var sets = new Dictionary<Rigidbody, List<Rigidbody>>();
+            var rootOf = new Dictionary<Rigidbody, Rigidbody>();
             foreach (Rigidbody body in bodies)
             {
                 Rigidbody root = Root(body, lead);
                 if (root != null)
                 {
                     (sets.TryGetValue(root, out List<Rigidbody> set) ? set : sets[root] = new List<Rigidbody>()).Add(body);
+                    rootOf[body] = root;
                 }
+            }
+            // A set moves as one body: its velocity is its moving bodies' momentum over their whole mass.
+            foreach (KeyValuePair<Rigidbody, List<Rigidbody>> pair in sets)
+            {
+                List<Rigidbody> moving = pair.Value.FindAll(one => !one.isKinematic);
+                if (pair.Key.isKinematic || pair.Key.IsSleeping() || moving.Count < 2)
+                {
+                    continue;
+                }
+                float mass = 0f;
+                Vector3 momentum = Vector3.zero;
+                foreach (Rigidbody one in moving)
+                {
+                    mass += one.mass;
+                    momentum += one.linearVelocity * one.mass;
+                }
+                moving.ForEach(one => one.linearVelocity = mass > 0f ? momentum / mass : pair.Key.linearVelocity);
             }
             foreach (Rigidbody body in bodies)
             {
-                if (body.isKinematic || body.IsSleeping())
+                if (body.isKinematic || body.IsSleeping() || (rootOf.TryGetValue(body, out Rigidbody its) && its != body))
                 {
                     continue;
                 }
@@ -72,6 +95,7 @@ namespace UnityEngine.StandIn
                 if (free)
                 {
                     Move(body, sets[body], dt, live, owner, joined, hitAt);
+                    sets[body].ForEach(one => one.linearVelocity = one.isKinematic ? one.linearVelocity : body.linearVelocity);
                 }
             }
             Contacts(live, owner, joined, hitAt);
@@ -97,8 +121,8 @@ namespace UnityEngine.StandIn
         }
 
         // The set's bounds swept along its root's motion, axis by axis: each axis stops short of the first solid
-        // bounds met across it, or at once when the set's bounds already reach into a still solid that its centre is
-        // outside of and the motion goes toward it, and that axis' velocity is then zero. The set's bodies that hang under none
+        // bounds met across it, or at once when the set's bounds already reach into a still solid whose face the motion
+        // goes toward and its centre is outside of, at or just past (Depth), and that axis' velocity is then zero. The set's bodies that hang under none
         // of its others move along.
         private static void Move(Rigidbody body, List<Rigidbody> set, float dt, List<Collider> live, Dictionary<Collider, Rigidbody> owner, HashSet<(Rigidbody, Rigidbody)> joined, Dictionary<Rigidbody, Vector3> hitAt)
         {
@@ -131,8 +155,10 @@ namespace UnityEngine.StandIn
                             continue;
                         }
                         float gap = d[i] > 0f ? solid.min[i] - at[i] : at[i] - solid.max[i];
-                        // Within a still solid's reach, outside the solid itself and going toward it: the set stays where it is.
-                        bool reached = gap < 0f && Math.Abs(at[i] - solid.center[i]) > half && (solid.center[i] - at[i]) * d[i] > 0f && (owner[c] == null || owner[c].isKinematic);
+                        float past = d[i] > 0f ? at[i] - (solid.center[i] - half) : solid.center[i] + half - at[i];
+                        // Within a still solid's reach, its centre outside the solid or at most Depth past the face it goes
+                        // toward (as at a flat ground's top): the set stays where it is.
+                        bool reached = gap < 0f && past <= Depth && (owner[c] == null || owner[c].isKinematic);
                         if (reached || (gap >= 0f && gap < reach + Skin))
                         {
                             reach = reached ? 0f : Math.Max(0f, gap - Skin);
