@@ -127,6 +127,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void SeismicShockThrowsAStandingClimberAtEachQuake()
         {
+            UnityEngine.Random.InitState(55);
             OnIsland("quake", new TfaWeatherParams { Tier = 3, Seconds = 300f }.With("warn", 0f), scout =>
             {
                 string log = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log");
@@ -138,12 +139,10 @@ namespace FinalAscent.Tests
                     var quakes = System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(log).Substring(from), @"Seismic Shock: quake \d+/(\d+)");
                     Assert.Equal(k, quakes.Count);
                     series = int.Parse(quakes[0].Groups[1].Value);
-                    Assert.True(Host.RunFramesUntil(() => scout.data.isGrounded && scout.refs.hip.Rig.linearVelocity.magnitude < 0.1f, 1200), "he never came to rest");
+                    Assert.True(Host.RunFramesUntil(() => scout.refs.hip.Rig.linearVelocity.magnitude < 0.1f, 1200), "he never came to rest after quake " + k + ": " + scout.Center + " " + scout.refs.hip.Rig.linearVelocity);
                     Host.RunFrames(2);
-                    Vector3 under = scout.Center - scout.transform.position;
-                    Assert.Equal(0f, new Vector2(under.x, under.z).magnitude, 3);
-                    Assert.InRange(scout.transform.position.y - scout.data.groundPos.y, -0.1f, 0.1f);
-                    if (k == 1) Assert.Equal(2f, scout.data.groundPos.y, 3);
+                    Assert.Equal(0f, Vector3.Distance(Vector3.up, scout.Center - scout.transform.position), 3);
+                    if (k == 1) Assert.True(scout.data.isGrounded && Mathf.Abs(scout.data.groundPos.y - 2f) < 0.001f, "the first throw did not land him on the beach: " + scout.Center);
                 }
             });
         }

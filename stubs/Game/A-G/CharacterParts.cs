@@ -55,6 +55,7 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
         EvaluateGroundChecks();
+        GetUp();
         character.data.sinceGrounded = character.data.isGrounded ? 0f : character.data.sinceGrounded + Time.fixedDeltaTime;
         if (!character.data.isGrounded)
         {
@@ -63,17 +64,17 @@ public class CharacterMovement : MonoBehaviourPun
             character.refs.ragdoll?.partList.ForEach(part => part.AddForce(GetGravityForce(), ForceMode.Acceleration));
         }
         CheckFallDamage();
-        GetUp();
         Walk();
     }
 
-    // Once the body rests on the ground, the climber gets up where he fell: his root comes to stand under his body.
+    // Once the body rests (on the ground or on anything that holds it), the climber gets up where he fell: his root comes
+    // to stand under his body.
     private void GetUp()
     {
         Bodypart hip = character.refs.hip;
         if (hip == null || hip.Rig == null) return;
         standing ??= hip.transform.localPosition;
-        if (character.data.isClimbing || !character.data.isGrounded || hip.Rig.linearVelocity.sqrMagnitude > 0.01f) return;
+        if (character.data.isClimbing || hip.Rig.linearVelocity.sqrMagnitude > 0.01f) return;
         Vector3 drift = hip.transform.localPosition - standing.Value;
         if (drift.sqrMagnitude < 1e-6f) return;
         character.transform.position += hip.transform.parent.TransformVector(drift);
