@@ -154,7 +154,8 @@ namespace FinalAscent.Tests
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "hayfever", values));
             try
             {
-                Assert.True(Host.RunFramesUntil(() => hip.linearVelocity.sqrMagnitude > 0f, 3000), "no sneeze");
+                // The tingle's nods of the head move the body by the head's share only, well under 1 m/s.
+                Assert.True(Host.RunFramesUntil(() => hip.linearVelocity.magnitude > 1f, 3000), "no sneeze");
                 return hip.linearVelocity.magnitude;
             }
             finally
@@ -207,7 +208,8 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => FinalAscentHayFever.Covering(scout), 3000), "the sneeze was never covered");
                 Assert.True(Host.RunFramesUntil(() => !FinalAscentHayFever.Tingling, 600), "no sneeze");
                 Host.RunFrames(2);
-                Assert.Equal(0f, scout.refs.hip.Rig.linearVelocity.magnitude);
+                // No throw: only the nods' share of the head (a few cm/s) moves the body.
+                Assert.InRange(scout.refs.hip.Rig.linearVelocity.magnitude, 0f, 0.2f);
             }
             finally
             {
