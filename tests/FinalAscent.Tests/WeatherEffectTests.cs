@@ -121,6 +121,32 @@ namespace FinalAscent.Tests
             });
         }
 
+        // Job 59, Seismic Shock (the Extreme quake) on a climber standing on the beach: each quake of its series throws
+        // him, and each time he comes down on the ground and gets up where he fell, his root under his body (the first
+        // time on the beach).
+        [Fact]
+        public void SeismicShockThrowsAStandingClimberAtEachQuake()
+        {
+            UnityEngine.Random.InitState(55);
+            OnIsland("quake", new TfaWeatherParams { Tier = 3, Seconds = 300f }.With("warn", 0f), scout =>
+            {
+                string log = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log");
+                int from = System.IO.File.ReadAllText(log).Length;
+                int series = int.MaxValue;
+                for (int k = 1; k <= series; k++)
+                {
+                    Assert.True(Host.RunFramesUntil(() => scout.refs.hip.Rig.linearVelocity.magnitude > 20f, 1200), "quake " + k + " threw nothing");
+                    var quakes = System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(log).Substring(from), @"Seismic Shock: quake \d+/(\d+)");
+                    Assert.Equal(k, quakes.Count);
+                    series = int.Parse(quakes[0].Groups[1].Value);
+                    Assert.True(Host.RunFramesUntil(() => scout.refs.hip.Rig.linearVelocity.magnitude < 0.1f, 1200), "he never came to rest after quake " + k + ": " + scout.Center + " " + scout.refs.hip.Rig.linearVelocity);
+                    Host.RunFrames(2);
+                    Assert.Equal(0f, Vector3.Distance(Vector3.up, scout.Center - scout.transform.position), 3);
+                    if (k == 1) Assert.True(scout.data.isGrounded && Mathf.Abs(scout.data.groundPos.y - 2f) < 0.001f, "the first throw did not land him on the beach: " + scout.Center);
+                }
+            });
+        }
+
         // Job 66, the Watch: the Scoutmaster he brings hunts a climber 30 m apart from the group for 5 s, reaches him, and
         // leaves him once he is back with them; strayed again, he is grabbed and thrown (the throw's 30 % injury). Both
         // hunts take longer than the Watch's own span.

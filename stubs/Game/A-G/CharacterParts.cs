@@ -23,6 +23,7 @@ public class CharacterMovement : MonoBehaviourPun
     private float fallDamageCapEndTime;
     private float fallDamageTime = 1.5f;
     private float fallTime;
+    private Vector3? standing;
 
     public float drag = 0.9f;
     public float movementModifier = 1f;
@@ -54,6 +55,7 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
         EvaluateGroundChecks();
+        GetUp();
         character.data.sinceGrounded = character.data.isGrounded ? 0f : character.data.sinceGrounded + Time.fixedDeltaTime;
         if (!character.data.isGrounded)
         {
@@ -65,7 +67,21 @@ public class CharacterMovement : MonoBehaviourPun
         Walk();
     }
 
-    // The body has no legs here: off the wall, its root walks from the character's world movement input.
+    // Once the body rests (on the ground or on anything that holds it), the climber gets up where he fell: his root comes
+    // to stand under his body.
+    private void GetUp()
+    {
+        Bodypart hip = character.refs.hip;
+        if (hip == null || hip.Rig == null) return;
+        standing ??= hip.transform.localPosition;
+        if (character.data.isClimbing || hip.Rig.linearVelocity.sqrMagnitude > 0.01f) return;
+        Vector3 drift = hip.transform.localPosition - standing.Value;
+        if (drift.sqrMagnitude < 1e-6f) return;
+        character.transform.position += hip.transform.parent.TransformVector(drift);
+        hip.transform.localPosition = standing.Value;
+    }
+
+    // The body has no legs here: off the wall, its root walks from the character's world movement input, carrying the body.
     private void Walk()
     {
         if (!character.data.isClimbing) character.transform.position += character.data.worldMovementInput * 4f * Time.fixedDeltaTime;
