@@ -1059,7 +1059,7 @@ namespace Photon.Voice.Unity
 
 public class CharacterStats : MonoBehaviourPun
 {
-    public static float unitsToMeters = 1f / 1.6f;
+    public static float unitsToMeters = 1.6f;
 
     private Character character;
     public List<EndScreen.TimelineInfo> timelineInfo = new List<EndScreen.TimelineInfo>();
