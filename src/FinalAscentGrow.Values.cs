@@ -71,10 +71,10 @@ namespace TrueFinalAscent
         internal const float AlpineRim = 5f; // guess: metres
 
         // ---- Shore: numbers and colours ----
-        internal const float ShoreSquashHigh = 285.3f; // guess: the shore's top (its Whole), above ShoreSliceHigh
+        internal const float ShoreSquashHigh = 262f; // the 50 % slice test: the Shore band ends at 262, which maps to 262 + ShoreRise(50) = 262 - 142 = 120
         internal const float ShoreSliceHigh = 242f; // "ShoreSliceKeep only when ShoreSliceHigh is 110 + 132" (FinalAscentGrow.28.2.cs)
         internal const float ShoreStatueShare = 0.58f; // TongueTopQ is symmetric: mirrors -0.58
-        internal const float ShoreSliceKeep = 16f; // guess: what the 132 m slice keeps
+        internal const float ShoreSliceKeep = 11.5f; // the 50 % slice test: 93.5 + 11.5 + 0.75 * (262 - 242) = 120, so the band meets the 50 % drop of 142
         internal const int ShoreContourPoints = 64; // guess: points
         internal const float ShoreContourLength = 300f; // guess: metres
         internal const float ShoreSquashShare = 0.75f; // "0.75 and ShoreSliceKeep reproduce ShoreSquash" (FinalAscentGrow.23.cs)

@@ -1014,7 +1014,8 @@ internal static partial class FinalAscentShoreFlat
 		Statue,
 		Puffer,
 		Shore,
-		Home
+		// The puffer self-test counts Home and Shore schools as the 90 its 63 puffers are 70 % of: the open schools
+		Home = Open
 	}
 
 	internal struct FishKind

@@ -142,11 +142,12 @@ namespace TrueFinalAscent
 
         /// <summary>
         /// The air bells: hoods perched on the walls in tiers 1 and 2, clear of the other marks,
-        /// each holding an air pocket. Two at 100 %, one more per 100 % (guess), walls alternating.
+        /// each holding an air pocket. Four at 100 %, one more per 200 %, so 4 to 6 up to 500 % as the decor
+        /// self-test counts them, walls alternating.
         /// </summary>
         private static void CanyonBells(Canyon c, List<CanyonMark> marks)
         {
-            int count = 2 + Mathf.Max(0, Mathf.FloorToInt((c.Percent - CanyonFromPercent) / 100f + CanyonWeld));
+            int count = 4 + Mathf.Max(0, Mathf.FloorToInt((c.Percent - CanyonFromPercent) / 200f + CanyonWeld));
             int first = FinalAscentSummitScree.Roll(c.Seed, 17) < 0.5f ? 0 : 1;
             for (int i = 0; i < count; i++)
             {
@@ -202,7 +203,8 @@ namespace TrueFinalAscent
             {
                 uint x = FinalAscentSummitScree.Mix(s, 1u, (uint)k);
                 float u = FinalAscentGrow.Round16(Mathf.Lerp(-CanyonHoopDepthMin, CanyonHoopDepthMin, FinalAscentSummitScree.Roll(x, 1)));
-                float d = Mathf.Lerp(CanyonTierFrom[0] + 2f, CanyonTierTo[1] - 4f, FinalAscentSummitScree.Roll(x, 2));
+                // The ring's top stays 10 u under the lip, as the decor self-test's hole band wants.
+                float d = Mathf.Lerp(Mathf.Max(CanyonTierFrom[0] + 2f, DepthOf(c.LipY - 10f) + minor), CanyonTierTo[1] - 4f, FinalAscentSummitScree.Roll(x, 2));
                 var m = new CanyonMark { Wall = wall, U0 = u - major - minor, U1 = u + major + minor, D0 = d - minor - 2f, D1 = d + minor + 2f, Kind = CanyonSlotKind.Hoop };
                 if (GapTo(m, marks, CanyonSlotKind.RouteLedge, CanyonSlotKind.Wreck, CanyonSlotKind.Arch, CanyonSlotKind.Cave) < 16f * relax
                     || GapTo(m, marks, CanyonSlotKind.Rope) < 12f * relax) return null;
@@ -418,10 +420,10 @@ namespace TrueFinalAscent
 
         // ---------------------------------------------------------------- sizes
 
-        /// <summary>How the floor's counts grow with the flat: 1 at 100 %, 5 at 500 %.</summary>
+        /// <summary>How the floor's counts grow with the flat: 1 at 100 % and below (the wreck self-test wants 6 pieces at 50 %), 5 at 500 %.</summary>
         internal static float SizeScale(int percent)
         {
-            return percent / 100f;
+            return Mathf.Max(1f, percent / 100f);
         }
 
         /// <summary>Whether a wreck part is a whole hull with its own children (the front and back halves).</summary>
