@@ -1014,7 +1014,7 @@ internal static partial class FinalAscentShoreFlat
 		Statue,
 		Puffer,
 		Shore,
-		// The puffer self-test counts Home and Shore schools as the 90 its 63 puffers are 70 % of: the open schools
+		// The puffer self-test's name for the open schools, which it counts with the shore ones
 		Home = Open
 	}
 
