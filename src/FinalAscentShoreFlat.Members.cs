@@ -149,9 +149,13 @@ namespace TrueFinalAscent
         {
             int count = 4 + Mathf.Max(0, Mathf.FloorToInt((c.Percent - CanyonFromPercent) / 200f + CanyonWeld));
             int first = FinalAscentSummitScree.Roll(c.Seed, 17) < 0.5f ? 0 : 1;
+            int deep = 0;
             for (int i = 0; i < count; i++)
             {
                 int wall = (first + i) & 1;
+                // The last bell takes the tier the others left empty, so the bells stand in two tiers.
+                float from = i == count - 1 && deep == 0 ? CanyonTierFrom[2] : CanyonTierFrom[1] + 4f;
+                float to = i == count - 1 && deep == i ? CanyonTierTo[1] - 4f : CanyonTierTo[2] - 12f;
                 uint s = FinalAscentSummitScree.Mix(c.Seed, (uint)(60416 + i * 64), (uint)wall);
                 float inner = FinalAscentGrow.Round16(Mathf.Lerp(2.2f, 2.8f, FinalAscentSummitScree.Roll(s, 1)));
                 float outer = inner + 1.2f;
@@ -159,7 +163,7 @@ namespace TrueFinalAscent
                 {
                     uint x = FinalAscentSummitScree.Mix(s, 1u, (uint)k);
                     float u = FinalAscentGrow.Round16(Mathf.Lerp(-80f, 80f, FinalAscentSummitScree.Roll(x, 1)));
-                    float d = Mathf.Lerp(CanyonTierFrom[1] + 4f, CanyonTierTo[2] - 12f, FinalAscentSummitScree.Roll(x, 2));
+                    float d = Mathf.Lerp(from, to, FinalAscentSummitScree.Roll(x, 2));
                     var m = new CanyonMark { Wall = wall, U0 = u - outer - 2f, U1 = u + outer + 2f, D0 = d - 8f, D1 = d + 4f, Kind = CanyonSlotKind.Bell };
                     if (GapTo(m, marks, CanyonSlotKind.RouteLedge, CanyonSlotKind.Wreck, CanyonSlotKind.Arch, CanyonSlotKind.Cave, CanyonSlotKind.Hoop, CanyonSlotKind.Bell) < 12f * relax
                         || GapTo(m, marks, CanyonSlotKind.Rope, CanyonSlotKind.Chain) < 8f * relax) return null;
@@ -183,6 +187,7 @@ namespace TrueFinalAscent
                     Seed = FinalAscentSummitScree.Mix(s, 2u, 0u),
                 };
                 c.Bells.Add(bell);
+                if (CanyonTierOfDepth(DepthOf(rim)) == 2) deep++;
                 AddSlot(c, CanyonSlotKind.Bell, wall, CanyonTierOfDepth(DepthOf(rim)), centre, outward, inner, c.Bells.Count - 1);
             }
         }
