@@ -1162,9 +1162,10 @@ internal static partial class FinalAscentShoreFlat
 		Whale,
 		Hull,
 		Chain,
-		Crack,
 		Ledge,
-		Ruin
+		Ruin,
+		// The planner lays the bubble cracks as Bubble.
+		Crack = Bubble
 	}
 
 	internal struct CanyonSlot
