@@ -5,7 +5,7 @@ using UnityEngine;
 internal static partial class StandInScenes
 {
     // The beach where the climbers spawn: a flat square on the terrain layer, facing up, with its collider and a
-    // blank material, as the swamp and the Alpine have.
+    // blank material, as the Alpine has.
     private static void Beach(Transform beach)
     {
         Ground(beach, beach.position + new Vector3(0f, 2f, 0f), 400f, "Sand");
