@@ -362,12 +362,15 @@ namespace TrueFinalAscent
                 Canyon b = CanyonTestLayout(percent, 0xC0FFEEu + (uint)percent)?.Canyon;
                 if (a == null || b == null) continue;
                 int seated = 0;
+                int[] perWall = new int[2];
                 foreach (CanyonJut j in a.Juts)
                 {
                     seated += j.Seat ? 1 : 0;
+                    perWall[j.Wall]++;
                     if (j.Seat && !j.Box.Contains(j.SeatAt)) { boxes = false; worst = worst ?? "p" + percent + " seat outside its box"; }
                 }
-                if (a.Juts.Count > CanyonJutsOf(percent)) { counts = false; worst = worst ?? "p" + percent + " " + a.Juts.Count + " juts"; }
+                for (int w = 0; w < 2; w++)
+                    if (perWall[w] > CanyonJutsOf(percent)) { counts = false; worst = worst ?? "p" + percent + " wall " + w + ": " + perWall[w] + " juts"; }
                 if (seated == 0) { seats = false; worst = worst ?? "p" + percent + " no seat"; }
                 same &= a.Juts.Count == b.Juts.Count;
                 for (int i = 0; same && i < a.Juts.Count; i++) same &= a.Juts[i].SeatAt == b.Juts[i].SeatAt && a.Juts[i].Top == b.Juts[i].Top;
