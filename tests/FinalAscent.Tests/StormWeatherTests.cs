@@ -111,9 +111,10 @@ namespace FinalAscent.Tests
         }
 
         // The extreme storm's tornado builds up about 100 m off, touches down and drifts toward the group (its path is a
-        // random walk whose pull toward the group grows over the first 40 s: it is given two minutes).
+        // random walk whose pull toward the group grows over the first 40 s: it is given two minutes, and four more to
+        // catch him), carries the climber it catches up to its throw height over its base and throws him off.
         [Fact]
-        public void ExtremeStormSendsATornadoTowardTheClimber()
+        public void ExtremeStormSendsATornadoThatCatchesAndThrowsTheClimber()
         {
             Character scout = Climber(Beach);
             try
@@ -124,6 +125,9 @@ namespace FinalAscent.Tests
                 float first = Flat(tornado.transform.position - scout.Center);
                 Assert.InRange(first, 85f, 115f);
                 Assert.True(Host.RunFramesUntil(() => Flat(tornado.transform.position - scout.Center) < 50f, 7200), "the tornado did not come closer");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentTornado.CaughtOf(tornado).Contains(scout), 14400), "the tornado never caught the climber");
+                Assert.True(Host.RunFramesUntil(() => FinalAscentTornado.IgnoredOf(tornado).Contains(scout), 1200), "the climber was never thrown");
+                Assert.True(scout.Center.y - tornado.transform.position.y > FinalAscentTornado.ThrowHeight(), "thrown before the throw height");
             }
             finally
             {

@@ -161,6 +161,24 @@ public class Tornado : MonoBehaviourPun
             {
                 view.RPC("RPCA_ThrowPlayer", RpcTarget.All, one.photonView.ViewID);
             }
+            else
+            {
+                Carry(one, orbitSpot);
+            }
+        }
+    }
+
+    // The pull on a caught body: each physics step its parts take the speed that brings it, along with the tornado, half a
+    // turn a second round the orbit spot and a quarter of the range a second up.
+    private void Carry(Character target, Vector3 orbitSpot)
+    {
+        Vector3 off = target.Center - orbitSpot;
+        off.y = 0f;
+        Vector3 next = orbitSpot + Quaternion.Euler(0f, 180f * Time.fixedDeltaTime, 0f) * off;
+        next.y = target.Center.y + range * 0.25f * Time.fixedDeltaTime;
+        foreach (Bodypart part in target.refs.ragdoll.partList)
+        {
+            if (part != null && part.Rig != null) part.Rig.linearVelocity = (next - target.Center) / Time.fixedDeltaTime;
         }
     }
 
