@@ -85,6 +85,31 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 82: the game's kick fells a chained zombie it reaches (one a mate's machine runs), which counts toward
+        // self-defense.
+        [Fact]
+        public void KickingAChainedZombieCountsForSelfDefense()
+        {
+            PhotonHost.StartOffline("island");
+            Host.LoadScene("WilIsland");
+            Character scout = Character.localCharacter;
+            GameObject zombie = PhotonNetwork.Instantiate("MushroomZombie", scout.transform.position + scout.data.lookDirection * 2f, Quaternion.identity);
+            zombie.GetComponent<PhotonView>().OwnerActorNr = PhotonHost.Join("mate", "mate-id").ActorNumber;
+            zombie.GetComponent<MushroomZombie>().currentState = MushroomZombie.State.Chained;
+            try
+            {
+                float before = Progress("selfdefense");
+                scout.refs.view.RPC("RPCA_Kick", RpcTarget.All);
+                Assert.True(Host.RunFramesUntil(() => zombie.GetComponent<Character>().data.fallSeconds > 0f, 30), "the kick did not fell the zombie");
+                Assert.Equal(before + 1f, Progress("selfdefense"));
+            }
+            finally
+            {
+                Object.Destroy(zombie);
+                Host.LoadScene("Title");
+            }
+        }
+
         // Each weather the Apocalypse cycle starts counts once toward the meteorologist, however long it runs.
         [Fact]
         public void EachWeatherOfTheCycleCountsOnceForTheMeteorologist()

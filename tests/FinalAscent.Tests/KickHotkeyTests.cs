@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Photon.Pun;
 using Photon.Pun.StandIn;
 using TrueFinalAscent;
@@ -15,6 +16,8 @@ namespace FinalAscent.Tests
         {
         }
 
+        // Job 24: the key kicks through the game's kick, which fells the mate it reaches; the mod records the kicked
+        // mate.
         [Fact]
         public void KeyKicksThroughTheGamesKickAndTheFlagClearsAfterTheAnimation()
         {
@@ -22,6 +25,8 @@ namespace FinalAscent.Tests
             Host.LoadScene("WilIsland");
             GameObject body = Character.localCharacter.gameObject;
             Character scout = body.GetComponent<Character>();
+            Character mate = PhotonNetwork.Instantiate("Character", body.transform.position + scout.data.lookDirection * 2f, Quaternion.identity).GetComponent<Character>();
+            mate.photonView.OwnerActorNr = PhotonHost.Join("mate", "mate-id").ActorNumber;
             scout.data.fullyConscious = true;
             scout.data.currentStamina = 1f;
             try
@@ -39,6 +44,8 @@ namespace FinalAscent.Tests
                 Host.PressKey(Plugin.KickKey.Value);
                 Host.RunFrames(1);
                 Assert.True(scout.data.isKicking);
+                Assert.True(Host.RunFramesUntil(() => mate.data.fallSeconds > 0f, 30), "the kick did not fell the mate");
+                Assert.Equal(mate.photonView.ViewID, AccessTools.StaticFieldRefAccess<int>(typeof(FinalAscentBadgeMoves), "_kicked"));
 
                 // A kick flag left on is cleared once the one-second animation is over.
                 Host.RunFrames(70);
@@ -53,6 +60,7 @@ namespace FinalAscent.Tests
             finally
             {
                 Plugin.KickHotkeyOn.Value = true;
+                Object.Destroy(mate.gameObject);
             }
         }
     }

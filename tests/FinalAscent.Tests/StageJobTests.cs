@@ -119,25 +119,30 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 23: on a Final Ascent run a height above the old island's top (1200) is recorded as climbed.
+        // Jobs 23, 84: on a Final Ascent run a climber let go at the summit's height (2136 u, 3417 m) is recorded as he
+        // falls past it, in units above the old island's top (1200), and the end screen's chart draws that reading.
         [Fact]
         public void HeightRecordAboveTheOldTopCountsOnAFinalAscentRun()
         {
-            PhotonHost.StartOffline("heights");
-            Host.LoadScene("WilIsland");
-            GameObject body = Character.localCharacter.gameObject;
-            CharacterStats stats = body.GetComponent<CharacterStats>();
-            TrueFinalAscent.FinalAscent.Active = true;
             try
             {
-                stats.Record(true, 1400f);
-                Assert.Equal(1400, stats.timelineInfo.Last().height);
+                Build(1801);
+                Character scout = Character.localCharacter;
+                List<EndScreen.TimelineInfo> timeline = scout.refs.stats.timelineInfo;
+                int count = timeline.Count;
+                float hip = 0f;
+                scout.transform.position += Vector3.up * (FinalAscentHeights.Summit - scout.HipPos().y);
+                Assert.True(Host.RunFramesUntil(() => { hip = scout.HipPos().y; return timeline.Count > count; }, 400), "no height recorded");
+                Assert.Equal(Mathf.RoundToInt(hip), timeline.Last().height);
+                Assert.True(hip > 1200f, "he fell below the old top: " + hip);
+                Assert.Equal(3417, CharacterStats.UnitsToMeters(FinalAscentHeights.Summit));
+
+                RunManager.Instance.EndGame();
+                Assert.True(Host.RunFramesUntil(() => EndScreen.instance.pipsDrawn == timeline.Count, 120), "the chart left out a reading");
             }
             finally
             {
-                TrueFinalAscent.FinalAscent.Active = false;
-                Object.Destroy(body);
-                Host.LoadScene("Title");
+                End();
             }
         }
     }

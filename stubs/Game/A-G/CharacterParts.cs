@@ -243,6 +243,8 @@ public class CharacterClimbing : MonoBehaviourPun
     {
         if (character == null) character = GetComponent<Character>();
         if (character == null || character.data == null) return;
+        // A climber who passes out or dies lets go of the wall.
+        if (character.data.isClimbing && (character.data.passedOut || character.data.dead)) StopClimbing();
         if (character.data.isClimbing) Climbing();
         else hipUnderRoot = null;
     }
@@ -720,6 +722,8 @@ public class CharacterGrabbing : MonoBehaviourPun
             if (other == null || other == character) continue;
             if (Vector3.Distance(other.Center, character.Center + character.data.lookDirection * distance) <= range)
             {
+                // The kick knocks him over: he falls (guess: for two seconds) as it pushes him.
+                other.Fall(2f);
                 other.AddForce(character.data.lookDirection * force);
             }
         }
@@ -1106,7 +1110,7 @@ public class CharacterStats : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Record(bool useOverridePosition, float overrideHeight)
     {
-        float height = useOverridePosition ? overrideHeight : heightInMeters;
+        float height = useOverridePosition ? overrideHeight : character.HipPos().y;
         height = Mathf.Min(height, 1200f);
         timelineInfo.Add(new EndScreen.TimelineInfo(Biome.BiomeType.Shore, (ushort)Mathf.Clamp(Mathf.RoundToInt(height), 0, 65535), Time.time, EndScreen.TimelineNote.None));
         Simplify();
@@ -1134,7 +1138,7 @@ public class CharacterStats : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int UnitsToMeters(float units)
     {
-        return Mathf.RoundToInt(Mathf.Min(units * unitsToMeters, 1200f));
+        return Mathf.RoundToInt(Mathf.Min(units, 1200f) * unitsToMeters);
     }
 }
 
