@@ -55,7 +55,14 @@ internal static class Prefabs
         GameObject lantern = Item("Lantern");
         lantern.AddComponent<ItemImpactSFX>().impact = new[] { Sound("SFX_LanternImpact") };
         lantern.AddComponent<ItemUseFeedback>().equip = new[] { Sound("SFX_LanternEquip") };
-        Item("Dynamite", typeof(Dynamite));
+        // The dynamite's explosion, which it and its cooking set off: a blast that injures all round it as it appears.
+        AOE blast = Prefab("DynamiteExplosion", typeof(AOE)).GetComponent<AOE>();
+        blast.statusType = CharacterAfflictions.STATUSTYPE.Injury;
+        blast.statusAmount = 1f;
+        blast.explodeOnEnable = true;
+        GameObject dynamite = Item("Dynamite", typeof(Dynamite));
+        dynamite.GetComponent<Dynamite>().explosionPrefab = blast.gameObject;
+        dynamite.GetComponent<ItemCooking>().explosionPrefab = blast.gameObject;
         Item("ClimbingSpike", typeof(ClimbingSpikeComponent));
         Item("CactusBall", typeof(CactusBall));
         Item("Scorpion", typeof(Scorpion));
@@ -77,6 +84,11 @@ internal static class Prefabs
         GameObject mandrake = Item("Mandrake", typeof(TimeEvent), typeof(Mandrake), typeof(AudioSource), typeof(MandrakeScreamFX));
         mandrake.GetComponent<MandrakeScreamFX>().source = mandrake.GetComponent<AudioSource>();
         typeof(MandrakeScreamFX).GetField("mandrake", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mandrake.GetComponent<MandrakeScreamFX>(), mandrake.GetComponent<Mandrake>());
+        // The shroom berries, eaten as the other berries.
+        foreach (string colour in new[] { "Blue", "Green", "Purple", "Red", "Yellow" })
+        {
+            Item("Shroomberry_" + colour, typeof(Action_RestoreHunger));
+        }
         // Where the items spawn from: the loot pools the spawners draw from (the statue's bag is NeverSpawn).
         foreach (var (name, pool) in new[]
         {

@@ -58,10 +58,10 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The drink in hand, a click of the use button.
+        // The drink picked up, a click of the use button.
         private static void Drink(Character scout, GameObject drink)
         {
-            scout.refs.items.Equip(drink.GetComponent<Item>());
+            drink.GetComponent<Item>().Interact(scout);
             Host.HoldMouseButton(0);
             Host.RunFrames(1);
             Host.ReleaseMouseButton(0);

@@ -102,7 +102,7 @@ namespace FinalAscent.Tests
         {
             Character scout = Climber();
             GameObject lantern = PhotonNetwork.Instantiate("0_Items/Lantern", scout.Center, Quaternion.identity);
-            scout.data.currentItem = lantern.GetComponent<Item>();
+            lantern.GetComponent<Item>().Interact(scout);
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "thunder", Fierce.With("spacing", 10f)));
             try
             {
@@ -284,7 +284,7 @@ namespace FinalAscent.Tests
             GameObject tank = Object.Instantiate(FinalAscentOxygen.Template, scout.Center, Quaternion.identity);
             tank.SetActive(true);
             Item held = tank.GetComponent<Item>();
-            scout.data.currentItem = held;
+            held.Interact(scout);
             Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f, Warn = false }.With("air", 5f)));
             try
             {
@@ -308,7 +308,7 @@ namespace FinalAscent.Tests
             GameObject tank = Object.Instantiate(FinalAscentOxygen.Template, scout.Center, Quaternion.identity);
             tank.SetActive(true);
             Item held = tank.GetComponent<Item>();
-            scout.data.currentItem = held;
+            held.Interact(scout);
             try
             {
                 TriggerEvent shroom = GameObject.Find("Jungle_SporeMushroom").GetComponent<TriggerEvent>();

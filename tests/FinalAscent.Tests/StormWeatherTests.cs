@@ -216,7 +216,8 @@ namespace FinalAscent.Tests
         }
 
         // When an extreme Cactus Rain ends, High Noon comes to the stage: every third of the beach's luggage holds dynamite at
-        // Extreme, and opened spills it onto the beach.
+        // Extreme, and opened spills it onto the beach. Thrown onto the ground beside the climber, one explodes and hurts him
+        // by the softened share of its blast.
         [Fact]
         public void HighNoonRigsTheStagesLuggageAfterTheExtremeCactusRain()
         {
@@ -237,6 +238,13 @@ namespace FinalAscent.Tests
                 // Spilt at the case's foot, it rests on the beach.
                 Host.RunFrames(60);
                 Assert.All(spilt, item => Assert.Equal(Beach.y, item.transform.position.y, 2));
+                Item thrown = spilt[0];
+                float unhurt = scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+                thrown.transform.position = scout.Center + new Vector3(1f, 2f, 0f);
+                Assert.True(Host.RunFramesUntil(() => thrown == null, 300), "the dynamite did not explode");
+                float full = Resources.Load<GameObject>("0_Items/Dynamite").GetComponent<Dynamite>().explosionPrefab.GetComponent<AOE>().statusAmount;
+                float hurt = scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) - unhurt;
+                Assert.InRange(hurt, 0.5f * full * FinalAscentHighNoonBlast.InjuryShare, full * FinalAscentHighNoonBlast.InjuryShare);
             }
             finally
             {
@@ -245,7 +253,8 @@ namespace FinalAscent.Tests
             }
         }
 
-        // The extreme shroom rain is the Shroom Realm: its caps sprout around the climber, and it ends without the rain's finale.
+        // The extreme shroom rain is the Shroom Realm: its caps sprout around the climber, its berries fall, and it ends without
+        // the rain's finale.
         [Fact]
         public void ShroomRealmPlantsItsCapsAroundTheClimber()
         {
@@ -257,6 +266,7 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => (cap = Object.FindObjectOfType<FinalAscentRealmShroom>()) != null, 1200), "no realm cap sprouted");
                 Assert.True(FinalAscentShroomKingdom.IsRealm(cap.Id));
                 Assert.True(FinalAscentShroomKingdom.Live > 0);
+                Assert.True(Host.RunFramesUntil(() => Object.FindObjectOfType<FinalAscentBerry>() != null, 600), "no shroom berry fell");
                 TfaWeather.Stop("testmod");
                 Assert.False(FinalAscentShroomFinale.SizeAhead, "the realm ended in the rain's finale");
             }

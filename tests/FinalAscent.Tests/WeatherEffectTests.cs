@@ -96,7 +96,7 @@ namespace FinalAscent.Tests
             });
         }
 
-        // Food Frenzy: after a 3 s grace, hunger drains at 2.5 % a second.
+        // Food Frenzy: after a 3 s grace, hunger drains at 2.5 % a second; its explosive bites have the dynamite's explosion.
         [Fact]
         public void FoodFrenzyDrainsHunger()
         {
@@ -104,6 +104,8 @@ namespace FinalAscent.Tests
             {
                 Host.RunFrames(4 * 60);
                 Assert.InRange(Status(scout, Kind.Hunger), 0.02f, 0.03f);
+                Assert.True(Host.RunFramesUntil(() => FinalAscentFoodLook.StillReady, 600), "the foods never got ready");
+                Assert.NotNull(HarmonyLib.AccessTools.Field(typeof(FinalAscentFoodLook), "_blast").GetValue(null));
             });
         }
 

@@ -232,6 +232,7 @@ public class Item : MonoBehaviourPun, IInteractible
         SetKinematic(value);
     }
 
+    // The master hands the item to its picker: it is in his hand.
     [MethodImpl(MethodImplOptions.NoInlining)]
     [PunRPC]
     public void RequestPickup(PhotonView characterView)
@@ -239,7 +240,7 @@ public class Item : MonoBehaviourPun, IInteractible
         Character character = characterView != null ? characterView.GetComponent<Character>() : null;
         if (character != null)
         {
-            SetState(ItemState.Held, character);
+            character.refs.items.Equip(this);
         }
     }
 
