@@ -1,7 +1,7 @@
 // Stand-in of parts of the game's scene "WilIsland" (Assembly-CSharp), written from the mod's callers in src/: the
 // island's light volume, the jungle's spore shrooms, the level's GameUtils, the Kiln cone's rock material and where
-// each camp's fire moves the map on, with the next segment's ground there. No art: plain boxes, blank materials
-// and flat squares.
+// each camp's fire moves the map on, with the next segment's ground there and each variant's where its climb comes
+// in. No art: plain boxes, blank materials and flat squares.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -45,6 +45,13 @@ internal static partial class StandInScenes
         Advance(map.variantSegments[1], global::Segment.Alpine);
         Advance(map.variantSegments[2], global::Segment.TheKiln);
         Advance(map.variantSegments[3], global::Segment.Peak);
+        // Each variant's ground where its climb comes in, likewise: the Mesa's at the Tropics' camp, the Roots' at the
+        // Shore's, the swamp's at the Alpine's, the temple's at the swamp's.
+        MapHandler.MapSegment[] before = { map.segments[1], map.segments[0], map.segments[2], map.variantSegments[2] };
+        for (int i = 0; i < map.variantSegments.Length; i++)
+        {
+            Ground(map.variantSegments[i].segmentParent.transform, before[i].segmentCampfire.transform.position, 40f, "Ground");
+        }
     }
 
     // The camp's fire, and the fire prefab its spawner places again (one for each segment aimed at), aim at next.
