@@ -217,8 +217,8 @@ internal static class Prefabs
                 continue;
             }
             go.layer = layer;
-            // Damped as the game's character code drags its parts (0.9 of the speed kept a 0.02 s step).
-            go.AddComponent<Rigidbody>().linearDamping = 5.5f;
+            // No engine gravity or damping: the character's movement pulls and drags its parts.
+            go.AddComponent<Rigidbody>().useGravity = false;
             CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
             capsule.radius = 0.1f;
             capsule.height = 0.3f;

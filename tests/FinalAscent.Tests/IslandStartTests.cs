@@ -58,6 +58,37 @@ namespace FinalAscent.Tests
             }
         }
 
+        // An Ascent 1 run started at the pass: its climber, let go 8 u over the beach, falls over 1.5 s and is hurt as he
+        // lands by the fall's share past 1.5 s (of 1.5 s more), twice over (the Ascent's fall factor).
+        [Fact]
+        public void AscentRunsClimberFallingOntoTheBeachIsHurtByTheAscentsFallFactor()
+        {
+            PhotonHost.StartOffline("start");
+            Host.LoadScene("Airport");
+            BoardingPass pass = Object.FindFirstObjectByType<BoardingPass>(FindObjectsInactive.Include);
+            pass.Open();
+            pass.ascentIndex = 1;
+            pass.StartGame();
+            try
+            {
+                Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
+                Character scout = Character.localCharacter;
+                scout.transform.position += Vector3.up * 8f;
+                Assert.True(Host.RunFramesUntil(() => !scout.data.isGrounded, 10));
+                float fell = 0f;
+                Assert.True(Host.RunFramesUntil(() => { if (!scout.data.isGrounded) fell = scout.data.sinceGrounded; return scout.data.isGrounded; }, 600), "he never landed");
+                Host.RunFrames(1);
+                // He falls 2.14 s: 0.43 of a full fall's hurt, 0.85 at Ascent 1.
+                Assert.Equal(2.14f, fell, 2);
+                Assert.Equal(2f * (fell - 1.5f) / 1.5f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
+            }
+            finally
+            {
+                Ascents.currentAscent = 0;
+                Host.LoadScene("Airport");
+            }
+        }
+
         // Job 18: a run saved on the island is offered on the title screen; its Continue hosts the run's room with the
         // mod's saved values and loads the saved ascent onto the island through the loading screen.
         [Fact]

@@ -87,7 +87,7 @@ namespace FinalAscent.Tests
                 Assert.True(Host.RunFramesUntil(() => FinalAscentAntigrav.Lifting, 600), "the field never lifted");
                 Host.RunFrames(30);
                 Assert.True(scout.refs.hip.Rig.linearVelocity.y > 0.5f, "the hip was not pulled up: " + scout.refs.hip.Rig.linearVelocity);
-                // The body's damping wears the pull's speed off: the rise levels off.
+                // The field steers the body to its rise speed, against the movement's drag: the rise levels off.
                 Host.RunFrames(300);
                 float rising = scout.refs.hip.Rig.linearVelocity.y;
                 Host.RunFrames(300);

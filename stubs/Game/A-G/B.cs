@@ -426,15 +426,21 @@ public class Bodypart : MonoBehaviour
         }
     }
 
+    private void Awake()
+    {
+        character = GetComponentInParent<Character>();
+    }
+
     public void AddForce(Vector3 force, ForceMode mode)
     {
         if (Rig != null) Rig.AddForce(force, mode);
     }
 
+    // The drag is the share of the speed kept.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Drag(float drag, bool ignoreRagdoll = false)
     {
-        if (Rig != null) Rig.linearVelocity *= Mathf.Clamp01(1f - drag);
+        if (Rig != null) Rig.linearVelocity *= Mathf.Clamp01(drag);
     }
 }
 

@@ -35,7 +35,7 @@ public class CharacterMovement : MonoBehaviourPun
     public float jumpGravity = -10f;
     public float maxGravity = -30f;
     public float jumpImpulse = 500f;
-    // guess: none of the gravity for the first half second off the ground (the mod holds a lifted body there), all of it a second later.
+    // guess: the jump's gravity for the first half second off the ground (the mod holds a lifted body there), the full one a second later.
     public AnimationCurve jumpGravityCurve = AnimationCurve.Linear(0.5f, 0f, 1.5f, 1f);
     public float sprintStaminaUsage = 0.05f;
     public float standForce = 100f;
@@ -56,14 +56,19 @@ public class CharacterMovement : MonoBehaviourPun
         if (character == null || character.data == null) return;
         EvaluateGroundChecks();
         GetUp();
-        character.data.sinceGrounded = character.data.isGrounded ? 0f : character.data.sinceGrounded + Time.fixedDeltaTime;
-        if (!character.data.isGrounded)
+        // The wall holds a climber as the ground does: off both, the body falls, and its fall lasts as long as it is off them.
+        bool held = character.data.isGrounded || character.data.isClimbingAnything;
+        character.data.sinceGrounded = held ? 0f : character.data.sinceGrounded + Time.fixedDeltaTime;
+        if (!held) fallTime = character.data.sinceGrounded;
+        // The movement's own gravity pulls the body's parts off the wall (the engine's does not), and its drag slows them.
+        character.refs.ragdoll?.partList.ForEach(part =>
         {
-            fallTime += Time.fixedDeltaTime;
-            // The movement's own gravity pulls the airborne body's parts.
-            character.refs.ragdoll?.partList.ForEach(part => part.AddForce(GetGravityForce(), ForceMode.Acceleration));
-        }
+            part.Drag(drag);
+            if (!character.data.isClimbingAnything) part.AddForce(GetGravityForce() * balloonFloatMultiplier, ForceMode.Acceleration);
+        });
         CheckFallDamage();
+        // The fall ends on the ground or the wall, hurt or spared.
+        if (held) fallTime = 0f;
         Walk();
     }
 
@@ -116,11 +121,8 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckFallDamage()
     {
-        if (character == null || character.data == null || !character.data.isGrounded || fallTime <= 0f) return;
-        float seconds = FallTime();
-        fallTime = 0f;
-        if (seconds < fallDamageTime) return;
-        float damage = Mathf.Min(FallFactor(3f, 1.5f), MaxVelDmg()) * Ascents.fallDamageMultiplier;
+        if (character == null || character.data == null || !character.data.isGrounded || FallTime() < fallDamageTime) return;
+        float damage = Mathf.Min(Mathf.Max(FallFactor(3f, 1.5f), 0.05f), MaxVelDmg()) * Ascents.fallDamageMultiplier;
         if (fallDamageCap >= 0f && Time.time < fallDamageCapEndTime) damage = Mathf.Min(damage, fallDamageCap);
         if (damage > 0f && character.refs.afflictions != null) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, damage);
     }
@@ -154,7 +156,7 @@ public class CharacterMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetGravityForce()
     {
-        return Vector3.up * (maxGravity * jumpGravityCurve.Evaluate(character.data.sinceGrounded * gravityCurveSpeed));
+        return Vector3.up * Mathf.Lerp(jumpGravity, maxGravity, jumpGravityCurve.Evaluate(character.data.sinceGrounded * gravityCurveSpeed));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -949,7 +951,7 @@ public class CharacterBalloons : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
-        if (character == null || character.refs.movement == null || tiedBalloons.Count == 0) return;
+        if (character == null || character.refs.movement == null) return;
         character.refs.movement.balloonFloatMultiplier = 1f / (1f + tiedBalloons.Count);
     }
 

@@ -1,6 +1,6 @@
 // Stand-in of the physics components (UnityEngine): Rigidbody, colliders, CharacterController, joints,
 // ConstantForce, PhysicsMaterial, Collision and ContactPoint, written from the mod's callers in src/.
-// Plain state: forces change the stored velocity as the force mode says; StandIn.Simulation moves the bodies.
+// Plain state: forces change the stored velocity at the next physics step, as the force mode says; StandIn.Simulation moves the bodies.
 using System;
 using System.Collections.Generic;
 
@@ -112,6 +112,9 @@ namespace UnityEngine
         private Vector3 _linearVelocity;
         private Vector3 _angularVelocity;
 
+        // The velocity change the forces added since the last physics step give: the step adds it.
+        internal Vector3 pendingVelocity;
+
         public Vector3 linearVelocity
         {
             get => _linearVelocity;
@@ -207,7 +210,8 @@ namespace UnityEngine
             {
                 return;
             }
-            linearVelocity += VelocityChange(force, mode);
+            pendingVelocity += VelocityChange(force, mode);
+            _sleeping = false;
         }
 
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);

@@ -1,5 +1,5 @@
 // Stand-in machinery of the physics module's step (never named by src/), run at the physics slot of the frame and by
-// Physics.Simulate: a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
+// Physics.Simulate: the forces added to a body since the last step act on it, a non-kinematic body (not put to sleep) falls by Physics.gravity when useGravity, its damping
 // wears its velocities off, and it moves by its velocity, axis by axis, until its bounds meet a solid collider's bounds,
 // where that part of its velocity stops (a still solid it starts within reach of, its centre outside or just past the
 // face, as at a flat ground's top, holds it). Bodies joined by joints move as one set from their root, the body their
@@ -54,6 +54,11 @@ namespace UnityEngine.StandIn
             }
             var hitAt = new Dictionary<Rigidbody, Vector3>();
             List<Rigidbody> bodies = Registry.Find(typeof(Rigidbody), false, false, false).ConvertAll(o => (Rigidbody)o);
+            foreach (Rigidbody body in bodies)
+            {
+                body.linearVelocity += body.pendingVelocity;
+                body.pendingVelocity = Vector3.zero;
+            }
             var sets = new Dictionary<Rigidbody, List<Rigidbody>>();
             var rootOf = new Dictionary<Rigidbody, Rigidbody>();
             foreach (Rigidbody body in bodies)
