@@ -54,11 +54,12 @@ namespace FinalAscent.Tests
             {
                 FinalAscentCustomRun.Pending = false;
                 RunSettings.IsCustomRun = false;
+                Ascents.currentAscent = 0;
                 Host.LoadScene("Airport");
             }
         }
 
-        // An Ascent 1 run started at the pass: its climber, let go 8 u over the beach, falls over 1.5 s and is hurt as he
+        // An Ascent 1 run started at the pass: its climber, let go 24 u over the beach, falls over 1.5 s and is hurt as he
         // lands by the fall's share past 1.5 s (of 1.5 s more), twice over (the Ascent's fall factor).
         [Fact]
         public void AscentRunsClimberFallingOntoTheBeachIsHurtByTheAscentsFallFactor()
@@ -73,13 +74,13 @@ namespace FinalAscent.Tests
             {
                 Assert.True(Host.RunFramesUntil(() => !LoadingScreenHandler.loading, 10));
                 Character scout = Character.localCharacter;
-                scout.transform.position += Vector3.up * 8f;
+                scout.transform.position += Vector3.up * 24f;
                 Assert.True(Host.RunFramesUntil(() => !scout.data.isGrounded, 10));
                 float fell = 0f;
                 Assert.True(Host.RunFramesUntil(() => { if (!scout.data.isGrounded) fell = scout.data.sinceGrounded; return scout.data.isGrounded; }, 600), "he never landed");
                 Host.RunFrames(1);
-                // He falls 2.14 s: 0.43 of a full fall's hurt, 0.85 at Ascent 1.
-                Assert.Equal(2.14f, fell, 2);
+                // He falls 1.9 s: 0.27 of a full fall's hurt, 0.53 at Ascent 1.
+                Assert.Equal(1.9f, fell, 2);
                 Assert.Equal(2f * (fell - 1.5f) / 1.5f, scout.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
             }
             finally

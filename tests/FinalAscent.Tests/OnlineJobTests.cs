@@ -210,21 +210,29 @@ namespace FinalAscent.Tests
                 string page = FinalAscentSummitFire.Link(FinalAscentSummitFire.Current().Code);
                 viewer.GetStringAsync(page).Wait();
                 Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.Viewers == 1, 900, 2), "no viewer");
+                // The page stays open: it asks the board again now and then, as each opening counts for 30 s of the
+                // board's clock.
+                int frames = 0;
+                bool Open(bool done)
+                {
+                    if (frames++ % 20 == 0) viewer.GetStringAsync(page).Wait();
+                    return done;
+                }
                 FireRow fire = server.Store.fires.Values.Single();
                 int beats = fire.beats;
-                Assert.True(Host.RunFramesUntil(() => fire.beats > beats, 900, 2), "no beat after the viewer came");
+                Assert.True(Host.RunFramesUntil(() => Open(fire.beats > beats), 900, 2), "no beat after the viewer came");
                 beats = fire.beats;
-                Host.RunFramesUntil(() => false, 300, 5);
+                Host.RunFramesUntil(() => Open(false), 300, 5);
                 Assert.InRange(fire.beats - beats, 4, 6);
 
                 Host.FrameDelta = 1f;
-                Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.Current != null, 400, 5), "no vote for the fire");
+                Assert.True(Host.RunFramesUntil(() => Open(FinalAscentGhostVote.Current != null), 400, 5), "no vote for the fire");
                 Host.FrameDelta = 0.05f;
                 FinalAscentGhostVote.Round round = FinalAscentGhostVote.Current;
                 int column = System.Array.FindIndex(round.Weathers, k => !string.IsNullOrEmpty(k));
-                Assert.True(Host.RunFramesUntil(() => (int?)(fire.beat["vote"] as JObject)?["id"] == round.Id, 100, 5), "the round is not on the board");
+                Assert.True(Host.RunFramesUntil(() => Open((int?)(fire.beat["vote"] as JObject)?["id"] == round.Id), 100, 5), "the round is not on the board");
                 viewer.PostAsync(page, new StringContent("{\"weather\": " + column + "}")).Wait();
-                Assert.True(Host.RunFramesUntil(() => FinalAscentSummitFire.TallyFor(round.Id)?.weather[column] == 1, 100, 5), "no tally");
+                Assert.True(Host.RunFramesUntil(() => Open(FinalAscentSummitFire.TallyFor(round.Id)?.weather[column] == 1), 100, 5), "no tally");
                 Host.FrameDelta = 1f;
                 Assert.True(Host.RunFramesUntil(() => FinalAscentGhostVote.Current == null, 40, 5), "the round did not close");
                 var tally = FinalAscentGhostVote.ReadTally().Single(one => one.Key == FinalAscentGhostVote.FireName).Value;

@@ -155,7 +155,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void WatchHuntsAStrayAndLeavesHimWhenHeReturns()
         {
-            OnIsland("watch", new TfaWeatherParams { Seconds = 120f }, scout =>
+            OnIsland("watch", new TfaWeatherParams { Seconds = 600f }, scout =>
             {
                 GameObject mate = PhotonNetwork.Instantiate("Character", new Vector3(3f, 5f, 0f), Quaternion.identity);
                 GameObject stray = PhotonNetwork.Instantiate("Character", new Vector3(40f, 5f, 0f), Quaternion.identity);

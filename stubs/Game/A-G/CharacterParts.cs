@@ -33,7 +33,9 @@ public class CharacterMovement : MonoBehaviourPun
     public float balloonJumpMultiplier = 1f;
     public float gravityCurveSpeed = 1f;
     public float jumpGravity = -10f;
-    public float maxGravity = -30f;
+    // guess: a terminal fall speed of 30 units/s under the drag (the mod's example speed; its void fall and splashes take falls
+    // well past 6 units/s).
+    public float maxGravity = -150f;
     public float jumpImpulse = 500f;
     // guess: the jump's gravity for the first half second off the ground (the mod holds a lifted body there), the full one a second later.
     public AnimationCurve jumpGravityCurve = AnimationCurve.Linear(0.5f, 0f, 1.5f, 1f);
