@@ -92,9 +92,9 @@ internal static class AscentTitle
     {
         if (award.Confirmed) return true;
         if (string.IsNullOrEmpty(award.Text) || award.Text == "-") return false;
-        // Once the Steam identity is known (_frozen), a seal that failed once is not re-checked;
-        // LastTry starts at -99, so the first check still runs.
-        if (_frozen && award.LastTry > -99f) return false;
+        // Once the Steam identity is known (_frozen), a seal that failed a check against it is not
+        // re-checked; a seal that only failed before freezing still gets checked again.
+        if (_frozen && award.Warned) return false;
         float now = Time.realtimeSinceStartup;
         // Throttle: while the Steam identity is still unknown, a failed seal is retried at most
         // once per realtime second, so Steam coming up later can still confirm it.
@@ -1160,7 +1160,7 @@ internal static class AscentTitle
         internal bool Confirmed;
         internal bool Warned;
         /// <summary>
-        /// -99 is the "never tried" mark that Done checks for.
+        /// -99 is the "never tried" mark, so Done's first check is not throttled.
         /// </summary>
         internal float LastTry = -99f;
 
