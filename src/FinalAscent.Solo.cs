@@ -176,10 +176,10 @@ namespace TrueFinalAscent
             string measured = "";
             if (HallBagBox(fresh.transform, out Bounds boxMeasured))
             {
-                // The box bottom goes CalderaLedgeFall below the hall floor. Its centre goes over
+                // The box bottom goes on the hall floor. Its centre goes over
                 // the statue spot in x and z.
                 fresh.transform.position += new Vector3(flat.x - boxMeasured.center.x,
-                    floor - CalderaLedgeFall - boxMeasured.min.y, flat.z - boxMeasured.center.z);
+                    floor - boxMeasured.min.y, flat.z - boxMeasured.center.z);
             }
             else measured = ", no mesh to measure (origin on the floor)";
             // worldPositionStays keeps the measured pose under the camp.
