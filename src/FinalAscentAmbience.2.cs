@@ -383,9 +383,11 @@ internal static class FinalAscentAmbience
             return;
         }
 
-        // The first instance to start supplies the originals when Apply found none.
+        // The first instance to start supplies the originals when Apply found none; gates armed
+        // before that are armed again from the captured originals.
+        bool fresh = !_captured;
         Capture(ambience);
-        if (!_armed)
+        if (!_armed || (fresh && _captured))
         {
             ArmStart();
         }
