@@ -251,7 +251,7 @@ namespace TrueFinalAscent
         {
             AmbienceAudio[] all = FindAll();
             if (all.Length > 0) Capture(all[0]);
-            ArmStart();
+            if (_captured) ArmStart();
             TombCeiling = 450f + Offset(AlpineStage).y;
             int n = PushAll();
             Plugin.Log.LogInfo(Tag + $" Music: originals beach={_beachOriginal:F0} tropics={_tropicsOriginal:F0} alpine={_alpineOriginal:F0} " +
