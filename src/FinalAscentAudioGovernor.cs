@@ -503,6 +503,9 @@ namespace TrueFinalAscent
         // StartHeld starts them only once the listener is near.
         internal static void HoldSleepers()
         {
+            // Loops held earlier get their play-on-awake back before the set is rebuilt.
+            foreach (var one in Held)
+                if (one != null) one.playOnAwake = true;
             Held.Clear();
             Woken.Clear();
             _helpersScene = -1;
