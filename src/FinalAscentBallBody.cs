@@ -1583,7 +1583,11 @@ namespace TrueFinalAscent
         {
             if (!_on || _rig == null || dt <= 0f) return;
             Item it = _me.data.currentItem;
-            if (it == null || it.rig == null || it.itemState != ItemState.Held || !FinalAscentBallMode.Whole) return;
+            if (it == null || it.rig == null || it.itemState != ItemState.Held || !FinalAscentBallMode.Whole)
+            {
+                if (_gripped != it) Loosen();
+                return;
+            }
 
             if (_gripped != it) Clasp(it);
             Rigidbody rig = it.rig;
@@ -1608,8 +1612,17 @@ namespace TrueFinalAscent
             return place;
         }
 
+        // the item no longer carried gets its excluded layers back to Default only
+        private void Loosen()
+        {
+            if (_gripped != null && _gripped.rig != null)
+                _gripped.rig.excludeLayers = (LayerMask)(1 << LayerMask.NameToLayer("Default"));
+            _gripped = null;
+        }
+
         internal void Clasp(Item it)
         {
+            if (_gripped != it) Loosen();
             _gripped = it;
             if (it == null || it.rig == null) return;
 
