@@ -82,7 +82,10 @@ internal static class FinalAscentBiomes
 
         // Removes before adding, so a stage whose biome equals the one left stays shown.
         Hidden.Remove(to);
-        Hidden.Add(from);
+        if (from != Biome.BiomeType.Shore)
+        {
+            Hidden.Add(from);
+        }
         return true;
     }
 
