@@ -327,7 +327,7 @@ namespace TrueFinalAscent
                 yield break;
 
             // Nur Ordner, die waehrend des Laufs oder kurz danach geschrieben wurden.
-            DateTime last = note.Running ? DateTime.Now : System.IO.Directory.GetLastWriteTime(note.Folder);
+            DateTime last = note.Running ? DateTime.Now : LastWrite(note.Folder);
             foreach (string dir in System.IO.Directory.GetDirectories(crashes))
             {
                 DateTime written = System.IO.Directory.GetLastWriteTime(dir);
@@ -337,6 +337,22 @@ namespace TrueFinalAscent
                     continue;
                 yield return dir;
             }
+        }
+
+        // Latest write time of the session folder or its files; info.txt is skipped because a
+        // later start appends to it.
+        private static DateTime LastWrite(string folder)
+        {
+            DateTime last = System.IO.Directory.GetLastWriteTime(folder);
+            foreach (string file in System.IO.Directory.GetFiles(folder))
+            {
+                if (string.Equals(System.IO.Path.GetFileName(file), InfoName, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                DateTime t = System.IO.File.GetLastWriteTime(file);
+                if (t > last)
+                    last = t;
+            }
+            return last;
         }
 
         // Steam-IDs (17 Ziffern) und SHA-256-Zeilen fallen immer raus.
