@@ -725,6 +725,7 @@ namespace TrueFinalAscent
                     regions++;
                 }
             }
+            int domeLongest = longest;
             float targetNow = 7f;
             long coarseNow = CoarseCells(cores, targetNow, stripFrom, stripTo, ref longest);
             for (int tries = 0; tries < 3; tries++)
@@ -739,7 +740,7 @@ namespace TrueFinalAscent
                     break;
                 }
                 targetNow = budget;
-                longest = 0;
+                longest = domeLongest;
                 coarseNow = CoarseCells(cores, budget, stripFrom, stripTo, ref longest);
             }
             Bounds box = cores[0];
