@@ -33,6 +33,7 @@ namespace TrueFinalAscent
             if (luggage.Count == 0)
             {
                 HeadingRef(__instance) = Quaternion.Euler(0f, Time.time * __instance.warpSpeed, 0f) * Vector3.forward;
+                return false;
             }
             // Returning false here still skips the original.
             if (!ItemRef(__instance).inActiveList) return false;
