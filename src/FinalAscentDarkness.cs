@@ -491,12 +491,18 @@ internal sealed class FinalAscentDarkness : MonoBehaviour
     /// _wasBaked holds the shipped lightmaps for the way back.
     /// </summary>
     private LightmapData[] _wasBaked;
+    private int _bakedScene;
     private void Baked(float lift)
     {
         // Lightmaps switch at the halfway point and don't fade. _dimmed makes sure the swap runs
         // only on a change.
         bool on = lift >= 0.5f;
+        int scene = (int)UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+        // A scene loaded since the swap brought its own lightmaps, so the saved set belongs to the
+        // old scene and the new one has not been blacked out yet.
+        if (_dimmed && scene != _bakedScene) { _dimmed = false; _wasBaked = null; }
         if (on == _dimmed) return;
+        _bakedScene = scene;
         var shipped = LightmapSettings.lightmaps;
         // Scenes without lightmaps only flip the flag, so this check does not run again on every
         // frame.
