@@ -87,6 +87,7 @@ internal static class FinalAscentFindKit
             float d = Vector3.Distance(a, b);
             // t restarts from the distance still owed from the previous segment, so spacing stays
             // 0.24 across corners.
+            float start = accum;
             for (float t = accum; t < d; t += step)
             {
                 pts.Add(Vector3.Lerp(a, b, t / Mathf.Max(1e-4f, d)));
@@ -95,7 +96,7 @@ internal static class FinalAscentFindKit
                 // leaving accum 0.22 for the next segment.
                 accum = t + step - d;
             }
-            if (d <= accum) accum -= d;
+            if (d <= start) accum -= d;
         }
         if (pts.Count < 2) return null;
         Build m = new(1);
