@@ -397,6 +397,10 @@ namespace TrueFinalAscent
         private void Splash(Vector3 at, float k, float scale = 1f,
         bool under = true)
         {
+            if (_splashShader == null)
+            {
+                return;
+            }
             Splashers();
             // Counts scale with span, clamped 0.5 to 2.5. Speeds scale with sqrt(scale), so scale
             // 4 gives span 2.5 and tall 2.
