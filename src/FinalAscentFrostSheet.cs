@@ -419,6 +419,7 @@ namespace TrueFinalAscent
             // The body's position is set along with the transform, so the kinematic body does not
             // lag one physics step behind the raise.
             if (_body != null) _body.position = p;
+            if (_follow != null) _offset = p - _follow.position;
         }
 
         // A flat (x, z) test against this sheet's own footprint and
