@@ -488,16 +488,17 @@ internal static class FinalAscentGapFill
                 last[iz] = ix;
             }
         }
+        var real = (int[])first.Clone();
         for (int iz = 0; iz < nz; iz++)
         {
-            if (first[iz] >= 0)
+            if (real[iz] >= 0)
                 continue;
             // Nearer rows are tried first. At equal distance, the row ahead (higher iz) wins over
             // the row behind.
             for (int step = 1; step < nz; step++)
             {
-                int from = iz + step < nz && first[iz + step] >= 0 ? iz + step
-                    : iz - step >= 0 && first[iz - step] >= 0 ? iz - step : -1;
+                int from = iz + step < nz && real[iz + step] >= 0 ? iz + step
+                    : iz - step >= 0 && real[iz - step] >= 0 ? iz - step : -1;
                 if (from >= 0)
                 {
                     first[iz] = first[from];
