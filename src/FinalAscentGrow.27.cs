@@ -505,7 +505,7 @@ namespace TrueFinalAscent
                 MeshRenderer arch = caves.Walls[lane];
                 // The live rock material wins over the wall's own.
                 Material m = paint ?? (arch != null ? arch.sharedMaterial : null);
-                if (m == null) continue;
+                if (arch == null || m == null) continue;
                 int[] strata = caves.Strata[lane];
                 Material[] mats = new Material[arch.sharedMaterials.Length];
                 for (int i = 0; i < mats.Length; i++)
