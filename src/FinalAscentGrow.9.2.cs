@@ -472,7 +472,7 @@ namespace TrueFinalAscent
             while (start < top)
             {
                 // Turn is capped at 31, the last of the 32 steps CitadelTurn uses.
-                int turn = Mathf.Min(31, (int)(FinalAscentSummitScree.Roll(salt, roll++) * RestGlowRadius));
+                int turn = Mathf.Min(31, (int)(FinalAscentSummitScree.Roll(salt, roll++) * 32f));
                 float spot = FinalAscentSummitScree.Roll(salt, roll++);
                 float first = float.NaN, prev = float.NaN, end = start;
                 int prevSlice = -1;
