@@ -24,6 +24,11 @@ internal static class FinalAscentInitializeMapPatch
     private static bool _letThrough;
 
     /// <summary>
+    /// Set while a coroutine is waiting for the room, so a further InitializeMap does not start a second one.
+    /// </summary>
+    private static bool _awaitingRoom;
+
+    /// <summary>
     /// Set while the start is being taken away.
     /// </summary>
     internal static bool Suppressed { get; private set; }
@@ -51,6 +56,11 @@ internal static class FinalAscentInitializeMapPatch
             // a room without an ascent, the game starts as usual.
             if (Photon.Pun.PhotonNetwork.IsConnected && !Photon.Pun.PhotonNetwork.InRoom && Plugin.Instance != null)
             {
+                if (_awaitingRoom)
+                {
+                    Suppressed = true;
+                    return false;
+                }
                 // The room has not arrived yet. Hold the start and let it be decided
                 // once the room is known, or at the latest when the wait runs out.
                 Plugin.Log.LogInfo(
@@ -59,6 +69,7 @@ internal static class FinalAscentInitializeMapPatch
                 // pending while the room is awaited.
                 FinalAscentBuilder.Expect();
                 Suppressed = true;
+                _awaitingRoom = true;
                 Plugin.Instance.StartCoroutine(DecideWhenRoomIsKnown());
                 return false;
             }
@@ -143,6 +154,7 @@ internal static class FinalAscentInitializeMapPatch
         {
             if (Photon.Pun.PhotonNetwork.InRoom && Photon.Pun.PhotonNetwork.CurrentRoom != null)
             {
+                _awaitingRoom = false;
                 FinalAscentRoom.Adopt();
                 if (FinalAscent.Active)
                 {
@@ -173,6 +185,7 @@ internal static class FinalAscentInitializeMapPatch
             yield return null;
         }
 
+        _awaitingRoom = false;
         if (waited >= SettleLimit)
             Plugin.Log.LogWarning("[FinalAscent] Still no room after thirty seconds - the map is set up normally.");
 
