@@ -539,14 +539,16 @@ internal sealed class FinalAscentLightBakeRunner : MonoBehaviour
 
                     // Light stays at full until distance / Reach passes Fade, then eases down to 0
                     // at the reach.
-                    var light = 1f - Mathf.SmoothStep(lamp.Fade, 1f, distance / lamp.Reach);
+                    var light = 1f - Mathf.SmoothStep(0f, 1f,
+                        Mathf.InverseLerp(lamp.Fade, 1f, distance / lamp.Reach));
                     if (lamp.Cone > 0f)
                     {
                         // The angle is measured between the lamp's forward and the direction from
                         // the lamp to the voxel.
                         var angle = Vector3.Angle(lamp.Facing, -toward) * Mathf.Deg2Rad;
                         if (angle > lamp.Cone) continue;
-                        light *= 1f - Mathf.SmoothStep(lamp.ConeFade, 1f, angle / lamp.Cone);
+                        light *= 1f - Mathf.SmoothStep(0f, 1f,
+                            Mathf.InverseLerp(lamp.ConeFade, 1f, angle / lamp.Cone));
                     }
 
                     if (light <= 0.001f) continue;
@@ -573,17 +575,21 @@ internal sealed class FinalAscentLightBakeRunner : MonoBehaviour
         try
         {
             int k;
+            int size;
             switch (axis)
             {
                 case 0:
                     // k is the index stride of the axis: 1 for x, _w for y, _w*_h for z.
                     k = 1;
+                    size = _w;
                     break;
                 case 1:
                     k = _w;
+                    size = _h;
                     break;
                 default:
                     k = _w * _h;
+                    size = _d;
                     break;
             }
 
@@ -599,16 +605,17 @@ internal sealed class FinalAscentLightBakeRunner : MonoBehaviour
                 var newv = src[index];
                 var result = newv * 2f;
                 var weight = 2f;
+                var along = index / max % size;
 
                 // ring[slot] holds the original value at index - k. Its neighbour at index - k has
                 // already been blurred in place in src.
-                if (index - max >= 0)
+                if (along > 0)
                 {
                     result += ring[slot];
                     weight += 1f;
                 }
                 // The forward neighbour is still unblurred, so reading src is correct.
-                if (index + max < _count)
+                if (along < size - 1)
                 {
                     result += src[index + max];
                     weight += 1f;
