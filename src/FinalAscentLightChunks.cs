@@ -576,6 +576,12 @@ namespace TrueFinalAscent
             if (_volume != null) _volume.rayCount = _wasRays;
             if (_held)
             {
+                if (_volume != null)
+                {
+                    _volume.gridRes = _fullRes;
+                    _volume.gridOffset = _fullOffset;
+                    _volume.gridCenter = _fullCenter;
+                }
                 _combined.Dispose();
                 _held = false;
             }
