@@ -109,7 +109,7 @@ internal static class FinalAscentLightLamps
             ? new[] { parent }
             : UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects();
         foreach (var root in roots)
-            _lights.AddRange(root.GetComponentsInChildren<BakedVolumeLight>());
+            _lights.AddRange(root.GetComponentsInChildren<BakedVolumeLight>(true));
         // Pairing runs once per collection, so each pass afterwards costs only dictionary lookups.
         if (Bundling) Pair();
         Plugin.Log.LogInfo(
