@@ -192,18 +192,18 @@ internal static class FinalAscentLightRenderers {
                     continue;
                 }
 
-                // The mesh centre goes through the full transform. The extents are only scaled,
-                // because rotation is covered by the generous bounds below.
+                // The mesh centre goes through the full transform. For the radius the extents are
+                // only scaled, because rotation is covered by the generous bounds below.
                 Matrix4x4 l2w = m.transform.localToWorldMatrix;
                 Vector3 center = l2w.MultiplyPoint3x4(mesh.bounds.center);
                 Vector3 ext = mesh.bounds.extents;
                 Vector3 sc = l2w.lossyScale;
 
-                // The largest scaled extent as the Z reach, and the scaled extents' length as the
-                // box radius: this over-covers a rotated caster and never under-covers one.
-                float zCover = Mathf.Max(Mathf.Abs(ext.x * sc.x), Mathf.Max(Mathf.Abs(ext.y * sc.y), Mathf.Abs(ext.z * sc.z)));
-                // Example: extents (1,2,2) at scale 1 give a Z reach of ±2, a radius of 3 and a
-                // size of 6.
+                // The box's world Z reach from the transform's Z row, and the scaled extents' length
+                // as the box radius: this over-covers a rotated caster and never under-covers one.
+                float zCover = Mathf.Abs(l2w.m20) * ext.x + Mathf.Abs(l2w.m21) * ext.y + Mathf.Abs(l2w.m22) * ext.z;
+                // Example: extents (1,2,2) at scale 1, unrotated, give a Z reach of ±2, a radius
+                // of 3 and a size of 6.
                 float radius = new Vector3(ext.x * sc.x, ext.y * sc.y, ext.z * sc.z).magnitude;
 
                 _cache.Add(new Entry {
