@@ -35,7 +35,7 @@ namespace TrueFinalAscent
         private static Vector3 _max;
 
         /// <summary>
-        /// Low/High is the Z span from the largest scaled half-extent. Min/Max is a cube of
+        /// Low/High is the world Z span of the transformed bounds. Min/Max is a cube of
         /// half-size body around the centre. Owner is -1 when no owned transform lies above.
         /// </summary>
         private struct Entry
@@ -228,8 +228,8 @@ namespace TrueFinalAscent
                     }
 
                     // PEAK intersects rays in world space, so the local bounds are carried into
-                    // world space: the Z span uses the largest scaled half-extent, the box the
-                    // length of the scaled extents.
+                    // world space: the Z span uses the world Z reach of the transformed extents,
+                    // the box the length of the scaled extents.
                     Matrix4x4 l2w = mr.transform.localToWorldMatrix;
                     Vector3 c = l2w.MultiplyPoint3x4(mesh.bounds.center);
                     Vector3 e = mesh.bounds.extents;
@@ -237,7 +237,7 @@ namespace TrueFinalAscent
                     // radius 2. Body is √12 ≈ 3.46, and Size ≈ 6.93.
                     Vector3 s = l2w.lossyScale;
                     float rx = Mathf.Abs(e.x * s.x), ry = Mathf.Abs(e.y * s.y), rz = Mathf.Abs(e.z * s.z);
-                    float radius = Mathf.Max(rx, Mathf.Max(ry, rz));
+                    float radius = Mathf.Abs(l2w.m20) * e.x + Mathf.Abs(l2w.m21) * e.y + Mathf.Abs(l2w.m22) * e.z;
                     // Body is the half-diagonal of the scaled box, so the cube c ± body contains
                     // that box under any rotation.
                     float body = new Vector3(e.x * s.x, e.y * s.y, e.z * s.z).magnitude;
