@@ -727,6 +727,7 @@ namespace TrueFinalAscent
                 _delete.interactable = !Busy;
                 // Re-showing the detail always disarms delete, so an armed confirmation never
                 // moves to another map.
+                _deleteArmed = -10f;
                 ArmDelete(false);
             }
             _window.FooterChanged();
