@@ -431,7 +431,11 @@ internal sealed class FinalAscentOxygenTank : ItemComponent
             }
         }
         else if (_sent && holder == null)
-            _sent = false; // dropped: no more are coming to switch it off
+        {
+            _sent = false; // dropped: switched off here, since no holder will send it
+            if (this.photonView != null)
+                this.photonView.RPC("RPC_FinalAscentBreath", RpcTarget.All, false);
+        }
 
         Breath();
         Cut();
