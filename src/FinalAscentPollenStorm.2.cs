@@ -496,7 +496,7 @@ internal static class FinalAscentPollenFlowers
         var source = UnityEngine.Object.Instantiate(prefab, Attic(), false);
         source.name = prefab.name;
         Strip(source);
-        Templates[prefab.name] = new Template { Source = source };
+        Templates[prefab.name] = new Template { Source = source, Scale = prefab.transform.localScale };
     }
 
     /// <summary>A draw pool that is plainly a flower, kept as its mesh and material at the size its first instance was drawn.</summary>
