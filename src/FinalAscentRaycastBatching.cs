@@ -323,10 +323,10 @@ internal static class FinalAscentRayBatch
                     + right * Mathf.Lerp(-spawner.area.x * 0.5f, spawner.area.x * 0.5f, place.x)
                     + up * Mathf.Lerp(-spawner.area.y * 0.5f, spawner.area.y * 0.5f, place.y);
                 Vector3 cutoff = forward * spawner.rayNearCutoff;
-                from = point;
-                // The ray starts on the area plane and runs rayLength minus rayNearCutoff along
-                // the offset forward direction.
-                to = point + (forward + cutoff + spawner.rayDirectionOffset).normalized * (spawner.rayLength - spawner.rayNearCutoff);
+                from = point + cutoff;
+                // The ray starts rayNearCutoff in front of the area plane and runs rayLength minus
+                // rayNearCutoff along the offset forward direction.
+                to = from + (forward + spawner.rayDirectionOffset).normalized * (spawner.rayLength - spawner.rayNearCutoff);
                 _dirs[i] = forward;
             }
             _commands[i] = Command(from, to, query);
