@@ -565,7 +565,7 @@ namespace TrueFinalAscent
             if (!FinalAscentRestWeatherGates.Spares("mob attack", target)) return true;
             try
             {
-                return !FinalAscentBloodMoon.Summoned(__instance.photonView);
+                return FinalAscentBloodMoon.Summoned(__instance.photonView);
             }
             catch (Exception ex) { FinalAscentRestWeatherGates.Broke("mob attack", ex); return true; }
         }
@@ -593,8 +593,8 @@ namespace TrueFinalAscent
                 // Bites from summoned or raised zombies always go through, and so do bites with no
                 // parent zombie.
                 return parent == null ||
-                    (!FinalAscentBloodMoon.Summoned(parent.photonView) &&
-                     !FinalAscentSporeCloud.Raised(parent.photonView));
+                    FinalAscentBloodMoon.Summoned(parent.photonView) ||
+                    FinalAscentSporeCloud.Raised(parent.photonView);
             }
             catch (System.Exception ex) { FinalAscentRestWeatherGates.Broke("zombie bite", ex); return true; }
         }
