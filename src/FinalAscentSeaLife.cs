@@ -1176,7 +1176,9 @@ internal static class FinalAscentSeaLife
                 // wing beneath it; 0.052 at x = 0.50.
                 b.Add(P(side * pt[0], up, pt[1]), belly, Mathf.Lerp(f0 * f0, f1 * f1, t));
             }
-            for (int i = 1; i + 1 < patch.Length; i++) b.Tri(first, first + i, first + i + 1);
+            // Reversed on the side 1 wing, so the patch on each wing is wound as the Slab's top beneath it.
+            for (int i = 1; i + 1 < patch.Length; i++)
+                b.Tri(first, side > 0 ? first + i + 1 : first + i, side > 0 ? first + i : first + i + 1);
         }
         b.Spot(h, 0.3f, 0.75f, 0.080f, 0.100f, belly, 6, 1f, true);
         // Gill slits on the underside.
