@@ -403,6 +403,7 @@ namespace TrueFinalAscent
             Quaternion keptRotation = source.rotation;
             int keptSibling = source.GetSiblingIndex();
             bool keptActive = source.gameObject.activeInHierarchy;
+            string keptName = source.name;
             GameObject narrow = PlaceGroup<RespawnChest>(source, ground, campfireClone, name, 0.25f);
             // If the template got lost or switched off while being copied, it is rebuilt
             // from the copy in its old place.
@@ -418,7 +419,7 @@ namespace TrueFinalAscent
                     Plugin.Log.LogWarning($"[FinalAscent]   The template got lost while copying - replaced from our copy at {FinalAscentBuilder.Fmt(keptPosition)}.");
                 }
             StandFreeAndStraight(narrow, ground);
-            Plugin.Log.LogInfo($"[FinalAscent] Statue from '{source.name}' on ground {FinalAscentBuilder.Fmt(ground)}.");
+            Plugin.Log.LogInfo($"[FinalAscent] Statue from '{keptName}' on ground {FinalAscentBuilder.Fmt(ground)}.");
             return narrow;
         }
 
