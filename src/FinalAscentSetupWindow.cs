@@ -1322,8 +1322,11 @@ namespace TrueFinalAscent
         private static string ChainCode()
         {
             // The share code is built from the canonical form of the chain, which also takes the
-            // random-variants setting.
-            return FinalAscentChain.Format(FinalAscentChain.Canonical(FinalAscentSetup.Chain, FinalAscentSetup.RandomVariants));
+            // random-variants checkbox as the window shows it.
+            bool randomVariants = _instance != null && _instance._randomVariants != null
+                ? _instance._randomVariants.isOn
+                : FinalAscentSetup.RandomVariants;
+            return FinalAscentChain.Format(FinalAscentChain.Canonical(FinalAscentSetup.Chain, randomVariants));
         }
 
         private static void FillBiomes(TMP_Dropdown drop, ChainBlock head, Dictionary<string, int> modUses, List<FinalAscentSetupWindow.RowPick> picks)
