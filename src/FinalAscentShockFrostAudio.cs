@@ -357,6 +357,8 @@ internal static class FinalAscentShockFrostAudio
         for (var k = 0; k < _release!.Length; k++) Play2D(_release[k], 1f, 1f, 0f);
         // Meltwater plays the splash from Tick once this time passes.
         _splashAt = Time.time + SplashDelay;
+        _waterAt = Time.time;
+        _waterFadeAt = -1f;
     }
 
     // item shatters reported by the freeze.
