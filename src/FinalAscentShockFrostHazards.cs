@@ -34,6 +34,7 @@ internal static class FinalAscentShockFrostHazards
     private static readonly HashSet<int> Faded = new();
     private static readonly HashSet<int> Stilled = new();
     private static readonly Dictionary<TumbleWeed, Hid> Hidden = new();
+    private static readonly List<TimeEvent> HeldTimers = new();
 
     private static readonly AccessTools.FieldRef<GhostBall, bool> BallReady =
         FinalAscentShockFrost.SafeRef<GhostBall, bool>("_readyToExplode");
@@ -80,6 +81,8 @@ internal static class FinalAscentShockFrostHazards
             // dictionary while enumerating it throws.
             foreach (var weed in new List<TumbleWeed>(Hidden.Keys)) UnhideWeed(weed);
             Hidden.Clear();
+            foreach (var timer in HeldTimers) if (timer != null) timer.enabled = true;
+            HeldTimers.Clear();
             Ended.Clear();
             Shattered.Clear();
             Faded.Clear();
@@ -167,6 +170,8 @@ internal static class FinalAscentShockFrostHazards
     internal static void GeyserHeld() => _geysers++;
 
     internal static void CountdownHeld() => _countdowns++;
+
+    internal static void TimerHeld(TimeEvent timer) => HeldTimers.Add(timer);
 
     internal static void SporeStilled(StatusEmitter one) => Stilled.Add(one.GetInstanceID());
 
@@ -376,6 +381,7 @@ internal static class FinalAscentShockFrostGeyserTimer
         // Unity does not call Update on a disabled behaviour, so each timer is counted once when
         // switched off.
         __instance.enabled = false;
+        FinalAscentShockFrostHazards.TimerHeld(__instance);
         FinalAscentShockFrostHazards.CountdownHeld();
         return false;
     }
