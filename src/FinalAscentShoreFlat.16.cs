@@ -48,7 +48,7 @@ namespace TrueFinalAscent
             System.Func<int, float, FinalAscentShoreFlat.CanyonMark?> build = (int k, float relax) =>
             {
                 uint x = FinalAscentSummitScree.Mix(s, 1u, (uint)k);
-                float u = FinalAscentGrow.Round16(Mathf.Lerp(-66f, CanyonHoopDepthMin, FinalAscentSummitScree.Roll(x, 1)));
+                float u = FinalAscentGrow.Round16(Mathf.Lerp(-66f, 66f, FinalAscentSummitScree.Roll(x, 1)));
                 float cy = Mathf.Lerp(44f, 76f, FinalAscentSummitScree.Roll(x, 2));
                 var m = new FinalAscentShoreFlat.CanyonMark {
                     Wall = wall, U0 = u - minor, U1 = u + minor, D0 = cy - major - minor, D1 = cy + major + minor,
