@@ -685,7 +685,7 @@ internal static partial class FinalAscentShoreFlat
             bool clear = bestD < 16f;
             foreach (Vector3 p in used)
             {
-                clear &= (p - centre).sqrMagnitude > FinalAscentShoreFlat.TideLow;
+                clear &= (p - centre).sqrMagnitude > 2.5f * 2.5f;
             }
 
             if (!clear)
