@@ -27,6 +27,7 @@ namespace TrueFinalAscent
         private Renderer[] _skin;
         private bool[] _isHead;
         private bool _apart;
+        private bool _balled;
         private Material _bones;
         private float _wrote = -1f;
         private float _wroteNear = -1f;
@@ -170,8 +171,9 @@ namespace TrueFinalAscent
             // The head is hidden only beyond a quarter of full growth, and never while passed out
             // or dead.
             bool apart = big > 0.25f && me != null && me.refs != null && me.refs.hideTheBody != null && !me.data.fullyPassedOut && !me.data.dead;
-            // Nothing to do if the head is neither hidden now nor was hidden last frame.
-            if (!apart && !_apart)
+            // Nothing to do if the head is neither hidden now nor was hidden last frame, and no ball
+            // hid the body last frame.
+            if (!apart && !_apart && !_balled)
             {
                 return;
             }
@@ -210,6 +212,7 @@ namespace TrueFinalAscent
                 FinalAscentGiantSkin.Wear(_skin, apart);
             }
             _apart = apart;
+            _balled = ball;
             _bones = skeleton != null ? skeleton.sharedMaterial : null;
         }
 
