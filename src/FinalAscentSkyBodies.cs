@@ -86,6 +86,11 @@ namespace TrueFinalAscent
                 // Scale alone does not dim the drawn colour, so the alpha of each colour
                 // property is set to the same factor.
                 one.GetPropertyBlock(_block);
+                // On the first frame the block is empty, so it takes the material's colours first.
+                Material shared = one.sharedMaterial;
+                if (_block.isEmpty && shared != null)
+                    foreach (int key in new[] { Colour, BaseColour, Tint })
+                        if (shared.HasProperty(key)) _block.SetColor(key, shared.GetColor(key));
                 Fade(_block, Colour, left);
                 Fade(_block, BaseColour, left);
                 Fade(_block, Tint, left);
