@@ -214,18 +214,20 @@ namespace TrueFinalAscent
 				LavaRiver river = moved[i];
 				// Held so a failed or degenerate regeneration can restore the previous frames.
 				List<LavaRiver.LavaRiverFrame> before = river.frames;
+				bool failed = false;
 				try
 				{
 					generate.Invoke(river, null);
 				}
 				catch (Exception e)
 				{
+					failed = true;
 					Plugin.Log.LogWarning(string.Format("{0} Solo Kiln slot {1}: a fall did not run from vanilla's start ", Tag, place.Index + 1)
 						+ FinalAscentBuilder.Fmt(river.transform.position) + " (" + e.GetBaseException().Message + ").");
 				}
 				// Fewer than two frames cannot form a spline, so such a result counts as failure,
 				// just like an exception.
-				if (river.frames != null && river.frames.Count >= 2)
+				if (!failed && river.frames != null && river.frames.Count >= 2)
 				{
 					rerun.Add(river);
 				}
