@@ -188,7 +188,7 @@ internal sealed class FinalAscentSupplyCrate : MonoBehaviour
         // Every script on the copy is removed; only its particles and sounds are kept.
         foreach (MonoBehaviour brain in trail.GetComponentsInChildren<MonoBehaviour>(true))
         {
-            if (brain != null) Destroy(brain);
+            if (brain != null) DestroyImmediate(brain);
         }
 
         foreach (ParticleSystem particles in trail.GetComponentsInChildren<ParticleSystem>(true))
