@@ -272,7 +272,7 @@ namespace TrueFinalAscent
             if (!FinalAscentPlace.InRun()) Served.Clear();
             // Clearing the local memo record makes the next publish go out even if its text
             // matches the old one.
-            if (!FinalAscentApocalypse.Active || !FinalAscentPlace.InRun()) { _due = 0f; _memoSent = ""; return; }
+            if (!FinalAscentApocalypse.Active || !FinalAscentPlace.InRun()) { _due = 0f; PublishMemo(); _memoSent = ""; return; }
             // Masterclient decides; everyone else just waits for the crate's RPCs.
             if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) return;
             // A host with nothing owed yet first takes over the wait left on the
