@@ -103,9 +103,9 @@ namespace TrueFinalAscent
 
         private static void Frame()
         {
-            // Only the master client sends waiting ravens off or wakes and keeps perches, which
-            // stops each client from sending the same call. Perches that no one is near are still
-            // put to rest on every client.
+            // Only the master client sends waiting ravens off, which stops each client from
+            // sending the same call. Perches are put to rest and woken by distance on every
+            // client.
             bool host = PhotonNetwork.IsMasterClient;
             int sent = 0;
             for (int at = 0; at < Ravens.Count; at++)
@@ -147,7 +147,7 @@ namespace TrueFinalAscent
                 Vector3 at = one.transform.position;
                 if (Resting.Contains(one))
                 {
-                    if (host && FinalAscentThriftWorld.AnyWithin(at, PerchWake))
+                    if (FinalAscentThriftWorld.AnyWithin(at, PerchWake))
                     {
                         Resting.Remove(one);
                         one.enabled = true;
@@ -157,9 +157,8 @@ namespace TrueFinalAscent
                 // Perches switched off by something else are not taken, so Restore only switches
                 // back on the ones rested here.
                 if (!one.enabled || !one.isActiveAndEnabled) continue;
-                // Not being host means a perch is always rested here; waking happens only on the
-                // host.
-                if (host && FinalAscentThriftWorld.AnyWithin(at, PerchLeave)) continue;
+                // A perch that someone is still near is kept on every client.
+                if (FinalAscentThriftWorld.AnyWithin(at, PerchLeave)) continue;
                 one.enabled = false;
                 Resting.Add(one);
             }
@@ -261,8 +260,8 @@ namespace TrueFinalAscent
         }
     }
 
-    /// <summary>Every perch joins the watch at Start; one that nobody is near is put to rest, and the host wakes
-    /// it again when somebody comes near.</summary>
+    /// <summary>Every perch joins the watch at Start; one that nobody is near is put to rest, and it wakes
+    /// again when somebody comes near.</summary>
     [HarmonyPatch(typeof(Peak.Island.RavenPerch), "Start")]
     internal static class FinalAscentThriftPerchStart
     {
