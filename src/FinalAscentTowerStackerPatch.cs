@@ -158,13 +158,18 @@ namespace TrueFinalAscent
                 // Next must be called for every floor, including ones whose part is missing, so
                 // the dice keep their cycle and last-part state in step.
                 var piece = stacker.parts[dice.Next(i)];
-                if (piece == null) continue;
+                if (piece == null)
+                {
+                    if (i > 0) plan.Append(',');
+                    plan.Append("-1:0");
+                    continue;
+                }
 
                 var turn = UnityEngine.Random.value * 360f;
                 var placed = Place(stacker, piece, i, turn);
-                // Entries are "part:turn" joined by commas; skipped floors add no entry, so a
-                // rebuild lays entries on consecutive floors.
-                if (built > 0) plan.Append(',');
+                // Entries are "part:turn" joined by commas; skipped floors add a "-1:0" entry, so a
+                // rebuild leaves the same floors empty.
+                if (i > 0) plan.Append(',');
                 plan.Append(stacker.parts.IndexOf(piece)).Append(':')
                     .Append(turn.ToString("R", System.Globalization.CultureInfo
                                                  .InvariantCulture));
