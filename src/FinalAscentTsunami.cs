@@ -54,6 +54,10 @@ namespace TrueFinalAscent
 		/// Carry-until time per bot or mob for the current wave; -1 means spared.
 		/// </summary>
 		private readonly Dictionary<UnityEngine.Object, float> _swept = new Dictionary<UnityEngine.Object, float>();
+		/// <summary>
+		/// The same for the mate of a twin wave.
+		/// </summary>
+		private readonly Dictionary<UnityEngine.Object, float> _sweptMate = new Dictionary<UnityEngine.Object, float>();
 		private readonly List<Mob> _mobs = new List<Mob>();
 		private float _mobsAt;
 		private static FinalAscentTsunami _instance;
@@ -315,6 +319,7 @@ namespace TrueFinalAscent
 			// For twin waves this overrides Dir, so it must come after the Wave is made.
 			TwinLaunch(_wave);
 			_swept.Clear();
+			_sweptMate.Clear();
 			// Counted after launching so that Perma then schedules the following wave.
 			_count++;
 		}
@@ -810,12 +815,13 @@ namespace TrueFinalAscent
 
 		/// <summary>
 		/// Returns the time until which this object is carried, or -1. The choice is made once per
-		/// object per wave and cached in _swept, which Launch clears. Spared objects store -1, so
+		/// object per wave and cached in _swept, or _sweptMate for a twin's mate, which Launch clears. Spared objects store -1, so
 		/// they are never checked again during that wave.
 		/// </summary>
 		private float Decide(UnityEngine.Object who, Vector3 at, Wave wave) {
 			float until;
-			if (_swept.TryGetValue(who, out until)) {
+			Dictionary<UnityEngine.Object, float> cache = _wave != null && wave == _wave.Mate ? _sweptMate : _swept;
+			if (cache.TryGetValue(who, out until)) {
 				return until;
 			}
 			if (!Inside(wave, at)) {
@@ -829,7 +835,7 @@ namespace TrueFinalAscent
 			// carries end at the meeting.
 			float seconds = _carryFixed >= 0f ? _carryFixed : CarryNow(Tier());
 			until = hidden ? -1f : Time.time + seconds;
-			_swept[who] = until;
+			cache[who] = until;
 			if (hidden) {
 				return until;
 			}
