@@ -60,7 +60,7 @@ namespace TrueFinalAscent
 					Color want = item.Key is TMP_Text ? Chalk : item.Key.name == "Border" ? Line : Card;
 					// Only the RGB is forced; each graphic keeps its own alpha, so fades driven by
 					// the original routine still work.
-					want.a = item.Value.a;
+					want.a = item.Key.color.a;
 					if (item.Key.color != want) item.Key.color = want;
 				}
 			}
