@@ -606,7 +606,12 @@ namespace TrueFinalAscent
             bool still = (kind == FinalAscentWindStorm.Kind.Wind && SkyOnly)
                               || (kind == FinalAscentWindStorm.Kind.Snow && HailOnly);
             if (seen && !still) ApplyStatus(me);
-            else if (kind == FinalAscentWindStorm.Kind.Snow && still) windPlayerFactor = 0f;
+            else if (still)
+            {
+                if (kind == FinalAscentWindStorm.Kind.Wind && windPlayerFactor > 0f && me.refs.climbing != null)
+                    me.refs.climbing.climbingStamMinimumMultiplier = 1f;
+                windPlayerFactor = 0f;
+            }
 
             Voice(!still);
             Sky();
