@@ -274,7 +274,7 @@ internal static class FinalAscentZones
         // was moved.
         if (float.IsNaN(kilnY)) kilnY = kiln.transform.position.y + FinalAscentChain.KilnSummitEntry.y - KilnZoneAt.y;
         float top = kilnY + DomeHeadroom;
-        Vector3 copy = FinalAscentChain.KilnSummitEntry + FinalAscentBuilder.KilnCampfireShift - KilnZoneAt;
+        Vector3 copy = FinalAscentChain.KilnSummitEntry + FinalAscentBuilder.KilnCampfireShift;
         // The footprint is at least the fixed box, and is widened where needed to reach DomeReach
         // around the shifted campfire. It is then expressed relative to the Kiln zone.
         Vector3 lo = new Vector3(Mathf.Min(-66.9f, copy.x - DomeReach), 0f, Mathf.Min(1981f, copy.z - DomeReach))
