@@ -315,7 +315,7 @@ internal static class FinalAscentRestMobAttack
         catch (System.Exception ex) { FinalAscentRestWeatherGates.Broke("mob attack", ex); return true; }
         if (!FinalAscentRestWeatherGates.Spares("mob attack", target)) return true;
         // Our own summons keep attacking.
-        try { return !FinalAscentBloodMoon.Summoned(__instance.photonView); }
+        try { return FinalAscentBloodMoon.Summoned(__instance.photonView); }
         catch (System.Exception ex) { FinalAscentRestWeatherGates.Broke("mob attack", ex); return true; }
     }
 }
@@ -344,7 +344,7 @@ internal static class FinalAscentRestZombieBite
         {
             var zombie = __instance != null ? __instance.parentZombie : null;
             return zombie == null ||
-                (!FinalAscentBloodMoon.Summoned(zombie.photonView) && !FinalAscentSporeCloud.Raised(zombie.photonView));
+                FinalAscentBloodMoon.Summoned(zombie.photonView) || FinalAscentSporeCloud.Raised(zombie.photonView);
         }
         catch (System.Exception ex) { FinalAscentRestWeatherGates.Broke("zombie bite", ex); return true; }
     }
