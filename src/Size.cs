@@ -516,6 +516,7 @@ internal sealed class FinalAscentSizeBody : MonoBehaviour
         {
             _small++;
             FinalAscentSizeHeavy.Watch(_who, true);
+            _peak = _who.Center.y;
         }
         Transform t = _who.transform;
         // From where the feet stand, so the body never ends up buried in the
