@@ -21,6 +21,8 @@ internal static class FinalAscentSoftLanding
     private const float Lift = 0.5f;
     private static Coroutine _running;
     private static bool _holding;
+    private static List<Rigidbody> _frozen;
+    private static List<RigidbodyConstraints> _frozenBefore;
 
     /// <summary>True while the rejoin hold is running.</summary>
     internal static bool Busy => _holding;
@@ -39,6 +41,7 @@ internal static class FinalAscentSoftLanding
             // A hold left over from an earlier rejoin is cancelled, so a fresh start never
             // inherits its freeze or its Busy flag.
             if (_running != null) { Plugin.Instance!.StopCoroutine(_running); _running = null; }
+            Unfreeze();
             _holding = false;
             FinalAscentParking.Apply(FinalAscentSegments.CurrentStage, "run start");
             return;
@@ -47,9 +50,20 @@ internal static class FinalAscentSoftLanding
                            $"group stage {group}, joined late {FinalAscentRoom.JoinedLate}.");
 
         if (_running != null) Plugin.Instance!.StopCoroutine(_running);
+        Unfreeze();
         // Any earlier hold is stopped first, so only one hold ever runs and _running always names
         // the live one.
         _running = Plugin.Instance!.StartCoroutine(Hold());
+    }
+
+    /// <summary>Gives the parts frozen by a stopped hold their own constraints back.</summary>
+    private static void Unfreeze()
+    {
+        if (_frozen == null || _frozenBefore == null) { _frozen = null; _frozenBefore = null; return; }
+        for (int i = 0; i < _frozen.Count && i < _frozenBefore.Count; i++)
+            if (_frozen[i] != null) _frozen[i].constraints = _frozenBefore[i];
+        _frozen = null;
+        _frozenBefore = null;
     }
 
     /// <summary>
@@ -294,6 +308,8 @@ internal static class FinalAscentSoftLanding
             rb.constraints = RigidbodyConstraints.FreezePosition |
                              RigidbodyConstraints.FreezeRotation;
         }
+        _frozen = bodies;
+        _frozenBefore = before;
         // an already held item is lifted with it
         CarryHeld(me, Vector3.up * Lift);
         Plugin.Log.LogInfo($"{Tag} Character raised by {Lift:F1} and frozen " +
@@ -357,6 +373,8 @@ internal static class FinalAscentSoftLanding
         // Cleared before the reset request, so a new Begin started from the reset does not stop
         // this routine.
         _running = null;
+        _frozen = null;
+        _frozenBefore = null;
 
         // Team-wide puppet reset after the freeze.
         FinalAscentPuppetReset.Request("Late joiner set down");
