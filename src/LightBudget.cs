@@ -168,7 +168,7 @@ namespace TrueFinalAscent
             return null;
         }
 
-        // Whether the instance, with the reach of its largest scaled extent, overlaps the
+        // Whether the instance, with the world z reach of its transformed extents, overlaps the
         // z range.
         internal static bool InSpan(in UnityEngine.Rendering.UnifiedRayTracing.MeshInstanceDesc desc, float fromZ, float toZ)
         {
@@ -177,10 +177,10 @@ namespace TrueFinalAscent
             var box = mesh.bounds;
             var center = desc.localToWorldMatrix.MultiplyPoint3x4(box.center);
             var extent = box.extents;
-            var scale = desc.localToWorldMatrix.lossyScale;
-            // The largest scaled extent on any axis is used as the z reach, so rotated instances
-            // are not cut off. Both ends of the span count as overlap.
-            float reach = Mathf.Max(Mathf.Abs(extent.x * scale.x), Mathf.Max(Mathf.Abs(extent.y * scale.y), Mathf.Abs(extent.z * scale.z)));
+            var m = desc.localToWorldMatrix;
+            // The world z reach of the transformed extents, so rotated instances are not cut
+            // off. Both ends of the span count as overlap.
+            float reach = Mathf.Abs(m.m20) * extent.x + Mathf.Abs(m.m21) * extent.y + Mathf.Abs(m.m22) * extent.z;
             return center.z + reach >= fromZ && center.z - reach <= toZ;
         }
     }
