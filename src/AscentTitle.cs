@@ -60,7 +60,7 @@ namespace TrueFinalAscent
 			internal bool Confirmed;
 			internal bool Warned;                // warned once in the log for a seal not matching this account
 			/// <summary>
-			/// -99 means never tried. Done() uses LastTry &gt; -99 to tell a real attempt apart.
+			/// -99 means never tried, so the first check in Done() is not throttled.
 			/// </summary>
 			internal float LastTry = -99f;
 
@@ -146,9 +146,9 @@ namespace TrueFinalAscent
 
 			// Witness frozen: counts only with proof - and at most once per second,
 			// so that a false seal cannot cost FPS by rechecking.
-			if (_frozen && award.LastTry > -99f)
+			if (_frozen && award.Warned)
 			{
-				// Once the Steam identity is known and one check has run, a failed seal stays open
+				// Once a check against the known Steam identity has failed, the seal stays open
 				// for the rest of the session. Only a Mark method can still set Confirmed.
 				return false;
 			}
