@@ -135,6 +135,27 @@ namespace FinalAscent.Tests
             }
         }
 
+        // The extreme storm only shows itself: taking over from a gale that gripped the climber, it lets go of his grip.
+        [Fact]
+        public void ExtremeStormLetsGoOfTheGalesGrip()
+        {
+            Character scout = Climber(Beach);
+            try
+            {
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm"));
+                Assert.True(Host.RunFramesUntil(() => scout.refs.climbing.climbingStamMinimumMultiplier > 1f, 600), "the gale never gripped");
+                TfaWeather.Stop("testmod");
+                Host.RunFrames(1);
+                Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "storm", new TfaWeatherParams { Tier = Extreme, Warn = false }));
+                Host.RunFrames(60);
+                Assert.Equal(1f, scout.refs.climbing.climbingStamMinimumMultiplier);
+            }
+            finally
+            {
+                End(scout);
+            }
+        }
+
         private static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude * CharacterStats.unitsToMeters;
 
         // The downpour brings its water up under the group though no rain visual is made here (this machine
