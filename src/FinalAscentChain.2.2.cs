@@ -1577,6 +1577,7 @@ namespace TrueFinalAscent
 				}
 			}
 
+			int domeLongest = longest;
 			float spacing = 7f;
 			long coarseVoxels = CoarseCells(cores, spacing, from, to, ref longest);
 			// Coarse spacing is refitted at most three times. The loop stops as soon as the budget
@@ -1585,7 +1586,7 @@ namespace TrueFinalAscent
 			{
 				float fitted = FinalAscentLightBudget.FitTotal((coarseVoxels + fineVoxels) * 8L, spacing, false);
 				if (fitted <= spacing) break;
-				spacing = fitted; longest = 0;
+				spacing = fitted; longest = domeLongest;
 				coarseVoxels = CoarseCells(cores, spacing, from, to, ref longest);
 			}
 
