@@ -70,17 +70,19 @@ namespace TrueFinalAscent
             {
                 LavaRiver river = moved[n];
                 List<LavaRiver.LavaRiverFrame> rolled = river.frames;
+                bool failed = false;
                 try
                 {
                     generate.Invoke(river, null);
                 }
                 catch (Exception ex)
                 {
+                    failed = true;
                     Plugin.Log.LogWarning(string.Format("{0} Solo Kiln slot {1}: a fall did not run from vanilla's start ", Tag, place.Index + 1) + FinalAscentBuilder.Fmt(river.transform.position) + " (" + ex.GetBaseException().Message + ").");
                 }
-                // Fewer than two frames counts as a failed run, including after an exception. The
-                // rolled frames and the old pose come back.
-                if (river.frames != null && river.frames.Count >= 2)
+                // An exception or fewer than two frames counts as a failed run. The rolled frames
+                // and the old pose come back.
+                if (!failed && river.frames != null && river.frames.Count >= 2)
                 {
                     rerun.Add(river);
                 }
