@@ -494,6 +494,7 @@ internal static class FinalAscentSegments
         Quaternion sourceRotation = tamplate.rotation;
         int sourceSlot = tamplate.GetSiblingIndex();
         bool sourceActive = tamplate.gameObject.activeInHierarchy;
+        string sourceName = tamplate.name;
         GameObject clone = PlaceGroup<RespawnChest>(tamplate, ground, campfireClone, "FA_KilnSummitStatue", 0.25f);
 
         // The template can get lost while copying; it is then replaced from the copy.
@@ -514,7 +515,7 @@ internal static class FinalAscentSegments
         }
 
         StandFreeAndStraight(clone, ground);
-        Plugin.Log.LogInfo("[FinalAscent] Statue from '" + tamplate.name + "' on ground " + FinalAscentBuilder.Fmt(ground) + ".");
+        Plugin.Log.LogInfo("[FinalAscent] Statue from '" + sourceName + "' on ground " + FinalAscentBuilder.Fmt(ground) + ".");
         return clone;
     }
 
