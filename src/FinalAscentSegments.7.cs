@@ -406,7 +406,8 @@ namespace TrueFinalAscent
             if (from == to)
                 return false;
             Hidden.Remove(to);
-            Hidden.Add(from);
+            if (from != Biome.BiomeType.Shore)
+                Hidden.Add(from);
             return true;
         }
 
