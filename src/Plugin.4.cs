@@ -572,11 +572,12 @@ internal static class FinalAscentSupplyDrop
     {
         // Served is kept only within a run.
         if (!FinalAscentPlace.InRun()) Served.Clear();
-        // Outside an active run the clock is dropped locally. The next run then adopts the room's
-        // memo or starts afresh.
+        // Outside an active run the clock is dropped, and the host takes its memo off the room,
+        // so the next run starts afresh.
         if (!FinalAscentApocalypse.Active || !FinalAscentPlace.InRun())
         {
             _due = 0f;
+            PublishMemo();
             _memoSent = "";
             return;
         }
