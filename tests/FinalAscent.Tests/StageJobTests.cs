@@ -64,13 +64,15 @@ namespace FinalAscent.Tests
             }
         }
 
-        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the mushroom zombies die, the
-        // HUD shows the rest plate and the fog's wait and the weather clock stand. The rest area is the one the build
-        // lays in a Gloom at four times its size, on the swamp floor the grow step stretched under it.
+        // Job 20: while the only living climber (100 % of the party) stands in a rest area, the mushroom zombies die, a
+        // mob leaves him alone, the HUD shows the rest plate and the fog's wait and the weather clock stand. The rest
+        // area is the one the build lays in a Gloom at four times its size, on the swamp floor the grow step stretched
+        // under it.
         [Fact]
         public void RestAreaPausesFogAndWeatherWhileTheClimbersStandInIt()
         {
             GameObject zombie = null;
+            Mob mob = null;
             try
             {
                 Build(2002, "ch=S,G*400|cz=never");
@@ -86,6 +88,11 @@ namespace FinalAscent.Tests
                 Host.RunFrames(120);
                 Assert.True(scout.data.isGrounded && FinalAscentRestPause.Paused, "he does not stand in the rest area: " + scout.Center);
                 Assert.Equal(MushroomZombie.State.Dead, zombie.GetComponent<MushroomZombie>().currentState);
+                // A mob of the island's own, not summoned, leaves the spared climber alone.
+                mob = new GameObject("Mob").AddComponent<Mob>();
+                mob.forcedCharacterTarget = scout;
+                Host.RunFrames(5);
+                Assert.False(HarmonyLib.Traverse.Create(mob).Field<bool>("attacking").Value, "a mob attacks the spared climber");
                 Assert.True(Host.RunFramesUntil(() => GameObject.Find("TellaVel_RestPlate") != null, 60), "no rest plate on the HUD");
                 float waited = fog.currentWaitTime;
                 double clock = FinalAscentWeatherCycle.Now();
@@ -97,6 +104,7 @@ namespace FinalAscent.Tests
             finally
             {
                 if (zombie != null) Object.Destroy(zombie);
+                if (mob != null) Object.Destroy(mob.gameObject);
                 End();
             }
         }
