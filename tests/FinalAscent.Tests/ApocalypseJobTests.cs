@@ -129,6 +129,37 @@ namespace FinalAscent.Tests
             }
         }
 
+        // Job 40: an item the Cactus Ball carries and then drops lands on the beach instead of falling through it.
+        [Fact]
+        public void CactusBallDroppedItemLandsOnTheBeach()
+        {
+            GameObject body = null, food = null;
+            try
+            {
+                BoardingPass pass = OpenWindow();
+                Window<Button>("_ball").onClick.Invoke();
+                StartRun(pass);
+                body = Character.localCharacter.gameObject;
+                Character scout = body.GetComponent<Character>();
+                Assert.True(Host.RunFramesUntil(() => FinalAscentBallBody.IsBall(scout), 300), "no ball");
+                Assert.True(Physics.Raycast(scout.Center, Vector3.down, out RaycastHit beach, 20f, HelperFunctions.terrainMapMask));
+                food = PhotonNetwork.InstantiateItemRoom("Airplane Food", scout.Center + Vector3.up, Quaternion.identity);
+                Item item = food.GetComponent<Item>();
+                scout.refs.items.Equip(item);
+                Host.RunFrames(10);
+                scout.refs.items.DropItemRpc(0f, 0, item.transform.position, Vector3.zero, Quaternion.identity, null, false);
+                Host.RunFrames(120);
+                Assert.True(item.transform.position.y > beach.point.y - 0.5f, "the dropped item fell through the beach");
+            }
+            finally
+            {
+                if (food != null) Object.Destroy(food);
+                if (body != null) Object.Destroy(body);
+                FinalAscentSpecialModes.SetSize(FinalAscentSize.Mode.None);
+                Stop();
+            }
+        }
+
         // An Apocalypse run at the level, started at the airport's pass with no weather left running, with a climber
         // on the island; the cycle's clock runs a second a frame until StopCycle.
         private static Character CycleRun(ApoLevel level)
