@@ -1633,10 +1633,13 @@ namespace TrueFinalAscent
             return true;
         }
 
-        /// <summary>The chain's game code, canonicalized like a pasted one.</summary>
+        /// <summary>The chain's game code, canonicalized like a pasted one, with the random-variants checkbox as the window shows it.</summary>
         private static string ChainCode()
         {
-            return FinalAscentChain.Format(FinalAscentChain.Canonical(FinalAscentSetup.Chain, FinalAscentSetup.RandomVariants));
+            bool randomVariants = _instance != null && _instance._randomVariants != null
+                ? _instance._randomVariants.isOn
+                : FinalAscentSetup.RandomVariants;
+            return FinalAscentChain.Format(FinalAscentChain.Canonical(FinalAscentSetup.Chain, randomVariants));
         }
 
         /// <summary>Fills a row's biome dropdown, greying the packs that cannot be picked there.</summary>
