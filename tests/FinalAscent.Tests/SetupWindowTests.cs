@@ -191,6 +191,33 @@ namespace FinalAscent.Tests
             FinalAscentSetupWindow.CloseWithPass();
         }
 
+        // A delete armed on one view is dropped when the list is shown again: the next click only asks again.
+        [Fact]
+        public void MapsDeleteArmedBeforeTheListIsShownAgainAsksAgain()
+        {
+            BoardingPass pass = Airport();
+            FinalAscentMapCache.Save(new byte[] { 5, 6, 7, 8 }, 777002, "", "", "", "", "Scout", FinalAscentMapCache.OriginOwn);
+            int saved = FinalAscentMapCache.Entries().Count;
+            try
+            {
+                pass.ascentIndex = TrueFinalAscent.FinalAscent.AscentMarker;
+                pass.StartGame();
+                Push("tab.maps");
+                Button delete = Traverse.Create(Object.FindObjectOfType<FinalAscentMapsPage>()).Field("_delete").GetValue<Button>();
+                delete.onClick.Invoke();
+                Push("maps.import");
+                Push("maps.saved");
+                delete.onClick.Invoke();
+                Assert.Equal(saved, FinalAscentMapCache.Entries().Count);
+                Assert.True(Said(FinalAscentText.Get("maps.delete.sure")));
+            }
+            finally
+            {
+                FinalAscentMapCache.Entries().Where(e => e.Seed == 777002).ToList().ForEach(FinalAscentMapCache.Delete);
+                FinalAscentSetupWindow.CloseWithPass();
+            }
+        }
+
         [Fact]
         public void DailyTabStartsTheDaysSeed()
         {
