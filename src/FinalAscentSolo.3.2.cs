@@ -157,9 +157,9 @@ static partial class FinalAscentSolo
         bag.transform.SetPositionAndRotation(new Vector3(spot.x, floor, spot.z), Quaternion.Euler(0f, yaw, 0f));
         string note = "";
         // The measured box centres the bag on the statue spot and sets its lowest mesh point
-        // CalderaLedgeFall below the floor; without a mesh the bag's origin stays on the floor.
+        // on the floor; without a mesh the bag's origin stays on the floor.
         if (HallBagBox(bag.transform, out var box))
-            bag.transform.position += new Vector3(spot.x - box.center.x, floor - CalderaLedgeFall - box.min.y, spot.z - box.center.z);
+            bag.transform.position += new Vector3(spot.x - box.center.x, floor - box.min.y, spot.z - box.center.z);
         else
             note = ", no mesh to measure (origin on the floor)";
         // Reparented with world position kept, after placing, so the hall's transform does not
