@@ -493,7 +493,7 @@ internal sealed class FinalAscentApoWindow : MonoBehaviour
         Dim(_perma.gameObject, !manual && !chaos && !rapid);
         Dim(_permaHead.gameObject, !manual && !chaos && !rapid);
         Dim(_ex.gameObject, !manual && !chaos && !rapid && FinalAscentPerma.ExtremeLevel(FinalAscentApoLevel.Chosen));
-        // This check is usable only in the Ball size. If the book has no such key, nothing
+        // This check is not usable in the Ball size. If the book has no such key, nothing
         // happens.
         if (_checks.TryGetValue("cactusrain", out Toggle cactus))
             Dim(cactus.gameObject, size != FinalAscentSize.Mode.Ball);
