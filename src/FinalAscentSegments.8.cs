@@ -439,17 +439,17 @@ internal static class FinalAscentSegments
     /// </summary>
     private static GameObject CloneScoutStatue(MapHandler map, GameObject campfireClone, GameObject kilnTerrain, Vector3 campfire, List<Vector3> taken, CampSeat seat, Biome own = null)
     {
-        Transform tamplate = null;
+        Transform template = null;
         RespawnChest[] inOwn = own != null ? own.GetComponentsInChildren<RespawnChest>(true) : new RespawnChest[0];
         if (inOwn.Length > 0)
         {
-            tamplate = inOwn[0].transform.parent != null ? inOwn[0].transform.parent : inOwn[0].transform;
+            template = inOwn[0].transform.parent != null ? inOwn[0].transform.parent : inOwn[0].transform;
         }
 
         RespawnChest ownChest = null;
         string ownKey = null;
         // If the own biome already gave a template, the Volcano search runs over an empty array.
-        foreach (RespawnChest chest in tamplate != null ? new RespawnChest[0] : UnityEngine.Object.FindObjectsByType<RespawnChest>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+        foreach (RespawnChest chest in template != null ? new RespawnChest[0] : UnityEngine.Object.FindObjectsByType<RespawnChest>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (chest == null || FinalAscentGrow.IsRestPart(chest.transform))
             {
@@ -474,28 +474,28 @@ internal static class FinalAscentSegments
 
         if (ownChest != null)
         {
-            tamplate = ownChest.transform.parent != null ? ownChest.transform.parent : ownChest.transform;
+            template = ownChest.transform.parent != null ? ownChest.transform.parent : ownChest.transform;
         }
 
-        if (tamplate == null)
+        if (template == null)
         {
-            tamplate = FindCampfireGroup("Respawn_Beach", typeof(RespawnChest)) ?? FindCampfireGroup("Respawn_Jungle", typeof(RespawnChest)) ?? FindCampfireGroup("Respawn_", typeof(RespawnChest));
-            Plugin.Log.LogWarning("[FinalAscent]   No statue found in the Caldera - " + (tamplate != null ? "copying the one from the beach." : "no summit statue."));
+            template = FindCampfireGroup("Respawn_Beach", typeof(RespawnChest)) ?? FindCampfireGroup("Respawn_Jungle", typeof(RespawnChest)) ?? FindCampfireGroup("Respawn_", typeof(RespawnChest));
+            Plugin.Log.LogWarning("[FinalAscent]   No statue found in the Caldera - " + (template != null ? "copying the one from the beach." : "no summit statue."));
         }
 
-        if (tamplate == null)
+        if (template == null)
         {
             return null;
         }
 
         Vector3 ground = FinalAscentBuilder.FindFlatSpot(kilnTerrain, campfire, seat.Statue, taken, 4f, seat.After);
-        Transform source = tamplate.parent;
-        Vector3 sourcePosition = tamplate.position;
-        Quaternion sourceRotation = tamplate.rotation;
-        int sourceSlot = tamplate.GetSiblingIndex();
-        bool sourceActive = tamplate.gameObject.activeInHierarchy;
-        string sourceName = tamplate.name;
-        GameObject clone = PlaceGroup<RespawnChest>(tamplate, ground, campfireClone, "FA_KilnSummitStatue", 0.25f);
+        Transform source = template.parent;
+        Vector3 sourcePosition = template.position;
+        Quaternion sourceRotation = template.rotation;
+        int sourceSlot = template.GetSiblingIndex();
+        bool sourceActive = template.gameObject.activeInHierarchy;
+        string sourceName = template.name;
+        GameObject clone = PlaceGroup<RespawnChest>(template, ground, campfireClone, "FA_KilnSummitStatue", 0.25f);
 
         // The template can get lost while copying; it is then replaced from the copy.
         if (clone != null)
@@ -503,7 +503,7 @@ internal static class FinalAscentSegments
             // The group's active state was read before the copy. If the template was destroyed, or
             // switched off during copying, a copy of the clone is put back at the template's old
             // place and sibling slot with fresh view ids.
-            if (tamplate == null || sourceActive && !tamplate.gameObject.activeInHierarchy)
+            if (template == null || sourceActive && !template.gameObject.activeInHierarchy)
             {
                 GameObject replacement = UnityEngine.Object.Instantiate(clone, sourcePosition, sourceRotation, source);
                 replacement.name = "FA_CalderaStatue";
