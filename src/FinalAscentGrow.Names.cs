@@ -77,7 +77,7 @@ namespace TrueFinalAscent
         internal const string GloomFiresPath = "GloomFiresPath"; // guess
         internal const string GloomPlanePath = "GloomPlanePath"; // guess
         internal const string GloomBedPath = "SleepyFog/GloomAmbience"; // as FinalAscentDomeAmbience's
-        internal const string GloomGroundPath = "Swamp_Segment/SwampGround"; // the literal of the twin line in FinalAscentGrow.9.cs
+        internal const string GloomGroundPath = "Swamp_Segment/SwampGround"; // the literal of the twin line in FinalAscentGrow.GloomFloor.cs
 
         // ---- Kiln: names and paths ----
         internal const string KilnSegmentPath = "Volcano/Volcano_Segment"; // the Kiln twin's message names it (FinalAscentGrow.Kiln.cs)
@@ -85,13 +85,13 @@ namespace TrueFinalAscent
         internal const string KilnConePath = "VolcanoModel"; // guess: the cone FinalAscentCopies finds
         internal const string KilnSummitName = "KilnSummitName"; // guess
         internal const string KilnReachName = "KilnReachName"; // guess
-        internal const string KilnRockPaint = "M_Rock_Volcano"; // the Kiln twin's message names it (FinalAscentGrow.16.2.cs)
+        internal const string KilnRockPaint = "M_Rock_Volcano"; // the Kiln twin's message names it (FinalAscentGrow.KilnRocks.cs)
         internal const string KilnModelPath = "VolcanoModel/VolcanoModel"; // the Kiln twin's message names it (FinalAscentGrow.Kiln.cs)
         internal const string KilnSmokePath = "KilnSmokePath"; // guess
         internal const string KilnDayZonePath = "KilnDayZonePath"; // guess
         internal const string KilnPillarMesh = "KilnPillarMesh"; // guess
         internal const string KilnDayZonePrefix = "KilnDayZonePrefix"; // guess
-        internal const string KilnRockSource = "Volcano/Volcano_Segment/Edges/Rocks"; // the rock kits' message names it (FinalAscentGrow.16.2.cs)
+        internal const string KilnRockSource = "Volcano/Volcano_Segment/Edges/Rocks"; // the rock kits' message names it (FinalAscentGrow.KilnRocks.cs)
         internal const string KilnFoundationSource = "KilnFoundationSource"; // guess
         internal const string KilnPillarSource = "KilnPillarSource"; // guess
         internal const string KilnRocksName = "KilnRocksName"; // guess
@@ -114,9 +114,9 @@ namespace TrueFinalAscent
 
         // ---- The flat islands, canyons and caves: names and paths ----
         internal const string FlatFloorName = "FlatFloorName"; // guess
-        internal const string FlatCanyonName = "TFA_ShoreFlatCanyon"; // FlatCanyonRockLook looks the canyon rock up under it (FinalAscentGrow.25.cs)
+        internal const string FlatCanyonName = "TFA_ShoreFlatCanyon"; // FlatCanyonRockLook looks the canyon rock up under it (FinalAscentGrow.CanyonWreck.cs)
         internal const string FlatCanyonGrowthName = "FlatCanyonGrowthName"; // guess
-        internal const string FlatReefName = "TFA_ShoreFlatReef"; // the find loot looks the giant clams up under it (FinalAscentGrow.30.cs)
+        internal const string FlatReefName = "TFA_ShoreFlatReef"; // the find loot looks the giant clams up under it (FinalAscentGrow.SeaFinds.cs)
         internal const string FlatRockName = "FlatRockName"; // guess
         internal const string FlatCastawayName = "FlatCastawayName"; // guess
         internal const string FlatDressName = "FlatDressName"; // guess

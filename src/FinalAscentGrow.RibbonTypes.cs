@@ -59,7 +59,7 @@ namespace TrueFinalAscent
             }
             return false;
         }
-        // Named TongueGradeProbe (was TongueGrade): the nested class TongueGrade of FinalAscentGrow.38.cs
+        // Named TongueGradeProbe (was TongueGrade): the nested class TongueGrade of FinalAscentGrow.DecorTypes.cs
         // holds that name in this partial class.
         private static int TongueGradeProbe(float dx, float flush, out string got, ref TongueCheck a)
         {
