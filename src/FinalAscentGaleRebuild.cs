@@ -536,9 +536,9 @@ namespace TrueFinalAscent
                 rend.allowRoll = true;
                 rend.shadowBias = 0f;
                 rend.minParticleSize = 0f;
-                // A max particle size of 0 takes the renderer's own size cap out of play in the
-                // log line too; Stretch mode uses lengthScale 25 with no velocity term.
-                rend.maxParticleSize = 0f;
+                // The max particle size is a fraction of the viewport: 100 views take the renderer's own
+                // size cap out of play; Stretch mode uses lengthScale 25 with no velocity term.
+                rend.maxParticleSize = 100f;
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 rend.receiveShadows = false;
                 rend.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;

@@ -5,15 +5,15 @@ using UnityEngine;
 
 namespace TrueFinalAscent
 {
-    // EvaluateGroundChecks reads the height of one ground sample's point; that read becomes
-    // Floor(): 0 outside a chained Final Ascent run, negative infinity inside it.
+    // EvaluateGroundChecks reads the height of one ground sample's point; that read goes through
+    // Floor(): left as it was outside a chained Final Ascent run, negative infinity inside it.
     [HarmonyPatch(typeof(CharacterMovement), nameof(CharacterMovement.EvaluateGroundChecks))]
     internal static class FinalAscentGroundFloor
     {
-        internal static float Floor()
+        internal static float Floor(float height)
         {
-            // Outside a chained run the read is replaced by 0 rather than left as it was.
-            if (!FinalAscent.Active || !FinalAscentChain.Active) return 0f;
+            // Outside a chained run the read is left as it was.
+            if (!FinalAscent.Active || !FinalAscentChain.Active) return height;
             // Negative infinity replaces the sample's height inside a chained run.
             return float.NegativeInfinity;
         }
@@ -44,13 +44,9 @@ namespace TrueFinalAscent
                     " matching places (expected 1) - left as vanilla; ground below y 0 stays weak.");
                 return list;
             }
-            // The three instructions become one call and two nops.
-            list[at].opcode = System.Reflection.Emit.OpCodes.Call;
-            list[at].operand = AccessTools.Method(typeof(FinalAscentGroundFloor), nameof(Floor));
-            list[at + 1].opcode = System.Reflection.Emit.OpCodes.Nop;
-            list[at + 1].operand = null;
-            list[at + 2].opcode = System.Reflection.Emit.OpCodes.Nop;
-            list[at + 2].operand = null;
+            // The three instructions read the height as before; a call to Floor follows them.
+            list.Insert(at + 3, new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
+                AccessTools.Method(typeof(FinalAscentGroundFloor), nameof(Floor))));
             return list;
         }
 
