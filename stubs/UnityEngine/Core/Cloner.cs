@@ -57,6 +57,7 @@ namespace UnityEngine.StandIn
                     clone.transformField.rotation = rotation.Value;
                 }
                 clone.activeSelfField = wantActive;
+                Registry.Touch();
                 if (clone.activeInHierarchy)
                 {
                     Lifecycle.ActivateHierarchy(clone);

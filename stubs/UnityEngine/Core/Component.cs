@@ -106,6 +106,7 @@ namespace UnityEngine
             }
             destroyed = true;
             gameObjectField?.components.Remove(this);
+            Registry.Members++;
             if (this is MonoBehaviour mb)
             {
                 Coroutines.CancelDestroyToken(mb);

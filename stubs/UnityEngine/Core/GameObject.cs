@@ -28,7 +28,17 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal Transform transformField;
         internal bool activeSelfField = true;
-        internal int sceneHandle;
+        private int sceneHandleField;
+
+        internal int sceneHandle
+        {
+            get => sceneHandleField;
+            set
+            {
+                sceneHandleField = value;
+                Registry.Members++;
+            }
+        }
         private string tagField = "Untagged";
         private int layerField;
 
@@ -157,6 +167,7 @@ namespace UnityEngine
             }
             bool before = activeInHierarchy;
             activeSelfField = value;
+            Registry.Members++;
             bool after = activeInHierarchy;
             if (before != after)
             {
@@ -223,6 +234,7 @@ namespace UnityEngine
             }
             Component c = (Component)Lifecycle.Construct(componentType, this);
             components.Add(c);
+            Registry.Members++;
             if (activeInHierarchy)
             {
                 Lifecycle.ActivateComponent(c);

@@ -251,6 +251,7 @@ namespace UnityEngine.StandIn
             go.components[index] = t;
             go.transformField = t;
             t.awakeCalled = true;
+            Registry.Touch();
             return t;
         }
 

@@ -10,6 +10,17 @@ namespace UnityEngine.StandIn
         private static readonly SortedDictionary<int, GameObject> GameObjects = new SortedDictionary<int, GameObject>();
         private static readonly SortedDictionary<int, WeakReference<Object>> Assets = new SortedDictionary<int, WeakReference<Object>>();
         private static int assetPruneAt = 1024;
+
+        /// <summary>Counts the changes of any transform's pose, and of which objects stand live in the scenes (made,
+        /// destroyed, (de)activated, moved to a parent or a scene), so that what is worked out of them is kept until
+        /// the next one. They start at 1, so that nothing worked out is taken as current before its first reading.</summary>
+        internal static int Poses = 1, Members = 1;
+
+        internal static void Touch()
+        {
+            Poses++;
+            Members++;
+        }
         private static readonly List<KeyValuePair<Object, float>> DestroyQueue = new List<KeyValuePair<Object, float>>();
 
         internal static void RegisterGameObject(GameObject go)
@@ -17,6 +28,7 @@ namespace UnityEngine.StandIn
             lock (Gate)
             {
                 GameObjects[go.instanceId] = go;
+                Members++;
             }
         }
 
@@ -25,6 +37,7 @@ namespace UnityEngine.StandIn
             lock (Gate)
             {
                 GameObjects.Remove(go.instanceId);
+                Members++;
             }
         }
 

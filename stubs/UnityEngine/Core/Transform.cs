@@ -42,6 +42,7 @@ namespace UnityEngine
         private void Changed()
         {
             hasChanged = true;
+            Registry.Poses++;
         }
 
         // ---- hierarchy ----
@@ -129,6 +130,7 @@ namespace UnityEngine
                 }
             }
             Changed();
+            Registry.Members++;
             if (go != null)
             {
                 bool isActive = go.activeInHierarchy;
@@ -343,16 +345,38 @@ namespace UnityEngine
             set => rotation = Quaternion.FromToRotation(Vector3.right, value);
         }
 
+        // The matrices as last worked out, and the count of poses they were worked out at.
+        private Matrix4x4 toWorld, toLocal;
+        private int toWorldAt, toLocalAt;
+
         public Matrix4x4 localToWorldMatrix
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(localPositionField, localRotationField, localScaleField);
-                return parentField == null ? local : parentField.localToWorldMatrix * local;
+                if (toWorldAt != Registry.Poses)
+                {
+                    int at = Registry.Poses;
+                    Matrix4x4 local = Matrix4x4.TRS(localPositionField, localRotationField, localScaleField);
+                    toWorld = parentField == null ? local : parentField.localToWorldMatrix * local;
+                    toWorldAt = at;
+                }
+                return toWorld;
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                if (toLocalAt != Registry.Poses)
+                {
+                    int at = Registry.Poses;
+                    toLocal = localToWorldMatrix.inverse;
+                    toLocalAt = at;
+                }
+                return toLocal;
+            }
+        }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

@@ -8,19 +8,20 @@ namespace UnityEngine.StandIn
 {
     internal static class Queries
     {
+        // The colliders on active objects of the scenes, as last found, and the count of members they were found at.
+        private static List<Collider> standing;
+        private static int standingAt;
+
         /// <summary>The colliders a query may meet: enabled, on an active object of a scene (not a prefab asset).</summary>
         internal static List<Collider> Live()
         {
-            var list = new List<Collider>();
-            foreach (Object o in Registry.Find(typeof(Collider), false, false, false))
+            if (standingAt != Registry.Members)
             {
-                var c = (Collider)o;
-                if (c.enabled)
-                {
-                    list.Add(c);
-                }
+                int at = Registry.Members;
+                standing = Registry.Find(typeof(Collider), false, false, false).ConvertAll(o => (Collider)o);
+                standingAt = at;
             }
-            return list;
+            return standing.FindAll(c => !c.destroyed && c.enabled);
         }
 
         internal static bool Counts(Collider c, int layerMask, QueryTriggerInteraction triggers)
