@@ -193,6 +193,9 @@ namespace FinalAscent.Tests
             string url = Plugin.ScoreboardUrl.Value;
             float frame = Host.FrameDelta;
             RunningBoard server = Listed();
+            // The board's clock, which ends an opening of the page after 30 s, follows the game's.
+            var zero = System.DateTime.UtcNow.AddSeconds(-Time.unscaledTimeAsDouble);
+            server.Clock = () => zero.AddSeconds(Time.unscaledTimeAsDouble);
             Character scout = null;
             try
             {

@@ -69,7 +69,7 @@ namespace FinalAscent.Tests
         [Fact]
         public void AntigravityLeavesTheFloatOfAClimberUnderWater()
         {
-            Character scout = Climber(Vector3.zero);
+            Character scout = Climber(Beach);
             try
             {
                 Assert.Equal(TfaWeatherResult.Started, TfaWeather.Start("testmod", "flood", new TfaWeatherParams { Level = 40f }));
