@@ -366,12 +366,14 @@ namespace Leaderboard
             if (count == 0) return Json(new { accepted = 0, reason = "no deaths" });
             if (!Store.deaths.TryGetValue(kind, out List<JObject> batches))
             {
-                Store.deaths[kind] = batches = new List<JObject>();
+                batches = new List<JObject>();
             }
             JObject batch = call.Body;
             batch["verifiedBy"] = call.Who ?? "";
             batch["at"] = Now;
             batches.Add(batch);
+            // A kind's list stands in the store once it holds its batch, whole.
+            Store.deaths[kind] = batches;
             call.Changed = true;
             return Json(new { accepted = count });
         }
